@@ -1,0 +1,10 @@
+namespace Prisanix.Core
+{
+	/// <summary>
+	/// Named property access through an indexer.
+	/// </summary>
+	public interface IPropertyObject
+	{
+		Property this[string name] { get; set; }
+	}
+}

@@ -1,0 +1,16 @@
+namespace Prisanix.Devices
+{
+	using System;
+
+	/// <summary>
+	/// Printed font size variants.
+	/// </summary>
+	[Serializable]
+	public enum FontStyle
+	{
+		Regular,
+		DoubleHeight,
+		DoubleWidth,
+		DoubleAll
+	}
+}

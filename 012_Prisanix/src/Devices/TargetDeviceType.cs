@@ -1,0 +1,12 @@
+namespace Prisanix.Devices
+{
+	/// <summary>
+	/// Selects which printers an operation applies to.
+	/// </summary>
+	public enum TargetDeviceType
+	{
+		All,
+		NoFiscal,
+		Fiscal
+	}
+}

@@ -1,0 +1,11 @@
+namespace Prisanix.Objects
+{
+	/// <summary>
+	/// Direction of a register movement.
+	/// </summary>
+	public enum RegisterAction
+	{
+		Income,
+		Outcome
+	}
+}

@@ -1,0 +1,16 @@
+using Prisanix.Core;
+using Prisanix.UI;
+using Prisanix.UI.Support;
+using System;
+
+namespace Prisanix.UI
+{
+    /// <summary>
+    /// Marker type. It adds nothing beyond the base settings.
+    /// </summary>
+    [Serializable]
+    [ParametrizedAlias("BarCode")]
+    public class BarCodeMetadata : ControlMetadata
+    {
+    }
+}

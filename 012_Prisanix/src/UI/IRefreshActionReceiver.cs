@@ -1,0 +1,10 @@
+namespace Prisanix.UI
+{
+	/// <summary>
+	/// Control that can reload its data.
+	/// </summary>
+	public interface IRefreshActionReceiver
+	{
+		void Refresh();
+	}
+}

@@ -1,0 +1,23 @@
+using Prisanix.Core;
+using Prisanix.UI;
+using Prisanix.UI.Support;
+using System;
+
+namespace Prisanix.UI
+{
+    /// <summary>
+    /// Stores the selected image name as a string.
+    /// </summary>
+    [Serializable]
+    [ParametrizedAlias("ImageSelector")]
+    public class ImageSelectorMetadata : ControlMetadata
+    {
+        public string Image
+        {
+            get { return GetParameter<string>("Image"); }
+            set { SetParameter(value, "Image"); }
+        }
+
+
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using Prisanix.Core;
+
+namespace Prisanix.UI
+{
+	/// <summary>
+	/// Форма журнала документов
+	/// </summary>
+	[Serializable]
+	[ParametrizedAlias("JournalForm")]
+	public class JournalFormMetadata: FormMetadata
+	{
+	}
+}

@@ -1,0 +1,17 @@
+using Prisanix.Core;
+using Prisanix.UI;
+using Prisanix.UI.Support;
+using System;
+
+namespace Prisanix.UI
+{
+    /// <summary>
+    /// Marker type. It adds nothing beyond the base settings.
+    /// </summary>
+    [Serializable]
+    [ParametrizedAlias("Panel")]
+    public class PanelMetadata : ControlMetadata
+    {
+
+    }
+}

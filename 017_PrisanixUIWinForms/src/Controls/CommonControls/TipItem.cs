@@ -1,0 +1,6 @@
+namespace Prisanix.UI.WinForms.Controls.CommonControls {
+	public class TipItem
+	{
+		public string Text { get; set; }
+	}
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace Prisanix.UI.Abstractions
+{
+	public enum UiPeriodType
+	{
+		Day,
+		Week,
+		Month
+	}
+
+	public sealed class UiPeriodData
+	{
+		public DateTime StartDateTime { get; set; }
+
+		public DateTime EndDateTime { get; set; }
+
+		public UiPeriodType PeriodType { get; set; }
+	}
+}

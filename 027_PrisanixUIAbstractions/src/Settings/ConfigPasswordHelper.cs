@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Prisanix.UI.Abstractions.Settings
+{
+	public static class ConfigPasswordHelper
+	{
+		public static string Encrypt(string data)
+		{
+			Rijndael rijndael = Rijndael.Create();
+			rijndael.Key = Convert.FromBase64String("<base64-encoded-256-bit-key>");
+			rijndael.IV = Convert.FromBase64String("<base64-encoded-128-bit-iv>");
+			byte[] bytes = Encoding.UTF8.GetBytes(data);
+			return Convert.ToBase64String(rijndael.CreateEncryptor().TransformFinalBlock(bytes, 0, bytes.Length));
+		}
+
+		public static string Decrypt(string data)
+		{
+			byte[] buffer = Convert.FromBase64String(data);
+			RijndaelManaged rijndaelManaged = new RijndaelManaged();
+			rijndaelManaged.Key = Convert.FromBase64String("<base64-encoded-256-bit-key>");
+			rijndaelManaged.IV = Convert.FromBase64String("<base64-encoded-128-bit-iv>");
+
+			using (MemoryStream stream = new MemoryStream(buffer))
+			using (CryptoStream stream2 = new CryptoStream(stream, rijndaelManaged.CreateDecryptor(), CryptoStreamMode.Read))
+			using (StreamReader streamReader = new StreamReader((Stream)stream2))
+				return streamReader.ReadToEnd();
+		}
+	}
+}
