@@ -29,12 +29,16 @@ namespace SettingUpdater {
             if (action == "AddOrUpdate") {
                 // Both Provider and Name must match on the same element, with case-sensitive value
                 // comparison.
-                var existingServer = doc.Root.Elements().Any(e =>
+                var existingServer = doc.Root.Elements().FirstOrDefault(e =>
                 e.Attributes().Any(a => a.Name == "Provider" && a.Value == provider) &&
                 e.Attributes().Any(a => a.Name == "Name" && a.Value == name));
-                // An existing entry is left unchanged and the file is not rewritten, so nothing is
-                // actually updated.
-                if (!existingServer) {
+                // An existing entry gets the given path, server and database.
+                if (existingServer != null) {
+                    existingServer.SetAttributeValue("FileName", filename);
+                    existingServer.SetAttributeValue("SQLServer", sqlserver);
+                    existingServer.SetAttributeValue("Database", database);
+                    doc.Save(filePath);
+                } else {
                     doc.Root.Add(
                         new XElement("ServerConfig",
             new XAttribute("UseLogDatabase", "False"),

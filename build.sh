@@ -1,0 +1,48 @@
+#!/usr/bin/env bash
+# Builds the parts that are in the build; `./build.sh test` also runs every test.
+#   net10.0 tests: dotnet test.  net48 tests: xunit's console runner under Mono (and Xvfb).
+set -euo pipefail
+cd "$(dirname "$0")"
+
+# Parts in the build. A part that is not listed here is not built yet (README, "Parts").
+PARTS=(
+  024_Abstractions/Prisanix.Remote.Abstractions.csproj
+  023_PrisanixNetwork/Prisanix.Network.csproj
+  030_SettingUpdater/SettingUpdater.csproj
+)
+# Test projects: net10.0 ones run with dotnet test, those that also target net48 run under Mono too.
+TESTS=(
+  tests/SettingUpdater.Tests
+  tests/Network.Tests
+)
+
+CONFIG=${CONFIG:-Debug}
+for p in "${PARTS[@]}"; do
+  dotnet build "$p" -c "$CONFIG" -v q -nologo
+done
+[ "${1:-}" = test ] || exit 0
+
+XUNIT_CONSOLE=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48 2>/dev/null || true)
+passed=0; failed=0; log=$(mktemp)
+for t in "${TESTS[@]}"; do
+  name=$(basename "$t")
+  dotnet build "$t" -c "$CONFIG" -v q -nologo
+  if [ -d "$t/bin/$CONFIG/net10.0" ]; then
+    dotnet test "$t" -c "$CONFIG" -f net10.0 --no-build -nologo 2>&1 | tee "$log" || true
+    p=$(grep -oP 'Passed:\s+\K\d+' "$log" | tail -1); f=$(grep -oP 'Failed:\s+\K\d+' "$log" | tail -1)
+    grep -q -E 'Passed!|Failed!' "$log" || f=$((${f:-0}+1))
+    passed=$((passed+${p:-0})); failed=$((failed+${f:-0}))
+  fi
+  if [ -f "$t/bin/$CONFIG/net48/$name.dll" ]; then
+    (cd "$t/bin/$CONFIG/net48" && MONO_IOMAP=all xvfb-run -a mono "$XUNIT_CONSOLE/xunit.console.exe" "$name.dll") 2>&1 | tee "$log" || true
+    line=$(grep -E 'Total: [0-9]+' "$log" | tail -1 || true)
+    if [ -z "$line" ]; then failed=$((failed+1)); else
+      tot=$(echo "$line" | grep -oP 'Total: \K\d+'); e=$(echo "$line" | grep -oP 'Errors: \K\d+')
+      f=$(echo "$line" | grep -oP 'Failed: \K\d+'); s=$(echo "$line" | grep -oP 'Skipped: \K\d+')
+      passed=$((passed+tot-f-s)); failed=$((failed+f+e))
+    fi
+  fi
+done
+rm -f "$log"
+echo "$passed passed, $failed failed"
+[ "$failed" -eq 0 ]
