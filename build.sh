@@ -9,6 +9,8 @@ PARTS=(
   024_Abstractions/Prisanix.Remote.Abstractions.csproj
   023_PrisanixNetwork/Prisanix.Network.csproj
   030_SettingUpdater/SettingUpdater.csproj
+  025_PrisanixRemoteGrpc/Prisanix.Remote.Grpc.csproj
+  026_PrisanixRemoteGrpc/Prisanix.Remote.Grpc.Server.csproj
 )
 # Test projects: net10.0 ones run with dotnet test, those that also target net48 run under Mono too.
 TESTS=(

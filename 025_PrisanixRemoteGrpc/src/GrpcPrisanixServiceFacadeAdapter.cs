@@ -23,7 +23,7 @@ internal sealed class GrpcPrisanixServiceFacadeAdapter : IPrisanixServiceFacade
     public DateTime GetNowDateTime() { return GrpcProtoMapper.FromTimestamp(_client.GetNowDateTime(new Empty(), Options()).Value); }
     public byte[] GetObject(ObjectType type, int? code, Guid? code2, string objectName)
     {
-        var request = new GetObjectRequest { Type = type, Code = code ?? 0 };
+        var request = new GetObjectRequest { Type = (ObjectTypeProto)type, Code = code };
         request.Code2 = code2?.ToString() ?? string.Empty;
         request.ObjectName = objectName ?? string.Empty;
         return GrpcProtoMapper.ToBytes(_client.GetObject(request, Options()).Data);
