@@ -11,11 +11,16 @@ PARTS=(
   030_SettingUpdater/SettingUpdater.csproj
   025_PrisanixRemoteGrpc/Prisanix.Remote.Grpc.csproj
   026_PrisanixRemoteGrpc/Prisanix.Remote.Grpc.Server.csproj
+  005_CellReport/CellReport.csproj
+  stubs/NiL.JS/NiL.JS.csproj
+  stubs/NetSerializer/NetSerializer.csproj
+  stubs/ExcelDataReader.DataSet/ExcelDataReader.DataSet.csproj
 )
 # Test projects: net10.0 ones run with dotnet test, those that also target net48 run under Mono too.
 TESTS=(
   tests/SettingUpdater.Tests
   tests/Network.Tests
+  tests/CellReport.Tests
 )
 
 CONFIG=${CONFIG:-Debug}

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CellReport.Core.Contents;
 using ZXing;
-using CellReport.Core.TextRender;
 using System.Collections;
 
 namespace CellReport.Presenters;

@@ -68,7 +68,7 @@ namespace CellReport.Presenters
             // RenderLines gets lines as well.
             RenderLines(context, color, lineWidth, LineStyle.Solid, new[] { new Core.Point(x1, y1), new Core.Point(x2, y2) });
         }
-        public virtual void RenderLines(object context, string color, float lineWidth, LineStyle style, Core.Point[] points) { }
+        public virtual void RenderLines(object context, string color, float lineWidth, LineStyle style, params Core.Point[] points) { }
         public virtual void RenderRect(object context, Rectangle rect, string color, LineStyle style, float lineWidth) { }
         public virtual void RenderFillRect(object context, Rectangle rect, float angle, params string[] colors) { }
         public virtual void RenderChart(object context, Rectangle rect, ChartContent content) { }

@@ -1,5 +1,3 @@
-using CellReport.Core.Actions;
-using CellReport.Utils;
 using System.Globalization;
 using System.Xml.Linq;
 

@@ -1,6 +1,6 @@
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using Nut.Extensions;
+using Nut;
 
 namespace CellReport.Core.Contents;
 
@@ -225,7 +225,7 @@ public class TextContent : TextBasedContent
         // Example: "Hello world!" becomes "Hello worl...", and text of 10 characters or fewer is
         // kept whole.
         text = text.Length > 10
-            ? string.Concat(text.AsSpan(0, 10), "...")
+            ? string.Concat(text.Substring(0, 10), "...")
             : text;
 
         return $"Текст ({text})";

@@ -11,6 +11,7 @@ using ZXing.OneD;
 using ZXing.PDF417;
 using ZXing.QrCode;
 using ZXing.SkiaSharp;
+using BarcodeWriter = ZXing.SkiaSharp.BarcodeWriter;
 
 public class SkiaReportRenderer : BaseRenderer
 {
