@@ -15,12 +15,15 @@ PARTS=(
   stubs/NiL.JS/NiL.JS.csproj
   stubs/NetSerializer/NetSerializer.csproj
   stubs/ExcelDataReader.DataSet/ExcelDataReader.DataSet.csproj
+  012_Prisanix/Prisanix.csproj
+  008_CommonBase/CommonBase.csproj
 )
 # Test projects: net10.0 ones run with dotnet test, those that also target net48 run under Mono too.
 TESTS=(
   tests/SettingUpdater.Tests
   tests/Network.Tests
   tests/CellReport.Tests
+  tests/Prisanix.Core.Tests
 )
 
 CONFIG=${CONFIG:-Debug}

@@ -134,21 +134,21 @@ namespace CommonBase
 		{
 			switch (periodType)
 			{
-				case GroupDateType.Day:
+				case GroupDateType.ByDay:
 					return string.Concat(period.ToShortDateString(), " ", period.ToString("ddd"));
-				case GroupDateType.Week:
+				case GroupDateType.ByWeek:
 					// The label spans the start day and the sixth day after it; only the end shows
 					// the year.
 					return string.Concat(period.ToString("dd.MM"), " - ", period.AddDays(6).ToString("dd.MM.yyyy"));
-				case GroupDateType.WeekDay:
+				case GroupDateType.ByDayOfWeek:
 					return period.ToString("dddd"); 
-				case GroupDateType.Month:
+				case GroupDateType.ByMonth:
 					return period.ToString("MMMM yyyy");
-				case GroupDateType.Quarter:
+				case GroupDateType.ByQuarter:
 					// Quarter number: month 8 gives (8 - 1) / 3 + 1 = 3. No separators are added
 					// around the localized text.
 					return string.Concat(((period.Month - 1) / 3 + 1).ToString(), context.Localization.GetLocalString("#Dates/Quarter", true), period.ToString("yyyy"));
-				case GroupDateType.Year:
+				case GroupDateType.ByYear:
 					return period.ToString("yyyy");
 				default:
 					return "";

@@ -37,10 +37,21 @@ namespace Prisanix
 
 		public virtual bool RequiresLicense { get; protected set; } = false;
 
-		public void SetLicenseState(bool isLicensed, bool requiresLicense)
+		/// <summary>
+		/// Licence expiry date, when the licence has one.
+		/// </summary>
+		public DateTime? LicenseExpirationDate { get; protected set; }
+
+		/// <summary>
+		/// A licence is required but none is in force.
+		/// </summary>
+		public bool IsDemo => RequiresLicense && !IsLicensed;
+
+		public void SetLicenseState(bool isLicensed, bool requiresLicense, DateTime? expirationDate = null)
 		{
 			IsLicensed = isLicensed;
 			RequiresLicense = requiresLicense;
+			LicenseExpirationDate = expirationDate;
 		}
 
 		public MethodContext ExecutionContext => _executionContext.Value;

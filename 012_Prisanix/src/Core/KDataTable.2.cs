@@ -21,7 +21,7 @@ public sealed class KDataTable
     /// View filter and sort live here, keyed weakly by table, so every KDataView made from the same
     /// table shares one RowFilter and Sort, and the state goes away with the table.
     /// </summary>
-    private static readonly ConditionalWeakTable<KDataTable, ViewState> Views = [];
+    private static readonly ConditionalWeakTable<KDataTable, ViewState> Views = new ConditionalWeakTable<KDataTable, ViewState>();
 
     internal sealed class ViewState
     {

@@ -45,7 +45,7 @@ public static class NumberToWordsCatalog
 
     private static void EnsureCache()
     {
-        int num = Volatile.Read(in _version);
+        int num = Volatile.Read(ref _version);
         if (num == _cacheVersion)
         {
             return;

@@ -10,6 +10,8 @@ using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
 
+[assembly: Prisanix.Core.HaveParametrizedObject]
+
 namespace Prisanix.Core;
 
 [AttributeUsage(AttributeTargets.Assembly, Inherited = false, AllowMultiple = true)]
@@ -63,7 +65,8 @@ public class ParametrizedObject
 
 	public ParametrizedObject(IDictionary<string, object> parameters)
 	{
-		_parameters = (Dictionary<string, object>)parameters;
+		// Descriptions built without parameters (e.g. by the XML loader) start with an empty set.
+		_parameters = (Dictionary<string, object>)parameters ?? new Dictionary<string, object>();
 	}
 
 	protected virtual void OnLoad()

@@ -71,7 +71,7 @@ public abstract class PropertyObject : DynamicObject, IDataContainer, IRawData, 
     protected Property GetPropertyByAllNames(string name)
     {
         var property = GetPropertyByAllNamesWithoutException(name);
-        if (property == null)
+        if (property is null)
             throw new PrisanixException($"Property \"{name}\" does not found.");
         return property;
     }

@@ -392,6 +392,8 @@ namespace Prisanix.Core
 		/// <returns>Возвращает таблицу DataTable.</returns>
 		public static DataTable ParseExcelData(byte[] data)
 		{
+			// ExcelDataReader reads legacy code pages (1252 and others), which .NET Core has only through this provider.
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 			bool isExcel2007;
 			isExcel2007 = data.Length > 2 && data[0] == 0x50 && data[1] == 0x4B;
 

@@ -12,7 +12,7 @@ namespace Prisanix.Database
         /// <summary>
         /// A non-positive length returns the value unchanged instead of an empty string.
         /// </summary>
-        public static string Truncate(this String value, int length)
+        public static string Truncate(String value, int length)
         {
             if (string.IsNullOrEmpty(value) || value.Length <= length)
                 return value;

@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic.ExtensionMethods;
 using Prisanix.Core;
-using Prisanix.Core.Serialization;
 using Prisanix.Devices;
 using Prisanix.Devices.PinPad;
 using Prisanix.Devices.Printers;

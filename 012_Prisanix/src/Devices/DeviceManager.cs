@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Generic.ExtensionMethods;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using Prisanix.Core;
-using Prisanix.Core.Serialization;
 using Prisanix.Devices;
 using Prisanix.Devices.PinPad;
 using Prisanix.Devices.Printers;

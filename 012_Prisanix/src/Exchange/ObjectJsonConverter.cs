@@ -1,5 +1,4 @@
 using Prisanix.Core;
-using Prisanix.Json.Extensions;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
 using Prisanix.Objects;

@@ -150,8 +150,8 @@ namespace Prisanix.Localization
 			if (culture1?.Equals(culture2, StringComparison.OrdinalIgnoreCase) == true)
 				return true;
 
-			string[]? c1 = culture1?.Split('-', StringSplitOptions.RemoveEmptyEntries);
-			string[]? c2 = culture2?.Split('-', StringSplitOptions.RemoveEmptyEntries);
+			string[]? c1 = culture1?.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
+			string[]? c2 = culture2?.Split(new[] { '-' }, StringSplitOptions.RemoveEmptyEntries);
 			if (c1?.Length > 0 && c2?.Length > 0 && c1[0].Equals(c2[0], StringComparison.OrdinalIgnoreCase))
 				return true;
 

@@ -1,6 +1,5 @@
 using System;
 using Prisanix.Metadata.Fields;
-using Prisanix.Metadata.Master;
 
 namespace Prisanix.Metadata
 {

@@ -44,6 +44,11 @@ public class AttachmentMetadata : BaseMetadata
     [JsonInclude] public int MaxLength { get; private set; }
 
     /// <summary>
+    /// Метаданные таблицы тел вложений, лежащей рядом с таблицей вложений.
+    /// </summary>
+    [JsonIgnore] public AttachmentBodyMetadata AttachmentBodyMetadata => new AttachmentBodyMetadata(this, AppContextName);
+
+    /// <summary>
     /// Конструктор.
     /// </summary>
     /// <param name="objectName">Имя объекта приложения.</param>

@@ -115,6 +115,14 @@ public abstract class BaseMetadata
     }
 
     /// <summary>
+    /// Конструктор метаданных системной таблицы, не привязанной к контексту приложения.
+    /// </summary>
+    protected BaseMetadata(string objectName, string localName = null)
+        : this(objectName, localName, null)
+    {
+    }
+
+    /// <summary>
     /// Клонирование метаданных.
     /// </summary>
     /// <param name="context">Контекст приложения в котором создаются клоны метаданных.</param>
@@ -334,6 +342,16 @@ public abstract class BaseMetadata
         f.Add(field);
         InvalidateFieldLookup();
         return field;
+    }
+
+    /// <summary>
+    /// Отметить поля как первичный ключ.
+    /// </summary>
+    /// <param name="fieldNames">Имена полей ключа.</param>
+    protected void AddPrimaryKeyFields(params string[] fieldNames)
+    {
+        foreach (var fieldName in fieldNames)
+            GetFieldByName(fieldName).AddTag(Field.PrimaryKeyTagName);
     }
 
     /// <summary>

@@ -83,9 +83,9 @@ public class DictionaryObject : BaseObject
     protected override Property GetPropertyByAllNamesWithoutException(string name)
     {
         var property = base.GetPropertyByAllNamesWithoutException(name);
-        if (property == null)
+        if (property is null)
             property = ServiceProperties.FirstOrDefault(p => p.Field.LikeIs(name));
-        if (property == null)
+        if (property is null)
         {
             var field = MetaData.ServiceFields.FirstOrDefault(f => f.LikeIs(name));
             if (field != null)

@@ -50,11 +50,11 @@ namespace Prisanix.Objects
                 return null;
 
             var prop = Properties.FirstOrDefault(p => Equals(p.Field, fld));
-            if (prop == null)
+            if (prop is null)
             {
                 // Так как поля могут добавлятся динамически (метод AddVirtualProperty) то они не будут присутствовать в Properties
                 prop = VirtualProperties.FirstOrDefault(p => p.Field.LikeIs(name));
-                if (prop == null)
+                if (prop is null)
                 {
                     // Virtual properties are created on first use and cached, so repeated lookups
                     // return the same Property.
@@ -491,11 +491,11 @@ namespace Prisanix.Objects
                 return null;
 
             var prop = Properties.FirstOrDefault(p => Equals(p.Field, fld));
-            if (prop == null)
+            if (prop is null)
             {
                 // Так как поля могут добавлятся динамически (метод AddVirtualProperty) то они не будут присутствовать в Properties
                 prop = _virtualProperties.FirstOrDefault(p => p.Field.LikeIs(name));
-                if (prop == null)
+                if (prop is null)
                 {
                     fld = _virtualFields.FirstOrDefault(f => f.LikeIs(name));
                     if (fld == null)

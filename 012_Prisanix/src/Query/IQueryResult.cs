@@ -56,7 +56,7 @@ namespace Prisanix.Query
 		/// <summary>
 		/// Advances to the next group with the given name and returns false when there is none.
 		/// </summary>
-		bool GetNextGroup(string name);
+		bool GetNextGroup(string name = null);
 
 		/// <summary>
 		/// Возвращает данные в текущей позиции query result

@@ -102,8 +102,8 @@ namespace Prisanix.Reports
 
 		public DateTime getNowDateTime()
 		{
-			if (_host != null && _host.AppContext != null && _host.AppContext.NowDateTime.HasValue)
-				return _host.AppContext.NowDateTime.Value;
+			if (_host != null && _host.AppContext != null)
+				return _host.AppContext.NowDateTime;
 			return DateTime.Now;
 		}
 

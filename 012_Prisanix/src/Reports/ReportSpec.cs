@@ -7,7 +7,12 @@ namespace Prisanix.Reports
     public sealed class ReportFilterSpec
     {
         public string Param { get; set; }
+        /// <summary>
+        /// Fixed filter values given directly in the spec; Param is used instead when the filter
+        /// names a parameter by string.
+        /// </summary>
         public object Values { get; set; }
+        public IEnumerable<string> ResolvedValues { get; set; }
         public string Field { get; set; }
         public string Dictionary { get; set; }
         /// <summary>
@@ -35,6 +40,10 @@ namespace Prisanix.Reports
     {
         public List<ReportGroupMapSpec> Maps { get; } = new List<ReportGroupMapSpec>();
         public string From { get; set; }
+        /// <summary>
+        /// Set only when the script passed a list for "from"; a plain string leaves this null and
+        /// keeps the text in From.
+        /// </summary>
         public IEnumerable<string> ResolvedFrom { get; set; }
         public string OrderFrom { get; set; }
         public IEnumerable<string> ResolvedOrder { get; set; }
@@ -54,6 +63,9 @@ namespace Prisanix.Reports
         public string Name { get; set; }
         public string Field { get; set; }
         public string Expr { get; set; }
+        /// <summary>
+        /// Script-supplied column function; when set it is used instead of Field or Expr.
+        /// </summary>
         public Func<IReportRow, object> Value { get; set; }
     }
 

@@ -193,11 +193,10 @@ public class SchedulerService
         // dropped; five fields use the standard minute format.
         var fields = cron.Split(' ');
 
-        // With raiseErrors false, Cronos returns null instead of throwing when no occurrence can
-        // be found.
+        // Cronos returns null when no occurrence can be found.
         return CronExpression
             .Parse(string.Join(" ", fields.Take(Math.Min(6, fields.Length)).ToArray()), fields.Length > 5 ? CronFormat.IncludeSeconds : CronFormat.Standard)
-            .GetNextOccurrence(now, TimeZoneInfo.Local, raiseErrors: false);
+            .GetNextOccurrence(now, TimeZoneInfo.Local);
     }
 
     public void AddJob(Job job)

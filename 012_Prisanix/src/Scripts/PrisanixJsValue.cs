@@ -31,6 +31,13 @@ public sealed class PrisanixJsValue : CustomType
 		Value = this;
 	}
 
+	/// <summary>
+	/// The form 015's script objects use: the value gets a global context of its own.
+	/// </summary>
+	public PrisanixJsValue(object value) : this(new GlobalContext(), value)
+	{
+	}
+
 	public object GetInnerObject()
 	{
 		return _value;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using CellReport;
 using Prisanix.Core;
 using Prisanix.Log;
-using Prisanix.Metadata.Reg;
 using Prisanix.Objects;
 using Prisanix.Query;
 using Prisanix.UI;

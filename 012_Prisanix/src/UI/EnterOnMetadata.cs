@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Prisanix.Core;
-using Prisanix.Metadata.Interaction.Metadata;
 using Prisanix.Metadata.Fields;
-using Prisanix.Metadata.Actions;
 
 namespace Prisanix.UI
 {

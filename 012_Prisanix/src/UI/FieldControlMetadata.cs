@@ -1,7 +1,6 @@
 using Prisanix.Core;
 using Prisanix.Metadata.Fields;
 using Prisanix.UI;
-using Prisanix.UI.Support;
 using System;
 
 namespace Prisanix.UI

@@ -1,7 +1,6 @@
 using System;
 
 using Prisanix.Core;
-using Prisanix.Metadata.Interaction.Metadata;
 
 namespace Prisanix.UI
 {

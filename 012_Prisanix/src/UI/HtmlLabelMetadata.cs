@@ -1,7 +1,6 @@
 using System;
 using Prisanix.Core;
 using Prisanix.UI;
-using Prisanix.UI.Support;
 
 namespace Prisanix.UI
 {

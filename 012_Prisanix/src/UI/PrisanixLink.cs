@@ -18,7 +18,7 @@ namespace Prisanix.UI
             if (!string.Equals(uri.Host, host, StringComparison.OrdinalIgnoreCase))
                 return false;
             // Empty segments are dropped, so "//a" yields "a". A link with no path fails.
-            var segs = uri.AbsolutePath.Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries);
+            var segs = uri.AbsolutePath.Trim('/').Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             if (segs.Length < 1)
                 return false;
             firstSegment = Uri.UnescapeDataString(segs[0]);

@@ -1,6 +1,5 @@
 using System;
 using Prisanix.Core;
-using Prisanix.Metadata.Interaction.Metadata;
 
 namespace Prisanix.UI
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 
 using Prisanix.Core;
-using Prisanix.Metadata.Interaction.Metadata;
 
 namespace Prisanix.UI
 {

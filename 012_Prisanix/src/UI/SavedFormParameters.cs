@@ -1,8 +1,6 @@
 using System;
 
 using Prisanix.Core;
-using Prisanix.Metadata.Interaction.Metadata;
-using Prisanix.Server.Security;
 
 namespace Prisanix.UI
 {

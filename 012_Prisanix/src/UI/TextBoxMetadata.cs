@@ -1,6 +1,5 @@
 using Prisanix.Core;
 using Prisanix.UI;
-using Prisanix.UI.Support;
 using System;
 
 namespace Prisanix.UI

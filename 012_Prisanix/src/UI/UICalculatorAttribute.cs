@@ -1,6 +1,5 @@
 using System;
 using Prisanix.Core;
-using Prisanix.Metadata.UI;
 
 namespace Prisanix.UI 
 {

@@ -1,6 +1,5 @@
 using System;
 using Prisanix.Core;
-using Prisanix.Metadata.UI;
 using System.Reflection.Emit;
 
 namespace Prisanix.UI 
