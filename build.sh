@@ -17,6 +17,9 @@ PARTS=(
   stubs/ExcelDataReader.DataSet/ExcelDataReader.DataSet.csproj
   012_Prisanix/Prisanix.csproj
   008_CommonBase/CommonBase.csproj
+  006_CellReport/CellReport.WinForms.csproj
+  020_CellReportAvalonia/CellReport.Avalonia.csproj
+  007_CellReport/CellReport.Wpf.csproj
 )
 # Test projects: net10.0 ones run with dotnet test, those that also target net48 run under Mono too.
 TESTS=(
@@ -24,6 +27,8 @@ TESTS=(
   tests/Network.Tests
   tests/CellReport.Tests
   tests/Prisanix.Core.Tests
+  tests/CellReport.WinForms.Tests
+  tests/CellReport.Avalonia.Tests
 )
 
 CONFIG=${CONFIG:-Debug}

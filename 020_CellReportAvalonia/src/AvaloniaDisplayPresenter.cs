@@ -6,7 +6,6 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Media.Imaging;
 using CellReport.Core;
-using CellReport.Core.Interfaces;
 using CellReport.Presenters;
 using CellReport.Presenters.Skia;
 using SkiaSharp;
@@ -192,7 +191,7 @@ namespace CellReport.Avalonia
             return false;
         }
 
-        private void CopySelectionToClipboard()
+        internal void CopySelectionToClipboard()
         {
             // Design mode copies the current cell only; otherwise the selection is copied.
             var data = CellManager.IsDesignMode ? GetCurrentForClipBoard() : GetSelectionForClipboard();

@@ -1,4 +1,3 @@
-using CellReport.Core.Interfaces;
 using CellReport.Presenters;
 using CellReport.Presenters.Skia;
 using CellReport.Core;

@@ -3,6 +3,8 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
 using CellReport.Core;
+using FontStyle = Avalonia.Media.FontStyle;
+using Point = Avalonia.Point;
 using CellReport.Presenters;
 
 namespace CellReport.Avalonia

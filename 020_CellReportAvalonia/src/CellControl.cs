@@ -229,7 +229,7 @@ namespace CellReport.Avalonia
             }
 
             Presenter.RaiseClick(this, e, x, y);
-            Presenter.StartSelection = Presenter.GetCellByDevicePoint(x, y);
+            Presenter.StartSelection = Presenter.GetCellByDevicePoint(x, y, false);
             Presenter.IsSelectionMode = true;
             _autoScrollTimer.Start();
             Presenter.Update();
@@ -333,7 +333,7 @@ namespace CellReport.Avalonia
             _lastPointerPosition = position;
             Presenter.EndSelection = Presenter.GetCellByDevicePoint(
                 Convert.ToSingle(position.X),
-                Convert.ToSingle(position.Y));
+                Convert.ToSingle(position.Y), false);
             Presenter.Update();
         }
 
@@ -481,7 +481,7 @@ namespace CellReport.Avalonia
             // into the newly revealed cells.
             Presenter.EndSelection = Presenter.GetCellByDevicePoint(
                 Convert.ToSingle(position.X),
-                Convert.ToSingle(position.Y));
+                Convert.ToSingle(position.Y), false);
             Presenter.Update();
         }
     }

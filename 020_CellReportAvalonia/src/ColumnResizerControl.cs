@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using CellReport.Core;
+using Point = Avalonia.Point;
 using CellReport.Presenters;
 using System;
 using System.Collections.Generic;
@@ -178,7 +179,7 @@ namespace CellReport.Avalonia
 					// Capture keeps move events arriving while the pointer leaves the strip during
 					// the drag.
 					e.Pointer.Capture(this);
-					Presenter.State = PresenterState.Resizing;
+					Presenter.State = PresenterState.ColumnResize;
 					_lastX = x;
 					return;
 				}
@@ -218,7 +219,7 @@ namespace CellReport.Avalonia
 			base.OnPointerReleased(e);
 			if (_resizeColumn >= 0 && Presenter != null)
 			{
-				Presenter.State = PresenterState.Default;
+				Presenter.State = PresenterState.Normal;
 			}
 			// All drag state is cleared on any release so the next press starts fresh.
 			_isPreresize = false;

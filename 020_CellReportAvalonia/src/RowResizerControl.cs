@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using CellReport.Core;
+using Point = Avalonia.Point;
 using CellReport.Presenters;
 using System.Collections.Generic;
 using System;
@@ -174,7 +175,7 @@ public class RowResizerControl : BaseResizerControl
             {
                 // Capture keeps move and release events coming while the pointer leaves the strip.
                 e.Pointer.Capture(this);
-                Presenter.State = PresenterState.FlexerRow;
+                Presenter.State = PresenterState.RowResize;
                 _lastY = posY;
             }
         }
@@ -206,7 +207,7 @@ public class RowResizerControl : BaseResizerControl
         // Presenter state is reset only for a resize, since only a resize set it.
         if (_resizeRow >= 0 && Presenter != null)
         {
-            Presenter.State = PresenterState.NoState;
+            Presenter.State = PresenterState.Normal;
         }
         _isPreresize = false;
         _resizeRow = -1;

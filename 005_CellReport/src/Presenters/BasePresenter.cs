@@ -37,8 +37,9 @@ public abstract class BasePresenter : NotifyPropertyChanged
     private float[] _topPrefixSums;      // _topPrefixSums[i] = сумма высот строк [0..i-1]
     private float[] _leftPrefixSums;     // _leftPrefixSums[j] = сумма ширин столбцов [0..j-1]
     /// <summary>
-    /// Offset caches used when no prefix sums are present. They are cleared only in BeginRender, so
-    /// a scroll or a size change made outside a render pass can still read values cached before it.
+    /// Offset caches used when no prefix sums are present. They are cleared in BeginRender and when
+    /// TopRow or LeftColumn changes, so a size change made outside a render pass can still read
+    /// values cached before it.
     /// </summary>
     private Dictionary<int, float> _topOffsets = new();
     private Dictionary<int, float> _leftOffsets = new();
@@ -342,6 +343,7 @@ public abstract class BasePresenter : NotifyPropertyChanged
             if (newLeftColumn != _leftColumn)
             {
                 _leftColumn = newLeftColumn;
+                _leftOffsets.Clear();
                 Update();
             }
         }
@@ -365,6 +367,7 @@ public abstract class BasePresenter : NotifyPropertyChanged
             if (newTopRow != _topRow)
             {
                 _topRow = newTopRow;
+                _topOffsets.Clear();
                 Update();
             }
         }

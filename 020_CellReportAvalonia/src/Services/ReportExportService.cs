@@ -62,7 +62,7 @@ public static class ReportExportService
     /// <summary>
     /// Экспортирует отчет в PDF.
     /// </summary>
-    public static Task ExportPdfAsync(Visual host, BaseDisplayPresenter presenter, bool openAfterExport) =>
+    public static Task ExportPdfAsync(Visual host, BasePresenter presenter, bool openAfterExport) =>
         ExportAsync(
             host,
             presenter,
@@ -126,7 +126,7 @@ public static class ReportExportService
             else if (path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
                 await ExportToFileAsync(new PdfExporter(presenter.Manager, presenter.Renderer, AvaloniaRenderer.GetTextSize), path, false);
             else
-                new CellTemplate(presenter.Manager).Save(path, path.EndsWith(".tcrp", StringComparison.OrdinalIgnoreCase) ? TemplateType.Package : TemplateType.Template);
+                new CellTemplate(presenter.Manager).Save(path, path.EndsWith(".tcrp", StringComparison.OrdinalIgnoreCase) ? TemplateType.Package : TemplateType.Xml);
         }
         catch (IOException)
         {
@@ -146,7 +146,7 @@ public static class ReportExportService
     /// Shared flow for the single-format exports: check presenter, ask for a path, write,
     /// optionally open, and turn the two expected failures into a message box.
     /// </summary>
-    private static async Task ExportAsync(Visual host, BaseDisplayPresenter presenter, Func<BaseExporter> createExporter, string title,
+    private static async Task ExportAsync(Visual host, BasePresenter presenter, Func<BaseExporter> createExporter, string title,
         string suggestedFileName, FilePickerFileType[] fileTypes, bool openAfterExport)
     {
         if (presenter?.Renderer is null)

@@ -24,6 +24,8 @@ public static class ReportLocalization
         LocalizationManager.AddDefaultString("Report/ShowHideGrid", "Отобразить или скрыть сетку");
         LocalizationManager.AddDefaultString("Report/ShowHideHeaders", "Отобразить или скрыть заголовки строк и столбцов");
         LocalizationManager.AddDefaultString("Report/Scale", "Масштаб");
+        LocalizationManager.AddDefaultString("Report/Copy", "Копировать");
+        LocalizationManager.AddDefaultString("Report/FullScreen", "Во весь экран");
 
         LocalizationManager.AddDefaultString("Report/Search/Title", "Поиск");
         LocalizationManager.AddDefaultString("Report/Search/FindWhat", "Найти");

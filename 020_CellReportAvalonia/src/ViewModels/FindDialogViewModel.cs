@@ -82,7 +82,7 @@ public partial class FindDialogViewModel : ObservableObject
         _lastCell = null;
         // Index 0 means by rows and any other index means by columns; the same applies to
         // direction.
-        var lookOver = LookOverIndex == 0 ? SearchLookOver.Rows : SearchLookOver.Columns;
+        var lookOver = LookOverIndex == 0 ? SearchLookOver.ByRows : SearchLookOver.ByColumns;
         var direction = DirectionIndex == 0 ? SearchDirection.Forward : SearchDirection.Backward;
 
         // The found cell comes back through the ref argument and the out value is discarded.
@@ -105,7 +105,7 @@ public partial class FindDialogViewModel : ObservableObject
         // different searches.
         _lastCell = null;
         Results.Clear();
-        var lookOver = LookOverIndex == 0 ? SearchLookOver.Rows : SearchLookOver.Columns;
+        var lookOver = LookOverIndex == 0 ? SearchLookOver.ByRows : SearchLookOver.ByColumns;
         var direction = DirectionIndex == 0 ? SearchDirection.Forward : SearchDirection.Backward;
 
         foreach (var item in ReportSearchService.FindAll(_presenter, SearchText, MatchCase, lookOver, direction))

@@ -63,6 +63,8 @@ public partial class PresentControlViewModel : ObservableObject
 	public string PreviewLabel => ReportLocalization.Get("Report/Preview");
 	public string PageSetupLabel => ReportLocalization.Get("Report/PageSettings");
 	public string AutoFitPageLabel => ReportLocalization.Get("Report/AutoFitPage");
+	public string CopyLabel => ReportLocalization.Get("Report/Copy");
+	public string FullScreenLabel => ReportLocalization.Get("Report/FullScreen");
 
 	public string[] ScaleOptions { get; } = { "50%", "75%", "85%", "100%", "125%", "150%", "175%", "200%", "300%", "500%" };
 
@@ -327,6 +329,27 @@ public partial class PresentControlViewModel : ObservableObject
 				Row = viewModel.SelectedRow - 1
 			};
 		}
+	}
+
+	[RelayCommand]
+	private void Copy()
+	{
+		// The same copy as Ctrl+C: the selection, or the current cell in design mode.
+		(_presenter as AvaloniaDisplayPresenter)?.CopySelectionToClipboard();
+	}
+
+	[RelayCommand]
+	private void FullScreen()
+	{
+		// The window that hosts the report switches between full screen and its normal state.
+		if (_host == null || global::Avalonia.Controls.TopLevel.GetTopLevel(_host) is not global::Avalonia.Controls.Window owner)
+		{
+			return;
+		}
+
+		owner.WindowState = owner.WindowState == global::Avalonia.Controls.WindowState.FullScreen
+			? global::Avalonia.Controls.WindowState.Normal
+			: global::Avalonia.Controls.WindowState.FullScreen;
 	}
 
 	[RelayCommand]

@@ -34,6 +34,8 @@ public partial class PrintPreviewViewModel : ObservableObject
 
     public string AutoFitLabel => ReportLocalization.Get("Report/AutoFitPage");
 
+    public string ExportLabel => ReportLocalization.Get("Report/ExportToPdf");
+
     /// <summary>
     /// Index 0 is the automatic entry and is not parsed; the others are read as percentages.
     /// </summary>
@@ -175,6 +177,15 @@ public partial class PrintPreviewViewModel : ObservableObject
     private async Task PrintAsync()
     {
         await ReportPrintService.PrintAsync(_host, _presenter.Manager, false, null);
+    }
+
+    /// <summary>
+    /// Saves the previewed report as PDF; where no printer can be reached this is the way out.
+    /// </summary>
+    [RelayCommand]
+    private async Task ExportAsync()
+    {
+        await ReportExportService.ExportPdfAsync(_host, _presenter, true);
     }
 
     [RelayCommand]

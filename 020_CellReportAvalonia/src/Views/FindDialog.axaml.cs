@@ -41,5 +41,9 @@ namespace CellReport.Avalonia.Views
         {
             global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
         }
+        private void OnCloseClick(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            Close();
+        }
     }
 }

@@ -11,6 +11,14 @@ namespace CellReport.Avalonia.Views;
 /// </summary>
 public partial class GoToRowDialog : Window
 {
+    /// <summary>
+    /// Parameterless form is needed for the XAML loader; it leaves DataContext unset.
+    /// </summary>
+    public GoToRowDialog()
+    {
+        InitializeComponent();
+    }
+
     public GoToRowDialog(GoToRowDialogViewModel viewModel)
     {
         ViewModel = viewModel;

@@ -9,10 +9,18 @@ namespace CellReport.Avalonia.Views;
 /// <summary>
 /// Dialogo di configurazione pagina di stampa.
 /// </summary>
-public class PageSetupDialog : Window
+public partial class PageSetupDialog : Window
 {
     private readonly PageSetupDialogViewModel _viewModel;
     private readonly PrintSettings _settings;
+
+    /// <summary>
+    /// Parameterless form is needed for the XAML loader; it leaves DataContext unset.
+    /// </summary>
+    public PageSetupDialog()
+    {
+        InitializeComponent();
+    }
 
     /// <summary>
     /// Changes reach the settings only when OK is pressed; the view model works on its own values,

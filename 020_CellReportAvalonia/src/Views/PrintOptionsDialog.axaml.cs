@@ -6,7 +6,7 @@ using CellReport.Core;
 
 namespace CellReport.Avalonia.Views;
 
-public class PrintOptionsDialog : Window
+public partial class PrintOptionsDialog : Window
 {
     private readonly PrintOptionsDialogViewModel _viewModel;
 
@@ -14,6 +14,14 @@ public class PrintOptionsDialog : Window
     public int FromPage => _viewModel.FromPage;
     public int ToPage => _viewModel.ToPage;
     public int Copies => _viewModel.Copies;
+
+    /// <summary>
+    /// Parameterless form is needed for the XAML loader; it leaves DataContext unset.
+    /// </summary>
+    public PrintOptionsDialog()
+    {
+        InitializeComponent();
+    }
 
     public PrintOptionsDialog(
         int totalPages,

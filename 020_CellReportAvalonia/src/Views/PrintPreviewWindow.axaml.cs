@@ -6,6 +6,14 @@ namespace CellReport.Avalonia.Views;
 
 public partial class PrintPreviewWindow : Window
 {
+    /// <summary>
+    /// Parameterless form is needed for the XAML loader; it leaves DataContext unset.
+    /// </summary>
+    public PrintPreviewWindow()
+    {
+        InitializeComponent();
+    }
+
     public PrintPreviewWindow(AvaloniaPrintPresenter presenter)
     {
         // Load the XAML before setting DataContext so the compiled bindings attach to the view

@@ -15,7 +15,7 @@ using ZXing.Common;
 using ZXing.OneD;
 using ZXing.PDF417;
 using ZXing.QrCode;
-using ZXing.Windows.Compatibility;
+using BarcodeWriter = ZXing.BarcodeWriter;
 
 namespace CellReport.Presenters.WinForms
 {
@@ -40,7 +40,7 @@ namespace CellReport.Presenters.WinForms
                     Alignment = System.Drawing.StringAlignment.Near,
                     LineAlignment = System.Drawing.StringAlignment.Near
                 };
-                using (var font = new Font(fontFamily, fontSize, fontStyle))
+                using (var font = new Font(fontFamily, fontSize, (System.Drawing.FontStyle)fontStyle))
                 using (var mg = Graphics.FromImage(TextSizeImage))
                 {
                     mg.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
@@ -56,7 +56,7 @@ namespace CellReport.Presenters.WinForms
                     var rec = new RectangleF(0, 0, rect.Width, Math.Max(rect.Height, 1) * 10);
                     using (Bitmap testImage = new System.Drawing.Bitmap((int)rec.Width, (int)rec.Height))
                     {
-                        using (Font bigFont = new Font(fontFamily, fontSize, fontStyle))
+                        using (Font bigFont = new Font(fontFamily, fontSize, (System.Drawing.FontStyle)fontStyle))
                         using (Graphics testGfx = Graphics.FromImage(testImage))
                         {
                             testGfx.DrawString(text, bigFont, Brushes.Black, rec, strFormmat);
@@ -153,7 +153,7 @@ namespace CellReport.Presenters.WinForms
                 graphics.TranslateTransform(-newPoint.X, -newPoint.Y, MatrixOrder.Append);
                 graphics.RotateTransform(angle, MatrixOrder.Append);
                 graphics.TranslateTransform(newPoint.X, newPoint.Y, MatrixOrder.Append);
-                using (var font = new Font(fontFamily, fontSize, fontStyle))
+                using (var font = new Font(fontFamily, fontSize, (System.Drawing.FontStyle)fontStyle))
                 using (var brush = new SolidBrush(GetColor(color)))
                 {
                     graphics.DrawString(text, font, brush, textRect.ToRectangleF(), format);
@@ -161,9 +161,9 @@ namespace CellReport.Presenters.WinForms
                 graphics.Restore(gs);
                 return;
             }
-            if (direction == Direction.Vertical)
+            if (direction == Direction.TopToDown)
             {
-                using (var font = new Font(fontFamily, fontSize, fontStyle))
+                using (var font = new Font(fontFamily, fontSize, (System.Drawing.FontStyle)fontStyle))
                 using (var brush = new SolidBrush(GetColor(color)))
                 {
                     // draw each character vertically
@@ -200,7 +200,7 @@ namespace CellReport.Presenters.WinForms
             }
             else
             {
-                using (var font = new Font(fontFamily, fontSize, fontStyle))
+                using (var font = new Font(fontFamily, fontSize, (System.Drawing.FontStyle)fontStyle))
                 using (var brush = new SolidBrush(GetColor(color)))
                 {
                     graphics.DrawString(text, font, brush, textRect.ToRectangleF(), format);
@@ -210,28 +210,28 @@ namespace CellReport.Presenters.WinForms
 
         public override void RenderRect(object context, CellReport.Core.Rectangle rect, String color, LineStyle style, float lineWidth)
         {
-            // Nonsols means no border, so nothing is drawn.
-            if (rect.Width < 1 || rect.Height < 1 || style == LineStyle.Nonsols)
+            // None means no border, so nothing is drawn.
+            if (rect.Width < 1 || rect.Height < 1 || style == LineStyle.None)
             {
                 return;
             }
             var graphics = (Graphics)context;
             using (Pen pen = new Pen(GetColor(color), lineWidth))
             {
-                pen.DashStyle = style;
+                pen.DashStyle = (DashStyle)style;
                 graphics.DrawRectangle(pen, rect.X, rect.Y, rect.Width, rect.Height);
             }
         }
 
         public override void RenderLines(object context, String color, float lineWidth, LineStyle style, CellReport.Core.Point[] points)
         {
-            if (style != LineStyle.Nonsols)
+            if (style != LineStyle.None)
             {
                 var graphics = (Graphics)context;
                 var pen = new Pen(GetColor(color), lineWidth);
                 try
                 {
-                    pen.DashStyle = style;
+                    pen.DashStyle = (DashStyle)style;
                     // Five points describe a rectangle whose last point repeats the first. It is
                     // drawn as a closed figure so all four corners join, while other counts are
                     // drawn as an open polyline.
@@ -373,7 +373,7 @@ namespace CellReport.Presenters.WinForms
                         PureBarcode = true
                     };
                     break;
-                case BarCodeType.QR_CODE:
+                case BarCodeType.QR:
                     writer.Format = ZXing.BarcodeFormat.QR_CODE;
                     writeOption = new QrCodeEncodingOptions
                     {
@@ -404,10 +404,10 @@ namespace CellReport.Presenters.WinForms
                 case BarCodeType.Code39:
                     writer.Format = ZXing.BarcodeFormat.CODE_39;
                     break;
-                case BarCodeType.DATAMATRIX:
+                case BarCodeType.UCC12:
                     writer.Format = ZXing.BarcodeFormat.QR_CODE;
                     break;
-                case BarCodeType.BarCode:
+                case BarCodeType.Auto:
                     // A generic barcode is chosen by code length: 8 characters give EAN-8, 13 give
                     // EAN-13, and any other length gives a UTF-8 QR code.
                     switch (barcode.GetCode().Length)

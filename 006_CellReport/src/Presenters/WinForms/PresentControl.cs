@@ -11,7 +11,6 @@ using System.IO;
 using System.Windows.Forms;
 using CellReport.Core;
 using CellReport.Core.BookMarks;
-using CellReport.Core.Printing;
 using CellReport.Export;
 using CellReport.Export.Excel;
 using CellReport.Export.Html;
@@ -19,6 +18,8 @@ using CellReport.Export.Pdf;
 using CellReport.Localization;
 using CellReport.WinForms;
 using CellReport.WinForms.Presenters.WinForms;
+using Point = System.Drawing.Point;
+using Size = System.Drawing.Size;
 
 #endregion
 
@@ -740,7 +741,7 @@ namespace CellReport.Presenters.WinForms
             var template = new CellTemplate(_presenter.Manager);
             // Any name ending in "tcrp" is saved as a package; every other name is saved as a
             // single template file.
-            template.Save(saveDialog.FileName, saveDialog.FileName.EndsWith("tcrp") ? TemplateType.Package : TemplateType.File);
+            template.Save(saveDialog.FileName, saveDialog.FileName.EndsWith("tcrp") ? TemplateType.Package : TemplateType.Xml);
           }
         }
         catch (IOException)

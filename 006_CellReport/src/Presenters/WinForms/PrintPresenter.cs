@@ -41,14 +41,14 @@ namespace CellReport.Presenters.WinForms
             : base(manager)
         {
             Renderer = new GdiPlusRenderer();
-            CurrentUnit = GraphicsUnit.Document;
+            CurrentUnit = GraphicsUnit.Display;
         }
 
         #endregion
 
         /// <summary>
-        /// Returns a new document on each call. Stored margins are in centimeters; they are
-        /// converted to document units and rounded to the whole numbers GP.Margins takes.
+        /// Returns a new document on each call. Stored margins are in millimetres; they are
+        /// converted to hundredths of an inch and rounded to the whole numbers GP.Margins takes.
         /// </summary>
         public GP.PrintDocument GetDocument()
         {
@@ -59,10 +59,10 @@ namespace CellReport.Presenters.WinForms
             doc.DefaultPageSettings.Landscape = Manager.PrintSettings.Landscape;
             doc.DefaultPageSettings.Margins = new GP.Margins
             {
-                Left = Convert.ToInt32(UnitsConverter.ConvertValue(Manager.PrintSettings.Margins.Left, GraphicsUnit.Centimeter, GraphicsUnit.Document)),
-                Top = Convert.ToInt32(UnitsConverter.ConvertValue(Manager.PrintSettings.Margins.Top, GraphicsUnit.Centimeter, GraphicsUnit.Document)),
-                Right = Convert.ToInt32(UnitsConverter.ConvertValue(Manager.PrintSettings.Margins.Right, GraphicsUnit.Centimeter, GraphicsUnit.Document)),
-                Bottom = Convert.ToInt32(UnitsConverter.ConvertValue(Manager.PrintSettings.Margins.Bottom, GraphicsUnit.Centimeter, GraphicsUnit.Document))
+                Left = Convert.ToInt32(UnitsConverter.ConvertValue(Manager.PrintSettings.Margins.Left, GraphicsUnit.Millimeter, GraphicsUnit.Display)),
+                Top = Convert.ToInt32(UnitsConverter.ConvertValue(Manager.PrintSettings.Margins.Top, GraphicsUnit.Millimeter, GraphicsUnit.Display)),
+                Right = Convert.ToInt32(UnitsConverter.ConvertValue(Manager.PrintSettings.Margins.Right, GraphicsUnit.Millimeter, GraphicsUnit.Display)),
+                Bottom = Convert.ToInt32(UnitsConverter.ConvertValue(Manager.PrintSettings.Margins.Bottom, GraphicsUnit.Millimeter, GraphicsUnit.Display))
             };
             doc.DocumentName = Manager.Properties.DocumentName;
             doc.PrintPage += new PrintPageEventHandler(DocPrintPage);
@@ -109,15 +109,15 @@ namespace CellReport.Presenters.WinForms
                 var doc = GetDocument();
                 setup.EnableMetric = true;
                 setup.Document = doc;
-                // Only orientation and margins are copied back, converted to centimeters. This
+                // Only orientation and margins are copied back, converted to millimetres. This
                 // Margins constructor takes Left, Right, Top, Bottom.
                 if (setup.ShowDialog() == DialogResult.OK)
                 {
                     Manager.PrintSettings.Landscape = doc.DefaultPageSettings.Landscape;
-                    Manager.PrintSettings.Margins = new Margins(UnitsConverter.ConvertValue((float)doc.DefaultPageSettings.Margins.Left, GraphicsUnit.Document, GraphicsUnit.Centimeter),
-                    UnitsConverter.ConvertValue((float)doc.DefaultPageSettings.Margins.Right, GraphicsUnit.Document, GraphicsUnit.Centimeter),
-                    UnitsConverter.ConvertValue((float)doc.DefaultPageSettings.Margins.Top, GraphicsUnit.Document, GraphicsUnit.Centimeter),
-                    UnitsConverter.ConvertValue((float)doc.DefaultPageSettings.Margins.Bottom, GraphicsUnit.Document, GraphicsUnit.Centimeter));
+                    Manager.PrintSettings.Margins = new Margins(UnitsConverter.ConvertValue((float)doc.DefaultPageSettings.Margins.Left, GraphicsUnit.Display, GraphicsUnit.Millimeter),
+                    UnitsConverter.ConvertValue((float)doc.DefaultPageSettings.Margins.Right, GraphicsUnit.Display, GraphicsUnit.Millimeter),
+                    UnitsConverter.ConvertValue((float)doc.DefaultPageSettings.Margins.Top, GraphicsUnit.Display, GraphicsUnit.Millimeter),
+                    UnitsConverter.ConvertValue((float)doc.DefaultPageSettings.Margins.Bottom, GraphicsUnit.Display, GraphicsUnit.Millimeter));
                 }
             }
         }
@@ -204,7 +204,7 @@ namespace CellReport.Presenters.WinForms
                 // needed here, so the position is restored for drawing this page.
                 var currentRow = TopRow;
                 var currentCol = LeftColumn;
-                CalcPageEndCheckHasMorePage(rect, ref end);
+                CalcPageEndCheckHasMorePage(rect, out end);
                 TopRow = currentRow;
                 LeftColumn = currentCol;
                 ExecuteExpressions(new CellLocation { Row = TopRow, Column = LeftColumn }, end);
@@ -216,7 +216,7 @@ namespace CellReport.Presenters.WinForms
                         // never drawn.
                         do
                         {
-                            e.HasMorePages = CalcPageEndCheckHasMorePage(rect, ref end);
+                            e.HasMorePages = CalcPageEndCheckHasMorePage(rect, out end);
                             ExecuteExpressions(new CellLocation { Row = TopRow, Column = LeftColumn }, end);
                         }
                         while (CountOfPrintedPages < doc.PrinterSettings.FromPage);

@@ -68,7 +68,7 @@ namespace CellReport.Presenters.Wpf
 
 			Presenter.RaiseClick(this, e, Convert.ToSingle(p.X), Convert.ToSingle(p.Y));
 
-			Presenter.StartSelection = Presenter.GetCellByDevicePoint(Convert.ToSingle(p.X), Convert.ToSingle(p.Y));
+			Presenter.StartSelection = Presenter.GetCellByDevicePoint(Convert.ToSingle(p.X), Convert.ToSingle(p.Y), false);
 
 			_selectionMode = true;
 		}
@@ -79,7 +79,7 @@ namespace CellReport.Presenters.Wpf
 			{
 				System.Windows.Point p = Mouse.GetPosition(this);
 
-				Presenter.EndSelection = Presenter.GetCellByDevicePoint(Convert.ToSingle(p.X), Convert.ToSingle(p.Y));
+				Presenter.EndSelection = Presenter.GetCellByDevicePoint(Convert.ToSingle(p.X), Convert.ToSingle(p.Y), false);
 
 				Presenter.Update();
 			}

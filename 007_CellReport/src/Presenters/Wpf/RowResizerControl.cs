@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Input;
+using Point = System.Windows.Point;
 
 namespace CellReport.Presenters.Wpf
 {

@@ -1,0 +1,56 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using CellReport.Avalonia.ViewModels;
+using CellReport.Core;
+using CellReport.Core.Contents;
+using Xunit;
+
+namespace CellReport.Avalonia.Tests;
+
+public class ReportViewerTests
+{
+    private static CellManager MakeReport()
+    {
+        var manager = new CellManager(30, 6);
+        manager.CreateCell(1, 1).Content = new TextContent(manager) { Text = "Итого по складу" };
+        manager.CreateCell(17, 4).Content = new TextContent(manager) { Text = "Накладная 4711" };
+        return manager;
+    }
+
+    [Fact]
+    public void ViewerDrawsTheReportAndFindNextMovesToTheMatch() => TestApp.Run(() =>
+    {
+        var viewModel = new PresentControlViewModel();
+        var control = new PresentControl { DataContext = viewModel };
+        var window = new Window { Width = 900, Height = 700, Content = control };
+        window.Show();
+        viewModel.Load(MakeReport());
+        Dispatcher.UIThread.RunJobs();
+
+        // The text cell is painted: dark pixels inside its rectangle of the report canvas.
+        var presenter = control.Presenter;
+        var canvas = control.FindControl<CellControl>("cellControl")!;
+        var origin = canvas.TranslatePoint(new global::Avalonia.Point(0, 0), window)!.Value;
+        var cell = presenter.GetCellRect(new CellLocation { Row = 1, Column = 1 });
+        using var frame = window.CaptureRenderedFrame()!;
+        using var stream = new MemoryStream();
+        frame.Save(stream);
+        stream.Position = 0;
+        using var bitmap = SkiaSharp.SKBitmap.Decode(stream);
+        var dark = 0;
+        for (var x = (int)(origin.X + cell.X); x < (int)(origin.X + cell.X + cell.Width); x++)
+            for (var y = (int)(origin.Y + cell.Y); y < (int)(origin.Y + cell.Y + cell.Height); y++)
+                if (bitmap.GetPixel(x, y).Red < 128)
+                    dark++;
+        Assert.True(dark > 10, "no text drawn in the report cell");
+
+        var find = new FindDialogViewModel(presenter) { SearchText = "4711" };
+        find.FindNextCommand.Execute(null);
+
+        Assert.Equal(17, presenter.CurrentCell.Row);
+        Assert.Equal(4, presenter.CurrentCell.Column);
+        Assert.Null(find.StatusMessage);
+    });
+}
