@@ -20,6 +20,25 @@ PARTS=(
   006_CellReport/CellReport.WinForms.csproj
   020_CellReportAvalonia/CellReport.Avalonia.csproj
   007_CellReport/CellReport.Wpf.csproj
+  001_Atol/Atol.csproj
+  002_Atol10/Atol10.csproj
+  003_BTA60/BTA60.csproj
+  004_CASScale/CASScale.csproj
+  010_EscPosCompatiblePrinter/EscPosCompatiblePrinter.csproj
+  011_SberbankPinPad/SberbankPinPad.csproj
+  018_KKMServer/KKMServer.csproj
+  019_MercuryInecrman/MercuryInecrman.csproj
+  031_Pirit/Pirit.csproj
+  032_Shtrih/Shtrih.csproj
+  033_TestPinPad/TestPinPad.csproj
+  034_UnitServer/UnitServer.csproj
+  035_WebCheck/WebCheck.csproj
+  015_PrisanixServer/Prisanix.Server.csproj
+  029_PrisanixUIWinFormsControls/Prisanix.UI.WinForms.Controls.csproj
+  027_PrisanixUIAbstractions/Prisanix.UI.Abstractions.csproj
+  013_Prisanix/Prisanix.Client.csproj
+  014_PrisanixHost/Prisanix.Host.csproj
+  022_PrisanixHostService/Prisanix.Host.Service.csproj
 )
 # Test projects: net10.0 ones run with dotnet test, those that also target net48 run under Mono too.
 TESTS=(
@@ -29,6 +48,10 @@ TESTS=(
   tests/Prisanix.Core.Tests
   tests/CellReport.WinForms.Tests
   tests/CellReport.Avalonia.Tests
+  tests/Drivers.Tests
+  tests/Prisanix.Server.Tests
+  tests/Prisanix.Client.Tests
+  tests/Prisanix.Host.Tests
 )
 
 CONFIG=${CONFIG:-Debug}

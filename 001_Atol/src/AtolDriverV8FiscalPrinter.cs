@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Prisanix.Devices;
 using Prisanix.Devices.Printers;
 
@@ -9,7 +10,7 @@ namespace Atol
     /// <summary>
     /// Поддержка драйвера Атол версии 8
     /// </summary>
-    [DeviceDriver(Name = "Атол драйвер версии 8", Identifier = "Atol", Type = DeviceType.TapePrinter, ConfigFormName = "AtolForm", IsObsolete = true)]
+    [DeviceDriver(Name = "Атол драйвер версии 8", Identifier = "Atol", Type = DeviceType.FiscalPrinter, ConfigFormName = "AtolForm", IsObsolete = true)]
     public class AtolDriverV8FiscalPrinter : TapePrinterDevice
     {
         /// <summary>
@@ -173,7 +174,7 @@ namespace Atol
             // The mode is reset before the COM object is released, so the device is not left in a
             // receipt or report mode.
             _driverObj.ResetMode();
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(_driverObj);
+            Marshal.ReleaseComObject(_driverObj);
         }
 
         /// <summary>
@@ -193,15 +194,15 @@ namespace Atol
 
             switch (CurrentDocument.Type)
             {
-                case DocumentType.Fiscal:              // Чек продажи
+                case DocumentType.Sale:              // Чек продажи
                     _driverObj.CheckType = 1;
                     // Sale and refund only pick the receipt type here and then fall through to the
                     // Text branch, which opens the receipt and writes cashier and client
                     // attributes.
-                    goto case DocumentType.Text;
+                    goto case DocumentType.Other;
                 case DocumentType.Refund:              // Возврат
                     _driverObj.CheckType = 2;
-                    goto case DocumentType.Text;
+                    goto case DocumentType.Other;
                 case DocumentType.ZReport:             // Z-отчет
                     {
                         // Mode 3 is used for the Z report and mode 2 for the X report; the report
@@ -245,23 +246,23 @@ namespace Atol
                         break;
                     }
 
-                case DocumentType.CashIn:              // Внесение денег в кассу
-                case DocumentType.CashOut:             // Инкассация
+                case DocumentType.PayingIn:              // Внесение денег в кассу
+                case DocumentType.PayingOut:             // Инкассация
                     // For cash in and cash out this step only loads the total of all payment lines
                     // into Summ; the operation itself runs in CloseDocument.
                     _driverObj.Summ = Convert.ToDouble(CurrentDocument.Lines.OfType<PaymentDocumentLine>().Sum(l => l.Amount));
                     break;
-                case DocumentType.Text:                // Текстовый документ
+                case DocumentType.Other:                // Текстовый документ
                     // A text document reaches this branch directly and prints as a plain
                     // non-fiscal document, without OpenCheck or BeginFiscDocument.
-                    if (CurrentDocument.Type != DocumentType.Text)
+                    if (CurrentDocument.Type != DocumentType.Other)
                     {
                         _driverObj.OpenCheck();
                     }
 
                     // The fiscal framing is used only when the device reports itself fiscal; an
                     // unfiscalized device prints sale and refund receipts inside a plain document.
-                    if (_driverObj.Fiscal && CurrentDocument.Type != DocumentType.Text)
+                    if (_driverObj.Fiscal && CurrentDocument.Type != DocumentType.Other)
                     {
                         _driverObj.BeginFiscDocument();
                     }
@@ -328,7 +329,7 @@ namespace Atol
         {
             switch (CurrentDocument.Type)
             {
-                case DocumentType.CashIn:              // Внесение денег в кассу
+                case DocumentType.PayingIn:              // Внесение денег в кассу
                     {
                         var resultCode = _driverObj.CashIncome();
 
@@ -337,7 +338,7 @@ namespace Atol
                         break;
                     }
 
-                case DocumentType.CashOut:             // Инкассация
+                case DocumentType.PayingOut:             // Инкассация
                     {
                         var resultCode = _driverObj.CashOutcome();
 
@@ -355,14 +356,14 @@ namespace Atol
                         // Sale and refund receipts are closed with CloseCheck, and a nonzero code
                         // cancels the receipt and throws before EndFiscDocument or EndDocument
                         // runs.
-                        if (CurrentDocument.Type != DocumentType.Text)
+                        if (CurrentDocument.Type != DocumentType.Other)
                         {
                             var resultCode = _driverObj.CloseCheck();
 
                             CheckResultCode(resultCode);
                         }
 
-                        if (_driverObj.Fiscal && CurrentDocument.Type != DocumentType.Text)
+                        if (_driverObj.Fiscal && CurrentDocument.Type != DocumentType.Other)
                         {
                             _driverObj.EndFiscDocument();
                         }
@@ -418,7 +419,7 @@ namespace Atol
         public override void OpenDrawer()
         {
             // The drawer opens for every document type except text.
-            if (CurrentDocument.Type != DocumentType.Text)
+            if (CurrentDocument.Type != DocumentType.Other)
             {
                 _driverObj.OpenDrawer();
             }
@@ -431,7 +432,7 @@ namespace Atol
         {
             // A full cut is made only for text documents; fiscal documents are left to the
             // device's own closing.
-            if (CurrentDocument.Type == DocumentType.Text)
+            if (CurrentDocument.Type == DocumentType.Other)
             {
                 _driverObj.FullCut();
             }
@@ -501,7 +502,7 @@ namespace Atol
 
             // Only sale and refund receipts record the item; for any other document type BeginItem
             // and EndItem run with nothing registered between them.
-            if (CurrentDocument.Type == DocumentType.Fiscal)
+            if (CurrentDocument.Type == DocumentType.Sale)
             {
                 _driverObj.Registration();
             }

@@ -240,14 +240,14 @@ namespace Atol10
             SetCashier();
             switch (CurrentDocument.Type)
             {
-                case DocumentType.ShiftOpen: // Открыть смену
+                case DocumentType.OpenShift: // Открыть смену
                     _driverObj.setParam(65749, _electronicShift);
                     if (_driverObj.openShift() < 0)
                     {
                         ThrowException("Ошибка открытия смены");
                     }
                     return;
-                case DocumentType.ShiftClose: // Закрыть смену
+                case DocumentType.ZReport: // Закрыть смену
                     _driverObj.setParam((int)Atol.Drivers10.Fptr.LIBFPTR_PARAMETERS.LIBFPTR_PARAM_REPORT_TYPE,
                         (uint)Atol.Drivers10.Fptr.LIBFPTR_REPORT_TYPE.LIBFPTR_RT_CLOSE_SHIFT);
                     if (_driverObj.report() < 0)
@@ -267,7 +267,7 @@ namespace Atol10
                             ThrowException("Смена закрыта. Не удалось напечатать Z-отчет");
                     };
                     return;
-                case DocumentType.ReportX: // Печать X-отчета
+                case DocumentType.XReport: // Печать X-отчета
                     _driverObj.setParam((int)Atol.Drivers10.Fptr.LIBFPTR_PARAMETERS.LIBFPTR_PARAM_REPORT_TYPE,
                         (uint)Atol.Drivers10.Fptr.LIBFPTR_REPORT_TYPE.LIBFPTR_RT_X);
                     if (_driverObj.report() < 0)
@@ -275,7 +275,7 @@ namespace Atol10
                         ThrowException("Ошибка печати X-отчета");
                     }
                     return;
-                case DocumentType.ReportDataToOfd:
+                case DocumentType.OfdReport:
                     _driverObj.setParam((int)Atol.Drivers10.Fptr.LIBFPTR_PARAMETERS.LIBFPTR_PARAM_REPORT_TYPE,
                         (uint)Atol.Drivers10.Fptr.LIBFPTR_REPORT_TYPE.LIBFPTR_RT_OFD_EXCHANGE_STATUS);
                     if (_driverObj.report() < 0)
@@ -285,30 +285,30 @@ namespace Atol10
                     return;
                 // Cash in and out open nothing here; the whole operation happens in CloseDocument,
                 // using the summed payment lines.
-                case DocumentType.MoneyIn: // Внесение
-                case DocumentType.MoneyOut: // Выплата
+                case DocumentType.PayingIn: // Внесение
+                case DocumentType.PayingOut: // Выплата
                     return;
-                case DocumentType.Nonfiscal: // Нефискальный чек
+                case DocumentType.Other: // Нефискальный чек
                     if (_driverObj.beginNonfiscalDocument() < 0)
                     {
                         ThrowException("Ошибка открытия нефискального документа");
                     }
                     return;
-                case DocumentType.Payment: // Продажа
+                case DocumentType.Sale: // Продажа
                     // For sales the electronic flag is set here and again below; returns get it
                     // only from the shared block after the switch.
                     _driverObj.setParam((int)Atol.Drivers10.Fptr.LIBFPTR_PARAMETERS.LIBFPTR_PARAM_RECEIPT_ELECTRONICALLY, CurrentDocument.IsElectronic);
                     _driverObj.setParam((int)Atol.Drivers10.Fptr.LIBFPTR_PARAMETERS.LIBFPTR_PARAM_RECEIPT_TYPE, (uint)Atol.Drivers10.Fptr.LIBFPTR_RECEIPT_TYPE.LIBFPTR_RT_SELL);
                     break;
-                case DocumentType.ReturnPayment: // Возврат
+                case DocumentType.Refund: // Возврат
                     _driverObj.setParam((int)Atol.Drivers10.Fptr.LIBFPTR_PARAMETERS.LIBFPTR_PARAM_RECEIPT_TYPE, (uint)Atol.Drivers10.Fptr.LIBFPTR_RECEIPT_TYPE.LIBFPTR_RT_SELL_RETURN);
                     break;
-                case DocumentType.OperationCorrection: // чек коррекции
-                case DocumentType.ReturnOperationCorrection: // чек возврата коррекции
+                case DocumentType.CorrectionSale: // чек коррекции
+                case DocumentType.CorrectionRefund: // чек возврата коррекции
                     // Correction receipts use receipt type 7 and correction returns use 8. The
                     // document must contain at least one CorrectionDocumentLine, or First()
                     // throws.
-                    var type = CurrentDocument.Type == DocumentType.OperationCorrection ? 7 : 8;
+                    var type = CurrentDocument.Type == DocumentType.CorrectionSale ? 7 : 8;
                     var cl = CurrentDocument.Lines.OfType<CorrectionDocumentLine>().First();
                     // Leading '#' characters are removed from the description before it goes on
                     // the receipt, and the line object itself is changed.
@@ -374,24 +374,24 @@ namespace Atol10
         {
             switch (CurrentDocument.Type)
             {
-                case DocumentType.ShiftOpen:
+                case DocumentType.OpenShift:
                     if (_driverObj.checkDocumentClosed() < 0)
                     {
                         ThrowException("Не удалось проверить статус открытия смены");
                     }
 
                     break;
-                case DocumentType.Nonfiscal:
+                case DocumentType.Other:
                     _driverObj.setParam(65721, true);
                     if (_driverObj.endNonfiscalDocument() < 0)
                     {
                         ThrowException("Ошибка закрытия нефискального документа");
                     }
                     break;
-                case DocumentType.Payment:
-                case DocumentType.ReturnPayment:
-                case DocumentType.OperationCorrection:
-                case DocumentType.ReturnOperationCorrection:
+                case DocumentType.Sale:
+                case DocumentType.Refund:
+                case DocumentType.CorrectionSale:
+                case DocumentType.CorrectionRefund:
                     // When close fails, the receipt is cancelled so the register does not stay
                     // inside an open receipt.
                     if (_driverObj.closeReceipt() < 0)
@@ -425,7 +425,7 @@ namespace Atol10
                     _driverObj.fnQueryData();
                     CurrentDocument.FiscalNumber = _driverObj.getParamInt(65598).ToString(); // Открыть состояние ФН и получить из него последний ФПД
                     break;
-                case DocumentType.MoneyIn: // Внесение
+                case DocumentType.PayingIn: // Внесение
                     // Cash in and cash out amounts are the sum of all payment lines; with no lines
                     // the sum is 0.
                     var moneyIn = Convert.ToDouble(CurrentDocument.Lines.OfType<PaymentDocumentLine>().Sum(l => l.Amount));
@@ -435,7 +435,7 @@ namespace Atol10
                         ThrowException("Ошибка при внесении");
                     }
                     break;
-                case DocumentType.MoneyOut: // Выплата
+                case DocumentType.PayingOut: // Выплата
                     var moneyOut = Convert.ToDouble(CurrentDocument.Lines.OfType<PaymentDocumentLine>().Sum(l => l.Amount));
                     _driverObj.setParam(65613, moneyOut);
                     if (_driverObj.cashOutcome() < 0)
@@ -461,7 +461,7 @@ namespace Atol10
             const int MarkingStatus_PieceReturn = 3;
 
             // Any receipt type other than a sale is validated with the return status.
-            var markingType = CurrentDocument.Type == DocumentType.Payment
+            var markingType = CurrentDocument.Type == DocumentType.Sale
                 ? MarkingStatus_PieceSold
                 : MarkingStatus_PieceReturn;
 
@@ -527,8 +527,8 @@ namespace Atol10
 
             // Only sales and returns register goods lines; correction receipts register their
             // single line in CorrectionLine.
-            if (CurrentDocument.Type == DocumentType.Payment
-                || CurrentDocument.Type == DocumentType.ReturnPayment)
+            if (CurrentDocument.Type == DocumentType.Sale
+                || CurrentDocument.Type == DocumentType.Refund)
             {
                 _driverObj.registration();
             }
@@ -536,7 +536,7 @@ namespace Atol10
 
         public override void PaymentLine(PaymentDocumentLine line)
         {
-            // Card maps to 1, Mobile to 2, Advance to 3, and any unlisted payment type falls back
+            // Card maps to 1, Prepaid to 2, Credit to 3, and any unlisted payment type falls back
             // to 4.
             int pt;
             switch (line.Type)
@@ -547,10 +547,10 @@ namespace Atol10
                 case PaymentType.Card:
                     pt = 1;
                     break;
-                case PaymentType.Mobile:
+                case PaymentType.Prepaid:
                     pt = 2;
                     break;
-                case PaymentType.Advance:
+                case PaymentType.Credit:
                     pt = 3;
                     break;
                 default:
@@ -566,7 +566,7 @@ namespace Atol10
         public override void PrintLine(TextDocumentLine line)
         {
             // Lines meant only for a separate POS printer are skipped.
-            if (line.TargetDevice == TargetDeviceType.PosPrinter)
+            if (line.TargetDevice == TargetDeviceType.NoFiscal)
             {
                 return;
             }
@@ -579,12 +579,12 @@ namespace Atol10
             _driverObj.setParam((int)Atol.Drivers10.Fptr.LIBFPTR_PARAMETERS.LIBFPTR_PARAM_ALIGNMENT, align);
             _driverObj.setParam((int)Atol.Drivers10.Fptr.LIBFPTR_PARAMETERS.LIBFPTR_PARAM_TEXT_WRAP,
                 (uint)Atol.Drivers10.Fptr.LIBFPTR_TEXT_WRAP.LIBFPTR_TW_WORDS);
-            // Bold and italic are only ever set to true here, and BoldItalic sets both.
-            if (line.Style == FontStyle.Bold || line.Style == FontStyle.BoldItalic)
+            // Double width and double height are only ever set to true here, and DoubleAll sets both.
+            if (line.Style == FontStyle.DoubleWidth || line.Style == FontStyle.DoubleAll)
             {
                 _driverObj.setParam(65540, true);
             }
-            if (line.Style == FontStyle.Italic || line.Style == FontStyle.BoldItalic)
+            if (line.Style == FontStyle.DoubleHeight || line.Style == FontStyle.DoubleAll)
             {
                 _driverObj.setParam(65541, true);
             }
@@ -602,8 +602,8 @@ namespace Atol10
 
         public override void CorrectionLine(CorrectionDocumentLine line)
         {
-            if (CurrentDocument.Type != DocumentType.OperationCorrection
-                && CurrentDocument.Type != DocumentType.ReturnOperationCorrection)
+            if (CurrentDocument.Type != DocumentType.CorrectionSale
+                && CurrentDocument.Type != DocumentType.CorrectionRefund)
             {
                 return;
             }
@@ -622,7 +622,7 @@ namespace Atol10
         public override void OpenDrawer()
         {
             // The drawer is opened for every document type except non-fiscal ones.
-            if (CurrentDocument.Type != DocumentType.Nonfiscal)
+            if (CurrentDocument.Type != DocumentType.Other)
             {
                 _driverObj.openDrawer();
             }
@@ -631,7 +631,7 @@ namespace Atol10
         public override void Cut()
         {
             // Paper is cut only for non-fiscal documents.
-            if (CurrentDocument.Type == DocumentType.Nonfiscal)
+            if (CurrentDocument.Type == DocumentType.Other)
             {
                 _driverObj.setParam((int)Atol.Drivers10.Fptr.LIBFPTR_PARAMETERS.LIBFPTR_PARAM_CUT_TYPE,
                     (uint)Atol.Drivers10.Fptr.LIBFPTR_CUT_TYPE.LIBFPTR_CT_FULL);

@@ -8,7 +8,7 @@ using Prisanix.Devices.Scales;
 
 namespace CASScale
 {
-    [DeviceDriver(Name = "Весы CAS", Identifier = "CASScale", Type = DeviceType.Scales,
+    [DeviceDriver(Name = "Весы CAS", Identifier = "CASScale", Type = DeviceType.Scale,
         ConfigFormName = "SCAScaleForm")]
     public class CASScaleDriver : ScaleDevice
     {

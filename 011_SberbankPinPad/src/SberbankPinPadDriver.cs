@@ -11,7 +11,7 @@ namespace SberbankPinPad
 {
     [DeviceDriver(Name = "Пин-пад Сбербанка",
         Identifier = "SberbankPinPad",
-        Type = DeviceType.PrintingDevice | DeviceType.FiscalCashRegister | DeviceType.PinPad,
+        Type = DeviceType.ReceiptPrinter | DeviceType.FiscalPrinter | DeviceType.PinPad,
         ConfigFormName = "SberbankPinPadForm")]
     public class SberbankPinPadDriver : PinPadDevice
     {
@@ -38,7 +38,7 @@ namespace SberbankPinPad
             AddInfo = 7005
         }
 
-        public SberbankPinPadDriver(DeviceConfig deviceConfig) : base(deviceConfig)
+        public SberbankPinPadDriver(DeviceConfig deviceConfig)
         {
         }
 

@@ -7,6 +7,15 @@ namespace Prisanix
 	{
 		public static KAppContext Context => _defaultContext;
 
+		/// <summary>
+		/// Command-line switches read through Utils.HaveCommandLineArgument.
+		/// </summary>
+		public static class ConsoleParams
+		{
+			// Start without loading the stored configurations (the same switch ServerRepository reads).
+			public const string NoConfiguration = "noconfig";
+		}
+
 		private static KAppContext _defaultContext;
 		private static readonly Dictionary<string, KAppContext> Contexts;
 

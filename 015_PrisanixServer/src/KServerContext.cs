@@ -156,7 +156,7 @@ namespace Prisanix.Server
             _lock = new ServerLock(this);
 
             _appMetadata = new AppMetadata(Name);
-            _appMetadata.FillFromContext(this);
+            ((AppMetadata)_appMetadata).FillFromContext(this);
             _configurator = ServerDatabaseAccessor.CreateConfigurator(connStr, connStrSecond, _appMetadata);
 
             _serviceManager = new ServerServiceManager(this, false);

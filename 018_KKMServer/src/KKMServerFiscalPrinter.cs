@@ -36,14 +36,14 @@ namespace KKMServer
         {
             switch (CurrentDocument.Type)
             {
-                case DocumentType.BeginTerminal:
+                case DocumentType.OpenShift:
                     _dynamicDoc.Command = "OpenShift";
                     _dynamicDoc.CashierName = CurrentDocument.CashierName ?? string.Empty;
                     _dynamicDoc.CashierVATIN = CurrentDocument.CashierInn;
                     break;
-                case DocumentType.Sell:
+                case DocumentType.Sale:
                 case DocumentType.Refund:
-                case DocumentType.ServiceCheck:
+                case DocumentType.Other:
                     _dynamicDoc.Command = "RegisterCheck";
                     // A receipt is sent as fiscal only if at least one registration line is
                     // present; otherwise it is a non-fiscal print.
@@ -71,18 +71,18 @@ namespace KKMServer
                 case DocumentType.XReport:
                     _dynamicDoc.Command = "XReport";
                     break;
-                case DocumentType.CloseTerminal:
+                case DocumentType.ZReport:
                     _dynamicDoc.Command = "CloseShift";
                     break;
-                case DocumentType.Test:
+                case DocumentType.OfdReport:
                     _dynamicDoc.Command = "OfdReport";
                     break;
-                case DocumentType.SellCorrection:
-                case DocumentType.RefundCorrection:
+                case DocumentType.CorrectionSale:
+                case DocumentType.CorrectionRefund:
                     _dynamicDoc.Command = "RegisterCheck";
                     _dynamicDoc.IsFiscalCheck = true;
                     // Sell correction maps to check type 2 and refund correction to 12.
-                    _dynamicDoc.TypeCheck = CurrentDocument.Type == DocumentType.SellCorrection ? 2 : 12;
+                    _dynamicDoc.TypeCheck = CurrentDocument.Type == DocumentType.CorrectionSale ? 2 : 12;
                     _dynamicDoc.CancelOpenedCheck = true;
                     _dynamicDoc.CashierName = CurrentDocument.CashierName ?? string.Empty;
                     _dynamicDoc.CashierVATIN = CurrentDocument.CashierInn;
@@ -91,11 +91,11 @@ namespace KKMServer
                     _dynamicDoc.ClientINN = CurrentDocument.ClientInn ?? string.Empty;
                     _dynamicDoc.CheckStrings = new List<object>();
                     break;
-                case DocumentType.Deposit:
+                case DocumentType.PayingIn:
                     _dynamicDoc.Command = "DepositingCash";
                     _dynamicDoc.CheckStrings = new List<object>();
                     break;
-                case DocumentType.Drawing:
+                case DocumentType.PayingOut:
                     _dynamicDoc.Command = "PaymentCash";
                     _dynamicDoc.CheckStrings = new List<object>();
                     break;
@@ -199,12 +199,12 @@ namespace KKMServer
         public override void PrintLine(TextDocumentLine line)
         {
             // Lines meant only for paper documents are skipped here.
-            if (line.TargetDevice == TargetDeviceType.NonElectronicDocument)
+            if (line.TargetDevice == TargetDeviceType.NoFiscal)
             {
                 return;
             }
 
-            if (line.Style == Prisanix.Devices.FontStyle.Normal)
+            if (line.Style == Prisanix.Devices.FontStyle.Regular)
             {
                 _dynamicDoc.CheckStrings.Add(new { PrintText = new { Text = line.Text } });
             }
@@ -256,7 +256,7 @@ namespace KKMServer
                 case PaymentType.Cash:
                     _dynamicDoc.Cash = line.Amount;
                     break;
-                case PaymentType.CashLess:
+                case PaymentType.Card:
                     _dynamicDoc.ElectronicPayment = line.Amount;
                     break;
                 case PaymentType.Prepaid:
@@ -269,7 +269,7 @@ namespace KKMServer
         }
 
         /// <summary>
-        /// Every non-normal style other than double height, double width and condensed maps to font
+        /// Every non-normal style other than double height, double width and both maps to font
         /// 3.
         /// </summary>
         private int GetFont(Prisanix.Devices.FontStyle style)
@@ -278,7 +278,7 @@ namespace KKMServer
             {
                 case Prisanix.Devices.FontStyle.DoubleHeight:
                 case Prisanix.Devices.FontStyle.DoubleWidth:
-                case Prisanix.Devices.FontStyle.Condensed:
+                case Prisanix.Devices.FontStyle.DoubleAll:
                     return 1;
 
                 default:

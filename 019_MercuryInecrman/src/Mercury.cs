@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using Prisanix;
 using Prisanix.Core;
 using Prisanix.Devices;
 using Prisanix.Devices.Printers;
@@ -249,7 +250,7 @@ namespace MercuryInecrman
             CheckCommandResult("Ошибка проверки статуса ККТ");
             switch (CurrentDocument.Type)
             {
-                case DocumentType.Settlement: // Фискальный отчет
+                case DocumentType.OpenShift: // Открытие смены
                     OpenShift();
                     break;
                 case DocumentType.Sale:
@@ -260,27 +261,27 @@ namespace MercuryInecrman
                     if (status.shiftInfo.is24Expired) throw new ApplicationException("Открытая смена превысила 24 часа. Закройте смену.");
                     OpenCheck(CurrentDocument.Type == DocumentType.Sale ? CheckTypes.Sale : CheckTypes.Refund);
                     break;
-                case DocumentType.ShiftClose: // Закрытие смены
+                case DocumentType.ZReport: // Закрытие смены
                     if (!status.shiftInfo.isOpen) throw new ApplicationException("Смена в ККТ закрыта.");
                     if (_mercuryParams.PrintXOnClose)
                         PrintReport(ReportCodes.CommonShiftReport);
                     CloseShift();
                     break;
-                case DocumentType.ShiftOpen: //Открытие смены
-                    // Opening a shift here only prints the X report; the shift itself is opened on
+                case DocumentType.XReport: // X-отчет
+                    // The X report is the common shift report; a shift is opened by OpenShift or on
                     // demand by the first sale or cash operation.
                     PrintReport(ReportCodes.CommonShiftReport);
                     break;
-                case DocumentType.PrintOfdReport:
+                case DocumentType.OfdReport:
                     PrintOfdReport();
                     break;
-                case DocumentType.CashIn:
-                case DocumentType.CashOut:
+                case DocumentType.PayingIn:
+                case DocumentType.PayingOut:
                     // Cash operations need an open shift, but the command itself is sent from
                     // CloseDocument once all payment lines are known.
                     if (!status.shiftInfo.isOpen) OpenShift();
                     break;
-                case DocumentType.OtherDocument:
+                case DocumentType.Other:
                     PrintOtherDocument();
                     break;
                 default:
@@ -416,8 +417,8 @@ namespace MercuryInecrman
             {
                 case DocumentType.Sale:
                 case DocumentType.Refund:
-                case DocumentType.ServiceSale:
-                case DocumentType.ServiceRefund:
+                case DocumentType.CorrectionSale:
+                case DocumentType.CorrectionRefund:
                 {
                     var paymentSums = CalcPaymentSums();
                     var result = CloseCheck(paymentSums);
@@ -427,10 +428,10 @@ namespace MercuryInecrman
                     CurrentDocument.FiscalNumber = result.fiscalDocNum.ToString(System.Globalization.CultureInfo.InvariantCulture);
                     break;
                 }
-                case DocumentType.CashIn:
-                case DocumentType.CashOut:
+                case DocumentType.PayingIn:
+                case DocumentType.PayingOut:
                 {
-                    var cashIn = CurrentDocument.Type == DocumentType.CashIn;
+                    var cashIn = CurrentDocument.Type == DocumentType.PayingIn;
                     // Cash-in is positive and cash-out negative; the sign chooses BringMoney or
                     // WithdrawMoney and the absolute value is sent.
                     var amount = (cashIn ? 1 : -1) * CurrentDocument.Lines.OfType<PaymentDocumentLine>().Sum(l => l.Amount);
@@ -462,7 +463,7 @@ namespace MercuryInecrman
                     case PaymentType.Card:
                         paymentSums.ecash = amount;
                         break;
-                    case PaymentType.PreOrder:
+                    case PaymentType.Prepaid:
                         paymentSums.prepayment = amount;
                         break;
                     case PaymentType.Credit:
@@ -557,7 +558,7 @@ namespace MercuryInecrman
 
         public override void PrintLine(TextDocumentLine line)
         {
-            if(line.TargetDevice == TargetDeviceType.Tape)
+            if(line.TargetDevice == TargetDeviceType.NoFiscal)
             {
             }
         }
@@ -597,7 +598,7 @@ namespace MercuryInecrman
         public override void OpenDrawer()
         {
             // Non-fiscal text documents involve no money, so the drawer stays shut for them.
-            if (CurrentDocument.Type != DocumentType.OtherDocument) //Печать нефискального документа - не проводится, не нужно открывать ящик.
+            if (CurrentDocument.Type != DocumentType.Other) //Печать нефискального документа - не проводится, не нужно открывать ящик.
             {
                 var openDrawerCommandParams = new BaseCommand
                 {

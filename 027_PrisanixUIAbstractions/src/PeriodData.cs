@@ -2,13 +2,6 @@ using System;
 
 namespace Prisanix.UI.Abstractions
 {
-	public enum UiPeriodType
-	{
-		Day,
-		Week,
-		Month
-	}
-
 	public sealed class UiPeriodData
 	{
 		public DateTime StartDateTime { get; set; }

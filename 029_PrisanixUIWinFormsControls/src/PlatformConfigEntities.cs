@@ -5,6 +5,9 @@ using Prisanix.Devices;
 using Prisanix.Database;
 using Prisanix.UI.Abstractions.Settings;
 
+// The settings files (ServerConfig, ClientConfig) are read by ParametrizedObject, which looks for its types only in marked assemblies.
+[assembly: HaveParametrizedObject]
+
 namespace Prisanix.UI.WinForms.Controls
 {
 	[System.Serializable]

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Text;
 using Prisanix.Devices;
 using Prisanix.Devices.Printers;
-using Prisanix.Tools;
 using Prisanix.Database;
 
 namespace Pirit
@@ -124,7 +123,7 @@ namespace Pirit
             if (firstFlagIdx > -1) _client.GetResponse(new PiritRequest(PiritConstants.CmdCancelDocument));
 
             // Types without a dedicated command fall through to the generic open command with this
-            // print type. TestPrint keeps 1.
+            // print type. Other keeps 1.
             var printType = 0x01;
             PiritRequest openReq = null;
             switch (CurrentDocument.Type) {
@@ -133,8 +132,8 @@ namespace Pirit
                     break;
                 case DocumentType.Sale: printType = 2; break;
                 case DocumentType.Refund: printType = 3; break;
-                case DocumentType.Deposit: printType = 4; break;
-                case DocumentType.Withdraw: printType = 5; break;
+                case DocumentType.PayingIn: printType = 4; break;
+                case DocumentType.PayingOut: printType = 5; break;
                 case DocumentType.ZReport:
                     openReq = new PiritRequest(PiritConstants.CmdZReport).Append(CashierInnAndName,CashierNameLen);
                     break;
@@ -144,9 +143,9 @@ namespace Pirit
                 case DocumentType.OfdReport:
                     openReq = new PiritRequest(PiritConstants.CmdOfdReport).Append(CashierInnAndName,CashierNameLen);
                     break;
-                case DocumentType.TestPrint: break;
-                case DocumentType.AgentSale:
-                case DocumentType.AgentRefund: {
+                case DocumentType.Other: break;
+                case DocumentType.CorrectionSale:
+                case DocumentType.CorrectionRefund: {
                         // Payments are summed by type into five slots. Any type value above 4 is
                         // added to the last slot.
                         var payments = new decimal[5];
@@ -158,8 +157,8 @@ namespace Pirit
                         var correctionLine = CurrentDocument.Lines.OfType<CorrectionDocumentLine>().First();
                         var typeAndFlags =
                             correctionLine.Description.StartsWith('#'.ToString()) ? CorrectTypeByPrescription : CorrectTypeIndependently;
-                        var isAgentSale = CurrentDocument.Type == DocumentType.AgentRefund;
-                        // Bit 1 is set only for AgentRefund documents.
+                        var isAgentSale = CurrentDocument.Type == DocumentType.CorrectionRefund;
+                        // Bit 1 is set only for CorrectionRefund documents.
                         typeAndFlags |= isAgentSale ? 0x02 : 0x00;
                         correctionLine.Description = correctionLine.Description.TrimStart('#');
                         int nalogMode;
@@ -225,7 +224,7 @@ namespace Pirit
         {
             if (CurrentDocument.Type != DocumentType.XReport && CurrentDocument.Type != DocumentType.ZReport
                                             && CurrentDocument.Type != DocumentType.OpenShift
-                                            && CurrentDocument.Type != DocumentType.AgentSale && CurrentDocument.Type != DocumentType.AgentRefund)
+                                            && CurrentDocument.Type != DocumentType.CorrectionSale && CurrentDocument.Type != DocumentType.CorrectionRefund)
             {
                 // 49 is 0x31, the same value as CmdCloseDocument.
                 var req = new PiritRequest((byte)49).Append(0); // type isn't used
@@ -269,27 +268,27 @@ namespace Pirit
 		public override void PaymentLine(PaymentDocumentLine line)
 		{
 		    switch (CurrentDocument.Type) {
-		        case DocumentType.Deposit:
-		        case DocumentType.Withdraw: {
+		        case DocumentType.PayingIn:
+		        case DocumentType.PayingOut: {
 		            var req = new PiritRequest(PiritConstants.CmdPayingInOut).Append("Наличные").Append(line.Amount);
 		            _client.GetResponse(req);
 		        }
 		            break;
-                case DocumentType.AgentSale:
-                case DocumentType.AgentRefund:
-                case DocumentType.TestPrint:
+                case DocumentType.CorrectionSale:
+                case DocumentType.CorrectionRefund:
+                case DocumentType.Other:
                     // do nothing
                     break;
                 default: {
-                    // The enum value is sent as is, except NonCash, Promotion and Credit, which
+                    // The enum value is sent as is, except Card, Prepaid and Credit, which
                     // map to 13, 14 and 15.
                     var pmtType = (int)line.Type;
 
                     switch (line.Type) {
-                        case PaymentType.NonCash:
+                        case PaymentType.Card:
                             pmtType = 0x0D;
                             break;
-                        case PaymentType.Promotion:
+                        case PaymentType.Prepaid:
                             pmtType = 0x0E;
                             break;
                         case PaymentType.Credit:
@@ -324,18 +323,18 @@ namespace Pirit
         /// is cut to 72 characters.
         /// </summary>
         public override void PrintLine(TextDocumentLine line) {
-            if (line.TargetDevice == TargetDeviceType.MoneyRegister) return;
+            if (line.TargetDevice == TargetDeviceType.NoFiscal) return;
             switch (CurrentDocument.Type) {
                 case DocumentType.Sale:
                 case DocumentType.Refund:
-                case DocumentType.Withdraw:
-                case DocumentType.Deposit: {
+                case DocumentType.PayingOut:
+                case DocumentType.PayingIn: {
                     var req = new PiritRequest(PiritConstants.CmdPrintField).Append(0).Append(0)
                         .Append(line.Text.Truncate(72));
                     _client.GetResponse(req);
                 }
                     break;
-                case DocumentType.TestPrint: {
+                case DocumentType.Other: {
                     var req = new PiritRequest(PiritConstants.CmdPrintText).Append(line.Text.Truncate(72)).Append(0);
                     _client.GetResponse(req);
                 }

@@ -3,8 +3,6 @@ using System.Runtime.InteropServices;
 
 using Prisanix.Devices;
 using Prisanix.Devices.Printers;
-using Prisanix.Entity;
-using Prisanix.Logging;
 
 namespace Shtrih
 {

@@ -21,27 +21,27 @@ namespace Shtrih
 
             switch (CurrentDocument.Type)
             {
-                case DocumentType.X: // --------- X ОТЧЕТ
+                case DocumentType.OpenShift: // --------- ОТКРЫТИЕ СМЕНЫ
                     _driverObj.FNBeginOpenSession();
                     SetCashier();
                     _driverObj.FNOpenSession();
                     break;
-                case DocumentType.Fiscal: // ---------- ФИСКАЛЬНЫЙ ЧЕК
+                case DocumentType.Sale: // ---------- ФИСКАЛЬНЫЙ ЧЕК
                     _driverObj.CheckType = 0;
                     break;
-                case DocumentType.NonFiscal: // ---------- НЕФИСКАЛЬНЫЙ ЧЕК
+                case DocumentType.Refund: // ---------- ЧЕК ВОЗВРАТА
                     _driverObj.CheckType = 2;
                     break;
-                case DocumentType.NonFiscalDoc: // ------------- ОТКРЫТИЕ НЕФИСКАЛЬНОГО ДОКУМЕНТА
+                case DocumentType.Other: // ------------- ОТКРЫТИЕ НЕФИСКАЛЬНОГО ДОКУМЕНТА
                     _driverObj.OpenNonFiscalDocument();
                     break;
-                case DocumentType.Z: // ---------- Z ОТЧЕТ
+                case DocumentType.ZReport: // ---------- Z ОТЧЕТ
                     _driverObj.FNBeginCloseSession();
                     SetCashier();
                     _driverObj.FNCloseSession();
                     CheckResultCode("Ошибка печати Z-отчета", null);
                     break;
-                case DocumentType.ResetReport: // ------------------ ОТЧЕТ БЕЗ ГАШЕНИЯ
+                case DocumentType.XReport: // ------------------ ОТЧЕТ БЕЗ ГАШЕНИЯ
                     _driverObj.PrintReportWithoutCleaning();
                     CheckResultCode("Ошибка печати X-отчета", null);
                     break;
@@ -51,8 +51,8 @@ namespace Shtrih
                     CheckResultCode("Ошибка печати Отчета ОФД", null);
                     break;
 
-                case DocumentType.Payment: // ---------- ПРИХОД ДЕНЕГ
-                case DocumentType.Withdraw: // ---------- РАСХОД ДЕНЕГ
+                case DocumentType.PayingIn: // ---------- ПРИХОД ДЕНЕГ
+                case DocumentType.PayingOut: // ---------- РАСХОД ДЕНЕГ
                     // Early return: cash in and out skip the mode check, reset and receipt opening
                     // below. Only PaymentDocumentLine amounts are summed, so other lines are
                     // ignored and an empty document gives 0.
@@ -60,11 +60,11 @@ namespace Shtrih
                     return;
 
                 #region Чеки коррекции
-                case DocumentType.IncomeCorrectionFiscal:
-                case DocumentType.OutcomeCorrectionFiscal:
+                case DocumentType.CorrectionSale:
+                case DocumentType.CorrectionRefund:
                     _driverObj.FNBeginCorrectionReceipt();
                     // Income uses 1 and outcome uses 3; every other type never reaches this line.
-                    _driverObj.CalculationSign = CurrentDocument.Type == DocumentType.IncomeCorrectionFiscal ? 1 : 3;
+                    _driverObj.CalculationSign = CurrentDocument.Type == DocumentType.CorrectionSale ? 1 : 3;
                     SetCashier();
                     break;
                 #endregion
@@ -73,7 +73,7 @@ namespace Shtrih
                     throw new ApplicationException("Операция не поддерживается");
             }
 
-            if (CurrentDocument.Type == DocumentType.Fiscal || CurrentDocument.Type == DocumentType.NonFiscal)
+            if (CurrentDocument.Type == DocumentType.Sale || CurrentDocument.Type == DocumentType.Refund)
             {
                 // Режим
                 if (_driverObj.ECRMode == 3) throw new ApplicationException("Открытая смена превысила 24 часа. Закройте смену.");

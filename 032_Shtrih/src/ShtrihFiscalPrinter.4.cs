@@ -61,16 +61,16 @@ namespace Shtrih
 
             switch (CurrentDocument.Type)
             {
-                case DocumentType.DebitDocument:
+                case DocumentType.PayingIn:
                     _driverObj.CashIncome();
                     CheckResultCode("Ошибка внесения");
                     break;
-                case DocumentType.DebitReturn:
+                case DocumentType.PayingOut:
                     _driverObj.CashOutcome();
                     CheckResultCode("Ошибка изятия");
                     break;
                 case DocumentType.Sale:
-                case DocumentType.Return:
+                case DocumentType.Refund:
                     // CancelCheck runs in finally whether the close succeeded or CheckResultCode
                     // threw, so a failed receipt is not left open on the device.
                     _driverObj.FNCloseCheckEx();
@@ -87,8 +87,8 @@ namespace Shtrih
                     // never reached.
                     CurrentDocument.FiscalNumber = _driverObj.DocumentNumber.ToString();
                     break;
-                case DocumentType.SaleCorrection:
-                case DocumentType.ReturnCorrection:
+                case DocumentType.CorrectionSale:
+                case DocumentType.CorrectionRefund:
                     _driverObj.FNBuildCorrectionReceipt2();
                     try
                     {
@@ -100,7 +100,7 @@ namespace Shtrih
                     }
 
                     break;
-                case DocumentType.NotFiscalReceipt:
+                case DocumentType.Other:
                     _driverObj.CloseNonFiscalDocument();
                     break;
             }
@@ -111,7 +111,7 @@ namespace Shtrih
         public override void OpenDrawer()
         {
             // The drawer stays shut for non-fiscal receipts, while cutting applies only to them.
-            if (CurrentDocument.Type != DocumentType.NotFiscalReceipt)
+            if (CurrentDocument.Type != DocumentType.Other)
             {
                 _driverObj.DrawerNumber = 0;
                 _driverObj.OpenDrawer();
@@ -120,7 +120,7 @@ namespace Shtrih
 
         public override void Cut()
         {
-            if (CurrentDocument.Type == DocumentType.NotFiscalReceipt)
+            if (CurrentDocument.Type == DocumentType.Other)
             {
                 _driverObj.CutType = 0;
                 _driverObj.CutCheck();

@@ -10,12 +10,12 @@ namespace Shtrih
         public override void PrintLine(TextDocumentLine line)
         {
             // Electronic-journal lines are never printed on the receipt tape.
-            if (line.TargetDevice == TargetDeviceType.EJournal) return;
+            if (line.TargetDevice == TargetDeviceType.NoFiscal) return;
             _driverObj.UseReceiptRibbon = 1;
             var text = line.Text;
             // Double-width text skips alignment, since its padding would be counted at single
             // width.
-            if (text.Length < TapeWidth && line.Style != FontStyle.Double)
+            if (text.Length < TapeWidth && line.Style != FontStyle.DoubleWidth)
             {
                 switch (line.Align)
                 {
@@ -29,7 +29,7 @@ namespace Shtrih
                         break;
                 }
             }
-            if (line.Style != FontStyle.Double)
+            if (line.Style != FontStyle.DoubleWidth)
             {
                 _driverObj.StringForPrinting = text;
                 _driverObj.PrintString();
@@ -46,6 +46,13 @@ namespace Shtrih
                     text = text.Remove(0, dText);
                 }
             }
+        }
+
+        public override void PrintBarcode(string barcode, Align align)
+        {
+            _driverObj.BarCode = barcode;
+            _driverObj.PrintBarCode();
+            CheckResultCode("Ошибка печати штрихкода");
         }
 
         public override void RegistrationLine(RegistrationDocumentLine line)

@@ -22,13 +22,13 @@ namespace Shtrih
 					case PaymentType.Cash:
 						_driverObj.Summ1 += line.Amount;
 						break;
-					case PaymentType.ElectronicPayment:
+					case PaymentType.Card:
 						_driverObj.Summ2 += line.Amount;
 						break;
-					case PaymentType.PaymentCard:
+					case PaymentType.Prepaid:
 						_driverObj.Summ14 += line.Amount;
 						break;
-					case PaymentType.PrepaidMoney:
+					case PaymentType.Credit:
 						_driverObj.Summ15 += line.Amount;
 						break;
 					// Any payment kind not matched above falls into the other-payments total.

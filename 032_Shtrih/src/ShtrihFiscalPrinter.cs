@@ -10,7 +10,7 @@ namespace Shtrih
     /// <summary>
     /// Штрих драйвер версии 4
     /// </summary>
-    [DeviceDriver(Name = DriverName, Type = DeviceType.Printer, Identifier = "Shtrih", ConfigFormName = "ShtrihForm")]
+    [DeviceDriver(Name = DriverName, Type = DeviceType.FiscalPrinter, Identifier = "Shtrih", ConfigFormName = "ShtrihForm")]
     public partial class ShtrihFiscalPrinter : TapePrinterDevice
     {
         private const string DriverName = "Штрих драйвер версии 4";

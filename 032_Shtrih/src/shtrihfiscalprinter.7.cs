@@ -11,8 +11,8 @@ namespace Shtrih
         /// </summary>
         public override void CorrectionLine(Prisanix.Devices.CorrectionDocumentLine line)
         {
-            if (CurrentDocument.Type != Prisanix.Devices.DocumentType.ComputerCorrectionCheck &&
-                CurrentDocument.Type != Prisanix.Devices.DocumentType.BackComputerCorrectionCheck)
+            if (CurrentDocument.Type != Prisanix.Devices.DocumentType.CorrectionSale &&
+                CurrentDocument.Type != Prisanix.Devices.DocumentType.CorrectionRefund)
                 return;
 
             _driverObj.CorrectionType = (int)line.Type;
@@ -35,7 +35,7 @@ namespace Shtrih
                     case Prisanix.Devices.PaymentType.Card:
                         _driverObj.Summ3 += paymentLine.Amount;
                         break;
-                    case Prisanix.Devices.PaymentType.Prepayment:
+                    case Prisanix.Devices.PaymentType.Prepaid:
                         _driverObj.Summ4 += paymentLine.Amount;
                         break;
                     case Prisanix.Devices.PaymentType.Credit:

@@ -12,7 +12,7 @@ namespace TestPinPad
     [DeviceDriver(Name = "Пин-пад Тестовый", Identifier = nameof(TestPinPad), Type = DeviceType.PinPad, ConfigFormName = "TestPinPadForm")]
     public class TestPinPadDriver : PinPadDevice
     {
-        public TestPinPadDriver(DeviceConfig deviceConfig) : base(deviceConfig) { }
+        public TestPinPadDriver(DeviceConfig deviceConfig) { }
 
         private void Log(string text)
         {
@@ -30,7 +30,7 @@ namespace TestPinPad
                 sw.WriteLine($"{DateTime.Now} {text}");
             }
         }
-        public override OperationResult CancelTransaction()
+        public override OperationResult CancelTransaction(decimal amount, string rrn)
         {
             Log("Cancel transaction");
             return new OperationResult { TransactionDate = DateTime.Now };

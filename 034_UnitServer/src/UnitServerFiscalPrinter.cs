@@ -94,17 +94,17 @@ namespace UnitServer
 
             switch (CurrentDocument.Type)
             {
-                case DocumentType.Registration:
-                case DocumentType.Correcton:
-                case DocumentType.XOFDReport:
+                case DocumentType.Refund:
+                case DocumentType.Sale:
+                case DocumentType.Other:
                     {
                         document.Command = "RegisterCheck";
-                        // A correction or OFD report with no registration lines is sent as a
+                        // A sale or other document with no registration lines is sent as a
                         // non-fiscal check.
                         document.IsFiscalCheck = CurrentDocument.Lines.Any(l => l is RegistrationDocumentLine);
-                        // Only Registration maps to TypeCheck 1; Correcton and XOFDReport are sent
+                        // Only Refund maps to TypeCheck 1; Sale and Other are sent
                         // as 0.
-                        document.TypeCheck = CurrentDocument.Type == DocumentType.Registration ? 1 : 0;
+                        document.TypeCheck = CurrentDocument.Type == DocumentType.Refund ? 1 : 0;
                         // Any check left open on the register is cancelled before this one starts.
                         document.CancelOpenedCheck = true;
                         document.CashierName = CurrentDocument.CashierName ?? string.Empty;
@@ -125,18 +125,18 @@ namespace UnitServer
                         document.Command = "ZReport";
                         break;
                     }
-                case DocumentType.ExtendedReport:
+                case DocumentType.OfdReport:
                     {
                         document.Command = "OfdReport";
                         break;
                     }
-                case DocumentType.FullPayment:
-                case DocumentType.PartialPayment:
+                case DocumentType.CorrectionSale:
+                case DocumentType.CorrectionRefund:
                     {
                         document.Command = "RegisterCheck";
                         document.IsFiscalCheck = true;
-                        // FullPayment maps to TypeCheck 2 and PartialPayment to 12.
-                        document.TypeCheck = CurrentDocument.Type == DocumentType.FullPayment ? 2 : 12;
+                        // CorrectionSale maps to TypeCheck 2 and CorrectionRefund to 12.
+                        document.TypeCheck = CurrentDocument.Type == DocumentType.CorrectionSale ? 2 : 12;
                         document.CancelOpenedCheck = true;
                         document.CashierName = CurrentDocument.CashierName ?? string.Empty;
                         document.CashierVATIN = CurrentDocument.CashierInn;
@@ -146,13 +146,13 @@ namespace UnitServer
                         document.CheckStrings = new List<dynamic>();
                         break;
                     }
-                case DocumentType.Income:
+                case DocumentType.PayingIn:
                     {
                         document.Command = "DepositingCash";
                         document.CheckStrings = new List<dynamic>();
                         break;
                     }
-                case DocumentType.Spending:
+                case DocumentType.PayingOut:
                     {
                         document.Command = "PaymentCash";
                         document.CheckStrings = new List<dynamic>();
@@ -237,12 +237,12 @@ namespace UnitServer
 
         public override void PrintLine(TextDocumentLine line)
         {
-            // Lines meant for the EKLZ target are not printed by this device.
-            if (line.TargetDevice == TargetDeviceType.EKLZ)
+            // Lines meant only for non-fiscal printers are not printed by this device.
+            if (line.TargetDevice == TargetDeviceType.NoFiscal)
                 return;
 
-            // Default style omits FontType so the server uses its own default font.
-            if (line.Style == FontStyle.Default)
+            // Regular style omits FontType so the server uses its own default font.
+            if (line.Style == FontStyle.Regular)
             {
                 _dynamicDoc.CheckStrings.Add(new { PrintText = new { Text = line.Text } });
                 return;
@@ -295,34 +295,31 @@ namespace UnitServer
                 case PaymentType.Cash:
                     _dynamicDoc.Cash = line.Amount;
                     break;
-                case PaymentType.Credit:
+                case PaymentType.Card:
                     _dynamicDoc.ElectronicPayment = line.Amount;
                     break;
-                case PaymentType.TaraReturn:
+                case PaymentType.Prepaid:
                     _dynamicDoc.AdvancePayment = line.Amount;
                     break;
-                case PaymentType.Prepaid:
+                case PaymentType.Credit:
                     _dynamicDoc.Credit = line.Amount;
                     break;
             }
         }
 
         /// <summary>
-        /// Bold and normal share font 3 and the wide styles share font 1; unknown styles fall back
+        /// Regular gets font 3 and the double styles share font 1; other styles fall back
         /// to 3.
         /// </summary>
         private int GetFont(FontStyle style)
         {
             switch (style)
             {
-                case FontStyle.Default:
-                case FontStyle.CheckDivider:
-                case FontStyle.Normal:
-                case FontStyle.Bold:
+                case FontStyle.Regular:
                     return 3;
-                case FontStyle.ReportDivider:
-                case FontStyle.Wide:
-                case FontStyle.Title:
+                case FontStyle.DoubleHeight:
+                case FontStyle.DoubleWidth:
+                case FontStyle.DoubleAll:
                     return 1;
                 default:
                     return 3;

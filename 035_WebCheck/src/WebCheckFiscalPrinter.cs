@@ -8,7 +8,7 @@ using System.Linq;
 using System.Xml.Linq;
 
 namespace WebCheck {
-    [DeviceDriver(Name = "ПРРО \"ВебЧек\"", Identifier = "WebCheck", Type = DeviceType.PosPrinter, ConfigFormName = "WebCheckForm")]
+    [DeviceDriver(Name = "ПРРО \"ВебЧек\"", Identifier = "WebCheck", Type = DeviceType.FiscalPrinter, ConfigFormName = "WebCheckForm")]
     public class WebCheckFiscalPrinter : TapePrinterDevice {
         private static readonly int _tapeWidth = 29;
         public override int TapeWidth { get => _tapeWidth; }
@@ -73,6 +73,14 @@ namespace WebCheck {
 
         }
 
+        public override void PrintBarcode(string barcode, Align align) {
+
+        }
+
+        public override void PrintImage(byte[] image, Align align) {
+
+        }
+
         public override string GetDeviceInfo() {
             XElement inputParameters = new XElement("InputParameters",
                                         new XElement("Parameters",
@@ -116,15 +124,15 @@ namespace WebCheck {
 
         public override void CloseDocument() {
             switch (CurrentDocument.Type) {
-                case DocumentType.InReceipt:
-                case DocumentType.OutReceipt:
+                case DocumentType.Sale:
+                case DocumentType.Refund:
                     // The shift is checked, and opened if needed, before a receipt, an X report or
                     // a Z report. Cash in and out run without this check.
                     CheckShift();
                     XElement xcheck = new XElement("Check",
                                         new XAttribute("Number", 0),
                                         new XAttribute("FN", _fn),
-                                        new XAttribute("OperationType", CurrentDocument.Type == DocumentType.InReceipt ? 0 : 1),
+                                        new XAttribute("OperationType", CurrentDocument.Type == DocumentType.Sale ? 0 : 1),
                                        _label.ToElement(),
                                        new XElement("Goods", _goods.Select(g => g.ToElement())),
                                        new XElement("Payments", _payments.Select(p => p.ToElement())));
@@ -132,7 +140,7 @@ namespace WebCheck {
                     // The CheckID returned by the register becomes the document's fiscal number.
                     CurrentDocument.FiscalNumber = xResult.Descendants("Parameters").First().Attribute("CheckID").Value;
                     break;
-                case DocumentType.MoneyIn:
+                case DocumentType.PayingIn:
                     // The deposit amount is the sum of all payment lines, written with invariant
                     // culture so the decimal separator is always '.'.
                     decimal sumIn = CurrentDocument.Lines.OfType<PaymentDocumentLine>().Sum(l => l.Amount);
@@ -142,7 +150,7 @@ namespace WebCheck {
                                             new XAttribute("SumIn", sumIn.ToString(CultureInfo.InvariantCulture))));
                     CheckResult(_driverObj.CashInOut(ipIn.ToString()));
                     break;
-                case DocumentType.MoneyOut:
+                case DocumentType.PayingOut:
                     decimal sumOut = CurrentDocument.Lines.OfType<PaymentDocumentLine>().Sum(l => l.Amount);
                     XElement ipOut = new XElement("InputParameters",
                                         new XElement("Parameters",
@@ -150,7 +158,7 @@ namespace WebCheck {
                                             new XAttribute("SumOut", sumOut.ToString(CultureInfo.InvariantCulture))));
                     CheckResult(_driverObj.CashInOut(ipOut.ToString()));
                     break;
-                case DocumentType.ShiftX:
+                case DocumentType.XReport:
                     CheckShift();
                     XElement ipX = new XElement("InputParameters",
                                         new XElement("Parameters",
@@ -158,7 +166,7 @@ namespace WebCheck {
                                             new XAttribute("OperatorID", _operatorId)));
                     CheckResult(_driverObj.ReportX(ipX.ToString()));
                     break;
-                case DocumentType.ShiftZ:
+                case DocumentType.ZReport:
                     CheckShift();
                     XElement ipZ = new XElement("InputParameters",
                                         new XElement("Parameters",
@@ -166,12 +174,12 @@ namespace WebCheck {
                                             new XAttribute("OperatorID", _operatorId)));
                     CheckResult(_driverObj.ReportZ(ipZ.ToString()));
                     break;
-                case DocumentType.Service:
-                    // A Service document always sends OpenShift without checking the current shift
+                case DocumentType.OpenShift:
+                    // An OpenShift document always sends OpenShift without checking the current shift
                     // state.
                     OpenShift();
                     break;
-                case DocumentType.SpecialParameters:
+                case DocumentType.Other:
                     break;
                 default:
                     throw new ApplicationException("Неподдерживаемый тип документа");
@@ -190,7 +198,7 @@ namespace WebCheck {
                 case PaymentType.Card:
                     paymentType = 2;
                     break;
-                case PaymentType.Coupon:
+                case PaymentType.Prepaid:
                     paymentType = 3;
                     break;
                 default:

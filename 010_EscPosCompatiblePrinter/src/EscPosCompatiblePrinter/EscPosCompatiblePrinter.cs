@@ -5,7 +5,7 @@ using Prisanix.Devices.Printers;
 
 namespace EscPosCompatiblePrinter
 {
-    [DeviceDriver(Name = "Esc/Pos совместимый принтер", Identifier = "EscPosCompatiblePrinter", ConfigFormName = "EscPosCompatiblePrinterForm", Type = DeviceType.Printer)]
+    [DeviceDriver(Name = "Esc/Pos совместимый принтер", Identifier = "EscPosCompatiblePrinter", ConfigFormName = "EscPosCompatiblePrinterForm", Type = DeviceType.ReceiptPrinter)]
     public class EscPosCompatiblePrinter : TapePrinterDevice
     {
         private readonly System.IO.Ports.SerialPort _port;
@@ -51,7 +51,7 @@ namespace EscPosCompatiblePrinter
             var data = new System.Collections.Generic.List<byte> {27, Convert.ToByte('!')};
             switch (style)
             {
-                case FontStyle.Normal:
+                case FontStyle.Regular:
                     data.Add(0);
                     break;
                 case FontStyle.DoubleHeight:
@@ -60,7 +60,7 @@ namespace EscPosCompatiblePrinter
                 case FontStyle.DoubleWidth:
                     data.Add(32);
                     break;
-                case FontStyle.Large:
+                case FontStyle.DoubleAll:
                     data.Add(48);
                     break;
             }
@@ -87,13 +87,13 @@ namespace EscPosCompatiblePrinter
 
         public override void PrintLine(TextDocumentLine line)
         {
-            // Lines meant for the receipt printer are skipped here.
-            if (line.TargetDevice == TargetDeviceType.ReceiptPrinter) return;
+            // Lines meant only for the fiscal printer are skipped here.
+            if (line.TargetDevice == TargetDeviceType.Fiscal) return;
             var maxLength = TapeWidth;
             switch (line.Style)
             {
                 case FontStyle.DoubleWidth:
-                case FontStyle.Large:
+                case FontStyle.DoubleAll:
                     // Double-width fonts fit half as many characters, so the text is cut to half
                     // the width.
                     maxLength = TapeWidth / 2;
@@ -108,7 +108,7 @@ namespace EscPosCompatiblePrinter
             WriteToPort(port => port.Write(data.ToArray(), 0, data.Count));
             // Style and alignment are reset after each line, so the next command starts from
             // normal, left-aligned text.
-            SetFontStyle(FontStyle.Normal);
+            SetFontStyle(FontStyle.Regular);
             SetAlign(Align.Left);
         }
 
@@ -231,10 +231,10 @@ namespace EscPosCompatiblePrinter
 
         public override void RegistrationLine(RegistrationDocumentLine line)
         {
-            PrintLine(new TextDocumentLine(line.Text) { Align = Align.Left, Style = FontStyle.Normal, TargetDevice = TargetDeviceType.PostPrinter });
+            PrintLine(new TextDocumentLine(line.Text) { Align = Align.Left, Style = FontStyle.Regular, TargetDevice = TargetDeviceType.NoFiscal });
             // Example: quantity 2 and price 10 print "2 x 10.00 =" followed by "20.00" padded to
             // 12 characters, right-aligned.
-            PrintLine(new TextDocumentLine(line.Quantity + " x " + line.Price.ToString("0.00") + " =" + line.Amount.ToString("0.00").PadLeft(12)) { Align = Align.Right, Style = FontStyle.Normal, TargetDevice = TargetDeviceType.PostPrinter }); 
+            PrintLine(new TextDocumentLine(line.Quantity + " x " + line.Price.ToString("0.00") + " =" + line.Amount.ToString("0.00").PadLeft(12)) { Align = Align.Right, Style = FontStyle.Regular, TargetDevice = TargetDeviceType.NoFiscal }); 
         }
 
         public override void PaymentLine(PaymentDocumentLine line)

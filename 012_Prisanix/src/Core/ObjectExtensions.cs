@@ -32,6 +32,12 @@ public static class ObjectExtensions
         return value == null || value is DBNull ? defaultValue : value.ToString();
     }
 
+    public static bool ToBoolean(this object value) => Prisanix.Database.DataConverter.ToBoolean(value);
+
+    public static Guid ToGuid(this object value) => Prisanix.Database.DataConverter.ToGuid(value);
+
+    public static double ToDouble(this object value) => Prisanix.Database.DataConverter.ToDouble(value);
+
     public static string GetFullPath(this string path)
     {
         return FileUtils.GetFullPath(path);

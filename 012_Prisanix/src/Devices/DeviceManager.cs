@@ -108,6 +108,10 @@ namespace Prisanix.Devices
 		/// </summary>
 		static DeviceManager()
 		{
+#if !NETFRAMEWORK
+			// The drivers speak code page 866 to their devices; .NET Core has it only through this provider.
+			System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+#endif
 			Instance = new DeviceManager();
 		}
 

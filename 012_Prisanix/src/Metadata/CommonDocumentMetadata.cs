@@ -61,7 +61,7 @@ namespace Prisanix.Metadata {
             bool isSecondDb,
             IReadOnlyList<Field> fields,
             IReadOnlyList<IndexInfo> indexes)
-            : base(objectName, tableName, localName, appContextName, canUseBulkCopy,
+            : base(objectName, localName, appContextName, tableName, canUseBulkCopy,
                    isSecondDb, fields, indexes) {
         }
 

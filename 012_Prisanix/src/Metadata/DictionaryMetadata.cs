@@ -147,7 +147,7 @@ namespace Prisanix.Metadata {
                                   string format,
                                   int countOfLevels,
                                   AttachmentMetadata? attachmentMetadata)
-            : base(objectName, tableName, localName, appContextName, canUseBulkCopy,
+            : base(objectName, localName, appContextName, tableName, canUseBulkCopy,
                    isSecondDb, fields, indexes) {
             CacheAtStart = cacheAtStart;
             SearchService = searchService;

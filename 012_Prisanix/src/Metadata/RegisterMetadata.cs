@@ -82,7 +82,7 @@ public class RegisterMetadata : BaseMetadata
     [JsonConstructor]
     public RegisterMetadata(string objectName, string localName, string appContextName, string tableName, bool canUseBulkCopy, bool isSecondDb,
         IReadOnlyList<Field> fields, IReadOnlyList<IndexInfo> indexes, bool isRest, bool isPrice, bool haveSequenceControl, string viewTableName)
-        : base(objectName, tableName, localName, appContextName, canUseBulkCopy, isSecondDb, fields, indexes)
+        : base(objectName, localName, appContextName, tableName, canUseBulkCopy, isSecondDb, fields, indexes)
     {
         IsRest = isRest;
         IsPrice = isPrice;

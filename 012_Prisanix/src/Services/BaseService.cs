@@ -175,6 +175,7 @@ namespace Prisanix.Services
                 case Prisanix.Metadata.Fields.FieldTypeId.LinkToDictionary:
                     result = new Prisanix.Metadata.Fields.DictionaryField(param.Name, param.Name, String.Empty, param.ObjectName, context.Name, false);
                     break;
+                case Prisanix.Metadata.Fields.FieldTypeId.CommonDocument:
                 case Prisanix.Metadata.Fields.FieldTypeId.LinkToAnyDocument:
                     // This one accepts any document type, so the object name is left empty.
                     result = new Prisanix.Metadata.Fields.DocumentField(param.Name, param.Name, String.Empty, String.Empty, context.Name, false);

@@ -1,6 +1,7 @@
 namespace ClientRuntime;
 
 using Prisanix.Client;
+using Prisanix.Core;
 using Prisanix.Events;
 using System.Threading.Tasks;
 

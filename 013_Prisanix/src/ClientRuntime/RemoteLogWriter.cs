@@ -46,6 +46,8 @@ internal class RemoteLogWriter : Prisanix.Log.Log {
 	}
 
 	private void WriteToEventLogFallback(string logText) {
+		// The Windows event log exists only on Windows.
+		if (!OperatingSystem.IsWindows()) return;
 		try {
 			if (!EventLog.SourceExists(EventLogSource)) EventLog.CreateEventSource(EventLogSource, "Application");
 		} catch (SecurityException) {

@@ -5,21 +5,23 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+#if NETFRAMEWORK
 using System.ServiceModel;
 using System.ServiceModel.Description;
+#endif
 using CellReport.Core;
 using Prisanix.Core;
 using Prisanix.Database;
-using Prisanix.Database.ConfigDb;
-using Prisanix.Database.DbUpdates;
 using Prisanix.Events;
+using Prisanix.Host.Core;
 using Prisanix.Log;
 using Prisanix.Metadata;
 using Prisanix.Modules;
 using Prisanix.Objects;
 using Prisanix.Query;
-using Prisanix.Remote;
+using Prisanix.Remote.Abstractions;
 using Prisanix.Server.Database;
+using Prisanix.Server.Licensing;
 using Prisanix.Server.Services;
 using Prisanix.Server.Users;
 using Prisanix.Services;
@@ -29,15 +31,18 @@ using ServerUsersManager = Prisanix.Server.Users.ServerUsersManager;
 
 namespace Prisanix.Host.Services;
 
+#if NETFRAMEWORK
 [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single,
     UseSynchronizationContext = false,
     ConcurrencyMode = ConcurrencyMode.Multiple,
     IncludeExceptionDetailInFaults = true)]
-public class PrisanixService : IPrisanixServiceFacade
+#endif
+public class PrisanixService : IPrisanixServiceFacadeHost
 {
     private static Logger TraceLog = LogManager.GetLogger("Trace");
     private static Logger ErrorLog = LogManager.GetLogger("Error");
 
+#if NETFRAMEWORK
     public ServiceHost Start(string host, int port)
     {
         var uri = new Uri(string.Format("net.tcp://{0}:{1}/", host, port));
@@ -73,12 +78,17 @@ public class PrisanixService : IPrisanixServiceFacade
             return default(T);
         return OperationContext.Current.IncomingMessageHeaders.GetHeader<T>(headerIndex);
     }
+#endif
 
     private static void SetUser()
     {
         try
         {
+#if NETFRAMEWORK
             var sessionCode = GetHeader<Guid>("Prisanix-User");
+#else
+            var sessionCode = PrisanixCallContext.CurrentUserCode ?? Guid.Empty;
+#endif
             ((ServerUsersManager)KApp.Context.Users).SetCurrentThreadUser(sessionCode);
         }
         catch (Exception ex)
@@ -113,10 +123,29 @@ public class PrisanixService : IPrisanixServiceFacade
     
     public void JoinToNotification(Guid id)
     {
+#if NETFRAMEWORK
         var callback = OperationContext.Current.GetCallbackChannel<IPrisanixServiceCallback>();
         lock (_syncRoot)
         {
             _callbacks[id] = callback;
+        }
+#endif
+    }
+
+    // The gRPC host hands over the callback of each event stream (SubscribeEvents).
+    public void RegisterNotificationCallback(Guid id, IPrisanixServiceCallback callback)
+    {
+        lock (_syncRoot)
+        {
+            _callbacks[id] = callback;
+        }
+    }
+
+    public void UnregisterNotificationCallback(Guid id)
+    {
+        lock (_syncRoot)
+        {
+            _callbacks.Remove(id);
         }
     }
 
@@ -155,6 +184,7 @@ public class PrisanixService : IPrisanixServiceFacade
                 {
                     callback.RaiseEvent(eventData);
                 }
+#if NETFRAMEWORK
                 catch (CommunicationObjectAbortedException e)
                 {
                     TraceLog.Trace(e.Message);
@@ -176,6 +206,7 @@ public class PrisanixService : IPrisanixServiceFacade
                         }
                     }
                 }
+#endif
                 catch (Exception ex)
                 {
                     ErrorLog.Error(ex);
@@ -211,7 +242,7 @@ public class PrisanixService : IPrisanixServiceFacade
                     {
                         return Utils.ToFastBinary(KApp.Context.Repository.GetConstants());
                     }
-                case ObjectType.DictionaryItem:
+                case ObjectType.Dictionary:
                     {
                         return Utils.ToFastBinary(code != null
                             ? KApp.Context.Repository.GetDictionaryItem(objectName, code.Value.ToInt32())
@@ -236,7 +267,7 @@ public class PrisanixService : IPrisanixServiceFacade
                             ? KApp.Context.Repository.GetAttachment(objectName, code2.Value)
                             : KApp.Context.Repository.CreateAttachment(objectName));
                     }
-                case ObjectType.ObjectAttachments:
+                case ObjectType.Attachments:
                     {
                         return Utils.ToFastBinary(code != null
                             ? KApp.Context.Repository.GetAllAttachments(objectName, code.Value)
@@ -269,7 +300,7 @@ public class PrisanixService : IPrisanixServiceFacade
             var data = KApp.Context.Data.ExecuteToList("SELECT * FROM " + dictionary.TableName);
             if (data == null)
                 return null;
-            return Utils.ToFastBinary(data, SerializationMode.BytesByteSize);
+            return Utils.ToFastBinary(data);
         });
     }
 
@@ -471,7 +502,7 @@ public class PrisanixService : IPrisanixServiceFacade
             }
 
             Utils.ProcessContextForSend(result);
-            return Utils.ToFastBinary(result, SerializationMode.BytesByteSize);
+            return Utils.ToFastBinary(result);
         });
     }
 
@@ -479,7 +510,7 @@ public class PrisanixService : IPrisanixServiceFacade
     {
         using (var stream = new MemoryStream())
         {
-            new CellTemplate(document.Manager).Save(stream, TemplateType.Repository);
+            new CellTemplate(document.Manager).Save(stream, TemplateType.Package);
             return stream.ToArray();
         }
     }
@@ -579,6 +610,17 @@ public class PrisanixService : IPrisanixServiceFacade
     public bool CheckVersion(string[] versions)
     {
         return Execute(() => KApp.Context.CheckVersion(versions));
+    }
+
+    public string GetLicenseInfo()
+    {
+        return Execute(() => Newtonsoft.Json.JsonConvert.SerializeObject(ServerLicense.GetSnapshot(KApp.Context)));
+    }
+
+    public string InstallLicense(byte[] licenseXml)
+    {
+        return Execute(() => Newtonsoft.Json.JsonConvert.SerializeObject(
+            ServerLicense.Install(KApp.Context, System.Text.Encoding.UTF8.GetString(licenseXml ?? new byte[0]))));
     }
 
     public byte[] GetInstalledModules()

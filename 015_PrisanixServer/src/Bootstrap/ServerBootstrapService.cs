@@ -26,8 +26,8 @@ namespace Prisanix.Server.Bootstrap
         {
             get
             {
-                return this.Primary == ConnectionError.ServerUnreachable
-                    || this.Log == ConnectionError.ServerUnreachable;
+                return this.Primary == ConnectionError.ServerNotFound
+                    || this.Log == ConnectionError.ServerNotFound;
             }
         }
     }
@@ -54,7 +54,7 @@ namespace Prisanix.Server.Bootstrap
         /// skipped. A null callback or a false result rethrows the exception.
         /// </summary>
         public static KServerContext CreateConfiguratorContextWithModuleRetry(string connectionString, IEnumerable<WorkFolderDescriptor> workFolders,
-            string contextName, System.Func<PrisanixModulesException, bool> onModulesException)
+            string contextName, System.Func<PrisanixModulesException, bool> onModulesError)
         {
             try
             {
@@ -62,7 +62,7 @@ namespace Prisanix.Server.Bootstrap
             }
             catch (PrisanixModulesException x)
             {
-                if (onModulesException == null || !onModulesException(x))
+                if (onModulesError == null || !onModulesError(x))
                     throw;
                 return CreateConfiguratorContext(connectionString, workFolders, contextName, true);
             }
@@ -83,8 +83,8 @@ namespace Prisanix.Server.Bootstrap
             // connection is broken, so Log keeps its default value.
             switch (primary)
             {
-                case ConnectionError.ServerUnreachable:
-                case ConnectionError.Broken:
+                case ConnectionError.ServerNotFound:
+                case ConnectionError.UnableToOpenDatabase:
                     break;
                 default:
                     log = configurator.GetDataAccessor(true).CheckConnect();
@@ -96,8 +96,8 @@ namespace Prisanix.Server.Bootstrap
         public static bool NeedsDatabaseCreation(DatabaseConnectionCheckResult check, ServerConfigurator configurator)
         {
             // Creation is needed if either database is missing or the main one is empty.
-            return check.Primary == ConnectionError.DataBaseMissing
-                || check.Log == ConnectionError.DataBaseMissing
+            return check.Primary == ConnectionError.DatabaseNotFound
+                || check.Log == ConnectionError.DatabaseNotFound
                 || configurator.IsEmptyDatabase();
         }
 

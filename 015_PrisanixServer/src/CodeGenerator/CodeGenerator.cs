@@ -6,7 +6,9 @@ using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+#if !NETFRAMEWORK
 using System.Runtime.Loader;
+#endif
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
@@ -277,7 +279,11 @@ namespace Prisanix.CodeGenerator
             ms.Seek(0, SeekOrigin.Begin);
             // Assemblies loaded into the default context cannot be unloaded, so every compile
             // stays in memory for the life of the process.
+#if NETFRAMEWORK
+            return Assembly.Load(ms.ToArray());
+#else
             return AssemblyLoadContext.Default.LoadFromStream(ms);
+#endif
         }
 
         private static void ThrowExceptionIfCompilationFailure(EmitResult result, string sourcesLabel)

@@ -2,7 +2,6 @@ using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Database.Config;
 using Prisanix.Database.Metadata;
-using Prisanix.DataStorage;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
 using System;
@@ -16,10 +15,10 @@ namespace Prisanix.Server.Database
 		public MsSqlConfigurator(string connStr, string connStrSecond, IAppMetadata metadata)
 			: base(connStr, connStrSecond, metadata)
 		{
-			DatabaseAccessor = new MsSqlDatabaseAccessor(ConnString, write: true);
+			DatabaseAccessor = new MsSqlDatabaseAccessor(ConnString, autoTransaction: true);
 			// In single-database mode both accessors are the same object, so second-database work
 			// runs on the same connection string.
-			SecondDatabaseAccessor = (IsSingleDb ? DatabaseAccessor : new MsSqlDatabaseAccessor(ConnStringSecond, write: true));
+			SecondDatabaseAccessor = (IsSingleDb ? DatabaseAccessor : new MsSqlDatabaseAccessor(ConnStringSecond, autoTransaction: true));
 		}
 
 		protected override bool HaveType(DatabaseAccessor da, string name)

@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Prisanix.Core;
 using Prisanix.Database;
-using Prisanix.Server.Utils;
 using Microsoft.Data.SqlClient;
 
 namespace Prisanix.Server.Database
@@ -296,7 +296,7 @@ namespace Prisanix.Server.Database
 				}
 				if (ex.Number == 4060 || ex.Number == 15350)
 				{
-					return ConnectionError.DbNotFound;
+					return ConnectionError.DatabaseNotFound;
 				}
 				throw;
 			}
@@ -304,7 +304,7 @@ namespace Prisanix.Server.Database
 			{
 				throw;
 			}
-			return ConnectionError.Ok;
+			return ConnectionError.None;
 		}
 
 		public override bool CreateDatabase()

@@ -9,11 +9,10 @@ using Prisanix.Database;
 using Prisanix.Database.Config;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
-using KPgDatabaseAccessor = Prisanix.Database.PgDatabaseAccessor;
+using KPgDatabaseAccessor = Prisanix.Server.Database.PgDatabaseAccessor;
 using Prisanix.Core;
 using System.Transactions;
 using System.Data;
-using Prisanix.Database.Operations;
 using Prisanix.Server.Database;
 
 #endregion
@@ -36,7 +35,7 @@ namespace Prisanix.Server.Database
         protected override List<TableInfo> GetTables(DatabaseAccessor da)
         {
             var connectionError = da.CheckConnect();
-            if (connectionError != ConnectionError.Success)
+            if (connectionError != ConnectionError.None)
                 return [];
 
             // Tables are matched to pg_class by name alone, so if two schemas hold the same name,
@@ -106,13 +105,13 @@ namespace Prisanix.Server.Database
         /// </summary>
         SqlType TranslateToSqlType(string type) => type switch
         {
-            "varchar" => SqlType.VarChar,
+            "varchar" => SqlType.String,
             "numeric" => SqlType.Decimal,
             "int4" => SqlType.Int,
             "timestamp" => SqlType.DateTime,
-            "int8" => SqlType.BigInt,
-            "int2" => SqlType.Short,
-            "bool" => SqlType.Bit,
+            "int8" => SqlType.Bigint,
+            "int2" => SqlType.SmallInt,
+            "bool" => SqlType.Boolean,
             "uuid" => SqlType.UniqueIdentifier,
             "text" => SqlType.Text,
             "bytea" => SqlType.VarBinary,
@@ -453,15 +452,15 @@ CREATE TRIGGER {name} AFTER {operName} ON {metadata.TableName} FOR EACH ROW EXEC
         {
             return field.TypeId switch
             {
-                FieldTypeId.Short or FieldTypeId.ShortNullable => "smallint",
+                FieldTypeId.Short or FieldTypeId.ShortNullable or FieldTypeId.Byte => "smallint",
                 FieldTypeId.Long => "bigint",
                 FieldTypeId.Boolean => "boolean",
-                FieldTypeId.Int or FieldTypeId.DateNullable or FieldTypeId.TimeNullable => "integer",
+                FieldTypeId.Int or FieldTypeId.Enum or FieldTypeId.LinkToDictionary or FieldTypeId.DateNullable or FieldTypeId.TimeNullable => "integer",
                 FieldTypeId.Decimal => $"numeric({(isRestReg ? 38 : ((DecimalField)field).Precision)}, {((DecimalField)field).Scale})",
                 FieldTypeId.DateTime => "timestamp",
                 FieldTypeId.String => ((StringField)field).MaxLength <= 0 ? "text" : $"varchar({((StringField)field).MaxLength})",
                 FieldTypeId.Blob => "bytea",
-                FieldTypeId.ShortGuid or FieldTypeId.ShortGuidNullable or FieldTypeId.Guid => "uuid",
+                FieldTypeId.ShortGuid or FieldTypeId.ShortGuidNullable or FieldTypeId.Guid or FieldTypeId.LinkToDocument or FieldTypeId.LinkToAnyDocument => "uuid",
                 _ => throw new PrisanixException($"Unknow field type: name = {field.FieldName}, type = {field.TypeId}"),
             };
         }

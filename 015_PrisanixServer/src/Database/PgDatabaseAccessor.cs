@@ -215,19 +215,19 @@ namespace Prisanix.Server.Database
 				}
 				catch (System.Net.Sockets.SocketException)
 				{
-					return ConnectionError.BadServer;
+					return ConnectionError.ServerNotFound;
 				}
 				catch (PostgresException ex)
 				{
 					// SQLSTATE 3D000 is PostgreSQL's invalid_catalog_name, which means the
 					// database does not exist.
 					if (ex.SqlState == "3D000")
-						return ConnectionError.BadDatabaseName;
-					return ConnectionError.Other;
+						return ConnectionError.DatabaseNotFound;
+					return ConnectionError.Unknown;
 				}
 				catch (NpgsqlException)
 				{
-					return ConnectionError.Other;
+					return ConnectionError.Unknown;
 				}
 				return ConnectionError.None;
 			}

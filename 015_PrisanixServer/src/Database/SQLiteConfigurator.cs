@@ -56,7 +56,7 @@ namespace Prisanix.Server.Database
         protected override List<TableInfo> GetTables(DatabaseAccessor da)
         {
             var ret = new List<TableInfo>();
-            if (da.CheckConnect() != ConnectionError.NoError)
+            if (da.CheckConnect() != ConnectionError.None)
                 return ret;
 
             var rows = da.ExecuteToList("SELECT name AS table_name FROM sqlite_master WHERE type='table' AND name NOT LIKE 'sqlite_%';");
@@ -94,22 +94,22 @@ namespace Prisanix.Server.Database
             switch (type.Trim().ToLower())
             {
                 case "varchar":
-                    return SqlType.Varchar;
+                    return SqlType.String;
                 case "numeric":
-                    return SqlType.Numeric;
+                    return SqlType.Decimal;
                 case "integer":
                     return SqlType.Int;
                 case "timestamp":
                 case "datetime":
-                    return SqlType.Timestamp;
+                    return SqlType.DateTime;
                 case "bigint":
-                    return SqlType.BigInt;
+                    return SqlType.Bigint;
                 case "smallint":
                     return SqlType.SmallInt;
                 case "boolean":
                     return SqlType.Boolean;
                 case "uuid":
-                    return SqlType.Uuid;
+                    return SqlType.UniqueIdentifier;
                 case "text":
                     return SqlType.Text;
                 case "blob":
@@ -451,6 +451,7 @@ namespace Prisanix.Server.Database
             switch (field.TypeId)
             {
                 case FieldTypeId.Int16:
+                case FieldTypeId.Byte:
                 case FieldTypeId.PeriodIndex:
                     type = "smallint";
                     break;
@@ -464,6 +465,8 @@ namespace Prisanix.Server.Database
                     break;
 
                 case FieldTypeId.Enum:
+                case FieldTypeId.Int32:
+                case FieldTypeId.LinkToDictionary:
                 case FieldTypeId.TypeId:
                 case FieldTypeId.RelatedTypeId:
                     type = "integer";
@@ -489,6 +492,8 @@ namespace Prisanix.Server.Database
                     break;
 
                 case FieldTypeId.Guid:
+                case FieldTypeId.LinkToDocument:
+                case FieldTypeId.LinkToAnyDocument:
                 case FieldTypeId.StructId:
                 case FieldTypeId.MetaId:
                     type = "uuid";

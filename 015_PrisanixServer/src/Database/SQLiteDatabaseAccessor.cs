@@ -46,11 +46,11 @@ namespace Prisanix.Server.Database
                 "foreign keys", "recursive triggers", "default timeout", "pooling", "command timeout"
             };
 
-            foreach (DictionaryEntry item in fullCsb)
+            foreach (string key in fullCsb.Keys)
             {
-                if (allowedSettings.Contains((string)item.Key))
+                if (allowedSettings.Contains(key))
                 {
-                    filteredCsb[(string)item.Key] = item.Value;
+                    filteredCsb[key] = fullCsb[key];
                 }
             }
 
@@ -414,7 +414,7 @@ namespace Prisanix.Server.Database
                 // not create an empty database.
                 if (!File.Exists(dbPath))
                 {
-                    return ConnectionError.DatabaseDoesNotExist; // does not exist
+                    return ConnectionError.DatabaseNotFound; // does not exist
                 }
 
                 // The query only confirms that the file opens and can be read as a database.
@@ -426,24 +426,24 @@ namespace Prisanix.Server.Database
                 // SqliteError.CANTOPEN: happens when the parent folder can't be seen or accessed
                 if (errorCode == 26)
                 {
-                    return ConnectionError.DatabaseDoesNotExist;
+                    return ConnectionError.DatabaseNotFound;
                 }
 
                 // SqliteError.READONLY: due to user or folder not having corresponding rights
                 if (errorCode == 14)
                 {
-                    return ConnectionError.NoRightsForServer;
+                    return ConnectionError.ReadOnlyDatabase;
                 }
 
                 // SqliteError.CORRUPT: something's bad or file is not a database at all
                 if (errorCode == 8)
                 {
-                    return ConnectionError.NotSupportedDatabase;
+                    return ConnectionError.UnableToOpenDatabase;
                 }
                 throw;
             }
 
-            return ConnectionError.NoError;
+            return ConnectionError.None;
         }
 
         public override bool CreateDatabase()

@@ -226,8 +226,14 @@ internal sealed class SequenceBoundary
     {
         // Unit separator between values, so that ("a","bc") and ("ab","c") give different hashes.
         string joined = string.Join("\u001F", values.Select(Format));
+#if NETFRAMEWORK
+        using var sha = SHA256.Create();
+        byte[] bytes = sha.ComputeHash(Encoding.UTF8.GetBytes(joined));
+        return BitConverter.ToString(bytes).Replace("-", string.Empty);
+#else
         byte[] bytes = SHA256.HashData(Encoding.UTF8.GetBytes(joined));
         return Convert.ToHexString(bytes);
+#endif
     }
 
     private static string Format(object? value)

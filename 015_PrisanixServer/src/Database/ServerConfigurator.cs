@@ -6,7 +6,6 @@ using Prisanix.Database.Metadata;
 using Prisanix.Log;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
-using Prisanix.Server.Database.Config.MS;
 using Prisanix.Users;
 
 namespace Prisanix.Server.Database
@@ -233,18 +232,18 @@ namespace Prisanix.Server.Database
 		protected virtual void UpdateColumn(BaseMetadata metadata, Field field, ColumnInfo column, ColumnModifications modifications)
 		{
 			var da = GetDataAccessor(metadata.IsSecondDb);
-			var isAlter = modifications.HasFlag(ColumnModifications.TypeAndNull);
-			var isRecreate = modifications.HasFlag(ColumnModifications.Recreate);
+			var isAlter = modifications.HasFlag(ColumnModifications.TypeUpdate);
+			var isRecreate = modifications.HasFlag(ColumnModifications.TypeRecreate);
 			// Any constraint on the column must go before an alter or a recreate. For these flags
 			// column must not be null.
-			if (modifications.HasFlag(ColumnModifications.DropForeignKey) || isAlter || isRecreate)
+			if (modifications.HasFlag(ColumnModifications.ForeignKeyDelete) || isAlter || isRecreate)
 			{
 				DeleteConstraint(da, metadata.TableName, column.ConstraintName);
 				column.ConstraintName = null;
 			}
 			// The truncation runs before the alter, so shortening a varchar does not fail on
 			// longer existing values.
-			if (modifications.HasFlag(ColumnModifications.TruncateColumn) && field is StringField)
+			if (modifications.HasFlag(ColumnModifications.Truncate) && field is StringField)
 			{
 				TruncateColumn(metadata, field);
 			}
@@ -263,7 +262,7 @@ namespace Prisanix.Server.Database
 				DeleteColumn(metadata, column);
 				AddColumn(metadata, field);
 			}
-			else if (modifications.HasFlag(ColumnModifications.AddDefConstraint))
+			else if (modifications.HasFlag(ColumnModifications.DefConstrAdd))
 			{
 				AddDefaultConstraint(metadata, field);
 			}
@@ -272,7 +271,7 @@ namespace Prisanix.Server.Database
 				UpdateExtendedProperties(da, metadata.TableName, field.DbFieldName,
 					new Dictionary<string, string> { { "MS_Description", field.FieldName } });
 			}
-			if (modifications.HasFlag(ColumnModifications.AddForeignKey))
+			if (modifications.HasFlag(ColumnModifications.ForeignKeyAdd))
 			{
 				AddForeignKey(metadata, field);
 			}
@@ -352,7 +351,7 @@ namespace Prisanix.Server.Database
 
 		protected virtual bool HaveTable(DatabaseAccessor da, string tableName)
 		{
-			if (da.CheckConnect() != ConnectionError.Ok)
+			if (da.CheckConnect() != ConnectionError.None)
 				return false;
 			// information_schema is searched with the lowercased table name.
 			var count = da.ExecuteScalar("SELECT COUNT(*) FROM information_schema.tables WHERE table_name = @name", tableName.ToLower()).ToInt32();
@@ -413,14 +412,14 @@ namespace Prisanix.Server.Database
 				case FieldTypeId.Reference:
 				case FieldTypeId.SmallNumber:
 				case FieldTypeId.Money:
-					equals = column.Type != SqlType.decimal_ && column.Type != SqlType.int_ && column.Type != SqlType.bigint
-					         && column.Type != SqlType.bit && column.Type != SqlType.tinyint;
+					equals = column.Type != SqlType.Decimal && column.Type != SqlType.Int && column.Type != SqlType.Bigint
+					         && column.Type != SqlType.Boolean && column.Type != SqlType.TinyInt;
 					break;
 				case FieldTypeId.String:
 					// For a string field, an image or binary column, or an unlimited field over a
 					// column that is not varchar, needs a recreate.
-					equals = column.Type == SqlType.image || column.Type == SqlType.binary || ((StringField)field).MaxLength <= 0
-					         && column.Type != SqlType.varchar;
+					equals = column.Type == SqlType.Image || column.Type == SqlType.Binary || ((StringField)field).MaxLength <= 0
+					         && column.Type != SqlType.String;
 					break;
 				case FieldTypeId.DateTime:
 				case FieldTypeId.Binary:
@@ -433,7 +432,7 @@ namespace Prisanix.Server.Database
 			// Here "equals" means the stored type cannot be converted in place. True gives
 			// Recreate, which drops the column and its data; false gives an ALTER COLUMN
 			// (TypeAndNull).
-			return !equals ? ColumnModifications.TypeAndNull : ColumnModifications.Recreate;
+			return !equals ? ColumnModifications.TypeUpdate : ColumnModifications.TypeRecreate;
 		}
 
 		protected bool IsDefConstrRequired(Field field)
@@ -451,7 +450,7 @@ namespace Prisanix.Server.Database
 			{
 				// Primary key columns are excluded from the default constraint.
 				if (!metadata.PrimaryKey.Contains(field))
-					result = ColumnModifications.AddDefConstraint;
+					result = ColumnModifications.DefConstrAdd;
 			}
 			return result;
 		}
@@ -470,7 +469,7 @@ namespace Prisanix.Server.Database
 					if (!(metadata is DictionaryMetadata && string.Equals(DictionaryMetadata.CodeFieldName, field.DbFieldName,
 						    StringComparison.CurrentCultureIgnoreCase)))
 					{
-						var refTable = metadata.AppMetadata.Dictionaries
+						var refTable = AppMetadata.Dictionaries
 							.FirstOrDefault(x => x.ObjectName == ((DictionaryField)field).DictionaryName);
 						if (refTable != null)
 						{
@@ -519,11 +518,11 @@ namespace Prisanix.Server.Database
 			var compareScaleAndPrecision = false;
 			switch (column.Type)
 			{
-				case SqlType.datetime:
+				case SqlType.DateTime:
 					if (field.TypeId != FieldTypeId.DateTime)
 						modifications |= GetTypeModification(field, column);
 					break;
-				case SqlType.decimal_:
+				case SqlType.Decimal:
 					if (field.TypeId == FieldTypeId.Decimal)
 					{
 						// Rest registers always store decimals with precision 38, whatever the
@@ -535,8 +534,8 @@ namespace Prisanix.Server.Database
 						if (precision != column.Precision || ((DecimalField)field).Scale != column.Scale)
 						{
 							modifications |= precision < column.Precision
-								? ColumnModifications.Recreate
-								: ColumnModifications.TypeAndNull;
+								? ColumnModifications.TypeRecreate
+								: ColumnModifications.TypeUpdate;
 							compareScaleAndPrecision = true;
 						}
 					}
@@ -545,25 +544,25 @@ namespace Prisanix.Server.Database
 						modifications |= GetTypeModification(field, column);
 					}
 					break;
-				case SqlType.smallint:
-					if (field.TypeId != FieldTypeId.Date && field.TypeId != FieldTypeId.SmallNumber)
+				case SqlType.SmallInt:
+					if (field.TypeId != FieldTypeId.Date && field.TypeId != FieldTypeId.SmallNumber && field.TypeId != FieldTypeId.Int16 && field.TypeId != FieldTypeId.Byte)
 						modifications |= GetTypeModification(field, column);
 					break;
-				case SqlType.tinyint:
-					if (field.TypeId != FieldTypeId.SmallNumber)
+				case SqlType.TinyInt:
+					if (field.TypeId != FieldTypeId.SmallNumber && field.TypeId != FieldTypeId.Byte)
 						modifications |= GetTypeModification(field, column);
 					break;
-				case SqlType.bigint:
-					if (field.TypeId != FieldTypeId.Money)
+				case SqlType.Bigint:
+					if (field.TypeId != FieldTypeId.Money && field.TypeId != FieldTypeId.Int64)
 						modifications |= GetTypeModification(field, column);
 					break;
-				case SqlType.int_:
-					if (field.TypeId != FieldTypeId.Number && field.TypeId != FieldTypeId.Bool &&
+				case SqlType.Int:
+					if (field.TypeId != FieldTypeId.Number && field.TypeId != FieldTypeId.Int32 && field.TypeId != FieldTypeId.Bool &&
 					    field.TypeId != FieldTypeId.Enum && field.TypeId != FieldTypeId.Reference)
 						modifications |= GetTypeModification(field, column);
 					break;
-				case SqlType.text:
-				case SqlType.varchar:
+				case SqlType.Text:
+				case SqlType.String:
 					if (field.TypeId != FieldTypeId.String)
 						modifications |= GetTypeModification(field, column);
 					else
@@ -572,34 +571,34 @@ namespace Prisanix.Server.Database
 						// (int.MaxValue), as does a field MaxLength of 0 or less. For example,
 						// column varchar(50) with field length 20 gives TruncateColumn plus
 						// TypeAndNull, so the data is cut to 20 characters before the alter.
-						var targetLength = column.Type == SqlType.varchar && column.MaxLength >= 0 ? column.MaxLength : int.MaxValue;
+						var targetLength = column.Type == SqlType.String && column.MaxLength >= 0 ? column.MaxLength : int.MaxValue;
 						var maxLength = ((StringField)field).MaxLength;
 						if (maxLength <= 0) maxLength = int.MaxValue;
 						if (maxLength != targetLength)
 						{
 							if (maxLength < targetLength)
-								modifications |= ColumnModifications.TruncateColumn;
-							modifications |= ColumnModifications.TypeAndNull;
+								modifications |= ColumnModifications.Truncate;
+							modifications |= ColumnModifications.TypeUpdate;
 							compareScaleAndPrecision = true;
 						}
 					}
 					break;
-				case SqlType.bit:
+				case SqlType.Boolean:
 					if (field.TypeId != FieldTypeId.Bool)
 						modifications |= GetTypeModification(field, column);
 					break;
-				case SqlType.image:
-				case SqlType.varbinary:
-				case SqlType.binary:
+				case SqlType.Image:
+				case SqlType.VarBinary:
+				case SqlType.Binary:
 					// A binary column is changed only when the field is not Binary, or when a
 					// bounded column is shorter than the field's MaxLength. A longer column is
 					// left as it is.
 					if (field.TypeId != FieldTypeId.Binary || column.MaxLength > 0 && column.MaxLength < ((BinaryField)field).MaxLength)
 						modifications |= GetTypeModification(field, column);
 					break;
-				case SqlType.uniqueidentifier:
+				case SqlType.UniqueIdentifier:
 					if (field.TypeId != FieldTypeId.Keymap && field.TypeId != FieldTypeId.Version &&
-					    field.TypeId != FieldTypeId.Document)
+					    field.TypeId != FieldTypeId.Document && field.TypeId != FieldTypeId.Guid && field.TypeId != FieldTypeId.LinkToAnyDocument)
 						modifications |= GetTypeModification(field, column);
 					break;
 				default:
@@ -612,12 +611,12 @@ namespace Prisanix.Server.Database
 			// back. If the server rejects the statement, the column is marked for Recreate (drop
 			// and add) instead of an in-place alter. With ForceColumnRecreate set, the trial is
 			// skipped and Recreate is chosen directly.
-			if (modifications.HasFlag(ColumnModifications.TypeAndNull) && !compareScaleAndPrecision && da != null)
+			if (modifications.HasFlag(ColumnModifications.TypeUpdate) && !compareScaleAndPrecision && da != null)
 			{
 				if (ForceColumnRecreate)
 				{
-					modifications &= ~ColumnModifications.TypeAndNull;
-					modifications |= ColumnModifications.Recreate;
+					modifications &= ~ColumnModifications.TypeUpdate;
+					modifications |= ColumnModifications.TypeRecreate;
 				}
 				else
 				{
@@ -635,17 +634,17 @@ namespace Prisanix.Server.Database
 					}
 					catch (Exception)
 					{
-						modifications &= ~ColumnModifications.TypeAndNull;
-						modifications |= ColumnModifications.Recreate;
+						modifications &= ~ColumnModifications.TypeUpdate;
+						modifications |= ColumnModifications.TypeRecreate;
 					}
 				}
 			}
 			// AllowNull and the default constraint are checked only when no type change is already
 			// planned, because an alter or a recreate rewrites both anyway.
-			if (!modifications.HasFlag(ColumnModifications.Recreate) && !modifications.HasFlag(ColumnModifications.TypeAndNull))
+			if (!modifications.HasFlag(ColumnModifications.TypeRecreate) && !modifications.HasFlag(ColumnModifications.TypeUpdate))
 			{
 				if (column.AllowNull != field.AllowNull)
-					modifications |= ColumnModifications.TypeAndNull;
+					modifications |= ColumnModifications.TypeUpdate;
 				else
 					modifications |= GetDefConstrModification(metadata, field, column);
 			}
@@ -654,8 +653,8 @@ namespace Prisanix.Server.Database
 			// dropped and added again. A pure size or precision change (compareScaleAndPrecision)
 			// does not count here.
 			bool columnChanged = modifications.HasFlag(ColumnModifications.Name)
-			                 || modifications.HasFlag(ColumnModifications.Recreate)
-			                 || modifications.HasFlag(ColumnModifications.TypeAndNull) && !compareScaleAndPrecision;
+			                 || modifications.HasFlag(ColumnModifications.TypeRecreate)
+			                 || modifications.HasFlag(ColumnModifications.TypeUpdate) && !compareScaleAndPrecision;
 			var refTableName = GetFieldRefTable(metadata, field, out var refTableColumn);
 			var columnHaveForeignKey = !string.IsNullOrEmpty(column.ConstraintName) && !string.IsNullOrEmpty(column.ReferenceTable);
 			// Drop the existing foreign key if the column changes, no longer needs a reference, or
@@ -663,14 +662,14 @@ namespace Prisanix.Server.Database
 			if (columnHaveForeignKey && (columnChanged || string.IsNullOrEmpty(refTableName) ||
 			                             refTableName.ToUpper() != column.ReferenceTable.ToUpper()))
 				// таблица ссылается на другую таблицу, но такая ссылка не нужна, или ссылается на другую таблицу
-				modifications |= ColumnModifications.DropForeignKey;
+				modifications |= ColumnModifications.ForeignKeyDelete;
 
 			// Add a foreign key when one is needed and the column changes, has none yet, or
 			// references a different table.
 			if (!string.IsNullOrEmpty(refTableName) && 
 			    (columnChanged || !columnHaveForeignKey || refTableName.ToUpper() != column.ReferenceTable.ToUpper()))
 				// таблица тербует ссылки на другую таблицу, но её у неё нет
-				modifications |= ColumnModifications.AddForeignKey;
+				modifications |= ColumnModifications.ForeignKeyAdd;
 
 			return modifications;
 		}
@@ -696,7 +695,7 @@ namespace Prisanix.Server.Database
 				{
 					var refTable = GetFieldRefTable(metadata, field, out _);
 					if (!string.IsNullOrEmpty(refTable))
-						changes.Add(new ColumnUpdateAction(metadata, field, new ColumnInfo {Name = field.DbFieldName}, ColumnModifications.AddForeignKey));
+						changes.Add(new ColumnUpdateAction(metadata, field, new ColumnInfo {Name = field.DbFieldName}, ColumnModifications.ForeignKeyAdd));
 				}
 				return;
 			}
@@ -770,8 +769,8 @@ namespace Prisanix.Server.Database
 					if (modifications != ColumnModifications.None)
 					{
 						if (modifications.HasFlag(ColumnModifications.Name) 
-						    || modifications.HasFlag(ColumnModifications.Recreate)
-						    || modifications.HasFlag(ColumnModifications.TypeAndNull))
+						    || modifications.HasFlag(ColumnModifications.TypeRecreate)
+						    || modifications.HasFlag(ColumnModifications.TypeUpdate))
 						{
 							// Indexes and the primary key that contain a column being renamed,
 							// recreated or retyped are dropped first. Those indexes are taken out
@@ -820,11 +819,11 @@ namespace Prisanix.Server.Database
 		public override List<ConfigActionInfo> GetChanges(KAppContext context)
 		{
 			Changes = new List<BaseConfiguratorAction>();
-			if (GetDataAccessor(false).CheckConnect() != ConnectionError.Ok)
+			if (GetDataAccessor(false).CheckConnect() != ConnectionError.None)
 			{
 				Changes.Add(new CreateDatabaseAction(ConnString, false));
 			}
-			if (GetDataAccessor(true).CheckConnect() != ConnectionError.Ok)
+			if (GetDataAccessor(true).CheckConnect() != ConnectionError.None)
 			{
 				Changes.Add(new CreateDatabaseAction(ConnStringSecond, true));
 			}
@@ -1043,14 +1042,14 @@ namespace Prisanix.Server.Database
 				// still goes through the catch block that rolls back.
 				if (constantsAdds)
 				{
-					context.Log.Write(LogType.Information, Log.Log.SystemSource, context.Localization.GetLocalString("#DatabaseUpdate/CreateComplete"),
+					context.Log.Write(LogType.Message, Prisanix.Log.Log.SystemSource, context.Localization.GetLocalString("#DatabaseUpdate/CreateComplete"),
 						new StringData(string.Empty));
 				}
 				else
 				{
 					var changes = Changes.Select(x => x.GetInfo(m => context?.Localization?.GetLocalString(m.LocalName) ?? m.ObjectName)).ToList();
 					var changesText = string.Join(Environment.NewLine, changes.Select(c => c.Object + " - " + c.Action).ToArray());
-					context.Log.Write(LogType.Information, Log.Log.SystemSource,
+					context.Log.Write(LogType.Message, Prisanix.Log.Log.SystemSource,
 						context.Localization.GetLocalString("#DatabaseUpdate/UpdateComplete"),
 						new StringData(changesText));
 				}
@@ -1144,7 +1143,7 @@ namespace Prisanix.Server.Database
 			// If the stored hash matches the current metadata hash, no column comparison is done.
 			// In single-database mode the system tables are still checked by name only.
 			if (!string.IsNullOrEmpty(hash) && 
-			    GetDataAccessor(true).CheckConnect() == ConnectionError.Ok && hash == CalcMetadataHash())
+			    GetDataAccessor(true).CheckConnect() == ConnectionError.None && hash == CalcMetadataHash())
 			{
 				if (IsSingleDb)
 				{
@@ -1160,7 +1159,7 @@ namespace Prisanix.Server.Database
 			var result = true;
 			foreach (var metadata in AllMetadata)
 			{
-				if (GetDataAccessor(metadata.IsSecondDb).CheckConnect() != ConnectionError.Ok)
+				if (GetDataAccessor(metadata.IsSecondDb).CheckConnect() != ConnectionError.None)
 				{
 					result = false;
 					break;

@@ -1,6 +1,5 @@
 using Prisanix.Cache;
 using Prisanix.Core;
-using Prisanix.DataAccess;
 using Prisanix.Database;
 using Prisanix.Events;
 using Prisanix.Log;
@@ -12,7 +11,7 @@ using Prisanix.Server.Log;
 using Prisanix.Server.Objects;
 using Prisanix.Server.Query;
 using Prisanix.Services;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -431,7 +430,7 @@ namespace Prisanix.Server.Database
 						// Registers are cleared so the returned document carries no stale actions.
 						doc.ClearRegisters();
 						AppContext.Data.CommitTransaction();
-						AppContext.Log.WriteToLog(LogType.Info, (AppContext.Users.CurrentUser != null) ? AppContext.Users.CurrentUser.Name : "", doc.Code.ToString(), doc.MetaData.ObjectName, (AppContext.ExecutionContext != null) ? AppContext.ExecutionContext.MetaData.ServiceName : string.Empty, AppContext.Localization.GetLocalString("#Document/DocWentToStatus") + statusName);
+						AppContext.Log.WriteToLog(LogType.Message, (AppContext.Users.CurrentUser != null) ? AppContext.Users.CurrentUser.Name : "", doc.Code.ToString(), doc.MetaData.ObjectName, (AppContext.ExecutionContext != null) ? AppContext.ExecutionContext.MetaData.ServiceName : string.Empty, AppContext.Localization.GetLocalString("#Document/DocWentToStatus") + statusName, null);
 						result.Object = doc;
 					}
 					catch
@@ -594,7 +593,7 @@ namespace Prisanix.Server.Database
 			if (ext != "role" && ext != "int")
 				return;
 			AppContext.Users.RefreshUsers();
-			AppContext.Events.RaiseEvent(new ObjectEventData("AfterSaveObject", AppContext.Metadata.Users.ObjectName));
+			AppContext.Events.RaiseEvent(new ObjectEventData("AfterSaveObject", AppContext.Metadata.Users.ObjectName, null));
 			AppContext.Events.RaiseEvent(new ConfigChangeEventData(code, ext));
 		}
 

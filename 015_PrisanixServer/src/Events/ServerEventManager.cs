@@ -234,10 +234,10 @@ namespace Prisanix.Server.Events
                 {
                     foreach (EventHandlerBinding binding in handlers)
                     {
-                        Services.BaseService service = AppContext.Services?[binding.ServiceName];
+                        Prisanix.Services.BaseService service = AppContext.Services?[binding.ServiceName];
                         if (service != null)
                         {
-                            Services.MethodContext mc = service.CreateContext(binding.MethodName);
+                            Prisanix.Services.MethodContext mc = service.CreateContext(binding.MethodName);
                             mc.EventData = data;
                             try
                             {

@@ -109,7 +109,11 @@ internal static class LogFailureLogger
 
 	private static void WriteToWindowsLog(string message)
 	{
+#if NETFRAMEWORK
+		if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+#else
 		if (!OperatingSystem.IsWindows())
+#endif
 		{
 			return;
 		}

@@ -12,12 +12,12 @@ public class LogSettings : ParametrizedObject
 	{
 		if (!this.HaveParam<LogSettings, Prisanix.Log.LogMode>(p => p.LogMode))
 		{
-			LogMode = Prisanix.Log.LogMode.Writing;
+			LogMode = Prisanix.Log.LogMode.Events;
 		}
 
 		if (!this.HaveParam<LogSettings, Prisanix.Log.LogAuditMode>(p => p.AuditMode))
 		{
-			AuditMode = Prisanix.Log.LogAuditMode.NoAudit;
+			AuditMode = Prisanix.Log.LogAuditMode.Base;
 		}
 	}
 

@@ -134,7 +134,7 @@ public class ServerLog : Prisanix.Log.Log
 		var message = operation + ": " + info.Description;
 		var logId = WriteToLog(Prisanix.Log.LogType.Changes, null, info.Code, obj.ObjectName, source, message, null);
 
-		if (logId == Guid.Empty || Settings.LogMode != Prisanix.Log.LogMode.WritingWithAudit)
+		if (logId == Guid.Empty || Settings.LogMode != Prisanix.Log.LogMode.Audit)
 		{
 			return;
 		}
@@ -152,8 +152,8 @@ public class ServerLog : Prisanix.Log.Log
 		rawData = docObj.GetAddRawData();
 		_auditWriter.WriteRowChanges(logId, ref actionNumber, rawData, null, new List<string> { docObj.MetaData.DocCodeField }, -1, -1);
 
-		if (Settings.AuditMode == Prisanix.Log.LogAuditMode.NoAudit
-			|| (Settings.AuditMode == Prisanix.Log.LogAuditMode.SelectedDocuments && Settings.Documents.All(x => x.Name != docObj.ObjectName)))
+		if (Settings.AuditMode == Prisanix.Log.LogAuditMode.Base
+			|| (Settings.AuditMode == Prisanix.Log.LogAuditMode.AllFiltered && Settings.Documents.All(x => x.Name != docObj.ObjectName)))
 		{
 			return;
 		}
@@ -207,7 +207,7 @@ public class ServerLog : Prisanix.Log.Log
 	{
 		EnsureSettingsLoaded();
 
-		if (_settings.LogMode == Prisanix.Log.LogMode.NoWriting && source != SystemSource)
+		if (_settings.LogMode == Prisanix.Log.LogMode.Disable && source != SystemSource)
 		{
 			return Guid.Empty;
 		}
@@ -328,7 +328,7 @@ public class ServerLog : Prisanix.Log.Log
 
 		if (disabled)
 		{
-			settings.LogMode = Prisanix.Log.LogMode.NoWriting;
+			settings.LogMode = Prisanix.Log.LogMode.Disable;
 		}
 
 		return settings;

@@ -92,7 +92,7 @@ internal sealed class ModuleArchiveService
 	private static ZipFile OpenZip(byte[] zipData)
 	{
 		// isStreamOwner is false, so disposing the ZipFile leaves the in-memory stream open.
-		return new ZipFile(new MemoryStream(zipData, writable: false), isStreamOwner: false, Oem866Codec);
+		return new ZipFile(new MemoryStream(zipData, writable: false), leaveOpen: true, Oem866Codec);
 	}
 
 	private static string GetSafeEntryPath(string targetDirectory, string entryName)

@@ -17,7 +17,7 @@ internal class ConstantsManager
 	/// </summary>
 	public ConstantsObject Get()
 	{
-        var key = new CacheObjectKey(AppContext.Metadata.Constants, int.MinValue);
+        var key = new CacheObjectKey(AppContext.Metadata.Constants, int.MinValue, Priority.Normal);
         if (AppContext.Cache.Get(key) is not KDataRow consts)
         {
             using (new InternScope())
@@ -43,7 +43,7 @@ internal class ConstantsManager
         if (row.GetChangedFields().Any())
         {
             //Clear cache
-            var key = new CacheObjectKey(consts.MetaData, int.MinValue);
+            var key = new CacheObjectKey(consts.MetaData, int.MinValue, Priority.Normal);
             AppContext.Cache.Remove(key);
 
             var list = new List<object>();

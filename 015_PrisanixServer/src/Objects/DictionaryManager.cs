@@ -56,21 +56,21 @@ internal class DictionaryManager
                     var rows = AppContext.Data.ExecuteToList($"SELECT * FROM {metadata.TableName} WHERE {metadata.DeletedField} = @Deleted", false);
                     foreach (var r in rows)
                     {
-                        CacheObjectKey key = new CacheObjectKey(metadata, r[DictionaryMetadata.CodeFieldName]);
+                        CacheObjectKey key = new CacheObjectKey(metadata, r[DictionaryMetadata.CodeFieldName], Priority.Normal);
                         AppContext.Cache.Add(key, r, TimeSpan.Zero);
                     }
                 }
             }
             catch
             {
-                AppContext.Cache.ClearAll();
+                AppContext.Cache.ClearAll(Priority.Normal);
             }
         }
     }
 
 	public DictionaryObject GetItem(DictionaryMetadata metadata, int code)
 	{
-        CacheObjectKey key = new CacheObjectKey(metadata, code);
+        CacheObjectKey key = new CacheObjectKey(metadata, code, Priority.Normal);
         // The in-memory object cache is checked first and can return the same DictionaryObject
         // instance to several callers.
         if (DictionaryObjectCache.TryGet(key, out DictionaryObject item))
@@ -114,7 +114,7 @@ internal class DictionaryManager
             var headRow = item.GetRawData();
 
             //Clear cache
-            CacheObjectKey key = new CacheObjectKey(item.MetaData, item.Code);
+            CacheObjectKey key = new CacheObjectKey(item.MetaData, item.Code, Priority.Normal);
             AppContext.Cache.Remove(key);
 
             var hint = item.MetaData.Fields.Where(f => f.TypeId == FieldTypeId.Binary).Select(f => (BinaryField)f).Select(f => new ParameterHint { Parameter = "@" + f.DbFieldName, Type = f.SystemType, Length = f.MaxLength }).ToArray();

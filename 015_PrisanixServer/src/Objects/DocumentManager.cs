@@ -44,7 +44,7 @@ internal class DocumentManager
         hrow[cd.NumberField] = string.Empty;
         hrow[cd.TypeIdField] = metadata.TypeId;
         hrow[cd.DocDateTimeField] = DateTime.Now;
-        hrow[cd.StatusField] = (int)DocumentStatus.Draft;
+        hrow[cd.StatusField] = (int)DocumentStatus.Unregistered;
         hrow[cd.AuthorField] = AppContext.Users.CurrentUser?.Code ?? Guid.Empty;
         OrgStructObject orgStruct = AppContext.Repository.GetCurrentOrgStruct();
         // The org-structure field keeps its default when no current org structure exists.
@@ -153,7 +153,7 @@ internal class DocumentManager
         {
             //Получаем данные из универсальной таблицы
             CommonDocumentMetadata cMeta = AppContext.Metadata.CommonDocuments;
-            CacheObjectKey key = new CacheObjectKey(cMeta, code, Priority.Level2);
+            CacheObjectKey key = new CacheObjectKey(cMeta, code, Priority.Normal);
             if (AppContext.Cache.Get(key) is not KDataRow row)
             {
                 var query = SqlHelper.GenerateSelectSql(cMeta.TableName, cMeta.DocCodeField, code);
@@ -186,7 +186,7 @@ internal class DocumentManager
     public void SaveChanges(DocumentObject item)
     {
         CommonDocumentMetadata comaMeta = item.MetaData.CommonMetaData;
-        CacheObjectKey key = new CacheObjectKey(comaMeta, item.Code, Priority.Level2);
+        CacheObjectKey key = new CacheObjectKey(comaMeta, item.Code, Priority.Normal);
         AppContext.Cache.Remove(key);
 
         var headRow = item.GetRawData();

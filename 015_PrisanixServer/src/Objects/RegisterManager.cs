@@ -110,7 +110,7 @@ namespace Prisanix.Server.Objects
 			foreach (RegisterMetadata register in AppContext.Metadata.Registers)
 			{
 				// One COUNT query per register, so the cost grows with the number of registers.
-				int recordsCount = DataConverter.ToInt32(AppContext.Data.ExecuteScalar($"SELECT COUNT(*) FROM {register.TableName} WHERE {nameof(Prisanix.Objects.RegisterObject.DocCode)} = @DocCode", docCode));
+				int recordsCount = DataConverter.ToInt32(AppContext.Data.ExecuteScalar($"SELECT COUNT(*) FROM {register.TableName} WHERE {RegisterMetadata.DocCodeFieldName} = @DocCode", docCode));
 				if (recordsCount > 0)
 				{
 					actualRegisters.Add(register.ObjectName);

@@ -46,7 +46,7 @@ namespace Prisanix.Server.Objects
 				values.Add(condition[i + 1]);
 			}
 
-			Prisanix.Database.SqlHelper.SqlQuery sqlQ = Prisanix.Database.SqlHelper.GenerateSelectSql(metaData.TableName, dbCondition.ToArray(), values.ToArray());
+			Prisanix.Database.SqlHelper.SqlQuery sqlQ = Prisanix.Database.SqlHelper.GenerateSelectSql(metaData.TableName, dbCondition.ToArray(), values.ToArray(), null);
 			return AppContext.Data.ExecuteToList(sqlQ.Sql, sqlQ.Parameters).Select(
 				r => new Prisanix.Objects.StorageObject(metaData.ObjectName, AppContext.Name, r, false)
 			).ToList();

@@ -121,12 +121,12 @@ internal sealed class QuerySelectBuilder
             case QueryCriteria.SumField.Type.Negative:
                 sql.Append(separator).Append(" -SUM(").Append(normalizedFieldName).Append(") as ").Append(fieldAlias);
                 break;
-            case QueryCriteria.SumField.Type.Debit:
+            case QueryCriteria.SumField.Type.WhenNegative:
                 // Debit keeps only negative values and credit keeps zero and positive values. For
                 // rows 5, -3 and 0, debit gives -3 and credit gives 5.
                 sql.Append(separator).Append(" SUM(CASE WHEN ").Append(normalizedFieldName).Append(" < 0 THEN ").Append(normalizedFieldName).Append(" ELSE 0 END) as ").Append(fieldAlias);
                 break;
-            case QueryCriteria.SumField.Type.Credit:
+            case QueryCriteria.SumField.Type.WhenPositive:
                 sql.Append(separator).Append(" SUM(CASE WHEN ").Append(normalizedFieldName).Append(" >= 0 THEN ").Append(normalizedFieldName).Append(" ELSE 0 END) as ").Append(fieldAlias);
                 break;
             default:

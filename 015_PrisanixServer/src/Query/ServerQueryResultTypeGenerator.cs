@@ -1,6 +1,5 @@
 using System;
 using Prisanix.Query;
-using Prisanix.Reflection;
 
 namespace Prisanix.Server.Query {
     internal sealed class ServerQueryResultTypeGenerator : IQueryResultTypeGenerator {

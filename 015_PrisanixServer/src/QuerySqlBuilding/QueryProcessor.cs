@@ -27,7 +27,7 @@ namespace QuerySqlBuilding
                 RegisterMetadata registerMetadata = baseMetadata as RegisterMetadata;
                 if (registerMetadata != null && builder != null && registerMetadata.ObjectName == builder.GetCriteria().ObjectName && registerMetadata.IsRest && builder.GetCriteria().UseRestSource)
                 {
-                    return registerMetadata.RestTableName;
+                    return registerMetadata.ViewTableName;
                 }
                 DocumentMetadata documentMetadata = baseMetadata as DocumentMetadata;
                 if (documentMetadata != null && builder != null && documentMetadata.ObjectName == builder.GetCriteria().ObjectName)
@@ -305,13 +305,13 @@ namespace QuerySqlBuilding
                     sumColumn = sumColumn.Replace("\\", "").Replace("/", "");
                     switch (sumField.SumType)
                     {
-                        case QueryCriteria.SumField.Type.Number:
+                        case QueryCriteria.SumField.Type.None:
                             builder.SetSqlText(builder.GetSqlText() + separator + "SUM([" + sumSql + "]) AS[" + sumColumn);
                             break;
-                        case QueryCriteria.SumField.Type.MoneyForEachSumWhenPositive:
+                        case QueryCriteria.SumField.Type.WhenPositive:
                             builder.SetSqlText(builder.GetSqlText() + separator + "SUM(CASE WHEN [" + sumSql + "]>0 THEN [" + sumSql + "] ELSE 0 END) AS[" + sumColumn);
                             break;
-                        case QueryCriteria.SumField.Type.MoneyForEachSumWhenNagitve:
+                        case QueryCriteria.SumField.Type.WhenNegative:
                             builder.SetSqlText(builder.GetSqlText() + separator + "SUM(CASE WHEN [" + sumSql + "]<0 THEN [" + sumSql + "] ELSE 0 END) AS[" + sumColumn);
                             break;
                         default:
@@ -683,13 +683,13 @@ namespace QuerySqlBuilding
                 string joinType = "INNER ";
                 switch (joinInfo2.Type)
                 {
-                    case QueryCriteria.JoinInfo.JoinType.InnerJoin:
+                    case QueryCriteria.JoinInfo.JoinType.Inner:
                         joinType = "INNER ";
                         break;
-                    case QueryCriteria.JoinInfo.JoinType.LeftJoin:
+                    case QueryCriteria.JoinInfo.JoinType.Left:
                         joinType = "LEFT ";
                         break;
-                    case QueryCriteria.JoinInfo.JoinType.RightJoin:
+                    case QueryCriteria.JoinInfo.JoinType.Right:
                         joinType = "RIGHT ";
                         break;
                 }

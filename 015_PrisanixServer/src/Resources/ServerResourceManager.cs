@@ -33,7 +33,15 @@ namespace Prisanix.Server.Resources {
                             _allFiles.Add(localPath);
                             var parts = localPath?.Split('.') ?? [];
                             if (parts.Length>=3) {
-                                var culture = parts[^2];
+#if NETFRAMEWORK
+                                var culture = parts[parts.Length - 2];
+#else
+            #if NETFRAMEWORK
+                    var culture = parts[parts.Length - 2];
+#else
+                    var culture = parts[^2];
+#endif
+#endif
                                 if (LocalizationManager.DefaultCultures.Any(c => c.Culture.Equals(culture, StringComparison.OrdinalIgnoreCase))) {
                                     continue; // skip localized files in root cache, only add non-localized ones to cache
                                 }
@@ -61,7 +69,11 @@ namespace Prisanix.Server.Resources {
                 var parts = resourceName?.Split('.') ?? [];
                 if (parts.Length >= 3)
                 {
+#if NETFRAMEWORK
+                    var culture = parts[parts.Length - 2];
+#else
                     var culture = parts[^2];
+#endif
                     if (LocalizationManager.DefaultCultures.Any(c => c.Culture.Equals(culture, StringComparison.OrdinalIgnoreCase)))
                     {
                         continue; // skip localized files, only non-localized names are returned

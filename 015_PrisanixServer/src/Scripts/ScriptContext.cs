@@ -38,7 +38,7 @@ namespace Prisanix.Server.Scripts
 
             _repository = new ScriptRepository(_appContext);
 
-            _metadata = new ScriptAppMetadata(_appContext.Metadata);
+            _metadata = new ScriptAppMetadata((Prisanix.Metadata.AppMetadata)_appContext.Metadata);
 
             // Built once per context, so every read of inParams returns the same object over the
             // execution context.

@@ -91,7 +91,7 @@ namespace Prisanix.Server.Services
 						catch (Exception ex)
 						{
 							AddCompileError(ex);
-							AppContext.Log.Write(LogType.Error, Log.Log.SystemSource, "Compilation error", new StringData(ex.ToString()));
+							AppContext.Log.Write(LogType.Error, Prisanix.Log.Log.SystemSource, "Compilation error", new StringData(ex.ToString()));
 						}
 					}
 				}
@@ -221,22 +221,22 @@ namespace Prisanix.Server.Services
 							var objectName = parameterInfo.GetCustomAttributes(typeof(ObjectNameAttribute), false).Cast<ObjectNameAttribute>().FirstOrDefault()?.Name;
 							if (!string.IsNullOrEmpty(objectName))
 							{
-								var metadata = AppContext.Metadata.All.FirstOrDefault(m => m.ObjectName == objectName);
-								if (metadata != null)
+								var objMetadata = AppContext.Metadata.All.FirstOrDefault(m => m.ObjectName == objectName);
+								if (objMetadata != null)
 								{
-									if (metadata.GetType() == typeof(DomainMetadata))
+									if (objMetadata.GetType() == typeof(DomainMetadata))
 									{
 										metadataType = FieldTypeId.Domain;
 									}
-									if (metadata.GetType() == typeof(DictionaryMetadata) && TypesAreEqual(parameterInfo.ParameterType, typeof(DictionaryObject)))
+									if (objMetadata.GetType() == typeof(DictionaryMetadata) && TypesAreEqual(parameterInfo.ParameterType, typeof(DictionaryObject)))
 									{
 										metadataType = FieldTypeId.Dictionary;
 									}
-									if (metadata.GetType() == typeof(DocumentMetadata) && TypesAreEqual(parameterInfo.ParameterType, typeof(DocumentObject)))
+									if (objMetadata.GetType() == typeof(DocumentMetadata) && TypesAreEqual(parameterInfo.ParameterType, typeof(DocumentObject)))
 									{
 										metadataType = FieldTypeId.Document;
 									}
-									if (metadata.GetType() == typeof(CommonDocumentMetadata) && TypesAreEqual(parameterInfo.ParameterType, typeof(DocumentObject)))
+									if (objMetadata.GetType() == typeof(CommonDocumentMetadata) && TypesAreEqual(parameterInfo.ParameterType, typeof(DocumentObject)))
 									{
 										metadataType = FieldTypeId.CommonDocument;
 									}
@@ -790,7 +790,7 @@ namespace Prisanix.Server.Services
 				{
 					if (context.MetaData.CacheTime != TimeSpan.Zero && !context.NoCache)
 					{
-						var cacheKey = new ServiceResultCacheKey(context, Priority.Default);
+						var cacheKey = new ServiceResultCacheKey(context, Priority.Normal);
 						if (AppContext.Cache.Get(cacheKey) is MethodContext cachedResult)
 						{
 							cachedResult.CopyTo(context);

@@ -25,11 +25,7 @@ using Prisanix.UI;
 using Prisanix.Params;
 using Prisanix.Database;
 using Prisanix.Database.Metadata;
-using Prisanix.Database.Sql;
 using Prisanix.Users;
-using Prisanix.Users.DocumentPermission;
-using Prisanix.Users.PropertyPermission;
-using Prisanix.Users.ListFilter;
 using Prisanix.Server.Database;
 using Prisanix.Server.Log;
 using System.Text.Json;
@@ -93,7 +89,7 @@ namespace Prisanix.Server.Services
 		{
 			((ServerLog)AppContext.Log).ClearByPeriod(startDate, endDate);
 			string clearPeriod = String.Format(AppContext.Localization.GetLocalString("#EventLog/ClearPeriod"), startDate, endDate);
-			AppContext.Log.Write(LogType.Information, Prisanix.Log.Log.SystemSource, AppContext.Localization.GetLocalString("#EventLog/Cleared"),
+			AppContext.Log.Write(LogType.Message, Prisanix.Log.Log.SystemSource, AppContext.Localization.GetLocalString("#EventLog/Cleared"),
 				new StringData(clearPeriod));
 		}
 
@@ -105,7 +101,7 @@ namespace Prisanix.Server.Services
 			if (count > 0)
 			{
 				string clearPeriod = String.Format(AppContext.Localization.GetLocalString("#EventLog/ClearPeriod"), DateTime.MinValue, startDate);
-				AppContext.Log.Write(LogType.Information, Prisanix.Log.Log.SystemSource, AppContext.Localization.GetLocalString("#EventLog/Cleared"),
+				AppContext.Log.Write(LogType.Message, Prisanix.Log.Log.SystemSource, AppContext.Localization.GetLocalString("#EventLog/Cleared"),
 					new StringData(clearPeriod));
 			}
 		}
@@ -177,11 +173,11 @@ namespace Prisanix.Server.Services
 			if (fileFrom2 != null)
 				AppContext.DataSecond.RestoreBackup(fileFrom2);
 
-			AppContext.Cache.ClearAll(Priority.High);
+			AppContext.Cache.ClearAll(Priority.Hight);
 			AppContext.Cache.ClearAll(Priority.Normal);
 			AppContext.Cache.ClearAll(Priority.Low);
 
-			AppContext.Log.Write(LogType.Information, Prisanix.Log.Log.SystemSource, AppContext.Localization.GetLocalString("#DatabaseUpdate/RestoredFromBackup"));
+			AppContext.Log.Write(LogType.Message, Prisanix.Log.Log.SystemSource, AppContext.Localization.GetLocalString("#DatabaseUpdate/RestoredFromBackup"), null);
 
 			if (zipCompress)
 			{
@@ -509,7 +505,7 @@ namespace Prisanix.Server.Services
 						else
 						{
 							TreeGroup tg = new TreeGroup(Prisanix.Metadata.DictionaryMetadata.CodeFieldName, true);
-							treeResult = QueryHelper.BuildTree(treeResult, new[] { tg });
+							treeResult = QueryHelper.BuildTree(treeResult, new[] { tg }, null);
 							context["TreeResult"].SetValue(treeResult);
 						}
 					}
@@ -561,7 +557,7 @@ namespace Prisanix.Server.Services
 					if (f != null)
 					{
 						User user = AppContext.Users.CurrentUser;
-						if (user?.Role?.GetPropertyPermission(dictMetadata, f.FieldName)?.Type == Prisanix.Users.PropertyPermission.PermissionType.NotDisplayed)
+						if (user?.Role?.GetPropertyPermission(dictMetadata, f.FieldName)?.Type == Prisanix.Users.PropertyPermission.PermissionType.Denied)
 							qc.SelectStub(fieldName);
 						else
 							qc.Select(fieldName);
@@ -887,7 +883,7 @@ namespace Prisanix.Server.Services
 			DictionaryObject parentGroup = AppContext.Repository.GetDictionaryItem(dictionaryName, toGroup);
 			QueryCriteria qc = new QueryCriteria(dictionaryName).Select(DictionaryMetadata.CodeFieldName).WhereIn(DictionaryMetadata.CodeFieldName, QueryHelper.GetAllCodes(AppContext, dictionaryName, new[] { code }));
 			QueryResult qr = AppContext.Repository.ExecuteQuery(qc);
-			qr = QueryHelper.BuildTree(qr, new[] { new TreeGroup(DictionaryMetadata.CodeFieldName, true) });
+			qr = QueryHelper.BuildTree(qr, new[] { new TreeGroup(DictionaryMetadata.CodeFieldName, true) }, null);
 			bool first = true;
 			while (qr.GetNextGroup(DictionaryMetadata.CodeFieldName))
 			{
@@ -926,7 +922,7 @@ namespace Prisanix.Server.Services
 			string[] visibleColumns = context["VisibleColumns"].GetValue() as string[];
 
 			DocumentsQueryTemplate template = new DocumentsQueryTemplate(AppContext);
-			IEnumerable<string> docsForRead = AppContext.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, Prisanix.Users.DocumentPermission.PermissionType.ReadOnly);
+			IEnumerable<string> docsForRead = AppContext.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, Prisanix.Users.DocumentPermission.PermissionType.Read);
 			//если указаны Документы в фильтре - то из них берем которые разрешены для чтения для роли текущего пользователя
 			List<string> filteredDocuments = new List<string>();
 			foreach (object item in filter)
@@ -955,7 +951,7 @@ namespace Prisanix.Server.Services
 			}
 			//такого не должно быть, но если нет разрешенных документов - то ничего не показываем
 			if (template.DocumentsCount == 0)
-				template.Where(commonDocMetadata.DocCodeField, WhereOperation.Equals, Guid.Empty);
+				template.Where(commonDocMetadata.DocCodeField, WhereOperation.Equal, Guid.Empty);
 
 			//столбцы заданные в конфигурации только с учетом видимости для пользователей
 			List<string> alreadySelect = new List<string>();
@@ -970,8 +966,8 @@ namespace Prisanix.Server.Services
 				}
 			}
 
-			template.Where(commonDocMetadata.DocDateTimeField, WhereOperation.MoreThanOrEquals, periodStart);
-			template.Where(commonDocMetadata.DocDateTimeField, WhereOperation.LessThanOrEquals, periodEnd);
+			template.Where(commonDocMetadata.DocDateTimeField, WhereOperation.GreatOrEqual, periodStart);
+			template.Where(commonDocMetadata.DocDateTimeField, WhereOperation.LessOrEqual, periodEnd);
 			foreach (object item in filter)
 				if (item is JournalFilterField fieldFilter)
 				{
@@ -989,7 +985,7 @@ namespace Prisanix.Server.Services
 					}
 				}
 			if (hideDeleted)
-				template.Where(commonDocMetadata.StatusField, WhereOperation.NotEquals, (int)Prisanix.Objects.DocumentStatus.Deleted);
+				template.Where(commonDocMetadata.StatusField, WhereOperation.NotEqual, (int)Prisanix.Objects.DocumentStatus.Deleted);
 			QueryResult qr = AppContext.Repository.ExecuteQuery(template);
 			if (qr.Count == 0 && filteredDocuments.Count == 0 && filter.Length == 0 && template.DocumentsCount > 0)
 			{

@@ -82,7 +82,7 @@ namespace Prisanix.Server.Users
             var userRow = _context.Data.ExecuteToOne("SELECT * FROM aux_users WHERE Code=@Code", code);
             if (userRow != null)
             {
-                return new User(_context.Metadata.Users.ObjectName, _context.Name, userRow);
+                return new User(_context.Metadata.Users.ObjectName, _context.Name, userRow, false);
             }
 
             return null;
@@ -246,7 +246,7 @@ namespace Prisanix.Server.Users
             Users.Clear();
             foreach (var user in _context.Data.ExecuteToList("SELECT * FROM aux_users"))
             {
-                Users.Add(new User(_context.Metadata.Users.ObjectName, _context.Name, user));
+                Users.Add(new User(_context.Metadata.Users.ObjectName, _context.Name, user, false));
             }
 
             FillUsersExtData();

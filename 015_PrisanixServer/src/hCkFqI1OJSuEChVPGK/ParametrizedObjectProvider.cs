@@ -78,7 +78,7 @@ namespace hCkFqI1OJSuEChVPGK
             // загружаем пользовательский паттерн из кэша
             if (code == context.Users?.CurrentUser?.Code)
             {
-                CacheKey key = new ObjectCacheKey(code, patternCode, tagCode, Priority.Default);
+                CacheKey key = new ObjectCacheKey(code, patternCode, tagCode, Priority.Normal);
                 if (context.Cache.Get(key) is ParametrizedObject parametrizedObject)
                 {
                     // The cache stores NOT_EXIST_PATTERN to remember that no row exists, so a
@@ -101,7 +101,7 @@ namespace hCkFqI1OJSuEChVPGK
             }
             if (code == context.Users?.CurrentUser?.Code)
             {
-                CacheKey key = new ObjectCacheKey(code, patternCode, tagCode, Priority.Default);
+                CacheKey key = new ObjectCacheKey(code, patternCode, tagCode, Priority.Normal);
                 // Caching the sentinel instead of null keeps the "not found" result
                 // distinguishable from a cache miss, because Get returning null would mean the key
                 // is absent.
@@ -136,7 +136,7 @@ namespace hCkFqI1OJSuEChVPGK
             // сохраняем пользовательский паттерн в кэше
             if (code == _defaultAppContext.Users.CurrentUser?.Code)
             {
-                CacheKey key = new ObjectCacheKey(code, patternCode, tagCode, Priority.Default);
+                CacheKey key = new ObjectCacheKey(code, patternCode, tagCode, Priority.Normal);
                 if (_defaultAppContext.Cache.Get(key) is ParametrizedObject parametrizedObject)
                 {
                     // An unchanged object returns early, so neither the cache nor the database is

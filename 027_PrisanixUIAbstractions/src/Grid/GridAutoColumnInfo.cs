@@ -1,7 +1,6 @@
 using Prisanix.Core;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
-using Prisanix.Metadata.Tables;
 using Prisanix.Objects;
 using Prisanix.UI.Abstractions.Localization;
 

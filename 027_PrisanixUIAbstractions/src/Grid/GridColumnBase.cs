@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using Prisanix.Core;
 using Prisanix.Metadata.Fields;
-using Prisanix.Metadata.Tables;
 using Prisanix.Objects;
 using Prisanix.UI.Abstractions.Localization;
 

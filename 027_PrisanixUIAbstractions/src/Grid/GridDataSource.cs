@@ -6,11 +6,8 @@ using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
 using Prisanix.Objects;
 using Prisanix.Query;
-using Prisanix.Query.Filter;
-using Prisanix.Structures;
 using Prisanix.UI.Abstractions.Grid.DataSources;
 using Prisanix.UI.Abstractions.Localization;
-using Prisanix.UI.Abstractions.Grid.Columns;
 
 namespace Prisanix.UI.Abstractions.Grid
 {

@@ -3,68 +3,6 @@ using Prisanix.Metadata.Fields;
 
 namespace Prisanix.UI.Abstractions.Grid;
 
-/// <summary>
-/// Logical positions count rows after filter and sort, while raw positions index the underlying
-/// storage directly; mixing the two reads the wrong row once a sort or filter is active.
-/// </summary>
-public interface IGridDataSource
-{
-    /// <summary>Underlying source object (KDataTable, List, ConstantsObject, DictionaryObject, etc.).</summary>
-    object? RealDataSource { get; }
-
-    /// <summary>
-    /// Column descriptions for this source, used by the grid's column auto-builder.
-    /// </summary>
-    IReadOnlyList<GridAutoColumnInfo> GetAutoColumns();
-
-    /// <summary>Number of logical rows after filter and sort, as visible to the UI.</summary>
-    int GetCount();
-
-    /// <summary>Returns the data at the given logical row and field name.</summary>
-    object? GetData(int position, string fieldName);
-
-    /// <summary>String variant of <see cref="GetData"/>.</summary>
-    string? GetDataAsString(int position, string fieldName);
-
-    /// <summary>Sets the data at the logical row and field name.</summary>
-    object SetData(int position, string fieldName, object? data);
-
-    /// <summary>Returns the underlying element object (KDataRow, BaseObject, item in list, etc.) at the logical row.</summary>
-    object? GetRow(int position);
-
-    /// <summary>Returns the visible position for a row.</summary>
-    int GetVisiblePosition(int position);
-
-    /// <summary>Applies a filter to the given column.</summary>
-    void SetFilter(IGridColumn column, string? filter);
-
-    /// <summary>
-    /// Removes all column filters so the logical rows again cover every raw row.
-    /// </summary>
-    void ClearFilters();
-
-    /// <summary>Sorts logical rows by the given column, ascending or descending.</summary>
-    void SortBy(IGridColumn column, bool asc);
-
-    /// <summary>Deletes the row at logical position. Returns false if nothing was deleted.</summary>
-    bool Delete(int position);
-
-    /// <summary>
-    /// When the field corresponds to a dictionary-typed column, returns the dictionary's
-    /// name. Null for non-dictionary fields.
-    /// </summary>
-    string? TryGetObjectName(string fieldName);
-
-    /// <summary>Returns the data at the given physical row and field name.</summary>
-    object? GetRawData(int position, string fieldName);
-
-    /// <summary>String variant of <see cref="GetRawData"/>.</summary>
-    string? GetRawDataAsString(int position, string fieldName);
-
-    /// <summary>Returns the underlying element object (KDataRow, BaseObject, item in list, etc.) at the physical row.</summary>
-    object? GetRawRow(int position);
-}
-
 public interface IGridEditableColumn : IGridColumn
 {
     /// <summary>Commits in-progress cell editing and writes the new value to the data source.</summary>

@@ -7,11 +7,14 @@ namespace Prisanix.UI.Abstractions.Settings
 {
 	public static class ConfigPasswordHelper
 	{
+		// The key and IV are not in the repository: a setting of this machine (base64 environment variables) gives them.
+		private static string Setting(string name, string placeholder) => Environment.GetEnvironmentVariable(name) ?? placeholder;
+
 		public static string Encrypt(string data)
 		{
 			Rijndael rijndael = Rijndael.Create();
-			rijndael.Key = Convert.FromBase64String("<base64-encoded-256-bit-key>");
-			rijndael.IV = Convert.FromBase64String("<base64-encoded-128-bit-iv>");
+			rijndael.Key = Convert.FromBase64String(Setting("PRISANIX_CONFIG_KEY", "<base64-encoded-256-bit-key>"));
+			rijndael.IV = Convert.FromBase64String(Setting("PRISANIX_CONFIG_IV", "<base64-encoded-128-bit-iv>"));
 			byte[] bytes = Encoding.UTF8.GetBytes(data);
 			return Convert.ToBase64String(rijndael.CreateEncryptor().TransformFinalBlock(bytes, 0, bytes.Length));
 		}
@@ -20,8 +23,8 @@ namespace Prisanix.UI.Abstractions.Settings
 		{
 			byte[] buffer = Convert.FromBase64String(data);
 			RijndaelManaged rijndaelManaged = new RijndaelManaged();
-			rijndaelManaged.Key = Convert.FromBase64String("<base64-encoded-256-bit-key>");
-			rijndaelManaged.IV = Convert.FromBase64String("<base64-encoded-128-bit-iv>");
+			rijndaelManaged.Key = Convert.FromBase64String(Setting("PRISANIX_CONFIG_KEY", "<base64-encoded-256-bit-key>"));
+			rijndaelManaged.IV = Convert.FromBase64String(Setting("PRISANIX_CONFIG_IV", "<base64-encoded-128-bit-iv>"));
 
 			using (MemoryStream stream = new MemoryStream(buffer))
 			using (CryptoStream stream2 = new CryptoStream(stream, rijndaelManaged.CreateDecryptor(), CryptoStreamMode.Read))

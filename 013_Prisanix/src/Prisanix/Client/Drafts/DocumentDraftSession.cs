@@ -355,7 +355,7 @@ namespace Prisanix.Client.Drafts
 		{
 			var metadata = context.Metadata?.CommonDocuments;
 			if (metadata != null) {
-				context.Cache.Remove(new Prisanix.Cache.CacheObjectKey(metadata, record.DocCode, Prisanix.Cache.Priority.Medium));
+				context.Cache.Remove(new Prisanix.Cache.CacheObjectKey(metadata, record.DocCode, Prisanix.Cache.Priority.Normal));
 			}
 			var header = context.Repository.GetDocumentHeader(record.DocCode);
 			if (header == null) {

@@ -1,0 +1,43 @@
+// The service of the Income document of the demo configuration: posting writes each line to the
+// Stock register, and StockOf reads the quantity of a good from that register.
+using System;
+using Prisanix.Events;
+using Prisanix.Objects;
+using Prisanix.Query;
+using Prisanix.Services;
+
+namespace Demo
+{
+    [Service("Income")]
+    public class IncomeService : BaseService
+    {
+        [Event("ProcessDocument"), ServiceMethod]
+        public void ProcessDocument(MethodContext context)
+        {
+            ProcessDocumentEventData data = context.EventData as ProcessDocumentEventData;
+            if (data == null || data.Document.ObjectName != "Income") return;
+            if (data.ToStatus != DocumentStatus.Registered) return;
+            DocumentObject doc = data.Document;
+            if (doc.Tables[0].Count == 0)
+            {
+                context.Cancel("The document has no lines.");
+                return;
+            }
+            RegisterObject reg = AppContext.Repository.CreateRegisterActions("Stock", doc);
+            DocumentTableIterator iter = doc.Tables[0].CreateIterator();
+            while (iter.Read())
+            {
+                reg["Good"] = iter["Good"];
+                reg["Quantity"] = iter["Quantity"];
+                reg.AddAction(RegisterAction.Income);
+            }
+        }
+
+        [ServiceMethod]
+        public void StockOf(int good, out decimal quantity)
+        {
+            QueryResult result = ExecuteQuery(new QueryCriteria("Stock").Sum("Quantity", "Total").Where("[Good] = @good", good));
+            quantity = result.Read() && result["Total"] != null && !(result["Total"] is DBNull) ? Convert.ToDecimal(result["Total"]) : 0m;
+        }
+    }
+}

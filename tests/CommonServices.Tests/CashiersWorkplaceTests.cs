@@ -1,0 +1,118 @@
+using System.Collections;
+using System.Reflection;
+using Prisanix;
+using Prisanix.Core;
+using Prisanix.Devices;
+using Prisanix.Objects;
+using Prisanix.Query;
+using Prisanix.Server;
+using Prisanix.Services;
+using Xunit;
+
+namespace CommonServices.Tests;
+
+/// <summary>
+/// The cashier workplace ("РМК") and its administration ("РМК администратор") as the client calls
+/// them (017 ControlAdapter): a method context with the client's devices, the call, then the
+/// queued documents printed by DeviceManager on the configured fiscal printer (Atol driver with
+/// its device stand-in).
+/// </summary>
+[Collection("server")]
+public class CashiersWorkplaceTests
+{
+    const string Barcode = "4601234567893";
+
+    static void UseAtolPrinter()
+    {
+        var manager = DeviceManager.Instance;
+        var devices = (IList)typeof(DeviceManager).GetField("_devices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+        devices.Clear();
+        manager.AddDevices(new[] { new DeviceConfig(new Dictionary<string, object> { ["Id"] = "Atol", ["Type"] = DeviceType.FiscalPrinter }) });
+    }
+
+    static MethodContext Call(KAppContext context, string service, string method, params object[] nameValues)
+    {
+        var svc = context.Services.GetService(service);
+        var mc = svc.CreateContext(method);
+        mc.Devices = new DevicesContext(DeviceManager.Instance.Devices);
+        for (int i = 0; i < nameValues.Length; i += 2)
+            mc[(string)nameValues[i]].SetValue(nameValues[i + 1]);
+        var result = svc.Invoke(mc);
+        Assert.True(DeviceManager.Instance.ProcessPrintableDocuments(result.Devices, null));
+        return result;
+    }
+
+    static (KServerContext context, DictionaryObject store, DictionaryObject pos, DictionaryObject good) Shop()
+    {
+        var context = ServerFixture.Start();
+        context.Users.RefreshUsers();
+        context.Users.SetCurrentUser(context.Users.Users.First().Code);
+        var store = context.NewItem("Склады", "Shop");
+        var pos = context.NewItem("ККМ", "POS 1", "Owner", store.Code);
+        var unit = context.NewItem("Единицы измерения", "шт");
+        var good = context.NewItem("Товары", "Хлеб", "Единица измерения", unit.Code);
+        context.NewItem("Штрихкоды", Barcode, "Owner", good.Code);
+        var retail = context.NewItem("Типы цен продажи", "Retail", "Использовать в РМК", true);
+
+        var pricing = context.Repository.CreateDocument("Ценообразование");
+        pricing.DocDateTime = DateTime.Now.AddMinutes(-1);
+        pricing["Тип цен"] = retail.Code;
+        pricing.Tables[0].Add(); pricing.Tables[0]["Товар"] = good.Code; pricing.Tables[0]["Цена продажи"] = 30m;
+        context.Save(pricing);
+        Assert.False(context.Repository.ProcessDocumentTo(pricing, DocumentStatus.Registered).Canceled);
+
+        var income = context.Repository.CreateDocument("Приход товаров");
+        income.DocDateTime = DateTime.Now.AddMinutes(-1);
+        income["Склад"] = store.Code; income["Операция"] = 2;
+        income.Tables[0].Add(); income.Tables[0]["Товар"] = good.Code; income.Tables[0]["Количество"] = 10m; income.Tables[0]["Сумма"] = 200m;
+        context.Save(income);
+        Assert.False(context.Repository.ProcessDocumentTo(income, DocumentStatus.Registered).Canceled);
+        return (context, store, pos, good);
+    }
+
+    [Fact]
+    public void SellsGoodsFoundByBarcodeAndPrintsTheReceiptAndTheShiftReports()
+    {
+        UseAtolPrinter();
+        var (context, store, pos, good) = Shop();
+        var journal = AddIn.FPrnM45.Journal;
+        int before = journal.Count;
+
+        var opened = Call(context, "РМК администратор", "OpenShift", "pos", pos.Code);
+        Assert.False(opened.Canceled, opened.CancelReason);
+        int shift = (int)opened["shiftNum"];
+
+        var scanned = Call(context, "РМК", "ScanerRead", "ScanerData", Barcode, "Store", store.Code, "Table", new List<KDataRow>());
+        Assert.False(scanned.Canceled && !string.IsNullOrEmpty(scanned.CancelReason), scanned.CancelReason + scanned.AlertMessage);
+        var table = (List<KDataRow>)scanned["Table"].GetValue();
+        Assert.Equal(good.Code, (int)table.Single()["Code"]);
+        scanned = Call(context, "РМК", "ScanerRead", "ScanerData", Barcode, "Store", store.Code, "Table", table);
+        table = (List<KDataRow>)scanned["Table"].GetValue();
+        Assert.Equal(2m, (decimal)table.Single()["Quantity"]);
+        Assert.Equal(60m, (decimal)scanned["Amount"]);
+
+        var pays = Call(context, "РМК", "AddPayment", "PayAmount", 100m, "PayType", 0, "Amount", 60m, "PaysTable", new List<KDataRow>(), "OddAmount", -60m);
+        Assert.Equal(40m, (decimal)pays["OddAmount"]);
+
+        var sold = Call(context, "РМК", "Run", "Pos", pos.Code, "Store", store.Code, "Table", table, "Amount", 60m,
+            "PaysTable", pays["PaysTable"].GetValue(), "OddAmount", 40m);
+        Assert.False(sold.Canceled, sold.CancelReason + sold.AlertMessage);
+
+        var x = Call(context, "РМК администратор", "PrintReport", "pos", pos.Code);
+        Assert.False(x.Canceled, x.CancelReason);
+        var closed = Call(context, "РМК администратор", "CloseShift", "pos", pos.Code, "shiftNum", shift);
+        Assert.False(closed.Canceled, closed.CancelReason);
+        var finished = Call(context, "РМК администратор", "FinishCloseShift", "pos", pos.Code, "shiftNum", shift);
+        Assert.False(finished.Canceled, finished.CancelReason);
+
+        var printed = journal.Skip(before).ToArray();
+        Assert.Contains(printed, p => p.Contains("Хлеб") && p.Contains("60.00"));
+        Assert.Contains(printed, p => p.Contains("X-ОТЧЕТ"));
+        Assert.Contains(printed, p => p.Contains("Z-ОТЧЕТ"));
+        // The Z-report posts the shift's sales: the rests of the shop fall by the two loaves sold.
+        var rests = context.Repository.ExecuteQuery(new RestQueryTemplate("Остатки товаров", context).Sum("Количество")
+            .WhereIn("Товар", new[] { good.Code }).WhereIn("Склад", new[] { store.Code }).OnDate(DateTime.Now.AddMinutes(1)));
+        Assert.True(rests.Read());
+        Assert.Equal(8m, (decimal)rests["Количество"]);
+    }
+}

@@ -1,0 +1,143 @@
+using Prisanix;
+using Prisanix.Core;
+using Prisanix.Objects;
+using Prisanix.Query;
+using Xunit;
+
+namespace CommonServices.Tests;
+
+[Collection("server")]
+public class GoodsDocumentsTests
+{
+    static decimal Rest(KAppContext context, int store, int good)
+    {
+        var query = new RestQueryTemplate("Остатки товаров", context).Sum("Количество")
+            .WhereIn("Товар", new[] { good }).WhereIn("Склад", new[] { store }).OnDate(DateTime.Now.AddMinutes(1));
+        var result = context.Repository.ExecuteQuery(query);
+        return result.Read() ? (decimal)result["Количество"] : 0m;
+    }
+
+    static DocumentObject Post(KAppContext context, string name, Action<DocumentObject> fill, params (int good, decimal qnt, decimal amount)[] rows)
+    {
+        var doc = context.Repository.CreateDocument(name);
+        doc.DocDateTime = DateTime.Now;
+        fill(doc);
+        var table = doc.Tables[0];
+        foreach (var row in rows)
+        {
+            table.Add();
+            table["Товар"] = row.good;
+            table["Количество"] = row.qnt;
+            if (table.MetaData.Fields.Any(f => f.FieldName == "Сумма"))
+            {
+                table["Сумма"] = row.amount;
+                table["Цена"] = row.qnt == 0 ? 0 : row.amount / row.qnt;
+            }
+        }
+        context.Save(doc);
+        var result = context.Repository.ProcessDocumentTo(doc, DocumentStatus.Registered);
+        Assert.False(result.Canceled, result.CancelReason);
+        return doc;
+    }
+
+    [Fact]
+    public void IncomeGoodsRaiseTheRests()
+    {
+        var context = ServerFixture.Start();
+        var store = context.NewItem("Склады", "Main");
+        var supplier = context.NewItem("Контрагенты", "Supplier");
+        var good = context.NewItem("Товары", "Milk");
+
+        Post(context, "Приход товаров", d => { d["Склад"] = store.Code; d["Контрагент"] = supplier.Code; d["Операция"] = 1; }, (good.Code, 10m, 500m));
+
+        Assert.Equal(10m, Rest(context, store.Code, good.Code));
+    }
+
+    [Fact]
+    public void OutcomeGoodsLowerTheRests()
+    {
+        var context = ServerFixture.Start();
+        var store = context.NewItem("Склады", "Main");
+        var good = context.NewItem("Товары", "Milk");
+        Post(context, "Приход товаров", d => { d["Склад"] = store.Code; d["Операция"] = 2; }, (good.Code, 10m, 500m));
+
+        Post(context, "Расход товаров", d => { d["Склад"] = store.Code; d["Операция"] = 6; }, (good.Code, 4m, 0m));
+
+        Assert.Equal(6m, Rest(context, store.Code, good.Code));
+    }
+
+    [Fact]
+    public void OutcomeOfMoreThanTheRestIsRefused()
+    {
+        var context = ServerFixture.Start();
+        var store = context.NewItem("Склады", "Main");
+        var good = context.NewItem("Товары", "Milk");
+        Post(context, "Приход товаров", d => { d["Склад"] = store.Code; d["Операция"] = 2; }, (good.Code, 3m, 150m));
+
+        var doc = context.Repository.CreateDocument("Расход товаров");
+        doc.DocDateTime = DateTime.Now;
+        doc["Склад"] = store.Code;
+        doc["Операция"] = 6;
+        doc.Tables[0].Add();
+        doc.Tables[0]["Товар"] = good.Code;
+        doc.Tables[0]["Количество"] = 5m;
+        context.Save(doc);
+        var result = context.Repository.ProcessDocumentTo(doc, DocumentStatus.Registered);
+
+        Assert.True(result.Canceled);
+        Assert.Equal(3m, Rest(context, store.Code, good.Code));
+    }
+
+    [Fact]
+    public void MovingGoodsMovesTheRestsBetweenStores()
+    {
+        var context = ServerFixture.Start();
+        var from = context.NewItem("Склады", "Main");
+        var to = context.NewItem("Склады", "Shop");
+        var good = context.NewItem("Товары", "Milk");
+        Post(context, "Приход товаров", d => { d["Склад"] = from.Code; d["Операция"] = 2; }, (good.Code, 10m, 500m));
+
+        Post(context, "Перемещение товаров", d => { d["Склад"] = from.Code; d["Склад получатель"] = to.Code; }, (good.Code, 7m, 0m));
+
+        Assert.Equal(3m, Rest(context, from.Code, good.Code));
+        Assert.Equal(7m, Rest(context, to.Code, good.Code));
+    }
+
+    [Fact]
+    public void InventoryBringsTheRestsToTheCountedQuantity()
+    {
+        var context = ServerFixture.Start();
+        var store = context.NewItem("Склады", "Main");
+        var milk = context.NewItem("Товары", "Milk");
+        var bread = context.NewItem("Товары", "Bread");
+        Post(context, "Приход товаров", d => { d["Склад"] = store.Code; d["Операция"] = 2; }, (milk.Code, 10m, 500m), (bread.Code, 2m, 60m));
+
+        var doc = Post(context, "Инвентаризация", d => { d["Склад"] = store.Code; }, (milk.Code, 8m, 0m), (bread.Code, 5m, 0m));
+
+        Assert.Equal(8m, Rest(context, store.Code, milk.Code));
+        Assert.Equal(5m, Rest(context, store.Code, bread.Code));
+        // Shortage of 2 milk at 50 and surplus of 3 bread at 30.
+        Assert.Equal(-10m, doc.Amount);
+    }
+
+    [Fact]
+    public void PricingSetsTheSalePrices()
+    {
+        var context = ServerFixture.Start();
+        var retail = context.NewItem("Типы цен продажи", "Retail", "Использовать в РМК", true);
+        var milk = context.NewItem("Товары", "Milk");
+        var doc = context.Repository.CreateDocument("Ценообразование");
+        doc.DocDateTime = DateTime.Now.AddSeconds(-1);
+        doc["Тип цен"] = retail.Code;
+        doc.Tables[0].Add();
+        doc.Tables[0]["Товар"] = milk.Code;
+        doc.Tables[0]["Цена продажи"] = 79.90m;
+        context.Save(doc);
+        Assert.False(context.Repository.ProcessDocumentTo(doc, DocumentStatus.Registered).Canceled);
+
+        var prices = (Prisanix.Services.BaseService)context.Services.GetService("Prices");
+        var price = prices.GetType().GetMethod("GetSalePrice").Invoke(prices, new object[] { null, milk.Code, null });
+
+        Assert.Equal(79.90m, price);
+    }
+}

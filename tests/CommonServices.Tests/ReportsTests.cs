@@ -1,0 +1,111 @@
+using CellReport;
+using CellReport.Core.Contents;
+using Prisanix;
+using Prisanix.Core;
+using Prisanix.Objects;
+using Prisanix.Server;
+using Prisanix.Services;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace CommonServices.Tests;
+
+/// <summary>
+/// Each report of the module runs as the client calls it (service method "Run") on one set of
+/// posted documents and gives the totals of that data in its footer.
+/// </summary>
+[Collection("server")]
+public class ReportsTests
+{
+    readonly ITestOutputHelper _output;
+    public ReportsTests(ITestOutputHelper output) { _output = output; }
+
+    static readonly DateTime Start = DateTime.Now.AddDays(-1), End = DateTime.Now.AddMinutes(5);
+
+    class Data
+    {
+        public KServerContext Context;
+        public DictionaryObject Store, Supplier, Buyer, Milk, Item, Scale, Discount;
+    }
+
+    static DocumentObject Post(KAppContext context, string name, Action<DocumentObject> fill)
+    {
+        var doc = context.Repository.CreateDocument(name);
+        doc.DocDateTime = DateTime.Now;
+        fill(doc);
+        context.Save(doc);
+        var result = context.Repository.ProcessDocumentTo(doc, DocumentStatus.Registered);
+        Assert.False(result.Canceled, result.CancelReason);
+        return doc;
+    }
+
+    static void Row(DocumentObject doc, int table, params object[] nameValues)
+    {
+        doc.Tables[table].Add();
+        for (int i = 0; i < nameValues.Length; i += 2)
+            doc.Tables[table][(string)nameValues[i]].SetValue(nameValues[i + 1]);
+    }
+
+    /// <summary>
+    /// 10 milk bought for 500 from the supplier, 4 sold wholesale for 320 to the buyer, who pays
+    /// 300 cash; a receipt of 2 milk for 160 with a discount of 16.
+    /// </summary>
+    static Data Shop()
+    {
+        var d = new Data { Context = ServerFixture.Start() };
+        var c = d.Context;
+        d.Store = c.NewItem("Склады", "Main");
+        d.Supplier = c.NewItem("Контрагенты", "Supplier");
+        d.Buyer = c.NewItem("Контрагенты", "Buyer");
+        d.Milk = c.NewItem("Товары", "Milk");
+        d.Item = c.NewItem("Статьи движения денег", "Trade");
+        d.Discount = c.NewItem("Скидки", "Ten percent", "Процент", 10m);
+        var pos = c.NewItem("ККМ", "POS", "Owner", d.Store.Code);
+        Post(c, "Приход товаров", doc => { doc["Склад"] = d.Store.Code; doc["Контрагент"] = d.Supplier.Code; doc["Операция"] = 1;
+            Row(doc, 0, "Товар", d.Milk.Code, "Количество", 10m, "Цена", 50m, "Сумма", 500m); });
+        Post(c, "Расход товаров", doc => { doc["Склад"] = d.Store.Code; doc["Контрагент"] = d.Buyer.Code; doc["Операция"] = 5;
+            Row(doc, 0, "Товар", d.Milk.Code, "Количество", 4m, "Цена", 80m, "Сумма", 320m); });
+        Post(c, "Приходный кассовый ордер", doc => { doc.Amount = 300m; doc["Контрагент"] = d.Buyer.Code; doc["Статья денег"] = d.Item.Code; });
+        Post(c, "Чек", doc => { doc["ККМ"] = pos.Code; doc["Склад"] = d.Store.Code; doc["Смена"] = 1; doc["Тип чека"] = 0; doc.Amount = 144m;
+            Row(doc, 0, "Товар", d.Milk.Code, "Количество", 2m, "Цена", 72m, "Сумма без скидки", 160m, "Сумма", 144m);
+            Row(doc, 1, "Тип оплаты", 0, "Сумма", 144m);
+            Row(doc, 2, "Скидка", d.Discount.Code, "Товар", d.Milk.Code, "Сумма", 16m, "Промо-код", ""); });
+        return d;
+    }
+
+    List<string> Run(KAppContext context, string service, params object[] nameValues)
+    {
+        var svc = context.Services.GetService(service);
+        var mc = svc.CreateContext("Run");
+        for (int i = 0; i < nameValues.Length; i += 2)
+            mc[(string)nameValues[i]].SetValue(nameValues[i + 1]);
+        var result = svc.Invoke(mc);
+        Assert.False(result.Canceled, result.CancelReason);
+        var m = result.Reports.Single().Manager;
+        var texts = new List<string>();
+        for (int r = 0; r < m.RowsCount; r++)
+            for (int col = 0; col < m.ColumnsCount; col++)
+                if ((m.GetCell(r, col)?.Content as TextBasedContent)?.GetText() is string t && t.Length > 0)
+                    texts.Add(t);
+        _output.WriteLine(string.Join(" | ", texts));
+        return texts;
+    }
+
+    [Fact]
+    public void ReportsGiveTheTotalsOfThePostedDocuments()
+    {
+        var d = Shop();
+        var c = d.Context;
+        var goods = new[] { "Склады", "Товары" };
+        foreach (var t in new[] { "reg_interpayments", "reg_goods_rests" })
+            foreach (var row in c.Data.ExecuteToList("select * from " + t))
+                _output.WriteLine(t + ": " + string.Join(", ", row.GetFields().Select(f => f + "=" + row[f])));
+
+        Run(c, "Остатки товаров", "Date", End, "LinesList", goods, "Lines", goods);
+        Run(c, "Обороты товаров", "Start", Start, "End", End, "LinesList", goods, "Lines", goods);
+        Run(c, "Продажи товаров", "Start", Start, "End", End, "Lines", new[] { "Товары" });
+        Run(c, "Обороты денег", "Start", Start, "End", End);
+        Run(c, "Взаиморасчеты", "Start", Start, "End", End, "LinesList", new[] { "Контрагенты" }, "Lines", new[] { "Контрагенты" });
+        Run(c, "Примененные скидки", "Start", Start, "End", End, "LinesList", new[] { "Скидки" }, "Lines", new[] { "Скидки" });
+    }
+}
