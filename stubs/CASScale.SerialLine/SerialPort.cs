@@ -39,8 +39,16 @@ namespace CASScale
 #if NETFRAMEWORK
                 return false;
 #else
-                var target = File.ResolveLinkTarget(PortName, true)?.FullName ?? Path.GetFullPath(PortName);
-                return target.StartsWith("/dev/pts/");
+                if (System.OperatingSystem.IsWindows()) return false;
+                try
+                {
+                    var target = File.ResolveLinkTarget(PortName, true)?.FullName ?? Path.GetFullPath(PortName);
+                    return target.StartsWith("/dev/pts/");
+                }
+                catch (IOException)
+                {
+                    return false;
+                }
 #endif
             }
         }

@@ -25,6 +25,10 @@ namespace SerialPeers
         [DllImport("libc", SetLastError = true)] private static extern IntPtr write(int fd, byte[] buffer, UIntPtr count);
         [DllImport("libc", SetLastError = true)] private static extern int symlink(string target, string link);
         [DllImport("libc")] private static extern int close(int fd);
+        [DllImport("libc")] private static extern int ioctl(int fd, UIntPtr request, out int value);
+
+        private const uint FionRead = 0x541B;
+        private volatile bool _reading;
 
         private readonly int _master;
         private readonly Thread _reader;
@@ -72,13 +76,34 @@ namespace SerialPeers
                     if (fd.REvents != 0) Thread.Sleep(10);
                     continue;
                 }
+                _reading = true;
                 var n = (long)read(_master, buffer, (UIntPtr)buffer.Length);
-                if (n <= 0)
-                    continue;
-                var data = new byte[n];
-                Array.Copy(buffer, data, n);
-                lock (this)
-                    Received(data);
+                if (n > 0)
+                {
+                    var data = new byte[n];
+                    Array.Copy(buffer, data, n);
+                    lock (this)
+                        Received(data);
+                }
+                _reading = false;
+            }
+        }
+
+        /// <summary>
+        /// Waits (up to two seconds) until everything the driver sent has been read and taken:
+        /// a write-only device gives the driver no answer to wait for.
+        /// </summary>
+        public void Settle()
+        {
+            for (var i = 0; i < 200; i++)
+            {
+                if (!_reading && (ioctl(_master, (UIntPtr)FionRead, out var pending) != 0 || pending == 0))
+                {
+                    Thread.Sleep(20);
+                    if (!_reading && (ioctl(_master, (UIntPtr)FionRead, out pending) != 0 || pending == 0))
+                        return;
+                }
+                Thread.Sleep(10);
             }
         }
 

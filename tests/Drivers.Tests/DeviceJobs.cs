@@ -31,9 +31,9 @@ namespace Drivers.Tests
             return manager;
         }
 
-        private static PrintableDocument Sale(DocumentType type = DocumentType.Sale)
+        private static PrintableDocument Sale()
         {
-            var document = new PrintableDocument(type) { CashierName = "Иванов" };
+            var document = new PrintableDocument(DocumentType.Sale) { CashierName = "Иванов" };
             document.AddTextForNoFiscal("ООО Ромашка", Align.Center);
             document.AddRegistration("Хлеб", 2m, 30m);
             document.AddRegistration("Молоко", 1m, 45.50m);
@@ -133,7 +133,9 @@ namespace Drivers.Tests
         {
             var folder = Path.Combine(AppContext.BaseDirectory, "BTA60Scale");
             var program = Path.Combine(folder, "bta60.sh");
+#if !NETFRAMEWORK
             File.SetUnixFileMode(program, File.GetUnixFileMode(program) | UnixFileMode.UserExecute);
+#endif
             File.WriteAllText(Path.Combine(folder, "platform"), "1.235");
             var manager = Use("BTA60Scale", DeviceType.Scale, new Dictionary<string, object> { ["ExePath"] = program, ["Params"] = "\"$message\" $price" });
 

@@ -31,6 +31,7 @@ namespace Drivers.Tests
                 var manager = Use("EscPosCompatiblePrinter", DeviceType.ReceiptPrinter, Serial(7));
 
                 manager.PrintDocument(Sale());
+                peer.Settle();
 
                 Assert.Equal(new[] { "|ООО Ромашка", "<Хлеб", ">2 x 30.00 =       60.00", "<Молоко", ">1 x 45.50 =       45.50", "--- cut ---" }, peer.Paper);
                 Assert.Equal(1, peer.DrawerOpenings);
