@@ -1,6 +1,9 @@
 // The service of the Income document of the demo configuration: posting writes each line to the
-// Stock register, and StockOf reads the quantity of a good from that register.
+// Stock register, StockOf reads the quantity of a good from that register, and Print fills the
+// Income.tcr report template with the document.
 using System;
+using System.Linq;
+using CellReport;
 using Prisanix.Events;
 using Prisanix.Objects;
 using Prisanix.Query;
@@ -38,6 +41,21 @@ namespace Demo
         {
             QueryResult result = ExecuteQuery(new QueryCriteria("Stock").Sum("Quantity", "Total").Where("[Good] = @good", good));
             quantity = result.Read() && result["Total"] != null && !(result["Total"] is DBNull) ? Convert.ToDecimal(result["Total"]) : 0m;
+        }
+
+        [ServiceMethod]
+        public void Print(MethodContext context)
+        {
+            DocumentObject doc = context.DocObject;
+            if (doc == null) return;
+            ReportDocument report = CreateReport("Income.tcr");
+            report.AddSection("Header");
+            report.SetSectionObject(doc);
+            foreach (DocumentTableItem row in doc.Tables[0].CreateIterator().AsEnumerable())
+            {
+                report.AddSection("Line");
+                report.SetSectionObject(row);
+            }
         }
     }
 }

@@ -38,6 +38,20 @@ public class DocumentTests
         Assert.Equal(0m, StockOf(context, good.Code));
     }
 
+    [Fact]
+    public void APostingThatItsHandlerCancelsLeavesTheDocumentUnposted()
+    {
+        var repository = ServerFixture.Start(ServerFixture.NewSqliteConnectionString()).Repository;
+        var doc = repository.CreateDocument("Income");
+        repository.SaveChanges(doc);
+
+        var result = repository.ProcessDocumentTo(repository.GetDocument(doc.Code), DocumentStatus.Registered);
+
+        Assert.True(result.Canceled);
+        Assert.Equal("The document has no lines.", result.CancelReason);
+        Assert.Equal(DocumentStatus.Unregistered, repository.GetDocumentHeader(doc.Code).Status);
+    }
+
     // The quantity through the service method of the work folder's Income service.
     private static decimal StockOf(KServerContext context, int good) =>
         (decimal)context.Services.GetService("Income").Invoke("StockOf", new { good })["quantity"];

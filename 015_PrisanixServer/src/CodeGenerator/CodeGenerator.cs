@@ -228,8 +228,14 @@ namespace Prisanix.CodeGenerator
             var result = new[]
             {
                 MetadataReference.CreateFromFile(typeof(object).GetTypeInfo().Assembly.Location),
+#if NETFRAMEWORK
+                // On .NET Framework (Mono) these two are facades in the Facades folder beside mscorlib.
+                MetadataReference.CreateFromFile(Path.Combine(Path.GetDirectoryName(typeof(object).GetTypeInfo().Assembly.Location), "Facades", "System.Runtime.dll")),
+                MetadataReference.CreateFromFile(Path.Combine(Path.GetDirectoryName(typeof(object).GetTypeInfo().Assembly.Location), "Facades", "System.Collections.dll")),
+#else
                 MetadataReference.CreateFromFile(Path.Combine(Path.GetDirectoryName(typeof(object).GetTypeInfo().Assembly.Location), "System.Runtime.dll")),
                 MetadataReference.CreateFromFile(Path.Combine(Path.GetDirectoryName(typeof(object).GetTypeInfo().Assembly.Location), "System.Collections.dll")),
+#endif
                 MetadataReference.CreateFromFile(typeof(Enumerable).GetTypeInfo().Assembly.Location),
                 MetadataReference.CreateFromFile(typeof(System.Linq.Expressions.Expression).GetTypeInfo().Assembly.Location),
                 MetadataReference.CreateFromFile(typeof(System.ComponentModel.IListSource).GetTypeInfo().Assembly.Location),

@@ -17,8 +17,11 @@ internal sealed class ModuleArchiveService
 	static ModuleArchiveService()
 	{
 		// Code page 866 is not available on .NET without registering this provider, so it must
-		// come before FromCodePage.
+		// come before FromCodePage. .NET Framework (Mono) has it built in, and there the package's
+		// provider asks Windows for the system code page.
+#if !NETFRAMEWORK
 		System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+#endif
 		Oem866Codec = StringCodec.FromCodePage(Oem866CodePage);
 	}
 
