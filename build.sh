@@ -34,6 +34,7 @@ PARTS=(
   034_UnitServer/UnitServer.csproj
   035_WebCheck/WebCheck.csproj
   015_PrisanixServer/Prisanix.Server.csproj
+  009_CommonServices/CommonServices.csproj
   029_PrisanixUIWinFormsControls/Prisanix.UI.WinForms.Controls.csproj
   027_PrisanixUIAbstractions/Prisanix.UI.Abstractions.csproj
   013_Prisanix/Prisanix.Client.csproj
@@ -52,19 +53,23 @@ TESTS=(
   tests/Prisanix.Server.Tests
   tests/Prisanix.Client.Tests
   tests/Prisanix.Host.Tests
+  tests/CommonServices.Tests
 )
 
 CONFIG=${CONFIG:-Debug}
-for p in "${PARTS[@]}"; do
-  dotnet build "$p" -c "$CONFIG" -v q -nologo
-done
+# One build of the parts (and, for `test`, of the test projects) through a generated solution.
+mkdir -p obj
+{ echo '<Solution>'
+  for p in "${PARTS[@]}"; do echo "  <Project Path=\"../$p\" />"; done
+  if [ "${1:-}" = test ]; then for t in "${TESTS[@]}"; do echo "  <Project Path=\"../$t/$(basename "$t").csproj\" />"; done; fi
+  echo '</Solution>'; } > obj/build.slnx
+dotnet build obj/build.slnx -c "$CONFIG" -v q -nologo
 [ "${1:-}" = test ] || exit 0
 
 XUNIT_CONSOLE=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48 2>/dev/null || true)
 passed=0; failed=0; log=$(mktemp)
 for t in "${TESTS[@]}"; do
   name=$(basename "$t")
-  dotnet build "$t" -c "$CONFIG" -v q -nologo
   if [ -d "$t/bin/$CONFIG/net10.0" ]; then
     dotnet test "$t" -c "$CONFIG" -f net10.0 --no-build -nologo 2>&1 | tee "$log" || true
     p=$(grep -oP 'Passed:\s+\K\d+' "$log" | tail -1); f=$(grep -oP 'Failed:\s+\K\d+' "$log" | tail -1)

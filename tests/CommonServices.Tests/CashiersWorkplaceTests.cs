@@ -81,6 +81,7 @@ public class CashiersWorkplaceTests
         var opened = Call(context, "РМК администратор", "OpenShift", "pos", pos.Code);
         Assert.False(opened.Canceled, opened.CancelReason);
         int shift = (int)opened["shiftNum"];
+        Assert.Equal($"Смена {shift} открыта", opened.AlertMessage);
 
         var scanned = Call(context, "РМК", "ScanerRead", "ScanerData", Barcode, "Store", store.Code, "Table", new List<KDataRow>());
         Assert.False(scanned.Canceled && !string.IsNullOrEmpty(scanned.CancelReason), scanned.CancelReason + scanned.AlertMessage);
@@ -114,5 +115,25 @@ public class CashiersWorkplaceTests
             .WhereIn("Товар", new[] { good.Code }).WhereIn("Склад", new[] { store.Code }).OnDate(DateTime.Now.AddMinutes(1)));
         Assert.True(rests.Read());
         Assert.Equal(8m, (decimal)rests["Количество"]);
+    }
+
+    [Fact]
+    public void ReceiptWhosePaymentsDoNotMakeItsAmountIsRefused()
+    {
+        var (context, store, pos, good) = Shop();
+        var receipt = context.Repository.CreateDocument("Чек");
+        receipt.DocDateTime = DateTime.Now;
+        receipt["ККМ"] = pos.Code; receipt["Склад"] = store.Code; receipt["Смена"] = 1; receipt["Тип чека"] = 0;
+        receipt.Amount = 60m;
+        receipt.Tables[0].Add(); receipt.Tables[0]["Товар"] = good.Code; receipt.Tables[0]["Количество"] = 2m;
+        receipt.Tables[0]["Сумма без скидки"] = 60m; receipt.Tables[0]["Сумма"] = 60m;
+        receipt.Tables[1].Add(); receipt.Tables[1]["Тип оплаты"] = 0; receipt.Tables[1]["Сумма"] = 50m;
+        context.Save(receipt);
+
+        var result = context.Repository.ProcessDocumentTo(receipt, DocumentStatus.Registered);
+
+        Assert.True(result.Canceled);
+        var sales = context.Repository.ExecuteQuery(new QueryCriteria("Продажи").Sum("Количество"));
+        Assert.True(!sales.Read() || (decimal)sales["Количество"] == 0m);
     }
 }

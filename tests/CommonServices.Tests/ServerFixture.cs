@@ -9,7 +9,7 @@ namespace CommonServices.Tests;
 
 /// <summary>
 /// Starts a server context on a fresh SQLite database the way the desktop app does (016), with the
-/// repo's configuration as work folder and the module in its Services folder.
+/// repo's configuration as work folder and the module in its folder CommonServices there.
 /// </summary>
 public static class ServerFixture
 {

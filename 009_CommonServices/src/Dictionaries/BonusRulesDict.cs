@@ -33,7 +33,7 @@ namespace CommonServices.Dictionaries
                 case DiscountTypes.Percentage:
                     dictObj["Сумма"] = 0;
                     break;
-                case DiscountTypes.Amount:
+                case DiscountTypes.Amounted:
                     dictObj["Процент"] = 0;
                     break;
             }
@@ -50,7 +50,7 @@ namespace CommonServices.Dictionaries
         public bool IsAmounted(DictionaryObject bonusRule)
         {
             // A missing rule is never amount-based.
-            return bonusRule != null && (int)bonusRule["Тип бонусов"] == (int)DiscountTypes.Amount;
+            return bonusRule != null && (int)bonusRule["Тип бонусов"] == (int)DiscountTypes.Amounted;
         }
 
         #endregion Методы

@@ -34,7 +34,7 @@ namespace CommonServices.Dictionaries
 			if (resQuery.Count > 0)
 			{
 				context.Alert(string.Format(GetLocalString("#Dictionary/BonusRulesGoods/GoodAlreadyAdded"), dictObj["Товар"], good));
-				context.Cancel();
+				context.Cancel("");
 			}
 		}
 

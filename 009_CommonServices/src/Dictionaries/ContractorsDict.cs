@@ -18,14 +18,14 @@ namespace CommonServices.Dictionaries
         #region Методы
 
         [ServiceMethodAttribute]
-        [ParamAttribute("DictionaryListControl", FieldTypeId.Message)]
+        [ParamAttribute("DictionaryListControl", FieldTypeId.Unknown)]
         [ParamAttribute("UseGrouping", FieldTypeId.Boolean, Default = true)]
-        [ParamAttribute("Parent", FieldTypeId.Integer, IsResult = true)]
+        [ParamAttribute("Parent", FieldTypeId.Int32, IsResult = true)]
         [ParamAttribute("SortBy", FieldTypeId.String)]
         [ParamAttribute("SortAsc", FieldTypeId.Boolean, Default = true)]
-        [ParamAttribute("Filter", FieldTypeId.Message)]
-        [ParamAttribute("Result", FieldTypeId.Message, IsResult = true)]
-        [ParamAttribute("TreeResult", FieldTypeId.Message, IsResult = true)]
+        [ParamAttribute("Filter", FieldTypeId.Unknown)]
+        [ParamAttribute("Result", FieldTypeId.Unknown, IsResult = true)]
+        [ParamAttribute("TreeResult", FieldTypeId.Unknown, IsResult = true)]
         public void GetBuyersListData(MethodContext context)
         {
             var control = (BaseDictionaryListControlMetadata)context["DictionaryListControl"].GetValue();

@@ -95,11 +95,11 @@ namespace CommonServices.Dictionaries
                         dictObj["Сумма"] = 0;
                         dictObj["Тип цен"].SetValue(null);
                         break;
-                    case DiscountTypes.Amount:
+                    case DiscountTypes.Amounted:
                         dictObj["Процент"] = 0;
                         dictObj["Тип цен"].SetValue(null);
                         break;
-                    case DiscountTypes.Fixed:
+                    case DiscountTypes.PricesTyped:
                         dictObj["Процент"] = 0;
                         dictObj["Сумма"] = 0;
                         break;
@@ -129,14 +129,14 @@ namespace CommonServices.Dictionaries
         [ServiceMethod]
         public bool IsAmounted(DictionaryObject discount)
         {
-            return discount != null && (int)discount["Тип скидки"] == (int)DiscountTypes.Amount;
+            return discount != null && (int)discount["Тип скидки"] == (int)DiscountTypes.Amounted;
         }
 
         [ServiceMethod]
         public bool IsPricesTyped(DictionaryObject discount)
         {
             // Fixed discounts are the ones priced by a price type.
-            return discount != null && (int)discount["Тип скидки"] == (int)DiscountTypes.Fixed;
+            return discount != null && (int)discount["Тип скидки"] == (int)DiscountTypes.PricesTyped;
         }
 
         [ServiceMethod]

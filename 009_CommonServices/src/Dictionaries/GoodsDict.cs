@@ -9,8 +9,8 @@ using System.Linq;
 using Prisanix;
 using Prisanix.Core;
 using Prisanix.Database;
-using Prisanix.Language;
-using Prisanix.Logging;
+using Prisanix.Localization;
+using Prisanix.Log;
 using Prisanix.Objects;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
@@ -157,7 +157,7 @@ namespace CommonServices.Dictionaries
         [ServiceMethod]
         public void AddBarcode(string scanerData)
         {
-            if (AppContext.Users.CurrentUser.Role.GetPermissionTypeForDictionary(BarcodesDict).HasFlag(Prisanix.Users.DictionaryPermission.PermissionType.Add))
+            if (AppContext.Users.CurrentUser.Role.GetPermissionTypeForDictionary(BarcodesDict).HasFlag(Prisanix.Users.DictionaryPermission.PermissionType.Edit))
             {
                 var barcode = AppContext.Repository.CreateDictionaryItem(BarcodesDict);
                 barcode.Name = scanerData;
@@ -178,7 +178,7 @@ namespace CommonServices.Dictionaries
             if (context["Current"].IsNull())
                 return;
 
-            if (AppContext.Users.CurrentUser.Role.GetPermissionTypeForDictionary(BarcodesDict).HasFlag(Prisanix.Users.DictionaryPermission.PermissionType.Add))
+            if (AppContext.Users.CurrentUser.Role.GetPermissionTypeForDictionary(BarcodesDict).HasFlag(Prisanix.Users.DictionaryPermission.PermissionType.Edit))
             {
                 // Shared by the single-item and group branches. It writes a console warning
                 // instead of stopping, so one product that already has a barcode does not halt a
@@ -245,7 +245,7 @@ namespace CommonServices.Dictionaries
                 return;
             }
 
-            if (AppContext.Users.CurrentUser.Role.GetPermissionTypeForDictionary(BarcodesDict).HasFlag(Prisanix.Users.DictionaryPermission.PermissionType.Add))
+            if (AppContext.Users.CurrentUser.Role.GetPermissionTypeForDictionary(BarcodesDict).HasFlag(Prisanix.Users.DictionaryPermission.PermissionType.Edit))
             {
                 var internalBarCode = GetInternalBarcode(owner.Code);
 
@@ -391,17 +391,17 @@ namespace CommonServices.Dictionaries
         /// Получить данные для справочника "Товары"
         /// </summary>
         [ServiceMethod]
-        [Param("DictionaryListControl", FieldTypeId.Object)]
-        [Param("VisibleColumns", FieldTypeId.Object)]
+        [Param("DictionaryListControl", FieldTypeId.Unknown)]
+        [Param("VisibleColumns", FieldTypeId.Unknown)]
         [Param("UseGrouping", FieldTypeId.Bool, Default = true)]
-        [Param("Parent", FieldTypeId.Ref)]
+        [Param("Parent", FieldTypeId.Dictionary)]
         [Param("SortBy", FieldTypeId.String)]
         [Param("SortAsc", FieldTypeId.Bool, Default = true)]
-        [Param("Filter", FieldTypeId.Object)]
-        [Param("UserFilter", FieldTypeId.Object)]
-        [Param("Result", FieldTypeId.Object, IsResult = true)]
-        [Param("TreeResult", FieldTypeId.Object, IsResult = true)]
-        [Param("Store", FieldTypeId.Ref, ObjectName = "Склады")]
+        [Param("Filter", FieldTypeId.Unknown)]
+        [Param("UserFilter", FieldTypeId.Unknown)]
+        [Param("Result", FieldTypeId.Unknown, IsResult = true)]
+        [Param("TreeResult", FieldTypeId.Unknown, IsResult = true)]
+        [Param("Store", FieldTypeId.Dictionary, ObjectName = "Склады")]
         public void GetGoodsListData(MethodContext context)
         {
             // Prices and stock are loaded only for columns the user shows, to avoid extra queries.
@@ -571,8 +571,8 @@ namespace CommonServices.Dictionaries
         }
 
         /// <summary>
-        /// Returns true when the row fails the filter and must be removed. WhereOperation.None
-        /// removes every row; an unlisted operation keeps them all.
+        /// Returns true when the row fails the filter and must be removed.
+        /// An unlisted operation keeps them all.
         /// </summary>
         bool WhereOperationFault(WhereOperation operation, IComparable value, IComparable filterValue)
         {
@@ -586,12 +586,10 @@ namespace CommonServices.Dictionaries
                     return value.CompareTo(filterValue) <= 0;
                 case WhereOperation.Less:
                     return value.CompareTo(filterValue) < 0;
-                case WhereOperation.GreaterOrEqual:
+                case WhereOperation.GreatOrEqual:
                     return value.CompareTo(filterValue) >= 0;
-                case WhereOperation.Greater:
+                case WhereOperation.Great:
                     return value.CompareTo(filterValue) > 0;
-                case WhereOperation.None:
-                    return true;//не подходит
                 default:
                     return false;
             }
@@ -601,8 +599,8 @@ namespace CommonServices.Dictionaries
         /// Получить данные для карточки товара
         /// </summary>
         [ServiceMethod]
-        [Param("Current", FieldTypeId.Ref, ObjectName = "Товары")]
-        [Param("Result", FieldTypeId.Object, IsResult = true)]
+        [Param("Current", FieldTypeId.Dictionary, ObjectName = "Товары")]
+        [Param("Result", FieldTypeId.Unknown, IsResult = true)]
         public void GetGoodsDetails(MethodContext context)
         {
             var item = (DictionaryObject)context["Current"];
@@ -665,9 +663,9 @@ namespace CommonServices.Dictionaries
         [Param("HideDeleted", FieldTypeId.Bool)]
         [Param("DictionaryName", FieldTypeId.String)]
         [Param("SearchString", FieldTypeId.String)]
-        [Param("Filter", FieldTypeId.Object)]
-        [Param("UserFilter", FieldTypeId.Object)]
-        [Param("Result", FieldTypeId.Object, IsResult = true)]
+        [Param("Filter", FieldTypeId.Unknown)]
+        [Param("UserFilter", FieldTypeId.Unknown)]
+        [Param("Result", FieldTypeId.Unknown, IsResult = true)]
         public void SearchGoods(MethodContext context)
         {
             var searchString = (string)context["SearchString"];

@@ -29,7 +29,7 @@ namespace CommonServices.Dictionaries
 				// The owner's product type must be 2 (a set); anything else stops creation before
 				// any lookup.
 				context.Alert(GetLocalString("#Dictionary/GoodsOfSet/CannotAddToNotSet"));
-				context.Cancel();
+				context.Cancel("");
 				return;
 			}
 
@@ -61,12 +61,12 @@ namespace CommonServices.Dictionaries
 			if (good == owner) 
 			{
 				context.Alert(GetLocalString("#Dictionary/GoodsOfSet/CannotAddOwnerSet"));
-				context.Cancel();
+				context.Cancel("");
 			}
 			else if ((int)dictObj["Товар"]["Тип товара"] != 0)
 			{
 				context.Alert(GetLocalString("#Dictionary/GoodsOfSet/CannotAddSetOrService"));
-				context.Cancel();
+				context.Cancel("");
 			}
 			else
 			{
@@ -78,7 +78,7 @@ namespace CommonServices.Dictionaries
 				if (resQuery.Count > 0)
 				{
 					context.Alert(string.Format(GetLocalString("#Dictionary/GoodsOfSet/GoodAlreadyAdded"), dictObj["Товар"], good));
-					context.Cancel();
+					context.Cancel("");
 				}
 			}
 		}

@@ -36,7 +36,7 @@ namespace CommonServices.Dictionaries
             // A deletion mark is turned into a physical delete of the row, freeing its PLU number
             // for reuse by the next new link.
             AppContext.Data.Execute("delete from " + obj.MetaData.TableName + " where Code = @code", obj.Code);
-            AppContext.Log.Write(LogType.Information, MetaData.Name, $"Удаление: {obj.ObjectName}, {obj.Code}",
+            AppContext.Log.Write(LogType.Message, MetaData.Name, $"Удаление: {obj.ObjectName}, {obj.Code}",
                 new StringData($"Товар: {(int)obj["Owner"]}, Весы: {(int)obj["Весы"]}, Номер PLU: {(int)obj["Номер PLU"]}"));
         }
 

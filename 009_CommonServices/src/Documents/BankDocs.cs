@@ -4,7 +4,7 @@ using Prisanix.Events;
 using Prisanix.Metadata;
 using Prisanix.Objects;
 using Prisanix.Query;
-using Prisanix.Repository;
+using Prisanix.Database;
 using Prisanix.Services;
 using System.Linq;
 
@@ -45,7 +45,7 @@ namespace CommonServices.Documents
         /// <exception cref="MetadataException">
         ///     "Отсутствует объект в словаре объектов. ObjectName = '{objectName}'. Code = '{objectCode}'."
         /// </exception>
-        [ServiceMethod, Param("EnterOn", Fields.FieldTypeId.TDocument), Param("Сумма", Fields.FieldTypeId.TDecimal, Scale = 2, IsResult = true)]
+        [ServiceMethod, Param("EnterOn", Prisanix.Metadata.Fields.FieldTypeId.LinkToAnyDocument), Param("Сумма", Prisanix.Metadata.Fields.FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         public void EnterOn(MethodContext context)
         {
             DocumentObject bill = (DocumentObject)context["EnterOn"];
@@ -61,7 +61,7 @@ namespace CommonServices.Documents
             // The null-conditional check makes unrelated events and documents of other types
             // return early.
             if (!_docNames.Contains(pde?.Document.ObjectName)) return; //Если не "Входящее платежное поручение" и не "Исходящее платежное поручение"
-            if (pde.ToStatus == DocumentStatus.Проведен && pde.Document.Status != DocumentStatus.Проведен)
+            if (pde.ToStatus == DocumentStatus.Registered && pde.Document.Status != DocumentStatus.Registered)
             {
                 string errorReason = Register(pde.Document);
                 if (!string.IsNullOrEmpty(errorReason))
@@ -79,7 +79,7 @@ namespace CommonServices.Documents
                 error.AppendLine("Необходимо указать счет.");
             bool docIsIn = doc.MetaData.ObjectName == "Входящее платежное поручение";
             // One direction is used for both registers: incoming increments, outgoing decrements.
-            var action = docIsIn ? RegisterAction.Increment : RegisterAction.Decrement;
+            var action = docIsIn ? RegisterAction.Income : RegisterAction.Outcome;
             var register = AppContext.Repository.CreateRegisterActions("Банк", doc);
             register["Счет"] = bill;
             register["Сумма"] = doc.Amount;

@@ -1,7 +1,6 @@
 using CellReport;
 using Prisanix.Core;
 using Prisanix.Events;
-using Prisanix.Ext;
 using Prisanix.Metadata.Fields;
 using Prisanix.Objects;
 using Prisanix.Query;
@@ -39,7 +38,7 @@ namespace CommonServices.Documents
         }
 
         [ServiceMethod]
-        [Param(nameof(EnterOn), FieldTypeId.ObjectByGuid)]
+        [Param(nameof(EnterOn), FieldTypeId.LinkToAnyDocument)]
         [Param("AmountTbl", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         public void EnterOn(MethodContext context)
         {
@@ -135,7 +134,7 @@ namespace CommonServices.Documents
 
             // Registers only on the transition into Completed, not when an already completed
             // document is saved again.
-            if (data.ToStatus == DocumentStatus.Completed && data.Document.Status != DocumentStatus.Completed)
+            if (data.ToStatus == DocumentStatus.Registered && data.Document.Status != DocumentStatus.Registered)
             {
                 string error = Register(data.Document);
                 if (!string.IsNullOrEmpty(error))

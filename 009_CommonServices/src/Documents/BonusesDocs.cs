@@ -29,7 +29,7 @@ namespace CommonServices.Documents
             if (!_docNames.Contains(data?.Document.ObjectName))
                 return;
 
-            if (data.ToStatus == DocumentStatus.Completed && data.Document.Status != DocumentStatus.Completed)
+            if (data.ToStatus == DocumentStatus.Registered && data.Document.Status != DocumentStatus.Registered)
             {
                 string error = Register(data.Document);
                 if (!string.IsNullOrEmpty(error))

@@ -2,7 +2,7 @@ using Prisanix.Core;
 using Prisanix.Events;
 using Prisanix.Metadata;
 using Prisanix.Objects;
-using Prisanix.Repository;
+using Prisanix.Database;
 using Prisanix.Services;
 using System;
 using System.Linq;
@@ -32,7 +32,7 @@ namespace CommonServices.Documents
         /// </summary>
         /// <param name="context">Контекст выполнения метода расширения; содержит параметр с типом, значением и именем вызывающего объекта.</param>
         /// <exception cref="MetadataException">"Отсутствует объект в словаре объектов. ObjectName = '{objectName}'. Code = '{objectCode}'."</exception>
-        [ServiceMethod, Param("EnterOn", Fields.FieldTypeId.TDocument)]
+        [ServiceMethod, Param("EnterOn", Prisanix.Metadata.Fields.FieldTypeId.LinkToAnyDocument)]
         public void EnterOnIncome(MethodContext context)
         {
             var bill = (DocumentObject)context["EnterOn"];
@@ -60,7 +60,7 @@ namespace CommonServices.Documents
         /// </summary>
         /// <param name="context">Контекст выполнения метода расширения; содержит параметр с типом, значением и именем вызывающего объекта.</param>
         /// <exception cref="MetadataException">"Отсутствует объект в словаре объектов. ObjectName = '{objectName}'. Code = '{objectCode}'."</exception>
-        [ServiceMethod, Param("EnterOn", Fields.FieldTypeId.TDocument)]
+        [ServiceMethod, Param("EnterOn", Prisanix.Metadata.Fields.FieldTypeId.LinkToAnyDocument)]
         public void EnterOnOutcome(MethodContext context)
         {
             var bill = (DocumentObject)context["EnterOn"];
@@ -90,7 +90,7 @@ namespace CommonServices.Documents
         /// а также заполняется строка комментария к документу.
         /// </summary>
         /// <param name="context">Контекст выполнения метода расширения; содержит параметр с типом, значением и именем вызывающего объекта.</param>
-        [ServiceMethod, Param("EnterOn", Fields.FieldTypeId.TDocument)]
+        [ServiceMethod, Param("EnterOn", Prisanix.Metadata.Fields.FieldTypeId.LinkToAnyDocument)]
         public void EnterOnZreport(MethodContext context)
         {
             var bill = (DocumentObject)context["EnterOn"];
@@ -124,7 +124,7 @@ namespace CommonServices.Documents
                 return;
             // Registers are written only on the transition into the posted state; reposting an
             // already posted document or unposting writes nothing here.
-            if (doc.Status != DocumentStatus.Проведен && pde.ToStatus == DocumentStatus.Проведен)
+            if (doc.Status != DocumentStatus.Registered && pde.ToStatus == DocumentStatus.Registered)
             {
                 // Zero or negative amounts are rejected before any register entry is created, so a
                 // cancelled posting leaves no partial cash movement.
@@ -140,7 +140,7 @@ namespace CommonServices.Documents
                 register["Статья денег"] = doc["Статья денег"];
                 // A receipt order increments the cash register and a payment order decrements it,
                 // with the same amount in both cases.
-                register.AddAction(docIsIn ? RegisterAction.Increment : RegisterAction.Decrement);
+                register.AddAction(docIsIn ? RegisterAction.Income : RegisterAction.Outcome);
                 // The settlement entry is written only when a counterparty is set; a cash movement
                 // without one affects the cash register alone.
                 if (!doc["Контрагент"].IsNull())
@@ -151,7 +151,7 @@ namespace CommonServices.Documents
                     // The settlement operation code follows the direction: 12 for an incoming
                     // order, 13 for an outgoing one.
                     register["Операция"] = docIsIn ? 12 : 13; // "Оплата наличными поставщику" или "Оплата наличными покупателем"
-                    register.AddAction(docIsIn ? RegisterAction.Increment : RegisterAction.Decrement);
+                    register.AddAction(docIsIn ? RegisterAction.Income : RegisterAction.Outcome);
                 }
             }
             return;

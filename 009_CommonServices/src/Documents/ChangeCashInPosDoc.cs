@@ -28,7 +28,7 @@ namespace CommonServices.Documents
             DocumentObject doc = data.Document;
             // Posts only on the move into Completed and only for a positive amount; a zero amount
             // writes nothing and is not refused.
-            if (doc.Status != DocumentStatus.Completed && data.ToStatus == DocumentStatus.Completed && doc.Amount > 0)
+            if (doc.Status != DocumentStatus.Registered && data.ToStatus == DocumentStatus.Registered && doc.Amount > 0)
             {
                 // The document's operation value is read directly as the register action, so it
                 // must match the income/outcome enumeration values.

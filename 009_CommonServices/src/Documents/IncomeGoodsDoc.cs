@@ -6,7 +6,7 @@ using Prisanix.Metadata.Fields;
 using Prisanix.Objects;
 using Prisanix.Query;
 using Prisanix.Services;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -166,7 +166,7 @@ namespace CommonServices.Documents
         [Param("QntTbl", FieldTypeId.Decimal, Scale = 3)]
         [Param("PriceTbl", FieldTypeId.Decimal, IsResult = true, Scale = 2)]
         [Param("AmountTbl", FieldTypeId.Decimal, IsResult = true, Scale = 2)]
-        [Param("Scale", FieldTypeId.Integer, IsResult = true)]
+        [Param("Scale", FieldTypeId.Int32, IsResult = true)]
         public void SetStartAmount(MethodContext context)
         {
             decimal price = AppContext.Services.GetService<IPrices>().GetIncomePrice(null, (int)context["GoodTbl"]);
@@ -232,7 +232,7 @@ namespace CommonServices.Documents
         /// Импортируем выбранный из буфера список кодов номенклатуры.
         /// </summary>
         [ServiceMethod]
-        [Param("ClipData", FieldTypeId.List, ObjectName = "Товары")]
+        [Param("ClipData", FieldTypeId.LinksToDictionaries, ObjectName = "Товары")]
         public void TableAddFromClipboard(MethodContext context)
         {
             // Duplicate codes are dropped before rows are built, so each product gets one row.
@@ -289,7 +289,7 @@ namespace CommonServices.Documents
         /// Импорт прайс-листа из Excel-файла.
         /// </summary>
         [ServiceMethod]
-        [Param("ExcelData", FieldTypeId.ExcelData)]
+        [Param("ExcelData", FieldTypeId.Unknown)]
         public void TableLoadFromExcel(MethodContext context)
         {
             MethodContext getValFromExcelResult = AppContext.Services["ExcelHelper"].Invoke("GetCodeVaueItems",
@@ -369,7 +369,7 @@ namespace CommonServices.Documents
         /// </summary>
         [ServiceMethod]
         [Param("ScanerData", FieldTypeId.String)]
-        [Param("ScaneredGoods", FieldTypeId.ExcelData, IsResult = true)]
+        [Param("ScaneredGoods", FieldTypeId.Unknown, IsResult = true)]
         [Param("GoodTbl", FieldTypeId.Dictionary, IsResult = true, ObjectName = "Товары")]
         public void ScanerRead(MethodContext context)
         {
@@ -409,13 +409,13 @@ namespace CommonServices.Documents
         /// соответствующих установленному товару.
         /// </summary>
         [ServiceMethod]
-        [Param("ScaneredGoods", FieldTypeId.ExcelData)]
-        [Param("ScaneredIndex", FieldTypeId.Integer)]
+        [Param("ScaneredGoods", FieldTypeId.Unknown)]
+        [Param("ScaneredIndex", FieldTypeId.Int32)]
         [Param("GoodTbl", FieldTypeId.Dictionary, IsResult = true, ObjectName = "Товары")]
         [Param("QntTbl", FieldTypeId.Decimal, Scale = 3)]
         [Param("PriceTbl", FieldTypeId.Decimal, IsResult = true, Scale = 2)]
         [Param("AmountTbl", FieldTypeId.Decimal, IsResult = true, Scale = 2)]
-        [Param("Scale", FieldTypeId.Integer, IsResult = true)]
+        [Param("Scale", FieldTypeId.Int32, IsResult = true)]
         public void CheckScaneredGoods(MethodContext context)
         {
             KDataTable gt = context["ScaneredGoods"].GetValue() as KDataTable;
@@ -462,7 +462,7 @@ namespace CommonServices.Documents
             if (data == null || data.Document.ObjectName != DocName) return;
             DocumentObject doc = data.Document;
             // Checks and register records run only when an unposted document is being posted.
-            if (doc.Status != DocumentStatus.Posted && data.ToStatus == DocumentStatus.Posted)
+            if (doc.Status != DocumentStatus.Registered && data.ToStatus == DocumentStatus.Registered)
             {
                 StringBuilder sb = new StringBuilder();
                 if (doc["Склад"].IsNull()) sb.AppendLine("Необходимо указать склад.");
@@ -479,7 +479,7 @@ namespace CommonServices.Documents
                         sb.AppendLine("Необходимо указать документ продажи.");
                     else
                     {
-                        if (saleDoc.Status != DocumentStatus.Posted)
+                        if (saleDoc.Status != DocumentStatus.Registered)
                             sb.AppendLine("Документ продажи должен быть проведен.");
                         if (contractor.IsNull())
                             doc["Контрагент"] = saleDoc["Контрагент"];

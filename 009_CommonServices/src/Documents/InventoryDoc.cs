@@ -3,7 +3,6 @@ using CommonBase;
 using Collections = System.Collections.Generic;
 using Prisanix.Core;
 using Prisanix.Events;
-using Prisanix.Ext;
 using Prisanix.Metadata.Fields;
 using Prisanix.Objects;
 using Prisanix.Query;
@@ -158,7 +157,7 @@ namespace CommonServices.Documents
         }
 
         [ServiceMethod]
-        [Param("ClipData", FieldTypeId.ObjectsListByGuid, ObjectName = "Товары")]
+        [Param("ClipData", FieldTypeId.LinksToDictionaries, ObjectName = "Товары")]
         public void TableAddFromClipboard(MethodContext context)
         {
             Collections.IEnumerable<int> goodCodes = (Collections.IEnumerable<int>)context["ClipData"].GetValue();
@@ -325,7 +324,7 @@ namespace CommonServices.Documents
             DocumentObject doc = data.Document;
             // Posting: computes book quantity per row from stock at the document date and writes
             // only the difference to the stock register.
-            if (doc.Status != DocumentStatus.Completed && data.ToStatus == DocumentStatus.Completed)
+            if (doc.Status != DocumentStatus.Registered && data.ToStatus == DocumentStatus.Registered)
             {
                 StringBuilder error = new StringBuilder();
                 Property storeTbl = doc["Склад"];
@@ -451,7 +450,7 @@ namespace CommonServices.Documents
                 else
                     doc.Amount = totalDiffAmount;
             }
-            else if (doc.Status == DocumentStatus.Completed && data.ToStatus != DocumentStatus.Completed)
+            else if (doc.Status == DocumentStatus.Registered && data.ToStatus != DocumentStatus.Registered)
             { // Перепроведение
                 var iter = doc.Tables[0].CreateIterator();
                 while (iter.Read())

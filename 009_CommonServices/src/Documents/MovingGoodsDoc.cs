@@ -5,7 +5,7 @@ using Prisanix.Events;
 using Prisanix.Metadata;
 using Prisanix.Objects;
 using Prisanix.Query;
-using Prisanix.Repository;
+using Prisanix.Database;
 using Prisanix.Services;
 using System.Collections.Generic;
 using System.Linq;
@@ -32,7 +32,7 @@ namespace CommonServices.Documents
         /// </summary>
         /// <param name="context">Контекст выполнения метода расширения; содержит параметр с типом и значением вызывающего объекта.</param>
         /// <exception cref="MetadataException">"Отсутствует объект в словаре объектов. ObjectName = '{objectName}'. Code = '{objectCode}'."</exception>
-        [ServiceMethod, Param("EnterOn", Fields.FieldTypeId.TDocument)]
+        [ServiceMethod, Param("EnterOn", Prisanix.Metadata.Fields.FieldTypeId.LinkToAnyDocument)]
         public void EnterOn(MethodContext context)
         {
             var bill = (DocumentObject)context["EnterOn"];
@@ -120,7 +120,7 @@ namespace CommonServices.Documents
         /// Метод расширения для добавления товара по буферу обмена. 
         /// </summary>
         /// <param name="context">Контекст выполнения метода.</param>
-        [ServiceMethod, Param("ClipData", Fields.FieldTypeId.TString, ObjectName = "Товары")]
+        [ServiceMethod, Param("ClipData", Prisanix.Metadata.Fields.FieldTypeId.LinksToDictionaries, ObjectName = "Товары")]
         public void TableAddFromClipboard(MethodContext context)
         {
             var codes = (IEnumerable<int>)context["ClipData"].GetValue();
@@ -186,7 +186,7 @@ namespace CommonServices.Documents
             {
                 var tbl = Context.DocObject.Tables[0];
                 string errorMessage = AppContext.Services.GetService<IGoodsDict>().CheckQntScale(
-                    tbl["Товар"], (decimal)tbl[currentTableField]);
+                    (DictionaryObject)tbl["Товар"], (decimal)tbl[currentTableField]);
                 if (!string.IsNullOrEmpty(errorMessage))
                     Context.Console.Write($"Строка №{tbl.Number}: {errorMessage}");
             }
@@ -218,12 +218,12 @@ namespace CommonServices.Documents
             decimal amount = 0;
             // Price and amount come from the register entries of this document, so both stay zero
             // until it is posted.
-            if (Context.DocObject.Status != DocumentStatus.Проведен)
+            if (Context.DocObject.Status != DocumentStatus.Registered)
                 return amount;
             var query = new QueryCriteria("Остатки товаров")
                 .Sum("Количество")
                 .Sum("Сумма")
-                .Where("[Документ] = @doc and [Действие] = @action", Context.DocObject.Code, RegisterAction.Increment)
+                .Where("[Документ] = @doc and [Действие] = @action", Context.DocObject.Code, RegisterAction.Income)
                 .Where("[Товар] = @good", good);
             var result = ExecuteQuery(query);
             if (result.Read())
@@ -288,7 +288,7 @@ namespace CommonServices.Documents
             if (pde?.Document.ObjectName != DocName) // Если не "Перемещение товаров"
                 return;
             var doc = pde.Document;
-            if (doc.Status != DocumentStatus.Проведен && pde.ToStatus == DocumentStatus.Проведен)
+            if (doc.Status != DocumentStatus.Registered && pde.ToStatus == DocumentStatus.Registered)
             {
                 var errorText = new StringBuilder();
                 var warehouse = doc["Склад"];
@@ -320,7 +320,7 @@ namespace CommonServices.Documents
                     else
                     {                        
                         string errorMessage = AppContext.Services.GetService<IGoodsDict>().CheckQntScale(
-                            iter["Товар"], item.Qnt);
+                            (DictionaryObject)iter["Товар"], item.Qnt);
                         if (!string.IsNullOrEmpty(errorMessage))
                             context.Console.Write(strError + errorMessage);
                     }
@@ -353,12 +353,12 @@ namespace CommonServices.Documents
                     // Each row is first written as a decrement on the sending warehouse and then,
                     // with the same quantity and sum, as an increment on the receiving one, so the
                     // total stock value is unchanged.
-                    register.AddAction(RegisterAction.Decrement);
+                    register.AddAction(RegisterAction.Outcome);
                     // Приходуем товар на другой склад
                     register["Склад"] = warehouseTo;
                     register["Количество"] = (decimal)item["Количество"];
                     register["Сумма"] = (decimal)item["Сумма"];
-                    register.AddAction(RegisterAction.Increment);
+                    register.AddAction(RegisterAction.Income);
                     // The document amount accumulates the cost of everything moved; it is reset to
                     // zero on unposting.
                     doc.Amount = doc.Amount + (decimal)item["Сумма"];
@@ -376,7 +376,7 @@ namespace CommonServices.Documents
                 if (errorText.Length > 0)
                     context.Cancel(errorText.ToString());
             }
-            else if (doc.Status == DocumentStatus.Проведен && pde.ToStatus != DocumentStatus.Проведен)
+            else if (doc.Status == DocumentStatus.Registered && pde.ToStatus != DocumentStatus.Registered)
             {
                 doc.Amount = 0;
             }

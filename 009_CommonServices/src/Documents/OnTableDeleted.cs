@@ -1,5 +1,4 @@
 using CommonBase;
-using CommonBase.Dictionaries;
 using CommonServices.Dictionaries;
 using CommonServices.Services;
 using Prisanix.Core;
@@ -49,7 +48,7 @@ namespace CommonServices.Documents
         {
             //При вводе нового чека нужно проверить, не закрыта ли текущая смена, если уже закрылась - то сделать
             //её номер на единицу больше
-            int posCode = Context.DocObject["ККМ"];
+            int posCode = (int)Context.DocObject["ККМ"];
             if (posCode <= 0)
                 return;
 
@@ -98,7 +97,7 @@ namespace CommonServices.Documents
                 tbl.SelectedIndex = pos;
                 // Uses the price just looked up, not the row's own price, so a price edited
                 // earlier on a merged row is overwritten.
-                tbl["Сумма"] = tbl["Количество"] * prices;
+                tbl["Сумма"] = (decimal)tbl["Количество"] * prices;
                 tbl["Сумма без скидки"] = tbl["Сумма"];
             }
         }
@@ -208,7 +207,7 @@ namespace CommonServices.Documents
                 rep.SetParameter("Сумма", -discount);
 
                 //Обрабатываем бонусы
-                int bonusDiscount = doc["Бонусы"];
+                int bonusDiscount = (int)doc["Бонусы"];
                 // The bonus line is printed only inside the discount block, so it appears only
                 // when the row discount total is positive.
                 if (bonusDiscount > 0)
@@ -240,7 +239,7 @@ namespace CommonServices.Documents
             }
         }
 
-        [Event(ObjectEvent.ProcessDocument)]
+        [Event(DefaultEvents.ProcessDocument)]
         [ServiceMethod]
         public void ProcessReceipt(MethodContext context)
         {
@@ -255,27 +254,27 @@ namespace CommonServices.Documents
             {
                 var errors = new StringBuilder();
 
-                bool isReceipt = (int)newTransDoc["Тип чека"] == (int)ReceiptType.Receipt;
-                int customer = newTransDoc["Контрагент"];
+                bool isReceipt = (int)newTransDoc["Тип чека"] == (int)ReceiptTypes.Sale;
+                int customer = (int)newTransDoc["Контрагент"];
                 var register = AppContext.Repository.CreateRegisterActions("Взаиморасчеты", newTransDoc);
 
                 decimal paySum = 0;
                 var debtTypeIterator = newTransDoc.Tables[(int)D4_Receipt.TableName.Payments].CreateIterator();
                 while (debtTypeIterator.Read())
                 {
-                    paySum += debtTypeIterator["Сумма"];
+                    paySum += (decimal)debtTypeIterator["Сумма"];
                     PayTypes payType = (PayTypes)(int)debtTypeIterator["Тип оплаты"];
-                    if (payType == PayTypes.AdvancePayment || payType == PayTypes.Credit)
+                    if (payType == PayTypes.Prepaid || payType == PayTypes.Credit)
                     {
                         if (customer > 0)
                         {
                             register["Контрагент"] = customer;
                             register["Долг фирмы"] = debtTypeIterator["Сумма"];
-                            register["Операция"] = isReceipt ? (int)RegSaleOperationTypes.PurchaseTransaction : (int)RegSaleOperationTypes.SaleRefund;
+                            register["Операция"] = isReceipt ? (int)Operations.Retail : (int)Operations.ReturnRetail;
                             // Credit or advance payment on a sale lowers the firm's debt (Loss);
                             // on a return it raises it. The goods loop below records the opposite
                             // direction.
-                            register.AddAction(isReceipt ? RegisterAction.Loss : RegisterAction.Profit);
+                            register.AddAction(isReceipt ? RegisterAction.Outcome : RegisterAction.Income);
                         }
                         else
                             errors.AppendLine(GetLocalString("#Documents/Receipt/NeedSelectClientIfCredit"));
@@ -294,15 +293,15 @@ namespace CommonServices.Documents
                 var gis = newTransDoc.Tables[(int)D4_Receipt.TableName.Goods].CreateIterator();
                 while (gis.Read())
                 {
-                    int code = gis["Товар"];
+                    int code = (int)gis["Товар"];
                     if (code == advGood || code == credGood)
                     {
                         if (customer > 0)
                         {
                             register["Контрагент"] = customer;
                             register["Долг фирмы"] = gis["Сумма"];
-                            register["Операция"] = isReceipt ? (int)RegSaleOperationTypes.PurchaseTransaction : (int)RegSaleOperationTypes.SaleRefund;
-                            register.AddAction(isReceipt ? RegisterAction.Profit : RegisterAction.Loss);
+                            register["Операция"] = isReceipt ? (int)Operations.Retail : (int)Operations.ReturnRetail;
+                            register.AddAction(isReceipt ? RegisterAction.Income : RegisterAction.Outcome);
                         }
                         else
                             errors.AppendLine(GetLocalString("#Documents/Receipt/NeedSelectClientIfLoanPayment"));
@@ -322,7 +321,7 @@ namespace CommonServices.Documents
 
                 var regCards = AppContext.Repository.CreateRegisterActions("Бонусы", newTransDoc);
                 regCards["Покупатель"] = customer;
-                regCards["Операция"] = isReceipt ? (int)RegSaleOperationTypes.PurchaseTransaction : (int)RegSaleOperationTypes.SaleRefund;
+                regCards["Операция"] = isReceipt ? (int)Operations.Retail : (int)Operations.ReturnRetail;
 
                 // Takes the rule with the highest minimum receipt sum that does not exceed the
                 // amount. With no rule found, the register's bonus field is not set.
@@ -332,7 +331,7 @@ namespace CommonServices.Documents
 
                 // Returns post a negative purchase sum.
                 regCards["Сумма покупок"] = (isReceipt ? 1 : -1) * newTransDoc.Amount;
-                regCards.AddAction(isReceipt ? RegisterAction.Profit : RegisterAction.Loss);
+                regCards.AddAction(isReceipt ? RegisterAction.Income : RegisterAction.Outcome);
 
                 if (!isReceipt)
                     return;
@@ -352,30 +351,30 @@ namespace CommonServices.Documents
                 gis.ToBegin();
                 while (gis.Read())
                 {
-                    int good = gis["Товар"];
+                    int good = (int)gis["Товар"];
                     // Bonuses spent on a row are written off the card and recorded as an applied
                     // discount.
-                    decimal bonusPaid = gis["Бонусы"];
+                    decimal bonusPaid = (decimal)gis["Бонусы"];
                     if (bonusPaid > 0)
                     {
                         regPromo["Товар"] = good;
                         regPromo["Сумма"] = bonusPaid;
-                        regPromo.AddAction(RegisterAction.Profit);
+                        regPromo.AddAction(RegisterAction.Income);
                         regCards["Товар"] = good;
                         regCards["Бонусы"] = bonusPaid;
-                        regCards.AddAction(RegisterAction.Loss);
+                        regCards.AddAction(RegisterAction.Outcome);
                     }
 
-                    decimal qnt = gis["Количество"];
+                    decimal qnt = (decimal)gis["Количество"];
                     // Only goods with positive quantity that have a bonus rule earn bonuses.
                     if (qnt <= 0 || !goodsBonusRules.TryGetValue(good, out DictionaryObject goodBonusRule)) continue;
 
-                    int bonusValue = CalcBonusValue(goodBonusRule, gis["Сумма"], qnt);
+                    int bonusValue = CalcBonusValue(goodBonusRule, (decimal)gis["Сумма"], qnt);
                     if (bonusValue <= 0) continue;
 
                     regCards["Бонусы"] = bonusValue;
                     regCards["Товар"] = good;
-                    regCards.AddAction(RegisterAction.Profit);
+                    regCards.AddAction(RegisterAction.Income);
                 }
             }
         }
@@ -402,11 +401,11 @@ namespace CommonServices.Documents
         int CalcBonusValue(DictionaryObject bonusRule, decimal amount, decimal quantity)//По сумме строки или чека насчитываем бонусы
         {
             int result = 0;
-            if ((DiscountTypes)(int)bonusRule["Тип бонусов"] == DiscountTypes.BonusesFromBonusesSum)
+            if ((DiscountTypes)(int)bonusRule["Тип бонусов"] == DiscountTypes.Percentage)
             {
                 result = Convert.ToInt32(CommonMethods.Round(amount * (decimal)bonusRule["Процент"] / 100, 0));
             }
-            else if ((DiscountTypes)(int)bonusRule["Тип бонусов"] == DiscountTypes.BonusesFromQuantity)
+            else if ((DiscountTypes)(int)bonusRule["Тип бонусов"] == DiscountTypes.Amounted)
             {
                 result = Convert.ToInt32(CommonMethods.Round(quantity * (decimal)bonusRule["Сумма"], 0));
             }
@@ -425,7 +424,7 @@ namespace CommonServices.Documents
 
             var goodsBonusRules = new Dictionary<int, DictionaryObject>();
             while (result.Read())
-                goodsBonusRules[result["Товар"]] = (DictionaryObject)result["Owner"];
+                goodsBonusRules[(int)result["Товар"]] = (DictionaryObject)result["Owner"];
 
             return goodsBonusRules;
         }
@@ -435,7 +434,7 @@ namespace CommonServices.Documents
     public class ReceiptDocProcessor : BaseService
     {
         [ServiceMethod]
-        [Event(ObjectEvent.ProcessDocument)]
+        [Event(DefaultEvents.ProcessDocument)]
         public void ProcessDocument(MethodContext context)
         {
             var eventData = context.EventData as ProcessDocumentEventData;
@@ -466,16 +465,16 @@ namespace CommonServices.Documents
                     errors.AppendLine(GetLocalString("#Documents/Receipt/NeedAddPayments"));
 
                 //Проверяем заполнение обязательных реквизитов в каждой строке чека
-                bool isReceipt = (int)newTransDoc["Тип чека"] == (int)ReceiptType.Receipt;
+                bool isReceipt = (int)newTransDoc["Тип чека"] == (int)ReceiptTypes.Sale;
                 var register = AppContext.Repository.CreateRegisterActions("Продажи", newTransDoc);
                 register["Склад"] = newTransDoc["Склад"];
                 register["ККМ"] = newTransDoc["ККМ"];
                 register["Покупатель"] = newTransDoc["Контрагент"];
                 register["Смена"] = newTransDoc["Смена"];
-                register["Операция"] = isReceipt ? (int)RegSaleOperationTypes.PurchaseTransaction : (int)RegSaleOperationTypes.SaleRefund;
+                register["Операция"] = isReceipt ? (int)Operations.Retail : (int)Operations.ReturnRetail;
                 while (iterator.Read())
                 {
-                    RowItem r = new RowItem(iterator.Position, iterator["Товар"], iterator["Количество"], iterator["Сумма"]);
+                    RowItem r = new RowItem(iterator.Position, (int)iterator["Товар"], (decimal)iterator["Количество"], (decimal)iterator["Сумма"]);
                     string rowNum = string.Format(GetLocalString("#Common/RowNumPrefix"), iterator.Position + 1);
                     // Rows with zero or negative quantity are neither checked nor posted.
                     if (r.Qnt <= 0)
@@ -493,7 +492,7 @@ namespace CommonServices.Documents
                     register["Товар"] = r.Good;
                     register["Количество"] = r.Qnt;
                     register["Сумма"] = r.Amount;
-                    register.AddAction(isReceipt ? RegisterAction.Profit : RegisterAction.Loss);
+                    register.AddAction(isReceipt ? RegisterAction.Income : RegisterAction.Outcome);
                 }
 
                 var regCashDeskBalance = AppContext.Repository.CreateRegisterActions("Деньги ККМ", newTransDoc);
@@ -505,7 +504,7 @@ namespace CommonServices.Documents
                 {
                     regCashDeskBalance["Тип оплаты"] = iterator["Тип оплаты"];
                     regCashDeskBalance["Сумма"] = iterator["Сумма"];
-                    regCashDeskBalance.AddAction(isReceipt ? RegisterAction.Profit : RegisterAction.Loss);
+                    regCashDeskBalance.AddAction(isReceipt ? RegisterAction.Income : RegisterAction.Outcome);
                 }
 
                 var regDiscounts = AppContext.Repository.CreateRegisterActions("Примененные скидки", newTransDoc);
@@ -526,7 +525,7 @@ namespace CommonServices.Documents
                     regDiscounts["Сумма"] = iterator["Сумма"];
                     regDiscounts["Товар"] = iterator["Товар"];
                     regDiscounts["Промо-код"] = (string)iterator["Промо-код"];
-                    regDiscounts.AddAction(isReceipt ? RegisterAction.Profit : RegisterAction.Loss);
+                    regDiscounts.AddAction(isReceipt ? RegisterAction.Income : RegisterAction.Outcome);
                 }
 
                 if (errors.Length > 0)//Если есть ошибки -выходим с этой формой, чтобы не делать лишних запросов на сервер

@@ -43,10 +43,10 @@ namespace CommonServices.Documents
 		}
 
 		[ServiceMethod]
-		[Param("EnterOn", FieldTypeId.Object)]
+		[Param("EnterOn", FieldTypeId.LinkToAnyDocument)]
 		public void EnterOn(MethodContext context)
 		{
-			DocumentObject doc = context["EnterOn"];
+			DocumentObject doc = (DocumentObject)context["EnterOn"];
 			DocumentObject newDoc = context.DocObject;
 
 			//Выбираем тип цен по умолчанию
@@ -98,7 +98,7 @@ namespace CommonServices.Documents
 				var iter = doc.Tables[0].CreateIterator();
 				while (iter.Read()) {
 					// A good with no price for the new type gets a price of 0.
-					pricesTab.TryGetValue(iter["Товар"], out decimal price);
+					pricesTab.TryGetValue((int)iter["Товар"], out decimal price);
 					iter["Цена"] = price;
 					TableValueChanged(iter, "Цена");
 				}
@@ -108,15 +108,15 @@ namespace CommonServices.Documents
 		}
 
 		[ServiceMethod]
-		[Param("ТоварТаб", FieldTypeId.RowObject, ObjectName = "Товары")]
-		[Param("Scale", FieldTypeId.Integer, IsResult = true)]
+		[Param("ТоварТаб", FieldTypeId.Dictionary, ObjectName = "Товары")]
+		[Param("Scale", FieldTypeId.Int32, IsResult = true)]
 		public void SetGoodScale(MethodContext context)
 		{
 			context["Scale"] = context["ТоварТаб"]["Единица измерения"]["Точность"];
 		}
 
 		[ServiceMethod]
-		[Param("ТоварТаб", FieldTypeId.RowObject, ObjectName = "Товары")]
+		[Param("ТоварТаб", FieldTypeId.Dictionary, ObjectName = "Товары")]
 		[Param("КолвоТаб", FieldTypeId.Decimal, Scale = 3)]
 		public void TableInsert(MethodContext context)
 		{
@@ -158,7 +158,7 @@ namespace CommonServices.Documents
 				CreateRestQuery("Остатки товаров").
 					Select("Товар").
 					Sum("Количество").
-					WhereIn("Склад", new int[] { context.DocObject["Склад"] }).
+					WhereIn("Склад", new int[] { (int)context.DocObject["Склад"] }).
 					OnDate(context.DocObject.DocDateTime);
 			var goodsQnts = ExecuteQuery(restQuery).AsEnumerable().
 					Where(r => (decimal)r["Количество"] > 0).
@@ -168,7 +168,7 @@ namespace CommonServices.Documents
 		}
 
 		[ServiceMethod]
-		[Param("ClipData", FieldTypeId.List, ObjectName = "Товары")]
+		[Param("ClipData", FieldTypeId.LinksToDictionaries, ObjectName = "Товары")]
 		public void TableAddFromClipboard(MethodContext context)
 		{
 			var goods = (IEnumerable<int>)context["ClipData"].GetValue();
@@ -229,14 +229,14 @@ namespace CommonServices.Documents
 		{
 			if (currentTableField == "Количество") {
 				var tab = Context.DocObject.Tables[0];
-				var msg = AppContext.Services.GetService<IGoodsDict>().CheckQntScale(tab["Товар"], tab[currentTableField]);
+				var msg = AppContext.Services.GetService<IGoodsDict>().CheckQntScale((DictionaryObject)tab["Товар"], (decimal)tab[currentTableField]);
 				if (!string.IsNullOrEmpty(msg)) Context.Console.Write(string.Format(GetLocalString("#Common/RowNumPrefix"), tab.Number) + msg);
 			}
 		}
 
 		private static void TableValueChanged(PropertyObject table, string field)
 		{
-			decimal qnt = table["Количество"];
+			decimal qnt = (decimal)table["Количество"];
 			// Rows with zero or negative quantity keep their price and amount untouched, which
 			// also avoids division by zero below.
 			if (qnt <= 0) return; 
@@ -340,8 +340,8 @@ namespace CommonServices.Documents
 
 			report.AddSection("TableHeader");
 			foreach (var tabItem in doc.Tables[0].CreateIterator().AsEnumerable().Where(t => !onlyServices || t["Товар"]["Тип товара"] == 1)) {
-				int good = tabItem["Товар"];
-				decimal qnt = tabItem["Количество"];
+				int good = (int)tabItem["Товар"];
+				decimal qnt = (decimal)tabItem["Количество"];
 
 				report.AddSection("TableRow");
 				report.SetSectionObject(tabItem);
@@ -364,7 +364,7 @@ namespace CommonServices.Documents
 		public static Dictionary<int, decimal> GetGoodsAmounts(DocumentObject doc, KAppContext appContext)
 		{
 			// A draft has no register records yet, so it has no cost amounts to show.
-			if (doc.Status != DocumentStatus.Verifyed) return new Dictionary<int, decimal>();
+			if (doc.Status != DocumentStatus.Registered) return new Dictionary<int, decimal>();
 			else {
 				QueryCriteria q = new QueryCriteria("Остатки товаров").
 				Select("Товар").
@@ -383,8 +383,8 @@ namespace CommonServices.Documents
 		//Чтение из сканера штриход
 		[ServiceMethod]
 		[Param("ScanerData", FieldTypeId.String)]
-		[Param("ScaneredGoods", FieldTypeId.Table, IsResult = true)]
-		[Param("ТоварТаб", FieldTypeId.RowObject, ObjectName = "Товары", IsResult = true)]
+		[Param("ScaneredGoods", FieldTypeId.Unknown, IsResult = true)]
+		[Param("ТоварТаб", FieldTypeId.Dictionary, ObjectName = "Товары", IsResult = true)]
 		[Param("КолвоТаб", FieldTypeId.Decimal, IsResult = true)]
 		public void ScanerRead(MethodContext context)
 		{
@@ -392,7 +392,7 @@ namespace CommonServices.Documents
 			context["ТоварТаб"].SetValue(null);
 			context["КолвоТаб"].SetValue(1);
 
-			string barCode = context["ScanerData"];
+			string barCode = (string)context["ScanerData"];
 			if (string.IsNullOrEmpty(barCode)) return;
 
 			BarcodeSearch search = BarcodeSearch.FindGoods(AppContext, barCode, true);
@@ -414,14 +414,14 @@ namespace CommonServices.Documents
 		}
 
 		[ServiceMethod]
-		[Param("ScaneredGoods", FieldTypeId.Table)]
-		[Param("ScaneredIndex", FieldTypeId.Integer)]
-		[Param("ТоварТаб", FieldTypeId.RowObject, ObjectName = "Товары", IsResult = true)]
+		[Param("ScaneredGoods", FieldTypeId.Unknown)]
+		[Param("ScaneredIndex", FieldTypeId.Int32)]
+		[Param("ТоварТаб", FieldTypeId.Dictionary, ObjectName = "Товары", IsResult = true)]
 		public void CheckScaneredGoods(MethodContext context)
 		{
 			KDataTable scaneredGoods = context["ScaneredGoods"].GetValue() as KDataTable;
 			if (scaneredGoods != null && scaneredGoods.Rows.Count > 0) {
-				int scaneredIndex = context["ScaneredIndex"];
+				int scaneredIndex = (int)context["ScaneredIndex"];
 				// A negative index means the user chose nothing from the list of matching goods.
 				if (scaneredIndex > -1) context["ТоварТаб"] = (int)scaneredGoods.Rows[scaneredIndex]["Code"];
 			}
@@ -434,7 +434,7 @@ namespace CommonServices.Documents
 
 		private static bool IsSale(DocumentObject doc)
 		{
-			int o = doc["Операция"];
+			int o = (int)doc["Операция"];
 			return o == 4 || o == 5;
 		}
 
@@ -445,7 +445,7 @@ namespace CommonServices.Documents
 
 		private static bool NeedContractor(DocumentObject doc)
 		{
-			int o = doc["Операция"];
+			int o = (int)doc["Операция"];
 			return o == 3 || o == 5;
 		}
 
@@ -463,7 +463,7 @@ namespace CommonServices.Documents
 			DocumentObject doc = evtData.Document;
 
 			//Выполняется учетный процесс только при выведении документа из черновика
-			if (doc.Status != DocumentStatus.Verifyed && evtData.ToStatus == DocumentStatus.Verifyed) {
+			if (doc.Status != DocumentStatus.Registered && evtData.ToStatus == DocumentStatus.Registered) {
 				StringBuilder errSb = new StringBuilder();
 
 				//Получили поля из документа и выполнили необходимые проверки
@@ -498,12 +498,12 @@ namespace CommonServices.Documents
 						iter["Сумма"] = 0;
 					}
 
-					RowItem rowGoodQnt = new RowItem(iter.Position, iter["Товар"], iter["Количество"], iter["Сумма"]);
+					RowItem rowGoodQnt = new RowItem(iter.Position, (int)iter["Товар"], (decimal)iter["Количество"], (decimal)iter["Сумма"]);
 
 					string stOffset = string.Format(GetLocalString("#Common/RowNumPrefix"), iter.Position + 1);
 					if (rowGoodQnt.Qnt <= 0) errSb.AppendLine(stOffset + GetLocalString("#Common/NeedEnterQuantity"));
 					else {
-						string msg = AppContext.Services.GetService<IGoodsDict>().CheckQntScale(iter["Товар"], rowGoodQnt.Qnt);
+						string msg = AppContext.Services.GetService<IGoodsDict>().CheckQntScale((DictionaryObject)iter["Товар"], rowGoodQnt.Qnt);
 						if (!string.IsNullOrEmpty(msg)) context.Console.Write(stOffset + msg);
 					}
 					if (!writeOff && rowGoodQnt.Amount <= 0) warningSb.AppendLine(stOffset + GetLocalString("#Documents/GoodsOutcome/MaybeNeedEnterSum"));
@@ -519,13 +519,13 @@ namespace CommonServices.Documents
 							op["Сумма продажи"] = 0;
 							op["Операция"] = 0; //Получить себестоимость
 
-							op.AddAction(RegisterAction.Subtract);
+							op.AddAction(RegisterAction.Income);
 							//Дополняем инфу о выручке
 							op["Количество"] = rowGoodQnt.Qnt;
 							op["Сумма продажи"] = rowGoodQnt.Amount;
 							op["Операция"] = doc["Операция"];
 
-							op.AddAction(RegisterAction.Add);
+							op.AddAction(RegisterAction.Outcome);
 
 						}
 						else {
@@ -546,7 +546,7 @@ namespace CommonServices.Documents
 				else {
 
 					//Себестоимость вместе с остатками
-					var outItems = OutcomeGoodsSvc.OutcomeGoods(goodsQnts, doc.DocDateTime, store, AppContext);
+					var outItems = OutcomeGoodsSvc.OutcomeGoods(goodsQnts, doc.DocDateTime, (int)store, AppContext);
 
 					foreach (var outRow in outItems) {
 						op["Товар"] = (int)outRow["Товар"];
@@ -554,7 +554,7 @@ namespace CommonServices.Documents
 						op["Сумма"] = (decimal)outRow["Сумма"];
 						op["Сумма продажи"] = (decimal)outRow["Сумма продажи"];
 
-						op.AddAction(RegisterAction.Add);
+						op.AddAction(RegisterAction.Outcome);
 
 						// The total of a write-off equals the cost of the goods it writes off.
 						if (writeOff) doc.Amount += (decimal)outRow["Сумма"];
@@ -579,7 +579,7 @@ namespace CommonServices.Documents
 						mutReg["Контрагент"] = contr;
 						mutReg["Долг фирмы"] = doc.Amount;
 						mutReg["Операция"] = doc["Операция"];
-						mutReg.AddAction(RegisterAction.Add);
+						mutReg.AddAction(RegisterAction.Outcome);
 					}
 					//Проводки по кассе при необходимости
 					else if (IsRetailing(doc)) {
@@ -590,13 +590,13 @@ namespace CommonServices.Documents
 							RegisterObject cashReg = AppContext.Repository.CreateRegisterActions("Касса", doc);
 							cashReg["Сумма"] = cash;
 							cashReg["Статья денег"] = AppContext.Repository.GetConstants()["Статья торговой выручки"];
-							cashReg.AddAction(RegisterAction.Subtract);
+							cashReg.AddAction(RegisterAction.Income);
 							if (cashReg["Статья денег"].IsNull()) context.Console.WriteWarning(GetLocalString("#Documents/GoodsOutcome/NeedSetRevenueItem"));
 						}
 					}
 				}
 			}
-			else if (doc.Status == DocumentStatus.Verifyed && evtData.ToStatus != DocumentStatus.Verifyed) {
+			else if (doc.Status == DocumentStatus.Registered && evtData.ToStatus != DocumentStatus.Registered) {
 				// The amount was derived from cost on posting, so it is reset when the document
 				// goes back to draft.
 				if (IsWriteOff(doc)) doc.Amount = 0;

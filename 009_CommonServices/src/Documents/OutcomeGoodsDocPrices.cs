@@ -4,7 +4,6 @@ using System.Linq;
 using CommonBase;
 using Prisanix.Core;
 using Prisanix.Objects;
-using Prisanix.Objects.Linq;
 using Prisanix.Services;
 
 namespace CommonServices.Documents

@@ -22,8 +22,8 @@ namespace CommonServices.Documents
         /// </summary>
         /// <param name="context">Контекст выполнения метода расширения; содержит исходные параметры табличной части документа GoodTbl и вызывающего объекта.</param>
         [ServiceMethod]
-        [Param("GoodTbl", Fields.FieldTypeId.TDictionary, ObjectName = "Товары")]
-        [Param("Scale", Fields.FieldTypeId.TInt32, IsResult = true)]
+        [Param("GoodTbl", Prisanix.Metadata.Fields.FieldTypeId.Dictionary, ObjectName = "Товары")]
+        [Param("Scale", Prisanix.Metadata.Fields.FieldTypeId.Int32, IsResult = true)]
         public void SetGoodScale(MethodContext context)
         {
             context["Scale"] = context["GoodTbl"]["Единица измерения"]["Точность"];

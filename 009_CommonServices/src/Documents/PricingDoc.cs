@@ -179,7 +179,7 @@ namespace CommonServices.Documents
         }
 
         [ServiceMethod]
-        [Param("ТоварТаб", FieldTypeId.Dict, ObjectName = "Товары")]
+        [Param("ТоварТаб", FieldTypeId.Dictionary, ObjectName = "Товары")]
         [Param("SkipQuestion", FieldTypeId.Boolean, IsResult = true)]
         public void CheckSelectedGood(MethodContext context)
         {
@@ -189,7 +189,7 @@ namespace CommonServices.Documents
         }
 
         [ServiceMethod]
-        [Param("ТоварТаб", FieldTypeId.Dict, ObjectName = "Товары")]
+        [Param("ТоварТаб", FieldTypeId.Dictionary, ObjectName = "Товары")]
         public void TableInsert(MethodContext context)
         {
             var prices =  AppContext.Services.GetService<IPrices>();
@@ -368,7 +368,7 @@ namespace CommonServices.Documents
         #region Service methods: table
 
         [ServiceMethod]
-        [Param("ClipData", FieldTypeId.Object, ObjectName = "Товары")]
+        [Param("ClipData", FieldTypeId.LinksToDictionaries, ObjectName = "Товары")]
         public void TableAddFromClipboard(MethodContext context)
         {
             var goods = (IEnumerable<int>)context["ClipData"].GetValue();
@@ -539,7 +539,7 @@ namespace CommonServices.Documents
             var doc = dataArg.Document;
             // Register entries are written only on the move into Accepted, not when an already
             // accepted document is processed again.
-            if (doc.Status != DocumentStatus.Accepted && dataArg.ToStatus == DocumentStatus.Accepted)
+            if (doc.Status != DocumentStatus.Registered && dataArg.ToStatus == DocumentStatus.Registered)
             {
                 var ra = AppContext.Repository.CreateRegisterActions("Цены продажи", doc);
                 ra["Тип цен"] = doc["Тип цен"];
@@ -554,7 +554,7 @@ namespace CommonServices.Documents
                 {
                     ra["Товар"] = iter["Товар"];
                     ra["Цена"] = iter["Цена продажи"];
-                    ra.AddAction(RegisterAction.Create);
+                    ra.AddAction(RegisterAction.Income);
                 }
             }
         }

@@ -68,7 +68,7 @@ namespace CommonServices.Documents
 
             var markups = new Dictionary<int, decimal>();
             while (result.Read())
-                markups[result["Товар"]] = result["Процент наценки"]; //прямой доступ с переопределением, без проверки типа и null-ов
+                markups[(int)result["Товар"]] = (decimal)result["Процент наценки"]; //прямой доступ с переопределением, без проверки типа и null-ов
 
             return markups.Select(p => Tuple.Create(p.Key, p.Value)).ToList();
         }

@@ -35,7 +35,7 @@ namespace CommonServices.Documents
             // saved, the same layout prints as a Z report.
             report.SetParameter("ТипОтчета", doc.IsNew ? "X" : "Z");
 
-            var it = doc.Tables["Оплаты"].CreateIterator();
+            var it = doc.Tables[(int)ZreportTables.Оплаты].CreateIterator();
             while (it.Read())
             {
                 report.AddSection("СтрокаОплаты");
@@ -43,7 +43,7 @@ namespace CommonServices.Documents
             }
 
             report.AddSection("Чеки");
-            it = doc.Tables["ИтогиПоЧекам"].CreateIterator();
+            it = doc.Tables[(int)ZreportTables.ИтогиПоЧекам].CreateIterator();
             while (it.Read())
             {
                 report.AddSection("СтрокаЧеки");
@@ -52,7 +52,7 @@ namespace CommonServices.Documents
 
             report.AddSection("Скидки");
 
-            var disc = doc.Tables["ДеталиСкидок"].CreateIterator().AsEnumerable();
+            var disc = doc.Tables[(int)ZreportTables.ДеталиСкидок].CreateIterator().AsEnumerable();
             // Rows whose discount is zero or less are reported together as one bonus line. Only
             // positive discounts get their per-promo-code lines below.
             foreach (var discGroup in disc.GroupBy(d => (int)d["Скидка"]))
@@ -127,17 +127,17 @@ namespace CommonServices.Documents
             QueryResult queryResult = ExecuteQuery(selects.Clone().Where("[Операция] = @sale", 4));
             while (queryResult.Read())
             {
-                doc.Tables["Товары"].Add();
-                doc.Tables["Товары"]["Товар"] = queryResult["Товар"];
-                doc.Tables["Товары"]["Контрагент"] = queryResult["Покупатель"];
-                doc.Tables["Товары"]["Количество"] = queryResult["Количество"];
-                doc.Tables["Товары"]["Сумма"] = queryResult["Сумма"];
+                doc.Tables[(int)ZreportTables.Товары].Add();
+                doc.Tables[(int)ZreportTables.Товары]["Товар"] = queryResult["Товар"];
+                doc.Tables[(int)ZreportTables.Товары]["Контрагент"] = queryResult["Покупатель"];
+                doc.Tables[(int)ZreportTables.Товары]["Количество"] = queryResult["Количество"];
+                doc.Tables[(int)ZreportTables.Товары]["Сумма"] = queryResult["Сумма"];
                 // The store is left empty for goods from the document's own store.
                 if (storeCode != (int)queryResult["Склад"])  // we pass store only for another stores product
-                    doc.Tables["Товары"]["Склад"] = queryResult["Склад"];
+                    doc.Tables[(int)ZreportTables.Товары]["Склад"] = queryResult["Склад"];
             }
 
-            CalcTotalAmount(doc, "Сумма");
+            CommonMethods.CalcTotalAmount(doc, "Сумма");
 
             var refundQuery = selects.Clone().Select("Чек.Чек продажи")
                 .Where("[Операция] = @refund", 10)
@@ -186,7 +186,7 @@ namespace CommonServices.Documents
                 int type = (int)chek["Тип чека"];
 
                 // Расчитаем итоги по типам оплат
-                DocumentTableIterator it = chek.Tables["Оплаты"].CreateIterator();
+                DocumentTableIterator it = chek.Tables[(int)ZreportTables.Оплаты].CreateIterator();
                 while (it.Read())
                 {
                     int payment = (int)it["Тип оплаты"];
@@ -209,9 +209,9 @@ namespace CommonServices.Documents
             // the order the receipts were read.
             foreach (var curPaymentType in paymentTypes.OrderBy(p => p.Key))
             {
-                doc.Tables["Оплаты"].Add();
-                doc.Tables["Оплаты"]["Тип оплаты"] = curPaymentType.Key;
-                doc.Tables["Оплаты"]["Сумма"] = curPaymentType.Value;
+                doc.Tables[(int)ZreportTables.Оплаты].Add();
+                doc.Tables[(int)ZreportTables.Оплаты]["Тип оплаты"] = curPaymentType.Key;
+                doc.Tables[(int)ZreportTables.Оплаты]["Сумма"] = curPaymentType.Value;
             }
 
             for (int i = 0; i < counts.Length; i++)
@@ -219,10 +219,10 @@ namespace CommonServices.Documents
                 // Receipt types with no receipts and a zero amount get no row.
                 if (counts[i] != 0 || amounts[i] != 0)
                 {
-                    doc.Tables["ИтогиПоЧекам"].Add();
-                    doc.Tables["ИтогиПоЧекам"]["Тип чеков"] = i;
-                    doc.Tables["ИтогиПоЧекам"]["Количество чеков"] = counts[i];
-                    doc.Tables["ИтогиПоЧекам"]["Сумма"] = amounts[i];
+                    doc.Tables[(int)ZreportTables.ИтогиПоЧекам].Add();
+                    doc.Tables[(int)ZreportTables.ИтогиПоЧекам]["Тип чеков"] = i;
+                    doc.Tables[(int)ZreportTables.ИтогиПоЧекам]["Количество чеков"] = counts[i];
+                    doc.Tables[(int)ZreportTables.ИтогиПоЧекам]["Сумма"] = amounts[i];
                 }
             }
 
@@ -257,14 +257,14 @@ namespace CommonServices.Documents
                         // the number of receipts that used this discount and code.
                         while (res.GetNextGroup("Документ"))
                             count++;
-                        doc.Tables["ДеталиСкидок"].Add();
+                        doc.Tables[(int)ZreportTables.ДеталиСкидок].Add();
                         // A discount of zero or less is not written, which leaves the field at its
                         // default on these rows.
                         if (discount > 0)
-                            doc.Tables["ДеталиСкидок"]["Скидка"] = discount;
-                        doc.Tables["ДеталиСкидок"]["Промо-код"] = promocode;
-                        doc.Tables["ДеталиСкидок"]["Количество чеков"] = count;
-                        doc.Tables["ДеталиСкидок"]["Сумма"] = sum;
+                            doc.Tables[(int)ZreportTables.ДеталиСкидок]["Скидка"] = discount;
+                        doc.Tables[(int)ZreportTables.ДеталиСкидок]["Промо-код"] = promocode;
+                        doc.Tables[(int)ZreportTables.ДеталиСкидок]["Количество чеков"] = count;
+                        doc.Tables[(int)ZreportTables.ДеталиСкидок]["Сумма"] = sum;
                     }
                 }
             }
@@ -277,10 +277,10 @@ namespace CommonServices.Documents
             queryResult = ExecuteQuery(selects);
             while (queryResult.Read())
             {
-                doc.Tables["ТоварыПоСкидкам"].Add();
-                doc.Tables["ТоварыПоСкидкам"]["Скидка"] = queryResult["Скидка"];
-                doc.Tables["ТоварыПоСкидкам"]["Товар"] = queryResult["Товар"];
-                doc.Tables["ТоварыПоСкидкам"]["Сумма"] = queryResult["Сумма"];
+                doc.Tables[(int)ZreportTables.ТоварыПоСкидкам].Add();
+                doc.Tables[(int)ZreportTables.ТоварыПоСкидкам]["Скидка"] = queryResult["Скидка"];
+                doc.Tables[(int)ZreportTables.ТоварыПоСкидкам]["Товар"] = queryResult["Товар"];
+                doc.Tables[(int)ZreportTables.ТоварыПоСкидкам]["Сумма"] = queryResult["Сумма"];
             }
         }
     }

@@ -24,7 +24,7 @@ namespace CommonServices.Documents
             DocumentObject doc = ed.Document; //первичный документ
             // Also skipped when the document is already posted, so the entries are not written
             // twice.
-            if ((doc.Status == DocumentStatus.Processed) || (ed.ToStatus != DocumentStatus.Processed)) return; //обрабатываем только проведение
+            if ((doc.Status == DocumentStatus.Registered) || (ed.ToStatus != DocumentStatus.Registered)) return; //обрабатываем только проведение
 
             //создаем документ производства в случае необходимости
             string message = TryCreateProduction(doc);
@@ -101,7 +101,7 @@ namespace CommonServices.Documents
                     rests["Количество"] = rowItem.Qnt;
                     rests["Сумма продажи"] = rowItem.Amount;
                     rests["Операция"] = 4;
-                    rests.AddAction(RegisterAction.Outgo);
+                    rests.AddAction(RegisterAction.Outcome);
                 }
                 else
                 {
@@ -165,7 +165,7 @@ namespace CommonServices.Documents
                 rests["Количество"] = ri.Qnt;
                 rests["Сумма"] = purAmount;
                 rests["Сумма продажи"] = ri.Amount;
-                rests.AddAction(RegisterAction.Outgo);
+                rests.AddAction(RegisterAction.Outcome);
 
                 sales["Товар"] = rests["Товар"];
                 sales["Покупатель"] = rests["Контрагент"];
@@ -247,13 +247,13 @@ namespace CommonServices.Documents
                             rests["Сумма"] = amount;
                             rests["Сумма продажи"] = 0;
                             rests["Операция"] = 0;
-                            rests.AddAction(RegisterAction.Outgo);
+                            rests.AddAction(RegisterAction.Outcome);
                         }
 
                         sales["Товар"] = rests["Товар"];
                         sales["Себестоимость"] = amount;
                         sales["Операция"] = 10;
-                        sales.AddAction(RegisterAction.Outgo);
+                        sales.AddAction(RegisterAction.Outcome);
                     }
                 }
                 else
@@ -313,13 +313,13 @@ namespace CommonServices.Documents
                     rests["Сумма"] = (decimal)ia["Сумма"];
                     rests["Сумма продажи"] = 0;
                     rests["Операция"] = 0;
-                    rests.AddAction(RegisterAction.Outgo);
+                    rests.AddAction(RegisterAction.Outcome);
                 }
 
                 sales["Товар"] = rests["Товар"];
                 sales["Себестоимость"] = (decimal)ia["Сумма"];
                 sales["Операция"] = 10;
-                sales.AddAction(RegisterAction.Outgo);
+                sales.AddAction(RegisterAction.Outcome);
             }
         }
 
@@ -330,7 +330,7 @@ namespace CommonServices.Documents
 
             QueryResult qr = ExecuteQuery(qt);
             BaseService svc = AppContext.Services["Производство"];
-            MethodContext ctx = svc.CreateContext("EnterOn", new { doc.Code });
+            MethodContext ctx = svc.CreateContext("EnterOn", new { enterOn = doc.Code });
             if (qr.Read())
                 ctx.DocObject = (DocumentObject)qr.GetCurrent();
             else
@@ -338,9 +338,9 @@ namespace CommonServices.Documents
 
             // A posted production document is unposted first so its table can be rebuilt and
             // posted again with the current data.
-            if (ctx.DocObject.Status == DocumentStatus.Processed)
+            if (ctx.DocObject.Status == DocumentStatus.Registered)
             {
-                EventResult er = AppContext.Repository.ProcessDocumentTo(ctx.DocObject, DocumentStatus.NotProcessed);
+                EventResult er = AppContext.Repository.ProcessDocumentTo(ctx.DocObject, DocumentStatus.Unregistered);
                 if (er.Canceled)
                 {
                     return GetLocalString("#Documents/Zreport/FailedUnregister") + String.Format(" {0}:\n{1}", ctx.DocObject, er.CancelReason);
@@ -363,7 +363,7 @@ namespace CommonServices.Documents
             // write-offs of this report.
             ctx.DocObject.DocDateTime = doc.DocDateTime.AddSeconds(-10);
             AppContext.Repository.SaveChanges(ctx.DocObject);
-            EventResult er2 = AppContext.Repository.ProcessDocumentTo(ctx.DocObject, DocumentStatus.Processed);
+            EventResult er2 = AppContext.Repository.ProcessDocumentTo(ctx.DocObject, DocumentStatus.Registered);
             if (er2.Canceled)
             {
                 return GetLocalString("#Documents/Zreport/FailedRegister") + String.Format(" {0}:\n{1}", ctx.DocObject, er2.CancelReason);
@@ -383,7 +383,7 @@ namespace CommonServices.Documents
 
             QueryCriteria qi = new QueryCriteria("Остатки товаров").Select("Товар").SumAsNegative("Количество", "Количество")
                 .SumAsNegative("Сумма", "Сумма").WhereIn("Товар", goodsItems.Keys).Where("[Документ] = @zCode", outcomeZreport)
-                .Where("[Действие] = @outcome", RegisterAction.Outgo).GroupBy("Товар");
+                .Where("[Действие] = @outcome", RegisterAction.Outcome).GroupBy("Товар");
             QueryResult qr = ExecuteQuery(qi);
             while (qr.Read())
             {
@@ -432,7 +432,7 @@ namespace CommonServices.Documents
         {
             QueryTemplate qt = new DocumentsQueryTemplate(AppContext).AddDocument("Z-отчет").Select("Код").
                 Where("ККМ", WhereOperation.Equal, (int)receipt["ККМ"]).Where("Смена", WhereOperation.Equal, (int)receipt["Смена"]).
-                Where("Дата", WhereOperation.LessEqual, receipt.DocDateTime).Where("Статус", WhereOperation.Equal, DocumentStatus.Processed);
+                Where("Дата", WhereOperation.LessOrEqual, receipt.DocDateTime).Where("Статус", WhereOperation.Equal, DocumentStatus.Registered);
 
             QueryResult qr = ExecuteQuery(qt);
             // The first matching report is used; the query sets no order.

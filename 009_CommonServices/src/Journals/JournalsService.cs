@@ -21,7 +21,7 @@ namespace CommonServices.Journals
 
 		/// <summary>
 		/// Returns true when the value passes the filter. The non-strict comparisons include
-		/// equality. Skip always passes, and any other operation never does.
+		/// equality. Any other operation never does.
 		/// </summary>
 		bool WhereOperationFault(Prisanix.Query.WhereOperation operation, decimal value, decimal filterValue)
 		{
@@ -31,16 +31,14 @@ namespace CommonServices.Journals
                     return value != filterValue;
                 case Prisanix.Query.WhereOperation.Equal:
                     return value == filterValue;
-                case Prisanix.Query.WhereOperation.LessThan:
+                case Prisanix.Query.WhereOperation.LessOrEqual:
                     return value <= filterValue;
-                case Prisanix.Query.WhereOperation.StrictLessThan:
+                case Prisanix.Query.WhereOperation.Less:
                     return value < filterValue;
-                case Prisanix.Query.WhereOperation.GreaterThan:
+                case Prisanix.Query.WhereOperation.GreatOrEqual:
                     return value >= filterValue;
-                case Prisanix.Query.WhereOperation.StrictGreaterThan:
+                case Prisanix.Query.WhereOperation.Great:
                     return value > filterValue;
-                case Prisanix.Query.WhereOperation.Skip:
-                    return true;
             }
             return false;
 

@@ -20,7 +20,7 @@ public class CashRollsRep : BaseService {
     /// <summary>
     /// Выполнение
     /// </summary>
-	[ServiceMethod][Param("Start", FieldTypeId.Date, Default=DateForGenerate.BeginningOfTheMonth)][Param("End", FieldTypeId.Date, Default=DateForGenerate.Today)][Param("ShowDates", FieldTypeId.Boolean, Default=true)][Param("ShowCashItems", FieldTypeId.Boolean)][Param("ShowDocs", FieldTypeId.Boolean)][Param("PeriodType", FieldTypeId.PeriodType, Default=0)][Param("CashItems", FieldTypeId.ReferenceList, ObjectName="Статьи движения денег")][Param("IsCashReport", FieldTypeId.Boolean, Default=true)][Param("IsBankReport", FieldTypeId.Boolean)][Param("IsTotalReport", FieldTypeId.Boolean)]
+	[ServiceMethod][Param("Start", FieldTypeId.DateTime, Default=DateForGenerate.CurrentMonth)][Param("End", FieldTypeId.DateTime, Default=DateForGenerate.Today)][Param("ShowDates", FieldTypeId.Boolean, Default=true)][Param("ShowCashItems", FieldTypeId.Boolean)][Param("ShowDocs", FieldTypeId.Boolean)][Param("PeriodType", FieldTypeId.Int32, Default=0)][Param("CashItems", FieldTypeId.LinksToDictionaries, ObjectName="Статьи движения денег")][Param("IsCashReport", FieldTypeId.Boolean, Default=true)][Param("IsBankReport", FieldTypeId.Boolean)][Param("IsTotalReport", FieldTypeId.Boolean)]
 	public void Run(MethodContext context) {
 		var repParams = new ReportParams(context);
 		if (repParams.ReportType == ReportType.Total) {
@@ -46,7 +46,7 @@ public class CashRollsRep : BaseService {
 		}
 		// BuildTree always runs here, even with no group fields, since the tree result supplies
 		// the "+|Сумма" and "-|Сумма" columns read below.
-		qr = QueryHelper.BuildTree(qr, repParams.GroupFields.ToArray(), "Сумма", "+|Сумма", "-|Сумма");
+		qr = QueryHelper.BuildTree(qr, repParams.GroupFields.ToArray(), new[] { "Сумма", "+|Сумма", "-|Сумма" });
 		decimal nextStartSum;
 
 		ReportDocument rep = CreateReport("ОборотыДенег.tcr");
@@ -213,7 +213,7 @@ public class CashRollsRep : BaseService {
 				report.SetParameter("FontStyle", "Bold");
 			} else {
 				// Any group field not typed as a dictionary reference is labelled as a document.
-				string type = prop.Field.TypeId == FieldTypeId.DictReference ? ((DictionaryField)prop.Field).DictionaryName : "Документ";
+				string type = prop.Field.TypeId == FieldTypeId.LinkToDictionary ? ((DictionaryField)prop.Field).DictionaryName : "Документ";
 				report.SetParameter("Type", type);
 				if (isDoc) {
 					report.SetParameter("Code", (Guid)prop);

@@ -14,16 +14,16 @@ namespace CommonServices.Reports
 	public class DiscountsRep : BaseService
 	{
 		[ServiceMethod]
-		[Param("Start", FieldTypeId.DateTime, Default = DateForGenerate.BegMonth)]
-		[Param("End", FieldTypeId.DateTime, Default = DateForGenerate.EndDay)]
-		[Param("LinesList", FieldTypeId.Array)]
-		[Param("Lines", FieldTypeId.Array)]
+		[Param("Start", FieldTypeId.DateTime, Default = DateForGenerate.CurrentMonth)]
+		[Param("End", FieldTypeId.DateTime, Default = DateForGenerate.EndOfToday)]
+		[Param("LinesList", FieldTypeId.Unknown)]
+		[Param("Lines", FieldTypeId.Unknown)]
 		[Param("ShowGoodGroups", FieldTypeId.Boolean, Default = false)]
-		[Param("GroupsCount", FieldTypeId.Integer, Default = 1)]
-		[Param("Goods", FieldTypeId.DictionaryArray, ObjectName = "Товары")]
-		[Param("Subdivs", FieldTypeId.DictionaryArray, ObjectName = "Склады")]
-		[Param("Discounts", FieldTypeId.DictionaryArray, ObjectName = "Скидки")]
-		[Param("Contractors", FieldTypeId.DictionaryArray, ObjectName = "Контрагенты")]
+		[Param("GroupsCount", FieldTypeId.Int32, Default = 1)]
+		[Param("Goods", FieldTypeId.LinksToDictionaries, ObjectName = "Товары")]
+		[Param("Subdivs", FieldTypeId.LinksToDictionaries, ObjectName = "Склады")]
+		[Param("Discounts", FieldTypeId.LinksToDictionaries, ObjectName = "Скидки")]
+		[Param("Contractors", FieldTypeId.LinksToDictionaries, ObjectName = "Контрагенты")]
 		public void Run(MethodContext context)
 		{
 			DateTime start = (DateTime)context["Start"];
@@ -94,7 +94,7 @@ namespace CommonServices.Reports
 
 
 			if (groups.Count > 0)
-				result = QueryHelper.BuildTree(result, groups.ToArray(), "Сумма");
+				result = QueryHelper.BuildTree(result, groups.ToArray(), new[] { "Сумма" });
 
 			var rep = CreateReport("Скидки.tcr");
 			rep.AddSection("Шапка");

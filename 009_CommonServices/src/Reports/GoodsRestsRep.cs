@@ -28,15 +28,15 @@ namespace CommonServices.Reports
 		/// 		
 		/// </summary>
 		[ServiceMethod]
-		[Param("Date", FieldTypeId.Date, Default = DateForGenerate.Today)]
-		[Param("LinesList", FieldTypeId.Set)]
-		[Param("Lines", FieldTypeId.Set)]
+		[Param("Date", FieldTypeId.DateTime, Default = DateForGenerate.Today)]
+		[Param("LinesList", FieldTypeId.Unknown)]
+		[Param("Lines", FieldTypeId.Unknown)]
 		[Param("ShowGoodGroups", FieldTypeId.Boolean, Default = false)]
-		[Param("GroupsCount", FieldTypeId.Integer, Default = 1)]
+		[Param("GroupsCount", FieldTypeId.Int32, Default = 1)]
 		[Param("ShowZeroRests", FieldTypeId.Boolean)]
-		[Param("Goods", FieldTypeId.Array, ObjectName = "Товары")]
-		[Param("Subdivs", FieldTypeId.Array, ObjectName = "Склады")]
-		[Param("Contractors", FieldTypeId.Array, ObjectName = "Контрагенты")]
+		[Param("Goods", FieldTypeId.LinksToDictionaries, ObjectName = "Товары")]
+		[Param("Subdivs", FieldTypeId.LinksToDictionaries, ObjectName = "Склады")]
+		[Param("Contractors", FieldTypeId.LinksToDictionaries, ObjectName = "Контрагенты")]
 		public void Run(MethodContext context)
 		{
 			//Параметры формирования
@@ -155,7 +155,7 @@ namespace CommonServices.Reports
 
 			//Построение дерева группировок
 			if (groups.Count > 0)
-				data = QueryHelper.BuildTree(data, groups.ToArray(), "Количество", "Сумма");
+				data = QueryHelper.BuildTree(data, groups.ToArray(), new[] { "Количество", "Сумма" });
 
 			//Параметры отчёта
 
@@ -220,7 +220,7 @@ namespace CommonServices.Reports
 			return new QueryCriteria("Остатки товаров")
 				.Select("Товар")
 				.WhereIn("Контрагент", QueryHelper.GetAllCodes(appContext, "Контрагенты", providers))
-				.Where("[Операция] = @op", (int)Operations.InitialLoading) //Только загрузка в начале времён подходит
+				.Where("[Операция] = @op", (int)Operations.Purchase) //Только поступление от поставщика подходит
 				.Where("[ДатаВремя] < @end", endDate)
 				.GroupBy("Товар");
 		}

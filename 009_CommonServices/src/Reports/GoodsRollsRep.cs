@@ -27,11 +27,11 @@ namespace CommonServices.Reports
 		/// Диалог параметров отчёта Обороты товаров
 		/// </summary>
 		[ServiceMethod]
-		[Param("Start", FieldTypeId.Date, Default = DateForGenerate.BeginMonth, IsResult = true)]
-		[Param("End", FieldTypeId.Date, Default = DateForGenerate.Today)]
+		[Param("Start", FieldTypeId.DateTime, Default = DateForGenerate.CurrentMonth, IsResult = true)]
+		[Param("End", FieldTypeId.DateTime, Default = DateForGenerate.Today)]
 		[Param("ShowGoodGroups", FieldTypeId.Boolean, IsResult = true)]
-		[Param("Goods", FieldTypeId.Array, ObjectName = "Товары")]
-		[Param("LastMonthsCount", FieldTypeId.Integer)]
+		[Param("Goods", FieldTypeId.LinksToDictionaries, ObjectName = "Товары")]
+		[Param("LastMonthsCount", FieldTypeId.Int32)]
 		public void Load(MethodContext context)
 		{
 			// When a positive count of recent months is given, it overrides Start: End minus that
@@ -54,15 +54,15 @@ namespace CommonServices.Reports
 		/// 		
 		/// </summary>
 		[ServiceMethod]
-		[Param("Start", FieldTypeId.Date, Default = DateForGenerate.BeginMonth)]
-		[Param("End", FieldTypeId.Date, Default = DateForGenerate.Today)]
-		[Param("LinesList", FieldTypeId.Set)]
-		[Param("Lines", FieldTypeId.Set)]
+		[Param("Start", FieldTypeId.DateTime, Default = DateForGenerate.CurrentMonth)]
+		[Param("End", FieldTypeId.DateTime, Default = DateForGenerate.Today)]
+		[Param("LinesList", FieldTypeId.Unknown)]
+		[Param("Lines", FieldTypeId.Unknown)]
 		[Param("ShowGoodGroups", FieldTypeId.Boolean)]
-		[Param("GroupsCount", FieldTypeId.Integer, Default = 1)]
-		[Param("Goods", FieldTypeId.Array, ObjectName = "Товары")]
-		[Param("Subdivs", FieldTypeId.Array, ObjectName = "Склады")]
-		[Param("Contractors", FieldTypeId.Array, ObjectName = "Контрагенты")]
+		[Param("GroupsCount", FieldTypeId.Int32, Default = 1)]
+		[Param("Goods", FieldTypeId.LinksToDictionaries, ObjectName = "Товары")]
+		[Param("Subdivs", FieldTypeId.LinksToDictionaries, ObjectName = "Склады")]
+		[Param("Contractors", FieldTypeId.LinksToDictionaries, ObjectName = "Контрагенты")]
 		[Param("PricesChecked", FieldTypeId.Boolean)]
 		public void Run(MethodContext context)
 		{
@@ -128,20 +128,16 @@ namespace CommonServices.Reports
 			//Подсчитаем Профит
 			while (data.Read())
 			{
-				// Profit is counted only for sale and consumption operations; other rows keep the
+				// Profit is counted only for sale and sale-return operations; other rows keep the
 				// stub value. Issues arrive as negative amounts in "-|Сумма", so this sum is the
 				// sale total minus cost. For example, a sale of 150 with a cost of 100 and no
 				// receipt gives 150 + 0 + (-100) = 50.
 				switch ((Operations)((int)data["Операция"]))
 				{
-					case Operations.ValuesChange:
-					case Operations.SaleParties:
-					case Operations.SaleService:
-					case Operations.ConsumptionParties:
-					case Operations.SaleLackingParties:
-					case Operations.SaleLackingWithoutSpec:
-					case Operations.SaleLackingWithoutPM:
-					case Operations.SaleLackingWithAdditionalCost:
+					case Operations.Retail:
+					case Operations.Wholesale:
+					case Operations.ReturnRetail:
+					case Operations.ReturnWholesale:
 						data["Профит"] = (decimal)data["Сумма продажи"] + (decimal)data["+|Сумма"] + (decimal)data["-|Сумма"];
 						break;
 				}
@@ -149,7 +145,7 @@ namespace CommonServices.Reports
 
 			// Profit has to be filled in before this call so it is summed into the group and total
 			// rows.
-			data = QueryHelper.BuildTree(data, groups.ToArray(), "Количество", "Сумма", "Профит", "+|Количество", "+|Сумма", "-|Количество", "-|Сумма");
+			data = QueryHelper.BuildTree(data, groups.ToArray(), new[] { "Количество", "Сумма", "Профит", "+|Количество", "+|Сумма", "-|Количество", "-|Сумма" });
 
 			//Параметры отчёта
 

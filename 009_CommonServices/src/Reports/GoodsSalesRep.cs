@@ -19,19 +19,19 @@ namespace CommonServices.Reports
 	public class GoodsSalesRep : BaseService
 	{
 		[ServiceMethod]
-		[Param("Start", FieldTypeId.DateTime, Default = DateForGenerate.BegMonth)]
-		[Param("End", FieldTypeId.DateTime, Default = DateForGenerate.EndDay)]
+		[Param("Start", FieldTypeId.DateTime, Default = DateForGenerate.CurrentMonth)]
+		[Param("End", FieldTypeId.DateTime, Default = DateForGenerate.EndOfToday)]
 		[Param("AllSales", FieldTypeId.Boolean, Default = true)]
 		[Param("RetailSales", FieldTypeId.Boolean)]
 		[Param("WholeSales", FieldTypeId.Boolean)]
-		[Param("Lines", FieldTypeId.Array)]
+		[Param("Lines", FieldTypeId.Unknown)]
 		[Param("ShowGoodGroups", FieldTypeId.Boolean, Default = false)]
-		[Param("GroupsCount", FieldTypeId.Integer, Default = 1)]
-		[Param("PeriodType", FieldTypeId.Enumeration, Default = 0)]
-		[Param("Goods", FieldTypeId.DictionaryArray, ObjectName = "Товары")]
-		[Param("Subdivs", FieldTypeId.DictionaryArray, ObjectName = "Склады")]
-		[Param("Contractors", FieldTypeId.DictionaryArray, ObjectName = "Контрагенты")]
-		[Param("Cashiers", FieldTypeId.Array)]
+		[Param("GroupsCount", FieldTypeId.Int32, Default = 1)]
+		[Param("PeriodType", FieldTypeId.Int32, Default = 0)]
+		[Param("Goods", FieldTypeId.LinksToDictionaries, ObjectName = "Товары")]
+		[Param("Subdivs", FieldTypeId.LinksToDictionaries, ObjectName = "Склады")]
+		[Param("Contractors", FieldTypeId.LinksToDictionaries, ObjectName = "Контрагенты")]
+		[Param("Cashiers", FieldTypeId.Unknown)]
 		public void Run(MethodContext context)
 		{
 			DateTime start = (DateTime)context["Start"];
@@ -103,8 +103,8 @@ namespace CommonServices.Reports
 				question.InnerJoin("Документы", "Документ", "Код").WhereIn("Документы.Автор", cashiers);
 			}
 
-			int[] retailOps = new int[] { (int)MoveGoodsType.RetailSales, (int)MoveGoodsType.SalesFromProduction };
-			int[] wholeOps = new int[] { (int)MoveGoodsType.WholeSales, (int)MoveGoodsType.SalesFromProductionToProvider };
+			int[] retailOps = new int[] { (int)Operations.Retail };
+			int[] wholeOps = new int[] { (int)Operations.Wholesale };
 			// AllSales overrides the other two flags. When it is off, RetailSales picks retail
 			// operations; otherwise wholesale operations are used, whatever WholeSales holds.
 			if ((bool)context["AllSales"])
@@ -126,7 +126,7 @@ namespace CommonServices.Reports
 			}
 
 			if (groups.Count > 0)
-				result = QueryHelper.BuildTree(result, groups.ToArray(), "Количество", "Сумма", "Сумма продажи");
+				result = QueryHelper.BuildTree(result, groups.ToArray(), new[] { "Количество", "Сумма", "Сумма продажи" });
 
 			var rep = CreateReport("ПродажиТоваров.tcr");
 			rep.AddSection("Шапка");
@@ -151,7 +151,7 @@ namespace CommonServices.Reports
 					if (isDoc && value.IsNull())
 						return;     //это случай, когда в комбинации с товарами откашивают ссылки на товары удаленных документов
 
-					var groupValue = group.FieldName == "ДатаВремя" ? (object)((DateTime)value).GetPeriodName(periodType, AppContext) :
+					var groupValue = group.FieldName == "ДатаВремя" ? (object)CommonMethods.GetPeriodName((DateTime)value, periodType, AppContext) :
 						isDoc ? (object)(DocumentObject)value : (DictionaryObject)value;
 
 					rep.AddSection(level.ToString(), groupValue);

@@ -21,7 +21,7 @@ public class InterpaymentsRep : BaseService {
     /// <summary>
     /// Выполнение
     /// </summary>
-	[ServiceMethod][Param("Start", FieldTypeId.Date, Default=DateForGenerate.BeginningOfTheMonth)][Param("End", FieldTypeId.Date, Default=DateForGenerate.Today)][Param("LinesList", FieldTypeId.List)][Param("Lines", FieldTypeId.List)][Param("ShowContrGroups", FieldTypeId.Boolean)][Param("Contractors", FieldTypeId.ReferenceList, ObjectName="Контрагенты")]
+	[ServiceMethod][Param("Start", FieldTypeId.DateTime, Default=DateForGenerate.CurrentMonth)][Param("End", FieldTypeId.DateTime, Default=DateForGenerate.Today)][Param("LinesList", FieldTypeId.Unknown)][Param("Lines", FieldTypeId.Unknown)][Param("ShowContrGroups", FieldTypeId.Boolean)][Param("Contractors", FieldTypeId.LinksToDictionaries, ObjectName="Контрагенты")]
 	public void Run(MethodContext context) {
 		DateTime start = (DateTime)context["Start"];
 		DateTime end = (DateTime)context["End"];
@@ -55,7 +55,7 @@ public class InterpaymentsRep : BaseService {
 		}
 		QueryResult qr = ExecuteQuery(query);
 		if (groupFields.Count > 0) {
-			qr = QueryHelper.BuildTree(qr, groupFields.ToArray(), "Долг фирмы", "+|Долг фирмы", "-|Долг фирмы");
+			qr = QueryHelper.BuildTree(qr, groupFields.ToArray(), new[] { "Долг фирмы", "+|Долг фирмы", "-|Долг фирмы" });
 		}
 
 		decimal nextAmountStart;

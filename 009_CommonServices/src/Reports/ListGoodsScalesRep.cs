@@ -44,7 +44,7 @@ namespace CommonServices.Reports
 				.ToList();
 			//определение цен
 			Dictionary<int, decimal> prices = AppContext.Services.GetService<IPrices>()
-				.GetSalePrices(null, goodsCodes);
+				.GetSalePrices(null, goodsCodes, null);
 
 			// The rests set is built only when needed. It stays null otherwise, which the check in
 			// the loop relies on through the short-circuit.

@@ -100,9 +100,9 @@ namespace CommonServices.Services
         [Param("ShiftClosed", FieldTypeId.Bool)]
         [Param("Store", FieldTypeId.Dictionary, ObjectName = "Склады")]
         [Param("SearchText", FieldTypeId.String, IsResult = true)]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("TableRow", FieldTypeId.Int, IsResult = true)]
-        [Param("MarkingTable", FieldTypeId.Table, IsResult = true)]
+        [Param("MarkingTable", FieldTypeId.Unknown, IsResult = true)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
         [Param("NewClient", FieldTypeId.Dictionary, ObjectName = "Контрагенты", IsResult = true)]
@@ -111,7 +111,7 @@ namespace CommonServices.Services
         [Param("Price", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("FixedPrice", FieldTypeId.Bool, IsResult = true)]
         [Param("CancelAfterScaner", FieldTypeId.Bool, IsResult = true)]
-        [Param("PreReceipt", FieldTypeId.AnyDocument, IsResult = true)]
+        [Param("PreReceipt", FieldTypeId.LinkToAnyDocument, IsResult = true)]
         public void ScanerRead(MethodContext context)
         {
             string scan = (string)context["ScanerData"];
@@ -121,7 +121,7 @@ namespace CommonServices.Services
                 return;
             }
             context["SearchText"].SetValue(null);
-            context["NewClent"].SetValue(null);
+            context["NewClient"].SetValue(null);
             context["SkipClientScanered"] = true;
             context["NewDiscount"].SetValue(null);
             context["FixedPrice"] = true;
@@ -131,7 +131,7 @@ namespace CommonServices.Services
                 var def = AppContext.Repository.GetDocumentHeader(preReceiptGuid);
                 // Only a draft receipt that is not yet closed is loaded. A GUID of any other
                 // document falls through to the barcode search.
-                if (def.DocMetaData.ObjectName == "Предварительный чек" && def.Status != DocumentStatus.Formed)
+                if (def.DocMetaData.ObjectName == "Предварительный чек" && def.Status != DocumentStatus.Registered)
                 {
                     FillFromPreReceipt(preReceiptGuid);
                     context["PreReceipt"] = preReceiptGuid;
@@ -348,7 +348,7 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
         [Param("IsReturn", FieldTypeId.Bool, IsResult = true)]
         public void RefreshPrices(MethodContext context)
@@ -402,9 +402,9 @@ namespace CommonServices.Services
 
         #region Методы калькуляции скидок.
         [ServiceMethod]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
-        [Param("Discounts", FieldTypeId.Table)]
+        [Param("Discounts", FieldTypeId.Unknown)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("SumDiscount", FieldTypeId.Decimal)]
@@ -424,7 +424,7 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("SumDiscount", FieldTypeId.Decimal)]
@@ -555,7 +555,7 @@ namespace CommonServices.Services
                         }
                     // Price-type discounts change the price itself, through GetPrice and
                     // FillPrices, so they add nothing here.
-                    case DiscountTypes.Priced:
+                    case DiscountTypes.PricesTyped:
                         {
                             break;
                         }
@@ -737,11 +737,11 @@ namespace CommonServices.Services
         [Param("SessionId", FieldTypeId.String)]
         [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("Discounts", FieldTypeId.Table)]
+        [Param("Discounts", FieldTypeId.Unknown)]
         [Param("DiscountName", FieldTypeId.String, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("TableRow", FieldTypeId.Int, IsResult = true)]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         public void AddFromTerminal(MethodContext context)
         {
             string sessionId = (string) context["SessionId"];
@@ -764,11 +764,11 @@ namespace CommonServices.Services
         [Param("Good", FieldTypeId.Dictionary, ObjectName = "Товары")]
         [Param("ScanerData", FieldTypeId.String)]
         [Param("Store", FieldTypeId.Dictionary, ObjectName = "Склады")]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("TableRow", FieldTypeId.Int, IsResult = true)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
-        [Param("Discounts", FieldTypeId.Table)]
+        [Param("Discounts", FieldTypeId.Unknown)]
         [Param("DiscountName", FieldTypeId.String, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         public void TableInsert(MethodContext context)
@@ -796,7 +796,7 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("Table", FieldTypeId.Table)]
+        [Param("Table", FieldTypeId.Unknown)]
         [Param("TableRow", FieldTypeId.Int)]
         [Param("Scale", FieldTypeId.Int, IsResult = true)]
         [Param("Quantity", FieldTypeId.Decimal, Scale = 3, IsResult = true)]
@@ -818,10 +818,10 @@ namespace CommonServices.Services
 
         [ServiceMethod]
         [Param("Quantity", FieldTypeId.Decimal, Scale = 3)]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("TableRow", FieldTypeId.Int)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("Discounts", FieldTypeId.Table)]
+        [Param("Discounts", FieldTypeId.Unknown)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("BasisForReturn", FieldTypeId.Document, ObjectName = "Чек")]
         public void SetQuantity(MethodContext context)
@@ -839,10 +839,10 @@ namespace CommonServices.Services
 
         [ServiceMethod]
         [Param("Price", FieldTypeId.Decimal, Scale = 2)]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("TableRow", FieldTypeId.Int)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("Discounts", FieldTypeId.Table)]
+        [Param("Discounts", FieldTypeId.Unknown)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         public void SetPrice(MethodContext context)
         {
@@ -876,10 +876,10 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("TableRow", FieldTypeId.Int)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("Discounts", FieldTypeId.Table)]
+        [Param("Discounts", FieldTypeId.Unknown)]
         [Param("DiscountName", FieldTypeId.String, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("BasisForReturn", FieldTypeId.Document, ObjectName = "Чек")]
@@ -901,11 +901,11 @@ namespace CommonServices.Services
         }
 
     [ServiceMethod]
-    [Param("Table", FieldTypeId.Table, IsResult = true)]
+    [Param("Table", FieldTypeId.Unknown, IsResult = true)]
     [Param("TableRow", FieldTypeId.Int)]
-    [Param("MarkingTable", FieldTypeId.Table, IsResult = true)]
+    [Param("MarkingTable", FieldTypeId.Unknown, IsResult = true)]
     [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-    [Param("Discounts", FieldTypeId.Table)]
+    [Param("Discounts", FieldTypeId.Unknown)]
     [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
     [Param("IsReturn", FieldTypeId.Bool, IsResult = true)]
     [Param("BasisForReturn", FieldTypeId.Document, ObjectName = "Чек", IsResult = true)]
@@ -990,7 +990,7 @@ namespace CommonServices.Services
         [ServiceMethod]
         [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
         [Param("NewClient", FieldTypeId.Dictionary, ObjectName = "Контрагенты", IsResult = true)]
-        [Param("Discounts", FieldTypeId.Table, IsResult = true)]
+        [Param("Discounts", FieldTypeId.Unknown, IsResult = true)]
         [Param("SkipClient", FieldTypeId.Bool, IsResult = true)]
         public void ClearClient(MethodContext context)
         {
@@ -1028,7 +1028,7 @@ namespace CommonServices.Services
         [ServiceMethod]
         [Param("ShiftClosed", FieldTypeId.Bool)]
         [Param("IsReturn", FieldTypeId.Bool)]
-        [Param("Discounts", FieldTypeId.Table, IsResult = true)]
+        [Param("Discounts", FieldTypeId.Unknown, IsResult = true)]
         [Param("DiscountName", FieldTypeId.String, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, IsResult = true)]
         public void AddAutoDiscounts(MethodContext context)
@@ -1061,8 +1061,8 @@ namespace CommonServices.Services
         [Param("NewDiscount", FieldTypeId.Dictionary, ObjectName = "Скидки")]
         [Param("Promocode", FieldTypeId.String)]
         [Param("Password", FieldTypeId.String)]
-        [Param("Discounts", FieldTypeId.Table, IsResult = true)]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
+        [Param("Discounts", FieldTypeId.Unknown, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         public void AddDiscount(MethodContext context)
         {
             var discountCodes = GetDiscounts();
@@ -1132,7 +1132,7 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("Discounts", FieldTypeId.Table, IsResult = true)]
+        [Param("Discounts", FieldTypeId.Unknown, IsResult = true)]
         [Param("DiscountName", FieldTypeId.String, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, IsResult = true)]
         public void ClearDiscounts(MethodContext context)
@@ -1199,17 +1199,17 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("ReceiptsList", FieldTypeId.Table)]
+        [Param("ReceiptsList", FieldTypeId.Unknown)]
         [Param("ReceiptIndex", FieldTypeId.Int)]
         [Param("ReturnGood", FieldTypeId.Dictionary, ObjectName = "Товары")]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("BasisForReturn", FieldTypeId.Document, ObjectName = "Чек", IsResult = true)]
         [Param("IsReturn", FieldTypeId.Bool, IsResult = true)]
         [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты", IsResult = true)]
         [Param("ClientName", FieldTypeId.String, IsResult = true)]
         [Param("ClientButtonLabel", FieldTypeId.String, IsResult = true)]
-        [Param("Discounts", FieldTypeId.Table, IsResult = true)]
+        [Param("Discounts", FieldTypeId.Unknown, IsResult = true)]
         [Param("DiscountName", FieldTypeId.String, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("RRN", FieldTypeId.String, IsResult = true)]
@@ -1275,10 +1275,10 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("Table", FieldTypeId.Table)]
-        [Param("PaysTable", FieldTypeId.Table, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown)]
+        [Param("PaysTable", FieldTypeId.Unknown, IsResult = true)]
         [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
-        [Param("Discounts", FieldTypeId.Table)]
+        [Param("Discounts", FieldTypeId.Unknown)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2)]
         [Param("IsReturn", FieldTypeId.Bool)]
         [Param("RestBonuses", FieldTypeId.Int, IsResult = true)]
@@ -1380,7 +1380,7 @@ namespace CommonServices.Services
         [Param("Bonuses", FieldTypeId.Int)]
         [Param("RRN", FieldTypeId.String)]
         [Param("CardPrintLines", FieldTypeId.String)]
-        [Param("PaysTable", FieldTypeId.Table, IsResult = true)]
+        [Param("PaysTable", FieldTypeId.Unknown, IsResult = true)]
         [Param("OddAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         public void AddPayment(MethodContext context)
         {
@@ -1424,7 +1424,7 @@ namespace CommonServices.Services
         [Param("Banknote", FieldTypeId.Dictionary, ObjectName = "Купюры")]
         [Param("Bonuses", FieldTypeId.Int)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2)]
-        [Param("PaysTable", FieldTypeId.Table, IsResult = true)]
+        [Param("PaysTable", FieldTypeId.Unknown, IsResult = true)]
         [Param("OddAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         public void AddBanknote(MethodContext context)
         {
@@ -1496,10 +1496,10 @@ namespace CommonServices.Services
         [Param("ShiftClosed", FieldTypeId.Bool, IsResult = true)]
 
         [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
-        [Param("Discounts", FieldTypeId.Table)]
+        [Param("Discounts", FieldTypeId.Unknown)]
         [Param("Promocode", FieldTypeId.String)]
         [Param("Bonuses", FieldTypeId.Int)]
-        [Param("PaysTable", FieldTypeId.Table)]
+        [Param("PaysTable", FieldTypeId.Unknown)]
 
         [Param("Comment", FieldTypeId.String)]
         [Param("ElectronicCheck", FieldTypeId.Bool)]
@@ -1509,15 +1509,15 @@ namespace CommonServices.Services
         [Param("IsReturn", FieldTypeId.Bool, IsResult = true)]
         [Param("BasisForReturn", FieldTypeId.Document, ObjectName = "Чек", IsResult = true)]
 
-        [Param("Table", FieldTypeId.Table)]
-        [Param("MarkingTable", FieldTypeId.Table)]
+        [Param("Table", FieldTypeId.Unknown)]
+        [Param("MarkingTable", FieldTypeId.Unknown)]
 
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("OddAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         
         [Param("Doc", FieldTypeId.Document, ObjectName = "Чек", IsResult = true)]
         [Param("RRN", FieldTypeId.String, IsResult = true)]
-        [Param("PreReceipt", FieldTypeId.AnyDocument, IsResult = true)]
+        [Param("PreReceipt", FieldTypeId.LinkToAnyDocument, IsResult = true)]
         public void Run(MethodContext context)
         {
             decimal amount = (decimal)context["Amount"];
@@ -1566,7 +1566,7 @@ namespace CommonServices.Services
                 receipt.TryCancelNumber();
                 AppContext.Repository.SaveChanges(receipt);
 
-                AppContext.Repository.ProcessDocumentTo(receipt, DocumentStatus.Formed);
+                AppContext.Repository.ProcessDocumentTo(receipt, DocumentStatus.Registered);
                 context.Alert(string.Format(GetLocalString($"#RMK/FailedToReg"), receipt, result.CancelReason));
                 context.Cancel("");
                 return;
@@ -1577,7 +1577,7 @@ namespace CommonServices.Services
             if (!context["PreReceipt"].IsNull())
             {
                 var preReceiptDocument = (DocumentObject) context["PreReceipt"];
-                AppContext.Repository.ProcessDocumentTo(preReceiptDocument, DocumentStatus.Formed);
+                AppContext.Repository.ProcessDocumentTo(preReceiptDocument, DocumentStatus.Registered);
             }
             if (context.Devices.HavePrintableDevice())
             {
@@ -1594,7 +1594,7 @@ namespace CommonServices.Services
                 // receipt itself is skipped. Blank lines are dropped.
                 if (!string.IsNullOrEmpty(cardPrintLines))
                 {
-                    var document = new PrintableDocument(DocumentType.NonFiscal);
+                    var document = new PrintableDocument(DocumentType.Other);
                     SetCashierFields(document, AppContext);
                     foreach (var line in cardPrintLines.Split('\n').Where(s => !string.IsNullOrEmpty(s?.Trim())))
                     {
@@ -1619,7 +1619,7 @@ namespace CommonServices.Services
             // A receipt that is still only Formed, for example after a failed registration or
             // after CancelRun, is reused and emptied, so a retry does not create a second
             // document.
-            if (receipt != null && receipt.Status == DocumentStatus.Formed)
+            if (receipt != null && receipt.Status == DocumentStatus.Registered)
             {
                 receipt.Amount = 0;
                 foreach (var tableObject in receipt.Tables)
@@ -1770,7 +1770,7 @@ namespace CommonServices.Services
         public void CancelRun(MethodContext context)
         {
             var receipt = (DocumentObject)context["Doc"];
-            AppContext.Repository.ProcessDocumentTo(receipt, DocumentStatus.Formed);
+            AppContext.Repository.ProcessDocumentTo(receipt, DocumentStatus.Registered);
         }
 
         /// <summary>
@@ -1845,7 +1845,7 @@ namespace CommonServices.Services
                         if (goodCode == goodLoanPayment || goodCode == goodPrePayment)
                         {
                             lineNonMarking.PaymentObject = PaymentObject.Payment; // aviable since FFD1.05
-                            lineNonMarking.PaymentMethod = goodCode == goodLoanPayment ? PaymentMethod.LoanPayment : PaymentMethod.Prepayment;
+                            lineNonMarking.PaymentMethod = goodCode == goodLoanPayment ? PaymentMethod.CreditPayment : PaymentMethod.Prepayment;
                             isPayment = true;
                             if (!doc["Контрагент"].IsNull())
                             {
@@ -1903,9 +1903,9 @@ namespace CommonServices.Services
                 if (amount > 0)
                 {
                     var paymentType = (PaymentType)(int)paymentTableIterator["Тип оплаты"];
-                    // Voucher payments are registered as the "other" payment type.
-                    var line = new PaymentDocumentLine(paymentType == PaymentType.Voucher ? PaymentType.Other : paymentType, amount);
-                    template.AddLine(line);
+                    // Payment types 012 does not know (such as SBP) keep their number: 4 is "other".
+                    var line = new PaymentDocumentLine(paymentType, amount);
+                    template.AddLine(line, null);
                 }
                 else //Суммы меньше 0 - это сдача, но при печати чека она печсатся автоматически
                 {
@@ -1914,15 +1914,14 @@ namespace CommonServices.Services
             }
 
             // For ordinary sales paid partly or wholly by card, every line's payment method is
-            // switched: to card when card is the only payment, and to transfer payment when card
-            // is mixed with other payment types.
+            // set to full payment, whether card is the only payment or is mixed with others.
             if (!isPayment)
             {
                 var paymentLines = template.Lines.OfType<PaymentDocumentLine>().ToList();
                 var hasCardOrChequeInTemplate = paymentLines.Any(l => l.Type == PaymentType.Card);
                 if (hasCardOrChequeInTemplate)
                 {
-                    var resultedPayment = paymentLines.Any(l => l.Type != PaymentType.Card) ? PaymentMethod.TransferPayment : PaymentMethod.Card;
+                    var resultedPayment = paymentLines.Any(l => l.Type != PaymentType.Card) ? PaymentMethod.FullPayment : PaymentMethod.FullPayment;
                     foreach(var line in template.Lines.OfType<RegistrationDocumentLine>())
                     {
                         line.PaymentMethod = resultedPayment;
@@ -1971,7 +1970,7 @@ namespace CommonServices.Services
 
         [ServiceMethod]
         [Param("CanClose", FieldTypeId.Bool, IsResult = true)]
-        [Param("Table", FieldTypeId.Table)]
+        [Param("Table", FieldTypeId.Unknown)]
         public void CheckClosing(MethodContext context)
         {
             context["CanClose"] = GetTable().Count == 0;
@@ -2035,7 +2034,7 @@ namespace CommonServices.Services
         #endregion
         #region Методы для работы с предварительными чеками
         [ServiceMethod]
-        [Param("PreReceiptsList", FieldTypeId.Table, IsResult = true)]
+        [Param("PreReceiptsList", FieldTypeId.Unknown, IsResult = true)]
         public void LoadPreReceiptsList(MethodContext context)
         {
             List<KDataRow> list = new List<KDataRow>();
@@ -2044,7 +2043,7 @@ namespace CommonServices.Services
                 .Select("Код")
                 .Select("Дата")
                 .Select("Номер")
-                .Where("Статус", WhereOperation.Equal, (int) DocumentStatus.Formed);
+                .Where("Статус", WhereOperation.Equal, (int) DocumentStatus.Registered);
 
             var result = AppContext.Repository.ExecuteQuery(criteria);
             while(result.Read())
@@ -2061,15 +2060,15 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("PreReceiptsList", FieldTypeId.Table)]
+        [Param("PreReceiptsList", FieldTypeId.Unknown)]
         [Param("PreReceiptIndex", FieldTypeId.Int)]
         [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
-        [Param("Discounts", FieldTypeId.Table)]
+        [Param("Discounts", FieldTypeId.Unknown)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("TableRow", FieldTypeId.Int, IsResult = true)]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
-        [Param("PreReceipt", FieldTypeId.AnyDocument, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
+        [Param("PreReceipt", FieldTypeId.LinkToAnyDocument, IsResult = true)]
         public void FillFromPreReceipt(MethodContext context)
         {
             List<KDataRow> list = (List<KDataRow>)context["PreReceiptsList"].GetValue();
@@ -2102,8 +2101,8 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("Table", FieldTypeId.Table, IsResult = true)]
-        [Param("PreReceipt", FieldTypeId.AnyDocument, IsResult = true)]
+        [Param("Table", FieldTypeId.Unknown, IsResult = true)]
+        [Param("PreReceipt", FieldTypeId.LinkToAnyDocument, IsResult = true)]
         public void SaveToPreReceipt(MethodContext context)
         {
             List<ReceiptRow> list = this.GetTable();
@@ -2230,7 +2229,7 @@ namespace CommonServices.Services
 
             public bool IsAmounted => DiscountType == DiscountTypes.Amounted;
 
-            public bool IsPricesTyped => DiscountType == DiscountTypes.Priced;
+            public bool IsPricesTyped => DiscountType == DiscountTypes.PricesTyped;
 
             public bool DoNotCombine => (bool)this["Не комбинировать"];
         }

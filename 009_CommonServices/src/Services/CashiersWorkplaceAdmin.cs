@@ -96,7 +96,7 @@ namespace CommonServices.Services
             CashiersWorkplace.SetCashierFields(pd, AppContext);
             Context.Devices.PrintDocument(pd);
 
-            AppContext.Log.Write(LogType.Info, "РМК", string.Format(GetLocalString("#RMK/Admin/ShiftOpened"), shiftNum),
+            AppContext.Log.Write(LogType.Message, "РМК", string.Format(GetLocalString("#RMK/Admin/ShiftOpened"), shiftNum),
             new StringData(string.Format("ККМ: {0}, Смена: {1}, Дата нач: {2}", pos, shiftNum, shiftDate)));
             Context.Alert(string.Format(GetLocalString("#RMK/Admin/ShiftOpened"), shiftNum));
         }
@@ -124,14 +124,14 @@ namespace CommonServices.Services
             {
                 if (!string.IsNullOrEmpty(pinPadPrintLines))
                 {
-                    PrintableDocument pdC = new PrintableDocument(DocumentType.Common);
+                    PrintableDocument pdC = new PrintableDocument(DocumentType.Other);
                     // Each line of the pin-pad slip is printed as left-aligned text before the
                     // close-shift document.
                     foreach (string pl in pinPadPrintLines.Split('\n'))
-                        pdC.AddText(pl, Align.Left, FontStyle.Normal);
+                        pdC.AddText(pl, Align.Left, FontStyle.Regular);
                     Context.Devices.PrintDocument(pdC);
                 }
-                PrintableDocument pd = new PrintableDocument(DocumentType.CloseShift);
+                PrintableDocument pd = new PrintableDocument(DocumentType.ZReport);
                 CashiersWorkplace.SetCashierFields(pd, AppContext);
                 Context.Devices.PrintDocument(pd);
             }
@@ -157,12 +157,12 @@ namespace CommonServices.Services
             AppContext.Repository.SaveChanges(zRep);
             // The outcome of posting is only reported in the final alert. The shift is closed even
             // when posting was cancelled.
-            EventResult er = AppContext.Repository.ProcessDocumentTo(zRep, DocumentStatus.Accepted);
+            EventResult er = AppContext.Repository.ProcessDocumentTo(zRep, DocumentStatus.Registered);
             string res = er.Canceled ? string.Format(AppContext.Localization.GetLocalString("#RMK/FailedToReg"), zRep, er.CancelReason)
                 : string.Format(AppContext.Localization.GetLocalString("#RMK/RegIsOk"), zRep);
 
             // удаляю запись об открытой смене, вставляю запись о закрытой смене
-            AppContext.Repository.Delete("Смены", "ККМ", pos, "Смена", shiftNum, "Дата нач", start);
+            AppContext.Repository.Delete("Смены", new object[] { "ККМ", pos, "Смена", shiftNum, "Дата нач", start });
             StorageObject shift = AppContext.Repository.CreateStorageItem("Смены");
             shift["ККМ"] = pos;
             shift["Смена"] = shiftNum;
@@ -184,7 +184,7 @@ namespace CommonServices.Services
             // Only the first report produced by the Z-report service is passed to the client.
             Context.Reports.Add(mtd.Reports[0]);
 
-            AppContext.Log.Write(LogType.Info, "РМК", string.Format(AppContext.Localization.GetLocalString("#RMK/Admin/ShiftClosed"), shiftNum),
+            AppContext.Log.Write(LogType.Message, "РМК", string.Format(AppContext.Localization.GetLocalString("#RMK/Admin/ShiftClosed"), shiftNum),
             new StringData(string.Format("ККМ: {0}, Смена: {1}, Дата нач: {2}, Дата кон: {3}", pos, shiftNum, start, end)));
             Context.Alert(res + "\n\n" + string.Format(AppContext.Localization.GetLocalString("#RMK/Admin/ShiftClosed"), shiftNum));
         }
@@ -213,7 +213,7 @@ namespace CommonServices.Services
                 .GroupBy("Товар").GroupBy("Покупатель").GroupBy("Склад");
             // Sales rows go to table 0. The same base query is cloned so that refunds and receipt
             // counts use the same period, register and shift filters.
-            QueryResult qr = ExecuteQuery(query.Clone().Where("[Операция] = @sale", (int)Operations.Sale));
+            QueryResult qr = ExecuteQuery(query.Clone().Where("[Операция] = @sale", (int)Operations.Retail));
             while (qr.Read())
             {
                 doc.Tables[0].Add();
@@ -227,7 +227,7 @@ namespace CommonServices.Services
             CommonMethods.CalcTotalAmount(doc, "Сумма");
             // Refunds are also grouped by the original sale receipt so each refund row can point
             // to it.
-            QueryCriteria query2 = query.Clone().Select("Чек.Чек продажи").Where("[Операция] = @refund", (int)Operations.Refund).GroupBy("Чек.Чек продажи");
+            QueryCriteria query2 = query.Clone().Select("Чек.Чек продажи").Where("[Операция] = @refund", (int)Operations.ReturnRetail).GroupBy("Чек.Чек продажи");
             qr = ExecuteQuery(query2);
             decimal amtR = 0;
             while (qr.Read())
@@ -334,9 +334,9 @@ namespace CommonServices.Services
             {
                 // Only deposit and withdrawal totals are copied. Other cash operations only reach
                 // the drawer total.
-                if (t.Item1 == Operations.AddAvance)
+                if (t.Item1 == Operations.CashIncome)
                     doc["Сумма внесений"] = t.Item2;
-                if (t.Item1 == Operations.DelAvance)
+                if (t.Item1 == Operations.CashOutcome)
                     doc["Сумма изъятий"] = t.Item2;
             }
             doc["Наличные в кассе"] = cashAmount;
@@ -375,7 +375,7 @@ namespace CommonServices.Services
             Context.Reports.Add(mtd.Reports[0]);
             if (Context.Devices.HavePrintableDevice())
             {
-                PrintableDocument pd = new PrintableDocument(DocumentType.X_Report);
+                PrintableDocument pd = new PrintableDocument(DocumentType.XReport);
                 CashiersWorkplace.SetCashierFields(pd, AppContext);
                 Context.Devices.PrintDocument(pd);
             }
@@ -411,25 +411,25 @@ namespace CommonServices.Services
             paym.Amount = actionAmount;
             paym["Комментарий"] = actionComment;
             AppContext.Repository.SaveChanges(paym);
-            AppContext.Repository.ProcessDocumentTo(paym, DocumentStatus.Accepted);
+            AppContext.Repository.ProcessDocumentTo(paym, DocumentStatus.Registered);
             // The caller's running drawer total is updated here, because this method does not read
             // the total back from storage.
             cashAmount = cashAmount + (isOutcomeCash ? -actionAmount : actionAmount);
             if (Context.Devices.HavePrintableDevice())
             {
-                PrintableDocument pd = new PrintableDocument(isOutcomeCash ? DocumentType.OutgoingCash : DocumentType.IncomingCash);
+                PrintableDocument pd = new PrintableDocument(isOutcomeCash ? DocumentType.PayingOut : DocumentType.PayingIn);
                 CashiersWorkplace.SetCashierFields(pd, AppContext);
                 pd.AddSeparatorForNoFiscal('*');
-                pd.AddTextForNoFiscal(AppContext.Repository.GetConstants()["Фирма кратко"].ToString(), Align.Center, FontStyle.Normal);
+                pd.AddTextForNoFiscal(AppContext.Repository.GetConstants()["Фирма кратко"].ToString(), Align.Center, FontStyle.Regular);
                 pd.AddSeparatorForNoFiscal('*');
-                pd.AddTextForNoFiscal("Дата: " + paym.DocDateTime.ToString("dd.MM.yyyy") + " Время: " + paym.DocDateTime.ToString("HH:mm"), Align.Left, FontStyle.Normal);
-                pd.AddTextForNoFiscal("Кассир: " + pd.CashierName, Align.Left, FontStyle.Normal);
+                pd.AddTextForNoFiscal("Дата: " + paym.DocDateTime.ToString("dd.MM.yyyy") + " Время: " + paym.DocDateTime.ToString("HH:mm"), Align.Left, FontStyle.Regular);
+                pd.AddTextForNoFiscal("Кассир: " + pd.CashierName, Align.Left, FontStyle.Regular);
                 // The operation value's string form is used as the receipt heading, in upper case.
-                pd.AddText(paym["Операция"].ToString().ToUpper() + " № " + paym.Number, Align.Left, FontStyle.Normal);
+                pd.AddText(paym["Операция"].ToString().ToUpper() + " № " + paym.Number, Align.Left, FontStyle.Regular);
                 pd.AddSeparator('-');
                 if (!string.IsNullOrEmpty(actionComment))
                 {
-                    pd.AddText("Комментарий: " + actionComment, Align.Left, FontStyle.Normal);
+                    pd.AddText("Комментарий: " + actionComment, Align.Left, FontStyle.Regular);
                     pd.AddSeparator('-');
                 }
                 pd.AddPayment(PaymentType.Cash, actionAmount);
@@ -455,7 +455,7 @@ namespace CommonServices.Services
             if (Context.Devices.HavePrintableDevice())
             {
                 // Check type 0 means sale correction. Any other value means refund correction.
-                DocumentType dt = correctTypeOfCheck == 0 ? DocumentType.SaleCorrection : DocumentType.RefundCorrection;
+                DocumentType dt = correctTypeOfCheck == 0 ? DocumentType.CorrectionSale : DocumentType.CorrectionRefund;
                 PrintableDocument pd = new PrintableDocument(dt);
                 CashiersWorkplace.SetCashierFields(pd, AppContext);
                 // For correction type 1, the comment is prefixed with "#".

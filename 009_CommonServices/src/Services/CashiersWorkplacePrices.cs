@@ -22,7 +22,7 @@ namespace CommonServices.Services
             var prices = this.AppContext.Services.GetService<IPrices>();
             // A missing discount, or one whose price type is empty, passes 0, which GetSalePrices
             // treats as the default price type.
-            return prices.GetSalePrice(this.AppContext.NowDateTime, good, discount?["Тип цен"] ?? 0);
+            return prices.GetSalePrice(this.AppContext.NowDateTime, good, discount == null ? 0 : (int)discount["Тип цен"]);
         }
 
         [ServiceMethod]
@@ -34,7 +34,7 @@ namespace CommonServices.Services
                 return new List<Tuple<int, decimal>>();
 
             var prices = this.AppContext.Services.GetService<IPrices>();
-            var res = prices.GetSalePrices(this.AppContext.NowDateTime, goods, discount?["Тип цен"] ?? 0);
+            var res = prices.GetSalePrices(this.AppContext.NowDateTime, goods, discount == null ? 0 : (int)discount["Тип цен"]);
             return res.Select(p => Tuple.Create(p.Key, p.Value)).ToList();
         }
     }    

@@ -27,9 +27,9 @@ namespace CommonServices.Services
 		}
 
 		[ServiceMethod]
-		[Param("ExcelData", FieldTypeId.Object)]
-		[Param("ValuesTypes", FieldTypeId.Object)]
-		[Param("Items", FieldTypeId.Object, IsResult = true)]
+		[Param("ExcelData", FieldTypeId.Unknown)]
+		[Param("ValuesTypes", FieldTypeId.Unknown)]
+		[Param("Items", FieldTypeId.Unknown, IsResult = true)]
 		public void GetCodeVaueItems(MethodContext context)
 		{
 			var objExcelData = context["ExcelData"].GetValue();

@@ -1,3 +1,4 @@
+using CommonBase;
 using Prisanix;
 using Prisanix.Core;
 using Prisanix.Objects;

@@ -183,7 +183,7 @@ namespace CommonServices.Services
 		[ServiceMethod]
 		public string GetObjectName()
 		{
-			var o = Context.DocObject;
+			BaseObject o = Context.DocObject;
 			if(o == null)
 			{
 				o = Context.DictObject;

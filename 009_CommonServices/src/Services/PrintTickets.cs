@@ -9,7 +9,7 @@ using Prisanix.Core;
 using Prisanix.Objects;
 using Prisanix.Query;
 using Prisanix.Services;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using CellReport;
 using CommonBase;
 using Prisanix.Database;
@@ -395,8 +395,8 @@ public class PrintTickets : BaseService
     }
 
     [ServiceMethod]
-    [Param("ExcelData", FieldTypeId.Object)]
-    [Param("GoodsTable", FieldTypeId.Object, IsResult = true)]
+    [Param("ExcelData", FieldTypeId.Unknown)]
+    [Param("GoodsTable", FieldTypeId.Unknown, IsResult = true)]
     public void AddFromExcel(MethodContext context)
     {
         var o = context["ExcelData"].GetValue();

@@ -412,9 +412,14 @@ namespace Prisanix.Server.Database
             var indexFields = string.Join(", ", allFields.Select(f => f.DbFieldName).ToArray());
             var viewFields = string.Join(", ", dims.Select(f => $"{prefix}.{f}").ToArray());
             var delPriceOld = "";
+            var delRestOld = "";
 
             if (metadata.IsRest)
             {
+                // A unique index holds NULL dimensions apart, so REPLACE leaves the old row of such
+                // dimensions behind: it is removed after the new summary row is written.
+                if (dims.Any())
+                    delRestOld = $"\r\n\tDELETE FROM {metadata.ViewTableName} WHERE {equals} AND rowid <> last_insert_rowid();";
                 // The new balance is the existing summary value plus the signed row value. When no
                 // summary row exists, the sum is just the row value, because coalesce turns a NULL
                 // row value into 0.
@@ -441,7 +446,7 @@ namespace Prisanix.Server.Database
             }
 
             script = $"CREATE TRIGGER {trigger} AFTER {verb} ON {metadata.TableName}\r\nFOR EACH ROW\r\nBEGIN\r\n\t{delPriceOld}" +
-                     $"\r\n\tREPLACE INTO {metadata.ViewTableName} ({indexFields}) VALUES ({viewFields});\r\nEND;";
+                     $"\r\n\tREPLACE INTO {metadata.ViewTableName} ({indexFields}) VALUES ({viewFields});{delRestOld}\r\nEND;";
             da.Execute(script);
         }
 
