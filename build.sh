@@ -37,6 +37,8 @@ PARTS=(
   009_CommonServices/CommonServices.csproj
   029_PrisanixUIWinFormsControls/Prisanix.UI.WinForms.Controls.csproj
   027_PrisanixUIAbstractions/Prisanix.UI.Abstractions.csproj
+  017_PrisanixUIWinForms/Prisanix.UI.WinForms.csproj
+  016_PrisanixStart/Prisanix.Start.csproj
   013_Prisanix/Prisanix.Client.csproj
   014_PrisanixHost/Prisanix.Host.csproj
   022_PrisanixHostService/Prisanix.Host.Service.csproj
@@ -54,6 +56,7 @@ TESTS=(
   tests/Prisanix.Client.Tests
   tests/Prisanix.Host.Tests
   tests/CommonServices.Tests
+  tests/Prisanix.Host.Http.Tests
 )
 
 CONFIG=${CONFIG:-Debug}

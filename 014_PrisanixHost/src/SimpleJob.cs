@@ -1,5 +1,8 @@
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 using Prisanix.Core;
+using Prisanix.Host.Core;
 using Prisanix.Log;
 using Prisanix.Services;
 using Quartz;
@@ -8,7 +11,7 @@ namespace Prisanix.Host
 {
 	public class SimpleJob : IJob
 	{
-		public virtual void Execute(IJobExecutionContext context)
+		public virtual ValueTask Execute(IJobExecutionContext context, CancellationToken cancellationToken)
 		{
 			// The "as" casts yield null when an entry is of another type, so a misconfigured job
 			// is not run instead of throwing here.
@@ -21,15 +24,15 @@ namespace Prisanix.Host
 				// log entry.
 				if (appContext != null && jobSettings != null)
 				{
-					appContext.Log.Write(LogType.Information, "Входящее сообщение", 
-						"Выполнение задания: " + jobSettings.Name);
+					appContext.Log.Write(LogType.Message, "Входящее сообщение", 
+						"Выполнение задания: " + jobSettings.Name, null);
 					
 					BaseService service = appContext.Services.GetService(jobSettings.ServiceName);
 					MethodContext context1 = service.CreateContext(jobSettings.MethodName);
 					// Parameters must be set before Invoke, since the method reads them from this
 					// context.
 					foreach (ServiceParameter param in jobSettings.ServiceParameters)
-						context1[param.Name] = param.Value;
+						context1[param.Name].SetValue(param.Value);
 				
 					service.Invoke(context1);
 				}
@@ -44,6 +47,7 @@ namespace Prisanix.Host
 				else
 					HostManager.LogErrorToWindows(exception);
 			}
+			return default;
 		}
 	}
 }

@@ -8,14 +8,14 @@ using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix;
 using Prisanix.UI.WinForms.Controls;
-using KApp = Prisanix.Start.KApp;
-using KAppContext = Prisanix.AppContext;
+using KApp = Prisanix.KApp;
+using KAppContext = Prisanix.KAppContext;
 using Prisanix.UI.Abstractions;
-using Localization = Prisanix.UI.WinForms.Controls.Localization;
 
 namespace Prisanix.Start
 {
 	using Prisanix.Server.Bootstrap;
+	using Localization = Prisanix.UI.WinForms.Controls.Localization;
 
 	public static class Program
 	{
@@ -75,6 +75,10 @@ namespace Prisanix.Start
 
 		private static void CreateContext(Form form, Action success, Action fail)
 		{
+			// A failure reported by fail stops success from being called after the check.
+			bool failed = false;
+			var reportFailure = fail;
+			fail = () => { failed = true; reportFailure?.Invoke(); };
 			Prisanix.Server.KServerContext context;
 			// Clone config before using it in Task to avoid later changes of it during task execution
 			var config = (ServerConfig)ApplicationBootstrap.Config.Clone();
@@ -195,7 +199,7 @@ namespace Prisanix.Start
 							{
 								UiServices.Current.Dialogs.Show(
 									Localization.LocalHelper.GetLocalString("#SelectDatabase/DatabaseCreated"),
-									owner: form);
+									null, UiDialogButtons.Ok, owner: form);
 							})).AsyncWaitHandle.WaitOne();
 
 						}
@@ -250,8 +254,7 @@ namespace Prisanix.Start
 				}
 			}).ContinueWith(t =>
 			{
-				// t.Exception is null only when the task body ran to the end or returned early;
-				// early returns after fail() therefore still call success. Only the rethrow below
+				// success follows only a check that ran to the end: a rethrow or an earlier fail()
 				// suppresses it.
 				if (t.Exception == null && success != null) success();
 			}, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
@@ -261,7 +264,7 @@ namespace Prisanix.Start
 		/// Convert App-specific WorkFolder list to generic WorkFolderDescriptor list
 		/// </summary>
 		private static WorkFolderDescriptor[] ToWorkFolderDescriptors(
-			System.Collections.Generic.IEnumerable<WorkFolder> workFolders)
+			System.Collections.Generic.IEnumerable<Prisanix.UI.WinForms.Controls.WorkFolder> workFolders)
 		{
 			return workFolders
 				.Select(f => new WorkFolderDescriptor

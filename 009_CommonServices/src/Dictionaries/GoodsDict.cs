@@ -172,7 +172,7 @@ namespace CommonServices.Dictionaries
         /// Создание последовательного внутреннего штриход для товара в виде группы или элемента
         /// </summary>
         [ServiceMethod]
-        [Param("Current", FieldTypeId.Int)]
+        [Param("Current", FieldTypeId.Int32)]
         public void CreateInternalBarcodeInList(MethodContext context)
         {
             if (context["Current"].IsNull())
@@ -393,15 +393,15 @@ namespace CommonServices.Dictionaries
         [ServiceMethod]
         [Param("DictionaryListControl", FieldTypeId.Unknown)]
         [Param("VisibleColumns", FieldTypeId.Unknown)]
-        [Param("UseGrouping", FieldTypeId.Bool, Default = true)]
-        [Param("Parent", FieldTypeId.Dictionary)]
+        [Param("UseGrouping", FieldTypeId.Boolean, Default = true)]
+        [Param("Parent", FieldTypeId.LinkToDictionary)]
         [Param("SortBy", FieldTypeId.String)]
-        [Param("SortAsc", FieldTypeId.Bool, Default = true)]
+        [Param("SortAsc", FieldTypeId.Boolean, Default = true)]
         [Param("Filter", FieldTypeId.Unknown)]
         [Param("UserFilter", FieldTypeId.Unknown)]
         [Param("Result", FieldTypeId.Unknown, IsResult = true)]
         [Param("TreeResult", FieldTypeId.Unknown, IsResult = true)]
-        [Param("Store", FieldTypeId.Dictionary, ObjectName = "Склады")]
+        [Param("Store", FieldTypeId.LinkToDictionary, ObjectName = "Склады")]
         public void GetGoodsListData(MethodContext context)
         {
             // Prices and stock are loaded only for columns the user shows, to avoid extra queries.
@@ -599,7 +599,7 @@ namespace CommonServices.Dictionaries
         /// Получить данные для карточки товара
         /// </summary>
         [ServiceMethod]
-        [Param("Current", FieldTypeId.Dictionary, ObjectName = "Товары")]
+        [Param("Current", FieldTypeId.LinkToDictionary, ObjectName = "Товары")]
         [Param("Result", FieldTypeId.Unknown, IsResult = true)]
         public void GetGoodsDetails(MethodContext context)
         {
@@ -660,7 +660,7 @@ namespace CommonServices.Dictionaries
         /// Поиск товаров по строке поиска и возможно используя штрих-код
         /// </summary>
         [ServiceMethod]
-        [Param("HideDeleted", FieldTypeId.Bool)]
+        [Param("HideDeleted", FieldTypeId.Boolean)]
         [Param("DictionaryName", FieldTypeId.String)]
         [Param("SearchString", FieldTypeId.String)]
         [Param("Filter", FieldTypeId.Unknown)]
@@ -735,7 +735,7 @@ namespace CommonServices.Dictionaries
         }
 
         [ServiceMethod]
-        [Param("Scale", FieldTypeId.Int, IsResult = true)]
+        [Param("Scale", FieldTypeId.Int32, IsResult = true)]
         public void GetGoodScale(MethodContext context)
         {
             if (context.DocObject != null)

@@ -35,7 +35,7 @@ namespace CommonServices.Documents
 
         #region Методы сервиса
 
-        [ServiceMethod, Param("EnterOn", FieldTypeId.Document)]
+        [ServiceMethod, Param("EnterOn", FieldTypeId.LinkToDocument)]
         public void EnterOn(MethodContext context)
         {
             DocumentObject saleDoc = (DocumentObject)context["EnterOn"];
@@ -162,7 +162,7 @@ namespace CommonServices.Documents
         /// соответствующих установленному товару.
         /// </summary>
         [ServiceMethod]
-        [Param("GoodTbl", FieldTypeId.Dictionary, ObjectName = "Товары")]
+        [Param("GoodTbl", FieldTypeId.LinkToDictionary, ObjectName = "Товары")]
         [Param("QntTbl", FieldTypeId.Decimal, Scale = 3)]
         [Param("PriceTbl", FieldTypeId.Decimal, IsResult = true, Scale = 2)]
         [Param("AmountTbl", FieldTypeId.Decimal, IsResult = true, Scale = 2)]
@@ -370,7 +370,7 @@ namespace CommonServices.Documents
         [ServiceMethod]
         [Param("ScanerData", FieldTypeId.String)]
         [Param("ScaneredGoods", FieldTypeId.Unknown, IsResult = true)]
-        [Param("GoodTbl", FieldTypeId.Dictionary, IsResult = true, ObjectName = "Товары")]
+        [Param("GoodTbl", FieldTypeId.LinkToDictionary, IsResult = true, ObjectName = "Товары")]
         public void ScanerRead(MethodContext context)
         {
             // Both results are reset first so values from an earlier scan are never returned.
@@ -411,7 +411,7 @@ namespace CommonServices.Documents
         [ServiceMethod]
         [Param("ScaneredGoods", FieldTypeId.Unknown)]
         [Param("ScaneredIndex", FieldTypeId.Int32)]
-        [Param("GoodTbl", FieldTypeId.Dictionary, IsResult = true, ObjectName = "Товары")]
+        [Param("GoodTbl", FieldTypeId.LinkToDictionary, IsResult = true, ObjectName = "Товары")]
         [Param("QntTbl", FieldTypeId.Decimal, Scale = 3)]
         [Param("PriceTbl", FieldTypeId.Decimal, IsResult = true, Scale = 2)]
         [Param("AmountTbl", FieldTypeId.Decimal, IsResult = true, Scale = 2)]

@@ -108,7 +108,7 @@ namespace CommonServices.Documents
 		}
 
 		[ServiceMethod]
-		[Param("ТоварТаб", FieldTypeId.Dictionary, ObjectName = "Товары")]
+		[Param("ТоварТаб", FieldTypeId.LinkToDictionary, ObjectName = "Товары")]
 		[Param("Scale", FieldTypeId.Int32, IsResult = true)]
 		public void SetGoodScale(MethodContext context)
 		{
@@ -116,7 +116,7 @@ namespace CommonServices.Documents
 		}
 
 		[ServiceMethod]
-		[Param("ТоварТаб", FieldTypeId.Dictionary, ObjectName = "Товары")]
+		[Param("ТоварТаб", FieldTypeId.LinkToDictionary, ObjectName = "Товары")]
 		[Param("КолвоТаб", FieldTypeId.Decimal, Scale = 3)]
 		public void TableInsert(MethodContext context)
 		{
@@ -384,7 +384,7 @@ namespace CommonServices.Documents
 		[ServiceMethod]
 		[Param("ScanerData", FieldTypeId.String)]
 		[Param("ScaneredGoods", FieldTypeId.Unknown, IsResult = true)]
-		[Param("ТоварТаб", FieldTypeId.Dictionary, ObjectName = "Товары", IsResult = true)]
+		[Param("ТоварТаб", FieldTypeId.LinkToDictionary, ObjectName = "Товары", IsResult = true)]
 		[Param("КолвоТаб", FieldTypeId.Decimal, IsResult = true)]
 		public void ScanerRead(MethodContext context)
 		{
@@ -416,7 +416,7 @@ namespace CommonServices.Documents
 		[ServiceMethod]
 		[Param("ScaneredGoods", FieldTypeId.Unknown)]
 		[Param("ScaneredIndex", FieldTypeId.Int32)]
-		[Param("ТоварТаб", FieldTypeId.Dictionary, ObjectName = "Товары", IsResult = true)]
+		[Param("ТоварТаб", FieldTypeId.LinkToDictionary, ObjectName = "Товары", IsResult = true)]
 		public void CheckScaneredGoods(MethodContext context)
 		{
 			KDataTable scaneredGoods = context["ScaneredGoods"].GetValue() as KDataTable;

@@ -22,7 +22,7 @@ namespace CommonServices.Documents
         /// </summary>
         /// <param name="context">Контекст выполнения метода расширения; содержит исходные параметры табличной части документа GoodTbl и вызывающего объекта.</param>
         [ServiceMethod]
-        [Param("GoodTbl", Prisanix.Metadata.Fields.FieldTypeId.Dictionary, ObjectName = "Товары")]
+        [Param("GoodTbl", Prisanix.Metadata.Fields.FieldTypeId.LinkToDictionary, ObjectName = "Товары")]
         [Param("Scale", Prisanix.Metadata.Fields.FieldTypeId.Int32, IsResult = true)]
         public void SetGoodScale(MethodContext context)
         {

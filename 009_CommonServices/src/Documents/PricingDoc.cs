@@ -39,7 +39,7 @@ namespace CommonServices.Documents
         }
 
         [ServiceMethod]
-        [Param("EnterOn", FieldTypeId.Document)]
+        [Param("EnterOn", FieldTypeId.LinkToDocument)]
         public void EnterOn(MethodContext context)
         {
             // Reuses default initialisation so the price type is set before sale prices and
@@ -179,7 +179,7 @@ namespace CommonServices.Documents
         }
 
         [ServiceMethod]
-        [Param("ТоварТаб", FieldTypeId.Dictionary, ObjectName = "Товары")]
+        [Param("ТоварТаб", FieldTypeId.LinkToDictionary, ObjectName = "Товары")]
         [Param("SkipQuestion", FieldTypeId.Boolean, IsResult = true)]
         public void CheckSelectedGood(MethodContext context)
         {
@@ -189,7 +189,7 @@ namespace CommonServices.Documents
         }
 
         [ServiceMethod]
-        [Param("ТоварТаб", FieldTypeId.Dictionary, ObjectName = "Товары")]
+        [Param("ТоварТаб", FieldTypeId.LinkToDictionary, ObjectName = "Товары")]
         public void TableInsert(MethodContext context)
         {
             var prices =  AppContext.Services.GetService<IPrices>();

@@ -124,7 +124,7 @@ namespace CommonServices.Reports
 					rep.AddSection(level.ToString());
 
 					// Any non-dictionary value is treated as a document here.
-					var type = value.Field.TypeId == FieldTypeId.Dictionary ? ((DictionaryField)value.Field).DictionaryName : "Документ";
+					var type = value.Field.TypeId == FieldTypeId.LinkToDictionary ? ((DictionaryField)value.Field).DictionaryName : "Документ";
 					rep.SetParameter("Type", type);
 					rep.SetParameter("Code", isDoc ? (object)(Guid)value : (int)value);
 					// Codes of zero or below have no dictionary record and are shown under the

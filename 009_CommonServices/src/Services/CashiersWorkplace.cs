@@ -97,20 +97,20 @@ namespace CommonServices.Services
         /// </summary>
         [ServiceMethod]
         [Param("ScanerData", FieldTypeId.String)]
-        [Param("ShiftClosed", FieldTypeId.Bool)]
-        [Param("Store", FieldTypeId.Dictionary, ObjectName = "Склады")]
+        [Param("ShiftClosed", FieldTypeId.Boolean)]
+        [Param("Store", FieldTypeId.LinkToDictionary, ObjectName = "Склады")]
         [Param("SearchText", FieldTypeId.String, IsResult = true)]
         [Param("Table", FieldTypeId.Unknown, IsResult = true)]
-        [Param("TableRow", FieldTypeId.Int, IsResult = true)]
+        [Param("TableRow", FieldTypeId.Int32, IsResult = true)]
         [Param("MarkingTable", FieldTypeId.Unknown, IsResult = true)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
-        [Param("NewClient", FieldTypeId.Dictionary, ObjectName = "Контрагенты", IsResult = true)]
-        [Param("SkipClientScanered", FieldTypeId.Bool, IsResult = true)]
-        [Param("NewDiscount", FieldTypeId.Dictionary, ObjectName = "Скидки", IsResult = true)]
+        [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты")]
+        [Param("NewClient", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты", IsResult = true)]
+        [Param("SkipClientScanered", FieldTypeId.Boolean, IsResult = true)]
+        [Param("NewDiscount", FieldTypeId.LinkToDictionary, ObjectName = "Скидки", IsResult = true)]
         [Param("Price", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("FixedPrice", FieldTypeId.Bool, IsResult = true)]
-        [Param("CancelAfterScaner", FieldTypeId.Bool, IsResult = true)]
+        [Param("FixedPrice", FieldTypeId.Boolean, IsResult = true)]
+        [Param("CancelAfterScaner", FieldTypeId.Boolean, IsResult = true)]
         [Param("PreReceipt", FieldTypeId.LinkToAnyDocument, IsResult = true)]
         public void ScanerRead(MethodContext context)
         {
@@ -230,7 +230,7 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("CancelAfterScaner", FieldTypeId.Bool)]
+        [Param("CancelAfterScaner", FieldTypeId.Boolean)]
         public void ScanerReadEnd(bool cancelAfterScaner)
         {
             if (cancelAfterScaner) Context.Cancel("");
@@ -349,8 +349,8 @@ namespace CommonServices.Services
 
         [ServiceMethod]
         [Param("Table", FieldTypeId.Unknown, IsResult = true)]
-        [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
-        [Param("IsReturn", FieldTypeId.Bool, IsResult = true)]
+        [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты")]
+        [Param("IsReturn", FieldTypeId.Boolean, IsResult = true)]
         public void RefreshPrices(MethodContext context)
         {
             // A return keeps the prices of the original sale.
@@ -403,7 +403,7 @@ namespace CommonServices.Services
         #region Методы калькуляции скидок.
         [ServiceMethod]
         [Param("Table", FieldTypeId.Unknown, IsResult = true)]
-        [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
+        [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты")]
         [Param("Discounts", FieldTypeId.Unknown)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
@@ -735,12 +735,12 @@ namespace CommonServices.Services
         #region Методы оплаты.
         [ServiceMethod]
         [Param("SessionId", FieldTypeId.String)]
-        [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
+        [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты")]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("Discounts", FieldTypeId.Unknown)]
         [Param("DiscountName", FieldTypeId.String, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("TableRow", FieldTypeId.Int, IsResult = true)]
+        [Param("TableRow", FieldTypeId.Int32, IsResult = true)]
         [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         public void AddFromTerminal(MethodContext context)
         {
@@ -761,13 +761,13 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("Good", FieldTypeId.Dictionary, ObjectName = "Товары")]
+        [Param("Good", FieldTypeId.LinkToDictionary, ObjectName = "Товары")]
         [Param("ScanerData", FieldTypeId.String)]
-        [Param("Store", FieldTypeId.Dictionary, ObjectName = "Склады")]
+        [Param("Store", FieldTypeId.LinkToDictionary, ObjectName = "Склады")]
         [Param("Table", FieldTypeId.Unknown, IsResult = true)]
-        [Param("TableRow", FieldTypeId.Int, IsResult = true)]
+        [Param("TableRow", FieldTypeId.Int32, IsResult = true)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
+        [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты")]
         [Param("Discounts", FieldTypeId.Unknown)]
         [Param("DiscountName", FieldTypeId.String, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
@@ -797,11 +797,11 @@ namespace CommonServices.Services
 
         [ServiceMethod]
         [Param("Table", FieldTypeId.Unknown)]
-        [Param("TableRow", FieldTypeId.Int)]
-        [Param("Scale", FieldTypeId.Int, IsResult = true)]
+        [Param("TableRow", FieldTypeId.Int32)]
+        [Param("Scale", FieldTypeId.Int32, IsResult = true)]
         [Param("Quantity", FieldTypeId.Decimal, Scale = 3, IsResult = true)]
         [Param("Price", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("FixedPrice", FieldTypeId.Bool, IsResult = true)]
+        [Param("FixedPrice", FieldTypeId.Boolean, IsResult = true)]
         public void SetGoodScale(MethodContext context)
         {
             var table = GetTable();
@@ -819,11 +819,11 @@ namespace CommonServices.Services
         [ServiceMethod]
         [Param("Quantity", FieldTypeId.Decimal, Scale = 3)]
         [Param("Table", FieldTypeId.Unknown, IsResult = true)]
-        [Param("TableRow", FieldTypeId.Int)]
+        [Param("TableRow", FieldTypeId.Int32)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("Discounts", FieldTypeId.Unknown)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("BasisForReturn", FieldTypeId.Document, ObjectName = "Чек")]
+        [Param("BasisForReturn", FieldTypeId.LinkToDocument, ObjectName = "Чек")]
         public void SetQuantity(MethodContext context)
         {
             var table = GetTable();
@@ -840,7 +840,7 @@ namespace CommonServices.Services
         [ServiceMethod]
         [Param("Price", FieldTypeId.Decimal, Scale = 2)]
         [Param("Table", FieldTypeId.Unknown, IsResult = true)]
-        [Param("TableRow", FieldTypeId.Int)]
+        [Param("TableRow", FieldTypeId.Int32)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("Discounts", FieldTypeId.Unknown)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
@@ -877,12 +877,12 @@ namespace CommonServices.Services
 
         [ServiceMethod]
         [Param("Table", FieldTypeId.Unknown, IsResult = true)]
-        [Param("TableRow", FieldTypeId.Int)]
+        [Param("TableRow", FieldTypeId.Int32)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("Discounts", FieldTypeId.Unknown)]
         [Param("DiscountName", FieldTypeId.String, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("BasisForReturn", FieldTypeId.Document, ObjectName = "Чек")]
+        [Param("BasisForReturn", FieldTypeId.LinkToDocument, ObjectName = "Чек")]
         public void TableEndEdit(MethodContext context)
         {
             var table = GetTable();
@@ -902,14 +902,14 @@ namespace CommonServices.Services
 
     [ServiceMethod]
     [Param("Table", FieldTypeId.Unknown, IsResult = true)]
-    [Param("TableRow", FieldTypeId.Int)]
+    [Param("TableRow", FieldTypeId.Int32)]
     [Param("MarkingTable", FieldTypeId.Unknown, IsResult = true)]
     [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
     [Param("Discounts", FieldTypeId.Unknown)]
     [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-    [Param("IsReturn", FieldTypeId.Bool, IsResult = true)]
-    [Param("BasisForReturn", FieldTypeId.Document, ObjectName = "Чек", IsResult = true)]
-    [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты", IsResult = true)]
+    [Param("IsReturn", FieldTypeId.Boolean, IsResult = true)]
+    [Param("BasisForReturn", FieldTypeId.LinkToDocument, ObjectName = "Чек", IsResult = true)]
+    [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты", IsResult = true)]
     [Param("ClientName", FieldTypeId.String, IsResult = true)]
         public void TableRowDelete(MethodContext context)
         {
@@ -949,9 +949,9 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("NewDiscount", FieldTypeId.Dictionary, ObjectName = "Скидки")]
-        [Param("SkipPromocode", FieldTypeId.Bool, IsResult = true)]
-        [Param("SkipPassword", FieldTypeId.Bool, IsResult = true)]
+        [Param("NewDiscount", FieldTypeId.LinkToDictionary, ObjectName = "Скидки")]
+        [Param("SkipPromocode", FieldTypeId.Boolean, IsResult = true)]
+        [Param("SkipPassword", FieldTypeId.Boolean, IsResult = true)]
         public void SetSkipPromocodeAndPassword(MethodContext context)
         {
             var discount = (DictionaryObject) context["NewDiscount"];
@@ -988,10 +988,10 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
-        [Param("NewClient", FieldTypeId.Dictionary, ObjectName = "Контрагенты", IsResult = true)]
+        [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты")]
+        [Param("NewClient", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты", IsResult = true)]
         [Param("Discounts", FieldTypeId.Unknown, IsResult = true)]
-        [Param("SkipClient", FieldTypeId.Bool, IsResult = true)]
+        [Param("SkipClient", FieldTypeId.Boolean, IsResult = true)]
         public void ClearClient(MethodContext context)
         {
             if (!context["Client"].IsNull())
@@ -1026,8 +1026,8 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("ShiftClosed", FieldTypeId.Bool)]
-        [Param("IsReturn", FieldTypeId.Bool)]
+        [Param("ShiftClosed", FieldTypeId.Boolean)]
+        [Param("IsReturn", FieldTypeId.Boolean)]
         [Param("Discounts", FieldTypeId.Unknown, IsResult = true)]
         [Param("DiscountName", FieldTypeId.String, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, IsResult = true)]
@@ -1058,7 +1058,7 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("NewDiscount", FieldTypeId.Dictionary, ObjectName = "Скидки")]
+        [Param("NewDiscount", FieldTypeId.LinkToDictionary, ObjectName = "Скидки")]
         [Param("Promocode", FieldTypeId.String)]
         [Param("Password", FieldTypeId.String)]
         [Param("Discounts", FieldTypeId.Unknown, IsResult = true)]
@@ -1200,13 +1200,13 @@ namespace CommonServices.Services
 
         [ServiceMethod]
         [Param("ReceiptsList", FieldTypeId.Unknown)]
-        [Param("ReceiptIndex", FieldTypeId.Int)]
-        [Param("ReturnGood", FieldTypeId.Dictionary, ObjectName = "Товары")]
+        [Param("ReceiptIndex", FieldTypeId.Int32)]
+        [Param("ReturnGood", FieldTypeId.LinkToDictionary, ObjectName = "Товары")]
         [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("BasisForReturn", FieldTypeId.Document, ObjectName = "Чек", IsResult = true)]
-        [Param("IsReturn", FieldTypeId.Bool, IsResult = true)]
-        [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты", IsResult = true)]
+        [Param("BasisForReturn", FieldTypeId.LinkToDocument, ObjectName = "Чек", IsResult = true)]
+        [Param("IsReturn", FieldTypeId.Boolean, IsResult = true)]
+        [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты", IsResult = true)]
         [Param("ClientName", FieldTypeId.String, IsResult = true)]
         [Param("ClientButtonLabel", FieldTypeId.String, IsResult = true)]
         [Param("Discounts", FieldTypeId.Unknown, IsResult = true)]
@@ -1277,18 +1277,18 @@ namespace CommonServices.Services
         [ServiceMethod]
         [Param("Table", FieldTypeId.Unknown)]
         [Param("PaysTable", FieldTypeId.Unknown, IsResult = true)]
-        [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
+        [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты")]
         [Param("Discounts", FieldTypeId.Unknown)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2)]
-        [Param("IsReturn", FieldTypeId.Bool)]
-        [Param("RestBonuses", FieldTypeId.Int, IsResult = true)]
-        [Param("AllRestBonuses", FieldTypeId.Int, IsResult = true)]
-        [Param("GoodPrePayment", FieldTypeId.Dictionary, ObjectName = "Товары")]
-        [Param("GoodLoanPayment", FieldTypeId.Dictionary, ObjectName = "Товары")]
-        [Param("CanPrepaid", FieldTypeId.Bool, IsResult = true)]
-        [Param("CanCredit", FieldTypeId.Bool, IsResult = true)]
-        [Param("HasClient", FieldTypeId.Bool, IsResult = true)]
-        [Param("CanWithoutPrintCheck", FieldTypeId.Bool, IsResult = true)]
+        [Param("IsReturn", FieldTypeId.Boolean)]
+        [Param("RestBonuses", FieldTypeId.Int32, IsResult = true)]
+        [Param("AllRestBonuses", FieldTypeId.Int32, IsResult = true)]
+        [Param("GoodPrePayment", FieldTypeId.LinkToDictionary, ObjectName = "Товары")]
+        [Param("GoodLoanPayment", FieldTypeId.LinkToDictionary, ObjectName = "Товары")]
+        [Param("CanPrepaid", FieldTypeId.Boolean, IsResult = true)]
+        [Param("CanCredit", FieldTypeId.Boolean, IsResult = true)]
+        [Param("HasClient", FieldTypeId.Boolean, IsResult = true)]
+        [Param("CanWithoutPrintCheck", FieldTypeId.Boolean, IsResult = true)]
         public void BeforeRun(MethodContext context)
         {
             var table = GetTable();
@@ -1375,9 +1375,9 @@ namespace CommonServices.Services
 
         [ServiceMethod]
         [Param("PayAmount", FieldTypeId.Decimal, Scale = 2)]
-        [Param("PayType", FieldTypeId.Enum, ObjectName = "Типы оплат")]
+        [Param("PayType", FieldTypeId.Domain, ObjectName = "Типы оплат")]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2)]
-        [Param("Bonuses", FieldTypeId.Int)]
+        [Param("Bonuses", FieldTypeId.Int32)]
         [Param("RRN", FieldTypeId.String)]
         [Param("CardPrintLines", FieldTypeId.String)]
         [Param("PaysTable", FieldTypeId.Unknown, IsResult = true)]
@@ -1421,8 +1421,8 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("Banknote", FieldTypeId.Dictionary, ObjectName = "Купюры")]
-        [Param("Bonuses", FieldTypeId.Int)]
+        [Param("Banknote", FieldTypeId.LinkToDictionary, ObjectName = "Купюры")]
+        [Param("Bonuses", FieldTypeId.Int32)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2)]
         [Param("PaysTable", FieldTypeId.Unknown, IsResult = true)]
         [Param("OddAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
@@ -1490,24 +1490,24 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("Pos", FieldTypeId.Dictionary, ObjectName = "ККМ")]
-        [Param("Store", FieldTypeId.Dictionary, ObjectName = "Склады")]
-        [Param("ShiftNum", FieldTypeId.Int, IsResult = true)]
-        [Param("ShiftClosed", FieldTypeId.Bool, IsResult = true)]
+        [Param("Pos", FieldTypeId.LinkToDictionary, ObjectName = "ККМ")]
+        [Param("Store", FieldTypeId.LinkToDictionary, ObjectName = "Склады")]
+        [Param("ShiftNum", FieldTypeId.Int32, IsResult = true)]
+        [Param("ShiftClosed", FieldTypeId.Boolean, IsResult = true)]
 
-        [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
+        [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты")]
         [Param("Discounts", FieldTypeId.Unknown)]
         [Param("Promocode", FieldTypeId.String)]
-        [Param("Bonuses", FieldTypeId.Int)]
+        [Param("Bonuses", FieldTypeId.Int32)]
         [Param("PaysTable", FieldTypeId.Unknown)]
 
         [Param("Comment", FieldTypeId.String)]
-        [Param("ElectronicCheck", FieldTypeId.Bool)]
+        [Param("ElectronicCheck", FieldTypeId.Boolean)]
 
-        [Param("WithoutPrintCheck", FieldTypeId.Bool, Default = false)]
+        [Param("WithoutPrintCheck", FieldTypeId.Boolean, Default = false)]
         
-        [Param("IsReturn", FieldTypeId.Bool, IsResult = true)]
-        [Param("BasisForReturn", FieldTypeId.Document, ObjectName = "Чек", IsResult = true)]
+        [Param("IsReturn", FieldTypeId.Boolean, IsResult = true)]
+        [Param("BasisForReturn", FieldTypeId.LinkToDocument, ObjectName = "Чек", IsResult = true)]
 
         [Param("Table", FieldTypeId.Unknown)]
         [Param("MarkingTable", FieldTypeId.Unknown)]
@@ -1515,7 +1515,7 @@ namespace CommonServices.Services
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("OddAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         
-        [Param("Doc", FieldTypeId.Document, ObjectName = "Чек", IsResult = true)]
+        [Param("Doc", FieldTypeId.LinkToDocument, ObjectName = "Чек", IsResult = true)]
         [Param("RRN", FieldTypeId.String, IsResult = true)]
         [Param("PreReceipt", FieldTypeId.LinkToAnyDocument, IsResult = true)]
         public void Run(MethodContext context)
@@ -1766,7 +1766,7 @@ namespace CommonServices.Services
         /// Отменяет пробитие чека
         /// </summary>
         [ServiceMethod]
-        [Param("Doc", FieldTypeId.Document, ObjectName = "Чек", IsResult = true)]
+        [Param("Doc", FieldTypeId.LinkToDocument, ObjectName = "Чек", IsResult = true)]
         public void CancelRun(MethodContext context)
         {
             var receipt = (DocumentObject)context["Doc"];
@@ -1778,7 +1778,7 @@ namespace CommonServices.Services
         /// Если фискальный номер уже установлен, то вызов этого метода ни к чему не приводит.
         /// </summary>
         [ServiceMethod]
-        [Param("Doc", FieldTypeId.Document, ObjectName = "Чек")]
+        [Param("Doc", FieldTypeId.LinkToDocument, ObjectName = "Чек")]
         public void AfterRun(MethodContext context)
         {
             // Writes the fiscal number back from the first printed document that matches the
@@ -1942,8 +1942,8 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("Doc", FieldTypeId.Document, ObjectName = "Чек")]
-        [Param("PrintGoodReceiptImmediately", FieldTypeId.Bool, Default = false)]
+        [Param("Doc", FieldTypeId.LinkToDocument, ObjectName = "Чек")]
+        [Param("PrintGoodReceiptImmediately", FieldTypeId.Boolean, Default = false)]
         public void PrintGoodReceipt(MethodContext context)
         {
             var doc = (DocumentObject) context["Doc"];
@@ -1969,7 +1969,7 @@ namespace CommonServices.Services
         }
 
         [ServiceMethod]
-        [Param("CanClose", FieldTypeId.Bool, IsResult = true)]
+        [Param("CanClose", FieldTypeId.Boolean, IsResult = true)]
         [Param("Table", FieldTypeId.Unknown)]
         public void CheckClosing(MethodContext context)
         {
@@ -2061,12 +2061,12 @@ namespace CommonServices.Services
 
         [ServiceMethod]
         [Param("PreReceiptsList", FieldTypeId.Unknown)]
-        [Param("PreReceiptIndex", FieldTypeId.Int)]
-        [Param("Client", FieldTypeId.Dictionary, ObjectName = "Контрагенты")]
+        [Param("PreReceiptIndex", FieldTypeId.Int32)]
+        [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты")]
         [Param("Discounts", FieldTypeId.Unknown)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
-        [Param("TableRow", FieldTypeId.Int, IsResult = true)]
+        [Param("TableRow", FieldTypeId.Int32, IsResult = true)]
         [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("PreReceipt", FieldTypeId.LinkToAnyDocument, IsResult = true)]
         public void FillFromPreReceipt(MethodContext context)

@@ -2,13 +2,14 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Nancy.Hosting.Self;
 using NLog;
 using Prisanix.Core;
 using Prisanix.Events;
+using Prisanix.Host.Http;
 using Prisanix.Host.Services;
 using Prisanix.Localization;
 using Prisanix.Network.Discovery;
-using Prisanix.Scheduler;
 using Prisanix.Server;
 using Prisanix.Server.Bootstrap;
 using Prisanix.Server.Database;
@@ -21,7 +22,7 @@ namespace Prisanix.Host.Core;
 /// <summary>
 /// Runs the server of the host: reads Host.setting, opens the server context on the configured
 /// database, serves the facade (<see cref="PrisanixService"/>) to remote clients, advertises the
-/// host on the LAN and runs the scheduled jobs.
+/// host on the LAN, serves the HTTP pages and routes (Nancy modules) and runs the scheduled jobs.
 /// </summary>
 public static partial class HostManager
 {
@@ -34,6 +35,7 @@ public static partial class HostManager
     private static GrpcPrisanixServiceHost _remoteHost;
 #endif
     private static PrisanixLanAdvertiser _advertiser;
+    private static NancyHost _httpHost;
 
     /// <summary>Host.setting beside the program, unless PRISANIX_HOST_SETTING names another file.</summary>
     public static string SettingsFileName { get; set; } =
@@ -46,6 +48,11 @@ public static partial class HostManager
     public static string AdminListenUrl { get; set; } = Environment.GetEnvironmentVariable("PRISANIX_HOST_ADMIN_URL");
 
     private static int AdminPort => new Uri(AdminListenUrl ?? DefaultAdminListenUrl).Port;
+
+    private const string DefaultHttpListenUrl = "http://127.0.0.1:5681/";
+
+    /// <summary>Address of the HTTP pages and routes: PRISANIX_HOST_HTTP_URL, else http://127.0.0.1:5681/.</summary>
+    public static string HttpListenUrl { get; set; } = Environment.GetEnvironmentVariable("PRISANIX_HOST_HTTP_URL");
 
     /// <summary>Settings the server was last started with.</summary>
     public static HostSettings Settings { get; private set; }
@@ -64,6 +71,10 @@ public static partial class HostManager
     {
         var folder = Path.GetDirectoryName(Path.GetFullPath(SettingsFileName));
         Directory.CreateDirectory(folder);
+        // A child is found again on load only in the namespace of its element: children of another
+        // namespace than HostSettings' (work folders, HTTP routes, jobs) carry theirs.
+        foreach (var child in settings.ChildObjects.Where(c => c.GetType().Namespace != typeof(HostSettings).Namespace && !c.HaveParam("NameSpace")))
+            child.SetParam("NameSpace", child.GetType().Namespace);
         settings.Save(SettingsFileName);
     }
 
@@ -127,7 +138,24 @@ public static partial class HostManager
             else
                 Console.WriteLine("LAN-объявление: " + message);
 
-            SchedulerService.Instance.Start();
+            // The HTTP pages and routes fail soft as well (the address may be taken): the server runs without them.
+            var httpUrl = HttpListenUrl ?? DefaultHttpListenUrl;
+            try
+            {
+                _httpHost = new NancyHost(new CustomBootstrapper(), new Uri(httpUrl));
+                _httpHost.Start();
+                Console.WriteLine("HTTP: " + httpUrl);
+            }
+            catch (Exception ex)
+            {
+                _httpHost?.Dispose();
+                _httpHost = null;
+                Console.WriteLine("HTTP не запущен (" + httpUrl + "): " + ex.Message);
+            }
+
+#if !NETFRAMEWORK
+            ScheduleJobs();
+#endif
             return true;
         }
     }
@@ -139,7 +167,11 @@ public static partial class HostManager
             if (!IsStarted())
                 return;
 
-            SchedulerService.Instance.Stop();
+#if !NETFRAMEWORK
+            StopJobs();
+#endif
+            _httpHost?.Dispose();
+            _httpHost = null;
             _advertiser?.Dispose();
             _advertiser = null;
 #if NETFRAMEWORK
@@ -161,7 +193,13 @@ public static partial class HostManager
     /// </summary>
     public static bool CreateContext()
     {
-        return CreateContext(_service);
+        if (!CreateContext(_service))
+            return false;
+#if !NETFRAMEWORK
+        // The jobs hold the context they run in.
+        ScheduleJobs();
+#endif
+        return true;
     }
 
     private static bool CreateContext(PrisanixService service)
@@ -206,16 +244,17 @@ public static partial class HostManager
         return true;
     }
 
+#if NETFRAMEWORK
+    // Quartz is served for net10.0 only (HostManager.Jobs.cs): the net48 build schedules no jobs.
     public static void PauseJobs()
     {
-        SchedulerService.Instance.Stop();
     }
 
     public static void ResumeJobs()
     {
-        SchedulerService.Instance.Start();
     }
 
+#endif
     public static void LogErrorToWindows(Exception ex)
     {
         LastError = ex.Message;

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Prisanix.Host.Http;
 using Prisanix.UI.WinForms.Controls;
 
 // Host.setting is read by ParametrizedObject, which looks for its types only in marked assemblies.
@@ -8,7 +10,8 @@ namespace Prisanix.Host.Core;
 
 /// <summary>
 /// Settings of the host (Host.setting): the connection settings of <see cref="ServerConfig"/>
-/// plus the port that the server is served on and whether it starts by itself.
+/// plus the port that the server is served on, whether it starts by itself, the service methods
+/// served as HTTP routes and the scheduled jobs.
 /// </summary>
 [Serializable]
 public class HostSettings : ServerConfig
@@ -35,4 +38,10 @@ public class HostSettings : ServerConfig
         get => GetParameter<bool>();
         set => SetParameter(value);
     }
+
+    /// <summary>Service methods served as HTTP routes (MethodsModule).</summary>
+    public IEnumerable<HttpSettings> HttpSettings => GetChildren<HttpSettings>();
+
+    /// <summary>Jobs run on their schedules (SimpleJob).</summary>
+    public IEnumerable<JobSettings> Jobs => GetChildren<JobSettings>();
 }

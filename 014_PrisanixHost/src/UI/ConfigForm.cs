@@ -10,6 +10,7 @@ using System.IO;
 using System.Windows.Forms;
 using Prisanix.UI.WinForms.GridView;
 using Prisanix.Core;
+using Prisanix.Host.Core;
 
 namespace Prisanix.Host.UI
 {
@@ -238,7 +239,7 @@ namespace Prisanix.Host.UI
                 };
                 foreach (var item in _configs)
                 {
-                    result.ChildObjects.Add(new WorkFolder() { Use = item.Use, Path = item.Path, AfterModules = item.AfterModules });
+                    result.ChildObjects.Add(new Prisanix.UI.WinForms.Controls.WorkFolder() { Use = item.Use, Path = item.Path, AfterModules = item.AfterModules });
                 }
                 result.SetPlainPassword(_passwordTextBox.Text);
                 return result;

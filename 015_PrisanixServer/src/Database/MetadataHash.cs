@@ -106,11 +106,11 @@ namespace Prisanix.Server.Database
                         DomainField dom = (DomainField)f;
                         bw.Write(dom.DomainName ?? string.Empty);
                         break;
-                    case FieldTypeId.Dictionary:
+                    case FieldTypeId.LinkToDictionary:
                         DictionaryField dict = (DictionaryField)f;
                         bw.Write(dict.DictionaryName ?? string.Empty);
                         break;
-                    case FieldTypeId.Document:
+                    case FieldTypeId.LinkToDocument:
                     case FieldTypeId.DocumentRef:
                         DocumentField doc = (DocumentField)f;
                         // An empty document name writes nothing, so a null name and an empty one

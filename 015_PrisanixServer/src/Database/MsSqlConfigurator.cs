@@ -317,17 +317,17 @@ namespace Prisanix.Server.Database
 			case FieldTypeId.Byte:
 				text = "tinyint";
 				break;
-			case FieldTypeId.Long:
+			case FieldTypeId.Int64:
 				text = "bigint";
 				break;
-			case FieldTypeId.Bool:
+			case FieldTypeId.Boolean:
 				text = "bit";
 				break;
-			case FieldTypeId.Short:
+			case FieldTypeId.Int16:
 				text = "smallint";
 				break;
-			case FieldTypeId.Int:
-			case FieldTypeId.Enum:
+			case FieldTypeId.Int32:
+			case FieldTypeId.Domain:
 			case FieldTypeId.Bitmap:
 				text = "int";
 				break;
@@ -355,7 +355,7 @@ namespace Prisanix.Server.Database
 				text = ((maxLength == 0) ? "varbinary(max)" : $"varbinary({maxLength})");
 				break;
 			}
-			case FieldTypeId.Reference:
+			case FieldTypeId.LinkToDictionary:
 			case FieldTypeId.DataSource:
 			case FieldTypeId.File:
 				text = "uniqueidentifier";

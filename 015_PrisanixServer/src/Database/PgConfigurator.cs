@@ -452,14 +452,14 @@ CREATE TRIGGER {name} AFTER {operName} ON {metadata.TableName} FOR EACH ROW EXEC
         {
             return field.TypeId switch
             {
-                FieldTypeId.Short or FieldTypeId.ShortNullable or FieldTypeId.Byte => "smallint",
-                FieldTypeId.Long => "bigint",
+                FieldTypeId.Int16 or FieldTypeId.ShortNullable or FieldTypeId.Byte => "smallint",
+                FieldTypeId.Int64 => "bigint",
                 FieldTypeId.Boolean => "boolean",
-                FieldTypeId.Int or FieldTypeId.Enum or FieldTypeId.LinkToDictionary or FieldTypeId.DateNullable or FieldTypeId.TimeNullable => "integer",
+                FieldTypeId.Int32 or FieldTypeId.Domain or FieldTypeId.LinkToDictionary or FieldTypeId.DateNullable or FieldTypeId.TimeNullable => "integer",
                 FieldTypeId.Decimal => $"numeric({(isRestReg ? 38 : ((DecimalField)field).Precision)}, {((DecimalField)field).Scale})",
                 FieldTypeId.DateTime => "timestamp",
                 FieldTypeId.String => ((StringField)field).MaxLength <= 0 ? "text" : $"varchar({((StringField)field).MaxLength})",
-                FieldTypeId.Blob => "bytea",
+                FieldTypeId.Binary => "bytea",
                 FieldTypeId.ShortGuid or FieldTypeId.ShortGuidNullable or FieldTypeId.Guid or FieldTypeId.LinkToDocument or FieldTypeId.LinkToAnyDocument => "uuid",
                 _ => throw new PrisanixException($"Unknow field type: name = {field.FieldName}, type = {field.TypeId}"),
             };

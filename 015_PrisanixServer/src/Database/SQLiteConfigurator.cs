@@ -465,11 +465,11 @@ namespace Prisanix.Server.Database
                     type = "bigint";
                     break;
 
-                case FieldTypeId.Bool:
+                case FieldTypeId.Boolean:
                     type = "boolean";
                     break;
 
-                case FieldTypeId.Enum:
+                case FieldTypeId.Domain:
                 case FieldTypeId.Int32:
                 case FieldTypeId.LinkToDictionary:
                 case FieldTypeId.TypeId:

@@ -334,7 +334,7 @@ namespace Prisanix.Server.Database
 					// false, so existing rows do not keep NULL.
 					da.Execute("UPDATE " + metadata.TableName + " SET " + field.DbFieldName + " = @v", 0);
 					break;
-				case FieldTypeId.Bool:
+				case FieldTypeId.Boolean:
 					da.Execute("UPDATE " + metadata.TableName + " SET " + field.DbFieldName + " = @b", false);
 					break;
 			}
@@ -407,9 +407,9 @@ namespace Prisanix.Server.Database
 			{
 				case FieldTypeId.Number:
 				case FieldTypeId.Decimal:
-				case FieldTypeId.Bool:
-				case FieldTypeId.Enum:
-				case FieldTypeId.Reference:
+				case FieldTypeId.Boolean:
+				case FieldTypeId.Domain:
+				case FieldTypeId.LinkToDictionary:
 				case FieldTypeId.SmallNumber:
 				case FieldTypeId.Money:
 					equals = column.Type != SqlType.Decimal && column.Type != SqlType.Int && column.Type != SqlType.Bigint
@@ -423,7 +423,7 @@ namespace Prisanix.Server.Database
 					break;
 				case FieldTypeId.DateTime:
 				case FieldTypeId.Binary:
-				case FieldTypeId.Document:
+				case FieldTypeId.LinkToDocument:
 				case FieldTypeId.Version:
 				case FieldTypeId.Keymap:
 					equals = true;
@@ -464,7 +464,7 @@ namespace Prisanix.Server.Database
 
 			switch (field.TypeId)
 			{
-				case FieldTypeId.Reference:
+				case FieldTypeId.LinkToDictionary:
 					// A dictionary's own code column is not given a reference to a dictionary.
 					if (!(metadata is DictionaryMetadata && string.Equals(DictionaryMetadata.CodeFieldName, field.DbFieldName,
 						    StringComparison.CurrentCultureIgnoreCase)))
@@ -478,7 +478,7 @@ namespace Prisanix.Server.Database
 						}
 					}
 					break;
-				case FieldTypeId.Document:
+				case FieldTypeId.LinkToDocument:
 				case FieldTypeId.Version:
 					var docName = ((DocumentField)field).DocumentName;
 					if (!string.IsNullOrEmpty(docName))
@@ -557,8 +557,8 @@ namespace Prisanix.Server.Database
 						modifications |= GetTypeModification(field, column);
 					break;
 				case SqlType.Int:
-					if (field.TypeId != FieldTypeId.Number && field.TypeId != FieldTypeId.Int32 && field.TypeId != FieldTypeId.Bool &&
-					    field.TypeId != FieldTypeId.Enum && field.TypeId != FieldTypeId.Reference)
+					if (field.TypeId != FieldTypeId.Number && field.TypeId != FieldTypeId.Int32 && field.TypeId != FieldTypeId.Boolean &&
+					    field.TypeId != FieldTypeId.Domain && field.TypeId != FieldTypeId.LinkToDictionary)
 						modifications |= GetTypeModification(field, column);
 					break;
 				case SqlType.Text:
@@ -584,7 +584,7 @@ namespace Prisanix.Server.Database
 					}
 					break;
 				case SqlType.Boolean:
-					if (field.TypeId != FieldTypeId.Bool)
+					if (field.TypeId != FieldTypeId.Boolean)
 						modifications |= GetTypeModification(field, column);
 					break;
 				case SqlType.Image:
@@ -598,7 +598,7 @@ namespace Prisanix.Server.Database
 					break;
 				case SqlType.UniqueIdentifier:
 					if (field.TypeId != FieldTypeId.Keymap && field.TypeId != FieldTypeId.Version &&
-					    field.TypeId != FieldTypeId.Document && field.TypeId != FieldTypeId.Guid && field.TypeId != FieldTypeId.LinkToAnyDocument)
+					    field.TypeId != FieldTypeId.LinkToDocument && field.TypeId != FieldTypeId.Guid && field.TypeId != FieldTypeId.LinkToAnyDocument)
 						modifications |= GetTypeModification(field, column);
 					break;
 				default:

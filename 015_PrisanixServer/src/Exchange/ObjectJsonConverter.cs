@@ -123,13 +123,13 @@ namespace Prisanix.Server.Exchange
                 {
                     case FieldTypeId.Boolean:
                         dr[item.Name] = (Boolean)item.Value; break;
-                    case FieldTypeId.Int:
+                    case FieldTypeId.Int32:
                     case FieldTypeId.UniqueKey:
                     case FieldTypeId.OwnerKey:
                         dr[item.Name] = (int)item.Value; break;
-                    case FieldTypeId.SmallInt:
+                    case FieldTypeId.Int16:
                         dr[item.Name] = (short)item.Value; break;
-                    case FieldTypeId.BigInt:
+                    case FieldTypeId.Int64:
                         dr[item.Name] = (long)item.Value; break;
                     case FieldTypeId.Text:
                         dr[item.Name] = (string)item.Value; break;
@@ -137,7 +137,7 @@ namespace Prisanix.Server.Exchange
                     case FieldTypeId.ForeignKey:
                     case FieldTypeId.ExtensionKey:
                         dr[item.Name] = (Guid)item.Value; break;
-                    case FieldTypeId.TinyInt:
+                    case FieldTypeId.Byte:
                         dr[item.Name] = (Byte)item.Value; break;
                     case FieldTypeId.Decimal:
                         dr[item.Name] = (decimal)item.Value; break;

@@ -98,21 +98,21 @@ namespace Prisanix.Server.Exchange
                                     // 300 for Byte) throws instead of wrapping.
                                     newRow[item.Name] = (bool)item.Value;
                                     break;
-                                case FieldTypeId.Int:
-                                case FieldTypeId.Dictionary:
+                                case FieldTypeId.Int32:
+                                case FieldTypeId.LinkToDictionary:
                                 case FieldTypeId.Domain:
                                     newRow[item.Name] = (int)item.Value;
                                     break;
-                                case FieldTypeId.SmallInt:
+                                case FieldTypeId.Int16:
                                     newRow[item.Name] = (short)item.Value;
                                     break;
-                                case FieldTypeId.Long:
+                                case FieldTypeId.Int64:
                                     newRow[item.Name] = (long)item.Value;
                                     break;
                                 case FieldTypeId.Character:
                                     newRow[item.Name] = (string)item.Value;
                                     break;
-                                case FieldTypeId.Document:
+                                case FieldTypeId.LinkToDocument:
                                 case FieldTypeId.Rtf:
                                 case FieldTypeId.Guid:
                                     // Document and Rtf values travel as Guid, matching how they
@@ -166,10 +166,10 @@ namespace Prisanix.Server.Exchange
                     Field field;
                     switch (typeId)
                     {
-                        case FieldTypeId.Int:
+                        case FieldTypeId.Int32:
                             field = new IntField(name, dname);
                             break;
-                        case FieldTypeId.SmallInt:
+                        case FieldTypeId.Int16:
                             field = new SmallIntField(name, dname);
                             break;
                         case FieldTypeId.Decimal:
@@ -198,24 +198,24 @@ namespace Prisanix.Server.Exchange
                             // side's context name, which is never read from the JSON.
                             field = new DomainField(name, dname, dm, context.Name);
                             break;
-                        case FieldTypeId.Dictionary:
+                        case FieldTypeId.LinkToDictionary:
                             string di = jf[nameof(DictionaryField.DictionaryName)].ToObject<string>();
                             field = new DictionaryField(name, dname, di, context.Name);
                             break;
-                        case FieldTypeId.Document:
+                        case FieldTypeId.LinkToDocument:
                         case FieldTypeId.Rtf:
                             field = new DocumentField(name, dname, context.Name);
                             break;
                         case FieldTypeId.Byte:
                             field = new ByteField(name, dname);
                             break;
-                        case FieldTypeId.Long:
+                        case FieldTypeId.Int64:
                             field = new LongField(name, dname);
                             break;
                         case FieldTypeId.Guid:
                             field = new GuidField(name, dname);
                             break;
-                        case FieldTypeId.Undefined:
+                        case FieldTypeId.Unknown:
                         default:
                             // Undefined or unknown type codes stop the whole read; no partial
                             // table is returned.

@@ -341,8 +341,8 @@ namespace QuerySqlBuilding
                                 builder.SetSqlText(builder.GetSqlText() + separator + " END) AS " + stubName);
                                 break;
 
-                            case FieldTypeId.Int:
-                            case FieldTypeId.Long:
+                            case FieldTypeId.Int32:
+                            case FieldTypeId.Int64:
                             case FieldTypeId.Decimal:
                                 builder.SetSqlText(builder.GetSqlText() + separator + " END) AS " + stubName);
                                 break;

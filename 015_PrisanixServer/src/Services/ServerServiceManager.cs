@@ -230,11 +230,11 @@ namespace Prisanix.Server.Services
 									}
 									if (objMetadata.GetType() == typeof(DictionaryMetadata) && TypesAreEqual(parameterInfo.ParameterType, typeof(DictionaryObject)))
 									{
-										metadataType = FieldTypeId.Dictionary;
+										metadataType = FieldTypeId.LinkToDictionary;
 									}
 									if (objMetadata.GetType() == typeof(DocumentMetadata) && TypesAreEqual(parameterInfo.ParameterType, typeof(DocumentObject)))
 									{
-										metadataType = FieldTypeId.Document;
+										metadataType = FieldTypeId.LinkToDocument;
 									}
 									if (objMetadata.GetType() == typeof(CommonDocumentMetadata) && TypesAreEqual(parameterInfo.ParameterType, typeof(DocumentObject)))
 									{
@@ -343,7 +343,7 @@ namespace Prisanix.Server.Services
 		{
 			if (type == typeof(int?) || type == typeof(int))
 			{
-				return FieldTypeId.Int;
+				return FieldTypeId.Int32;
 			}
 			if (type == typeof(DateTime?) || type == typeof(DateTime))
 			{
@@ -371,7 +371,7 @@ namespace Prisanix.Server.Services
 			}
 			if (type == typeof(long?) || type == typeof(long))
 			{
-				return FieldTypeId.Long;
+				return FieldTypeId.Int64;
 			}
 			if (type == typeof(string))
 			{
@@ -910,11 +910,11 @@ namespace Prisanix.Server.Services
 					var ctxParamMetadata = context.MetaData.Params.FirstOrDefault(p => p.Name.Equals(parameterInfo.Name, StringComparison.OrdinalIgnoreCase));
 					if (ctxParamMetadata != null)
 					{
-						if (ctxParamMetadata.Type == FieldTypeId.Dictionary)
+						if (ctxParamMetadata.Type == FieldTypeId.LinkToDictionary)
 						{
 							context[ctxParamMetadata.Name].SetValue((paramsArray[i] as DictionaryObject)?.Code);
 						}
-						else if (ctxParamMetadata.Type == FieldTypeId.Document || ctxParamMetadata.Type == FieldTypeId.CommonDocument)
+						else if (ctxParamMetadata.Type == FieldTypeId.LinkToDocument || ctxParamMetadata.Type == FieldTypeId.CommonDocument)
 						{
 							context[ctxParamMetadata.Name].SetValue((paramsArray[i] as DocumentObject)?.Code);
 						}
@@ -945,13 +945,13 @@ namespace Prisanix.Server.Services
 						}
 						else
 						{
-							if (ctxParamMetadata.Type == FieldTypeId.Dictionary && TypesAreEqual(parameterInfo.ParameterType, typeof(DictionaryObject)))
+							if (ctxParamMetadata.Type == FieldTypeId.LinkToDictionary && TypesAreEqual(parameterInfo.ParameterType, typeof(DictionaryObject)))
 							{
 								parameters.Add((DictionaryObject)context[ctxParamMetadata.Name]);
 							}
 							else
 							{
-								if ((ctxParamMetadata.Type == FieldTypeId.Document || ctxParamMetadata.Type == FieldTypeId.CommonDocument) && TypesAreEqual(parameterInfo.ParameterType, typeof(DocumentObject)))
+								if ((ctxParamMetadata.Type == FieldTypeId.LinkToDocument || ctxParamMetadata.Type == FieldTypeId.CommonDocument) && TypesAreEqual(parameterInfo.ParameterType, typeof(DocumentObject)))
 								{
 									parameters.Add((DocumentObject)context[ctxParamMetadata.Name]);
 								}

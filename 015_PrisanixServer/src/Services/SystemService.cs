@@ -450,19 +450,19 @@ namespace Prisanix.Server.Services
 		[ServiceMethod]
 		[Param("DictionaryListControl", FieldTypeId.Variant)]
 		[Param("VisibleColumns", FieldTypeId.Variant)]
-		[Param("UseGrouping", FieldTypeId.Bool, Default = true)]
-		[Param("Parent", FieldTypeId.Dictionary)]
+		[Param("UseGrouping", FieldTypeId.Boolean, Default = true)]
+		[Param("Parent", FieldTypeId.LinkToDictionary)]
 		[Param("SortBy", FieldTypeId.String)]
-		[Param("SortAsc", FieldTypeId.Bool, Default = true)]
+		[Param("SortAsc", FieldTypeId.Boolean, Default = true)]
 		[Param("Filter", FieldTypeId.Variant, IsResult = false)]
 		[Param("UserFilter", FieldTypeId.Variant, IsResult = false)]
 		[Param("FilterCriteria", FieldTypeId.Variant, IsResult = false)]
 		[Param("GroupsFilterCriteria", FieldTypeId.Variant, IsResult = false)]
 		[Param("ElementsFilterCriteria", FieldTypeId.Variant, IsResult = false)]
-		[Param("ResultAsCriteria", FieldTypeId.Bool, Default = false)]
-		[Param("AddNotExistsFields", FieldTypeId.Bool, Default = true)]
+		[Param("ResultAsCriteria", FieldTypeId.Boolean, Default = false)]
+		[Param("AddNotExistsFields", FieldTypeId.Boolean, Default = true)]
 		[Param("Result", FieldTypeId.Variant, IsResult = true)]
-		[Param("NoTree", FieldTypeId.Bool, Default = false)]
+		[Param("NoTree", FieldTypeId.Boolean, Default = false)]
 		[Param("TreeResult", FieldTypeId.Variant, IsResult = true)]
 		public void GetDictionaryListData(MethodContext context)
 		{
@@ -523,7 +523,7 @@ namespace Prisanix.Server.Services
 				Field sortMetadataField = dictMetadata.Fields.FirstOrDefault(f => f.LikeIs(sortBy));
 				if (sortMetadataField != null)
 				{
-					if (sortMetadataField.TypeId == FieldTypeId.Dictionary && (sortField == null || sortField.Type == FieldTypeId.Dictionary))
+					if (sortMetadataField.TypeId == FieldTypeId.LinkToDictionary && (sortField == null || sortField.Type == FieldTypeId.LinkToDictionary))
 					{
 						DictionaryField dictField = sortMetadataField as DictionaryField;
 						//если справочник указанный в поле метаданных не равен справочнику контрола словаря - то получим значение из этого справочника
@@ -663,7 +663,7 @@ namespace Prisanix.Server.Services
 						else
 							qc.Where("1=1");
 					}
-					else if (fld.TypeId == FieldTypeId.Dictionary)
+					else if (fld.TypeId == FieldTypeId.LinkToDictionary)
 					{
 						Prisanix.Metadata.Fields.DictionaryField link = (Prisanix.Metadata.Fields.DictionaryField)fld;
 						Prisanix.Metadata.DictionaryMetadata m = AppContext.Metadata.Dictionaries.FirstOrDefault(m1 => m1.ObjectName == link.DictionaryName);
@@ -673,11 +673,11 @@ namespace Prisanix.Server.Services
 				}
 				foreach (Field fld in dictMetadata.EqualSearchFields)
 				{
-					if ((fld.TypeId == FieldTypeId.Int || fld.TypeId == FieldTypeId.Dictionary) && int.TryParse(searchString, out code))
+					if ((fld.TypeId == FieldTypeId.Int32 || fld.TypeId == FieldTypeId.LinkToDictionary) && int.TryParse(searchString, out code))
 						qc.Where(fld.DbFieldName + " = @SearchParam" + searchParam.ToString(CultureInfo.InvariantCulture), code);
 					else if (fld.TypeId == FieldTypeId.String)
 						qc.Where("mo." + fld.DbFieldName + " = @SearchParam" + searchParam.ToString(CultureInfo.InvariantCulture), searchString);
-					else if (fld.TypeId == FieldTypeId.Dictionary && !fld.LikeIs(DictionaryMetadata.CodeFieldName))
+					else if (fld.TypeId == FieldTypeId.LinkToDictionary && !fld.LikeIs(DictionaryMetadata.CodeFieldName))
 					{
 						DictionaryField linkField = (DictionaryField)fld;
 						qc.LeftJoin(linkField.DictionaryName, fld.FieldName, DictionaryMetadata.CodeFieldName).Where("dictField.DictionaryName.DictionaryMetadata.NameFieldName = @SearchParam", searchString);
@@ -908,7 +908,7 @@ namespace Prisanix.Server.Services
 		[Param("LastDate", FieldTypeId.DateTime, IsResult = true)]
 		[Param("JournalControl", FieldTypeId.Variant)]
 		[Param("Filter", FieldTypeId.Variant)]
-		[Param("HideDeleted", FieldTypeId.Bool)]
+		[Param("HideDeleted", FieldTypeId.Boolean)]
 		[Param("VisibleColumns", FieldTypeId.Variant)]
 		[Param("Result", FieldTypeId.Variant, IsResult = true)]
 		public void GetJournalData(MethodContext context)

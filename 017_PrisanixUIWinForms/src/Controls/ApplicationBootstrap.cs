@@ -6,7 +6,7 @@ using Prisanix.Events;
 using Prisanix.Users;
 using Prisanix.UI.Abstractions;
 using Prisanix.UI.Abstractions.Settings;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.Dialogs;
 using Prisanix.UI.WinForms.Controls.Forms;
 using Prisanix.UI.WinForms.Controls.Localization;
@@ -156,7 +156,7 @@ public static class ApplicationBootstrap
 		{
 			// The finally block makes the process exit even when clearing the locks throws.
 			if (ApplicationBootstrapState.IsLocked && KApp.Context != null)
-				KApp.Context.Lock.ClearLocks(KApp.Context.Users.CurrentUser.Code);
+				KApp.Context.Lock.ClearLocks(KApp.Context.Users.CurrentUser.Code, 0);
 		}
 		finally
 		{
@@ -316,14 +316,14 @@ public static class ApplicationBootstrap
 						if (!KApp.Context.Lock.TryLockUser(code))
 						{
 							UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Utils/UserAlreadyConnected"),
-								null, UiDialogButtons.OK, UiMessageIcon.Information);
+								null, UiDialogButtons.Ok, UiMessageIcon.Information);
 							return false;
 						}
 					}
 
 					KApp.Context.Users.SetCurrentUser(code);
 					// The old user's locks are released only after the new user is set.
-					KApp.Context.Lock.ClearLocks(oldCode);
+					KApp.Context.Lock.ClearLocks(oldCode, 0);
 					return true;
 				}
 			}
@@ -379,7 +379,7 @@ public static class ApplicationBootstrap
 		switch (result)
 		{
 			case UiDialogResult.Retry:
-				return ExceptionAction.RetryRequest;
+				return ExceptionAction.Retry;
 			case UiDialogResult.Ignore:
 				return ExceptionAction.Ignore;
 		}
@@ -404,12 +404,12 @@ public static class ApplicationBootstrap
 		switch (result)
 		{
 			case UiDialogResult.Retry:
-				return ExceptionAction.RetryRequest;
+				return ExceptionAction.Retry;
 			case UiDialogResult.Cancel:
-				return ExceptionAction.CancelOperation;
+				return ExceptionAction.Cancel;
 		}
 
 		// Any answer except Retry cancels the operation.
-		return ExceptionAction.CancelOperation;
+		return ExceptionAction.Cancel;
 	}
 }

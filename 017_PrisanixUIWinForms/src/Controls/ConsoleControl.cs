@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.Commands;
 using Prisanix.UI.WinForms.Controls.Localization;
 using Prisanix.UI.WinForms.GridView;

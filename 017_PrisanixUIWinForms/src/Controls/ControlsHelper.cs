@@ -1,4 +1,3 @@
-using CellReport.WinForms.Common;
 using Prisanix.Core;
 using Prisanix.Devices;
 using Prisanix.Metadata.Fields;
@@ -8,7 +7,6 @@ using Prisanix.UI.WinForms.Controls.Builder.Adapters;
 using Prisanix.UI.WinForms.Controls.BarCodeScaner;
 using Prisanix.UI.WinForms.Controls.Forms;
 using Prisanix.UI.WinForms.Controls.Localization;
-using Prisanix.UI.WinForms.Controls.Report;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -35,6 +33,11 @@ namespace Prisanix.UI.WinForms.Controls
 			MainForm.Controls.Add(ContentPanel);
 			ContentPanel.BringToFront();
 		}
+
+		private static GridContentAlignment ToGridAlignment(ContentAlignment alignment)
+			=> (alignment & (ContentAlignment.TopRight | ContentAlignment.MiddleRight | ContentAlignment.BottomRight)) != 0 ? GridContentAlignment.Right
+				: (alignment & (ContentAlignment.TopCenter | ContentAlignment.MiddleCenter | ContentAlignment.BottomCenter)) != 0 ? GridContentAlignment.Center
+				: GridContentAlignment.Left;
 
 		public static SplashForm CreateAndShowSplashForm()
 		{
@@ -120,7 +123,7 @@ namespace Prisanix.UI.WinForms.Controls
 				}
 		}
 
-		public static void ShowEventLog(string code, string objectTableName)
+		public static void ShowEventLog(string code = null, string objectTableName = null)
 		{
 			var eventLogForm = new LogFilterForm(code, objectTableName)
 			{
@@ -130,7 +133,7 @@ namespace Prisanix.UI.WinForms.Controls
 		}
 
 
-		public static BaseForm FindBaseForm(Control from)
+		public static BaseForm FindBaseForm(this Control from)
 		{
 			return FindForm<BaseForm>(from);
 		}
@@ -330,7 +333,7 @@ namespace Prisanix.UI.WinForms.Controls
 						FalseImage = columnMetadata.GetParam<string>(nameof(GridView.CheckBoxColumn.FalseImage)),
 					};
 					break;
-				case FieldTypeId.Integer:
+				case FieldTypeId.Int32:
 				case FieldTypeId.Decimal:
 					column = new GridView.DecimalColumn
 					{
@@ -398,7 +401,7 @@ namespace Prisanix.UI.WinForms.Controls
 					column = new GridView.ImageColumn();
 					break;
 				case FieldTypeId.Attachment:
-				case FieldTypeId.MultiAttachment:
+				case FieldTypeId.LinkToAnyDocument:
 					column = new GridView.LinkToDocumentColumn();
 					break;
 				default:
@@ -432,7 +435,7 @@ namespace Prisanix.UI.WinForms.Controls
 			// Enum.Parse throws on a footer type that does not match a name in the enum.
 			if (columnMetadata.HaveParam<GridViewColumnMetadata, string>(c => c.FooterType))
 				column.FooterType =
-					(GridView.FooterType)Enum.Parse(typeof(GridView.FooterType), columnMetadata.FooterType);
+					(GridFooterType)Enum.Parse(typeof(GridFooterType), columnMetadata.FooterType);
 
 			// The short names map to the middle row; any other value must be a full
 			// ContentAlignment name, otherwise Enum.Parse throws.
@@ -440,17 +443,17 @@ namespace Prisanix.UI.WinForms.Controls
 				switch (columnMetadata.FooterAlignment)
 				{
 					case "Right":
-						column.FooterAlignment = ContentAlignment.MiddleRight;
+						column.FooterAlignment = GridContentAlignment.Right;
 						break;
 					case "Left":
-						column.FooterAlignment = ContentAlignment.MiddleLeft;
+						column.FooterAlignment = GridContentAlignment.Left;
 						break;
 					case "Center":
-						column.FooterAlignment = ContentAlignment.MiddleCenter;
+						column.FooterAlignment = GridContentAlignment.Center;
 						break;
 					default:
 						column.FooterAlignment =
-							(ContentAlignment)Enum.Parse(typeof(ContentAlignment), columnMetadata.FooterAlignment);
+							ToGridAlignment((ContentAlignment)Enum.Parse(typeof(ContentAlignment), columnMetadata.FooterAlignment));
 						break;
 				}
 
@@ -487,7 +490,7 @@ namespace Prisanix.UI.WinForms.Controls
 					column = new GridView.DecimalColumn();
 					((GridView.DecimalColumn)column).DecimalScale = decimalField.Scale;
 					break;
-				case FieldTypeId.Integer:
+				case FieldTypeId.Int32:
 					column = new GridView.DecimalColumn();
 					((GridView.DecimalColumn)column).DecimalScale = 0;
 					break;
@@ -512,7 +515,7 @@ namespace Prisanix.UI.WinForms.Controls
 					column = new GridView.ImageColumn();
 					break;
 				case FieldTypeId.Attachment:
-				case FieldTypeId.MultiAttachment:
+				case FieldTypeId.LinkToAnyDocument:
 					column = new GridView.LinkToDocumentColumn();
 					break;
 				default:

@@ -10,7 +10,7 @@ using Prisanix.Metadata;
 using Prisanix.Objects;
 using Prisanix.Query;
 using Prisanix.Services;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.CommonControls;
 using Prisanix.UI.WinForms.Controls.Commands;
 using Prisanix.UI.WinForms.Controls.Forms;
@@ -255,7 +255,7 @@ namespace Prisanix.UI.WinForms.Controls
       // A deleted flag is added only for the Active or Deleted status. For OnlyLine or OnlyGroup
       // type, an IsGroup value of 1 or 0 is added. Any other setting adds no condition for that
       // field.
-      if ((DictionaryStatus == DictionaryStatusFilter.Active) || (DictionaryStatus == DictionaryStatusFilter.Deleted))
+      if ((DictionaryStatus == DictionaryStatusFilter.NotDeleted) || (DictionaryStatus == DictionaryStatusFilter.Deleted))
       {
         filter.Add(new DictionaryListFilterField
         {
@@ -265,12 +265,12 @@ namespace Prisanix.UI.WinForms.Controls
         });
       }
 
-      if ((DictionaryType == DictionaryTypeFilter.OnlyLine) || (DictionaryType == DictionaryTypeFilter.OnlyGroup))
+      if ((DictionaryType == DictionaryTypeFilter.Elements) || (DictionaryType == DictionaryTypeFilter.Groups))
       {
         filter.Add(new DictionaryListFilterField
         {
           Operation = WhereOperation.Equal,
-          Value = DictionaryType == DictionaryTypeFilter.OnlyGroup ? 1 : 0,
+          Value = DictionaryType == DictionaryTypeFilter.Groups ? 1 : 0,
           FieldName = DictionaryMetadata.IsGroupFieldName
         });
       }
@@ -384,13 +384,13 @@ namespace Prisanix.UI.WinForms.Controls
       // returns -1 and is not reported.
       switch (DictionaryType)
       {
-        case DictionaryTypeFilter.OnlyLine:
+        case DictionaryTypeFilter.Elements:
           if (dict.IsGroup)
           {
             return -1;
           }
           break;
-        case DictionaryTypeFilter.OnlyGroup:
+        case DictionaryTypeFilter.Groups:
           if (!dict.IsGroup)
           {
             return -1;
@@ -400,7 +400,7 @@ namespace Prisanix.UI.WinForms.Controls
 
       switch (DictionaryStatus)
       {
-        case DictionaryStatusFilter.Active:
+        case DictionaryStatusFilter.NotDeleted:
           if (dict.IsDeleted)
           {
             return -1;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using PermissionType = Prisanix.Users.DictionaryPermission.PermissionType;
 using System.Linq;
 using Prisanix.Core;
 using Prisanix.Metadata;
@@ -7,10 +8,9 @@ using Prisanix.Objects;
 using Prisanix.Services;
 using Prisanix.UI.Abstractions;
 using Prisanix.UI.WinForms.Controls.Builder;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.Forms;
 using Prisanix.UI.WinForms.Controls.Localization;
-using Prisanix.Users.DictionaryPermission;
 
 namespace Prisanix.UI.WinForms.Controls
 {
@@ -30,19 +30,19 @@ namespace Prisanix.UI.WinForms.Controls
         {
             switch (status)
             {
-                case DictionaryStatusFilter.DeletedOnly:
+                case DictionaryStatusFilter.Deleted:
                     if (!dict.IsDeleted)
                     {
-                        UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Dictionary/Selector/NeedToSelectDeleted"), LocalHelper.GetLocalString("#Dictionary/Selector/Select"), UiDialogButtons.OK, UiMessageIcon.Asterisk);
+                        UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Dictionary/Selector/NeedToSelectDeleted"), LocalHelper.GetLocalString("#Dictionary/Selector/Select"), UiDialogButtons.Ok, UiMessageIcon.Information);
                         return false;
                     }
 
                     break;
 
-                case DictionaryStatusFilter.NotDeletedOnly:
+                case DictionaryStatusFilter.NotDeleted:
                     if (dict.IsDeleted)
                     {
-                        UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Dictionary/Selector/NeedToSelectNotDeleted"), LocalHelper.GetLocalString("#Dictionary/Selector/Select"), UiDialogButtons.OK, UiMessageIcon.Asterisk);
+                        UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Dictionary/Selector/NeedToSelectNotDeleted"), LocalHelper.GetLocalString("#Dictionary/Selector/Select"), UiDialogButtons.Ok, UiMessageIcon.Information);
                         return false;
                     }
 
@@ -51,19 +51,19 @@ namespace Prisanix.UI.WinForms.Controls
 
             switch (type)
             {
-                case DictionaryTypeFilter.ElementsOnly:
+                case DictionaryTypeFilter.Elements:
                     if (dict.IsGroup)
                     {
-                        UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Dictionary/Selector/NeedToSelectElement"), LocalHelper.GetLocalString("#Dictionary/Selector/Select"), UiDialogButtons.OK, UiMessageIcon.Asterisk);
+                        UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Dictionary/Selector/NeedToSelectElement"), LocalHelper.GetLocalString("#Dictionary/Selector/Select"), UiDialogButtons.Ok, UiMessageIcon.Information);
                         return false;
                     }
 
                     break;
 
-                case DictionaryTypeFilter.GroupsOnly:
+                case DictionaryTypeFilter.Groups:
                     if (!dict.IsGroup)
                     {
-                        UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Dictionary/Selector/NeedToSelectGroup"), LocalHelper.GetLocalString("#Dictionary/Selector/Select"), UiDialogButtons.OK, UiMessageIcon.Asterisk);
+                        UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Dictionary/Selector/NeedToSelectGroup"), LocalHelper.GetLocalString("#Dictionary/Selector/Select"), UiDialogButtons.Ok, UiMessageIcon.Information);
                         return false;
                     }
 
@@ -118,7 +118,7 @@ namespace Prisanix.UI.WinForms.Controls
 		/// is looked up in the same dictionary. Only the fields initData reports as changed are
 		/// copied; the rest keep the defaults of the new item.
 		/// </summary>
-		public static DictionaryObject CreateElementWithPermissions(string dictName, int? parentCode, KDataRow initData)
+		public static DictionaryObject CreateElementWithPermissions(string dictName, int? parentCode, KDataRow initData = null)
 		{
 			if (KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context, PermissionType.Create).Contains(dictName))
 			{
@@ -186,13 +186,13 @@ namespace Prisanix.UI.WinForms.Controls
                                                          {
                                                              if (f.DictionaryName == obj.MetaData.ObjectName)
                                                              {
-                                                                 if (f.Type == DictionaryType.Both)
+                                                                 if (f.Type == DictionaryType.All)
                                                                      return true;
 
-                                                                 if (f.Type == DictionaryType.Element && !obj.IsGroup)
+                                                                 if (f.Type == DictionaryType.Elements && !obj.IsGroup)
                                                                      return true;
 
-                                                                 if (f.Type == DictionaryType.Group && obj.IsGroup)
+                                                                 if (f.Type == DictionaryType.Groups && obj.IsGroup)
                                                                      return true;
                                                              }
 
@@ -346,7 +346,7 @@ namespace Prisanix.UI.WinForms.Controls
             {
                 // Without Write permission the form is always read-only. The readOnly argument can
                 // only make it stricter, never grant editing.
-                bool canWrite = KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context,PermissionType.Write).Contains(dict.MetaData.ObjectName);
+                bool canWrite = KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context,PermissionType.Edit).Contains(dict.MetaData.ObjectName);
                 ShowForm(baseForm, dict, modal, !canWrite || readOnly);
             }
         }
@@ -360,11 +360,11 @@ namespace Prisanix.UI.WinForms.Controls
         /// <param name="code">
         /// Код элемента для открытия.
         /// </param>
-        public static void Open(string dictName, int code, bool modal, bool readOnly, BaseForm baseForm)
+        public static void Open(string dictName, int code, bool modal = false, bool readOnly = false, BaseForm baseForm = null)
         {
             if (KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context,PermissionType.Read).Contains(dictName))
             {
-                bool canWrite = KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context,PermissionType.Write).Contains(dictName);
+                bool canWrite = KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context,PermissionType.Edit).Contains(dictName);
                 DictionaryObject dict = KApp.Context.Repository.GetDictionaryItem(dictName, code);
                 if (dict == null)
                     return;

@@ -9,7 +9,7 @@ using Prisanix.Metadata.Fields;
 using Prisanix.Metadata;
 using Prisanix.Events;
 using Prisanix.UI;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.Localization;
 using Prisanix.UI.Abstractions;
 using Prisanix.UI.WinForms.Controls.Builder;
@@ -30,7 +30,7 @@ namespace Prisanix.UI.WinForms.Controls
         public static void Open(DocumentObject doc, BaseForm baseForm)
         {
             // Проверка прав на отображение документа
-            if (!KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Show).Contains(doc.MetaData.ObjectName))
+            if (!KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Read).Contains(doc.MetaData.ObjectName))
                 return;
 
             // If the document is already open, its window is brought forward instead of opening a
@@ -101,7 +101,7 @@ namespace Prisanix.UI.WinForms.Controls
         /// </summary>
         /// <param name="code">Код документа.</param>
         /// <param name="baseForm">Форма, которая отображается.</param>
-        public static void Open(Guid code, BaseForm baseForm)
+        public static void Open(Guid code, BaseForm baseForm = null)
         {
             try
             {
@@ -114,7 +114,7 @@ namespace Prisanix.UI.WinForms.Controls
                     return;
 
                 // Проверка прав на отображение документа
-                if (!KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Show).Contains(docMetadata.ObjectName) ||
+                if (!KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Read).Contains(docMetadata.ObjectName) ||
                     !CheckClosePeriodDate(headerDoc.DocDateTime))
                     return;
 
@@ -193,7 +193,7 @@ namespace Prisanix.UI.WinForms.Controls
 
                 List<string> docs = new List<string>();
                 foreach (var docName in allDocs)
-                    if (KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Enter).Contains(docName))
+                    if (KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Create).Contains(docName))
                         docs.Add(docName);
 
                 return docs;
@@ -244,7 +244,7 @@ namespace Prisanix.UI.WinForms.Controls
 
         public static Guid? EnterOn(string docName, Guid onDocCode, BaseForm baseForm, FormContext initContext = null)
         {
-            if (!KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Enter).Contains(docName))
+            if (!KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Create).Contains(docName))
                 return null;
 
             var docFormMetadata = KApp.Context.Metadata.Forms
@@ -300,7 +300,7 @@ namespace Prisanix.UI.WinForms.Controls
                 return Guid.Empty;
 
             var metadata = document.MetaData;
-            if (!KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Enter).Contains(metadata.ObjectName))
+            if (!KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Create).Contains(metadata.ObjectName))
                 return Guid.Empty;
 
             var docFormMetadata = KApp.Context.Metadata.Forms
@@ -464,15 +464,15 @@ namespace Prisanix.UI.WinForms.Controls
                 {
                     switch (doc.Status)
                     {
-                        case DocumentStatus.ForDelete:
+                        case DocumentStatus.Deleted:
                             if (UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/UnmarkForDeleteQuestion"),
-                            LocalHelper.GetLocalString("#Delete"), UiDialogButtons.OkCancel, UiMessageIcon.Question) == UiDialogResult.Cancel)
+                            LocalHelper.GetLocalString("#Delete"), UiDialogButtons.YesNo, UiMessageIcon.Question) == UiDialogResult.No)
                                 return null;
                             break;
-                        case DocumentStatus.Draft:
-                        case DocumentStatus.Actual:
+                        case DocumentStatus.Unregistered:
+                        case DocumentStatus.Registered:
                             if (UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/MarkForDeleteQuestion"),
-                            LocalHelper.GetLocalString("#Delete"), UiDialogButtons.OkCancel, UiMessageIcon.Question) == UiDialogResult.Cancel)
+                            LocalHelper.GetLocalString("#Delete"), UiDialogButtons.YesNo, UiMessageIcon.Question) == UiDialogResult.No)
                                 return null;
                             break;
                     }
@@ -488,8 +488,8 @@ namespace Prisanix.UI.WinForms.Controls
                     // Deleting toggles the mark: a document already marked for deletion goes back
                     // to Draft, and any other goes to ForDelete.
                     var result = KApp.Context.Repository.ProcessDocumentTo(doc,
-                        doc.Status == DocumentStatus.ForDelete ? DocumentStatus.Draft :
-                        DocumentStatus.ForDelete, true); 
+                        doc.Status == DocumentStatus.Deleted ? DocumentStatus.Unregistered :
+                        DocumentStatus.Deleted, true); 
 
                     if (result.Canceled)
                     {
@@ -519,12 +519,12 @@ namespace Prisanix.UI.WinForms.Controls
         /// </summary>
         public static DocumentObject Unregist(DocumentObject doc, BaseForm baseForm)
         {
-            var hasDocUnregPermission = KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Unreg).Contains(doc.MetaData.ObjectName);
+            var hasDocUnregPermission = KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.UnRegistration).Contains(doc.MetaData.ObjectName);
 
             // The confirmation comes before the permission check, so a user without rights is
             // still asked, then nothing happens.
             if (UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/UnregQuestion"),
-                LocalHelper.GetLocalString("#Warning"), UiDialogButtons.OkCancel, UiMessageIcon.Question) == UiDialogResult.Cancel)
+                LocalHelper.GetLocalString("#Warning"), UiDialogButtons.YesNo, UiMessageIcon.Question) == UiDialogResult.No)
                 return null;
             if (KApp.Context.Users.CurrentUser.IsAdmin() || (hasDocUnregPermission && 
                 CheckEditPeriod(baseForm, doc) && KApp.Context.IsOurDocument(doc)))
@@ -537,7 +537,7 @@ namespace Prisanix.UI.WinForms.Controls
                     // The repository works on a clone, so if it cancels, the caller's object keeps
                     // its state. The last argument is true on the first attempt and false on the
                     // admin's forced retry.
-                    var result = KApp.Context.Repository.ProcessDocumentTo(doc.Clone(), DocumentStatus.Draft, true);
+                    var result = KApp.Context.Repository.ProcessDocumentTo(doc.Clone(), DocumentStatus.Unregistered, true);
 
                     // Only an admin, and only for a sequence-control cancellation, may confirm a
                     // second attempt with the last argument set to false. Any other cancellation
@@ -546,8 +546,8 @@ namespace Prisanix.UI.WinForms.Controls
                     {
                         WriteToConsole(baseForm, result, MessageType.Warning);
                         if (UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/UnregQuestionWithWarning"),
-                            LocalHelper.GetLocalString("#Warning"), UiDialogButtons.OkCancel, UiMessageIcon.Warning) == UiDialogResult.Ok)
-                                result = KApp.Context.Repository.ProcessDocumentTo(doc.Clone(), DocumentStatus.Draft, false);
+                            LocalHelper.GetLocalString("#Warning"), UiDialogButtons.YesNo, UiMessageIcon.Warning) == UiDialogResult.Yes)
+                                result = KApp.Context.Repository.ProcessDocumentTo(doc.Clone(), DocumentStatus.Unregistered, false);
                         else
                             return null;
                     }
@@ -588,7 +588,7 @@ namespace Prisanix.UI.WinForms.Controls
             // With no register records, a message is shown and no empty form is opened.
             if (regNames.Length == 0)
             {
-                UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/DocDoesNotHaveActions"));
+                UiServices.Current.Dialogs.Alert(LocalHelper.GetLocalString("#Document/DocDoesNotHaveActions"));
                 return;
             }
 

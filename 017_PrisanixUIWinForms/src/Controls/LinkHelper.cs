@@ -195,7 +195,7 @@ namespace Prisanix.UI.WinForms.Controls
 						break;
 					case "dictionaries":
 						var allowedDictionaries = KApp.Context.Users.CurrentUser.Role
-							.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.View).ToList();
+							.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.Read).ToList();
 						fields = new List<Field>
 						{                                                               
 							new StringField("DictTitle", LocalHelper.GetLocalString("#Dictionary"), 4096),

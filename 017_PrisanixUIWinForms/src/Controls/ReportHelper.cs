@@ -14,6 +14,8 @@ using Prisanix.UI.WinForms.Controls.Forms;
 using Prisanix.UI.WinForms.Controls.Localization;
 using CellReportCore = CellReport.Core;
 
+[assembly: Prisanix.Core.HaveParametrizedObject]
+
 namespace Prisanix.UI.WinForms.Controls
 {
     internal static class ReportHelper

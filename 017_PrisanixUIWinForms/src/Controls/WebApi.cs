@@ -31,7 +31,8 @@ namespace Prisanix.UI.WinForms.Controls
 
 
         static private readonly string SessionId = Guid.NewGuid().ToString();
-        static private readonly string ApiUrl = "http://api.product-updates.example/";
+        // A setting of the machine (PRISANIX_WEBAPI_URL) may point the service elsewhere.
+        static private readonly string ApiUrl = Environment.GetEnvironmentVariable("PRISANIX_WEBAPI_URL") ?? "http://api.product-updates.example/";
 
         public async void SendError(string message, string detail, string callStack = "", string form = "")
         {
@@ -65,6 +66,28 @@ namespace Prisanix.UI.WinForms.Controls
             }
         }
 
+
+        public enum StatType
+        {
+            Start,
+            Final
+        }
+
+        public async void SendStatInfo(StatType type, object info)
+        {
+            try
+            {
+                using (var client = CreateHttpClient())
+                {
+                    var serialized = JsonConvert.SerializeObject(new { Type = type.ToString(), DateTime = DateTime.Now, Session = SessionId, Info = info });
+                    var result = await client.PostAsync(ApiUrl + "stat", new StringContent(serialized, System.Text.Encoding.UTF8, "application/json"));
+                }
+            }
+            catch (Exception)
+            {
+
+            }
+        }
 
         public class VersionInfo
         {

@@ -133,7 +133,7 @@ namespace Prisanix.UI.WinForms.Controls
 					// current settings back when it closes and undo the clear.
 					form.SkipParamsSave = true;
 					KApp.Context.Repository.SetParam(null, KApp.Context.Users.CurrentUser.Code, meta.Name, null);
-                    UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Users/ParamsCleared"));
+                    UiServices.Current.Dialogs.Alert(LocalHelper.GetLocalString("#Users/ParamsCleared"));
 				}
 			}
 		}

@@ -97,7 +97,7 @@ namespace Prisanix.UI.WinForms.GridView
             switch (field.TypeId)
             {
                 case FieldTypeId.Byte:
-                case FieldTypeId.Integer:
+                case FieldTypeId.Int32:
                 case FieldTypeId.Int64:
                 case FieldTypeId.Short:
                     return new DecimalColumn { Host = host, DataEditor = dataEditor, DecimalScale = 0, FieldName = fieldName };

@@ -1,4 +1,5 @@
 using System;
+using Prisanix.UI.WinForms.Controls;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -9,6 +10,7 @@ using Prisanix.UI.WinForms.Controls.Properties;
 
 namespace Prisanix.UI.WinForms.GridView
 {
+    using Resources = Prisanix.UI.WinForms.Controls.Properties.Resources;
 	/// <summary>
 	/// Icon column for a dictionary entry, indexed from whether it is a group and whether it is
 	/// deleted.

@@ -1,4 +1,5 @@
 using System;
+using Prisanix.UI.WinForms.Controls;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
@@ -9,6 +10,7 @@ using Prisanix.UI.WinForms.Controls.Properties;
 
 namespace Prisanix.UI.WinForms.GridView
 {
+    using Resources = Prisanix.UI.WinForms.Controls.Properties.Resources;
 	public class DocStatusColumn : BaseColumn
 	{
 		public DocStatusColumn()
@@ -54,11 +56,11 @@ namespace Prisanix.UI.WinForms.GridView
 				// Statuses not listed here show as empty text.
 				switch (value)
 				{
-					case DocumentStatus.New:
+					case DocumentStatus.Unregistered:
 						return "";
-					case DocumentStatus.Rejected:
+					case DocumentStatus.Deleted:
 						return "X";
-					case DocumentStatus.Confirmed:
+					case DocumentStatus.Registered:
 						return "\u2713";
 				}
 			}

@@ -8,6 +8,7 @@ using CellReport;
 
 namespace Prisanix.UI.WinForms.GridView
 {
+    using Resources = Prisanix.UI.WinForms.Controls.Properties.Resources;
 	public static class GridViewExporter
 	{
 		/// <summary>
@@ -104,7 +105,7 @@ namespace Prisanix.UI.WinForms.GridView
 					rep.SetParameter("Строка", cell.Text);
 					// A centred footer is printed right-aligned; every other alignment becomes
 					// left.
-					rep.SetParameter("Выравнивание", cell.Alignment == GridContentAlignment.MiddleCenter ?
+					rep.SetParameter("Выравнивание", cell.Alignment == GridContentAlignment.Center ?
 						HorizontalAlignment.Right : HorizontalAlignment.Left);
 				}
 			}

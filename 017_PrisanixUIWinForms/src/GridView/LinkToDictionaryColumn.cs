@@ -7,8 +7,8 @@ using Prisanix.Database;
 using Prisanix.Objects;
 using Prisanix.UI.WinForms.Controls.CommonControls;
 using Prisanix.UI.WinForms.Controls;
-using Prisanix.Reporting;
 using Prisanix.Licensing;
+using Prisanix.Core;
 
 namespace Prisanix.UI.WinForms.GridView
 {
@@ -58,7 +58,7 @@ namespace Prisanix.UI.WinForms.GridView
 			ShowOpenButton = false;
 			ShowSelectButton = true;
 			ShowClearButton = true;
-			DictionaryType = DictionaryTypeFilter.None;
+			DictionaryType = DictionaryTypeFilter.All;
 		}
 
 		public override void Render(Graphics g, RectangleF bounds, int row, Prisanix.UI.Abstractions.Grid.GridDataSourceBase dataSource)
@@ -74,7 +74,7 @@ namespace Prisanix.UI.WinForms.GridView
 			_selector = new DictionarySingleSelector(DictionaryName)
 			{
 				Font = TextFont,
-				DictionaryStatus = DictionaryStatusFilter.NotIsMarkedForDeletion,
+				DictionaryStatus = DictionaryStatusFilter.NotDeleted,
 				ShowClearButton = ShowClearButton,
 				ShowOpenButton = ShowOpenButton,
 				ShowSelectButton = ShowSelectButton,

@@ -6,8 +6,8 @@ using System.Drawing.Design;
 using Prisanix.Database;
 using Prisanix.Objects;
 using Prisanix.UI.WinForms.Controls;
-using Prisanix.Reporting;
 using Prisanix.Licensing;
+using Prisanix.Core;
 
 namespace Prisanix.UI.WinForms.GridView
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Prisanix.Core;
+using Prisanix.Host.Core;
 using Prisanix.Services;
 using Nancy;
 

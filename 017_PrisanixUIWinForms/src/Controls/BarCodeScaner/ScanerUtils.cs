@@ -20,11 +20,11 @@ namespace Prisanix.UI.WinForms.Controls.BarCodeScaner
 
         private static BarcodeScannerListener _barcodeScannerListener;
         private static Form _form;
-        public static void StartScaner(Prisanix.UI.Configuration.BaseConfig config, Form form)
+        public static void StartScaner(BaseConfig config, Form form)
         {
             _form = form;
             var scannerConfigs =
-                config.Devices.Where(c => c.Type == Prisanix.Devices.DeviceType.Scanner);
+                config.Devices.Where(c => c.Type == Prisanix.Devices.DeviceType.BarCodeScaner);
             // Each scanner entry has its own try block, so a failure on the serial port does not
             // stop the USB scanner from being set up, and the other way round.
             foreach (var scannerConfig in scannerConfigs)

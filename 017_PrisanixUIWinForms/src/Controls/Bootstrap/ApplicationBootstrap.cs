@@ -3,23 +3,19 @@ using Prisanix.Core;
 using Prisanix.Events;
 using Prisanix.Log;
 using Prisanix.UI.Abstractions;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.BarCodeScaner;
 using Prisanix.UI.WinForms.Controls.Forms;
 using System.Threading.Tasks;
 using Prisanix.UI.WinForms.Controls.Localization;
 using System.Security.Principal;
 using Prisanix.Database;
-using Prisanix.Devices.BarCodeScaner;
-using Prisanix.Network.Http;
 using Prisanix.UI.WinForms.Controls.Dialogs;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using System.Linq;
 using System.Resources;
-using Prisanix.UI.Console.Elements;
 using Prisanix.Users;
-using Prisanix.UI.WinForms.Controls.Editors;
 using Prisanix.Devices;
 
 namespace Prisanix.UI.WinForms.Controls.Bootstrap
@@ -186,10 +182,11 @@ namespace Prisanix.UI.WinForms.Controls.Bootstrap
             Prisanix.UI.Abstractions.Settings.LocalUserParameter.ResolveApplicationName = ApplicationBootstrap.GetApplicationName;
             string commonAppDataPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
             // Makes sure the shared application data folder exists before anything writes to it.
-            if (!System.IO.Directory.Exists(System.IO.Path.Combine(commonAppDataPath, UI.Properties.Settings.Default.CommonAppPath)))
-                System.IO.Directory.CreateDirectory(System.IO.Path.Combine(commonAppDataPath, UI.Properties.Settings.Default.CommonAppPath));
+            if (!System.IO.Directory.Exists(System.IO.Path.Combine(commonAppDataPath, Settings.Default.CommonAppPath)))
+                System.IO.Directory.CreateDirectory(System.IO.Path.Combine(commonAppDataPath, Settings.Default.CommonAppPath));
             // DPI awareness is declared before any window is created.
-            SetProcessDPIAware();
+            if (System.Environment.OSVersion.Platform == System.PlatformID.Win32NT)
+                SetProcessDPIAware();
             // Handlers are attached before controls load, so errors raised while loading them are
             // reported.
             System.Windows.Forms.Application.ThreadException += ApplicationBootstrapHandlers.ApplicationOnThreadException;
@@ -286,7 +283,7 @@ namespace Prisanix.UI.WinForms.Controls.Bootstrap
                     KApp.Context.Lock.ClearLocks(TimeSpan.FromMilliseconds(EventManager.CheckEventsInterval * 2).Seconds + 1);
                     if (!KApp.Context.Lock.TryLockUser(userCode))
                     {
-                        UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Utils/UserAlreadyConnected"));
+                        UiServices.Current.Dialogs.Alert(LocalHelper.GetLocalString("#Utils/UserAlreadyConnected"));
                         autoLoginSkipped = true;
                         continue;
                     }
@@ -305,7 +302,7 @@ namespace Prisanix.UI.WinForms.Controls.Bootstrap
                 if (!KApp.Context.Users.CurrentUser.IsAdmin())
                 {
                     UiServices.Current.Dialogs.Warn(LocalHelper.GetLocalString("#Utils/NeedAdminForUpdateDatabase"));
-                    KApp.Context.Lock.ClearLocks(KApp.Context.Users.CurrentUser.Code);
+                    KApp.Context.Lock.ClearLocks(KApp.Context.Users.CurrentUser.Code, 0);
                     loggedIn = false;
                     autoLoginSkipped = true;
                     continue;
@@ -332,7 +329,7 @@ namespace Prisanix.UI.WinForms.Controls.Bootstrap
         {
             if (ApplicationBootstrapState.IsLocked && KApp.Context != null)
             {
-                KApp.Context.Lock.ClearLocks(KApp.Context.Users.CurrentUser.Code);
+                KApp.Context.Lock.ClearLocks(KApp.Context.Users.CurrentUser.Code, 0);
             }
         }
     }
@@ -364,8 +361,8 @@ namespace Prisanix.UI.WinForms.Controls.Bootstrap
                 if (UiServices.Current.Dialogs.Show(
                     LocalHelper.GetLocalString("#Utils/DatabaseLockedTryToUnlock"),
                     LocalHelper.GetLocalString("#Error"),
-                    UiDialogButtons.OkCancel,
-                    UiMessageIcon.Exclamation) != UiDialogResult.Ok)
+                    UiDialogButtons.YesNo,
+                    UiMessageIcon.Warning) != UiDialogResult.Yes)
                 {
                     ApplicationBootstrap.ExitFromApplication();
                 }
@@ -393,7 +390,7 @@ namespace Prisanix.UI.WinForms.Controls.Bootstrap
                 configurator.ReleaseDatabase(currentUser.Code);
             }
 
-            UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#DatabaseUpdate/Complete"));
+            UiServices.Current.Dialogs.Alert(LocalHelper.GetLocalString("#DatabaseUpdate/Complete"));
             if (contextFactory != null)
             {
                 // The context is rebuilt after the update, with no callbacks, so it matches the

@@ -1,7 +1,6 @@
 using Prisanix.Services;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.Forms;
-using Prisanix.UI.WinForms.Controls.Grids;
 using System;
 using System.Reflection;
 using System.Threading.Tasks;

@@ -41,7 +41,8 @@ namespace Prisanix.UI.WinForms.Controls.Builder
         public abstract bool DoActions(IEnumerable<Prisanix.UI.ActionMetadata> actions, bool async, BaseForm baseForm);
         public abstract bool DoActions(IEnumerable<Prisanix.UI.ActionMetadata> actions, bool async, BaseForm baseForm, Action success, Action failed);
         public abstract bool DoServiceAction(ServiceActionMetadata serviceAction, IEnumerable<Prisanix.UI.ActionMetadata> actions, bool async, BaseForm baseForm, Action success, Action failed);
-        public abstract bool TryToDoActions(string eventType, bool async, BaseForm form);
+        public abstract bool TryToDoActions(string eventType, bool async = true, BaseForm baseForm = null);
+        public bool TryToDoActions(string eventType) => TryToDoActions(eventType, true);
         public abstract bool TryToDoActions(string eventType, bool async);
         public abstract bool RaiseCreate();
 

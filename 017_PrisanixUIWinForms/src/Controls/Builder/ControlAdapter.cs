@@ -1,4 +1,5 @@
 using System;
+using FontStyle = System.Drawing.FontStyle;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -11,33 +12,20 @@ using CellReport;
 using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Devices;
-using Prisanix.Devices.Exceptions;
 using Prisanix.Log;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
-using Prisanix.Metadata.Filters;
-using Prisanix.Metadata.Tables;
 using Prisanix.Network;
 using Prisanix.Objects;
 using Prisanix.Scripts;
 using Prisanix.Services;
-using Prisanix.UI.Console;
-using Prisanix.UI.WinForms.Controls.Config;
-using Prisanix.UI.WinForms.Controls.Controls;
-using Prisanix.UI.WinForms.Controls.Controls.Grids;
-using Prisanix.UI.WinForms.Controls.Controls.Reports;
-using Prisanix.UI.WinForms.Controls.Controls.WebControl;
-using Prisanix.UI.WinForms.Controls.Document;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.Forms;
-using Prisanix.UI.WinForms.Controls.Helpers;
 using Prisanix.UI.WinForms.Controls.Localization;
-using Prisanix.UI.WinForms.Controls.Utility;
-using Prisanix.UI.Enums;
 using Prisanix.UI.WinForms.Controls.Builder.Actions;
 using Prisanix.UI.Abstractions;
 using Prisanix.Users;
 using NiL.JS.Core;
-using Prisanix.Extensions;
 
 namespace Prisanix.UI.WinForms.Controls.Builder
 {
@@ -604,7 +592,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder
                         }
 
                         return true;
-                    }, formContext, filters, selectDictAction.UseGrouping, message, async: true);
+                    }, formContext, filters, selectDictAction.UseGrouping, message);
 
                     // Because && binds tighter than ||, this reads as (nothing selected and
                     // required) or multi-select. Multi-select therefore always ends the outer
@@ -695,15 +683,15 @@ namespace Prisanix.UI.WinForms.Controls.Builder
                 {
                     switch (param.TypeId)
                     {
-                        case FieldTypeId.ReferenceTo:
+                        case FieldTypeId.LinkToDictionary:
                         case FieldTypeId.Int32:
-                        case FieldTypeId.Mini:
+                        case FieldTypeId.Int16:
                             return docForm.Object.Tables[tableIndex].CreateIterator().AsEnumerable().Select(t => (int)t[paramName]).ToList();
                         case FieldTypeId.String:
                             return docForm.Object.Tables[tableIndex].CreateIterator().AsEnumerable().Select(t => (string)t[paramName]).ToList();
                         case FieldTypeId.DateTime:
                             return docForm.Object.Tables[tableIndex].CreateIterator().AsEnumerable().Select(t => (DateTime)t[paramName]).ToList();
-                        case FieldTypeId.Value:
+                        case FieldTypeId.Decimal:
                         case FieldTypeId.Float:
                         case FieldTypeId.Double:
                             return docForm.Object.Tables[tableIndex].CreateIterator().AsEnumerable().Select(t => (decimal)t[paramName]).ToList();
@@ -863,7 +851,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder
                         {
                             Message = resultContext.CancelReason,
                             Details = resultContext.CancelReasonDetails,
-                            Type = MessageType.Alert
+                            Type = MessageType.Warning
                         }, baseForm);
                     }
 
@@ -921,7 +909,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder
                 {
                     Message = result.CancelReason,
                     Details = result.CancelReasonDetails,
-                    Type = MessageType.Alert
+                    Type = MessageType.Warning
                 }, form);
             }
 
@@ -932,7 +920,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder
                 {
                     var message = string.Format(LocalHelper.GetLocalString("#Utils/TryToPrintDocument"));
                     var details = doc + Environment.NewLine + string.Join(Environment.NewLine, doc.Lines);
-                    KApp.Context.Log.Write(LogType.Debug, Log.Log.SystemSource, message, new StringData(details));
+                    KApp.Context.Log.Write(LogType.Message, Log.Log.SystemSource, message, new StringData(details));
 
                 }
             }
@@ -1047,8 +1035,8 @@ namespace Prisanix.UI.WinForms.Controls.Builder
             }
             var permission = GetPermission(GetParameterNameByProperty(property));
             // Both Deny and Hide count as denied. Admins and a missing context are never denied.
-            return permission != null ? (permission.Type == PropertyPermission.PermissionType.Deny ||
-                                         (permission.Type == PropertyPermission.PermissionType.Hide)) : false;
+            return permission != null ? (permission.Type == PropertyPermission.PermissionType.Denied ||
+                                         (permission.Type == PropertyPermission.PermissionType.None)) : false;
 
         }
 

@@ -1,13 +1,10 @@
 #region using
 
 using Prisanix.Core;
-using Prisanix.Core.Dictionaries;
-using Prisanix.Core.Diagnostic;
-using Prisanix.Core.IO;
 using Prisanix.Devices;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.Builder.Adapters;
 using Prisanix.UI.WinForms.Controls.Forms;
 using Prisanix.UI.WinForms.Controls.Localization;

@@ -1,7 +1,6 @@
 #region using
 
 using Prisanix.Core;
-using Prisanix.UI.Forms;
 using Mustache;
 using System;
 using System.Collections.Generic;
@@ -109,7 +108,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder
 				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Short)
 					formatVal = ((short)(int)FormContext[param.Name]).ToString(param.Format);
 
-				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Integer)
+				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Int32)
 					formatVal = ((int)FormContext[param.Name]).ToString(param.Format);
 
 				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Long)

@@ -6,19 +6,13 @@ using System.Linq;
 using System.Windows.Forms;
 using JetBrains.Annotations;
 using Prisanix.Core;
-using Prisanix.KParams;
 using Prisanix.Metadata;
 using Prisanix.Objects;
-using Prisanix.Security;
 using Prisanix.UI;
-using Prisanix.UI.Reporting;
-using Prisanix.UI.WinForms.Controls.Builder.Templates;
 using Prisanix.UI.WinForms.Controls.Forms;
 using Prisanix.UI.WinForms.Controls.Properties;
 using Prisanix.UI.WinForms.Controls.Builder.Adapters;
-using Prisanix.UI.WinForms.Controls.Builder.Adapters.Tables;
 using Prisanix.Database;
-using Region = Prisanix.KParams.Region;
 
 namespace Prisanix.UI.WinForms.Controls.Builder
 {
@@ -69,7 +63,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder
             return b;
         }
 
-        public static void ShowForm<T>(string formName, BaseForm baseForm) where T : FormMetadata
+        public static void ShowForm<T>(string formName, BaseForm baseForm = null) where T : FormMetadata
         {
             ShowForm<T>(formName, null, baseForm);
         }
@@ -78,7 +72,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder
         /// A form whose before-open handler refuses is disposed and never shown. A null build
         /// result returns quietly.
         /// </summary>
-        public static void ShowForm<T>(string formName, ExecutionContext initContext, BaseForm baseForm, bool isModal = false) where T : FormMetadata
+        public static void ShowForm<T>(string formName, ExecutionContext initContext, BaseForm baseForm = null, bool isModal = false) where T : FormMetadata
         {
             var frm = BuildForm<T>(formName, initContext) as BaseForm;
             if (frm == null) return;
@@ -111,7 +105,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder
             }
         }
 
-        public static Form BuildForm(FormMetadata form, ExecutionContext initContext)
+        public static Form BuildForm(FormMetadata form, ExecutionContext initContext = null)
         {
             if (form == null)
                 throw new ArgumentNullException("form");

@@ -8,6 +8,7 @@ using Prisanix.UI.WinForms.Controls.Properties;
 
 namespace Prisanix.UI.WinForms.Controls.CommonControls
 {
+    using Resources = Prisanix.UI.WinForms.Controls.Properties.Resources;
 	/// <summary>
 	/// Number box with an optional pop-up calculator and plus/minus step buttons. Value and
 	/// DecimalScale are stored by the inner DecimalTextBox.

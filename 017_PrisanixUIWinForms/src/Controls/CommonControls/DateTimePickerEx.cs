@@ -31,8 +31,8 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
                 new DateRule { Type = DateForGenerate.Now, Name = LocalHelper.GetLocalString("#Dates/Now") },
                 new DateRule { Type = DateForGenerate.Today, Name = LocalHelper.GetLocalString("#Dates/Today") },
                 new DateRule { Type = DateForGenerate.EndOfToday, Name = LocalHelper.GetLocalString("#Dates/EndOfToday") },
-                new DateRule { Type = DateForGenerate.Yesterday, Name = LocalHelper.GetLocalString("#Dates/Yesterday") },
-                new DateRule { Type = DateForGenerate.EndOfYesterday, Name = LocalHelper.GetLocalString("#Dates/EndOfYesterday") },
+                new DateRule { Type = DateForGenerate.YestarDay, Name = LocalHelper.GetLocalString("#Dates/Yesterday") },
+                new DateRule { Type = DateForGenerate.EndOfYestarDay, Name = LocalHelper.GetLocalString("#Dates/EndOfYesterday") },
             });
 
             // Must match the DateRule property name, or the items show their ToString text

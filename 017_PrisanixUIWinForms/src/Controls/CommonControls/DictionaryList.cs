@@ -17,13 +17,12 @@ using Prisanix.Query;
 using Prisanix.Services;
 using Prisanix.UI;
 using Prisanix.UI.Abstractions;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.Users;
 using Prisanix.UI.WinForms.Controls.Builder;
 using Prisanix.UI.WinForms.Controls.Builder.Adapters;
 using Prisanix.UI.WinForms.Controls.Commands;
 using Prisanix.UI.WinForms.Controls.Dialogs;
-using Prisanix.UI.WinForms.Controls.Enums;
 using Prisanix.UI.WinForms.Controls.Forms;
 using Prisanix.UI.WinForms.GridView;
 using Prisanix.UI.WinForms.Controls.Localization;
@@ -31,6 +30,7 @@ using Prisanix.UI.WinForms.Controls.Properties;
 
 namespace Prisanix.UI.WinForms.Controls.CommonControls
 {
+    using Resources = Prisanix.UI.WinForms.Controls.Properties.Resources;
     /// <summary>
     /// Контрол для отображения справочника
     /// </summary>
@@ -407,8 +407,8 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
                     MinimumSize = new Size(DpiHelper.TranslateWidth(200), DpiHelper.TranslateHeight(25)),
                     ShowHeadersInAutoComplete = true,
                     SkipLostFocusSelection = true,
-                    DictionaryType = DictionaryTypeFilter.None,
-                    DictionaryStatus = DictionaryStatusFilter.ActiveOnly
+                    DictionaryType = DictionaryTypeFilter.All,
+                    DictionaryStatus = DictionaryStatusFilter.NotDeleted
                 };
 
                 _searchSelector.AddSearchFilter = AddFilter;
@@ -553,7 +553,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
                 // nothing.
                 _canBeRead   = AppContext.Users.CurrentUser.Role.GetDictionariesWhichCanBe(AppContext, DictionaryPermission.PermissionType.Read).Any((d) => { return d == _dictionaryMetadata.ObjectName; });
                 _canBeCreate = AppContext.Users.CurrentUser.Role.GetDictionariesWhichCanBe(AppContext, DictionaryPermission.PermissionType.Create).Any((d) => { return d == _dictionaryMetadata.ObjectName; });
-                _canBeEdit   = AppContext.Users.CurrentUser.Role.GetDictionariesWhichCanBe(AppContext, DictionaryPermission.PermissionType.Update).Any((d) => { return d == _dictionaryMetadata.ObjectName; });
+                _canBeEdit   = AppContext.Users.CurrentUser.Role.GetDictionariesWhichCanBe(AppContext, DictionaryPermission.PermissionType.Edit).Any((d) => { return d == _dictionaryMetadata.ObjectName; });
                 _canBeDelete = AppContext.Users.CurrentUser.Role.GetDictionariesWhichCanBe(AppContext, DictionaryPermission.PermissionType.Delete).Any((d) => { return d == _dictionaryMetadata.ObjectName; });
 
                 _gridView.SelectedRowChanged += (s, a) => UpdateCurrentInContext();
@@ -1999,7 +1999,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
                             case 0:
                                 _inRefresh = false;
                                 _inSearch = false;
-                                UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Dictionary/Search/ElementNotFound"));
+                                UiServices.Current.Dialogs.Alert(LocalHelper.GetLocalString("#Dictionary/Search/ElementNotFound"));
                                 break;
                             case 1:
                                 {

@@ -5,15 +5,14 @@ using System.Threading.Tasks;
 using System.Linq;
 using System.Windows.Forms;
 using Prisanix.Core;
-using Prisanix.Core.Cast;
 using Prisanix.Events;
 using Prisanix.Metadata;
 using Prisanix.Query;
 using Prisanix.Users;
-using Prisanix.UI.Console;
+using CellReport.WinForms;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.Builder;
 using Prisanix.UI.WinForms.Controls.Forms;
-using Prisanix.Utils;
 
 namespace Prisanix.UI.WinForms.Controls.CommonControls
 {
@@ -624,7 +623,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 
             // When the type filter is Group, groups are not reported. Every other accepted object
             // is.
-            if (_controlMetadata.DictionaryType != DictionaryTypeFilter.Group
+            if (_controlMetadata.DictionaryType != DictionaryTypeFilter.Groups
                 || !dict.IsGroup)
             {
                 Selected?.Invoke(dict);

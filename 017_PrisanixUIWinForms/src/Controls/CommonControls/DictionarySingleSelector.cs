@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Prisanix.UI.Configuration;
 using Prisanix.Params;
 using System.ComponentModel;
 using Prisanix.Database;
@@ -223,7 +222,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 		private void Init()
 		{
             ShowOpenButton = false;
-            DictionaryStatus = DictionaryStatusFilter.OnlyNotDeleted;
+            DictionaryStatus = DictionaryStatusFilter.NotDeleted;
 
 			this._text.UseGridView = true;
 			DictionaryListField[] columns = 
@@ -233,7 +232,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 					Name = "Code",
 					Label = LocalHelper.GetLocalString("#SystemFields/Code"),
 					Width = 70,
-					Type = FieldTypeId.Integer,
+					Type = FieldTypeId.Int32,
 				},
 				new DictionaryListField
 				{
@@ -339,7 +338,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 				Name = dictionaryMetadata.CodeField,
 				Label = LocalHelper.GetLocalString("#SystemFields/Code"),
 				Width = 70,
-				Type = FieldTypeId.Integer,
+				Type = FieldTypeId.Int32,
 			}	);
 
 			columns.Add( new DictionaryListField
@@ -412,10 +411,10 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 							Width = 100
 						});
 						break;
-					case FieldTypeId.Integer:
+					case FieldTypeId.Int32:
 					case FieldTypeId.Long:
-					case FieldTypeId.ByteArray:
-					case FieldTypeId.Color:
+					case FieldTypeId.Int16:
+					case FieldTypeId.Byte:
 						cols.Add(new DecimalColumn()
 						{
 							HeaderText = LocalHelper.LocalizeText(field.LocalName) ?? field.FieldName, 
@@ -522,39 +521,39 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 			{
 				var filter = CustomFilter?.ToList() ?? new List<DictionaryListFilterField>();
 				
-				if (DictionaryType == DictionaryTypeFilter.OnlyDictionaries)
+				if (DictionaryType == DictionaryTypeFilter.Elements)
 				{
 					filter.Add(new DictionaryListFilterField
 					{
 						FieldName = DictionaryMetadata.IsGroupFieldName, 
-						Operation = WhereOperation.Equals, 
+						Operation = WhereOperation.Equal, 
 						Value = false
 					});
 				}
-				if (DictionaryType == DictionaryTypeFilter.OnlyFolders)
+				if (DictionaryType == DictionaryTypeFilter.Groups)
 				{
 					filter.Add(new DictionaryListFilterField
 					{
 						FieldName = DictionaryMetadata.IsGroupFieldName, 
-						Operation = WhereOperation.Equals, 
+						Operation = WhereOperation.Equal, 
 						Value = true
 					});
 				}
-				if (DictionaryStatus == DictionaryStatusFilter.OnlyDeleted)
+				if (DictionaryStatus == DictionaryStatusFilter.Deleted)
 				{
 					filter.Add(new DictionaryListFilterField
 					{
 						FieldName = DictionaryMetadata.DeletedFieldName, 
-						Operation = WhereOperation.Equals,
+						Operation = WhereOperation.Equal,
 						Value = true
 					});
 				}
-				if (DictionaryStatus == DictionaryStatusFilter.OnlyNotDeleted)
+				if (DictionaryStatus == DictionaryStatusFilter.NotDeleted)
 				{
 					filter.Add(new DictionaryListFilterField
 					{
 						FieldName = DictionaryMetadata.DeletedFieldName, 
-						Operation = WhereOperation.Equals,
+						Operation = WhereOperation.Equal,
 						Value = false
 					});
 				}
@@ -730,7 +729,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 											result1["$SortIndex"] = codes.IndexOf(DataConverter.ToInt32(result1[DictionaryMetadata.CodeFieldName]));
 										}
 
-										result1.SortBy("$SortIndex");
+										result1.SortBy("$SortIndex", true, false);
 										
 										_text.CompleteQueryResult = result1;
 										_lastResult = result1;

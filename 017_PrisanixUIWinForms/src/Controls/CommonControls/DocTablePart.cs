@@ -7,12 +7,11 @@ using System.Windows.Forms;
 using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Metadata;
-using Prisanix.Metadata.FieldUsers;
 using Prisanix.Metadata.Fields;
 using Prisanix.Objects;
 using Prisanix.UI.Abstractions;
 using Prisanix.UI.Abstractions.Grid;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.Builder;
 using Prisanix.UI.WinForms.Controls.Builder.Adapters;
 using Prisanix.UI.WinForms.Controls.Commands;
@@ -195,7 +194,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 
 				if (Grid.SelectedRows.Any())
 				{
-					if (UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/Table/DeleteSelectedRowsQuestion"), LocalHelper.GetLocalString("#Delete")) == Prisanix.UI.Abstractions.UiDialogResult.No)
+					if (UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/Table/DeleteSelectedRowsQuestion"), LocalHelper.GetLocalString("#Delete"), UiDialogButtons.YesNo) == Prisanix.UI.Abstractions.UiDialogResult.No)
 					{
 						return;
 					}
@@ -437,7 +436,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 
 			}
 
-			Grid.ShowFooter = Grid.Columns.Any(c => c.FooterText != null || c.FooterType != FooterType.None);
+			Grid.ShowFooter = Grid.Columns.Any(c => c.FooterText != null || c.FooterType != GridFooterType.None);
 
 			//--------------Меню добавления строк-------------
 
@@ -516,7 +515,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 				ShowHeadersInAutoComplete = true,
 				SkipLostFocusSelection = true,
 				DictionaryType = sequence.DictionaryType,
-				DictionaryStatus = DictionaryStatusFilter.Enable,
+				DictionaryStatus = DictionaryStatusFilter.NotDeleted,
 				ServiceName = sequence.ServiceName,
 				MethodName = sequence.MethodName
 			};
@@ -563,7 +562,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 						// The completion callback is posted through BeginInvoke, so TableInsert
 						// and the recalculation run on the UI thread after the current message is
 						// finished, not inside the actions' own call stack.
-						_adapter.DoActions(sequence.Actions, true, DocForm, delegate() { ControlsHelper.MainForm.BeginInvoke(new Action(delegate() { _adapter.TryToDoActions("TableInsert", false); RecalcAmount(); })); });
+						_adapter.DoActions(sequence.Actions, true, DocForm, delegate() { ControlsHelper.MainForm.BeginInvoke(new Action(delegate() { _adapter.TryToDoActions("TableInsert", false); RecalcAmount(); })); }, null);
 
 
 						searchSelector.Focus();
@@ -630,7 +629,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 						_adapter.TryToDoActions("TableInsert", false);
 						RecalcAmount();
 					}));
-				});
+				}, null);
 			}
 		}
 

@@ -20,12 +20,11 @@ using Prisanix.Services;
 using Prisanix.UI;
 using Prisanix.UI.Abstractions;
 using Prisanix.UI.Abstractions.Grid;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls;
 using Prisanix.UI.WinForms.Controls.Builder;
 using Prisanix.UI.WinForms.Controls.Builder.Adapters;
 using Prisanix.UI.WinForms.Controls.Commands;
-using Prisanix.UI.WinForms.Controls.Commands.ItemCommand;
 using Prisanix.UI.WinForms.Controls.Dialogs;
 using Prisanix.UI.WinForms.Controls.Forms;
 using Prisanix.UI.WinForms.Controls.Localization;
@@ -213,7 +212,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 				// Определим, какие документы можно создавать, удалять и отменять
 				_docsForCreate =
 					KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context,
-					                                                           DocumentPermission.PermissionType.Enter)
+					                                                           DocumentPermission.PermissionType.Create)
 						.Where(d => _journalMetadata.IsCommon || _journalMetadata.Documents.Any(doc => doc.Name == d)).OrderBy(d => d).ToList
 						();
 				_docsForDelete =
@@ -223,7 +222,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 						();
 				_docsForUnregister =
 					KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context,
-					                                                           DocumentPermission.PermissionType.Unreg)
+					                                                           DocumentPermission.PermissionType.UnRegistration)
 						.Where(d => _journalMetadata.IsCommon || _journalMetadata.Documents.Any(doc => doc.Name == d)).OrderBy(d => d).ToList
 						();
 
@@ -465,7 +464,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 			}
 
 			// With no current row the status reads as Draft.
-			return DocumentStatus.Draft;
+			return DocumentStatus.Unregistered;
 		}
 		#region Commands
 
@@ -1227,7 +1226,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 		private void GroupUnreg()
 		{
 			_lastGroupIndex = 0;
-			ToStatus(DocumentStatus.Draft);
+			ToStatus(DocumentStatus.Unregistered);
 		}
 
 		private bool GroupDeleteUpdate()
@@ -1249,7 +1248,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 		private void GroupUndelete()
 		{
 			_lastGroupIndex = 0;
-			ToStatus(DocumentStatus.Draft);
+			ToStatus(DocumentStatus.Unregistered);
 		}
 
 		/// <summary>
@@ -1283,7 +1282,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 					case DocumentStatus.Registered:
 						statusName = LocalHelper.GetLocalString("#Document/Status/Registered");
 						break;
-					case DocumentStatus.Draft:
+					case DocumentStatus.Unregistered:
 						statusName = LocalHelper.GetLocalString("#Document/Status/Unregistered");
 						break;
 					default:
@@ -1293,7 +1292,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 				string message = string.Format(LocalHelper.GetLocalString("#Journal/GroupProcessingWarning"), statusName);
 
 				if (
-					UiServices.Current.Dialogs.Show(message, LocalHelper.GetLocalString("#Warning"), UiDialogButtons.OkCancel, UiMessageIcon.Warning, null) == UiDialogResult.Cancel)
+					UiServices.Current.Dialogs.Show(message, LocalHelper.GetLocalString("#Warning"), UiDialogButtons.YesNo, UiMessageIcon.Warning, null) == UiDialogResult.No)
 				{
 					return;
 				}
@@ -1415,8 +1414,8 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 					{
 						var doc = KApp.Context.Repository.GetDocument(code);
 						// Exported documents are marked Draft in the packet.
-						doc.Status = DocumentStatus.Draft;
-						dataPacket.AddObject(doc, signType: 1, centerContext: KApp.Context);
+						doc.Status = DocumentStatus.Unregistered;
+						dataPacket.AddObject(doc, 1, KApp.Context);
 						if (doc.MetaData.AttachmentMetadata != null)
 						{
 							var attachments = KApp.Context.Repository.GetAllAttachments(doc.MetaData.ObjectName, code);
@@ -1501,7 +1500,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 						         			// being overwritten by the imported copy.
 						         			if (currentDocument != null && currentDocument.Status == DocumentStatus.Registered)
 						         			{
-						         				KApp.Context.Repository.ProcessDocumentTo(currentDocument, DocumentStatus.Draft);
+						         				KApp.Context.Repository.ProcessDocumentTo(currentDocument, DocumentStatus.Unregistered);
 						         			}
 						         			KApp.Context.Repository.SaveChanges(document);
 						         		}

@@ -14,6 +14,7 @@ using Prisanix.UI.Abstractions.Settings;
 
 namespace Prisanix.UI.WinForms.Controls.CommonControls
 {
+    using Resources = Prisanix.UI.WinForms.Controls.Properties.Resources;
     public sealed class RibbonControl : Ribbon
     {
         #region Fields

@@ -38,9 +38,9 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 			{
 				// Any index outside 0-6, including -1 when nothing is selected, falls through to a
 				// sale receipt.
-				case 0: default: settingsForm.TestPrinter(Prisanix.Devices.DocumentType.OpenPosBill); return;
-				case 1: settingsForm.TestPrinter(Prisanix.Devices.DocumentType.CancelPosBill); return;
-				case 2: settingsForm.TestPrinter(Prisanix.Devices.DocumentType.Text); return;
+				case 0: default: settingsForm.TestPrinter(Prisanix.Devices.DocumentType.Sale); return;
+				case 1: settingsForm.TestPrinter(Prisanix.Devices.DocumentType.Refund); return;
+				case 2: settingsForm.TestPrinter(Prisanix.Devices.DocumentType.Other); return;
 				case 3: settingsForm.TestPrinter(Prisanix.Devices.DocumentType.XReport); return;
 				case 4: settingsForm.TestPrinter(Prisanix.Devices.DocumentType.ZReport); return;
 				case 5: settingsForm.TestPrinter(Prisanix.Devices.DocumentType.OpenShift); return;

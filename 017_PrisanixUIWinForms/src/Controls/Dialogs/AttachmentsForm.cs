@@ -112,12 +112,12 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs
             bool res = Object != null;
             if (Object is DictionaryObject)
             {
-                res = res && (KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.Update).Contains(Object.ObjectName) ||
+                res = res && (KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.Edit).Contains(Object.ObjectName) ||
                     KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.Create).Contains(Object.ObjectName));
             }
             if (Object is DocumentObject)
             {
-                res = res && (KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Update).Contains(Object.ObjectName) ||
+                res = res && (KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Edit).Contains(Object.ObjectName) ||
                     KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Create).Contains(Object.ObjectName));
             }
             return res;

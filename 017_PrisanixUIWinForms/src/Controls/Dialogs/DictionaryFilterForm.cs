@@ -78,14 +78,14 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 				// Without an application context the field list stays empty. Each set appends
 				// rather than replaces.
 				if (KApp.Context != null) {
-					foreach (DictionaryListField field in _dictionaryList.Fields.Where(f => f.CanFilterDialog)) {
-						string f_Name = GetFieldName(field);
+					foreach (DictionaryListField @field in _dictionaryList.Fields.Where(f => f.CanFilterDialog)) {
+						string f_Name = GetFieldName(@field);
 						if (f_Name != null) {
 							_fields.Add(new KDataRow(2));
 							// Order is 1-based: the first field added gets Order 1, because Count
 							// is read after the add.
 							_fields.Last()["Order"] = _fields.Count;
-							_fields.Last()["Field"] = field;
+							_fields.Last()["Field"] = @field;
 							_fields.Last()["Name"] = f_Name;
 						}
 					}
@@ -356,9 +356,9 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 					return LocalHelper.GetLocalString("#Operations/Less");
 				case WhereOperation.LessOrEqual:
 					return LocalHelper.GetLocalString("#Operations/LessOrEqual");
-				case WhereOperation.IsNULL:
+				case WhereOperation.IsNull:
 					return LocalHelper.GetLocalString("#Operations/IsNull");
-				case WhereOperation.IsNotNULL:
+				case WhereOperation.IsNotNull:
 					return LocalHelper.GetLocalString("#Operations/IsNotNull");
 				case WhereOperation.InGroup:
 					return LocalHelper.GetLocalString("#Operations/InGroup");
@@ -406,8 +406,8 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 						AddOperation(operations, WhereOperation.GreatOrEqual);
 						AddOperation(operations, WhereOperation.Less);
 						AddOperation(operations, WhereOperation.LessOrEqual);
-						AddOperation(operations, WhereOperation.IsNULL);
-						AddOperation(operations, WhereOperation.IsNotNULL);
+						AddOperation(operations, WhereOperation.IsNull);
+						AddOperation(operations, WhereOperation.IsNotNull);
 						break;
 					case FieldTypeId.Bool:
 						AddOperation(operations, WhereOperation.Equal);
@@ -423,24 +423,24 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 						
 						AddOperation(operations, WhereOperation.Equal);
 						AddOperation(operations, WhereOperation.NotEqual);
-						AddOperation(operations, WhereOperation.IsNULL);
-						AddOperation(operations, WhereOperation.IsNotNULL);
+						AddOperation(operations, WhereOperation.IsNull);
+						AddOperation(operations, WhereOperation.IsNotNull);
 						break;
 					case FieldTypeId.Domain:
 					case FieldTypeId.Document:
-					case FieldTypeId.Row:
+					case FieldTypeId.LinkToAnyDocument:
 						AddOperation(operations, WhereOperation.Equal);
 						AddOperation(operations, WhereOperation.NotEqual);
-						AddOperation(operations, WhereOperation.IsNULL);
-						AddOperation(operations, WhereOperation.IsNotNULL);
+						AddOperation(operations, WhereOperation.IsNull);
+						AddOperation(operations, WhereOperation.IsNotNull);
 						break;
 					case FieldTypeId.Dictionary:
 						AddOperation(operations, WhereOperation.Equal);
 						AddOperation(operations, WhereOperation.NotEqual);
 						AddOperation(operations, WhereOperation.InGroup);
 						AddOperation(operations, WhereOperation.NotInGroup);
-						AddOperation(operations, WhereOperation.IsNULL);
-						AddOperation(operations, WhereOperation.IsNotNULL);
+						AddOperation(operations, WhereOperation.IsNull);
+						AddOperation(operations, WhereOperation.IsNotNull);
 						break;
 					default:
 						break;

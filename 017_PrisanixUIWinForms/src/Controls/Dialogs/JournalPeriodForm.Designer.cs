@@ -35,7 +35,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs
             this._period.Location = new System.Drawing.Point(12, 39);
             this._period.MinimumSize = new System.Drawing.Size(670, 40);
             this._period.Name = "_period";
-            this._period.PeriodType = Prisanix.UI.EnterPeriodActionMetadata.PeriodType.Journal;
+            this._period.PeriodType = Prisanix.UI.EnterPeriodActionMetadata.PeriodType.Custom;
             this._period.Size = new System.Drawing.Size(692, 40);
             this._period.StartDateTime = new System.DateTime(2012, 1, 23, 0, 0, 0, 0);
             this._period.TabIndex = 9;

@@ -79,21 +79,21 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs
             // Both ends are set before taking the OK path, so the presets also go through the
             // closed-period check.
             _period.StartDateTime = DateHelper.GetDate(DateForGenerate.Today, DateTime.Now);
-            _period.EndDateTime = DateHelper.GetDate(DateForGenerate.EndToday, DateTime.Now);
+            _period.EndDateTime = DateHelper.GetDate(DateForGenerate.EndOfToday, DateTime.Now);
             OkButtonClick(this, e);
         }
 
         private void MonthButtonClick(object sender, EventArgs e)
         {
-            _period.StartDateTime = DateHelper.GetDate(DateForGenerate.StartCurrentMonth, DateTime.Now);
-            _period.EndDateTime = DateHelper.GetDate(DateForGenerate.EndCurrentMonth, DateTime.Now);
+            _period.StartDateTime = DateHelper.GetDate(DateForGenerate.CurrentMonth, DateTime.Now);
+            _period.EndDateTime = DateHelper.GetDate(DateForGenerate.EndOfCurrentMonth, DateTime.Now);
             OkButtonClick(this, e);
         }
 
         private void YearButtonClick(object sender, EventArgs e)
         {
-            _period.StartDateTime = DateHelper.GetDate(DateForGenerate.StartCurrentYear, DateTime.Now);
-            _period.EndDateTime = DateHelper.GetDate(DateForGenerate.EndCurrentYear, DateTime.Now);
+            _period.StartDateTime = DateHelper.GetDate(DateForGenerate.CurrentYear, DateTime.Now);
+            _period.EndDateTime = DateHelper.GetDate(DateForGenerate.EndOfCurrentYear, DateTime.Now);
             OkButtonClick(this, e);
         }
     }

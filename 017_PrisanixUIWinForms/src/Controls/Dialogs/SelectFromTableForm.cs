@@ -61,9 +61,9 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs
                 _fields = value;
                 _gridView.Columns.Clear();
                 // A null list would throw here; an empty list leaves the grid with no columns.
-                foreach (var field in _fields)
+                foreach (var @field in _fields)
                 {
-                    _gridView.Columns.Add(new TextColumn() { HeaderText = field.FieldName, FieldName = field.DbFieldName});
+                    _gridView.Columns.Add(new TextColumn() { HeaderText = @field.FieldName, FieldName = @field.DbFieldName});
                 }
             }
         }

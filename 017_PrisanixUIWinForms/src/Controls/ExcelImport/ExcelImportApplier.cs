@@ -1,11 +1,9 @@
 using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Events;
-using Prisanix.Json.Converters;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
 using Prisanix.Objects;
-using Prisanix.Stylesheets.Markup;
 using Prisanix.UI.Abstractions.Localization;
 using Prisanix.Users;
 using System;
@@ -287,7 +285,7 @@ namespace Prisanix.UI.WinForms.Controls.ExcelImport
 		{
 			var user = KApp.Context?.Users?.CurrentUser;
 			// A missing user or context counts as no permission.
-			return user?.Role.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.CanAdd)
+			return user?.Role.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.Create)
 				.Contains(dictName) == true;
 		}
 
@@ -297,27 +295,27 @@ namespace Prisanix.UI.WinForms.Controls.ExcelImport
 				return null;
 			switch (type)
 			{
-				case Prisanix.Metadata.Fields.FieldTypeId.NumberField:
+				case Prisanix.Metadata.Fields.FieldTypeId.Decimal:
 					if (cell.Kind == ExcelCellValueKind.Number && cell.Number.HasValue)
 						return cell.Number.Value;
 					// Commas become dots before parsing with the invariant culture, so "1,5"
 					// becomes 1.5. Text that cannot be parsed gives 0 and no error message.
 					return decimal.TryParse(cell.DisplayText?.Replace(',', '.'), NumberStyles.Any,
 						CultureInfo.InvariantCulture, out var d) ? d : 0m;
-				case Prisanix.Metadata.Fields.FieldTypeId.DateField:
+				case Prisanix.Metadata.Fields.FieldTypeId.DateTime:
 					if (cell.Kind == ExcelCellValueKind.DateTime && cell.DateTime.HasValue)
 						return cell.DateTime.Value;
 					// Text is parsed with the current culture. Text that cannot be parsed gives
 					// DateHelper.MinDateTime.
 					return DateTime.TryParse(cell.DisplayText, out var dt) ? dt : DateHelper.MinDateTime;
-				case Prisanix.Metadata.Fields.FieldTypeId.BooleanField:
+				case Prisanix.Metadata.Fields.FieldTypeId.Boolean:
 					if (cell.Kind == ExcelCellValueKind.Number && cell.Number.HasValue)
 						return cell.Number.Value != 0;
 					return DataConverter.ToBoolean(cell.DisplayText);
-				case Prisanix.Metadata.Fields.FieldTypeId.IntegerField:
-				case Prisanix.Metadata.Fields.FieldTypeId.LongIntegerField:
-				case Prisanix.Metadata.Fields.FieldTypeId.CodeField:
-				case Prisanix.Metadata.Fields.FieldTypeId.IdentityField:
+				case Prisanix.Metadata.Fields.FieldTypeId.Int32:
+				case Prisanix.Metadata.Fields.FieldTypeId.Int64:
+				case Prisanix.Metadata.Fields.FieldTypeId.Int16:
+				case Prisanix.Metadata.Fields.FieldTypeId.Byte:
 					if (cell.Kind == ExcelCellValueKind.Number && cell.Number.HasValue)
 						return Convert.ToInt32(cell.Number.Value);
 					return int.TryParse(cell.DisplayText?.Trim(), out var code) ? code : 0;

@@ -1,7 +1,6 @@
 using Prisanix.Core;
 using Prisanix.Metadata.Fields;
 using Prisanix.Objects;
-using Prisanix.Stylesheets.Markup;
 using Prisanix.Users;
 using System;
 using System.Collections.Generic;
@@ -50,7 +49,7 @@ namespace Prisanix.UI.WinForms.Controls.ExcelImport
 		{
 			if (fieldMeta == null)
 				return false;
-			if (fieldMeta.Type == FieldTypeId.DictionaryField)
+			if (fieldMeta.Type == FieldTypeId.LinkToDictionary)
 				return true;
 			return table?.MetaData?.GetFieldByName(fieldMeta.Name) is DictionaryField;
 		}
@@ -77,11 +76,11 @@ namespace Prisanix.UI.WinForms.Controls.ExcelImport
 		/// so the column keeps name matching and creation.
 		/// </summary>
 		static DocTablePartField PreferForImport(IGrouping<string, DocTablePartField> group)
-			=> group.FirstOrDefault(f => f.Type == FieldTypeId.DictionaryField)
-				?? group.FirstOrDefault(f => f.Type == FieldTypeId.ForeignKeyField)
-				?? group.FirstOrDefault(f => f.Type == FieldTypeId.Hyperlink)
-				?? group.FirstOrDefault(f => f.Type != FieldTypeId.IntegerField && f.Type != FieldTypeId.LongIntegerField
-					&& f.Type != FieldTypeId.CodeField && f.Type != FieldTypeId.IdentityField)
+			=> group.FirstOrDefault(f => f.Type == FieldTypeId.LinkToDictionary)
+				?? group.FirstOrDefault(f => f.Type == FieldTypeId.LinkToDocument)
+				?? group.FirstOrDefault(f => f.Type == FieldTypeId.LinkToAnyDocument)
+				?? group.FirstOrDefault(f => f.Type != FieldTypeId.Int32 && f.Type != FieldTypeId.Int64
+					&& f.Type != FieldTypeId.Int16 && f.Type != FieldTypeId.Byte)
 				?? group.First();
 	}
 }

@@ -142,7 +142,7 @@ namespace Prisanix.UI.WinForms.Controls.ExcelImport
 							return true; //пустой выбор - остаемся в форме
 
 						// Only a top-level group is accepted as the parent for new entries.
-						if ( !DictionaryUtils.CheckDictionarySelect( DictionaryStatusFilter.Root, DictionaryTypeFilter.Group, item ) )
+						if ( !DictionaryUtils.CheckDictionarySelect( DictionaryStatusFilter.All, DictionaryTypeFilter.Groups, item ) )
 							return true; //выбрана не группа верхнего уровня
 
 						chosen = item;

@@ -3,8 +3,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Prisanix.Core;
-using Prisanix.Infrastructure;
-using Prisanix.KApp;
 using Prisanix.UI;
 using Prisanix.UI.WinForms.Controls.Builder;
 using Prisanix.UI.WinForms.Controls.Localization;

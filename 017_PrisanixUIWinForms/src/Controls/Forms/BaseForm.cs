@@ -203,7 +203,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
       foreach ( var declareParam in formMetadata.DeclareParams )
       {
         var field = BaseService.CreateFieldByParam( new ServiceMethodParamMetadata( declareParam.Name, declareParam.Type,
-          declareParam.ObjectName ) { Scale = declareParam.Scale }, KApp.Context );
+          declareParam.ObjectName, null, null, false, false ) { Scale = declareParam.Scale }, KApp.Context );
         if ( field == null )
           continue;
         if ( !formContext.HaveProperty( declareParam.Name ) )

@@ -7,7 +7,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
     using System.Drawing;
     using System.Windows.Forms;
     using WeifenLuo.WinFormsUI.Docking;
-    using Console;
+    using static Console;
 
     public class ConsoleForm : DockContent
     {

@@ -15,7 +15,6 @@ using Prisanix.UI.WinForms.Controls.Commands;
 using Prisanix.UI.WinForms.Controls.Builder;
 using Prisanix.UI.WinForms.Controls.Dialogs;
 using Prisanix.UI.WinForms.Controls.Localization;
-using Prisanix.UI.WinForms.Controls.Debug;
 
 namespace Prisanix.UI.WinForms.Controls.Forms
 {
@@ -157,7 +156,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                 if (Abstractions.UiServices.Current.Dialogs.Show(
                     LocalHelper.GetLocalString("#Dictionary/ChangeCodeWarning"),
                     LocalHelper.GetLocalString("#Warning"),
-                    Abstractions.UiDialogButtons.OkCancel,
+                    Abstractions.UiDialogButtons.YesNo,
                     Abstractions.UiMessageIcon.Default) == Abstractions.UiDialogResult.No)
                     return;
 
@@ -185,7 +184,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 
                     if (Abstractions.UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Dictionary/CodeAlreadyExists"),
                             LocalHelper.GetLocalString("#Warning"),
-                            Abstractions.UiDialogButtons.OkCancel,
+                            Abstractions.UiDialogButtons.YesNo,
                             Abstractions.UiMessageIcon.Default) == Abstractions.UiDialogResult.No)
                         return;
                 }
@@ -199,7 +198,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                     {
                         Object.Code = newCode;
                         _codeTextBox.Text = newCode.ToString(CultureInfo.InvariantCulture);
-                        Abstractions.UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Dictionary/CodeChanged"));
+                        Abstractions.UiServices.Current.Dialogs.Alert(LocalHelper.GetLocalString("#Dictionary/CodeChanged"));
                     });
             }
         }
@@ -229,7 +228,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                 (Object is object) &&
                 (!ReadOnly) &&
                 ((Object.MetaData.AttachmentMetadata) is object) &&
-                (KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context, Users.DictionaryPermission.PermissionType.EditAttachments) as IEnumerable<string>).Contains(Object.MetaData.ObjectName)
+                (KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context, Users.DictionaryPermission.PermissionType.AddAttachments) as IEnumerable<string>).Contains(Object.MetaData.ObjectName)
             ;
         }
 
@@ -299,7 +298,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             return
                 (Object is object) &&
                 (!Object.IsNew) &&
-                (KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context, Users.DictionaryPermission.PermissionType.Save) as IEnumerable<string>).Contains(Object.MetaData.ObjectName)
+                (KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context, Users.DictionaryPermission.PermissionType.Edit) as IEnumerable<string>).Contains(Object.MetaData.ObjectName)
             ;
         }
 
@@ -311,7 +310,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                 (Object is object) &&
                 (!Object.IsNew) &&
                 (!ReadOnly) &&
-                (KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context, Users.DictionaryPermission.PermissionType.MarkForDelete) as IEnumerable<string>).Contains(Object.MetaData.ObjectName)
+                (KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context, Users.DictionaryPermission.PermissionType.Delete) as IEnumerable<string>).Contains(Object.MetaData.ObjectName)
             ;
         }
 

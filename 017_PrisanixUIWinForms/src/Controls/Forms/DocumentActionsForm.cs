@@ -90,7 +90,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 
 					switch (field.TypeId)
 					{
-						case FieldTypeId.Numeric:
+						case FieldTypeId.Int32:
 						case FieldTypeId.Decimal:
 							var w = 60;
 							var scale = 0;
@@ -120,7 +120,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 							_gridView.Columns.Add(new ComboBoxColumn { FieldName = field.FieldName, HeaderText = field.FieldName, DomainName = dmf.DomainName, CanSort = true });
 							break;
 						case FieldTypeId.Document:
-						case FieldTypeId.VariedDocument:
+						case FieldTypeId.LinkToAnyDocument:
 							_gridView.Columns.Add(new LinkToDocumentColumn { FieldName = field.FieldName, HeaderText = field.FieldName, CanSort = true });
 							break;
 					}

@@ -14,7 +14,7 @@ using Prisanix.Services;
 using Prisanix.UI;
 using Prisanix.UI.Abstractions;
 using Prisanix.UI.Abstractions.Drafts;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.Builder;
 using Prisanix.UI.WinForms.Controls.Commands;
 using Prisanix.UI.WinForms.Controls.Dialogs;
@@ -116,13 +116,13 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                                       && DocumentUtils.CheckDocEditPeriod(_openedDateTime, Object.MetaData.ObjectName)
                                       && KApp.Context.Users.CurrentUser.Role
                                           .GetPropertyPermission( Object.MetaData, Object.MetaData.CommonMetaData.DocDateTimeField)
-                                          .Type.HasFlag(PropertyPermission.PermissionType.Write);
+                                          .Type.HasFlag(PropertyPermission.PermissionType.Edit);
 
             // With no document, the number box stays editable. The property permission is checked
             // only once a document exists.
             _numberTextBox.ReadOnly = Object != null && !KApp.Context.Users.CurrentUser.Role
                                           .GetPropertyPermission(Object.MetaData, Object.MetaData.CommonMetaData.NumberField)
-                                          .Type.HasFlag(PropertyPermission.PermissionType.Write);
+                                          .Type.HasFlag(PropertyPermission.PermissionType.Edit);
         }
 
         public bool HaveChanges { get; set; }
@@ -136,11 +136,11 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 
         private bool NowSetUpdate()
         {
-            return Object != null && Object.Status == DocumentStatus.NotAccounted
+            return Object != null && Object.Status == DocumentStatus.Unregistered
                    && DocumentUtils.CheckDocEditPeriod(_openedDateTime, Object.MetaData.ObjectName)
                    && KApp.Context.Users.CurrentUser.Role
                        .GetPropertyPermission(Object.MetaData, Object.MetaData.CommonMetaData.DocDateTimeField)
-                       .Type.HasFlag(PropertyPermission.PermissionType.Write);
+                       .Type.HasFlag(PropertyPermission.PermissionType.Edit);
         }
 
         private void NowSet()
@@ -166,7 +166,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 
         private bool CopyUpdate()
         {
-            return Object != null && !Object.IsNew && UserHasPermission(DocumentPermission.PermissionType.Copy);
+            return Object != null && !Object.IsNew && UserHasPermission(DocumentPermission.PermissionType.Create);
         }
 
         private void Copy()
@@ -176,9 +176,9 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 
         private bool UnregUpdate()
         {
-            return Object != null && !Object.IsNew && Object.Status == DocumentStatus.Accounted
+            return Object != null && !Object.IsNew && Object.Status == DocumentStatus.Registered
                    && DocumentUtils.CheckDocEditPeriod(Object.DocDateTime, Object.MetaData.ObjectName)
-                   && UserHasPermission(DocumentPermission.PermissionType.Unreg);
+                   && UserHasPermission(DocumentPermission.PermissionType.UnRegistration);
         }
 
         private void Unregist()
@@ -195,7 +195,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             }
             else
             {
-                UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/DocumentLocked"), null, UiDialogButtons.Ok, UiMessageIcon.None);
+                UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/DocumentLocked"), null, UiDialogButtons.Ok, UiMessageIcon.Default);
             }
         }
 
@@ -255,7 +255,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
         {
             // Hidden when the document type has no attachment metadata.
             return Object?.MetaData.AttachmentMetadata != null
-                && UserHasPermission(DocumentPermission.PermissionType.ShowAttachments);
+                && UserHasPermission(DocumentPermission.PermissionType.ReadAttachments);
         }
 
         public event EventHandler ObjectChanged;
@@ -299,7 +299,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                 // The lock is tried only on the first assignment, and only for editable documents
                 // that are not posted. If it fails, the form becomes read-only and the notice is
                 // queued for OnLoad.
-                if (!ReadOnly && first && _object.Status != DocumentStatus.Accounted)
+                if (!ReadOnly && first && _object.Status != DocumentStatus.Registered)
                 {
                     _locked = KApp.Context.Lock.TryLock(_object.MetaData.ObjectName, _object.Code.ToString());
 
@@ -344,10 +344,10 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                     _propertiesButton.DropDownItems.Count == 0)
                 {
                     _propertiesButton.Visible = true;
-                    foreach (Field field in value.MetaData.CommonMetaData.Fields.Where(f => !f.IsObsolete)
+                    foreach (Field @field in value.MetaData.CommonMetaData.Fields.Where(f => !f.IsObsolete)
                         .Union(value.MetaData.Fields.Where(f => !f.IsObsolete)))
                     {
-                        var item = new ToolStripMenuItem(field.FieldName);
+                        var item = new ToolStripMenuItem(@field.FieldName);
                         item.Click += (sender, e) => Clipboard.SetText(((ToolStripMenuItem)sender).Text);
                         _propertiesButton.DropDownItems.Add(item);
                     }
@@ -393,7 +393,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             // reports one.
             if (ReadOnly || !_locked)
                 return null;
-            if (doc.Status != DocumentStatus.NotAccounted)
+            if (doc.Status != DocumentStatus.Unregistered)
                 return null;
             // Edits count if they are either in the object itself or flagged on the form.
             if (!doc.HaveChanges() && !HaveChanges)
@@ -530,7 +530,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             {
                 // The save prompt is shown only if saving is actually allowed. Otherwise the code
                 // falls through and closes without asking.
-                if (Object.Status == DocumentStatus.NotAccounted && SaveUpdate())
+                if (Object.Status == DocumentStatus.Unregistered && SaveUpdate())
                 {
                     CommonWindowsManager.Instance.SetActiveForm(this);
                     switch (UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#SaveChangesQuestion"), Text, UiDialogButtons.YesNoCancel, UiMessageIcon.Question))
@@ -620,7 +620,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                         return false;
 
                     // A clone is posted, so a cancelled post leaves the form's object untouched.
-                    EventResult result = KApp.Context.Repository.ProcessDocumentTo(Object.Clone(), DocumentStatus.Accounted, true);
+                    EventResult result = KApp.Context.Repository.ProcessDocumentTo(Object.Clone(), DocumentStatus.Registered, true);
                     // Only an administrator may override a sequence-control cancellation. The
                     // second call passes false for the last argument, after confirmation.
                     if (result.Canceled && KApp.Context.Users.CurrentUser.IsAdmin() && result is SequenceControlEventResult)
@@ -629,7 +629,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                         if (UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/SequenceControlQuestion"), LocalHelper.GetLocalString("#Warning"),
                                 UiDialogButtons.YesNo, UiMessageIcon.Warning) == UiDialogResult.Yes)
                         {
-                            result = KApp.Context.Repository.ProcessDocumentTo(Object.Clone(), DocumentStatus.Accounted, false);
+                            result = KApp.Context.Repository.ProcessDocumentTo(Object.Clone(), DocumentStatus.Registered, false);
                         }
                         else
                         {
@@ -674,7 +674,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 
         private bool ProcessUpdate()
         {
-            return SaveUpdate() && UserHasPermission(DocumentPermission.PermissionType.Process);
+            return SaveUpdate() && UserHasPermission(DocumentPermission.PermissionType.Registration);
         }
 
         private void ProcessObject()
@@ -695,9 +695,9 @@ namespace Prisanix.UI.WinForms.Controls.Forms
         {
             // Saving needs an unposted document, the lock, no post in progress and an open edit
             // period. A new document may also be saved with the copy permission alone.
-            return Object != null && Object.Status == DocumentStatus.NotAccounted
+            return Object != null && Object.Status == DocumentStatus.Unregistered
                    && !ReadOnly && _locked && !_inProcess && DocumentUtils.CheckDocEditPeriod(Object.DocDateTime, Object.MetaData.ObjectName)
-                   && (UserHasPermission(DocumentPermission.PermissionType.Save) || Object.IsNew && UserHasPermission(DocumentPermission.PermissionType.Copy));
+                   && (UserHasPermission(DocumentPermission.PermissionType.Edit) || Object.IsNew && UserHasPermission(DocumentPermission.PermissionType.Create));
         }
 
         #region Saving
@@ -845,7 +845,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             if (_needLockMessage)
             {
                 // Deferred with BeginInvoke so the notice appears after the form is on screen.
-                BeginInvoke(new Action(() => UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/DocumentLocked"), null, UiDialogButtons.Ok, UiMessageIcon.None)));
+                BeginInvoke(new Action(() => UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/DocumentLocked"), null, UiDialogButtons.Ok, UiMessageIcon.Default)));
                 _needLockMessage = false;
             }
         }

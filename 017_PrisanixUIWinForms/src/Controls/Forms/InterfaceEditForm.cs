@@ -13,6 +13,7 @@ using TreeView = System.Windows.Forms.TreeView;
 
 namespace Prisanix.UI.WinForms.Controls.Forms
 {
+    using Resources = Prisanix.UI.WinForms.Controls.Properties.Resources;
     /// <summary>
     /// Edits one Interface in place. The tree mirrors the model: each non-root node's Tag is the
     /// InterfaceMenuItem it shows, and sibling order in the tree matches the order in the parent's

@@ -58,11 +58,11 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             // none of the three radio buttons ends up checked.
             var mode = (LogMode)AppContext.Services.GetService<ISystemService>().GetLogMode();
             _logDisableRadioButton.Checked = mode == LogMode.Disable;
-            _logEventsRadioButton.Checked = mode == LogMode.Event;
+            _logEventsRadioButton.Checked = mode == LogMode.Events;
             _logAuditRadioButton.Checked = mode == LogMode.Audit;
             var auditMode = (LogAuditMode)AppContext.Services.GetService<ISystemService>().GetAuditMode();
             _auditBaseRadioButton.Checked = auditMode == LogAuditMode.Base;
-            _auditFilteredRadioButton.Checked = auditMode == LogAuditMode.Filtered;
+            _auditFilteredRadioButton.Checked = auditMode == LogAuditMode.AllFiltered;
             _auditAllRadioButton.Checked = auditMode == LogAuditMode.All;
             // The audit list and the auto-post list below are both built from document ObjectName,
             // sorted the same way. Saved names are matched back against these strings.
@@ -155,7 +155,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                                                                () => AppContext.Services.GetService<IDistributableDatabaseService>().DoExchange(),
                                                                () =>
                                                                {
-                                                                   UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#OptionsAndService/OperationComplete"));
+                                                                   UiServices.Current.Dialogs.Alert(LocalHelper.GetLocalString("#OptionsAndService/OperationComplete"));
                                                                    _clearLogButton.Enabled = true;
                                                                });
                                         };
@@ -166,7 +166,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                 // sent even if no radio button is checked.
                 var logMode = LogMode.Disable;
                 if (_logEventsRadioButton.Checked)
-                    logMode = LogMode.Event;
+                    logMode = LogMode.Events;
                 if (_logAuditRadioButton.Checked)
                     logMode = LogMode.Audit;
                 AppContext.Services.GetService<ISystemService>().SetLogMode((int)logMode);
@@ -174,7 +174,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                 // All three values are saved whatever log mode is chosen.
                 var logAuditMode = LogAuditMode.Base;
                 if (_auditFilteredRadioButton.Checked)
-                    logAuditMode = LogAuditMode.Filtered;
+                    logAuditMode = LogAuditMode.AllFiltered;
                 if (_auditAllRadioButton.Checked)
                     logAuditMode = LogAuditMode.All;
                 AppContext.Services.GetService<ISystemService>().SetAuditMode((int)logAuditMode);
@@ -239,7 +239,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             (new AsyncFormRequest(AppContext, this)).Invoke(() => AppContext.Services.GetService<ISystemService>().ClearEventLog(startDate, endDate),
                                                             () =>
                                                             {
-                                                                UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#OptionsAndService/OperationComplete"));
+                                                                UiServices.Current.Dialogs.Alert(LocalHelper.GetLocalString("#OptionsAndService/OperationComplete"));
                                                                 _clearLogButton.Enabled = true;
                                                             });
 
@@ -269,7 +269,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                     (new AsyncFormRequest(AppContext, this)).Invoke(() => AppContext.Services.GetService<ISystemService>().DoBackup(path),
                                                                     () =>
                                                                     {
-                                                                        UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#OptionsAndService/OperationComplete"));
+                                                                        UiServices.Current.Dialogs.Alert(LocalHelper.GetLocalString("#OptionsAndService/OperationComplete"));
                                                                         _doBackupButton.Enabled = true;
                                                                     });
                 }
@@ -323,7 +323,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                                                                         // The restart hint is appended because the running
                                                                         // program still holds state from the replaced
                                                                         // database.
-                                                                        UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#OptionsAndService/OperationComplete")
+                                                                        UiServices.Current.Dialogs.Alert(LocalHelper.GetLocalString("#OptionsAndService/OperationComplete")
                                                                                                         + " " + LocalHelper.GetLocalString("#OptionsAndService/PleaseRestartTheProgram"));
                                                                         _restoreBackupButton.Enabled = true;
                                                                     });
@@ -342,7 +342,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             (new AsyncFormRequest(AppContext, this)).Invoke(() => AppContext.Services.GetService<ISystemService>().ShrinkDatabase(),
                                                             () =>
                                                             {
-                                                                UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#OptionsAndService/OperationComplete"));
+                                                                UiServices.Current.Dialogs.Alert(LocalHelper.GetLocalString("#OptionsAndService/OperationComplete"));
                                                                 _shrinkButton.Enabled = true;
                                                             });
         }
@@ -641,7 +641,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             this._addReportButton = new System.Windows.Forms.ToolStripButton();
             this._editReportButton = new System.Windows.Forms.ToolStripButton();
             this._searchReportButton = new System.Windows.Forms.ToolStripButton();
-            this._searchReportTextBox = new Prisanix.UI.WinForms.Controls.NotDefaultToolStripTextBox();
+            this._searchReportTextBox = new Prisanix.UI.WinForms.Controls.CommonControls.NotDefaultToolStripTextBox();
             this._runReportButton = new System.Windows.Forms.ToolStripButton();
             this.toolStripSeparator1 = new System.Windows.Forms.ToolStripSeparator();
             this._deleteReportButton = new System.Windows.Forms.ToolStripButton();
@@ -991,7 +991,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             this._clearPeriod.Margin = new System.Windows.Forms.Padding(11);
             this._clearPeriod.MinimumSize = new System.Drawing.Size(1228, 55);
             this._clearPeriod.Name = "_clearPeriod";
-            this._clearPeriod.PeriodType = Prisanix.UI.EnterPeriodActionMetadata.PeriodType.Year;
+            this._clearPeriod.PeriodType = Prisanix.UI.EnterPeriodActionMetadata.PeriodType.CurrentYear;
             this._clearPeriod.Size = new System.Drawing.Size(1525, 55);
             this._clearPeriod.StartDateTime = new System.DateTime(2017, 4, 22, 0, 0, 0, 0);
             this._clearPeriod.TabIndex = 0;
@@ -1171,7 +1171,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             this._autoReportsGridView.Name = "_autoReportsGridView";
             this._autoReportsGridView.ParamForState = null;
             this._autoReportsGridView.ReadOnly = true;
-            this._autoReportsGridView.RowBackgroungColorField = null;
+            this._autoReportsGridView.RowBackgroundColorField = null;
             this._autoReportsGridView.SelectedColumn = 0;
             this._autoReportsGridView.SelectedRow = -1;
             this._autoReportsGridView.SelectedRowItem = null;
@@ -1599,7 +1599,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
         private ToolStripButton _addReportButton;
         private ToolStripButton _editReportButton;
         private ToolStripButton _searchReportButton;
-        private NotDefaultToolStripTextBox _searchReportTextBox;
+        private CommonControls.NotDefaultToolStripTextBox _searchReportTextBox;
         private ToolStripSeparator toolStripSeparator1;
         private ToolStripButton _deleteReportButton;
         private ToolStripDropDownButton toolStripDropDownButton1;

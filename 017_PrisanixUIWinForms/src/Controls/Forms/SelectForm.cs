@@ -11,10 +11,8 @@ namespace Prisanix.UI.WinForms.Controls.Forms
     using System.Xml;
 
     using Prisanix.Core;
-    using Prisanix.Core.Services.Host;
     using Prisanix.UI.Abstractions;
     using Prisanix.UI.Abstractions.Settings;
-    using Prisanix.UI.WinForms.Application;
     using Prisanix.UI.WinForms.Controls.Commands;
     using Prisanix.UI.WinForms.Controls.Localization;
     using Prisanix.UI.WinForms.Controls.Properties;
@@ -640,7 +638,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             this._gridView.Name = "_gridView";
             this._gridView.ParamForState = null;
             this._gridView.ReadOnly = false;
-            this._gridView.RowBackgroungColorField = null;
+            this._gridView.RowBackgroundColorField = null;
             this._gridView.SelectedColumn = -1;
             this._gridView.SelectedRow = 0;
             this._gridView.SelectedRowItem = null;

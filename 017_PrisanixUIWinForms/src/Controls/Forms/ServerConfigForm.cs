@@ -19,6 +19,7 @@ using System.Windows.Forms;
 
 namespace Prisanix.UI.WinForms.Controls.Forms
 {
+    using Resources = Prisanix.UI.WinForms.Controls.Properties.Resources;
     /// <summary>
     /// This dialog edits a ServerConfig through the Config property. It closes with OK only after
     /// OkButtonClick has validated the input.
@@ -367,7 +368,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                     // warning. Choosing Cancel returns without closing, so the user can edit the
                     // path.
                     if (_bdTextBox.Text.StartsWith("\\") &&
-                        UiServices.Current.Dialogs.Show(warning, LocalHelper.GetLocalString("#Warning"), UiDialogButtons.OkCancel, UiMessageIcon.Warning, null) == UiDialogResult.Cancel)
+                        UiServices.Current.Dialogs.Show(warning, LocalHelper.GetLocalString("#Warning"), UiDialogButtons.YesNo, UiMessageIcon.Warning, null) == UiDialogResult.No)
                         return;
                     // The comparison ignores case, so "Data.SQLITE" is left alone while "data"
                     // becomes "data.sqlite".
@@ -399,7 +400,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             if (_provider == "Local DB" && !_localDbInstalled)
             {
                 string warning = LocalHelper.GetLocalString("#DatabaseConfig/LocalDBWarning");
-                if (UiServices.Current.Dialogs.Show(warning, LocalHelper.GetLocalString("#Warning"), UiDialogButtons.OkCancel) == UiDialogResult.Ok)
+                if (UiServices.Current.Dialogs.Show(warning, LocalHelper.GetLocalString("#Warning"), UiDialogButtons.YesNo) == UiDialogResult.Yes)
                 {
                     string fileName = Environment.Is64BitOperatingSystem ? "SqlLocalDB64.msi" : "SqlLocalDB32.msi";
                     _disablePanel.Enabled = false;
@@ -446,7 +447,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                         if (servers.Count == 0)
                         {
                             string warning = LocalHelper.GetLocalString("#DatabaseConfig/MSSQLWarning");
-                            if (UiServices.Current.Dialogs.Show(warning, LocalHelper.GetLocalString("#Warning"), UiDialogButtons.OkCancel) == UiDialogResult.Ok)
+                            if (UiServices.Current.Dialogs.Show(warning, LocalHelper.GetLocalString("#Warning"), UiDialogButtons.YesNo) == UiDialogResult.Yes)
                             {
                                 _disablePanel.Enabled = false;
                                 MSSQLUtils.DownloadAndInstall(this, "https://download.vendor.example/MSSQLInstaller.exe", "MSSQLInstaller.exe", () =>
@@ -869,7 +870,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             _gridView.Name = "_gridView";
             _gridView.ParamForState = null;
             _gridView.ReadOnly = false;
-            _gridView.RowBackgroungColorField = null;
+            _gridView.RowBackgroundColorField = null;
             _gridView.SelectedColumn = -1;
             _gridView.SelectedRow = 0;
             _gridView.SelectedRowItem = null;

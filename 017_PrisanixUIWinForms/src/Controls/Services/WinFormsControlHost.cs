@@ -1,5 +1,5 @@
 using Prisanix.UI.Abstractions;
-using Prisanix.UI.Console;
+using static Prisanix.UI.Console;
 using Prisanix.UI.WinForms.Controls.Forms;
 
 namespace Prisanix.UI.WinForms.Controls.Services;

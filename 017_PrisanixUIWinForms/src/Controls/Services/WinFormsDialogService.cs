@@ -16,7 +16,7 @@ internal sealed class WinFormsDialogService : IDialogService
     /// Alert takes no owner, so its box is owned by the topmost modal window or the main form.
     /// </summary>
     public void Alert(string message, string title = null)
-        => Show(message, title ?? LocalHelper.GetLocalString("#Warning"), UiDialogButtons.Ok, UiMessageIcon.None);
+        => Show(message, title ?? LocalHelper.GetLocalString("#Warning"), UiDialogButtons.Ok, UiMessageIcon.Default);
 
     public void ShowError(string message, string title = null, object owner = null)
         => Show(message, title ?? LocalHelper.GetLocalString("#Error"), UiDialogButtons.Ok, UiMessageIcon.Error, owner);
@@ -29,9 +29,9 @@ internal sealed class WinFormsDialogService : IDialogService
     /// true; No or closing the box gives false.
     /// </summary>
     public bool Confirm(string message, string title = null, object owner = null)
-        => Show(message, title ?? LocalHelper.GetLocalString("#Warning"), UiDialogButtons.YesNo, UiMessageIcon.None, owner) == UiDialogResult.Yes;
+        => Show(message, title ?? LocalHelper.GetLocalString("#Warning"), UiDialogButtons.YesNo, UiMessageIcon.Default, owner) == UiDialogResult.Yes;
 
-    public UiDialogResult Show(string message, string title, UiDialogButtons buttons, UiMessageIcon icon = UiMessageIcon.None, object owner = null)
+    public UiDialogResult Show(string message, string title, UiDialogButtons buttons, UiMessageIcon icon = UiMessageIcon.Default, object owner = null)
     {
         // The owner is taken in this order: the given window, then the topmost modal window, then
         // the main form.
@@ -60,7 +60,7 @@ internal sealed class WinFormsDialogService : IDialogService
     public System.DateTime? EnterDateTime(string message, System.DateTime? startValue = null, string format = null, object owner = null)
         => ActionDialogs.EnterDateTime(LocalHelper.LocalizeText(message), startValue ?? System.DateTime.Today, format ?? "dd.MM.yyyy");
 
-    public UiPeriodData EnterPeriod(string message, UiPeriodType periodType = UiPeriodType.Day, string format = null, object owner = null)
+    public UiPeriodData EnterPeriod(string message, UiPeriodType periodType = UiPeriodType.Today, string format = null, object owner = null)
     {
         var period = ActionDialogs.EnterPeriod(LocalHelper.LocalizeText(message), MapPeriodType(periodType), format ?? "dd.MM.yyyy");
         // A cancelled period input returns null rather than an empty period.

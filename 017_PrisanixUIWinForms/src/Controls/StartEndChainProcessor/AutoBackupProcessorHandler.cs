@@ -21,7 +21,7 @@ namespace Prisanix.UI.WinForms.Controls.StartEndChainProcessor
 
             var settings = KApp.Context.Repository.GetParam(
                 nameof(AutoBackupMetadata), 
-                Guid.Empty
+                Guid.Empty, string.Empty
                 ) as AutoBackupMetadata;
 
             // Settings are stored under the type name with an empty Guid. A missing record means

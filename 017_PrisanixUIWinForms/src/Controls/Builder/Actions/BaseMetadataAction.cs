@@ -10,6 +10,15 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Actions
     {
         public abstract bool Process(BaseControlAdapter adapter);
 
+        public override void Process(BaseControlAdapter adapter, ActionMetadata metadata, System.Action successfull, System.Action fail)
+        {
+            Metadata = (T)metadata;
+            if (Process(adapter))
+                successfull?.Invoke();
+            else
+                fail?.Invoke();
+        }
+
         protected T Metadata { get; private set; }
 
         public override bool CanProcess(ActionMetadata metadata)

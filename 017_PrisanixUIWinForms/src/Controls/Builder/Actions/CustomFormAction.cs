@@ -1,5 +1,4 @@
 using Prisanix.UI;
-using Prisanix.UI.Builder;
 using Prisanix.UI.WinForms.Controls.Builder.Adapters;
 using Prisanix.UI.WinForms.Controls.Dialogs;
 using Prisanix;

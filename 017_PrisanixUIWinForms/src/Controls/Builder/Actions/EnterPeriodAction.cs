@@ -14,7 +14,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Actions
         public override bool Process(BaseControlAdapter adapter)
         {
             string message = DataConverter.ToString(adapter.GetValueOrRunExpression(Metadata.Message));
-            UiPeriodData period = UiServices.Current.Dialogs.EnterPeriod(message.LocalizeText(), UiPeriodType.Normal, Metadata.Format);
+            UiPeriodData period = UiServices.Current.Dialogs.EnterPeriod(message.LocalizeText(), UiPeriodType.Today, Metadata.Format);
             // A cancelled dialog returns null; false stops the action chain only when the period
             // is required, otherwise the chain goes on with the parameters untouched.
             if (period == null && Metadata.Required)

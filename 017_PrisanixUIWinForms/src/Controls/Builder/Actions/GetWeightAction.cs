@@ -1,7 +1,6 @@
 using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Devices;
-using Prisanix.Devices.BarCodeScaner;
 
 namespace Prisanix.UI.WinForms.Controls.Builder.Actions
 {

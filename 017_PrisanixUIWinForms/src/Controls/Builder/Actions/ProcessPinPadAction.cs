@@ -22,13 +22,13 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Actions
             // The operation text must match a PinPadOperation member name exactly, including case;
             // anything else throws.
             PinPadOperation operation = (PinPadOperation)Enum.Parse(typeof(PinPadOperation), operationValue);
-            KApp.Context.Log.Write(LogType.Diagnostic, "ПинПад", $"Операция на пин-паде {operationValue} RRN {rrn} amount {amount}");
+            KApp.Context.Log.Write(LogType.Message, "ПинПад", $"Операция на пин-паде {operationValue} RRN {rrn} amount {amount}", null);
             
             var operationResult = DeviceManager.Instance.TryProcessPinPad(operation, amount, rrn, ApplicationBootstrap.OnDeviceErrorRetryCancel);
             // Terminal print lines are attached to the log entry, and null lines are logged as
             // empty text.
             if (operationResult != null)
-                KApp.Context.Log.Write(LogType.Diagnostic, "ПинПад", $"Результат операции на пинпаде {operationValue} RRN {operationResult.RRN}", new StringData(operationResult.PrintLines ?? string.Empty));
+                KApp.Context.Log.Write(LogType.Message, "ПинПад", $"Результат операции на пинпаде {operationValue} RRN {operationResult.RRN}", new StringData(operationResult.PrintLines ?? string.Empty));
 
             // Abort stops the chain and Ignore continues it; neither writes any result parameters.
             if (operationResult == OperationResult.Abort)

@@ -3,7 +3,6 @@ using Prisanix.Database;
 using Prisanix.Objects;
 using Prisanix.UI.WinForms.Controls.Dialogs;
 using Prisanix.UI.WinForms.Controls.Localization;
-using Prisanix.UI.WinForms.Controls.Tools;
 
 namespace Prisanix.UI.WinForms.Controls.Builder.Actions
 {

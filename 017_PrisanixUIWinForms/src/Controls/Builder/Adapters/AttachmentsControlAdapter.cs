@@ -1,7 +1,6 @@
 using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Metadata;
-using Prisanix.Metadata.LowCode;
 using Prisanix.Objects;
 using Prisanix.UI.WinForms.Controls.Properties;
 using System;

@@ -3,7 +3,6 @@ using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.UI.WinForms.Controls.Forms;
 using JetBrains.Annotations;
-using Prisanix.KParams;
 using Prisanix.UI.WinForms.Controls.CommonControls;
 
 namespace Prisanix.UI.WinForms.Controls.Builder.Adapters

@@ -1,4 +1,3 @@
-using Prisanix.KParams;
 using System;
 using System.Windows.Forms;
 using Prisanix.Core;

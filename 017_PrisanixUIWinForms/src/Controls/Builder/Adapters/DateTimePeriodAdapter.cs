@@ -24,7 +24,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
                 {
                     // In auto-report preview a rule-based period stores the concrete date; any
                     // other period stores the start rule so it is re-evaluated later.
-                    SetPropertyValue(StartValueProperty, () => Control.SelectedRule.PeriodType == EnterPeriodActionMetadata.PeriodType.RuleBased ? Control.StartDateTime : (object)Control.SelectedRule.StartDateRule);
+                    SetPropertyValue(StartValueProperty, () => Control.SelectedRule.PeriodType == EnterPeriodActionMetadata.PeriodType.Custom ? Control.StartDateTime : (object)Control.SelectedRule.StartDateRule);
 
                     return;
                 }
@@ -59,7 +59,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
             {
                 if (IsAutoReportPreview)
                 {
-                    SetPropertyValue(EndValueProperty, () => Control.SelectedRule.PeriodType == EnterPeriodActionMetadata.PeriodType.RuleBased ? Control.EndDateTime : (object)Control.SelectedRule.EndDateRule);
+                    SetPropertyValue(EndValueProperty, () => Control.SelectedRule.PeriodType == EnterPeriodActionMetadata.PeriodType.Custom ? Control.EndDateTime : (object)Control.SelectedRule.EndDateRule);
 
                     return;
                 }

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using Prisanix.Core;
 using Prisanix.Objects;
-using Prisanix.UI.Adapters;
 
 namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
 {

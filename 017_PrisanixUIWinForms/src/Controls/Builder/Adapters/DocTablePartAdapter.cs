@@ -1,4 +1,3 @@
-using Prisanix.UI.Adapters;
 
 namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
 {

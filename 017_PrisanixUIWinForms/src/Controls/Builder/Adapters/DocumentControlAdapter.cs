@@ -1,5 +1,4 @@
 using Prisanix.Database;
-using Prisanix.UI.Adapters;
 using System;
 
 namespace Prisanix.UI.WinForms.Controls.Builder.Adapters

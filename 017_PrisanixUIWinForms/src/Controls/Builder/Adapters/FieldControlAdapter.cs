@@ -1,11 +1,11 @@
 using System;
 using System.Linq;
 using System.Windows.Forms;
+using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Database.Metadata;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
-using Prisanix.UI.Adapters;
 
 namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
 {

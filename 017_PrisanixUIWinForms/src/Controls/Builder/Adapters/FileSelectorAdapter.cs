@@ -1,5 +1,3 @@
-using Prisanix.UI.Adapters;
-using Prisanix.UI.WinForms.Controls.Builder.Adapters.CommonControls;
 using System;
 using System.Globalization;
 

@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Prisanix.UI.Adapters;
 
 namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using Prisanix.Core;
-using Prisanix.Security;
 using Prisanix.UI.WinForms.Controls.Forms;
 
 namespace Prisanix.UI.WinForms.Controls.Builder.Adapters

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using TheArtOfDev.HtmlRenderer.Core.Entities;
 using TheArtOfDev.HtmlRenderer.WinForms;
 using Prisanix.Core;
-using Prisanix.UI.Forms.Controls.Helpers;
 
 namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
 {

@@ -1,11 +1,9 @@
 using System.Drawing.Drawing2D;
 using Prisanix.UI.WinForms.Controls;
-using Prisanix.UI.WinForms.Controls.Helpers;
 using Prisanix;
 using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Devices;
-using Prisanix.Metadata.Queries;
 using Prisanix.UI;
 using Prisanix.UI.WinForms.Controls.CommonControls;
 using Prisanix.UI.WinForms.Controls.Forms;

@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Prisanix.Core;
+using Prisanix.Objects;
+using Prisanix.UI.WinForms.Controls.CommonControls;
+using Prisanix.UI.WinForms.Controls.Localization;
+
+namespace Prisanix.UI.WinForms.Controls
+{
+    /// <summary>
+    /// The attachments of an object as tiles; the tool bar adds a file as a new attachment and
+    /// removes the selected one, which then goes to DeletedAttachments.
+    /// </summary>
+    public class AttachmentsControl : UserControl
+    {
+        private readonly ToolStrip _toolBar;
+        private readonly FlowLayoutPanel _tilesPanel;
+        private List<AttachmentObject> _attachments = new List<AttachmentObject>();
+        private AttachmentTileControl _selectedTile;
+        private bool _readOnly;
+        private bool _showNames = true;
+
+        public AttachmentsControl()
+        {
+            _tilesPanel = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
+            _toolBar = new ToolStrip { Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden };
+            _toolBar.Items.Add(new ToolStripButton(LocalHelper.GetLocalString("#Add"), null, (s, e) => AddFromFile()));
+            _toolBar.Items.Add(new ToolStripButton(LocalHelper.GetLocalString("#Delete"), null, (s, e) => DeleteSelected()));
+            Controls.Add(_tilesPanel);
+            Controls.Add(_toolBar);
+        }
+
+        public BaseObject Object { get; set; }
+
+        public List<AttachmentObject> DeletedAttachments { get; set; } = new List<AttachmentObject>();
+
+        public List<AttachmentObject> Attachments
+        {
+            get => _attachments;
+            set
+            {
+                _attachments = value ?? new List<AttachmentObject>();
+                RefreshTiles();
+            }
+        }
+
+        public bool ReadOnly
+        {
+            get => _readOnly;
+            set
+            {
+                _readOnly = value;
+                _toolBar.Enabled = !value;
+            }
+        }
+
+        public bool ShowNames
+        {
+            get => _showNames;
+            set
+            {
+                _showNames = value;
+                RefreshTiles();
+            }
+        }
+
+        public bool ShowToolBar
+        {
+            get => _toolBar.Visible;
+            set => _toolBar.Visible = value;
+        }
+
+        public Size TileSize { get; set; } = new Size(200, 170);
+
+        private void RefreshTiles()
+        {
+            _tilesPanel.Controls.Clear();
+            _selectedTile = null;
+            foreach (AttachmentObject attachment in _attachments.Where(a => !a.Deleted))
+            {
+                var tile = new AttachmentTileControl { Size = TileSize, ReadOnly = ReadOnly };
+                _tilesPanel.Controls.Add(tile);
+                tile.Object = attachment;
+                tile.ShowName = ShowNames;
+                tile.TileSelect += (s, e) =>
+                {
+                    if (_selectedTile != null && _selectedTile != tile)
+                        _selectedTile.Selected = false;
+                    _selectedTile = tile;
+                    tile.Selected = true;
+                };
+            }
+        }
+
+        private void AddFromFile()
+        {
+            if (Object == null)
+                return;
+            using (var dialog = new OpenFileDialog())
+            {
+                if (dialog.ShowDialog(FindForm()) != DialogResult.OK)
+                    return;
+                AttachmentObject attachment = KApp.Context.Repository.CreateAttachment(Object.ObjectName);
+                attachment.Name = Path.GetFileName(dialog.FileName);
+                attachment.Type = Path.GetExtension(dialog.FileName).TrimStart('.').ToLowerInvariant();
+                attachment.Body = File.ReadAllBytes(dialog.FileName);
+                attachment.Owner = Object;
+                _attachments.Add(attachment);
+                RefreshTiles();
+            }
+        }
+
+        private void DeleteSelected()
+        {
+            if (_selectedTile == null)
+                return;
+            AttachmentObject attachment = _selectedTile.Object;
+            _attachments.Remove(attachment);
+            DeletedAttachments.Add(attachment);
+            RefreshTiles();
+        }
+    }
+}

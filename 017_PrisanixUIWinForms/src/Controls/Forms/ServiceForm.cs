@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Prisanix.UI.WinForms.Controls.Localization;
+
+namespace Prisanix.UI.WinForms.Controls.Forms
+{
+    /// <summary>
+    /// Window of a service (processing), action, user, org-structure or device-config form: the content is built from the form metadata by the form builder.
+    /// </summary>
+    public class ServiceForm : BaseForm
+    {
+
+    }
+}

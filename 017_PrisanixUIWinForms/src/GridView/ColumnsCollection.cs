@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace Prisanix.UI.WinForms.GridView
+{
+    public class ColumnsCollection : List<BaseColumn>
+    {
+    }
+}
