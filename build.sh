@@ -57,6 +57,7 @@ TESTS=(
   tests/Prisanix.Host.Tests
   tests/CommonServices.Tests
   tests/Prisanix.Host.Http.Tests
+  tests/Prisanix.Desktop.Tests
 )
 
 CONFIG=${CONFIG:-Debug}

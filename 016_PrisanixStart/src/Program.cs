@@ -256,7 +256,7 @@ namespace Prisanix.Start
 			{
 				// success follows only a check that ran to the end: a rethrow or an earlier fail()
 				// suppresses it.
-				if (t.Exception == null && success != null) success();
+				if (t.Exception == null && !failed && success != null) success();
 			}, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
 		}
 

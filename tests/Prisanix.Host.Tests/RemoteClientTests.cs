@@ -64,6 +64,9 @@ public class RemoteClientTests : IClassFixture<StartedHost>
 
         Assert.Contains(metadata.Dictionaries, d => d.ObjectName == "Goods");
         Assert.Contains(metadata.Documents, d => d.ObjectName == "Income");
+        // The users of the working context reach a client that logs in.
+        Client.Users.RefreshUsers();
+        Assert.NotEmpty(Client.Users.Users);
     }
 
     [Fact]

@@ -239,6 +239,8 @@ public static partial class HostManager
         }
 
         ServerBootstrapService.SwitchToWorkingContext(context, "");
+        // Remote clients read users, roles and permission sets from the working context.
+        KApp.Context.Users.RefreshUsers();
         if (service != null)
             KApp.Context.Events.AddSubscriber(new NotifySubscriber(service));
         return true;

@@ -326,7 +326,7 @@ namespace Prisanix.UI.WinForms.Controls
 			GridView.BaseColumn column;
 			switch (columnMetadata.Type)
 			{
-				case FieldTypeId.Bool:
+				case FieldTypeId.Boolean:
 					column = new GridView.CheckBoxColumn
 					{
 						TrueImage = columnMetadata.GetParam<string>(nameof(GridView.CheckBoxColumn.TrueImage)),
@@ -346,7 +346,7 @@ namespace Prisanix.UI.WinForms.Controls
 						((GridView.DecimalColumn)column).IsRowNumber =
 							columnMetadata.GetParam<bool>(nameof(GridView.DecimalColumn.IsRowNumber));
 					break;
-				case FieldTypeId.Dictionary:
+				case FieldTypeId.LinkToDictionary:
 					if (columnMetadata.UseComboBox)
 					{
 						column = new GridView.ComboBoxColumn
@@ -480,7 +480,7 @@ namespace Prisanix.UI.WinForms.Controls
 			GridView.BaseColumn column;
 			switch (field.TypeId)
 			{
-				case FieldTypeId.Bool:
+				case FieldTypeId.Boolean:
 					column = new GridView.CheckBoxColumn();
 					break;
 				case FieldTypeId.Decimal:
@@ -494,7 +494,7 @@ namespace Prisanix.UI.WinForms.Controls
 					column = new GridView.DecimalColumn();
 					((GridView.DecimalColumn)column).DecimalScale = 0;
 					break;
-				case FieldTypeId.Dictionary:
+				case FieldTypeId.LinkToDictionary:
 					var dictionaryField = (DictionaryField)field;
 					column = new GridView.LinkToDictionaryColumn
 					{

@@ -66,7 +66,7 @@ namespace Prisanix.UI.WinForms.GridView
                     // The scale is part of the key: Decimal with scale 2 and with scale 4 give
                     // "Decimal:2" and "Decimal:4", two separate columns.
                     return $"Decimal:{((DecimalField)field).Scale}";
-                case FieldTypeId.Dictionary:
+                case FieldTypeId.LinkToDictionary:
                     var dictionaryField = (DictionaryField)field;
                     // A dictionary field bound to the code column is shown as a whole number, so
                     // it shares the "Decimal:0" key with the column built for it.
@@ -99,15 +99,15 @@ namespace Prisanix.UI.WinForms.GridView
                 case FieldTypeId.Byte:
                 case FieldTypeId.Int32:
                 case FieldTypeId.Int64:
-                case FieldTypeId.Short:
+                case FieldTypeId.Int16:
                     return new DecimalColumn { Host = host, DataEditor = dataEditor, DecimalScale = 0, FieldName = fieldName };
                 case FieldTypeId.Decimal:
                     return new DecimalColumn { Host = host, DataEditor = dataEditor, DecimalScale = ((DecimalField)field).Scale, FieldName = fieldName };
                 case FieldTypeId.DateTime:
                     return new DateTimeColumn { Host = host, DataEditor = dataEditor, FieldName = fieldName };
-                case FieldTypeId.Bool:
+                case FieldTypeId.Boolean:
                     return new CheckBoxColumn { Host = host, DataEditor = dataEditor, FieldName = fieldName };
-                case FieldTypeId.Dictionary:
+                case FieldTypeId.LinkToDictionary:
                     var dictionaryField = (DictionaryField)field;
                     // This test must match the one in BuildKey, or a cached column of the wrong
                     // kind would be handed out.

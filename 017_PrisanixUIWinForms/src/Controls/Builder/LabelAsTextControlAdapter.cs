@@ -105,13 +105,13 @@ namespace Prisanix.UI.WinForms.Controls.Builder
 					formatVal = ((decimal)FormContext[param.Name]).ToString(param.Format);
 
 				// Short, Long and Byte values are cast through int before the final cast.
-				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Short)
+				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Int16)
 					formatVal = ((short)(int)FormContext[param.Name]).ToString(param.Format);
 
 				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Int32)
 					formatVal = ((int)FormContext[param.Name]).ToString(param.Format);
 
-				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Long)
+				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Int64)
 					formatVal = ((long)(int)FormContext[param.Name]).ToString(param.Format);
 
 				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Byte)

@@ -401,7 +401,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 							Width = 100
 						});
 						break;
-					case FieldTypeId.Dictionary:
+					case FieldTypeId.LinkToDictionary:
 						var dictField = (DictionaryField) field;
 						cols.Add(new LinkToDictionaryColumn()
 						{
@@ -412,7 +412,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 						});
 						break;
 					case FieldTypeId.Int32:
-					case FieldTypeId.Long:
+					case FieldTypeId.Int64:
 					case FieldTypeId.Int16:
 					case FieldTypeId.Byte:
 						cols.Add(new DecimalColumn()

@@ -245,7 +245,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 							case FieldTypeId.Guid:
 								prisanixField = new GuidField(row["Name"].ToString(), row["Name"].ToString(), false);
 								break;
-							case FieldTypeId.Int:
+							case FieldTypeId.Int32:
 								prisanixField = new IntField(row["Name"].ToString(), row["Name"].ToString());
 								break;
 							case FieldTypeId.Decimal:
@@ -254,7 +254,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 							case FieldTypeId.DateTime:
 								prisanixField = new DateTimeField(row["Name"].ToString(), row["Name"].ToString());
 								break;
-							case FieldTypeId.Bool:
+							case FieldTypeId.Boolean:
 								prisanixField = new BooleanField(row["Name"].ToString(), row["Name"].ToString());
 								break;
 							case FieldTypeId.String:
@@ -264,7 +264,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 							case FieldTypeId.Domain:
 								prisanixField = new DomainField(row["Name"].ToString(), row["Name"].ToString(), field.ObjectName, KApp.Context.Name);
 								break;
-							case FieldTypeId.Dictionary:
+							case FieldTypeId.LinkToDictionary:
 								prisanixField = new DictionaryField(row["Name"].ToString(), row["Name"].ToString(), field.ObjectName, KApp.Context.Name);
 								break;
 						}
@@ -273,7 +273,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 					// Types without a case keep whatever view column was set for the previous row.
 					if (prisanixField != null) {
 						switch (prisanixField.TypeId) {
-							case FieldTypeId.Int:
+							case FieldTypeId.Int32:
 								_valueColumn.ViewColumn = new DecimalColumn {
 									FieldName = "Value",
 									DecimalScale = 0,
@@ -293,7 +293,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 									Host = _fieldCondGrid
 								};
 								break;
-							case FieldTypeId.Bool:
+							case FieldTypeId.Boolean:
 								_valueColumn.ViewColumn = new CheckBoxColumn {
 									FieldName = "Value",
 									Host = _fieldCondGrid
@@ -314,7 +314,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 									Host = _fieldCondGrid
 								};
 								break;
-							case FieldTypeId.Dictionary:
+							case FieldTypeId.LinkToDictionary:
 								_valueColumn.ViewColumn = new LinkToDictionaryColumn {
 									FieldName = "Value",
 									DictionaryName = ((DictionaryField)prisanixField).DictionaryName,
@@ -397,7 +397,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 					return;
 				}
 				switch (field.Type) {
-					case FieldTypeId.Int:
+					case FieldTypeId.Int32:
 					case FieldTypeId.Decimal:
 					case FieldTypeId.DateTime:
 						AddOperation(operations, WhereOperation.Equal);
@@ -409,7 +409,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 						AddOperation(operations, WhereOperation.IsNull);
 						AddOperation(operations, WhereOperation.IsNotNull);
 						break;
-					case FieldTypeId.Bool:
+					case FieldTypeId.Boolean:
 						AddOperation(operations, WhereOperation.Equal);
 						AddOperation(operations, WhereOperation.NotEqual);
 						break;
@@ -427,14 +427,14 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 						AddOperation(operations, WhereOperation.IsNotNull);
 						break;
 					case FieldTypeId.Domain:
-					case FieldTypeId.Document:
+					case FieldTypeId.LinkToDocument:
 					case FieldTypeId.LinkToAnyDocument:
 						AddOperation(operations, WhereOperation.Equal);
 						AddOperation(operations, WhereOperation.NotEqual);
 						AddOperation(operations, WhereOperation.IsNull);
 						AddOperation(operations, WhereOperation.IsNotNull);
 						break;
-					case FieldTypeId.Dictionary:
+					case FieldTypeId.LinkToDictionary:
 						AddOperation(operations, WhereOperation.Equal);
 						AddOperation(operations, WhereOperation.NotEqual);
 						AddOperation(operations, WhereOperation.InGroup);
@@ -451,7 +451,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 				Field prisanixField = _selectedFields[_fieldCondGrid.SelectedRow]["PrisanixField"] as Field;
 				if (prisanixField != null) {
 					switch (prisanixField.TypeId) {
-						case FieldTypeId.Int:
+						case FieldTypeId.Int32:
 							_valueColumn.EditColumn = new DecimalColumn {
 								DecimalScale = 0
 							};
@@ -464,7 +464,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 						case FieldTypeId.DateTime:
 							_valueColumn.EditColumn = new DateTimeColumn();
 							break;
-						case FieldTypeId.Bool:
+						case FieldTypeId.Boolean:
 							_valueColumn.EditColumn = new CheckBoxColumn();
 							break;
 						case FieldTypeId.String:
@@ -479,7 +479,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 								DomainName = ((DomainField)prisanixField).DomainName
 							};
 							break;
-						case FieldTypeId.Dictionary:
+						case FieldTypeId.LinkToDictionary:
 							_valueColumn.EditColumn = new LinkToDictionaryColumn {
 								DictionaryName = ((DictionaryField)prisanixField).DictionaryName
 							};

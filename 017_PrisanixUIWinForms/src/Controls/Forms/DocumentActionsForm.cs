@@ -111,7 +111,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 						case FieldTypeId.String:
 							_gridView.Columns.Add(new TextColumn { FieldName = field.FieldName, HeaderText = field.FieldName, CanSort = true });
 							break;
-						case FieldTypeId.Dictionary:
+						case FieldTypeId.LinkToDictionary:
 							var df = (DictionaryField)field;
 							_gridView.Columns.Add(new LinkToDictionaryColumn { FieldName = field.FieldName, HeaderText = field.FieldName, DictionaryName = df.DictionaryName, CanSort = true });
 							break;
@@ -119,7 +119,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 							var dmf = (DomainField)field;
 							_gridView.Columns.Add(new ComboBoxColumn { FieldName = field.FieldName, HeaderText = field.FieldName, DomainName = dmf.DomainName, CanSort = true });
 							break;
-						case FieldTypeId.Document:
+						case FieldTypeId.LinkToDocument:
 						case FieldTypeId.LinkToAnyDocument:
 							_gridView.Columns.Add(new LinkToDocumentColumn { FieldName = field.FieldName, HeaderText = field.FieldName, CanSort = true });
 							break;
