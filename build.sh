@@ -42,6 +42,8 @@ PARTS=(
   013_Prisanix/Prisanix.Client.csproj
   014_PrisanixHost/Prisanix.Host.csproj
   022_PrisanixHostService/Prisanix.Host.Service.csproj
+  028_PrisanixUIAvalonia/Prisanix.UI.Avalonia.csproj
+  021_PrisanixClientStartAvalonia/Prisanix.Client.Start.Avalonia.csproj
 )
 # Test projects: net10.0 ones run with dotnet test, those that also target net48 run under Mono too.
 TESTS=(
@@ -58,6 +60,7 @@ TESTS=(
   tests/CommonServices.Tests
   tests/Prisanix.Host.Http.Tests
   tests/Prisanix.Desktop.Tests
+  tests/Prisanix.Avalonia.Tests
 )
 
 CONFIG=${CONFIG:-Debug}

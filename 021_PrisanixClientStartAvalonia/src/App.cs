@@ -20,7 +20,7 @@ namespace Prisanix.Client.Start.Avalonia;
 /// Desktop entry point: registers draft-flush notices, then shows the database picker, whose
 /// connect callback drives connection, login and the main window.
 /// </summary>
-public class App : Application
+public partial class App : Application
 {
     public override void Initialize()
     {

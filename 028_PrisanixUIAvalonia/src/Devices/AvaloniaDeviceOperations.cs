@@ -91,9 +91,9 @@ public static class AvaloniaDeviceOperations
         if (dialogs == null)
             return Prisanix.Devices.ExceptionAction.Abort;
         var result = await dialogs.ShowAsync(FormatDeviceError(ex), Localization.L.Get("#Error"),
-            UiButtons.OkCancel).ConfigureAwait(true);
-        // Only OK means Retry; Cancel or any other result means Abort.
-        return result == UiResult.Ok ? Prisanix.Devices.ExceptionAction.Retry : Prisanix.Devices.ExceptionAction.Abort;
+            UiButtons.RetryCancel).ConfigureAwait(true);
+        // Only Retry retries; Cancel or any other result means Abort.
+        return result == UiResult.Retry ? Prisanix.Devices.ExceptionAction.Retry : Prisanix.Devices.ExceptionAction.Abort;
     }
 
     private static string FormatDeviceError(Exception ex)

@@ -49,7 +49,7 @@ namespace Prisanix.UI.Avalonia.Devices
 
 			_host = hostWindow;
 
-			foreach (var c in config.Devices.Where(c => c.Type == DeviceType.Scaner))
+			foreach (var c in config.Devices.Where(c => c.Type == DeviceType.BarCodeScaner))
 			{
 				// --- COM-port scanner ---
 				try

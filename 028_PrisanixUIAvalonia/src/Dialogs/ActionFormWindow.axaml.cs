@@ -5,10 +5,8 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Prisanix.Core;
 using Prisanix.UI.Avalonia.Builder.Form;
-using Prisanix.UI.Avalonia.Builder.Form.Events;
 using Prisanix.UI.Avalonia.Dictionaries;
 using Prisanix.UI.Avalonia.Shell;
-using ExecutionContext = Prisanix.Core.ExecutionContext;
 
 namespace Prisanix.UI.Avalonia.Dialogs
 {
@@ -36,26 +34,20 @@ namespace Prisanix.UI.Avalonia.Dialogs
             IDialogService dialogs = null,
             AvaloniaConsoleViewModel console = null)
         {
-            // The form works on its own FormContext, filled with copies of the caller's values
-            // before InitializeAsync.
+            // The form works on the caller's FormContext (CustomFormAction reads the edits from it
+            // afterwards); a caller without one gets a fresh context.
             var window = new ActionFormWindow();
-            var context = new FormContext();
+            var context = callerContext ?? new FormContext(KApp.Context, null);
+            dialogs ??= new AvaloniaDialogService(owner);
 
-            var runtime = new AvaloniaFormRuntime(dialogs, context)
-            {
-                ShellController = window,
-                DesignMode = false,
-                IsDialogMode = true
-            };
+            var runtime = new AvaloniaFormRuntime(formMetadata, context, dialogs, console);
+            runtime.CloseRequested += (_, _) => window.Close();
 
             window._runtime = runtime;
-            window.Title = formMetadata.Title ?? string.Empty;
-            window.FormHost.Content = runtime.Form;
-
+            window.Title = formMetadata.GetFormTitle() ?? string.Empty;
+            runtime.ApplyDeclareParams();
             CopyContext(callerContext, context);
-            await runtime.InitializeAsync(formMetadata, callerContext);
-
-            formMetadata.InvokeInitialized();
+            window.FormHost.Content = AvaloniaFormBuilder.Build(runtime, formMetadata);
 
             void OnClosed(object sender, EventArgs __)
             {
@@ -88,12 +80,12 @@ namespace Prisanix.UI.Avalonia.Dialogs
             window.KeyDown += OnKeyDown;
             window.Closing += OnClosing;
 
-            // Events are wired, dictionaries bound and open calculations run before the modal loop
-            // starts, so the form is ready when first shown.
-            runtime.WireEvents();
-            await runtime.BindDictionariesAsync();
-            runtime.HandleFormCalculateEvents("OnOpen", "OnChangeTable", "ChangeTable");
-            runtime.Invalidate();
+            // The form's Load actions run and the editors are filled before the modal loop starts,
+            // so the form is ready when first shown.
+            if (!await runtime.TryDoActionsAsync("Load").ConfigureAwait(true))
+                return false;
+            runtime.SyncAllEditorsFromContext();
+            runtime.ApplyAllDynamicProperties();
             runtime.ActivateFirstControl();
 
             await window.ShowDialog(owner);

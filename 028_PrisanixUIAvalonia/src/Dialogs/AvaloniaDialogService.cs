@@ -70,7 +70,7 @@ namespace Prisanix.UI.Avalonia.Dialogs
 
         public Task<UiPeriodData> EnterPeriodAsync(
             string message,
-            UiPeriodType periodType = UiPeriodType.Interval,
+            UiPeriodType periodType = UiPeriodType.Custom,
             string format = null)
         {
             return EnterActionDialogs.EnterPeriodAsync(_owner, message, periodType, format);

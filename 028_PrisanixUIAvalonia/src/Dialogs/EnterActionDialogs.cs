@@ -173,7 +173,7 @@ public static class EnterActionDialogs {
 		var accepted = false;
 
 		var periodVm = new PeriodViewModel {
-			PeriodType = periodType
+			PeriodType = (EnterPeriodActionMetadata.PeriodType)periodType
 		};
 		var periodControl = new PeriodControl {
 			DataContext = periodVm,
@@ -190,7 +190,7 @@ public static class EnterActionDialogs {
 				result = new UiPeriodData {
 					StartDateTime = periodVm.StartDateTime,
 					EndDateTime = periodVm.EndDateTime,
-					PeriodType = periodVm.PeriodType
+					PeriodType = (UiPeriodType)periodVm.PeriodType
 				};
 				dialog.Close();
 			},

@@ -427,11 +427,11 @@ namespace Prisanix.UI.Avalonia.Dictionaries
 			if (_ownerObject is DictionaryObject)
 			{
 				return KApp.Context.Users.CurrentUser.Role
-					.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.Add).Contains(_ownerObject.ObjectName);
+					.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.Create).Contains(_ownerObject.ObjectName);
 			}
 
 			return _ownerObject is DocumentObject &&
-				KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Add).Contains(_ownerObject.ObjectName);
+				KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Create).Contains(_ownerObject.ObjectName);
 		}
 
 		private bool HasDeletePermission()

@@ -36,7 +36,7 @@ public partial class DefaultDictionaryEditView : UserControl
     public void EnsureGridColumns(bool focusValue = false)
     {
         if (_viewModel is null) return;
-        DictionaryGrid.ReplaceColumns(_viewModel.NameColumn, _viewModel.ValueColumn);
+        DictionaryGrid.ReplaceColumns(new AvaloniaGridColumn[] { _viewModel.NameColumn, _viewModel.ValueColumn });
         // Deferred to Loaded priority so selection and focus apply after the grid has taken the
         // new columns and data.
         Dispatcher.UIThread.Post(() =>

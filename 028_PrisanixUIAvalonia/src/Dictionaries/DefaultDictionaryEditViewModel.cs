@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using Prisanix;
 using Prisanix.Core;
 using Prisanix.Events;
-using Prisanix.KApp;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
 using Prisanix.Objects;
@@ -17,6 +16,7 @@ using Prisanix.UI.Avalonia.Grid;
 using Prisanix.UI.Avalonia.Localization;
 using Prisanix.UI.Avalonia.Shell;
 using Avalonia.Controls;
+using static Prisanix.KApp;
 
 namespace Prisanix.UI.Avalonia.Dictionaries;
 

@@ -70,7 +70,7 @@ public partial class DefaultDictionaryEditWindow : Window
     /// <summary>
     /// Icon failures are ignored; the window keeps its default icon.
     /// </summary>
-    private void ApplyWindowIcon(Avalonia.Media.Imaging.Bitmap? bitmap)
+    private void ApplyWindowIcon(global::Avalonia.Media.Imaging.Bitmap? bitmap)
     {
         if (bitmap == null) return;
         try

@@ -84,7 +84,7 @@ public partial class DictionaryEditToolbarViewModel : ObservableObject
             // CanDelete, this does not check _readOnly.
             return KApp.Context?.Users?.CurrentUser?.
                        Role.GetDictionariesWhichCanBe(KApp.Context,
-                           DictionaryPermission.PermissionType.Copy).
+                           DictionaryPermission.PermissionType.Create).
                        Contains(o.MetaData.ObjectName) == true;
         }
     }
@@ -116,7 +116,7 @@ public partial class DictionaryEditToolbarViewModel : ObservableObject
                 return false;
             return KApp.Context?.Users?.CurrentUser?.
                        Role.GetDictionariesWhichCanBe(KApp.Context,
-                           DictionaryPermission.PermissionType.WorkWithAttachments).
+                           DictionaryPermission.PermissionType.ReadAttachments).
                        Contains(o.MetaData.ObjectName) == true;
         }
     }
@@ -267,8 +267,7 @@ public partial class DictionaryEditToolbarViewModel : ObservableObject
             _owner,
             _dialogs,
             obj.MetaData.ObjectName,
-            obj.Code,
-            showResultMessage: true).ConfigureAwait(true);
+            obj.Code).ConfigureAwait(true);
 
         // Reloads under the same code after the delete dialog; if nothing is found, the current
         // object stays bound.

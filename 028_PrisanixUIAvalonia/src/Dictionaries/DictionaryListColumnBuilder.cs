@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using Prisanix.Core;
-using Prisanix.KProf.Legacy;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
 using Prisanix.UI.Abstractions.Grid;
@@ -103,9 +102,9 @@ internal static class DictionaryListColumnBuilder
         AvaloniaGridColumn column = field.Type switch
         {
             FieldTypeId.Boolean => new AvaloniaCheckBoxColumn(),
-            FieldTypeId.Integer or FieldTypeId.Decimal => CreateDecimalColumn(field),
+            FieldTypeId.Int32 or FieldTypeId.Decimal => CreateDecimalColumn(field),
             FieldTypeId.Date => CreateDateColumn(field),
-            FieldTypeId.Dictionary => CreateLinkToDictionaryColumn(field, dictionaryField as DictionaryField),
+            FieldTypeId.LinkToDictionary => CreateLinkToDictionaryColumn(field, dictionaryField as DictionaryField),
             FieldTypeId.Domain => CreateDomainColumn(field, dictionaryField),
             _ => new AvaloniaTextColumn()
         };
@@ -199,7 +198,7 @@ internal static class DictionaryListColumnBuilder
     {
         AvaloniaDecimalColumn column = new()
         {
-            DecimalScale = field.Type == FieldTypeId.Integer ? 0 : field.Scale
+            DecimalScale = field.Type == FieldTypeId.Int32 ? 0 : field.Scale
         };
 
         if (ParametrizedObjectHelper.HaveParam(field, (DictionaryListField f) => f.ViewScale))

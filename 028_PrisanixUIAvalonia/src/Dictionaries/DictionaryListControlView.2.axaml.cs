@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
-using Prisanix.UI.Abstractions.Dictionaries;
 using Prisanix.UI.Avalonia.Controls;
 using Prisanix.UI.Avalonia.Grid;
 using Material.Icons;
@@ -25,7 +24,7 @@ public partial class DictionaryListControlView : UserControl
         var moveToRootItem = CreateBoundMenuItem(
             L("#Dictionary/List/MoveToRoot"),
             vm.MoveToRootCommand,
-            MaterialIconKind.FolderEditOutline);
+            MaterialIconKind.FolderEditOutline, null);
         // Bound rather than set, so it follows CanMoveItems as it changes.
         moveToRootItem.Bind(InputElement.IsEnabledProperty, new Binding(nameof(DictionaryListControlViewModel.CanMoveItems)) { Source = vm });
         items.Add(moveToRootItem);

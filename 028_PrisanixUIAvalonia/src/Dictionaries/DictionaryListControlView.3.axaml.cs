@@ -22,21 +22,11 @@ using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Prisanix.Core;
-using Prisanix.Core.Dictionaries.View;
-using Prisanix.Core.Dictionaries.View.Details;
-using Prisanix.Kernel.Archives;
 using Prisanix.UI.Avalonia.Controls.Dictionary;
 using Prisanix.UI.Avalonia.Grid;
 using Prisanix.UI.Avalonia.Dictionaries;
-using Prisanix.UI.Avalonia.Dictionaries.FullText;
-using Prisanix.UI.Avalonia.Dictionaries.Lists;
 using Prisanix.UI.Avalonia.Dialogs;
 using Prisanix.UI.Avalonia.Localization;
-using Prisanix.UI.Configuration;
-using Prisanix.UI.Core;
-using Prisanix.UI.Core.Configuration;
-using Prisanix.UI.Core.Dictionaries;
-using Prisanix.UI.Core.Dictionaries.Lists;
 using Material.Icons;
 using Material.Icons.Avalonia;
 
@@ -229,7 +219,7 @@ public partial class DictionaryListControlView : UserControl
         groupTree.Bind(TreeView.SelectedItemProperty, ViewBinding("SelectedGroupNode", BindingMode.TwoWay));
         groupTree.Bind(IsVisibleProperty, ViewBinding("IsHierarchical"));
         var treeItemStyle = new Style(x => x.OfType<TreeViewItem>());
-        treeItemStyle.Setters.Add(new Setter(TreeViewItem.IsExpandedProperty, new Binding("IsExpanded", BindingMode.TwoWay)));
+        treeItemStyle.Setters.Add(new Setter(TreeViewItem.IsExpandedProperty, new Binding("IsExpanded") { Mode = BindingMode.TwoWay }));
         groupTree.Styles.Add(treeItemStyle);
         groupTree.ItemTemplate = new FuncTreeDataTemplate<DictionaryGroupNode>(
             (node, _) => CreateGroupNodeView(node),
@@ -253,7 +243,7 @@ public partial class DictionaryListControlView : UserControl
             ItemTemplate = new FuncDataTemplate<DictionaryListDetailSectionViewModel>((section, _) => CreateGroupDetailSectionView(section))
         };
         AvGrid.SetRow(groupDetails, 2);
-        groupDetails.Bind(ItemsControl.ItemsSourceProperty, ViewBinding("GroupDetailSections"));
+        groupDetails.Bind(ItemsControl.ItemsSourceProperty, ViewBinding("LeftDetailSections"));
         groupDetails.Bind(IsVisibleProperty, ViewBinding("ShowGroupDetails"));
         groupGrid.Children.Add(groupDetails);
 
@@ -350,7 +340,7 @@ public partial class DictionaryListControlView : UserControl
             ItemTemplate = new FuncDataTemplate<DictionaryListDetailSectionViewModel>((section, _) => CreateDetailSectionView(section))
         };
         AvGrid.SetRow(details, 3);
-        details.Bind(ItemsControl.ItemsSourceProperty, ViewBinding("DetailSections"));
+        details.Bind(ItemsControl.ItemsSourceProperty, ViewBinding("RightDetailSections"));
         details.Bind(IsVisibleProperty, ViewBinding("ShowDetails"));
         listGrid.Children.Add(details);
 
@@ -360,10 +350,10 @@ public partial class DictionaryListControlView : UserControl
 
     private Binding ViewBinding(string path, BindingMode mode = BindingMode.Default)
     {
-        // Key bindings and row or column definitions have no data context of their own. The anchor
-        // resolves the path against this control's DataContext, and the weak reference keeps those
-        // bindings from holding the view alive.
-        return new Binding(path, mode) { DefaultAnchor = new WeakReference(this) };
+        // Key bindings and row or column definitions have no data context of their own, so the path
+        // is resolved against this control's DataContext ("!" negation kept in front).
+        var negate = path.StartsWith('!');
+        return new Binding((negate ? "!" : string.Empty) + "DataContext." + path.TrimStart('!')) { Mode = mode, Source = this };
     }
 
     private static string Loc(string key)

@@ -5,7 +5,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Prisanix.UI.Avalonia.Grid;
-using Prisanix.UI.Dictionaries;
 
 namespace Prisanix.UI.Avalonia.Dictionaries;
 

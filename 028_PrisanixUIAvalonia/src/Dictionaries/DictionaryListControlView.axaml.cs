@@ -37,7 +37,7 @@ public partial class DictionaryListControlView : UserControl
 
     public DictionaryListControlView()
     {
-        InitializeComponent(loadXaml: true);
+        InitializeComponent();
         DataContextChanged += OnDataContextChanged;
         // OwnerWindow is set again on attach because TopLevel.GetTopLevel returns null while the
         // control is not yet in a visual tree.
@@ -244,7 +244,7 @@ public partial class DictionaryListControlView : UserControl
         SearchSelector.ShowHeadersInAutoComplete = true;
         SearchSelector.SkipLostFocusSelection = true;
         SearchSelector.DictionaryType = DictionaryTypeFilter.All;
-        SearchSelector.DictionaryStatus = DictionaryStatusFilter.Active;
+        SearchSelector.DictionaryStatus = DictionaryStatusFilter.NotDeleted;
         SearchSelector.DropDownWidth = 700;
         SearchSelector.SetColumnsFromMetadata();
         SearchSelector.SetPlaceHolder(L("#Search"));
@@ -256,7 +256,7 @@ public partial class DictionaryListControlView : UserControl
             SearchSelector.Text = string.Empty;
             SearchSelector.Text = text ?? string.Empty;
         };
-        SearchSelector.CustomProcessKey = OnSearchCustomProcessKey;
+        SearchSelector.CustomProcessKey = HandleGridFocusKey;
         SearchSelector.BeforeSelectedCodeChanged += OnSearchBeforeSelectedCodeChanged;
     }
 
@@ -411,7 +411,7 @@ public partial class DictionaryListControlView : UserControl
         var contextOptions = new MenuItem
         {
             Header = L("#Dictionary/List/Options"),
-            Icon = CreateIcon(MaterialIconKind.ConfigOutline),
+            Icon = CreateIcon(MaterialIconKind.CogOutline),
         };
         PopulateMenu(contextOptions.Items, vm.ToolsMenuItems);
         items.Add(contextOptions);

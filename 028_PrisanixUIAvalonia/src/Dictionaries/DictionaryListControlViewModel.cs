@@ -435,8 +435,8 @@ public partial class DictionaryListControlViewModel : ObservableObject, IRefresh
             _dictionaryMetadata.ObjectName,
             parentCode,
             modal: HostIsModal,
-            windowsManager: WindowsManager,
-            host: HostDocument,
+            windows: WindowsManager,
+            parentDocument: HostDocument,
             dialogs: ResolveDialogs(owner));
 
         if (code != null)
@@ -456,8 +456,8 @@ public partial class DictionaryListControlViewModel : ObservableObject, IRefresh
             _dictionaryMetadata.ObjectName,
             parentCode,
             modal: HostIsModal,
-            windowsManager: WindowsManager,
-            host: HostDocument,
+            windows: WindowsManager,
+            parentDocument: HostDocument,
             dialogs: ResolveDialogs(owner));
 
         if (code != null)
@@ -599,8 +599,8 @@ public partial class DictionaryListControlViewModel : ObservableObject, IRefresh
             _dictionaryMetadata.ObjectName,
             code,
             modal: HostIsModal,
-            windowsManager: WindowsManager,
-            host: HostDocument,
+            windows: WindowsManager,
+            parentDocument: HostDocument,
             dialogs: ResolveDialogs(owner));
         if (newCode != null)
             await RefreshAndSelectAsync(newCode.Value);
@@ -620,8 +620,8 @@ public partial class DictionaryListControlViewModel : ObservableObject, IRefresh
             code,
             readOnly: !CanEdit,
             modal: HostIsModal,
-            windowsManager: WindowsManager,
-            host: HostDocument,
+            windows: WindowsManager,
+            parentDocument: HostDocument,
             dialogs: ResolveDialogs(owner));
         // The list is reloaded after OpenAsync returns, and the edited row stays selected.
         await RefreshAndSelectAsync(code);
@@ -737,8 +737,7 @@ public partial class DictionaryListControlViewModel : ObservableObject, IRefresh
             return;
 
         WindowsManager.Show(
-            new EventLogDocumentViewModel(_dialogs, current.ToString(), element.MetaData.TableName),
-            restoreState: null);
+            new EventLogDocumentViewModel(_dialogs, current.ToString(), element.MetaData.TableName));
         await Task.CompletedTask;
     }
 
@@ -763,8 +762,7 @@ public partial class DictionaryListControlViewModel : ObservableObject, IRefresh
             return;
 
         WindowsManager?.Show(
-            new ReportViewDocumentViewModel(report),
-            restoreState: null);
+            new ReportViewDocumentViewModel(report));
         await Task.CompletedTask;
     }
 
@@ -1475,13 +1473,13 @@ public partial class DictionaryListControlViewModel : ObservableObject, IRefresh
         if (role == null || string.IsNullOrEmpty(DictionaryName))
             return;
 
-        CanRead = role.GetDictionariesWhichCanBe(KApp.Context!, Users.DictionaryPermission.PermissionType.Read)
+        CanRead = role.GetDictionariesWhichCanBe(KApp.Context!, Prisanix.Users.DictionaryPermission.PermissionType.Read)
             .Contains(DictionaryName);
-        CanCreate = role.GetDictionariesWhichCanBe(KApp.Context!, Users.DictionaryPermission.PermissionType.Create)
+        CanCreate = role.GetDictionariesWhichCanBe(KApp.Context!, Prisanix.Users.DictionaryPermission.PermissionType.Create)
             .Contains(DictionaryName);
-        CanEdit = role.GetDictionariesWhichCanBe(KApp.Context!, Users.DictionaryPermission.PermissionType.Edit)
+        CanEdit = role.GetDictionariesWhichCanBe(KApp.Context!, Prisanix.Users.DictionaryPermission.PermissionType.Edit)
             .Contains(DictionaryName);
-        CanDelete = role.GetDictionariesWhichCanBe(KApp.Context!, Users.DictionaryPermission.PermissionType.Delete)
+        CanDelete = role.GetDictionariesWhichCanBe(KApp.Context!, Prisanix.Users.DictionaryPermission.PermissionType.Delete)
             .Contains(DictionaryName);
     }
 
@@ -1556,16 +1554,16 @@ public partial class DictionaryListControlViewModel : ObservableObject, IRefresh
         // SyncMenuCheckStates looks for the ids "Grouping" and "HideDeleted".
         ToolsMenuItems.Add(new DictionaryListMenuItem(
             "Grouping", L.Get("#Dictionary/List/Grouping"), ToggleGroupingCommand, MaterialIconKind.FileTree, "F8",
-            true, UseGrouping, Visible: ShowTree, Enabled: true, IsSeparator: false));
+            true, UseGrouping, isVisible: ShowTree, isEnabled: true, isSeparator: false));
         ToolsMenuItems.Add(new DictionaryListMenuItem(
             "HideDeleted", L.Get("#Dictionary/List/HideDeleted"), ToggleHideDeletedCommand, MaterialIconKind.DeleteOff, null,
-            true, HideDeleted, Visible: true, Enabled: true, IsSeparator: false));
+            true, HideDeleted, isVisible: true, isEnabled: true, isSeparator: false));
         ToolsMenuItems.Add(new DictionaryListMenuItem(
             "EventLog", L.Get("#Dictionary/List/EventLog"), ShowEventLogCommand, MaterialIconKind.History, "F9",
-            false, false, Visible: true, Enabled: true, IsSeparator: false));
+            false, false, isVisible: true, isEnabled: true, isSeparator: false));
         ReportsMenuItems.Add(new DictionaryListMenuItem(
             "PrintList", L.Get("#PrintList"), PrintListCommand, MaterialIconKind.Printer, null,
-            false, false, Visible: true, Enabled: true, IsSeparator: false));
+            false, false, isVisible: true, isEnabled: true, isSeparator: false));
         var gestures = new List<(string Gesture, IRelayCommand Command)>();
 
         foreach (var item in Metadata.ToolItems ?? Enumerable.Empty<ToolItemMetadata>())
@@ -1602,7 +1600,7 @@ public partial class DictionaryListControlViewModel : ObservableObject, IRefresh
     }
 
     private static DictionaryListMenuItem CreateSeparator() =>
-        new("sep", string.Empty, null, null, null, false, false, Visible: true, Enabled: true, IsSeparator: true);
+        new("sep", string.Empty, null, null, null, false, false, isVisible: true, isEnabled: true, isSeparator: true);
 
     private DictionaryListMenuItem? CreateMetadataMenuItem(
         ToolItemMetadata item,
@@ -1641,10 +1639,10 @@ public partial class DictionaryListControlViewModel : ObservableObject, IRefresh
             gesture,
             false,
             false,
-            Visible: true,
-            Enabled: enabled,
-            IsSeparator: false,
-            IconSource: icon);
+            isVisible: true,
+            isEnabled: enabled,
+            isSeparator: false,
+            iconImage: icon);
     }
 
     private void SyncMenuCheckStates()

@@ -65,7 +65,7 @@ namespace Prisanix.UI.Avalonia.Dictionaries
             FormContent = AvaloniaFormBuilder.Build(Runtime, _formMetadata);
             // The handler is attached only after this first set, so loading the initial object
             // does not re-enter it; Object already holds that object.
-            Runtime.SetDictionaryObject(Object, raiseEvents: true);
+            Runtime.SetDictionaryObject(Object, fillContext: true);
             // Scripts and editors can replace the runtime's object; this keeps Object and the
             // title on the same instance.
             Runtime.DictionaryObjectChanged += (_, _) =>
@@ -227,7 +227,7 @@ namespace Prisanix.UI.Avalonia.Dictionaries
                 if (result is ObjectEventResult objectResult && objectResult.Object is DictionaryObject savedObject)
                 {
                     Object = savedObject;
-                    Runtime.SetDictionaryObject(savedObject, raiseEvents: true);
+                    Runtime.SetDictionaryObject(savedObject, fillContext: true);
                 }
 
                 Runtime.HaveChanges = false;
@@ -296,7 +296,7 @@ namespace Prisanix.UI.Avalonia.Dictionaries
         private void SetObjectFromToolbar(DictionaryObject obj)
         {
             Object = obj;
-            Runtime.SetDictionaryObject(obj, raiseEvents: true);
+            Runtime.SetDictionaryObject(obj, fillContext: true);
         }
 
         private void OnToolbarObjectChanged()

@@ -8,7 +8,6 @@ using Prisanix.Users;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
 using Prisanix.Objects;
-using Prisanix.UI.Dialogs;
 using Prisanix.UI.Avalonia.Dialogs;
 using Prisanix.UI.Avalonia.Localization;
 using Prisanix.UI.Avalonia.Shell;
@@ -349,7 +348,7 @@ namespace Prisanix.UI.Avalonia.Documents
 			}
 			try
 			{
-				EventResult result = await ProcessWithSequencePromptAsync(doc, DocumentStatus.Draft, dialogs, "#Document/UnregQuestionWithWarning").ConfigureAwait(true);
+				EventResult result = await ProcessWithSequencePromptAsync(doc, DocumentStatus.Unregistered, dialogs, "#Document/UnregQuestionWithWarning").ConfigureAwait(true);
 				if (result.Canceled)
 				{
 					await dialogs.ShowErrorAsync(result.CancelReason ?? L.Get("#Warning")).ConfigureAwait(true);
@@ -379,7 +378,7 @@ namespace Prisanix.UI.Avalonia.Documents
 					{
 						return null;
 					}
-					string question = doc.Status == DocumentStatus.MarkedForDeletion
+					string question = doc.Status == DocumentStatus.Deleted
 						? L.Get("#Document/UnmarkForDeleteQuestion")
 						: L.Get("#Document/MarkForDeleteQuestion");
 					if (!await dialogs.ConfirmAsync(question, L.Get("#Delete")).ConfigureAwait(true))
@@ -389,7 +388,7 @@ namespace Prisanix.UI.Avalonia.Documents
 				}
 				// Toggles the mark: a marked document goes back to Draft, any other status becomes
 				// marked for deletion.
-				DocumentStatus newStatus = doc.Status == DocumentStatus.MarkedForDeletion ? DocumentStatus.Draft : DocumentStatus.MarkedForDeletion;
+				DocumentStatus newStatus = doc.Status == DocumentStatus.Deleted ? DocumentStatus.Unregistered : DocumentStatus.Deleted;
 				EventResult result = KApp.Context.Repository.ProcessDocumentTo(doc.Clone(), newStatus);
 				if (result.Canceled)
 				{

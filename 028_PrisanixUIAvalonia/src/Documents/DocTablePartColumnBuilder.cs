@@ -4,9 +4,7 @@ using System.Linq;
 using Prisanix.Core;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
-using Prisanix.UI.Abstractions.Strings;
 using Prisanix.UI.Avalonia.Grid;
-using Prisanix.UI.Avalonia.Grids;
 using Prisanix.UI.Avalonia.Helpers;
 using Prisanix.UI.Abstractions.Grid;
 using Prisanix.UI.Avalonia.Localization;
@@ -68,7 +66,7 @@ internal static class DocTablePartColumnBuilder
             case FieldTypeId.Boolean:
                 column = new AvaloniaCheckBoxColumn();
                 break;
-            case FieldTypeId.Integer:
+            case FieldTypeId.Int32:
             case FieldTypeId.Decimal:
                 column = CreateDecimalColumn(field);
                 break;
@@ -77,7 +75,7 @@ internal static class DocTablePartColumnBuilder
                 if (field.HaveParam(x => x.Format))
                     ((AvaloniaDateTimeColumn)column).DisplayFormat = field.Format;
                 break;
-            case FieldTypeId.Link:
+            case FieldTypeId.LinkToDictionary:
                 column = CreateLinkToDictionaryColumn(field, documentField as DictionaryField);
                 break;
             case FieldTypeId.Domain:
@@ -137,7 +135,7 @@ internal static class DocTablePartColumnBuilder
     {
         var c = new AvaloniaDecimalColumn
         {
-            DecimalScale = field.Type == FieldTypeId.Integer ? 0 : field.Scale
+            DecimalScale = field.Type == FieldTypeId.Int32 ? 0 : field.Scale
         };
         if (field.HaveParam("ViewScale"))
             c.ViewDecimalScale = field.GetParam<int>("ViewScale");
@@ -174,7 +172,7 @@ internal static class DocTablePartColumnBuilder
             default:
                 // Other casings and numeric strings still parse. Null or unknown input gives
                 // General.
-                return Enum.TryParse(value, true, out GridContentAlignment a) ? a : GridContentAlignment.General;
+                return Enum.TryParse(value, true, out GridContentAlignment a) ? a : GridContentAlignment.Default;
         }
     }
 }

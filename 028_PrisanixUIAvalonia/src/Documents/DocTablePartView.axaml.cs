@@ -50,7 +50,7 @@ namespace Prisanix.UI.Avalonia.Documents
                     MinWidth = 160,
                     DropDownWidth = 700,
                     DictionaryType = fs.DictionaryType,
-                    DictionaryStatus = DictionaryStatusFilter.Active,
+                    DictionaryStatus = DictionaryStatusFilter.NotDeleted,
                     SelectMode = true,
                     ShowSelectButton = false,
                     ShowClearButton = false,

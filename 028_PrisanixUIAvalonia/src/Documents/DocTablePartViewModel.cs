@@ -9,7 +9,6 @@ using Prisanix.Metadata.Fields;
 using Prisanix.Objects;
 using Prisanix.UI.Abstractions.Grid;
 using Prisanix.UI.Avalonia.Builder.Form;
-using Prisanix.UI.Avalonia.CellReports;
 using Prisanix.UI.Avalonia.Dialogs;
 using Prisanix.UI.Avalonia.ExcelImport;
 using Prisanix.UI.Avalonia.Grid;
@@ -64,7 +63,7 @@ public partial class DocTablePartViewModel : ObservableObject
 
         var document = ResolveDocumentMetadata();
         Columns = DocTablePartColumnBuilder.Build(_metadata, document);
-        ShowFooter = Columns.Any(c => c.FooterText != null || c.FooterType != AvaloniaGridFooterType.None);
+        ShowFooter = Columns.Any(c => c.FooterText != null || c.FooterType != GridFooterType.None);
 
         // The sequence list must be built before BindDocument, because UpdateCommandStates reads
         // AddSequences.
@@ -173,7 +172,7 @@ public partial class DocTablePartViewModel : ObservableObject
     {
         var document = _runtime.DocumentObject;
         // A missing or closed document also makes the table read-only.
-        IsReadOnly = _runtime.ReadOnly || document == null || document.Status == DocumentStatus.Closed;
+        IsReadOnly = _runtime.ReadOnly || document == null || document.Status == DocumentStatus.Deleted;
         if (_grid != null)
         {
             _grid.ReadOnly = IsReadOnly;

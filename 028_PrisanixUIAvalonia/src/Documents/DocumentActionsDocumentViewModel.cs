@@ -182,7 +182,7 @@ namespace Prisanix.UI.Avalonia.Documents
         {
             switch (field.TypeId)
             {
-                case FieldTypeId.Integer:
+                case FieldTypeId.Int32:
                 // Integer fields get scale 0, so they are 60 wide. A decimal with scale 2 is 60 +
                 // 2 × 5 = 70 wide.
                 case FieldTypeId.Decimal:
@@ -235,7 +235,7 @@ namespace Prisanix.UI.Avalonia.Documents
                         CanSort = true,
                         ReadOnly = true,
                     };
-                case FieldTypeId.DictionaryReference:
+                case FieldTypeId.LinkToDictionary:
                     return new AvaloniaLinkToDictionaryColumn
                     {
                         FieldName = field.FieldName,
@@ -255,8 +255,8 @@ namespace Prisanix.UI.Avalonia.Documents
                         CanSort = true,
                         ReadOnly = true,
                     };
-                case FieldTypeId.DocumentReference:
-                case FieldTypeId.PolyReference:
+                case FieldTypeId.LinkToDocument:
+                case FieldTypeId.LinkToAnyDocument:
                     return new AvaloniaLinkToDocumentColumn
                     {
                         FieldName = field.FieldName,

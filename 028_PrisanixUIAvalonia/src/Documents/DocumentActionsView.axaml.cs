@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 
 using Prisanix.UI.Avalonia.Grid;
-using Prisanix.UI.Avalonia.Printing;
 
 namespace Prisanix.UI.Avalonia.Documents;
 

@@ -11,12 +11,8 @@ using Avalonia.Media.TextFormatting;
 using Avalonia.Media.Transformation;
 
 using Prisanix.Objects;
-using Prisanix.UI.Abstractions.Config;
-using Prisanix.UI.Avalonia.Conditions;
-using Prisanix.UI.Avalonia.Connections;
 using Prisanix.UI.Avalonia.Dialogs;
 using Prisanix.UI.Avalonia.Grid;
-using Prisanix.UI.Avalonia.Selectors;
 using Prisanix.UI.Avalonia.Shell;
 
 namespace Prisanix.UI.Avalonia.Documents;

@@ -204,6 +204,17 @@ public partial class EventLogDocumentViewModel : ShellDocumentViewModel
         GenerateDetailedCommand.NotifyCanExecuteChanged();
     }
 
+    /// <summary>The record types ticked in the filter, in LogType order.</summary>
+    private List<LogType> GetSelectedTypes()
+    {
+        var types = new List<LogType>();
+        if (IncludeMessage) types.Add(LogType.Message);
+        if (IncludeWarning) types.Add(LogType.Warning);
+        if (IncludeError) types.Add(LogType.Error);
+        if (IncludeChanges) types.Add(LogType.Changes);
+        return types;
+    }
+
     [RelayCommand(CanExecute = nameof(CanGenerate))]
     private Task GenerateAsync()
     {
@@ -269,7 +280,7 @@ public partial class EventLogDocumentViewModel : ShellDocumentViewModel
             // Object type and field only narrow change records, so they are dropped unless changes
             // are requested. With only errors ticked, a selected table and field are ignored, but
             // the object code still filters.
-            if (!types.Contains(LogType.Change))
+            if (!types.Contains(LogType.Changes))
             {
                 typeInfo = null;
                 fieldName = null;
@@ -361,7 +372,7 @@ public partial class EventLogDocumentViewModel : ShellDocumentViewModel
                 continue;
             }
 
-            if (record.Type == LogType.Change)
+            if (record.Type == LogType.Changes)
             {
                 List<AuditRecord> audits = context.Log.LoadAuditRecords(record.Id, string.IsNullOrEmpty(resolvedFieldName) ? null : resolvedFieldName);
                 if (audits.Count > 0)

@@ -62,7 +62,7 @@ internal static class EventLogTypeNames
         LogType.Message => L.Get("#EventLog/Message"),
         LogType.Warning => L.Get("#EventLog/Warning"),
         LogType.Error => L.Get("#Error"),
-        LogType.Change => L.Get("#EventLog/Change"),
+        LogType.Changes => L.Get("#EventLog/Change"),
         _ => string.Empty,
     };
 }

@@ -5,6 +5,7 @@ using OfficeOpenXml.Style;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Border = CellReport.Core.Border;
 
 namespace Prisanix.UI.Avalonia.ExcelImport
 {
@@ -59,7 +60,7 @@ namespace Prisanix.UI.Avalonia.ExcelImport
                             manager.SetRowHeight(i, UnitsConverter.ConvertValue(
                                                   (float)workSheet.Row(i + 1).Height,
                                                   GraphicsUnit.Point,
-                                                  GraphicsUnit.Document));
+                                                  GraphicsUnit.Millimeter));
                         }
                         for (int row = 0; row < manager.RowsCount; row++)
                         {
@@ -296,7 +297,7 @@ namespace Prisanix.UI.Avalonia.ExcelImport
                 case ExcelHorizontalAlignment.Right:
                     return CellReport.Core.Contents.HorizontalAlignment.Right;
                 case ExcelHorizontalAlignment.Justify:
-                    return CellReport.Core.Contents.HorizontalAlignment.Justified;
+                    return CellReport.Core.Contents.HorizontalAlignment.Justify;
             }
             // General, Fill, Distributed and every other unlisted value map to Left.
             return CellReport.Core.Contents.HorizontalAlignment.Left;
@@ -362,7 +363,7 @@ namespace Prisanix.UI.Avalonia.ExcelImport
         {
             return UnitsConverter.ConvertValue(Convert.ToSingle(excel) * 5.25f,
                                            GraphicsUnit.Point,
-                                           GraphicsUnit.Document);
+                                           GraphicsUnit.Millimeter);
         }
     }
 }

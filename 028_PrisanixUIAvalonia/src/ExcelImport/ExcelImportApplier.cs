@@ -276,7 +276,7 @@ internal static class ExcelImportApplier
         if (template == null || string.IsNullOrEmpty(name))
             return null;
 
-        DictionaryObject created = AvaloniaDictionaryUtils.CreateElementWithPermissions(dictName);
+        DictionaryObject created = AvaloniaDictionaryUtils.CreateElementWithPermissions(dictName, null);
         if (created == null)
             return null;
 
@@ -343,7 +343,7 @@ internal static class ExcelImportApplier
 
     // Право створювати записи у довіднику поточного користувача (перелік прав ролі).
     private static bool CanCreateDictionary(string dictName) =>
-        KApp.Context?.Users?.CurrentUser?.Role.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.New).Contains(dictName) == true;
+        KApp.Context?.Users?.CurrentUser?.Role.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.Create).Contains(dictName) == true;
 
     // Конвертування прочитаного з Excel значення у тип поля таблиці.
     private static object ConvertScalar(FieldTypeId type, ExcelCellValue cell)
@@ -366,12 +366,12 @@ internal static class ExcelImportApplier
                 // Parsed with the current culture. Failure gives DateHelper.MinDateTime, not null.
                 return DateTime.TryParse(cell.DisplayText, out DateTime dt) ? dt : DateHelper.MinDateTime;
             }
-            case FieldTypeId.Bool:
+            case FieldTypeId.Boolean:
             {
                 if (cell.Kind == ExcelCellValueKind.Number && cell.Number.HasValue) return cell.Number.Value != 0;
                 return DataConverter.ToBoolean(cell.DisplayText);
             }
-            case FieldTypeId.Integer or FieldTypeId.Long or FieldTypeId.Short or FieldTypeId.Byte:
+            case FieldTypeId.Int32 or FieldTypeId.Int64 or FieldTypeId.Int16 or FieldTypeId.Byte:
             {
                 // Convert.ToInt32 rounds half to even, so 2.5 gives 2 and 3.5 gives 4. Values
                 // outside the int range throw OverflowException, and it is not caught here. Long

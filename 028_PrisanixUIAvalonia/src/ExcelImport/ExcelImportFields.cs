@@ -53,7 +53,7 @@ internal static class ExcelImportFields
 
         // This can be true while ResolveDictionaryName returns null. Apply then reports every cell
         // of that column as empty, and CollectCreatePlans ignores the column.
-        if (fieldMeta.Type == FieldTypeId.DictionaryObject)
+        if (fieldMeta.Type == FieldTypeId.LinkToDictionary)
             return true;
 
         return table?.MetaData?.GetFieldByName(fieldMeta.Name) is DictionaryField;
@@ -63,9 +63,8 @@ internal static class ExcelImportFields
 
     // При збігу назв (наприклад дочірнє #Table з GridView) для імпорту залишаємо колонку довідника.
     private static DocTablePartField PreferForImport(IGrouping<string, DocTablePartField> group) =>
-        group.FirstOrDefault(f => f.Type == FieldTypeId.DictionaryObject)
-        ?? group.FirstOrDefault(f => f.Type == FieldTypeId.Table)
-        ?? group.FirstOrDefault(f => f.Type == FieldTypeId.DocumentObject)
-        ?? group.FirstOrDefault(f => f.Type != FieldTypeId.Integer && f.Type != FieldTypeId.Long && f.Type != FieldTypeId.Short && f.Type != FieldTypeId.Byte)
+        group.FirstOrDefault(f => f.Type == FieldTypeId.LinkToDictionary)
+        ?? group.FirstOrDefault(f => f.Type == FieldTypeId.LinkToDocument)
+        ?? group.FirstOrDefault(f => f.Type != FieldTypeId.Int32 && f.Type != FieldTypeId.Int64 && f.Type != FieldTypeId.Int16 && f.Type != FieldTypeId.Byte)
         ?? group.First();
 }

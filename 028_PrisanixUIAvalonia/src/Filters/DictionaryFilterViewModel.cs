@@ -7,9 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Prisanix;
 using Prisanix.Core;
-using Prisanix.Filters;
 using Prisanix.UI;
-using Prisanix.UI.Configuration;
 using Prisanix.UI.Avalonia.Localization;
 
 namespace Prisanix.UI.Avalonia.Filters;

@@ -54,7 +54,7 @@ namespace Prisanix.UI.Avalonia.Filters
 
             switch (type)
             {
-                case FieldTypeId.Integer:
+                case FieldTypeId.Int32:
                 case FieldTypeId.Double:
                 case FieldTypeId.DateTime:
                     Add(WhereOperation.Equal);
@@ -73,7 +73,7 @@ namespace Prisanix.UI.Avalonia.Filters
                     break;
 
                 case FieldTypeId.String:
-                case FieldTypeId.TString:
+                case FieldTypeId.Text:
                     Add(WhereOperation.Contain);
                     Add(WhereOperation.Equal);
                     Add(WhereOperation.NotEqual);
@@ -91,7 +91,7 @@ namespace Prisanix.UI.Avalonia.Filters
                     Add(WhereOperation.IsNotNull);
                     break;
 
-                case FieldTypeId.Dictionary:
+                case FieldTypeId.LinkToDictionary:
                     Add(WhereOperation.Equal);
                     Add(WhereOperation.NotEqual);
                     Add(WhereOperation.InGroup);
@@ -115,7 +115,7 @@ namespace Prisanix.UI.Avalonia.Filters
         /// </summary>
         public static WhereOperation GetDefaultOperation(FieldTypeId type)
         {
-            return type is FieldTypeId.String or FieldTypeId.TString
+            return type is FieldTypeId.String or FieldTypeId.Text
                 ? WhereOperation.Contain
                 : WhereOperation.Equal;
         }

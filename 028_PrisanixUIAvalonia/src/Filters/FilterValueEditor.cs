@@ -84,7 +84,7 @@ namespace Prisanix.UI.Avalonia.Filters
                         Content = CreateLookupCombo(_row.DomainItems);
                         break;
 
-                    case FieldTypeId.Dictionary:
+                    case FieldTypeId.LinkToDictionary:
                         Content = CreateDictionarySelector();
                         break;
 
@@ -292,7 +292,7 @@ namespace Prisanix.UI.Avalonia.Filters
             {
                 switch (type)
                 {
-                    case FieldTypeId.Integer:
+                    case FieldTypeId.Int32:
                         return Prisanix.Database.DataConverter.ToInt32(text);
                     case FieldTypeId.Double:
                         // Double fields are parsed as decimal, matching the 0m default.

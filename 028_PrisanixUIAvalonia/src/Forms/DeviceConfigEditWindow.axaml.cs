@@ -43,9 +43,8 @@ namespace Prisanix.UI.Avalonia.Forms
                 {
                     _hidListener = AvaloniaBarcodeRawInputListener.Attach(
                         this,
-                        firebird: null,
-                        onlyDigits: ViewModel.OnlyDigits,
-                        ignoreCase: false);
+                        hidDevice: null,
+                        onlyDigits: ViewModel.OnlyDigits);
                     _hidListener.BarcodeScanned += (_, args) =>
                     {
                         ViewModel.OnHidDeviceDetected(args.Device?.DeviceName);

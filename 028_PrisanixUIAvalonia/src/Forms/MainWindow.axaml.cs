@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Prisanix.UI.Avalonia.Dialogs;
 using Prisanix.UI.Avalonia.Ribbon;
 using Prisanix.UI.Avalonia.ViewModels;
 
@@ -16,10 +17,10 @@ public partial class MainWindow : Window
     {
     }
 
-    public MainWindow(string? initialUserId)
+    public MainWindow(string? configName)
     {
         InitializeComponent();
-        ViewModel = new MainViewModel(initialUserId);
+        ViewModel = new MainViewModel(new AvaloniaDialogService(this), configName);
         DataContext = ViewModel;
 
         ViewModel.ExitRequested += async (_, _) =>

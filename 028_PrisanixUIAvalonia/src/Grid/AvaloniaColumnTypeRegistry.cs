@@ -48,7 +48,7 @@ internal sealed class AvaloniaColumnTypeRegistry
         return field.TypeId switch
         {
             FieldTypeId.Decimal => $"Decimal:{((DecimalField)field).Scale}",
-            FieldTypeId.Dictionary => ((DictionaryField)field).DbFieldName == Metadata.DictionaryMetadata.CodeFieldName
+            FieldTypeId.LinkToDictionary => ((DictionaryField)field).DbFieldName == Metadata.DictionaryMetadata.CodeFieldName
                 ? "Decimal:0"
                 : $"Dict:{((DictionaryField)field).DictionaryName}",
             FieldTypeId.Domain => $"Domain:{((DomainField)field).DomainName}",
@@ -60,12 +60,12 @@ internal sealed class AvaloniaColumnTypeRegistry
 
     private static AvaloniaGridColumn? CreateColumn(Field field, IGridDataEditor? dataEditor, string fieldName)
     {
-        // Blob, Csv, Json, Xml, Hstore and Unknown get no column, so callers fall back to their
+        // Blob and Unknown get no column, so callers fall back to their
         // own editor and text. Any type reaching the default arm must be a StringField, or the
         // cast throws.
         AvaloniaGridColumn column = field.TypeId switch
         {
-            FieldTypeId.Integer or FieldTypeId.SmallInt or FieldTypeId.BigInt or FieldTypeId.ForeignRef => new AvaloniaDecimalColumn
+            FieldTypeId.Int32 or FieldTypeId.Int16 or FieldTypeId.Int64 or FieldTypeId.ForeignKey => new AvaloniaDecimalColumn
             {
                 DecimalScale = 0
             },
@@ -75,12 +75,12 @@ internal sealed class AvaloniaColumnTypeRegistry
             },
             FieldTypeId.DateTime => new AvaloniaDateTimeColumn(),
             FieldTypeId.Boolean => new AvaloniaCheckBoxColumn(),
-            FieldTypeId.Dictionary when ((DictionaryField)field).DbFieldName == Metadata.DictionaryMetadata.CodeFieldName =>
+            FieldTypeId.LinkToDictionary when ((DictionaryField)field).DbFieldName == Metadata.DictionaryMetadata.CodeFieldName =>
                 new AvaloniaDecimalColumn
                 {
                     DecimalScale = 0
                 },
-            FieldTypeId.Dictionary => new AvaloniaLinkToDictionaryColumn
+            FieldTypeId.LinkToDictionary => new AvaloniaLinkToDictionaryColumn
             {
                 DictionaryName = ((DictionaryField)field).DictionaryName
             },
@@ -88,7 +88,7 @@ internal sealed class AvaloniaColumnTypeRegistry
             {
                 DomainName = ((DomainField)field).DomainName
             },
-            FieldTypeId.Unknown or FieldTypeId.Blob or FieldTypeId.Csv or FieldTypeId.Json or FieldTypeId.Xml or FieldTypeId.Hstore => null!,
+            FieldTypeId.Unknown or FieldTypeId.Binary => null!,
             FieldTypeId.Guid => new AvaloniaTextColumn
             {
                 MaxLength = 37

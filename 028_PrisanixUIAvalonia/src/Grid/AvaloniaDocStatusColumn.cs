@@ -57,7 +57,7 @@ public sealed class AvaloniaDocStatusColumn : AvaloniaGridColumn
         return status switch
         {
             DocumentStatus.Deleted => MaterialIconKind.FileDocumentRemove,
-            DocumentStatus.Posted => MaterialIconKind.FileDocumentCheck,
+            DocumentStatus.Registered => MaterialIconKind.FileDocumentCheck,
             _ => MaterialIconKind.FileDocument
         };
     }

@@ -15,6 +15,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -23,7 +24,6 @@ using Avalonia.VisualTree;
 using Prisanix.Cache;
 using Prisanix.Core;
 using Prisanix.Database;
-using Prisanix.KPL;
 using Prisanix.Params;
 using Prisanix.UI.Abstractions.Grid;
 using Prisanix.UI.Avalonia.Controls.Calculator;
@@ -294,10 +294,8 @@ public class AvaloniaGridView : UserControl, IGridView, IGridDataEditor
 
         if (target < 0)
         {
-            target = visible.FindIndex(c =>
-                c is AvaloniaTextColumn and not AvaloniaDictionaryStatusColumn
-                    and not AvaloniaDocStatusColumn and not AvaloniaImageColumn
-                    and not AvaloniaCheckBoxColumn);
+            // The status, image and check-box columns are no text columns.
+            target = visible.FindIndex(c => c is AvaloniaTextColumn);
         }
 
         if (target < 0)
@@ -3081,7 +3079,7 @@ public class AvaloniaGridView : UserControl, IGridView, IGridDataEditor
 
         switch (column.FooterType)
         {
-            case GridFooterType.Total when column is AvaloniaDecimalColumn decimalColumn:
+            case GridFooterType.Sum when column is AvaloniaDecimalColumn decimalColumn:
             {
                 decimal sum = 0;
                 if (_selectedRows.Count == 0)
@@ -3107,7 +3105,7 @@ public class AvaloniaGridView : UserControl, IGridView, IGridDataEditor
 
                 return result;
             }
-            case GridFooterType.RecordsCount:
+            case GridFooterType.Count:
                 return GetCount().ToString(CultureInfo.CurrentCulture);
             default:
                 return string.Empty;
@@ -3126,7 +3124,7 @@ public class AvaloniaGridView : UserControl, IGridView, IGridDataEditor
                 return TextAlignment.Right;
             default:
                 // Totals and decimal columns default to right alignment.
-                if (column.FooterType == GridFooterType.Total || column is AvaloniaDecimalColumn)
+                if (column.FooterType == GridFooterType.Sum || column is AvaloniaDecimalColumn)
                 {
                     return TextAlignment.Right;
                 }

@@ -102,7 +102,7 @@ public sealed class AvaloniaImageColumn : AvaloniaGridColumn
 
     /// <summary>
     /// Resolves the cell to the desired icon enum kind. Indexed-icon contract is primary; missing/unknown values
-    /// fall through to <see cref="Material.Icons.MaterialIconKind.Blank"/> so the cell is genuinely blank.
+    /// fall through to <see cref="Material.Icons.MaterialIconKind.CheckboxBlankOutline"/>, an empty box (the icon set has no blank kind).
     /// </summary>
     public Material.Icons.MaterialIconKind ResolveKind(int row, IGridDataSource dataSource)
     {
@@ -118,7 +118,7 @@ public sealed class AvaloniaImageColumn : AvaloniaGridColumn
         if (!string.IsNullOrEmpty(name) && System.Enum.TryParse<Material.Icons.MaterialIconKind>(name, ignoreCase: true, out var parsed))
             return parsed;
 
-        return Material.Icons.MaterialIconKind.Blank;
+        return Material.Icons.MaterialIconKind.CheckboxBlankOutline;
     }
 
     /// <summary>

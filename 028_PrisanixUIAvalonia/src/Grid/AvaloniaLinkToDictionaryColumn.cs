@@ -31,7 +31,7 @@ public class AvaloniaLinkToDictionaryColumn : AvaloniaTextColumn
         ShowOpenButton = false;
         ShowSelectButton = true;
         ShowClearButton = true;
-        DictionaryType = DictionaryTypeFilter.Both;
+        DictionaryType = DictionaryTypeFilter.All;
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ public class AvaloniaLinkToDictionaryColumn : AvaloniaTextColumn
         ShowOpenButton = false;
         ShowSelectButton = true;
         ShowClearButton = true;
-        DictionaryType = DictionaryTypeFilter.Both;
+        DictionaryType = DictionaryTypeFilter.All;
     }
 
     /// <summary>Name of the dictionary used to display the linked value.</summary>
@@ -80,7 +80,7 @@ public class AvaloniaLinkToDictionaryColumn : AvaloniaTextColumn
         // is RowHeight minus 2, so 30 with the default of 32.
         var selector = new DictionarySingleSelector(DictionaryName)
         {
-            DictionaryStatus = DictionaryStatusFilter.ActiveOnly,
+            DictionaryStatus = DictionaryStatusFilter.NotDeleted,
             ShowClearButton = ShowClearButton,
             ShowOpenButton = ShowOpenButton,
             ShowSelectButton = ShowSelectButton,

@@ -69,7 +69,7 @@ internal static class GridViewColumnBuilder
 				break;
 
 			case FieldTypeId.Decimal:
-			case FieldTypeId.Integer:
+			case FieldTypeId.Int32:
 				avaloniaColumn = CreateDecimalColumn(@field);
 				break;
 
@@ -85,7 +85,7 @@ internal static class GridViewColumnBuilder
 				avaloniaColumn = CreateLinkToDictionaryColumn(@field);
 				break;
 
-			case FieldTypeId.Enumeration:
+			case FieldTypeId.Domain:
 				avaloniaColumn = new AvaloniaComboBoxColumn { DomainName = @field.ObjectName! };
 				break;
 
@@ -190,7 +190,7 @@ internal static class GridViewColumnBuilder
 		// when it is explicitly set, and otherwise default to 2.
 		var decColumn = new AvaloniaDecimalColumn
 		{
-			DecimalScale = @field.Type == FieldTypeId.Integer
+			DecimalScale = @field.Type == FieldTypeId.Int32
 				? 0
 				: (@field.HaveParam<GridViewColumnMetadata, int>(f => f.Scale) ? @field.Scale : 2)
 		};
@@ -245,9 +245,9 @@ internal static class GridViewColumnBuilder
 		// Default.
 		return value switch
 		{
-			"Right" => Abstractions.Grid.GridContentAlignment.MiddleRight,
-			"Left" => Abstractions.Grid.GridContentAlignment.MiddleLeft,
-			"Center" => Abstractions.Grid.GridContentAlignment.MiddleCenter,
+			"Right" => Abstractions.Grid.GridContentAlignment.Right,
+			"Left" => Abstractions.Grid.GridContentAlignment.Left,
+			"Center" => Abstractions.Grid.GridContentAlignment.Center,
 			_ => Enum.TryParse(value, ignoreCase: true, out Abstractions.Grid.GridContentAlignment parsed)
 				? parsed
 				: Abstractions.Grid.GridContentAlignment.Default

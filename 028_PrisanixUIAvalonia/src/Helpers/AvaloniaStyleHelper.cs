@@ -1,7 +1,6 @@
 using System.Linq;
 using Prisanix;
 using Prisanix.Core;
-using Prisanix.UI.Configuration;
 
 namespace Prisanix.UI.Avalonia.Helpers
 {

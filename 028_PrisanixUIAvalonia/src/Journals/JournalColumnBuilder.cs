@@ -32,7 +32,7 @@ internal static class JournalColumnBuilder
         foreach (var field in controlMetadata.Fields)
         {
             // Marker-hidden fields get no column at all, not an invisible one.
-            if (field.IsHiddenByMarkers())
+            if (AvaloniaStyleHelper.IsHiddenByMarkers(field))
             {
                 continue;
             }
@@ -94,13 +94,13 @@ internal static class JournalColumnBuilder
             case FieldTypeId.Boolean:
                 column = new AvaloniaCheckBoxColumn();
                 break;
-            case FieldTypeId.Integer:
-            case FieldTypeId.Numeric:
+            case FieldTypeId.Int32:
+            case FieldTypeId.Decimal:
                 // Integer columns always get scale 0 whatever Scale holds. ViewScale and Format
                 // override only when explicitly set.
                 var decimalColumn = new AvaloniaDecimalColumn
                 {
-                    DecimalScale = field.Type == FieldTypeId.Integer ? 0 : field.Scale
+                    DecimalScale = field.Type == FieldTypeId.Int32 ? 0 : field.Scale
                 };
                 if (field.HaveParam(f => f.ViewScale))
                 {
@@ -123,14 +123,14 @@ internal static class JournalColumnBuilder
 
                 column = dateTimeColumn;
                 break;
-            case FieldTypeId.Dictionary:
+            case FieldTypeId.LinkToDictionary:
                 // Falls back to BaseObjectName only when ObjectName is null, not when it is empty.
                 column = new AvaloniaLinkToDictionaryColumn
                 {
                     DictionaryName = field.ObjectName ?? field.BaseObjectName
                 };
                 break;
-            case FieldTypeId.Enum:
+            case FieldTypeId.Domain:
                 column = new AvaloniaComboBoxColumn
                 {
                     DomainName = field.ObjectName
@@ -221,9 +221,9 @@ internal static class JournalColumnBuilder
     /// </summary>
     private static GridContentAlignment ParseFooterAlignment(string? value) => value switch
     {
-        "Right" => GridContentAlignment.MiddleRight,
-        "Left" => GridContentAlignment.MiddleLeft,
-        "Center" => GridContentAlignment.MiddleCenter,
-        _ => Enum.TryParse(value, true, out GridContentAlignment parsed) ? parsed : GridContentAlignment.TopLeft
+        "Right" => GridContentAlignment.Right,
+        "Left" => GridContentAlignment.Left,
+        "Center" => GridContentAlignment.Center,
+        _ => Enum.TryParse(value, true, out GridContentAlignment parsed) ? parsed : GridContentAlignment.Left
     };
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Prisanix.UI.Avalonia.Grid;
+using Prisanix.UI.Abstractions.Grid;
 using Prisanix.UI.Avalonia.Reports;
 using Avalonia;
 using Avalonia.Controls;
@@ -146,7 +147,7 @@ public partial class JournalControlView : UserControl
         JournalGrid.StateFormName = vm.StateFormName;
         // The footer shows only when at least one column has footer text or a footer type.
         JournalGrid.ShowFooter = vm.Columns.Any(c => !string.IsNullOrEmpty(c.FooterText)
-                                                     || c.FooterType != AvaloniaGridFooterType.None);
+                                                     || c.FooterType != GridFooterType.None);
         JournalGrid.ReplaceColumns(vm.Columns);
     }
 

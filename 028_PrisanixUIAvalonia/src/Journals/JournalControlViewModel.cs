@@ -243,7 +243,7 @@ public partial class JournalControlViewModel : ObservableObject
             document = rows[index].Document;
         }
 
-        await AvaloniaDocumentUtils.EnterAsync(document, WindowsManager!, dialogs, owner: null, openDlg: null, hostDocument: HostDocument);
+        await AvaloniaDocumentUtils.EnterAsync(document, WindowsManager!, dialogs, _console, null, HostDocument);
     }
 
     [RelayCommand(CanExecute = nameof(CanEnterOn))]
@@ -316,7 +316,7 @@ public partial class JournalControlViewModel : ObservableObject
             WindowsManager,
             dlg,
             console: _console,
-            hostDocument: HostDocument).ConfigureAwait(true);
+            parentDocument: HostDocument).ConfigureAwait(true);
     }
 
     [RelayCommand(CanExecute = nameof(CanCopy))]
@@ -348,7 +348,7 @@ public partial class JournalControlViewModel : ObservableObject
             return;
         }
 
-        DocumentObject? marked = await AvaloniaDocumentUtils.DeleteAsync(doc, dlg, confirm: true);
+        DocumentObject? marked = await AvaloniaDocumentUtils.DeleteAsync(doc, dlg, showAskMessage: true);
         if (marked is not null)
         {
             await RefreshAsync();
@@ -595,7 +595,7 @@ public partial class JournalControlViewModel : ObservableObject
                 if (doc is not null)
                 {
                     doc.Status = DocumentStatus.Unregistered;
-                    packet.AddObject(doc, PacketState.Inserted);
+                    packet.AddObject(doc);
                     if (doc.MetaData.AttachmentMetadata is not null)
                     {
                         AttachmentObject[] attachments = KApp.Context.Repository.GetAllAttachments(doc.MetaData.ObjectName, code);
@@ -864,7 +864,7 @@ public partial class JournalControlViewModel : ObservableObject
             return;
         }
 
-        _docsForCreate.AddRange(role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Enter)
+        _docsForCreate.AddRange(role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Create)
             .Where(d => Metadata.IsCommon || Metadata.Documents.Any(doc => doc.Name == d))
             .OrderBy(d => d));
         _docsForDelete.AddRange(role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Delete)

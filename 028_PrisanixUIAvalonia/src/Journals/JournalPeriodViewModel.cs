@@ -57,8 +57,8 @@ public partial class JournalPeriodViewModel : ObservableObject
 	[RelayCommand]
 	private void Today()
 	{
-		Period.StartDateTime = DateHelper.GetDate(DateForGenerate.StartDay);
-		Period.EndDateTime = DateHelper.GetDate(DateForGenerate.EndDay);
+		Period.StartDateTime = DateHelper.GetDate(DateForGenerate.Today);
+		Period.EndDateTime = DateHelper.GetDate(DateForGenerate.EndOfToday);
 		// Quick ranges go through Ok, so they are also subject to the closed-period guard. A
 		// clamped range keeps the dialog open.
 		Ok();
@@ -67,16 +67,16 @@ public partial class JournalPeriodViewModel : ObservableObject
 	[RelayCommand]
 	private void Month()
 	{
-		Period.StartDateTime = DateHelper.GetDate(DateForGenerate.StartMonth);
-		Period.EndDateTime = DateHelper.GetDate(DateForGenerate.EndMonth);
+		Period.StartDateTime = DateHelper.GetDate(DateForGenerate.CurrentMonth);
+		Period.EndDateTime = DateHelper.GetDate(DateForGenerate.EndOfCurrentMonth);
 		Ok();
 	}
 
 	[RelayCommand]
 	private void Year()
 	{
-		Period.StartDateTime = DateHelper.GetDate(DateForGenerate.StartYear);
-		Period.EndDateTime = DateHelper.GetDate(DateForGenerate.EndYear);
+		Period.StartDateTime = DateHelper.GetDate(DateForGenerate.CurrentYear);
+		Period.EndDateTime = DateHelper.GetDate(DateForGenerate.EndOfCurrentYear);
 		Ok();
 	}
 

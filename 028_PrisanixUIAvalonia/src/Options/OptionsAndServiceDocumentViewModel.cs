@@ -199,7 +199,7 @@ public partial class OptionsAndServiceDocumentViewModel : ShellDocumentViewModel
 
         var auditMode = system is not null ? (LogAuditMode)system.GetAuditMode() : LogAuditMode.Base;
         AuditBase = auditMode == LogAuditMode.Base;
-        AuditFiltered = auditMode == LogAuditMode.Filtered;
+        AuditFiltered = auditMode == LogAuditMode.AllFiltered;
         AuditAll = auditMode == LogAuditMode.All;
 
         var documentNames = app.Metadata?.Documents?
@@ -211,7 +211,7 @@ public partial class OptionsAndServiceDocumentViewModel : ShellDocumentViewModel
         AuditDocuments.SetCheckedItems(system?.GetAuditDocuments() ?? []);
         ExchangeAutoPostDocuments.SetItems(documentNames);
 
-        ClearPeriod.PeriodType = EnterPeriodActionMetadata.PeriodType.ChooseDates;
+        ClearPeriod.PeriodType = EnterPeriodActionMetadata.PeriodType.Custom;
         if (system is not null)
         {
             ClearPeriod.StartDateTime = system.GetEventLogMinDate();
@@ -448,7 +448,7 @@ public partial class OptionsAndServiceDocumentViewModel : ShellDocumentViewModel
 
         var auditMode = LogAuditMode.Base;
         if (AuditFiltered)
-            auditMode = LogAuditMode.Filtered;
+            auditMode = LogAuditMode.AllFiltered;
         // All overrides Filtered in the same way, and Base is kept only when neither is set.
         if (AuditAll)
             auditMode = LogAuditMode.All;

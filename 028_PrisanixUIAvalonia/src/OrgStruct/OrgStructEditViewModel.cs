@@ -13,7 +13,6 @@ using Prisanix.UI.Avalonia.Builder.Form;
 using Prisanix.UI.Avalonia.Dialogs;
 using Prisanix.UI.Avalonia.Localization;
 using Prisanix.UI.Avalonia.ViewModels;
-using ExecutionContext = Prisanix.Core.ExecutionContext;
 
 namespace Prisanix.UI.Avalonia.OrgStruct;
 

@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System;
 using System.Collections.ObjectModel;
+using Prisanix.Users;
 
 namespace Prisanix.UI.Avalonia.Ribbon;
 

@@ -297,7 +297,7 @@ public partial class RoleEditViewModel : ViewModelBase
             var checkedItems = new List<string>();
             if (property != null)
             {
-                if (property.Type.HasFlag(PropertyPermission.PermissionType.ReadOnly))
+                if (property.Type.HasFlag(PropertyPermission.PermissionType.Read))
                 {
                     checkedItems.Add(L.Get("#RolesAndInterfaces/Read"));
                 }
@@ -334,13 +334,13 @@ public partial class RoleEditViewModel : ViewModelBase
         var property = permission.Properties.FirstOrDefault(p => p.Name == constantField.FieldName);
         if (property == null)
         {
-            property = new PropertyPermission(constantField.FieldName, PropertyPermission.PermissionType.Default);
+            property = new PropertyPermission(constantField.FieldName, PropertyPermission.PermissionType.None);
             permission.ChildObjects.Add(property);
         }
 
         // The type is reset before being rebuilt from the checked items, so unchecked items are
         // cleared.
-        property.Type = PropertyPermission.PermissionType.Default;
+        property.Type = PropertyPermission.PermissionType.None;
         var checkedValues = ConstantPermissions.CheckedValues;
         foreach (var value in checkedValues)
         {
@@ -357,7 +357,7 @@ public partial class RoleEditViewModel : ViewModelBase
 
         // An entry with no rights is removed rather than kept. Removing the last one also drops
         // the whole constants permission below.
-        if (property.Type == PropertyPermission.PermissionType.Default)
+        if (property.Type == PropertyPermission.PermissionType.None)
         {
             permission.ChildObjects.Remove(property);
         }
@@ -438,11 +438,11 @@ public partial class RoleEditViewModel : ViewModelBase
         var permission = CurrentDictionaryPermission;
         if (permission == null)
         {
-            permission = new DictionaryPermission(CurrentDictionary.ObjectName, DictionaryPermission.PermissionType.Default);
+            permission = new DictionaryPermission(CurrentDictionary.ObjectName, DictionaryPermission.PermissionType.None);
             _role.ChildObjects.Add(permission);
         }
 
-        permission.Type = DictionaryPermission.PermissionType.Default;
+        permission.Type = DictionaryPermission.PermissionType.None;
         var checkedValues = DictionaryPermissions.CheckedValues;
         foreach (var value in checkedValues)
         {
@@ -458,13 +458,13 @@ public partial class RoleEditViewModel : ViewModelBase
 
         // A dictionary with no rights gets no entry. Its property permissions are dropped together
         // with it.
-        if (permission.Type == DictionaryPermission.PermissionType.Default)
+        if (permission.Type == DictionaryPermission.PermissionType.None)
         {
             _role.ChildObjects.Remove(permission);
         }
 
         // Field-level settings are only offered while the dictionary has some rights.
-        DictPropertyPanelEnabled = permission.Type != DictionaryPermission.PermissionType.Default;
+        DictPropertyPanelEnabled = permission.Type != DictionaryPermission.PermissionType.None;
         DictionariesRefreshRequested?.Invoke(this, EventArgs.Empty);
     }
 
@@ -482,8 +482,8 @@ public partial class RoleEditViewModel : ViewModelBase
         {
             var fieldName = DictionaryProperties[SelectedDictPropertyIndex].FieldName;
             var type = _role.GetPropertyPermission(CurrentDictionary!, fieldName).Type;
-            var readOnly = type.HasFlag(PropertyPermission.PermissionType.ReadOnly);
-            var denied = type.HasFlag(PropertyPermission.PermissionType.AccessDenied);
+            var readOnly = type.HasFlag(PropertyPermission.PermissionType.Read);
+            var denied = type.HasFlag(PropertyPermission.PermissionType.Denied);
             DictPropertyAsCommon = !readOnly && !denied;
             DictPropertyReadOnly = readOnly;
             DictPropertyAccessDenied = denied;
@@ -506,9 +506,9 @@ public partial class RoleEditViewModel : ViewModelBase
 
         var fieldName = DictionaryProperties[SelectedDictPropertyIndex].FieldName;
         var property = _role.GetPropertyPermission(CurrentDictionary!, fieldName);
-        property.Type = PropertyPermission.PermissionType.Default;
-        if (DictPropertyReadOnly) property.Type |= PropertyPermission.PermissionType.ReadOnly;
-        if (DictPropertyAccessDenied) property.Type |= PropertyPermission.PermissionType.AccessDenied;
+        property.Type = PropertyPermission.PermissionType.None;
+        if (DictPropertyReadOnly) property.Type |= PropertyPermission.PermissionType.Read;
+        if (DictPropertyAccessDenied) property.Type |= PropertyPermission.PermissionType.Denied;
 
         // The property permission may come back detached. It is attached only if no child has that
         // name, and is removed again below when it holds no flags.
@@ -517,7 +517,7 @@ public partial class RoleEditViewModel : ViewModelBase
             CurrentDictionaryPermission.ChildObjects.Add(property);
         }
 
-        if (property.Type == PropertyPermission.PermissionType.Default)
+        if (property.Type == PropertyPermission.PermissionType.None)
         {
             CurrentDictionaryPermission.ChildObjects.Remove(property);
         }
@@ -547,8 +547,8 @@ public partial class RoleEditViewModel : ViewModelBase
                 if (permission.Type.HasFlag(DocumentPermission.PermissionType.Edit)) checkedItems.Add(L.Get("#RolesAndInterfaces/Edit"));
                 if (permission.Type.HasFlag(DocumentPermission.PermissionType.Create)) checkedItems.Add(L.Get("#RolesAndInterfaces/Create"));
                 if (permission.Type.HasFlag(DocumentPermission.PermissionType.Delete)) checkedItems.Add(L.Get("#RolesAndInterfaces/Delete"));
-                if (permission.Type.HasFlag(DocumentPermission.PermissionType.Reg)) checkedItems.Add(L.Get("#RolesAndInterfaces/Reg"));
-                if (permission.Type.HasFlag(DocumentPermission.PermissionType.Unreg)) checkedItems.Add(L.Get("#RolesAndInterfaces/Unreg"));
+                if (permission.Type.HasFlag(DocumentPermission.PermissionType.Registration)) checkedItems.Add(L.Get("#RolesAndInterfaces/Reg"));
+                if (permission.Type.HasFlag(DocumentPermission.PermissionType.UnRegistration)) checkedItems.Add(L.Get("#RolesAndInterfaces/Unreg"));
                 if (permission.Type.HasFlag(DocumentPermission.PermissionType.AddAttachments)) checkedItems.Add(L.Get("#RolesAndInterfaces/AddAttachments"));
                 if (permission.Type.HasFlag(DocumentPermission.PermissionType.ReadAttachments)) checkedItems.Add(L.Get("#RolesAndInterfaces/ReadAttachments"));
                 if (permission.Type.HasFlag(DocumentPermission.PermissionType.DeleteAttachments)) checkedItems.Add(L.Get("#RolesAndInterfaces/DeleteAttachments"));
@@ -606,11 +606,11 @@ public partial class RoleEditViewModel : ViewModelBase
         var permission = CurrentDocumentPermission;
         if (permission == null)
         {
-            permission = new DocumentPermission(CurrentDocument.ObjectName, DocumentPermission.PermissionType.Default);
+            permission = new DocumentPermission(CurrentDocument.ObjectName, DocumentPermission.PermissionType.None);
             _role.ChildObjects.Add(permission);
         }
 
-        permission.Type = DocumentPermission.PermissionType.Default;
+        permission.Type = DocumentPermission.PermissionType.None;
         var checkedValues = DocumentPermissions.CheckedValues;
         foreach (var value in checkedValues)
         {
@@ -624,12 +624,12 @@ public partial class RoleEditViewModel : ViewModelBase
         }
 
         // A document with no rights gets no entry, together with its property permissions.
-        if (permission.Type == DocumentPermission.PermissionType.Default)
+        if (permission.Type == DocumentPermission.PermissionType.None)
         {
             _role.ChildObjects.Remove(permission);
         }
 
-        DocPropertyPanelEnabled = permission.Type != DocumentPermission.PermissionType.Default;
+        DocPropertyPanelEnabled = permission.Type != DocumentPermission.PermissionType.None;
         DocumentsRefreshRequested?.Invoke(this, EventArgs.Empty);
     }
 
@@ -648,8 +648,8 @@ public partial class RoleEditViewModel : ViewModelBase
             var numberField = CurrentDocument!.CommonMetaData.GetFieldByAllNames(CurrentDocument.CommonMetaData.NumberField);
             var docDateTimeField = CurrentDocument.CommonMetaData.GetFieldByAllNames(CurrentDocument.CommonMetaData.DocDateTimeField);
             var type = _role.GetPropertyPermission(CurrentDocument!, fieldName).Type;
-            var readOnly = type.HasFlag(PropertyPermission.PermissionType.ReadOnly);
-            var denied = type.HasFlag(PropertyPermission.PermissionType.AccessDenied);
+            var readOnly = type.HasFlag(PropertyPermission.PermissionType.Read);
+            var denied = type.HasFlag(PropertyPermission.PermissionType.Denied);
             DocPropertyAsCommon = !readOnly && !denied;
             DocPropertyReadOnly = readOnly;
             DocPropertyAccessDenied = denied;
@@ -671,9 +671,9 @@ public partial class RoleEditViewModel : ViewModelBase
 
         var fieldName = DocumentProperties[SelectedDocPropertyIndex].FieldName;
         var property = _role.GetPropertyPermission(CurrentDocument!, fieldName);
-        property.Type = PropertyPermission.PermissionType.Default;
-        if (DocPropertyReadOnly) property.Type |= PropertyPermission.PermissionType.ReadOnly;
-        if (DocPropertyAccessDenied) property.Type |= PropertyPermission.PermissionType.AccessDenied;
+        property.Type = PropertyPermission.PermissionType.None;
+        if (DocPropertyReadOnly) property.Type |= PropertyPermission.PermissionType.Read;
+        if (DocPropertyAccessDenied) property.Type |= PropertyPermission.PermissionType.Denied;
 
         // Attach if missing, then remove again below when the type is Default, so fields with
         // default access leave no entry.
@@ -682,7 +682,7 @@ public partial class RoleEditViewModel : ViewModelBase
             CurrentDocumentPermission.ChildObjects.Add(property);
         }
 
-        if (property.Type == PropertyPermission.PermissionType.Default)
+        if (property.Type == PropertyPermission.PermissionType.None)
         {
             CurrentDocumentPermission.ChildObjects.Remove(property);
         }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Xml;
 using Prisanix;
-using Prisanix.UI.Configuration;
 using Prisanix.UI.WinForms.Controls;
 
 namespace Prisanix.UI.Avalonia.Services

@@ -68,7 +68,7 @@ public partial class AvaloniaConsoleViewModel : ObservableObject
     }
 
     public void WriteInfo(string message, string details = null) =>
-        Write(new Console.ConsoleMessage { Type = Console.MessageType.Information, Message = message, Details = details });
+        Write(new Console.ConsoleMessage { Type = Console.MessageType.Info, Message = message, Details = details });
 
     public void WriteWarning(string message, string details = null) =>
         Write(new Console.ConsoleMessage { Type = Console.MessageType.Warning, Message = message, Details = details });

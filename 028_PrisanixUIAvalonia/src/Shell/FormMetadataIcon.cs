@@ -71,7 +71,7 @@ public static class FormMetadataIcon
             .FirstOrDefault(f =>
                 f.DictionaryName == obj.MetaData.ObjectName &&
                 (f.Type == DictionaryType.All ||
-                 f.Type == DictionaryType.GenericInstance && !obj.IsGroup ||
-                 f.Type == DictionaryType.Group && obj.IsGroup));
+                 f.Type == DictionaryType.Elements && !obj.IsGroup ||
+                 f.Type == DictionaryType.Groups && obj.IsGroup));
     }
 }

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Prisanix.Builder.Form;
 using Prisanix.Core;
 using Prisanix.Localization;
 using Prisanix.Metadata;
@@ -86,7 +85,7 @@ namespace Prisanix.UI.Avalonia.Users
                 FillByMetadata(user.MetaData);
 
                 _additionalContext[nameof(user.IsNew)] = user.IsNew;
-                _additionalContext[nameof(user.IsExist)] = !user.IsNew;
+                _additionalContext["IsExist"] = !user.IsNew;
 
                 _additionalRuntime.SyncAllEditorsFromContext();
                 _additionalContext.PropertyChanged += OnAdditionalContextPropertyChanged;
@@ -172,7 +171,7 @@ namespace Prisanix.UI.Avalonia.Users
             if (_user.IsNew)
                 return;
 
-            KApp.Context?.Repository?.SetParam(null, _user.Code, null);
+            KApp.Context?.Repository?.SetParam(null, _user.Code, null, null);
             await _dialogs.ShowInfoAsync(L.Get("#Users/ParamsCleared"));
         }
 

@@ -105,13 +105,13 @@ public partial class DeviceConfigEditViewModel : ViewModelBase
             new()
             {
                 Name = string.Empty,
-                Type = DeviceType.None,
+                Type = DeviceType.Unknown,
                 Devices = new List<DeviceDriverInfo>()
             }
         };
 
         DeviceTypeOption? current = null;
-        DeviceType lastType = DeviceType.None;
+        DeviceType lastType = DeviceType.Unknown;
         // Grouping below relies on this sort. Each device type yields one option, with obsolete
         // drivers after current ones and then by name.
         foreach (var device in DeviceManager.Instance.Drivers
@@ -145,7 +145,7 @@ public partial class DeviceConfigEditViewModel : ViewModelBase
 
     private static string DeviceTypeName(DeviceType type) => type switch
     {
-        DeviceType.BarCodeScanner => L.Get("#DeviceConfigForm/BarCodeScanner"),
+        DeviceType.BarCodeScaner => L.Get("#DeviceConfigForm/BarCodeScanner"),
         DeviceType.ReceiptPrinter => L.Get("#DeviceConfigForm/ReceiptPrinter"),
         DeviceType.FiscalPrinter => L.Get("#DeviceConfigForm/FiscalPrinter"),
         DeviceType.Scale => L.Get("#DeviceConfigForm/Scale"),
@@ -216,7 +216,7 @@ public partial class DeviceConfigEditViewModel : ViewModelBase
         Drivers = new ObservableCollection<DeviceDriverInfo>(value?.Devices ?? new List<DeviceDriverInfo>());
         SelectedDriver = Drivers.Count > 0 ? Drivers[0] : null;
         // The driver cannot be changed in edit mode, only the settings.
-        IsDriverEnabled = !_editMode && value != null && value.Type != DeviceType.None;
+        IsDriverEnabled = !_editMode && value != null && value.Type != DeviceType.Unknown;
         UpdatePanels();
     }
 
@@ -426,7 +426,7 @@ public partial class DeviceConfigEditViewModel : ViewModelBase
         // Editor values must reach the context before they are read into the config below.
         _driverRuntime?.SyncAllEditorsToContext();
 
-        if (SelectedDeviceType == null || SelectedDeviceType.Type == DeviceType.None)
+        if (SelectedDeviceType == null || SelectedDeviceType.Type == DeviceType.Unknown)
         {
             return null;
         }

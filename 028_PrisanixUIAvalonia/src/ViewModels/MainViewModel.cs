@@ -9,7 +9,6 @@ using Prisanix.Users;
 using Prisanix.UI.Avalonia.Dialogs;
 using Prisanix.Metadata;
 using Prisanix.UI.Avalonia.Dictionaries;
-using Prisanix.UI.Avalonia.DictionaryListForms;
 using Prisanix.UI.Avalonia.Helpers;
 using Prisanix.UI.Avalonia.Journals;
 using Prisanix.UI.Avalonia.Localization;
@@ -172,7 +171,7 @@ public partial class MainViewModel : ViewModelBase
                 return;
             }
 
-            var login = new Forms.LoginWindow(isExitWhenClose: false, isMakeRequest: false);
+            var login = new Forms.LoginWindow(forElevation: false, lockSession: false);
             var loginResult = await login.ShowDialog<bool>(owner).ConfigureAwait(true);
             if (!loginResult)
             {
@@ -183,7 +182,7 @@ public partial class MainViewModel : ViewModelBase
             // The old user is made current again while the new user's lock is tried, so a failed
             // lock leaves the session as it was.
             Prisanix.KApp.Context.Users.SetCurrentUser(oldUserCode);
-            if (!await Services.UserAuthentication.TryLockUserAsync(owner, userCode).ConfigureAwait(true))
+            if (!await Services.UserAuthentication.TryLockUserAsync(owner, userCode, true).ConfigureAwait(true))
             {
                 return;
             }

@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 
 namespace Prisanix.UI.Avalonia.ViewModels
 {
+    using WorkFolder = Prisanix.UI.WinForms.Controls.WorkFolder;
     /// <summary>
     /// Database/server configuration editor.
     /// </summary>

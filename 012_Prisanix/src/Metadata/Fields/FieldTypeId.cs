@@ -31,9 +31,6 @@ namespace Prisanix.Metadata.Fields
 		Guid,
 		Service,
 
-		// Names that 015 (Prisanix.Server) uses for the members above.
-		Bool = Boolean, Int = Int32, Long = Int64, Short = Int16, SmallInt = Int16, BigInt = Int64, TinyInt = Byte, Undefined = Unknown,
-		Dictionary = LinkToDictionary, Reference = LinkToDictionary, Document = LinkToDocument, Enum = Domain, Blob = Binary,
 		// Types of other versions that 015 names and that no field of this version has.
 		Variant = 100, StringArray, CommonDocument, Number, SmallNumber, Money, Date, DateNullable, Time, TimeNullable, DateTimeOffset, Version, Keymap, Attachment, BinaryType, Bitmap, Character, Currency, DataRelation, DataSource, DecimalType, DictionaryRelation, DocumentRef, Double, ExtensionKey, File, Float, ForeignKey, Identity, Image, Latest, MetaId, Object, OwnerKey, PeriodIndex, RelatedTypeId, Rtf, ShortGuid, ShortGuidNullable, ShortNullable, StringType, StructId, Text, TypeId, UniqueKey
 	}

@@ -50,6 +50,8 @@ public class KClientContext : KAppContext
 
     public KClientContext(string host, int port)
     {
+        // KApp's static constructor sets up the serializer that reads the server's answers.
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(KApp).TypeHandle);
         _connection = new GrpcPrisanixRemoteConnection(host, port, Guid.NewGuid(), new GrpcCallBackService(this),
             () => _users?.CurrentUser?.Code, OnConnectionRestore, OnConnectionError);
         _events = new ClientEventManager(this);

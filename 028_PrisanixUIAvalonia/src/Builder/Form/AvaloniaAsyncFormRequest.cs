@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Collections.Generic;
 
 namespace Prisanix.UI.Avalonia.Builder.Form;
+using Grid = global::Avalonia.Controls.Grid;
 
 /// <summary>
 /// Host-level async runner for metadata form requests.

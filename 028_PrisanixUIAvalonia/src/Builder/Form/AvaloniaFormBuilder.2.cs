@@ -8,14 +8,14 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Prisanix.Core;
 using Prisanix.UI.Avalonia.Builder;
-using Prisanix.UI.Avalonia.Builder.Data;
 using Prisanix.UI.Avalonia.Localization;
 
 namespace Prisanix.UI.Avalonia.Builder.Form;
+using Grid = global::Avalonia.Controls.Grid;
 
 public static partial class AvaloniaFormBuilder
 {
-    private static void LayoutChildrenInTable(AvaloniaFormRuntime runtime, AvaloniaFormNode parentNode, Grid grid,
+    private static void LayoutChildrenInTable(AvaloniaFormRuntime runtime, AvaloniaFormNode parentNode, global::Avalonia.Controls.Grid grid,
         IList<ControlMetadata> children)
     {
         // Max below would throw on an empty list. With no children, no row or column definitions
@@ -112,7 +112,7 @@ public static partial class AvaloniaFormBuilder
     /// When vertical is true, each child gets its own row in a single column; otherwise each child
     /// gets its own column in a single row.
     /// </summary>
-    private static void LayoutChildrenInGrid(AvaloniaFormRuntime runtime, AvaloniaFormNode parentNode, Grid grid,
+    private static void LayoutChildrenInGrid(AvaloniaFormRuntime runtime, AvaloniaFormNode parentNode, global::Avalonia.Controls.Grid grid,
         IList<ControlMetadata> children, bool vertical)
     {
         if (vertical)
@@ -376,7 +376,7 @@ public static partial class AvaloniaFormBuilder
                     btnNode.SetEditorValue = v => tg.IsChecked = v is true;
                     // Every change of the check state, whether from the user or from
                     // SetEditorValue, is written to the runtime parameter.
-                    tg.IsCheckedChanged += (_, _) => runtime.SetParameter(checkedParam, tg.IsChecked == true);
+                    tg.IsCheckedChanged += (_, _) => runtime.SetFormContextValue(checkedParam, tg.IsChecked == true);
                 }
 
                 node.AddChild(btnNode);

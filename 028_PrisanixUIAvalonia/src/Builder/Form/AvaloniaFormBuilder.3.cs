@@ -13,8 +13,6 @@ using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
-using Prisanix.Metadata.Relations;
-using Prisanix.Metadata.Semantics;
 using Prisanix.UI.Abstractions;
 using Prisanix.UI.Avalonia.Controls;
 using Prisanix.UI.Avalonia.Controls.Calculator;
@@ -210,7 +208,7 @@ public static partial class AvaloniaFormBuilder
                 metadata.DictionaryName,
                 metadata.HaveParam("DictionaryStatus")
                     ? metadata.GetParam<DictionaryStatusFilter>("DictionaryStatus")
-                    : DictionaryStatusFilter.OnlyActual,
+                    : DictionaryStatusFilter.NotDeleted,
                 metadata.HaveParam("DictionaryType")
                     ? metadata.GetParam<DictionaryTypeFilter>("DictionaryType")
                     : DictionaryTypeFilter.All)

@@ -9,20 +9,15 @@ using Avalonia.Layout;
 using Avalonia.LogicalTree;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using Prisanix.Catalog;
 using Prisanix.Core;
-using Prisanix.Core.Exceptions;
 using Prisanix.Database;
 using Prisanix.Metadata.Fields;
 using Prisanix.UI.Abstractions;
-using Prisanix.UI.Abstractions.HTML;
 using Prisanix.UI.Avalonia.Controls;
-using Prisanix.UI.Avalonia.Controls.Showcase;
 using Prisanix.UI.Avalonia.Documents;
+using Prisanix.UI.Avalonia.Dictionaries;
 using Prisanix.UI.Avalonia.Grid;
 using Prisanix.UI.Avalonia.Localization;
-using Prisanix.UI.Configuration;
-using Prisanix.Utilities;
 
 namespace Prisanix.UI.Avalonia.Builder.Form;
 
@@ -31,8 +26,8 @@ public static partial class AvaloniaFormBuilder
     static global::Avalonia.Controls.Control BuildTextBox(AvaloniaFormRuntime runtime, AvaloniaFormNode parent, TextBoxMetadata metadata, out AvaloniaFormNode node)
     {
         // A configured Value parameter takes precedence over Text as the binding source.
-        var valueSource = metadata.HaveParam(nameof(TextBoxMetadata.Value))
-            ? metadata.GetParam<string>(nameof(TextBoxMetadata.Value))
+        var valueSource = metadata.HaveParam("Value")
+            ? metadata.GetParam<string>("Value")
             : metadata.Text;
         var paramName = AvaloniaFormRuntime.DataIsParameter(valueSource)
             ? AvaloniaFormRuntime.NormalizeParamName(valueSource)
@@ -468,9 +463,9 @@ public static partial class AvaloniaFormBuilder
 
         grid.ReplaceColumns(GridViewColumnBuilder.Build(metadata));
 
-        var dataSourceParam = ResolveBoundParamName(metadata, nameof(GridViewMetadata.DataSource));
+        var dataSourceParam = ResolveBoundParamName(metadata, "DataSource");
         var selectedRowParam = ResolveBoundParamName(metadata, nameof(GridViewMetadata.SelectedRow));
-        var selectedRowsParam = ResolveBoundParamName(metadata, nameof(GridViewMetadata.SelectedRows));
+        var selectedRowsParam = ResolveBoundParamName(metadata, "SelectedRows");
         var selectedColumnParam = ResolveBoundParamName(metadata, nameof(GridViewMetadata.SelectedColumn));
         var selectedColumnNameParam = ResolveBoundParamName(metadata, nameof(GridViewMetadata.SelectedColumnName));
 
@@ -483,8 +478,8 @@ public static partial class AvaloniaFormBuilder
                 return;
             }
 
-            // When nothing is selected, the focused row is pushed instead.
-            object row = grid.SelectedRow ?? grid.FocusedRow;
+            // The selected row is the grid's focused row.
+            object row = grid.SelectedRow;
             if (!string.IsNullOrEmpty(selectedRowParam))
             {
                 runtime.SetFormContextValue(selectedRowParam, row);
@@ -503,7 +498,7 @@ public static partial class AvaloniaFormBuilder
 
             if (!string.IsNullOrEmpty(selectedColumnNameParam))
             {
-                runtime.SetFormContextValue(selectedColumnNameParam, grid.SelectedColumnName);
+                runtime.SetFormContextValue(selectedColumnNameParam, grid.Columns.ElementAtOrDefault(grid.SelectedColumn)?.FieldName);
             }
         }
 
@@ -610,34 +605,12 @@ public static partial class AvaloniaFormBuilder
         };
 
         node = new AvaloniaFormNode(metadata, host, runtime);
-        AvaloniaDictionaryListViewModel listVm = null;
-
-        // A new view model is created and reloaded on every attach to the visual tree, so
-        // detaching and reattaching the host reloads the list.
-        host.AttachedToVisualTree += async (_, _) =>
-        {
-            listVm = new AvaloniaDictionaryListViewModel(metadata, runtime, runtime.Dialogs)
-            {
-                ReadOnly = metadata.ReadOnly || runtime.ReadOnly,
-                AllowAutoColumns = metadata.AllowAutoColumns,
-                ShowFooter = metadata.ShowFooter,
-                ParamForState = metadata.ParamForState,
-                StateFormName = runtime.FormMetadata.Name
-            };
-            // ConfigureAwait(false) may resume off the UI thread, so the view is built through a
-            // UI-thread post.
-            await listVm.ReloadAsync().ConfigureAwait(false);
-
-            global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-            {
-                var view = BuildAvaloniaListView(runtime, listVm, metadata);
-                host.Child = view;
-            });
-        };
-
-        // Registered once at build time. Before the first attach listVm is null and nothing
-        // reloads; later it reloads whichever view model was attached last.
-        runtime.RegisterParamChangedHandler(() => _ = listVm?.ReloadAsync());
+        // The list is the same control the dictionary list forms show (DictionaryListControlAdapter);
+        // the view loads it when it attaches, and parameter changes reload it.
+        var listVm = DictionaryListControlAdapter.Create(metadata, runtime.FormMetadata, runtime.Dialogs, runtime.Console).ViewModel;
+        listVm.WindowsManager = runtime.WindowsManager;
+        host.Child = new DictionaryListControlView { DataContext = listVm };
+        runtime.RegisterParamChangedHandler(() => _ = listVm.RefreshAsync());
         return host;
     }
 }

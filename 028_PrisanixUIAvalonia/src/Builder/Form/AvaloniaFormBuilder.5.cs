@@ -11,49 +11,28 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using CellReport.Extension.ObjectModel;
 using Prisanix;
 using Prisanix.Core;
 using Prisanix.Database;
-using Prisanix.Extensions;
 using Prisanix.Objects;
 using Prisanix.Query;
-using Prisanix.Reporting;
 using Prisanix.UI.Abstractions;
-using Prisanix.UI.Avalonia.Builder.Console;
-using Prisanix.UI.Avalonia.Builder.Window;
 using Prisanix.UI.Avalonia.Controls.CheckedListBox;
 using Prisanix.UI.Avalonia.Controls.Document;
 using Prisanix.UI.Avalonia.Controls.Dictionary;
-using Prisanix.UI.Avalonia.Controls.Icons;
-using Prisanix.UI.Avalonia.Controls.Path;
+using Prisanix.UI.Avalonia.Journals;
 using Prisanix.UI.Avalonia.Controls.Attachments;
 using Prisanix.UI.Avalonia.Controls.Period;
 using Prisanix.UI.Avalonia.Controls.ReportLines;
-using Prisanix.UI.Avalonia.Controls.Upload;
 using Prisanix.UI.Avalonia.Controls;
-using Prisanix.UI.Avalonia.Controls.Checkbox;
-using Prisanix.UI.Avalonia.Controls.Html;
-using Prisanix.UI.Avalonia.Controls.RadioGroup;
 using Prisanix.UI.Avalonia.Controls.Users;
-using Prisanix.UI.Avalonia.Data;
-using Prisanix.UI.Avalonia.FluentMust;
 using Prisanix.UI.Avalonia.Helpers;
 using Prisanix.UI.Avalonia.Localization;
-using Prisanix.UI.Avalonia.Menu;
-using Prisanix.UI.Configuration;
-using Prisanix.UI.Configuration.Metadata;
-using Prisanix.UI.Configuration.Metadata.Form;
-using Prisanix.UI.Configuration.Metadata.Form.Control;
-using Prisanix.UI.Configuration.Metadata.Form.Control.Box;
-using Prisanix.UI.Configuration.Metadata.Form.Control.Selector;
-using Prisanix.UI.Configuration.Metadata.Form.Control.Widget;
-using Prisanix.UI.Configuration.Metadata.Form.Control.Widget.Date;
-using Prisanix.UI.Configuration.Metadata.Form.Control.Widget.DictionaryCodeName;
 using Prisanix.Users;
 
 namespace Prisanix.UI.Avalonia.Builder.Form
 {
+    using Grid = global::Avalonia.Controls.Grid;
     public static partial class AvaloniaFormBuilder
     {
         private static Control? BuildDocumentControl(AvaloniaFormRuntime runtime, AvaloniaFormNode? parent, DocumentControlMetadata metadata, out AvaloniaFormNode? node)
@@ -112,125 +91,12 @@ namespace Prisanix.UI.Avalonia.Builder.Form
             };
 
             node = new AvaloniaFormNode(metadata, host, runtime);
-            JournalListControlViewModel? journalVm = null;
-
-            // The journal is built each time the host enters the visual tree, using parameter
-            // values current at that moment. Without journal metadata the host stays empty.
-            host.AttachedToVisualTree += (_, _) =>
-                {
-                    if (runtime.EnsureJournalMetadata() is not { } journalMetadata)
-                    {
-                        return;
-                    }
-
-                    // Parameters are passed to the journal as strings. Expression results and
-                    // context values that are null are left out, as are names not present in the
-                    // form context. A later entry with the same name overwrites an earlier one.
-                    var otherPramValues = new Dictionary<string, string>();
-
-                    foreach (var p in journalMetadata.Param)
-                    {
-                        if (AvaloniaFormRuntime.DataIsExpression(p.Value))
-                        {
-                            var value = runtime.GetValueOrRunExpression(p.Value?.ToString());
-                            if (value != null)
-                            {
-                                otherPramValues[p.Name] = value.ToString();
-                            }
-                            continue;
-                        }
-
-                        var paramName = AvaloniaFormRuntime.DataIsParameter(p.Value)
-                            ? AvaloniaFormRuntime.NormalizeParamName(p.Value)
-                            : AvaloniaFormRuntime.NormalizeParamName(p.Name);
-                        if (string.IsNullOrEmpty(paramName) || !runtime.FormContext.HaveProperty(paramName))
-                        {
-                            continue;
-                        }
-
-                        var value2 = runtime.FormContext[paramName].GetValue()?.ToString();
-
-                        if (value2 == null)
-                        {
-                            continue;
-                        }
-
-                        otherPramValues[p.Name] = value2;
-                    }
-
-                    journalVm = new JournalListControlViewModel();
-                    journalVm.Initialize(
-                        hostPlugin: runtime.Plugin,
-                        journalHostControl: host,
-                        app: AvaloniaApp.MainAppJournal,
-                        hostFormContext: runtime.FormContext,
-                        host: AppContext.GetHostObject(journalMetadata.Name),
-                        menuLoader: dictCode => MenuItemsLoader.Load(dictCode, null).ToArray(),
-                        metadataLoader: (name, _) =>
-                        {
-                            XmlDocument doc = new XmlDocument(); ;
-                            doc.LoadXml(ApplicationResources.GetConfigurationXml($"Journals/{name}.xml"));
-                            var childDoc = doc.DocumentElement as XmlElement;
-
-                            if (childDoc != null)
-                            {
-                                return MetadataReader.ReadMetadata(childDoc).FirstOrDefault();
-                            }
-
-                            return null;
-                        },
-                        otherPramValues: otherPramValues
-                    );
-                    // The view is placed in the host before the events are hooked and a row is
-                    // located.
-                    host.Child = journalVm.View;
-
-                    journalVm.FirstRecordChanged += OnFirstRecordChanged;
-                    journalVm.OnFocusCurrentRow += JournalVm_OnFocusCurrentRow;
-                    journalVm.OnBeforeDelete += JournalVm_OnBeforeDelete;
-
-                    // The row to focus is chosen in this order: FirstSelectedRecord from the form
-                    // context, then a row taken from the journal when the context has Record or
-                    // Current, then the same journal row as a fallback. A missing
-                    // FirstSelectedRecord or Record property is added as an empty Guid property.
-                    Guid fisrt = Guid.Empty, first = Guid.Empty;
-                    if (runtime.FormContext.HaveProperty("FirstSelectedRecord"))
-                    {
-                        fisrt = DataConverter.ToGuid(runtime.FormContext["FirstSelectedRecord"].Value);
-                    }
-                    else if (runtime.FormContext.HaveProperty("FirstSelectedRecord") == false)
-                    {
-                        runtime.FormContext.AddProperty(new PropertyObject<Guid>("FirstSelectedRecord"));
-                    }
-
-                    if (
-                            runtime.FormContext.HaveProperty("Record") ||
-                            runtime.FormContext.HaveProperty("Current")
-                        )
-                    {
-                        // Under a role filter the first item with a non-empty code is used, so an
-                        // item with Guid.Empty never becomes the focused row. Otherwise the
-                        // journal's current item is used.
-                        first = AppContext.InRoleFilter ? DataConverter.ToGuid(journalVm.Items.FirstOrDefault(o => o.Code != Guid.Empty)) : DataConverter.ToGuid(journalVm.CurrentItem);
-                    }
-                    else if (runtime.FormContext.HaveProperty("Record") == false)
-                    {
-                        runtime.FormContext.AddProperty(new PropertyObject<Guid>("Record"));
-                    }
-
-                    if (fisrt != Guid.Empty)
-                    {
-                        journalVm.LocateCurrentRow(fisrt);
-                    }
-                    else if (first != Guid.Empty)
-                    {
-                        journalVm.LocateCurrentRow(first);
-                    }
-                    else
-                    {
-                        journalVm.LocateCurrentRow(AppContext.InRoleFilter ? journalVm.Items.FirstOrDefault(o => o.Code != Guid.Empty) : journalVm.CurrentItem);
-                    }
-                };
+            // The journal is the same control the journal forms show (JournalControlAdapter); it
+            // loads once the host enters the visual tree.
+            var journalVm = JournalControlAdapter.Create(metadata, runtime.FormMetadata, runtime.Dialogs, runtime.Console).ViewModel;
+            journalVm.WindowsManager = runtime.WindowsManager;
+            host.Child = new JournalControlView { DataContext = journalVm };
+            host.AttachedToVisualTree += async (_, _) => await journalVm.InitializeAsync().ConfigureAwait(true);
 
             return host;
         }
@@ -266,7 +132,7 @@ namespace Prisanix.UI.Avalonia.Builder.Form
 
                 // Write user changes back to form context.
                 if (runtime.FormContext.HaveProperty(checkedParam))
-                    runtime.FormContext[checkedParam].SetValue(vm.CheckedItems.ToList());
+                    runtime.FormContext[checkedParam].SetValue(vm.CheckedValues.ToList());
             };
 
             node = new AvaloniaFormNode(metadata, control, runtime);
@@ -380,7 +246,7 @@ namespace Prisanix.UI.Avalonia.Builder.Form
                     // Returning here also skips the token check below for this pass.
                     if (lastDictCode == dict.Code) return;
                     lastDictCode = dict.Code;
-                    control.SetObject(DataConverter.ToInt32(dict.Code));
+                    control.SetObject(dict);
                 }
                 else
                 {
@@ -388,17 +254,17 @@ namespace Prisanix.UI.Avalonia.Builder.Form
                     // Document parameter instead. An empty Guid there clears the control.
                     Guid docCode = Guid.Empty;
                     if (runtime.FormContext.HaveProperty("Document"))
-                        docCode = DataConverter.ToGuid(runtime.FormContext["Document"].Value);
+                        docCode = DataConverter.ToGuid(runtime.FormContext["Document"].GetValue());
                     if (lastDocCode != docCode)
                     {
                         lastDocCode = docCode;
-                        control.SetObject(docCode != Guid.Empty ? docCode : (Guid?)null);
+                        control.SetObject(docCode != Guid.Empty ? KApp.Context.Repository.GetDocument(docCode) : null);
                     }
                 }
 
                 Guid token = Guid.Empty;
                 if (runtime.FormContext.HaveProperty("DownloadOperationsToken"))
-                    token = DataConverter.ToGuid(runtime.FormContext["DownloadOperationsToken"].Value);
+                    token = DataConverter.ToGuid(runtime.FormContext["DownloadOperationsToken"].GetValue());
 
                 // Attachments are reloaded only when DownloadOperationsToken changes to a new
                 // non-empty Guid. Setting the same token twice refreshes once.
@@ -603,16 +469,16 @@ namespace Prisanix.UI.Avalonia.Builder.Form
             periodVm.PropertyChanged += (_, e) =>
             {
                 if (e.PropertyName == nameof(PeriodViewModel.StartDate))
-                    runtime.SetOrAddParamValue(startParam, periodVm.StartDate);
+                    runtime.SetFormContextValue(startParam, periodVm.StartDate);
                 if (e.PropertyName == nameof(PeriodViewModel.EndDate))
-                    runtime.SetOrAddParamValue(endParam, periodVm.EndDate);
+                    runtime.SetFormContextValue(endParam, periodVm.EndDate);
             };
 
             // Initialize from context
             if (runtime.FormContext.HaveProperty(startParam))
-                periodVm.StartDate = DataConverter.ToDateTime(runtime.FormContext[startParam].Value);
+                periodVm.StartDate = DataConverter.ToDateTime(runtime.FormContext[startParam].GetValue());
             if (runtime.FormContext.HaveProperty(endParam))
-                periodVm.EndDate = DataConverter.ToDateTime(runtime.FormContext[endParam].Value);
+                periodVm.EndDate = DataConverter.ToDateTime(runtime.FormContext[endParam].GetValue());
 
             node = new AvaloniaFormNode(metadata, control, runtime);
             // Each parameter change reloads both dates from the context, but only for parameters
@@ -620,9 +486,9 @@ namespace Prisanix.UI.Avalonia.Builder.Form
             runtime.RegisterParamChangedHandler(() =>
             {
                 if (runtime.FormContext.HaveProperty(startParam))
-                    periodVm.StartDate = DataConverter.ToDateTime(runtime.FormContext[startParam].Value);
+                    periodVm.StartDate = DataConverter.ToDateTime(runtime.FormContext[startParam].GetValue());
                 if (runtime.FormContext.HaveProperty(endParam))
-                    periodVm.EndDate = DataConverter.ToDateTime(runtime.FormContext[endParam].Value);
+                    periodVm.EndDate = DataConverter.ToDateTime(runtime.FormContext[endParam].GetValue());
             });
             return control;
         }
@@ -673,36 +539,36 @@ namespace Prisanix.UI.Avalonia.Builder.Form
             linesVm.LinesChanged += (_, _) =>
             {
                 if (applyingFromContext) return;
-                runtime.SetOrAddParamValue(linesParam, linesVm.Lines.Select(l => l.Value).ToList());
+                runtime.SetFormContextValue(linesParam, linesVm.LineValues.ToList());
             };
             linesVm.CheckedLinesChanged += (_, _) =>
             {
                 if (applyingFromContext) return;
-                runtime.SetOrAddParamValue(checkedParam, linesVm.CheckedLines.ToList());
+                runtime.SetFormContextValue(checkedParam, linesVm.CheckedValues.ToList());
             };
 
             // Initial load
             if (runtime.FormContext.HaveProperty(checkedParam))
-                linesVm.SetChecked(runtime.FormContext[checkedParam].GetValue());
+                linesVm.SetCheckedValues(AvaloniaFormRuntime.ToStringValues(runtime.FormContext[checkedParam].GetValue()));
 
             // The line collection is written only when the parameter already exists. User edits,
             // in contrast, go through SetOrAddParamValue and write just the line values.
             if (runtime.FormContext.HaveProperty(linesParam))
-                runtime.FormContext[linesParam].SetValue(linesVm.Lines);
+                runtime.FormContext[linesParam].SetValue(linesVm.LineValues.ToList());
 
             node = new AvaloniaFormNode(metadata, control, runtime)
             {
                 BoundParamName = checkedParam,
-                GetEditorValue = () => linesVm.CheckedLines.ToList(),
-                SetEditorValue = v => linesVm.SetChecked(v),
+                GetEditorValue = () => linesVm.CheckedValues.ToList(),
+                SetEditorValue = v => linesVm.SetCheckedValues(AvaloniaFormRuntime.ToStringValues(v)),
             };
             runtime.RegisterParamChangedHandler(() =>
             {
                 applyingFromContext = true;
                 if (runtime.FormContext.HaveProperty(checkedParam))
-                    linesVm.SetChecked(runtime.FormContext[checkedParam].GetValue());
+                    linesVm.SetCheckedValues(AvaloniaFormRuntime.ToStringValues(runtime.FormContext[checkedParam].GetValue()));
                 if (runtime.FormContext.HaveProperty(linesParam))
-                    runtime.FormContext[linesParam].SetValue(linesVm.Lines);
+                    runtime.FormContext[linesParam].SetValue(linesVm.LineValues.ToList());
                 applyingFromContext = false;
             });
 

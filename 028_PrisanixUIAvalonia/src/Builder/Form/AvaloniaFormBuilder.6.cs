@@ -13,16 +13,15 @@ using Avalonia.Threading;
 using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Query;
-using Prisanix.SerializeTools;
 using Prisanix.Devices;
 using Prisanix.UI.Avalonia.Controls;
 using Prisanix.UI.Avalonia.Controls.Dictionary;
-using Prisanix.UI.Avalonia.Controls.Html;
 using Prisanix.UI.Avalonia.Localization;
 using Material.Icons;
 using Material.Icons.Avalonia;
 
 namespace Prisanix.UI.Avalonia.Builder.Form;
+using Grid = global::Avalonia.Controls.Grid;
 
 public static partial class AvaloniaFormBuilder
 {
@@ -73,12 +72,12 @@ public static partial class AvaloniaFormBuilder
             // both fall to Sale, so adding or reordering a task means editing both lists together.
             DocumentType documentType = taskCombo.SelectedIndex switch
             {
-                1 => DocumentType.ReturnSale,
-                2 => DocumentType.Text,
+                1 => DocumentType.Refund,
+                2 => DocumentType.Other,
                 3 => DocumentType.XReport,
                 4 => DocumentType.ZReport,
                 5 => DocumentType.OpenShift,
-                6 => DocumentType.OFDReport,
+                6 => DocumentType.OfdReport,
                 _ => DocumentType.Sale,
             };
 

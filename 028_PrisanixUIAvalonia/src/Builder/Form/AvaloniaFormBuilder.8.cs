@@ -9,11 +9,9 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Threading;
 using Prisanix.Database;
 using Prisanix.Core;
-using Prisanix.Configuration;
 using Prisanix.Devices;
 using Prisanix.UI.Avalonia.Controls;
 using Prisanix.UI.Avalonia.Controls.Dictionary;
-using Prisanix.UI.Avalonia.UserControlDictionary;
 using MaterialIcons = Material.Icons.MaterialIconKind;
 using Prisanix.UI;
 namespace Prisanix.UI.Avalonia.Builder.Form

@@ -4,18 +4,13 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Prisanix.UI.Avalonia.Controls;
-using Prisanix.UI.Avalonia.Controls.SerializableElement;
 using Prisanix.UI.Avalonia.Controls.BarCode;
 using Prisanix.UI.Avalonia.Controls.Calculator;
-using Prisanix.UI.Wpf.Elements;
 using System.Collections.Generic;
 using System.Collections;
 using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Database.Metadata;
-using Prisanix.UI.Avalonia.Controls.FilterableComboBox;
-using Prisanix.UI.Avalonia.Controls.SmartGrid;
-using Prisanix.UI.Metadata.Controls;
 using System.IO.Ports;
 
 namespace Prisanix.UI.Avalonia.Builder.Form
@@ -31,17 +26,13 @@ namespace Prisanix.UI.Avalonia.Builder.Form
 			var label = new Label { Content = text, VerticalAlignment = VerticalAlignment.Center, VerticalContentAlignment = VerticalAlignment.Center, HorizontalContentAlignment = HorizontalAlignment.Left };
 			void Apply()
 			{
-				// Precedence: ContentSource, then Label, then Text.
-				string raw = metadata.HaveContentSource() ? runtime.GetValueOrRunExpression(metadata.ContentSource)?.ToString() : (!string.IsNullOrEmpty(metadata.Label) ? metadata.Label : metadata.Text);
-				raw = runtime.ReplaceParams(raw);
-				// If both formats are set, the date format is applied and the number format is
-				// ignored.
-				if (!string.IsNullOrEmpty(metadata.DateStringFormat)) {
-					var fmt = runtime.GetValueOrRunExpression(metadata.DateStringFormat)?.ToString();
-					raw = DataConverter.ToString(DataConverter.ToDateTime(raw), fmt);
-				} else if (!string.IsNullOrEmpty(metadata.NumberStringFormat)) {
-					var fmt = runtime.GetValueOrRunExpression(metadata.NumberStringFormat)?.ToString();
-					raw = DataConverter.ToString(DataConverter.ToDecimal(raw), fmt);
+				// The caption comes from Label, then Text (a parameter or expression shows its value),
+				// formatted with Format when the value is a date or a number.
+				string raw = ResolveBoundCaption(runtime, metadata);
+				if (!string.IsNullOrEmpty(metadata.Format)) {
+					var source = !string.IsNullOrEmpty(metadata.Label) ? metadata.Label : metadata.Text;
+					if (runtime.GetValueOrRunExpression(source) is IFormattable formattable)
+						raw = formattable.ToString(metadata.Format, null);
 				}
 				text.Text = raw ?? string.Empty;
 			}
@@ -62,39 +53,26 @@ namespace Prisanix.UI.Avalonia.Builder.Form
 			var labelRaw = !string.IsNullOrEmpty(metadata.Label) ? metadata.Label : metadata.Text;
 			void Apply()
 			{
-				var raw = metadata.HaveContentSource() ? runtime.GetValueOrRunExpression(metadata.ContentSource)
+				// A parameter or expression label shows its current value.
+				var raw = AvaloniaFormRuntime.DataIsParameter(labelRaw) || AvaloniaFormRuntime.DataIsExpression(labelRaw)
+					? runtime.GetValueOrRunExpression(labelRaw)
 					: labelRaw;
-				// Parameter substitution only happens once the item has reached Finished. Before
-				// that the raw text is shown as it is.
-				if (runtime.Ctx.InterfaceItemFinished >= Prisanix.Core.Enums.ItemBuilderState.Finished) {
-					raw = runtime.Ctx.ReplaceParams(raw);
-				}
 				var text = DataConverter.ToString(raw);
-				barCode.Text = text;
-				if (!string.IsNullOrEmpty(metadata.Location)) {
-					var loc = runtime.GetValueOrRunExpression(metadata.Location);
-					if (loc is global::Avalonia.Point point) {
-						// Only a Point result moves the barcode, and its coordinates are truncated
-						// to int: 10.7 becomes 10.
-						barCode.Left = (int)point.X;
-						barCode.Top = (int)point.Y;
-					}
-				}
-				if (!string.IsNullOrEmpty(metadata.Size)) {
-					var szVal = runtime.GetValueOrRunExpression(metadata.Size)?.ToString();
+				barCode.CodeText = text;
+				if (metadata.HaveParam("Size")) {
+					var szVal = runtime.GetValueOrRunExpression(metadata.GetParam<string>("Size"))?.ToString();
 					// SizeWidth gives 140×70 and SizeHeight gives 70×140. Any other value gives
 					// 70×70.
 					switch (szVal) {
-						case nameof(BarCodeControl.SizeWidth):
+						case "SizeWidth":
 							barCode.Width = barCode.MinWidth = barCode.MinHeight = 140;
 							barCode.Height = 70;
 							break;
-						case nameof(BarCodeControl.SizeHeight):
+						case "SizeHeight":
 							barCode.Height = barCode.MinHeight = barCode.MinWidth = 140;
 							barCode.Width = 70;
 							break;
 						default:
-							barCode.SizeCode = null;
 							barCode.MinWidth = barCode.MinHeight = barCode.Height = barCode.Width = 70;
 							break;
 					}
@@ -110,8 +88,8 @@ namespace Prisanix.UI.Avalonia.Builder.Form
 			node = new AvaloniaFormNode(metadata, barCode, runtime)
 			{
 				BoundParamName = bindParam,
-				SetEditorValue = v => barCode.Text = v?.ToString(),
-				GetEditorValue = () => barCode.Text,
+				SetEditorValue = v => barCode.CodeText = v?.ToString(),
+				GetEditorValue = () => barCode.CodeText,
 			};
 			return barCode;
 		}
@@ -165,8 +143,8 @@ namespace Prisanix.UI.Avalonia.Builder.Form
 		private static Control BuildRadioButton(AvaloniaFormRuntime runtime, AvaloniaFormNode parent, RadioButtonMetadata metadata, out AvaloniaFormNode node)
 		{
 			// Параметр берётся из Checked, иначе из Name.
-			var boundName = metadata.HaveParam(nameof(RadioButtonMetadata.Checked))
-				? metadata.GetParam<string>(nameof(RadioButtonMetadata.Checked))
+			var boundName = metadata.HaveParam("Checked")
+				? metadata.GetParam<string>("Checked")
 				: metadata.Name;
 			var paramName = AvaloniaFormRuntime.DataIsParameter(boundName) ? AvaloniaFormRuntime.NormalizeParamName(boundName) : AvaloniaFormRuntime.NormalizeParamName(boundName);
 			var radio = new RadioButton
@@ -176,14 +154,14 @@ namespace Prisanix.UI.Avalonia.Builder.Form
 				VerticalAlignment = VerticalAlignment.Center,
 				Height = 30,
 			};
-			radio.SetBoundCaption(ResolveBoundCaption(runtime, metadata));
+			radio.Content = ResolveBoundCaption(runtime, metadata);
 
 			var radioNode = new AvaloniaFormNode(metadata, radio, runtime)
 			{
 				BoundParamName = paramName,
 				GetEditorValue = () => radio.IsChecked == true ? 1 : 0,
 				SetEditorValue = v => radio.IsChecked = DataConverter.ToInt32(v) != 0,
-				SetDisplayText = radio.SetDisplayText,
+				SetDisplayText = t => radio.Content = t,
 				IsEmpty = () => radio.IsChecked != true,
 			};
 			node = radioNode;
@@ -198,7 +176,6 @@ namespace Prisanix.UI.Avalonia.Builder.Form
 					// Only the button that becomes checked writes 1. Unchecking writes nothing.
 					if (radio.IsChecked == true)
 					{
-						if (radio is RadioButton rb) rb.ForceCommitPendingParse();
 						runtime.FormContext[paramName].SetValue(radioNode.GetEditorValue());
 					}
 				};
@@ -356,13 +333,13 @@ namespace Prisanix.UI.Avalonia.Builder.Form
 								var list = new List<string>();
 								foreach (var x in enumerable)
 								{
-									// Null entries are skipped. A DataList row contributes its
-									// first column, and an empty DataList row falls back to
+									// Null entries are skipped. A data row (KDataRow) contributes its
+									// first column, and an empty one falls back to
 									// ToString.
 									if (x != null)
 										list.Add(x switch
 										{
-											Prisanix.Database.DataList dlRow when dlRow.Count > 0 => dlRow[0]?.ToString(),
+											Prisanix.Core.KDataRow dlRow when dlRow.GetFields().Any() => dlRow[dlRow.GetFields().First()]?.ToString(),
 											_ => x.ToString(),
 										});
 								}

@@ -8,9 +8,10 @@ using Avalonia.Media;
 using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Devices;
-using Prisanix.Object;
+using FontStyle = Avalonia.Media.FontStyle;
 
 namespace Prisanix.UI.Avalonia.Builder.Form;
+using Grid = global::Avalonia.Controls.Grid;
 
 public static partial class AvaloniaFormBuilder
 {

@@ -9,8 +9,8 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using CellReport;
 using NiL.JS.Core;
+using static Prisanix.UI.Console;
 using Prisanix;
-using Prisanix.Console;
 using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Devices;
@@ -46,7 +46,7 @@ namespace Prisanix.UI.Avalonia.Builder.Form;
 /// Runtime состояние открытой динамической формы в Avalonia-хосте: метаданные, контекст параметров,
 /// узлы Avalonia-UI, объекты (<see cref="DictionaryObject"/> / <see cref="DocumentObject"/>).
 /// </summary>
-public sealed class AvaloniaFormRuntime
+public sealed partial class AvaloniaFormRuntime
 {
     private readonly List<AvaloniaFormNode> _allNodes = new();
     private readonly List<Action> _paramChangedHandlers = new();
@@ -1231,10 +1231,10 @@ public sealed class AvaloniaFormRuntime
         if (!Enum.TryParse<PinPadOperation>(operation, true, out var pinPadOperation))
             return false;
 
-        KApp.Context?.Log.Write(LogType.Information, "ПинПад", $"Операция на пин-паде {operation} RRN {rrn} amount {amount}", null);
+        KApp.Context?.Log.Write(LogType.Message, "ПинПад", $"Операция на пин-паде {operation} RRN {rrn} amount {amount}", null);
         var result = await AvaloniaDeviceOperations.TryProcessPinPadAsync(pinPadOperation, amount, rrn, Dialogs).ConfigureAwait(true);
         if (result != null)
-            KApp.Context?.Log.Write(LogType.Information, "ПинПад", "Результат операции на пинпаде " + operation + " RRN " + result.RRN,
+            KApp.Context?.Log.Write(LogType.Message, "ПинПад", "Результат операции на пинпаде " + operation + " RRN " + result.RRN,
                 new StringData(result.PrintLines ?? string.Empty));
 
         // Abort and Ignore are instances compared by reference. Abort fails the step, and Ignore
@@ -1387,9 +1387,9 @@ public sealed class AvaloniaFormRuntime
         // target is left unset.
         switch (field.TypeId)
         {
-            case FieldTypeId.Integer:
-            case FieldTypeId.Dictionary:
-            case FieldTypeId.Document:
+            case FieldTypeId.Int32:
+            case FieldTypeId.LinkToDictionary:
+            case FieldTypeId.LinkToDocument:
                 return items.Select(t => (int)t[paramName]).ToList();
             case FieldTypeId.String:
                 return items.Select(t => (string)t[paramName]).ToList();
@@ -1397,7 +1397,6 @@ public sealed class AvaloniaFormRuntime
                 return items.Select(t => (DateTime)t[paramName]).ToList();
             case FieldTypeId.Float:
             case FieldTypeId.Time:
-            case FieldTypeId.Lang:
                 return items.Select(t => (decimal)t[paramName]).ToList();
             default:
                 return null;
@@ -1700,14 +1699,14 @@ public sealed class AvaloniaFormRuntime
         }
         switch (type)
         {
-            case DictionaryTypeFilter.Element:
+            case DictionaryTypeFilter.Elements:
                 if (dict.IsGroup)
                 {
                     Dialogs?.ShowInfoAsync(L.Get("#Dictionary/Selector/NeedToSelectElement"));
                     return false;
                 }
                 break;
-            case DictionaryTypeFilter.Group:
+            case DictionaryTypeFilter.Groups:
                 if (!dict.IsGroup)
                 {
                     Dialogs?.ShowInfoAsync(L.Get("#Dictionary/Selector/NeedToSelectGroup"));
@@ -1904,7 +1903,7 @@ public sealed class AvaloniaFormRuntime
             {
                 var message = L.Get("#Utils/TryToPrintDocument");
                 var details = document + Environment.NewLine + string.Join(Environment.NewLine, document.Lines);
-                KApp.Context?.Log?.Write(LogType.Information, Prisanix.Log.Log.SystemSource, message,
+                KApp.Context?.Log?.Write(LogType.Message, Prisanix.Log.Log.SystemSource, message,
                     new StringData(details));
             }
 
@@ -2314,9 +2313,9 @@ public sealed class AvaloniaFormRuntime
         // and groups.
         return KApp.Context.Metadata.Forms.OfType<DictionaryFormMetadata>()
             .FirstOrDefault(f => f.DictionaryName == obj.MetaData.ObjectName
-                && (f.Type == DictionaryType.Any
-                    || f.Type == DictionaryType.Element && !obj.IsGroup
-                    || f.Type == DictionaryType.Group && obj.IsGroup));
+                && (f.Type == DictionaryType.All
+                    || f.Type == DictionaryType.Elements && !obj.IsGroup
+                    || f.Type == DictionaryType.Groups && obj.IsGroup));
     }
 
     #region Точечные обновления и батчинг (избежать полной пересборки визуалки на каждый OnParamChanged)

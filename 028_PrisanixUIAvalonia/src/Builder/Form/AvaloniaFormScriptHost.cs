@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using Prisanix.Core;
 using Prisanix.Users;
-using Prisanix.UI.Avalonia.Console;
 using Prisanix.UI.Avalonia.Localization;
+using static Prisanix.UI.Console;
 
 namespace Prisanix.UI.Avalonia.Builder.Form
 {

@@ -27,7 +27,7 @@ namespace Prisanix.UI.Avalonia.Controls.BarCode
 
         public static readonly StyledProperty<string> CodeTextProperty =
             AvaloniaProperty.Register<BarCodeControl, string>(nameof(CodeText), string.Empty,
-                defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
+                defaultBindingMode: global::Avalonia.Data.BindingMode.OneWay);
 
         public BarCodeControl()
         {

@@ -18,11 +18,11 @@ namespace Prisanix.UI.Avalonia.Controls.Calculator
     {
         public static readonly StyledProperty<int> DecimalScaleProperty =
             AvaloniaProperty.Register<DecimalMaskedTextBox, int>(nameof(DecimalScale), 2,
-                defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
+                defaultBindingMode: global::Avalonia.Data.BindingMode.OneWay);
 
         public static readonly StyledProperty<decimal> ValueProperty =
             AvaloniaProperty.Register<DecimalMaskedTextBox, decimal>(nameof(Value), 0,
-                defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
+                defaultBindingMode: global::Avalonia.Data.BindingMode.OneWay);
 
         /// <summary>
         /// Set while this class writes Text or Value itself, so the change handlers skip reparsing

@@ -150,7 +150,7 @@ namespace Prisanix.UI.Avalonia.Controls.Dictionary
 			if (_dictionaryMetadata == null) return;
 
 			_canBeRead = KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(
-				KApp.Context, DictionaryPermission.PermissionType.CanRead)
+				KApp.Context, DictionaryPermission.PermissionType.Read)
 				.Any(d => d == _dictionaryMetadata.ObjectName);
 		}
 
@@ -204,7 +204,7 @@ namespace Prisanix.UI.Avalonia.Controls.Dictionary
 					{
 						// Deleted rows are excluded by this first filter, ahead of any filters
 						// from metadata.
-						Operation = WhereOperation.IsEqual,
+						Operation = WhereOperation.Equal,
 						Value = false,
 						FieldName = DictionaryMetadata.DeletedFieldName
 					}

@@ -9,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
+using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Metadata;
 using Prisanix.Objects;
@@ -518,7 +519,7 @@ namespace Prisanix.UI.Avalonia.Controls.Dictionary
             // spreadsheet follow the same status and type rules as the pick list.
             if (DictionaryType == DictionaryTypeFilter.Groups && !dict.IsGroup)
                 return -1;
-            if (DictionaryType == DictionaryTypeFilter.Items && dict.IsGroup)
+            if (DictionaryType == DictionaryTypeFilter.Elements && dict.IsGroup)
                 return -1;
 
             if (DictionaryStatus == DictionaryStatusFilter.Deleted && !dict.IsDeleted)
@@ -560,7 +561,7 @@ namespace Prisanix.UI.Avalonia.Controls.Dictionary
                 };
             }
 
-            if (DictionaryType == DictionaryTypeFilter.Groups || DictionaryType == DictionaryTypeFilter.Items)
+            if (DictionaryType == DictionaryTypeFilter.Groups || DictionaryType == DictionaryTypeFilter.Elements)
             {
                 yield return new DictionaryListFilterField
                 {

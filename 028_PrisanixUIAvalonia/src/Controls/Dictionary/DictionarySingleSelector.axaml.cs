@@ -51,7 +51,7 @@ public partial class DictionarySingleSelector : UserControl
     {
         InitializeComponent();
         DictionaryName = dictionaryName;
-        DictionaryStatus = DictionaryStatusFilter.Active;
+        DictionaryStatus = DictionaryStatusFilter.NotDeleted;
         DictionaryType = DictionaryTypeFilter.All;
         // Without digits, a search needs at least three characters.
         CompleteLength = 3;
@@ -347,7 +347,7 @@ public partial class DictionarySingleSelector : UserControl
             Name = dictMetadata.CodeField,
             Label = Localization.L.Get("#SystemFields/Code"),
             Width = 70,
-            Type = FieldTypeId.Int
+            Type = FieldTypeId.Int32
         });
         fields.Add(new DictionaryListField
         {
@@ -395,7 +395,7 @@ public partial class DictionarySingleSelector : UserControl
         var caption = Localization.L.Text(field.LocalName) ?? field.FieldName;
         switch (field.TypeId)
         {
-            case FieldTypeId.Bit:
+            case FieldTypeId.Boolean:
                 return new AvaloniaCheckBoxColumn(field.DbFieldName, caption)
                 {
                     Width = 30,
@@ -403,7 +403,7 @@ public partial class DictionarySingleSelector : UserControl
                     ActualWidth = 30,
                     ReadOnly = true
                 };
-            case FieldTypeId.Dictionary:
+            case FieldTypeId.LinkToDictionary:
                 var dictField = (DictionaryField)field;
                 return new AvaloniaLinkToDictionaryColumn(field.DbFieldName, caption)
                 {
@@ -415,9 +415,9 @@ public partial class DictionarySingleSelector : UserControl
                     ShowSelectButton = false,
                     ShowClearButton = false
                 };
-            case FieldTypeId.Int:
-            case FieldTypeId.Long:
-            case FieldTypeId.Short:
+            case FieldTypeId.Int32:
+            case FieldTypeId.Int64:
+            case FieldTypeId.Int16:
             case FieldTypeId.Byte:
                 return new AvaloniaDecimalColumn(field.DbFieldName, caption)
                 {
@@ -442,7 +442,6 @@ public partial class DictionarySingleSelector : UserControl
             case FieldTypeId.DateTime:
             case FieldTypeId.Image:
             case FieldTypeId.Text:
-            case FieldTypeId.Password:
             default:
                 return new AvaloniaTextColumn(field.DbFieldName, caption)
                 {
@@ -463,7 +462,7 @@ public partial class DictionarySingleSelector : UserControl
                 Name = "Code",
                 Label = Localization.L.Get("#SystemFields/Code"),
                 Width = 70,
-                Type = FieldTypeId.Int
+                Type = FieldTypeId.Int32
             },
             new DictionaryListField
             {
@@ -743,8 +742,7 @@ public partial class DictionarySingleSelector : UserControl
                 DictionaryFormName,
                 SelectedCode,
                 OwnerCode,
-                CustomFilter,
-                useNativeSelectionDialog: true);
+                CustomFilter);
 
             if (dictionary != null)
                 ApplySelection(dictionary);
@@ -844,7 +842,7 @@ public partial class DictionarySingleSelector : UserControl
 
         // These type and status filters must agree with IsAllowed. Otherwise a suggestion the
         // server returns would be refused when committed.
-        if (DictionaryType == DictionaryTypeFilter.Folders)
+        if (DictionaryType == DictionaryTypeFilter.Groups)
         {
             filter.Add(new DictionaryListFilterField
             {
@@ -863,7 +861,7 @@ public partial class DictionarySingleSelector : UserControl
             });
         }
 
-        if (DictionaryStatus == DictionaryStatusFilter.Closed)
+        if (DictionaryStatus == DictionaryStatusFilter.Deleted)
         {
             filter.Add(new DictionaryListFilterField
             {
@@ -872,7 +870,7 @@ public partial class DictionarySingleSelector : UserControl
                 Value = true
             });
         }
-        else if (DictionaryStatus == DictionaryStatusFilter.Active)
+        else if (DictionaryStatus == DictionaryStatusFilter.NotDeleted)
         {
             filter.Add(new DictionaryListFilterField
             {
@@ -929,7 +927,7 @@ public partial class DictionarySingleSelector : UserControl
 
         filter.Add(new DictionaryListFilterField
         {
-            Operation = WhereOperation.InList,
+            Operation = WhereOperation.In,
             Value = codes.ToArray(),
             FieldName = DictionaryMetadata.CodeFieldName
         });
@@ -969,7 +967,7 @@ public partial class DictionarySingleSelector : UserControl
             result["$SortIndex"] = codes.IndexOf(DataConverter.ToInt32(result[DictionaryMetadata.CodeFieldName]));
         }
 
-        result.SortBy("$SortIndex");
+        result.SortBy("$SortIndex", true, false);
         return result;
     }
 
@@ -1125,13 +1123,13 @@ public partial class DictionarySingleSelector : UserControl
         if (dict == null)
             return false;
 
-        if (DictionaryStatus == DictionaryStatusFilter.Active && dict.IsDeleted)
+        if (DictionaryStatus == DictionaryStatusFilter.NotDeleted && dict.IsDeleted)
             return false;
 
-        if (DictionaryStatus == DictionaryStatusFilter.Closed && !dict.IsDeleted)
+        if (DictionaryStatus == DictionaryStatusFilter.Deleted && !dict.IsDeleted)
             return false;
 
-        if (DictionaryType == DictionaryTypeFilter.Folders && dict.IsGroup)
+        if (DictionaryType == DictionaryTypeFilter.Groups && dict.IsGroup)
             return false;
 
         if (DictionaryType == DictionaryTypeFilter.Elements && !dict.IsGroup)

@@ -34,7 +34,7 @@ public sealed class PeriodPresetItem
     public Prisanix.Core.DateForGenerate EndRule { get; }
 
     public bool IsCustom =>
-        PeriodType == EnterPeriodActionMetadata.PeriodType.User;
+        PeriodType == EnterPeriodActionMetadata.PeriodType.Custom;
 
     public bool Matches(DateTime start, DateTime end)
     {

@@ -22,12 +22,12 @@ namespace Prisanix.UI.Avalonia.Controls.Period
             // preset whose Matches accepts the dates.
             Presets = new ObservableCollection<PeriodPresetItem>
             {
-                new PeriodPresetItem(L.Get("#Dates/Day"), EnterPeriodActionMetadata.PeriodType.Day, DateForGenerate.StartOfDay, DateForGenerate.EndOfDay),
-                new PeriodPresetItem(L.Get("#Dates/Week"), EnterPeriodActionMetadata.PeriodType.Week, DateForGenerate.StartOfPrisanixWeek, DateForGenerate.EndOfPrisanixWeek),
-                new PeriodPresetItem(L.Get("#Dates/Month"), EnterPeriodActionMetadata.PeriodType.Month, DateForGenerate.StartOfMonth, DateForGenerate.EndOfMonth),
-                new PeriodPresetItem(L.Get("#Dates/Quarter"), EnterPeriodActionMetadata.PeriodType.Quarter, DateForGenerate.StartOfQuarter, DateForGenerate.EndOfQuarter),
-                new PeriodPresetItem(L.Get("#Dates/Year"), EnterPeriodActionMetadata.PeriodType.Year, DateForGenerate.StartOfYear, DateForGenerate.EndOfYear),
-                new PeriodPresetItem(L.Get("#Dates/Custom"), EnterPeriodActionMetadata.PeriodType.Custom, DateForGenerate.CustomStart, DateForGenerate.CustomEnd),
+                new PeriodPresetItem(L.Get("#Dates/Day"), EnterPeriodActionMetadata.PeriodType.Today, DateForGenerate.Today, DateForGenerate.EndOfToday),
+                new PeriodPresetItem(L.Get("#Dates/Week"), EnterPeriodActionMetadata.PeriodType.Week, DateForGenerate.CurrentWeek, DateForGenerate.EndOfCurrentWeek),
+                new PeriodPresetItem(L.Get("#Dates/Month"), EnterPeriodActionMetadata.PeriodType.CurrentMonth, DateForGenerate.CurrentMonth, DateForGenerate.EndOfCurrentMonth),
+                new PeriodPresetItem(L.Get("#Dates/Quarter"), EnterPeriodActionMetadata.PeriodType.CurrentQuarter, DateForGenerate.CurrentQuarter, DateForGenerate.EndOfCurrentQuarter),
+                new PeriodPresetItem(L.Get("#Dates/Year"), EnterPeriodActionMetadata.PeriodType.CurrentYear, DateForGenerate.CurrentYear, DateForGenerate.EndOfCurrentYear),
+                new PeriodPresetItem(L.Get("#Dates/Custom"), EnterPeriodActionMetadata.PeriodType.Custom, DateForGenerate.MinDay, DateForGenerate.MaxDay),
             };
 
             SelectedPreset = Presets[0];
@@ -124,7 +124,7 @@ namespace Prisanix.UI.Avalonia.Controls.Period
 
         public void ResetToToday()
         {
-            PeriodType = EnterPeriodActionMetadata.PeriodType.Day;
+            PeriodType = EnterPeriodActionMetadata.PeriodType.Today;
         }
 
         private void ApplySelectedPreset(bool fromNow)
@@ -172,30 +172,30 @@ namespace Prisanix.UI.Avalonia.Controls.Period
             var reference = StartDateTime;
             switch (SelectedPreset.StartRule)
             {
-                case DateForGenerate.StartOfDay:
+                case DateForGenerate.Today:
                     reference = reference.AddDays(delta);
                     break;
-                case DateForGenerate.StartOfPrisanixWeek:
+                case DateForGenerate.CurrentWeek:
                     reference = reference.AddDays(delta * 7);
                     break;
-                case DateForGenerate.StartOfMonth:
+                case DateForGenerate.CurrentMonth:
                     // From 1 Mar, forward adds 31 - 1 + 1 = 31 days to reach 1 Apr; back adds -1 -
                     // 1 = -2 days to reach late February, whose month start is 1 Feb.
                     reference = delta > 0
                         ? reference.AddDays(DateTime.DaysInMonth(reference.Year, reference.Month) - reference.Day + 1)
                         : reference.AddDays(-reference.Day - 1);
                     break;
-                case DateForGenerate.StartOfQuarter:
+                case DateForGenerate.CurrentQuarter:
                     // One day past the quarter end falls in the next quarter; one day before the
                     // start falls in the previous one.
                     reference = delta > 0
-                        ? DateHelper.GetDate(DateForGenerate.EndOfQuarter, reference).AddDays(1)
+                        ? DateHelper.GetDate(DateForGenerate.EndOfCurrentQuarter, reference).AddDays(1)
                         : reference.AddDays(-1);
                     break;
-                case DateForGenerate.StartOfYear:
+                case DateForGenerate.CurrentYear:
                     // Same stepping as for quarters, one day across the year boundary.
                     reference = delta > 0
-                        ? DateHelper.GetDate(DateForGenerate.EndOfYear, reference).AddDays(1)
+                        ? DateHelper.GetDate(DateForGenerate.EndOfCurrentYear, reference).AddDays(1)
                         : reference.AddDays(-1);
                     break;
             }

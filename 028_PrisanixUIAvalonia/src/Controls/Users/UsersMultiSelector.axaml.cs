@@ -2,8 +2,8 @@ namespace Prisanix.UI.Avalonia.Controls.Users;
 
 using System.Collections.Generic;
 using System.Linq;
-using Avalonia.Controls;
-using Avalonia.Interactivity;
+using global::Avalonia.Controls;
+using global::Avalonia.Interactivity;
 using Prisanix;
 using Prisanix.UI.Avalonia.Dialogs;
 using Prisanix.UI.Avalonia.Grid;
