@@ -78,13 +78,14 @@ passed=0; failed=0; log=$(mktemp)
 for t in "${TESTS[@]}"; do
   name=$(basename "$t")
   if [ -d "$t/bin/$CONFIG/net10.0" ]; then
-    dotnet test "$t" -c "$CONFIG" -f net10.0 --no-build -nologo 2>&1 | tee "$log" || true
+    timeout -k 10 900 dotnet test "$t" -c "$CONFIG" -f net10.0 --no-build -nologo 2>&1 | tee "$log" || true
     p=$(grep -oP 'Passed:\s+\K\d+' "$log" | tail -1); f=$(grep -oP 'Failed:\s+\K\d+' "$log" | tail -1)
     grep -q -E 'Passed!|Failed!' "$log" || f=$((${f:-0}+1))
     passed=$((passed+${p:-0})); failed=$((failed+${f:-0}))
   fi
   if [ -f "$t/bin/$CONFIG/net48/$name.dll" ]; then
-    (cd "$t/bin/$CONFIG/net48" && MONO_IOMAP=all xvfb-run -a mono "$XUNIT_CONSOLE/xunit.console.exe" "$name.dll") 2>&1 | tee "$log" || true
+    # A runner that hangs after its summary (threads the program left running) is ended; its summary still counts.
+    (cd "$t/bin/$CONFIG/net48" && MONO_IOMAP=all timeout -k 10 900 xvfb-run -a mono "$XUNIT_CONSOLE/xunit.console.exe" "$name.dll") 2>&1 | tee "$log" || true
     line=$(grep -E 'Total: [0-9]+' "$log" | tail -1 || true)
     if [ -z "$line" ]; then failed=$((failed+1)); else
       tot=$(echo "$line" | grep -oP 'Total: \K\d+'); e=$(echo "$line" | grep -oP 'Errors: \K\d+')
