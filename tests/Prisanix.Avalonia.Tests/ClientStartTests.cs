@@ -1,10 +1,18 @@
 using System.Security.Cryptography;
 using System.Text;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using CommunityToolkit.Mvvm.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Prisanix.Client.Start.Avalonia.Services;
+using Prisanix.UI.Avalonia.Dialogs;
+using Prisanix.UI.Avalonia.Dictionaries;
+using Prisanix.UI.Avalonia.Documents;
 using Prisanix.UI.Avalonia.Forms;
+using Prisanix.Objects;
+using Prisanix.UI.Avalonia.Shell;
 using Prisanix.UI.Avalonia.ViewModels;
 using Prisanix.UI.WinForms.Controls;
 using Prisanix.Users;
@@ -12,25 +20,45 @@ using Xunit;
 
 namespace Prisanix.Avalonia.Tests;
 
-/// <summary>The client program's start path against the host program started by the test.</summary>
-public class ClientStartTests
+/// <summary>The host program started once for the tests, the client connected to it with its test data.</summary>
+public sealed class ConnectedHost : IDisposable
 {
+    public readonly HostProcess Host = HostProcess.Start();
+    public readonly ClientConfig Config;
+
+    public ConnectedHost()
+    {
+        var port = HostProcess.FreePort();
+        var started = Host.SaveAndStart(HostProcess.SqliteForm(Host.Folder, port));
+        Assert.True(started.Contains("Сервис запущен."), started + Host.Output);
+        Config = new ClientConfig { Name = "Test", Server = "127.0.0.1", GrpcPort = port };
+        TestApp.Run(async () =>
+        {
+            var connect = await ClientContextBootstrap.ConnectAsync(Config);
+            Assert.True(connect.IsSuccess, connect.Message + " " + connect.Exception);
+            // One user a test: a user logged in once stays connected.
+            foreach (var user in new[] { "Tester", "Clerk", "Keeper" })
+                ClientStartTests.AddAdministrator(user, "secret");
+            ClientStartTests.AddAdministratorsInterface("Goods");
+        });
+    }
+
+    public void Dispose() => Host.Dispose();
+}
+
+/// <summary>The client program's jobs against the host program started by the test.</summary>
+public class ClientStartTests : IClassFixture<ConnectedHost>
+{
+    private readonly ConnectedHost _host;
+
+    public ClientStartTests(ConnectedHost host) => _host = host;
+
     [Fact]
     public void ConnectsLogsInRefusingAWrongPasswordAndShowsTheMainWindowWithItsRibbon()
     {
-        using var host = HostProcess.Start();
-        var port = HostProcess.FreePort();
-        var started = host.SaveAndStart(HostProcess.SqliteForm(host.Folder, port));
-        Assert.True(started.Contains("Сервис запущен."), started + host.Output);
         TestApp.Run(async () =>
         {
-            var config = new ClientConfig { Name = "Test", Server = "127.0.0.1", GrpcPort = port };
-            var connect = await ClientContextBootstrap.ConnectAsync(config);
-            Assert.True(connect.IsSuccess, connect.Message + " " + connect.Exception);
             Assert.IsType<Prisanix.Client.KClientContext>(KApp.Context);
-            AddAdministrator("Tester", "secret");
-            AddAdministratorsInterface("Goods");
-
             var login = new LoginWindow();
             login.Show();
             var vm = login.ViewModel;
@@ -45,11 +73,142 @@ public class ClientStartTests
             Assert.Null(await OkShowingDialogAsync(login));
             Assert.True(vm.Accepted);
 
-            var main = new MainWindow(config.Name);
+            var main = new MainWindow(_host.Config.Name);
             main.Show();
             Assert.NotEmpty(((MainViewModel)main.DataContext!).Ribbon.Tabs);
             main.Close();
         });
+    }
+
+    [Fact]
+    public void DictionaryListAddsEditsFindsAndDeletesAnItem()
+    {
+        TestApp.Run(async () =>
+        {
+            var main = await LogInAsync("Clerk");
+            var windows = ((MainViewModel)main.DataContext!).Windows;
+            var document = await AvaloniaDictionaryUtils.ShowDictionaryListFormAsync(
+                windows, main, "Goods", null, dialogs: new AvaloniaDialogService(main));
+            var list = document!.ListControl;
+            var view = windows.Windows.OfType<DictionaryListDocumentViewModel>().Single();
+
+            // Add: the new element's tab is filled and saved; the list selects the new row.
+            var adding = list.AddCommand.ExecuteAsync(null);
+            var added = await EditTabAsync(windows, "Screws");
+            await adding;
+            Assert.Equal("Screws", KApp.Context.Repository.GetDictionaryItem("Goods", added).Name);
+
+            // Edit the selected row.
+            var editing = list.EditCommand.ExecuteAsync(null);
+            Assert.Equal(added, await EditTabAsync(windows, "Bolts"));
+            await editing;
+            Assert.Equal("Bolts", KApp.Context.Repository.GetDictionaryItem("Goods", added).Name);
+
+            // Find: the search selects the only row of that name.
+            list.SelectedIndex = -1;
+            await list.SearchFromScannerAsync("Bolts");
+            list.EditCommand.Execute(null);
+            Assert.Equal(added, windows.Windows.OfType<DefaultDictionaryEditDocumentViewModel>().Single().Object.Code);
+            windows.CloseConfirmed(windows.Windows.OfType<DefaultDictionaryEditDocumentViewModel>().Single());
+
+            // Delete (the list view's Delete key): confirmed with Yes, the element is marked for deletion.
+            var listView = ((Control)view.View).GetLogicalDescendants().OfType<DictionaryListControlView>().Single();
+            var delete = (IAsyncRelayCommand)listView.KeyBindings.Single(k => k.Gesture == KeyGesture.Parse("Delete")).Command;
+            var deleting = delete.ExecuteAsync(null);
+            await PressDefaultButtonAsync(main);
+            await deleting;
+            Assert.True(KApp.Context.Repository.GetDictionaryItem("Goods", added).IsDeleted);
+            main.Close();
+        });
+    }
+
+    [Fact]
+    public void IncomeDocumentIsFilledSavedAndPosted()
+    {
+        TestApp.Run(async () =>
+        {
+            var main = await LogInAsync("Keeper");
+            var windows = ((MainViewModel)main.DataContext!).Windows;
+            var good = KApp.Context.Repository.CreateDictionaryItem("Goods");
+            good.Name = "Nuts";
+            KApp.Context.Repository.SaveChanges(good);
+
+            var entering = AvaloniaDocumentUtils.EnterAsync("Income", windows, new AvaloniaDialogService(main));
+            Assert.Null(await DialogOfAsync(main, entering));
+            var code = await entering;
+            var form = windows.Windows.OfType<DocumentFormDocumentViewModel>().Single().Form;
+            Assert.Equal(code, form.Document.Code);
+            Assert.Single(((Control)form.FormContent).GetLogicalDescendants().OfType<DocTablePartView>());
+
+            // The table part's row as the grid enters it.
+            form.Document.Tables[0].Add();
+            form.Document.Tables[0]["Good"] = good.Code;
+            form.Document.Tables[0]["Quantity"] = 3m;
+            Assert.Null(await DialogOfAsync(main, form.SaveCommand.ExecuteAsync(null)));
+            Assert.Equal(DocumentStatus.Unregistered, KApp.Context.Repository.GetDocument(code!.Value).Status);
+
+            var posting = form.RegisterCommand.ExecuteAsync(null);
+            // Posting asks whether to post with the current time: Yes.
+            await PressDefaultButtonAsync(main);
+            await posting;
+            var saved = KApp.Context.Repository.GetDocument(code.Value);
+            Assert.Equal(DocumentStatus.Registered, saved.Status);
+            // The posted table part moved the stock of the good.
+            var stock = KApp.Context.Services.GetService("Income").CreateContext("StockOf");
+            stock["Good"].SetValue(good.Code);
+            Assert.Equal(3m, Convert.ToDecimal(KApp.Context.Services.GetService("Income").Invoke(stock)["quantity"].GetValue()));
+            main.Close();
+        });
+    }
+
+    /// <summary>Logs the user in through the login window and shows the main window.</summary>
+    private async Task<MainWindow> LogInAsync(string user)
+    {
+        var login = new LoginWindow();
+        login.Show();
+        login.ViewModel.SelectedUser = login.ViewModel.Users.First(u => u.Name == user);
+        login.ViewModel.Password = "secret";
+        Assert.Null(await OkShowingDialogAsync(login));
+        var main = new MainWindow(_host.Config.Name);
+        main.Show();
+        return main;
+    }
+
+    /// <summary>Waits for the dictionary element's tab, sets its name and saves and closes it; returns its code.</summary>
+    private static async Task<int> EditTabAsync(AvaloniaWindowsManager windows, string name)
+    {
+        for (var i = 0; i < 100 && !windows.Windows.OfType<DefaultDictionaryEditDocumentViewModel>().Any(); i++)
+            await Task.Delay(50);
+        var edit = windows.Windows.OfType<DefaultDictionaryEditDocumentViewModel>().Single().Edit;
+        edit.Object.Name = name;
+        await edit.SaveAndCloseCommand.ExecuteAsync(null);
+        return edit.Object.Code;
+    }
+
+    /// <summary>Waits for the task; returns the texts of a dialog it opened over the owner (closing it), or null.</summary>
+    private static async Task<string> DialogOfAsync(Window owner, Task task)
+    {
+        for (var i = 0; i < 100 && !task.IsCompleted; i++)
+        {
+            if (owner.OwnedWindows.Count > 0)
+            {
+                var dialog = owner.OwnedWindows[0];
+                var texts = string.Join(" / ", dialog.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+                dialog.Close();
+                return texts;
+            }
+            await Task.Delay(50);
+        }
+        return task.IsCompleted ? null : "timeout";
+    }
+
+    /// <summary>Presses the default button (Yes/OK) of the dialog the owner opens.</summary>
+    private static async Task PressDefaultButtonAsync(Window owner)
+    {
+        for (var i = 0; i < 100 && owner.OwnedWindows.Count == 0; i++)
+            await Task.Delay(50);
+        owner.OwnedWindows[0].GetLogicalDescendants().OfType<Button>().First(b => b.IsDefault)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
     }
 
     /// <summary>Presses OK; returns the texts of the dialog it opened (closing it), or null when none opened.</summary>
@@ -74,7 +233,7 @@ public class ClientStartTests
     }
 
     /// <summary>Test data: an administrators' interface whose ribbon has one tab opening a dictionary list.</summary>
-    private static void AddAdministratorsInterface(string dictionary)
+    internal static void AddAdministratorsInterface(string dictionary)
     {
         var iface = new Interface { Code = Guid.NewGuid().ToString(), Name = "Test", ForAdmin = true };
         var tab = new InterfaceMenuItem { Name = "Dictionaries" };
@@ -87,7 +246,7 @@ public class ClientStartTests
     }
 
     /// <summary>Test data: a user of the administrators' role (the empty role code, as the first administrator).</summary>
-    private static void AddAdministrator(string name, string password)
+    internal static void AddAdministrator(string name, string password)
     {
         var users = KApp.Context.Users;
         users.UpdateUser(new User(KApp.Context.Metadata.Users.ObjectName, KApp.Context.Name)

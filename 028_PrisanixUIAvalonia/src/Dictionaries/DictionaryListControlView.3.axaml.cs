@@ -67,13 +67,13 @@ public partial class DictionaryListControlView : UserControl
         AddKeyBinding("Shift+Insert", "AddGroupCommand");
         AddKeyBinding("F5", "CopyCommand");
         AddKeyBinding("F2", "EditCommand");
-        AddKeyBinding("Delete", "MarkForDeleteCommand");
-        AddKeyBinding("F3", "SearchCommand");
+        AddKeyBinding("Delete", "DeleteCommand");
+        AddKeyBinding("F3", "FocusSearchCommand");
         AddKeyBinding("F7", "FilterCommand");
         AddKeyBinding("Shift+F7", "ClearFilterCommand");
         AddKeyBinding("Ctrl+F5", "RefreshCommand");
         AddKeyBinding("F8", "MoveToGroupCommand");
-        AddKeyBinding("F9", "ToggleGroupTreeCommand");
+        AddKeyBinding("F9", "ToggleGroupingCommand");
 
         var root = new DockPanel();
         Content = root;
@@ -110,19 +110,19 @@ public partial class DictionaryListControlView : UserControl
         toolbarItems.Classes.Add("toolbar-items");
         toolbarDock.Children.Add(toolbarItems);
 
-        toolbarItems.Children.Add(CreateToolbarButton("SelectCommand", "IsSelectionMode", "Dictionary/Selector/Select",
+        toolbarItems.Children.Add(CreateToolbarButton("SelectElementCommand", "ForSelect", "Dictionary/Selector/Select",
             MaterialIconKind.CheckCircle, "icon-success", true));
-        toolbarItems.Children.Add(CreateToolbarSeparator("IsSelectionMode"));
+        toolbarItems.Children.Add(CreateToolbarSeparator("ForSelect"));
         toolbarItems.Children.Add(CreateToolbarButton("AddCommand", "CanEdit", "Add",
             MaterialIconKind.FilePlus, "icon-success", true));
-        toolbarItems.Children.Add(CreateToolbarButton("AddGroupCommand", "CanAddGroup", "AddGroup",
+        toolbarItems.Children.Add(CreateToolbarButton("AddGroupCommand", "ShowAddGroup", "AddGroup",
             MaterialIconKind.FolderPlus, "icon-success", true));
 
         MoveToGroupSplitButton = CreateToolbarSplitButton("MoveToGroupSplitButton", "Dictionary/List/MoveToGroup",
             MaterialIconKind.FolderMove, "icon-accent");
         nameScope.Register("MoveToGroupSplitButton", MoveToGroupSplitButton);
-        MoveToGroupSplitButton.Bind(IsVisibleProperty, ViewBinding("CanMoveToGroup"));
-        MoveToGroupSplitButton.Bind(IsEnabledProperty, ViewBinding("HasSelection"));
+        MoveToGroupSplitButton.Bind(IsVisibleProperty, ViewBinding("ShowMoveToGroup"));
+        MoveToGroupSplitButton.Bind(IsEnabledProperty, ViewBinding("CanMoveItems"));
         MoveToGroupSplitButton.AddHandler(SplitButton.ClickEvent, MoveToGroupSplitButton_OnClick,
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
         var moveToGroupFlyout = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedLeft };
@@ -136,7 +136,7 @@ public partial class DictionaryListControlView : UserControl
         toolbarItems.Children.Add(CreateToolbarButton("EditCommand", "CanEdit", "Edit",
             MaterialIconKind.Pencil, "icon-accent", false));
         toolbarItems.Children.Add(CreateToolbarSeparator("CanEdit"));
-        toolbarItems.Children.Add(CreateToolbarButton("MarkForDeleteCommand", "CanEdit", "MarkForDelete",
+        toolbarItems.Children.Add(CreateToolbarButton("DeleteCommand", "CanEdit", "MarkForDelete",
             MaterialIconKind.FileDocumentRemove, "icon-danger", false));
         toolbarItems.Children.Add(CreateToolbarSeparator("CanEdit"));
 
@@ -150,7 +150,7 @@ public partial class DictionaryListControlView : UserControl
 
         var clearFilterButton = CreateToolbarButton("ClearFilterCommand", "CanFilter", "ClearFilter",
             MaterialIconKind.FilterRemove, "icon-muted", false);
-        clearFilterButton.Bind(IsEnabledProperty, ViewBinding("IsFiltered"));
+        clearFilterButton.Bind(IsEnabledProperty, ViewBinding("CanClearFilter"));
         toolbarItems.Children.Add(clearFilterButton);
 
         toolbarItems.Children.Add(CreateToolbarButton("RefreshCommand", null, "Refresh",
@@ -178,7 +178,7 @@ public partial class DictionaryListControlView : UserControl
             ItemsPanel = new FuncTemplate<AvPanel?>(CreateMenuItemsPanel),
             ItemTemplate = new FuncDataTemplate<DictionaryListMenuItem>((item, _) => CreateMenuItemView(item))
         };
-        menuItems.Bind(ItemsControl.ItemsSourceProperty, ViewBinding("MenuItems"));
+        menuItems.Bind(ItemsControl.ItemsSourceProperty, ViewBinding("ExtraToolbarItems"));
         toolbarItems.Children.Add(menuItems);
 
         // Body
@@ -186,7 +186,7 @@ public partial class DictionaryListControlView : UserControl
         root.Children.Add(body);
 
         var groupColumn = new ColumnDefinition { MinWidth = 0, MaxWidth = 480 };
-        groupColumn.Bind(ColumnDefinition.WidthProperty, ViewBinding("GroupPanelWidth", BindingMode.TwoWay));
+        groupColumn.Bind(ColumnDefinition.WidthProperty, ViewBinding("TreePaneWidth", BindingMode.TwoWay));
         body.ColumnDefinitions.Add(groupColumn);
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star), MinWidth = 120 });
@@ -198,7 +198,7 @@ public partial class DictionaryListControlView : UserControl
             ClipToBounds = true
         };
         AvGrid.SetColumn(groupPanel, 0);
-        groupPanel.Bind(IsVisibleProperty, ViewBinding("IsGroupPanelVisible"));
+        groupPanel.Bind(IsVisibleProperty, ViewBinding("ShowLeftPane"));
         groupPanel.Bind(Border.BorderBrushProperty, groupPanel.GetResourceObservable("Prisanix.Grid.Border"));
         body.Children.Add(groupPanel);
 
@@ -206,18 +206,18 @@ public partial class DictionaryListControlView : UserControl
         groupPanel.Child = groupGrid;
 
         var groupTreeRow = new RowDefinition();
-        groupTreeRow.Bind(RowDefinition.HeightProperty, ViewBinding("GroupTreeHeight"));
+        groupTreeRow.Bind(RowDefinition.HeightProperty, ViewBinding("LeftTreeRowHeight"));
         groupGrid.RowDefinitions.Add(groupTreeRow);
         groupGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var groupDetailsRow = new RowDefinition();
-        groupDetailsRow.Bind(RowDefinition.HeightProperty, ViewBinding("GroupDetailsHeight"));
+        groupDetailsRow.Bind(RowDefinition.HeightProperty, ViewBinding("LeftDetailsRowHeight"));
         groupGrid.RowDefinitions.Add(groupDetailsRow);
 
         var groupTree = new TreeView();
         AvGrid.SetRow(groupTree, 0);
-        groupTree.Bind(ItemsControl.ItemsSourceProperty, ViewBinding("GroupNodes"));
-        groupTree.Bind(TreeView.SelectedItemProperty, ViewBinding("SelectedGroupNode", BindingMode.TwoWay));
-        groupTree.Bind(IsVisibleProperty, ViewBinding("IsHierarchical"));
+        groupTree.Bind(ItemsControl.ItemsSourceProperty, ViewBinding("RootNodes"));
+        groupTree.Bind(TreeView.SelectedItemProperty, ViewBinding("SelectedGroup", BindingMode.TwoWay));
+        groupTree.Bind(IsVisibleProperty, ViewBinding("ShowTree"));
         var treeItemStyle = new Style(x => x.OfType<TreeViewItem>());
         treeItemStyle.Setters.Add(new Setter(TreeViewItem.IsExpandedProperty, new Binding("IsExpanded") { Mode = BindingMode.TwoWay }));
         groupTree.Styles.Add(treeItemStyle);
@@ -234,7 +234,7 @@ public partial class DictionaryListControlView : UserControl
         AvGrid.SetRow(groupSplitter, 1);
         groupSplitter.Classes.Add("prisanix-splitter");
         groupSplitter.Classes.Add("horizontal");
-        groupSplitter.Bind(IsVisibleProperty, ViewBinding("ShowGroupDetailsSplitter"));
+        groupSplitter.Bind(IsVisibleProperty, ViewBinding("ShowLeftDetailsSplitter"));
         groupGrid.Children.Add(groupSplitter);
 
         var groupDetails = new ItemsControl
@@ -244,7 +244,7 @@ public partial class DictionaryListControlView : UserControl
         };
         AvGrid.SetRow(groupDetails, 2);
         groupDetails.Bind(ItemsControl.ItemsSourceProperty, ViewBinding("LeftDetailSections"));
-        groupDetails.Bind(IsVisibleProperty, ViewBinding("ShowGroupDetails"));
+        groupDetails.Bind(IsVisibleProperty, ViewBinding("ShowLeftDetails"));
         groupGrid.Children.Add(groupDetails);
 
         var groupPanelSplitter = new GridSplitter
@@ -255,7 +255,7 @@ public partial class DictionaryListControlView : UserControl
         AvGrid.SetColumn(groupPanelSplitter, 1);
         groupPanelSplitter.Classes.Add("prisanix-splitter");
         groupPanelSplitter.Classes.Add("vertical");
-        groupPanelSplitter.Bind(IsVisibleProperty, ViewBinding("IsGroupPanelVisible"));
+        groupPanelSplitter.Bind(IsVisibleProperty, ViewBinding("ShowLeftPane"));
         body.Children.Add(groupPanelSplitter);
 
         // List panel
@@ -265,14 +265,14 @@ public partial class DictionaryListControlView : UserControl
         listGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star), MinHeight = 80 });
         listGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var detailsRow = new RowDefinition();
-        detailsRow.Bind(RowDefinition.HeightProperty, ViewBinding("DetailsHeight"));
+        detailsRow.Bind(RowDefinition.HeightProperty, ViewBinding("RightDetailsRowHeight"));
         listGrid.RowDefinitions.Add(detailsRow);
         body.Children.Add(listGrid);
 
         var breadcrumbBar = new Border { Padding = new Thickness(4, 2, 4, 2) };
         breadcrumbBar.Classes.Add("toolbar");
         AvGrid.SetRow(breadcrumbBar, 0);
-        breadcrumbBar.Bind(IsVisibleProperty, ViewBinding("IsHierarchical"));
+        breadcrumbBar.Bind(IsVisibleProperty, ViewBinding("ShowTree"));
         listGrid.Children.Add(breadcrumbBar);
 
         var breadcrumbStack = new StackPanel
@@ -311,7 +311,7 @@ public partial class DictionaryListControlView : UserControl
         AvGrid.SetRow(DictionaryGrid, 1);
         nameScope.Register("DictionaryGrid", DictionaryGrid);
         DictionaryGrid.Bind(AvaloniaGridView.DataSourceProperty, ViewBinding("DataSource"));
-        DictionaryGrid.Bind(AvaloniaGridView.SelectedRowProperty, ViewBinding("SelectedRow", BindingMode.TwoWay));
+        DictionaryGrid.Bind(AvaloniaGridView.SelectedRowProperty, ViewBinding("SelectedIndex", BindingMode.TwoWay));
         DictionaryGrid.AddHandler(DoubleTappedEvent, DictionaryGrid_OnDoubleTapped,
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
         DictionaryGrid.AddHandler(KeyDownEvent, DictionaryGrid_OnKeyDown,
@@ -331,7 +331,7 @@ public partial class DictionaryListControlView : UserControl
         AvGrid.SetRow(detailsSplitter, 2);
         detailsSplitter.Classes.Add("prisanix-splitter");
         detailsSplitter.Classes.Add("horizontal");
-        detailsSplitter.Bind(IsVisibleProperty, ViewBinding("ShowDetails"));
+        detailsSplitter.Bind(IsVisibleProperty, ViewBinding("ShowRightDetails"));
         listGrid.Children.Add(detailsSplitter);
 
         var details = new ItemsControl
@@ -341,7 +341,7 @@ public partial class DictionaryListControlView : UserControl
         };
         AvGrid.SetRow(details, 3);
         details.Bind(ItemsControl.ItemsSourceProperty, ViewBinding("RightDetailSections"));
-        details.Bind(IsVisibleProperty, ViewBinding("ShowDetails"));
+        details.Bind(IsVisibleProperty, ViewBinding("ShowRightDetails"));
         listGrid.Children.Add(details);
 
         NameScope.SetNameScope(this, nameScope);

@@ -171,7 +171,7 @@ public class AvaloniaGridView : UserControl, IGridView, IGridDataEditor
 
     public int GetCount()
     {
-        return _data.GetCount();
+        return _data?.GetCount() ?? 0;
     }
 
     public object? GetCurrentRow()
@@ -898,6 +898,13 @@ public class AvaloniaGridView : UserControl, IGridView, IGridDataEditor
         {
             RefreshStates();
         }
+    }
+
+    // The rows the grid shows are the presentations RebuildRows fills.
+    public AvaloniaGridView()
+    {
+        _dataGrid.ItemsSource = _rows;
+        EnsureRootLayout();
     }
 
     private void EnsureRootLayout()
