@@ -59,7 +59,13 @@ namespace Prisanix.Desktop.Tests
             {
                 try
                 {
-                    return Application.OpenForms.Cast<Form>().ToArray();
+                    // Screens shown inside the main window are kept by the windows manager.
+                    Form[] forms = Application.OpenForms.Cast<Form>().ToArray();
+                    var main = forms.OfType<Prisanix.UI.WinForms.Controls.Forms.MainForm>().FirstOrDefault(f => f.IsHandleCreated && !f.IsDisposed);
+                    if (main == null)
+                        return forms;
+                    var inside = (Form[])main.Invoke(new Func<Form[]>(() => Prisanix.UI.WinForms.Controls.CommonWindowsManager.Instance.GetWindows().Reverse().ToArray()));
+                    return forms.Concat(inside).Distinct().ToArray();
                 }
                 catch (InvalidOperationException)
                 {
@@ -175,13 +181,23 @@ namespace Prisanix.Desktop.Tests
             }
         }
 
+        /// <summary>Calls a method of the owner (any visibility) by name.</summary>
+        public static object Call(object owner, string name, params object[] args)
+        {
+            return owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(owner, args);
+        }
+
         public static object Property(object owner, string name) => owner.GetType().GetProperty(name).GetValue(owner);
 
         public static void SetProperty(object owner, string name, object value) => owner.GetType().GetProperty(name).SetValue(owner, value);
 
         public static T Field<T>(object owner, string name)
         {
-            return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+            Type type = owner.GetType();
+            FieldInfo field = null;
+            for (; field == null && type != null; type = type.BaseType)
+                field = type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+            return (T)field.GetValue(owner);
         }
     }
 }

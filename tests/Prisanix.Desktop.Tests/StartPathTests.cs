@@ -22,7 +22,7 @@ namespace Prisanix.Desktop.Tests
         private const string UserName = "tester";
         private const string Password = "s3cret";
 
-        private static string MakeWorkFolder()
+        internal static string MakeWorkFolder()
         {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             string folder = Path.Combine(Path.GetTempPath(), "prisanix-desk-" + Guid.NewGuid().ToString("N"));
@@ -32,7 +32,8 @@ namespace Prisanix.Desktop.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target);
             }
-            File.Copy(Path.Combine(baseDir, "TestData", "Desk.int"), Path.Combine(folder, "Desk.int"));
+            foreach (string file in Directory.GetFiles(Path.Combine(baseDir, "TestData")))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
             return folder;
         }
 
@@ -69,7 +70,7 @@ namespace Prisanix.Desktop.Tests
         /// Runs the program from the configuration list to the main window and returns the names of
         /// the ribbon's tabs.
         /// </summary>
-        private static string[] RunStartPath(Action<ServerConfig> fill, bool declineFirst)
+        internal static string[] RunStartPath(Action<ServerConfig> fill, bool declineFirst, Action<DesktopDriver, MainForm> job = null)
         {
             var driver = new DesktopDriver();
             driver.Start();
@@ -130,6 +131,7 @@ namespace Prisanix.Desktop.Tests
             var mainForm = driver.WaitForm<MainForm>();
             string[] tabs = driver.Read(mainForm, () => mainForm.Ribbon.Tabs.Select(t => t.Text).ToArray());
             Assert.Equal(UserName, driver.Read(mainForm, () => KApp.Context.Users.CurrentUser.Name));
+            job?.Invoke(driver, mainForm);
             driver.Post(mainForm, () => mainForm.Close());
             Assert.True(driver.WaitForExit(), "the program did not end after the main window closed");
             Assert.Null(driver.Failure);

@@ -2952,7 +2952,11 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
             // 
             // _treeImages
             // 
-            _treeImages.ImageStream = (ImageListStreamer)resources.GetObject("_treeImages.ImageStream");
+            // The resources hold no image stream for the tree: its four pictures come from the library's images.
+            if (resources.GetObject("_treeImages.ImageStream") is ImageListStreamer treeImagesStream)
+                _treeImages.ImageStream = treeImagesStream;
+            else
+                _treeImages.Images.AddRange(new Image[] { Properties.Resources.folder, Properties.Resources.folder_delete2, Properties.Resources.folder_open, Properties.Resources.folder_open_delete2 });
             _treeImages.TransparentColor = Color.Transparent;
             _treeImages.Images.SetKeyName(0, "folder.png");
             _treeImages.Images.SetKeyName(1, "folder-delete2.png");
