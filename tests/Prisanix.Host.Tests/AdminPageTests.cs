@@ -27,8 +27,8 @@ public class AdminPageTests
         using var host = HostProcess.Start();
         var form = provider == "SQLite" ? HostProcess.SqliteForm(host.Folder, port) : pgForm;
 
-        Assert.Contains("Host.setting не найден", host.Output);
         Assert.Contains("Состояние: остановлен", host.Page());
+        Assert.Contains("Host.setting не найден", host.Output);
 
         var saved = host.Post("save", form);
         Assert.True(saved.Contains("Настройки сохранены"), saved);
