@@ -1,6 +1,6 @@
 // The service of the Income document of the demo configuration: posting writes each line to the
-// Stock register, StockOf reads the quantity of a good from that register, and Print fills the
-// Income.tcr report template with the document.
+// Stock register, AddLine adds a line to the table part, StockOf reads the quantity of a good from
+// that register, and Print fills the Income.tcr report template with the document.
 using System;
 using System.Linq;
 using CellReport;
@@ -34,6 +34,16 @@ namespace Demo
                 reg["Quantity"] = iter["Quantity"];
                 reg.AddAction(RegisterAction.Income);
             }
+        }
+
+        // The table part's add sequence: the good and quantity that the form asked for become a new line.
+        [ServiceMethod]
+        public void AddLine(int newGood, decimal newQuantity)
+        {
+            DocumentTableObject table = Context.DocObject.Tables[0];
+            table.Add();
+            table["Good"] = newGood;
+            table["Quantity"] = newQuantity;
         }
 
         [ServiceMethod]

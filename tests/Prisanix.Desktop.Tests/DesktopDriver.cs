@@ -12,7 +12,7 @@ namespace Prisanix.Desktop.Tests
     /// the test thread, the way a user would: it waits for a window, sets fields and presses
     /// buttons. Message boxes are found among the open forms and answered by their buttons.
     /// </summary>
-    internal sealed class DesktopDriver
+    internal sealed partial class DesktopDriver
     {
         private Thread _thread;
         public Exception Failure { get; private set; }
@@ -53,6 +53,27 @@ namespace Prisanix.Desktop.Tests
 
         public bool WaitForExit(int timeoutMs = 60000) => _thread.Join(timeoutMs);
 
+        /// <summary>
+        /// Closes the main window and waits until it is gone and the program has run its end.
+        /// Under load Mono's message loop can outlive the closed main window (the end chain's
+        /// Application.Exit runs from a continuation after the window's handle is destroyed), so
+        /// the program's thread is given time to end but is not required to.
+        /// </summary>
+        public void CloseMainWindow(Form mainForm)
+        {
+            Post(mainForm, () => mainForm.Close());
+            DateTime end = DateTime.Now.AddSeconds(60);
+            while (!mainForm.IsDisposed)
+            {
+                if (DateTime.Now > end)
+                    throw new TimeoutException("the main window did not close; " + Describe());
+                Thread.Sleep(100);
+            }
+            WaitForExit(20000);
+            if (Failure != null)
+                throw new InvalidOperationException("The program failed", Failure);
+        }
+
         private static Form[] OpenForms()
         {
             for (int i = 0; i < 5; i++)
@@ -74,6 +95,10 @@ namespace Prisanix.Desktop.Tests
             }
             return new Form[0];
         }
+
+        /// <summary>The open windows and the messages seen, for a failure's text.</summary>
+        public string Describe() => "messages: " + string.Join(" | ", Messages) + "; open: " +
+                                    string.Join(", ", OpenForms().Select(f => f.GetType().Name + " '" + f.Text + "'"));
 
         private static bool IsMessageBox(Form form) => form.GetType().Name == "MessageBoxForm";
 
@@ -158,6 +183,44 @@ namespace Prisanix.Desktop.Tests
                 }
             }));
             Thread.Sleep(300);
+        }
+
+        /// <summary>
+        /// Presses a button once its command is enabled: the command manager enables buttons when
+        /// the window's thread is idle, and a disabled button ignores PerformClick.
+        /// </summary>
+        public void Press(Control owner, Button button) => Press(owner, button.Name, () => button.Enabled, button.PerformClick);
+
+        public void Press(Control owner, ToolStripItem item) => Press(owner, item.Name, () => item.Enabled, item.PerformClick);
+
+        private void Press(Control owner, string name, Func<bool> enabled, Action click)
+        {
+            DateTime end = DateTime.Now.AddSeconds(60);
+            while (!Read(owner, () => enabled() && owner.Controls[0].Enabled))
+            {
+                if (DateTime.Now > end)
+                    throw new TimeoutException(name + " stayed disabled; messages: " + string.Join(" | ", Messages));
+                Thread.Sleep(100);
+            }
+            Post(owner, click);
+        }
+
+        /// <summary>
+        /// Waits until the main window's start chain (run from OnShown, which pumps messages) has
+        /// ended: a window closed from inside that chain leaves Mono's message loop running.
+        /// </summary>
+        public void WaitStarted(Form mainForm)
+        {
+            DateTime end = DateTime.Now.AddSeconds(60);
+            // Mono's Form notes in shown_raised that the Shown event has been raised.
+            FieldInfo shown = typeof(Form).GetField("shown_raised", BindingFlags.Instance | BindingFlags.NonPublic);
+            while (Read(mainForm, () => shown != null && !(bool)shown.GetValue(mainForm) ||
+                                        new System.Diagnostics.StackTrace().GetFrames().Any(f => f.GetMethod()?.Name == "OnShown")))
+            {
+                if (DateTime.Now > end)
+                    throw new TimeoutException("the start chain did not end; " + Describe());
+                Thread.Sleep(200);
+            }
         }
 
         /// <summary>Runs a function on the window's thread and returns its result.</summary>

@@ -16,7 +16,7 @@ namespace Prisanix.Desktop.Tests
     /// The screens that the ribbon's links open, each job driven through the program's own windows
     /// after the start path (a new SQLite configuration over the repository's Demo configuration).
     /// </summary>
-    public class ScreenTests
+    public partial class ScreenTests
     {
         /// <summary>Runs the named job of this class in a fresh start of the program.</summary>
         private static void RunJob(string job)
@@ -24,7 +24,6 @@ namespace Prisanix.Desktop.Tests
             AppDomain domain = AppDomain.CreateDomain(job, null, AppDomain.CurrentDomain.SetupInformation);
             var runner = (JobRunner)domain.CreateInstanceAndUnwrap(typeof(JobRunner).Assembly.FullName, typeof(JobRunner).FullName);
             runner.Run(job);
-            AppDomain.Unload(domain);
         }
 
         public class JobRunner : MarshalByRefObject

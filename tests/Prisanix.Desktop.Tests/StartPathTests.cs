@@ -43,27 +43,37 @@ namespace Prisanix.Desktop.Tests
         /// </summary>
         private static string[] RunStartPath(string name, string provider, string server, string database, string user, string password, string folder, bool declineFirst = false)
         {
-            // A failed run keeps its domain: unloading it would abort the program's thread midway.
+            // The domain is kept to the end of the run: unloading it aborts Mono's timer thread in it,
+            // which now and then takes the whole process down.
             AppDomain domain = AppDomain.CreateDomain(name, null, AppDomain.CurrentDomain.SetupInformation);
             var runner = (StartPathRunner)domain.CreateInstanceAndUnwrap(typeof(StartPathRunner).Assembly.FullName, typeof(StartPathRunner).FullName);
             string[] tabs = runner.Run(name, provider, server, database, user, password, folder, declineFirst);
-            AppDomain.Unload(domain);
             return tabs;
         }
 
         public class StartPathRunner : MarshalByRefObject
         {
             public string[] Run(string name, string provider, string server, string database, string user, string password, string folder, bool declineFirst)
-                => RunStartPath(config =>
+            {
+                try
                 {
-                    config.Name = name;
-                    config.Provider = provider;
-                    config.SqlServer = server;
-                    config.Database = database;
-                    config.User = user;
-                    config.SetPlainPassword(password ?? string.Empty);
-                    config.Configs = folder;
-                }, declineFirst);
+                    return RunStartPath(config =>
+                    {
+                        config.Name = name;
+                        config.Provider = provider;
+                        config.SqlServer = server;
+                        config.Database = database;
+                        config.User = user;
+                        config.SetPlainPassword(password ?? string.Empty);
+                        config.Configs = folder;
+                    }, declineFirst);
+                }
+                catch (Exception e)
+                {
+                    // Assertion failures cross back to the test's domain as text.
+                    throw new InvalidOperationException(e.ToString());
+                }
+            }
         }
 
         /// <summary>
@@ -77,7 +87,7 @@ namespace Prisanix.Desktop.Tests
 
             // Configuration list: Add opens the editor of a new server configuration.
             var selectForm = driver.WaitForm<SelectForm>();
-            driver.Post(selectForm, () => DesktopDriver.Field<ToolStripButton>(selectForm, "_addButton").PerformClick());
+            driver.Press(selectForm, DesktopDriver.Field<ToolStripButton>(selectForm, "_addButton"));
             var configForm = driver.WaitForm("ServerConfigForm");
             driver.Post(configForm, () =>
             {
@@ -91,12 +101,12 @@ namespace Prisanix.Desktop.Tests
             // keeps the list open for another choice.
             if (declineFirst)
             {
-                driver.Post(selectForm, () => DesktopDriver.Field<Button>(selectForm, "_okButton").PerformClick());
+                driver.Press(selectForm, DesktopDriver.Field<Button>(selectForm, "_okButton"));
                 driver.Answer(driver.WaitMessageBox(), DialogResult.No);
                 System.Threading.Thread.Sleep(1500);
                 Assert.True(driver.Read(selectForm, () => selectForm.Visible && selectForm.Controls[0].Enabled), "declining the new database left the list");
             }
-            driver.Post(selectForm, () => DesktopDriver.Field<Button>(selectForm, "_okButton").PerformClick());
+            driver.Press(selectForm, DesktopDriver.Field<Button>(selectForm, "_okButton"));
             driver.Answer(driver.WaitMessageBox(), DialogResult.Yes);
             driver.Answer(driver.WaitMessageBox(), DialogResult.OK);
 
@@ -129,12 +139,11 @@ namespace Prisanix.Desktop.Tests
             });
 
             var mainForm = driver.WaitForm<MainForm>();
+            driver.WaitStarted(mainForm);
             string[] tabs = driver.Read(mainForm, () => mainForm.Ribbon.Tabs.Select(t => t.Text).ToArray());
             Assert.Equal(UserName, driver.Read(mainForm, () => KApp.Context.Users.CurrentUser.Name));
             job?.Invoke(driver, mainForm);
-            driver.Post(mainForm, () => mainForm.Close());
-            Assert.True(driver.WaitForExit(), "the program did not end after the main window closed");
-            Assert.Null(driver.Failure);
+            driver.CloseMainWindow(mainForm);
             return tabs;
         }
 

@@ -42,17 +42,20 @@ namespace Prisanix.Modules
         /// <returns>Данные модуля.</returns>
         public async Task<byte[]> TryGetModule(Guid moduleId)
         {
+            byte[] data = null;
             try
             {
-                return await GetModuleInternal(moduleId).ConfigureAwait(false);
+                data = await GetModuleInternal(moduleId).ConfigureAwait(false);
             }
             catch (Exception)
             {
-                return await GetModuleOld(moduleId).ConfigureAwait(false);
             }
+            // A module that no repository holds (null) comes from the catalog too.
+            return data ?? await GetModuleOld(moduleId).ConfigureAwait(false);
         }
 
-		private static readonly string ApiUrl = "http://api.module-catalog.example";
+		// A setting of the machine (PRISANIX_MODULES_URL) may point the module catalog elsewhere.
+		private static readonly string ApiUrl = Environment.GetEnvironmentVariable("PRISANIX_MODULES_URL") ?? "http://api.module-catalog.example";
 
 		private static readonly string GitHubApiUrl = "https://api.github.com";
 

@@ -82,10 +82,11 @@ namespace Prisanix.UI.WinForms.Controls
             _selectedTile = null;
             foreach (AttachmentObject attachment in _attachments.Where(a => !a.Deleted))
             {
+                // The tile reads its attachment when it loads, which adding it to a shown panel does.
                 var tile = new AttachmentTileControl { Size = TileSize, ReadOnly = ReadOnly };
-                _tilesPanel.Controls.Add(tile);
                 tile.Object = attachment;
                 tile.ShowName = ShowNames;
+                _tilesPanel.Controls.Add(tile);
                 tile.TileSelect += (s, e) =>
                 {
                     if (_selectedTile != null && _selectedTile != tile)
@@ -104,14 +105,20 @@ namespace Prisanix.UI.WinForms.Controls
             {
                 if (dialog.ShowDialog(FindForm()) != DialogResult.OK)
                     return;
-                AttachmentObject attachment = KApp.Context.Repository.CreateAttachment(Object.ObjectName);
-                attachment.Name = Path.GetFileName(dialog.FileName);
-                attachment.Type = Path.GetExtension(dialog.FileName).TrimStart('.').ToLowerInvariant();
-                attachment.Body = File.ReadAllBytes(dialog.FileName);
-                attachment.Owner = Object;
-                _attachments.Add(attachment);
-                RefreshTiles();
+                AddFile(dialog.FileName);
             }
+        }
+
+        /// <summary>Adds the file as a new attachment of the object.</summary>
+        public void AddFile(string fileName)
+        {
+            AttachmentObject attachment = KApp.Context.Repository.CreateAttachment(Object.ObjectName);
+            attachment.Name = Path.GetFileName(fileName);
+            attachment.Type = Path.GetExtension(fileName).TrimStart('.').ToLowerInvariant();
+            attachment.Body = File.ReadAllBytes(fileName);
+            attachment.Owner = Object;
+            _attachments.Add(attachment);
+            RefreshTiles();
         }
 
         private void DeleteSelected()

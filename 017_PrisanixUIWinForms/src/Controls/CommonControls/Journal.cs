@@ -129,6 +129,61 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 		public DateTime StartDate { get; set; }
 		public DateTime EndDate { get; set; }
 
+		public Journal()
+		{
+			InitializeComponent();
+
+			_templates = new List<JournalFilterTemplate>();
+			_docNames = new Dictionary<string, string>();
+
+			// The journal opens on today, or on the period shared by all journals.
+			StartDate = UseGlobalDates ? GlobalStartDate : DateTime.Today;
+			EndDate = UseGlobalDates ? GlobalEndDate : DateTime.Today.AddDays(1).AddSeconds(-1);
+
+			// The quick choice of a period back from the last document's date, shown when the
+			// period has no documents.
+			var lastData = new JournalLastDataControl();
+			lastData.LastDateSelected += SetLastDateInterval;
+			_toolDrop = new ToolStripDropDown();
+			_toolDrop.Items.Add(new ToolStripControlHost(lastData));
+
+			if (KApp.Context != null)
+			{
+				_commandManager.Commands.Add(new Command(EnterUpdate, EnterDoc, _enter, _enterMenu));
+				_commandManager.Commands.Add(new Command(EnterOnUpdate, EnterOn, _enterOn, _enterOnMenu));
+				_commandManager.Commands.Add(new Command(CopyUpdate, Copy, _copy, _copyMenu));
+				_commandManager.Commands.Add(new Command(EditUpdate, Edit, _edit, _editMenu));
+				_commandManager.Commands.Add(new Command(DeleteUpdate, Delete, _delete, _deleteMenu));
+				_commandManager.Commands.Add(new Command(Interval, _interval, _intervalMenu));
+				_commandManager.Commands.Add(new Command(Filter, _filterButton, _filterMenu));
+				_commandManager.Commands.Add(new Command(ClearFilterUpdate, ClearFilter, _clearFilter, _clearFilterMenu));
+				_commandManager.Commands.Add(new Command(RefreshJournal, _refresh, _refreshMenu));
+				_commandManager.Commands.Add(new Command(UnregistUpdate, Unregist, _unregisterMenu));
+				_commandManager.Commands.Add(new Command(ShowActionsUpdate, ShowActions, _showActionsMenu));
+				_commandManager.Commands.Add(new Command(ShowEventLogUpdate, ShowEventLog, _showEventsLogMenu));
+				_commandManager.Commands.Add(new Command(null, HideDeleted, null, HideDeletedSwitch, _hideDeletedToolMenu));
+				_commandManager.Commands.Add(new Command(ContinueGroupProcessingVisible, null, ContinueGroupProcessingUpdate, ContinueGroupProcessing, _continueGroupProcessingMenuItem));
+				_commandManager.Commands.Add(new Command(BreakGroupProcessingVisible, null, BreakGroupProcessingUpdate, BreakGroupProcessing, _breakGroupProcessingMenuItem));
+				_commandManager.Commands.Add(new Command(GroupRegUpdate, GroupReg, _groupRegMenuItem));
+				_commandManager.Commands.Add(new Command(GroupUnregUpdate, GroupUnreg, _groupUnregMenuItem));
+				_commandManager.Commands.Add(new Command(GroupDeleteUpdate, GroupDelete, _groupDeleteMenuItem));
+				_commandManager.Commands.Add(new Command(GroupUndeleteUpdate, GroupUndelete, _groupUndeleteMenuItem));
+				_commandManager.Commands.Add(new Command(GroupSaveDocumentsUpdate, GroupSaveDocuments, _groupSaveMenuItem));
+				_commandManager.Commands.Add(new Command(GroupLoadDocumentsUpdate, GroupLoadDocuments, _groupLoadMenuItem));
+				_commandManager.Commands.Add(new Command(PrintUpdate, Print, _printJournal));
+				_commandManager.Commands.Add(new Command(SearchUpdate, Search, _searchButton));
+			}
+
+			_searchTextBox.CustomProcessCmdKey += ProcessSearchKey;
+
+			// The journal leaves the application's subscribers with its window.
+			Disposed += (s, e) =>
+			{
+				KApp.Context?.Events.RemoveSubscriber(this);
+				_toolDrop.Dispose();
+			};
+		}
+
 
 		internal void ProcessMetadata(JournalControlAdapter adapter)
 		{

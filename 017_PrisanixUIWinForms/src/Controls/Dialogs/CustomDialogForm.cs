@@ -3,7 +3,8 @@ using System.Windows.Forms;
 namespace Prisanix.UI.WinForms.Controls.Dialogs
 {
     /// <summary>
-    /// A modal dialog that hosts an action form built into FormContainer, with OK and Cancel.
+    /// A modal dialog that hosts an action form built into FormContainer, with OK and Cancel. OK
+    /// closes it only when the form's Closing actions agree.
     /// </summary>
     public class CustomDialogForm : Form
     {
@@ -27,5 +28,12 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs
         public Builder.BaseControlAdapter Root { get; set; }
 
         public FormContext Context { get; set; }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (DialogResult == DialogResult.OK && Root != null && !Root.TryToDoActions("Closing", false))
+                e.Cancel = true;
+            base.OnFormClosing(e);
+        }
     }
 }

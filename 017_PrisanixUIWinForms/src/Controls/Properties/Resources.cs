@@ -138,8 +138,7 @@ namespace Prisanix.UI.WinForms.Controls.Properties
     
         /// <summary>
         /// The CellReport template of a grid printout (section "Шапка", parameter "Название"),
-        /// embedded as ReportTemplate.crt beside this file. The repository holds no such template
-        /// yet, so reading it fails until one is added.
+        /// embedded as ReportTemplate.crt beside this file.
         /// </summary>
         internal static byte[] ReportTemplate
         {
