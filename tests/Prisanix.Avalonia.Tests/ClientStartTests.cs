@@ -36,6 +36,8 @@ public sealed class ConnectedHost : IDisposable
         {
             var connect = await ClientContextBootstrap.ConnectAsync(Config);
             Assert.True(connect.IsSuccess, connect.Message + " " + connect.Exception);
+            // As App does: a restored connection reconnects with this configuration.
+            ClientSession.Config = Config;
             // One user a test: a user logged in once stays connected.
             foreach (var user in new[] { "Tester", "Clerk", "Keeper" })
                 ClientStartTests.AddAdministrator(user, "secret");
@@ -47,7 +49,7 @@ public sealed class ConnectedHost : IDisposable
 }
 
 /// <summary>The client program's jobs against the host program started by the test.</summary>
-public class ClientStartTests : IClassFixture<ConnectedHost>
+public partial class ClientStartTests : IClassFixture<ConnectedHost>
 {
     private readonly ConnectedHost _host;
 

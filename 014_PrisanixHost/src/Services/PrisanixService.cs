@@ -273,6 +273,16 @@ public class PrisanixService : IPrisanixServiceFacadeHost
                             ? KApp.Context.Repository.GetAllAttachments(objectName, code.Value)
                             : null);
                     }
+                case ObjectType.OrgStruct:
+                    {
+                        return Utils.ToFastBinary(code2 != null
+                            ? KApp.Context.Repository.GetOrgStruct(code2.Value)
+                            : KApp.Context.Repository.CreateOrgStruct());
+                    }
+                case ObjectType.CurrentOrgStruct:
+                    {
+                        return Utils.ToFastBinary(KApp.Context.Repository.GetCurrentOrgStruct());
+                    }
             }
 
             return null;

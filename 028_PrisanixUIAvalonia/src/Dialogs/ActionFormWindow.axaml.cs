@@ -75,7 +75,8 @@ namespace Prisanix.UI.Avalonia.Dialogs
                 runtime.SaveFormParams();
             }
 
-            window.Closed += OnClosed;
+            // Closing the owner closes the form unaccepted.
+            owner.Closed += OnClosed;
             window.Activated += OnActivated;
             window.KeyDown += OnKeyDown;
             window.Closing += OnClosing;
@@ -89,6 +90,7 @@ namespace Prisanix.UI.Avalonia.Dialogs
             runtime.ActivateFirstControl();
 
             await window.ShowDialog(owner);
+            owner.Closed -= OnClosed;
 
             return window._accepted;
         }

@@ -215,8 +215,9 @@ namespace Prisanix.UI.Avalonia.Controls.Period
             PreviousCommand.NotifyCanExecuteChanged();
             NextCommand.NotifyCanExecuteChanged();
 
-            // Choosing Custom keeps the current dates for the user to edit.
-            if (value == null || value.IsCustom)
+            // Choosing Custom keeps the current dates for the user to edit; a preset matched from
+            // the dates (SyncPresetFromDates) keeps them too.
+            if (value == null || value.IsCustom || _skipDateChanges)
                 return;
 
             ApplySelectedPreset(fromNow: true);
