@@ -5,6 +5,10 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
+// One program at a time: the program's settings folder and the device stand-ins' files are the
+// process's, and two programs on one display would share them.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Prisanix.Desktop.Tests
 {
     /// <summary>
