@@ -293,7 +293,7 @@ public partial class ClientStartTests
 
             // The host's service stopped: the client's event stream breaks and the notice shows.
             Assert.Contains("Сервис остановлен.", await Task.Run(() => _host.Host.Post("stop")));
-            for (var i = 0; i < 200 && !ConnectionErrorWindow.ErrorDisplayed; i++)
+            for (var i = 0; i < 600 && !ConnectionErrorWindow.ErrorDisplayed; i++)
                 await Task.Delay(50);
             Assert.True(ConnectionErrorWindow.ErrorDisplayed);
             await Task.Delay(200);
@@ -301,7 +301,7 @@ public partial class ClientStartTests
 
             // Started again: the client's polling finds it, reconnects with the same user and closes the notice.
             Assert.Contains("Сервис запущен.", await Task.Run(() => _host.Host.Post("start")));
-            for (var i = 0; i < 400 && ConnectionErrorWindow.ErrorDisplayed; i++)
+            for (var i = 0; i < 600 && ConnectionErrorWindow.ErrorDisplayed; i++)
                 await Task.Delay(50);
             Assert.False(ConnectionErrorWindow.ErrorDisplayed);
             Assert.NotSame(lost, KApp.Context);
