@@ -338,7 +338,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 		/// <summary>
 		/// Operations without a case display as empty text.
 		/// </summary>
-		private string GetDisplayOeration(WhereOperation operation) {
+		internal static string GetDisplayOeration(WhereOperation operation) {
 			switch (operation) {
 				case WhereOperation.Equal:
 					return LocalHelper.GetLocalString("#Operations/Equal");
@@ -369,7 +369,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 			}
 		}
 
-		private class OperationItem {
+		internal class OperationItem {
 			/// <summary>
 			/// This is stored as int; FilterFormFormatting casts the cell value back to
 			/// WhereOperation.
@@ -378,7 +378,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 			public string DisplayOperation { get; set; }
 		}
 
-		private void AddOperation(List<OperationItem> operations, WhereOperation operation) {
+		internal static void AddOperation(List<OperationItem> operations, WhereOperation operation) {
 			operations.Add(new OperationItem {
 				Operation = (int)operation,
 				DisplayOperation = GetDisplayOeration(operation)

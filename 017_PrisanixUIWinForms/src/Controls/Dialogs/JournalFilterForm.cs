@@ -316,42 +316,6 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 			return string.Empty;
 		}
 
-		private string GetDisplayOeration(WhereOperation operation) {
-			switch (operation) {
-				case WhereOperation.Equal:
-					return LocalHelper.GetLocalString("#Operations/Equal");
-				case WhereOperation.EqualIgnoreCase:
-					return LocalHelper.GetLocalString("#Operations/EqualIgnoreCase");
-				case WhereOperation.NotEqual:
-					return LocalHelper.GetLocalString("#Operations/NotEqual");
-				case WhereOperation.Contain:
-					return LocalHelper.GetLocalString("#Operations/Contain");
-				case WhereOperation.Great:
-					return LocalHelper.GetLocalString("#Operations/Great");
-				case WhereOperation.GreatOrEqual:
-					return LocalHelper.GetLocalString("#Operations/GreatOrEqual");
-				case WhereOperation.Less:
-					return LocalHelper.GetLocalString("#Operations/Less");
-				case WhereOperation.LessOrEqual:
-					return LocalHelper.GetLocalString("#Operations/LessOrEqual");
-				case WhereOperation.IsNull:
-					return LocalHelper.GetLocalString("#Operations/IsNull");
-				case WhereOperation.IsNotNull:
-					return LocalHelper.GetLocalString("#Operations/IsNotNull");
-				case WhereOperation.InGroup:
-					return LocalHelper.GetLocalString("#Operations/InGroup");
-				case WhereOperation.NotInGroup:
-					return LocalHelper.GetLocalString("#Operations/NotInGroup");
-				default:
-					return string.Empty;
-			}
-		}
-
-		private class OperationItem {
-			public int Operation { get; set; }
-			public string DisplayOperation { get; set; }
-		}
-
 		/// <summary>A document of the document choice, shown by its local name.</summary>
 		private class DocumentItem {
 			public DocumentItem(string name, string title) {
@@ -363,18 +327,11 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 			public override string ToString() => Title;
 		}
 
-		private void AddOperation(List<OperationItem> operations, WhereOperation operation) {
-			operations.Add(new OperationItem {
-				Operation = (int)operation,
-				DisplayOperation = GetDisplayOeration(operation)
-			});
-		}
-
 		/// <summary>
 		/// The operation list and the value editor follow the type of the selected condition.
 		/// </summary>
 		void FieldCondGridSelectedRowChanged(object sender, EventArgs e) {
-			List<OperationItem> operations = new List<OperationItem>();
+			List<DictionaryFilterForm.OperationItem> operations = new List<DictionaryFilterForm.OperationItem>();
 			if (0 <= _fieldCondGrid.SelectedRow && _fieldCondGrid.SelectedRow < _selectedFields.Count) {
 				JournalField field = _selectedFields[_fieldCondGrid.SelectedRow]["Field"] as JournalField;
 				if (field == null) {
@@ -384,43 +341,43 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 					case FieldTypeId.Int32:
 					case FieldTypeId.Decimal:
 					case FieldTypeId.DateTime:
-						AddOperation(operations, WhereOperation.Equal);
-						AddOperation(operations, WhereOperation.NotEqual);
-						AddOperation(operations, WhereOperation.Great);
-						AddOperation(operations, WhereOperation.GreatOrEqual);
-						AddOperation(operations, WhereOperation.Less);
-						AddOperation(operations, WhereOperation.LessOrEqual);
-						AddOperation(operations, WhereOperation.IsNull);
-						AddOperation(operations, WhereOperation.IsNotNull);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.Equal);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.NotEqual);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.Great);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.GreatOrEqual);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.Less);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.LessOrEqual);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.IsNull);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.IsNotNull);
 						break;
 					case FieldTypeId.Boolean:
-						AddOperation(operations, WhereOperation.Equal);
-						AddOperation(operations, WhereOperation.NotEqual);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.Equal);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.NotEqual);
 						break;
 					case FieldTypeId.String:
 					case FieldTypeId.Text:
-						AddOperation(operations, WhereOperation.Contain);
-						AddOperation(operations, WhereOperation.Equal);
-						AddOperation(operations, WhereOperation.NotEqual);
-						AddOperation(operations, WhereOperation.IsNull);
-						AddOperation(operations, WhereOperation.IsNotNull);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.Contain);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.Equal);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.NotEqual);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.IsNull);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.IsNotNull);
 						break;
 					case FieldTypeId.Guid:
 					case FieldTypeId.Domain:
 					case FieldTypeId.LinkToDocument:
 					case FieldTypeId.LinkToAnyDocument:
-						AddOperation(operations, WhereOperation.Equal);
-						AddOperation(operations, WhereOperation.NotEqual);
-						AddOperation(operations, WhereOperation.IsNull);
-						AddOperation(operations, WhereOperation.IsNotNull);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.Equal);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.NotEqual);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.IsNull);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.IsNotNull);
 						break;
 					case FieldTypeId.LinkToDictionary:
-						AddOperation(operations, WhereOperation.Equal);
-						AddOperation(operations, WhereOperation.NotEqual);
-						AddOperation(operations, WhereOperation.InGroup);
-						AddOperation(operations, WhereOperation.NotInGroup);
-						AddOperation(operations, WhereOperation.IsNull);
-						AddOperation(operations, WhereOperation.IsNotNull);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.Equal);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.NotEqual);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.InGroup);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.NotInGroup);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.IsNull);
+						DictionaryFilterForm.AddOperation(operations, WhereOperation.IsNotNull);
 						break;
 				}
 
@@ -462,7 +419,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 		}
 
 		private string FilterFormFormatting(object data) {
-			return data != null ? GetDisplayOeration((WhereOperation)data) : string.Empty;
+			return data != null ? DictionaryFilterForm.GetDisplayOeration((WhereOperation)data) : string.Empty;
 		}
 
 		private void ValueColumnSetCustomData(BaseColumn sender, object item, object data) {
