@@ -19,6 +19,7 @@ namespace AddIn
         private static int _documentNumber;
         private static decimal _checkTotal;
         private static decimal _checkPaid;
+        private static decimal _checkCash;
         private static readonly List<string> _lines = new List<string>();
 
         /// <summary>Documents printed so far, one text per closed document or report.</summary>
@@ -90,6 +91,7 @@ namespace AddIn
                 _shiftOpen = true;
                 _checkTotal = 0;
                 _checkPaid = 0;
+                _checkCash = 0;
                 _lines.Clear();
                 _lines.Add(CheckType == 2 ? "ВОЗВРАТ ПРИХОДА" : "ПРИХОД");
                 return 0;
@@ -119,6 +121,7 @@ namespace AddIn
                 if (!_checkOpen) return ErrorImproperMode;
                 var sum = Convert.ToDecimal(Summ);
                 _checkPaid += sum;
+                if (TypeClose == 0) _checkCash += sum;
                 _lines.Add($"ОПЛАТА {TypeClose} {sum:0.00}");
                 return 0;
             }
@@ -130,7 +133,9 @@ namespace AddIn
             {
                 if (!_checkOpen) return ErrorImproperMode;
                 if (_checkPaid < _checkTotal) return ErrorImproperMode;
-                var cashDelta = CheckType == 2 ? -_checkTotal : _checkTotal;
+                // Only cash payments (close type 0) move the drawer; the change is given from them.
+                var cash = _checkCash - (_checkPaid - _checkTotal);
+                var cashDelta = CheckType == 2 ? -cash : cash;
                 if (_cash + cashDelta < 0) return ErrorNoCash;
                 _cash += cashDelta;
                 _checkOpen = false;
