@@ -102,6 +102,8 @@ public class ServerJobTests
         good.Name = "Nails";
         good["Price"] = 1.5m;
         context.Repository.SaveChanges(good);
+        // As a user's edit loads it: read back from the database (PostgreSQL gives lower-case column names).
+        good = context.Repository.GetDictionaryItem("Goods", good.Code);
         good["Price"] = 2m;
         context.Repository.SaveChanges(good);
 

@@ -4,6 +4,7 @@ using System.Text;
 using Prisanix.Core;
 using Prisanix.Database;
 using Prisanix.Log;
+using Prisanix.Metadata;
 using NLog;
 
 namespace Prisanix.Server.Log;
@@ -22,17 +23,19 @@ internal sealed class AuditWriter
 
 	/// <summary>
 	/// actionNumber is passed by ref and advances only on successful inserts, so across calls
-	/// successful records get consecutive numbers. tableIndex and number default to -1.
+	/// successful records get consecutive numbers. tableIndex and number default to -1. A field is
+	/// recorded under its name in metaData (rows read from PostgreSQL carry lower-case column names).
 	/// </summary>
-	public void WriteRowChanges(Guid id, ref int actionNumber, KDataRow row, string objType, ICollection<string> skipFields = null, int tableIndex = -1, int number = -1)
+	public void WriteRowChanges(Guid id, ref int actionNumber, KDataRow row, string objType, ICollection<string> skipFields = null, int tableIndex = -1, int number = -1, BaseMetadata metaData = null)
 	{
 		if (row == null || !row.HaveChanges())
 		{
 			return;
 		}
 
-		foreach (string fieldName in row.GetChangedFields())
+		foreach (string rowFieldName in row.GetChangedFields())
 		{
+			string fieldName = metaData?.GetFieldByDbName(rowFieldName)?.DbFieldName ?? rowFieldName;
 			if (skipFields != null && skipFields.Contains(fieldName))
 			{
 				continue;

@@ -141,8 +141,10 @@ public class ServerLog : Prisanix.Log.Log
 
 		var rawData = obj.GetRawData();
 		var actionNumber = 0;
+		Prisanix.Metadata.BaseMetadata metaData = obj switch { DocumentObject d => d.MetaData.CommonMetaData,
+			DictionaryObject d => d.MetaData, ConstantsObject c => c.MetaData, AttachmentObject a => a.MetaData, _ => null };
 
-		_auditWriter.WriteRowChanges(logId, ref actionNumber, rawData, obj.GetType().ToString(), null, -1, -1);
+		_auditWriter.WriteRowChanges(logId, ref actionNumber, rawData, obj.GetType().ToString(), null, -1, -1, metaData);
 
 		if (obj is not DocumentObject docObj)
 		{
@@ -150,7 +152,7 @@ public class ServerLog : Prisanix.Log.Log
 		}
 
 		rawData = docObj.GetAddRawData();
-		_auditWriter.WriteRowChanges(logId, ref actionNumber, rawData, null, new List<string> { docObj.MetaData.DocCodeField }, -1, -1);
+		_auditWriter.WriteRowChanges(logId, ref actionNumber, rawData, null, new List<string> { docObj.MetaData.DocCodeField }, -1, -1, docObj.MetaData);
 
 		if (Settings.AuditMode == Prisanix.Log.LogAuditMode.Base
 			|| (Settings.AuditMode == Prisanix.Log.LogAuditMode.AllFiltered && Settings.Documents.All(x => x.Name != docObj.ObjectName)))
@@ -173,7 +175,7 @@ public class ServerLog : Prisanix.Log.Log
 				var number = DataConverter.ToInt32(rawData[table.MetaData.DocTableNumberField]);
 
 				_auditWriter.WriteRowChanges(logId, ref actionNumber, rawData, null,
-					new List<string> { table.MetaData.DocTableNumberField, table.MetaData.DocTableOwnerField }, tableIndex, number);
+					new List<string> { table.MetaData.DocTableNumberField, table.MetaData.DocTableOwnerField }, tableIndex, number, table.MetaData);
 			}
 		}
 	}
