@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace Prisanix.Host.Core;
@@ -43,6 +44,9 @@ public static class HostOsServiceInstaller
             "After=network.target\n\n" +
             "[Service]\n" +
             "Type=notify\n" +
+            // The settings of this machine that the host reads (the saved passwords' key, its files, addresses), when set here.
+            string.Concat(new[] { "PRISANIX_CONFIG_KEY", "PRISANIX_CONFIG_IV", "PRISANIX_HOST_SETTING", "PRISANIX_HOST_ADMIN_URL", "PRISANIX_HOST_HTTP_URL" }
+                .Where(n => Environment.GetEnvironmentVariable(n) != null).Select(n => $"Environment=\"{n}={Environment.GetEnvironmentVariable(n)}\"\n")) +
             $"ExecStart={exePath} --service\n" +
             $"WorkingDirectory={AppDomain.CurrentDomain.BaseDirectory}\n" +
             "Restart=on-failure\n\n" +
