@@ -35,7 +35,7 @@ namespace SettingUpdater {
                 // An existing entry gets the given path, server and database.
                 if (existingServer != null) {
                     existingServer.SetAttributeValue("FileName", filename);
-                    existingServer.SetAttributeValue("SQLServer", sqlserver);
+                    existingServer.SetAttributeValue("SqlServer", sqlserver);
                     existingServer.SetAttributeValue("Database", database);
                     doc.Save(filePath);
                 } else {
@@ -45,7 +45,7 @@ namespace SettingUpdater {
             new XAttribute("Provider", provider),
             new XAttribute("Name", name),
             new XAttribute("FileName", filename),
-            new XAttribute("SQLServer", sqlserver),
+            new XAttribute("SqlServer", sqlserver),
             new XAttribute("Database", database),
             new XAttribute("User", ""),
             new XAttribute("Password", "rGtZDjjSh+nzws+S+GaArQ=="))

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Prisanix.Core;
+using Prisanix.UI.WinForms.Controls;
 using Xunit;
 
 namespace SettingUpdater.Tests
@@ -40,6 +42,19 @@ namespace SettingUpdater.Tests
             // Any other action removes the entry whose Provider and Name both match.
             Run("-action", "Remove", "-file", file, "-provider", "SQLite", "-name", "Shop");
             Assert.Equal("Other", (string)Entries(file).Single().Attribute("Name"));
+            File.Delete(file);
+        }
+
+        [Fact]
+        public void AddedEntryReadsBackWithItsServer()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "<Configs />");
+            Run("-action", "AddOrUpdate", "-file", file, "-provider", "PostgreSQL", "-name", "Shop", "-server", "127.0.0.1", "-database", "shop");
+
+            // Read as the desktop app reads its list of configurations (017 SelectForm).
+            var config = (ServerConfig)ParametrizedObject.Load<BaseConfig>(file).Single();
+            Assert.Equal("127.0.0.1", config.SqlServer);
             File.Delete(file);
         }
 
