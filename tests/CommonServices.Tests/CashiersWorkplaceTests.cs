@@ -108,6 +108,8 @@ public class CashiersWorkplaceTests
 
         var printed = journal.Skip(before).ToArray();
         Assert.Contains(printed, p => p.Contains("Хлеб") && p.Contains("60.00"));
+        // The receipt carries the cashier that the shift's documents get: this user has no cashier's full name, so his name.
+        Assert.Contains(printed, p => p.Contains("Хлеб") && p.Contains("[1021] " + context.Users.CurrentUser.Name + "\n"));
         Assert.Contains(printed, p => p.Contains("X-ОТЧЕТ"));
         Assert.Contains(printed, p => p.Contains("Z-ОТЧЕТ"));
         // The Z-report posts the shift's sales: the rests of the shop fall by the two loaves sold.

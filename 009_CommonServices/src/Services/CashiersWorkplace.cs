@@ -1804,6 +1804,8 @@ namespace CommonServices.Services
         {
             var replaceFields = new Dictionary<string, object>();
             replaceFields.Add("CardPrintLines", cardPrintLines);
+            // A user without the cashier's full name prints under his name, as SetCashierFields gives it.
+            replaceFields.Add("Автор.ФИО кассира", doc["Автор"].ToString());
 
             var template =
                 new PrintableDocumentTemplate("Receipt.rt", AppContext, doc);
