@@ -900,10 +900,15 @@ public class AvaloniaGridView : UserControl, IGridView, IGridDataEditor
         }
     }
 
-    // The rows the grid shows are the presentations RebuildRows fills.
+    // The rows the grid shows are the presentations RebuildRows fills; its selection and cell edits come back here.
     public AvaloniaGridView()
     {
         _dataGrid.ItemsSource = _rows;
+        _columns.CollectionChanged += ColumnsOnCollectionChanged;
+        _dataGrid.SelectionChanged += DataGridOnSelectionChanged;
+        _dataGrid.BeginningEdit += DataGridOnBeginningEdit;
+        _dataGrid.PreparingCellForEdit += DataGridOnPreparingCellForEdit;
+        _dataGrid.CellEditEnding += DataGridOnCellEditEnding;
         EnsureRootLayout();
     }
 
