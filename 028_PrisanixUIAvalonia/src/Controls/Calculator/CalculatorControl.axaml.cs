@@ -51,6 +51,8 @@ public partial class CalculatorControl : UserControl
         ApplyChromeVisibility();
         UpdateDisplayFromValue();
         AmountTextBox.TextChanged += AmountTextBox_OnTextChanged;
+        // Tunnelled: the TextBox itself handles the text input before a bubbling handler sees it.
+        AmountTextBox.AddHandler(TextInputEvent, AmountTextBox_OnTextInput, RoutingStrategies.Tunnel);
     }
 
     public decimal Value
