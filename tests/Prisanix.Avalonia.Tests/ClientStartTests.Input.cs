@@ -1,0 +1,161 @@
+using System.Windows.Input;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Prisanix.UI.Avalonia.Dialogs;
+using Prisanix.UI.Avalonia.Dictionaries;
+using Prisanix.UI.Avalonia.Grid;
+using Prisanix.UI.Avalonia.Helpers;
+using Prisanix.UI.Avalonia.ServiceForms;
+using Prisanix.UI.Avalonia.Shell;
+using Prisanix.UI.Avalonia.ViewModels;
+using Xunit;
+
+namespace Prisanix.Avalonia.Tests;
+
+/// <summary>The client's jobs driven as the user does: pointer and keys on the grids, then the buttons.</summary>
+public partial class ClientStartTests
+{
+    [Fact]
+    public void DictionaryItemValuesTypedIntoThePropertyGridAreSaved()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Typist", "secret");
+            var main = await LogInAsync("Typist");
+            var windows = ((MainViewModel)main.DataContext!).Windows;
+            var document = await AvaloniaDictionaryUtils.ShowDictionaryListFormAsync(
+                windows, main, "Goods", null, dialogs: new AvaloniaDialogService(main));
+            await ShownAsync(main);
+            Press(main, document!.ListControl.AddCommand);
+            for (var i = 0; i < 100 && !windows.Windows.OfType<DefaultDictionaryEditDocumentViewModel>().Any(); i++)
+                await Task.Delay(50);
+            var edit = windows.Windows.OfType<DefaultDictionaryEditDocumentViewModel>().Single().Edit;
+
+            // The value cells: double-click, type, Enter; then OK.
+            var grid = await ShownAsync(main, "#SystemFields/Name");
+            await TypeIntoCellAsync(main, grid, "#SystemFields/Name", "Apples");
+            await TypeIntoCellAsync(main, grid, "Price", "12.50");
+            Press(main, edit.SaveAndCloseCommand);
+            for (var i = 0; i < 100 && !edit.Accepted; i++)
+                await Task.Delay(50);
+            var saved = KApp.Context.Repository.GetDictionaryItem("Goods", edit.Object.Code);
+            Assert.Equal("Apples", saved.Name);
+            Assert.Equal(12.50m, Convert.ToDecimal(saved["Price"].GetValue()));
+            main.Close();
+        });
+    }
+
+    [Fact]
+    public void DictionarySelectorReturnsTheRowClicked()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Picker", "secret");
+            var main = await LogInAsync("Picker");
+            var goods = new[] { "Almonds", "Walnuts" }.Select(name =>
+            {
+                var good = KApp.Context.Repository.CreateDictionaryItem("Goods");
+                good.Name = name;
+                KApp.Context.Repository.SaveChanges(good);
+                return good.Code;
+            }).ToList();
+            var (form, part) = await NewIncomeAsync(main);
+
+            // The Add button: the second good clicked in its list, Select, the quantity's OK.
+            await ShownAsync(main);
+            Press(main, part.AddDefaultCommand);
+            var listWindow = await OwnedAsync<DictionaryListFormWindow>(main);
+            var list = ((DictionaryListDocumentViewModel)listWindow.DataContext!).ListControl;
+            Click(listWindow, RowShowing(await ShownAsync(listWindow, "Walnuts"), "Walnuts"));
+            Press(listWindow, list.SelectElementCommand);
+            var digit = await OwnedAsync<Window>(main);
+            Press(digit, digit.GetVisualDescendants().OfType<Button>().First(b => b.IsDefault).Command!);
+            for (var i = 0; i < 100 && form.Document.Tables[0].Count == 0; i++)
+                await Task.Delay(50);
+            Press(main, form.SaveCommand);
+            for (var i = 0; i < 100 && form.Document.IsNew; i++)
+                await Task.Delay(50);
+            var lines = KApp.Context.Repository.GetDocument(form.Document.Code).Tables[0];
+            Assert.Equal(1, lines.Count);
+            lines.SelectedIndex = 0;
+            Assert.Equal(goods[1], Convert.ToInt32(lines["Good"].GetValue()));
+            main.Close();
+        });
+    }
+
+    [Fact]
+    public void FormPickerOpensTheRowClicked()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Processor", "secret");
+            var main = await LogInAsync("Processor");
+            var windows = ((MainViewModel)main.DataContext!).Windows;
+
+            // The processing picker: "Markup" clicked, OK.
+            var picking = AvaloniaLinkHelper.ProcessLinkAsync("prisanix://ProcessingList");
+            var picker = await OwnedAsync<SelectFromTableWindow>(main);
+            Click(picker, RowShowing(await ShownAsync(picker, "Markup"), "Markup"));
+            Press(picker, ((SelectFromTableViewModel)picker.DataContext!).OkCommand);
+            await picking;
+            Assert.Equal("Markup", windows.Windows.OfType<MetadataFormDocumentViewModel>().Single().FormMetadata.Name);
+            main.Close();
+        });
+    }
+
+    /// <summary>Waits until the window shows a grid row with the text (any grid when null); returns that grid.</summary>
+    private static async Task<AvaloniaGridView> ShownAsync(Window window, string? text = null)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            var grid = window.GetVisualDescendants().OfType<AvaloniaGridView>()
+                .FirstOrDefault(g => text == null || g.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text));
+            if (grid != null)
+                return grid;
+            await Task.Delay(50);
+        }
+        throw new Exception("No grid shows " + text);
+    }
+
+    /// <summary>The grid row that shows the text.</summary>
+    private static DataGridRow RowShowing(Control grid, string text) =>
+        grid.GetVisualDescendants().OfType<DataGridRow>()
+            .First(r => r.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text));
+
+    /// <summary>Double-clicks the value (second) cell of the row labelled so, types the text key by key, presses Enter.</summary>
+    private static async Task TypeIntoCellAsync(Window window, Control grid, string label, string text)
+    {
+        var cell = RowShowing(grid, label).GetVisualDescendants().OfType<DataGridCell>().ElementAt(1);
+        Click(window, cell);
+        Click(window, cell);
+        await Task.Delay(50);
+        Dispatcher.UIThread.RunJobs();
+        foreach (var key in text)
+            window.KeyTextInput(key.ToString());
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        window.KeyRelease(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>Clicks the window's button of the command.</summary>
+    private static void Press(Window window, ICommand command)
+    {
+        window.UpdateLayout();
+        Click(window, window.GetVisualDescendants().OfType<Button>().First(b => b.Command == command && b.IsEffectivelyVisible));
+    }
+
+    /// <summary>A left click with the pointer at the middle of the control.</summary>
+    private static void Click(Window window, Control control)
+    {
+        var point = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+}
