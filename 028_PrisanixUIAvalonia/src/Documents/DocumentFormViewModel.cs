@@ -171,6 +171,8 @@ public partial class DocumentFormViewModel : ObservableObject
                     return false;
                 if (!await Runtime.TryDoActionsAsync("CreateObject").ConfigureAwait(true))
                     return false;
+                // A new document gets its number once its creation events have filled it.
+                Document.GenerateNumber();
             }
 
             if (!await Runtime.TryDoActionsAsync("BeforeOpen").ConfigureAwait(true))
