@@ -44,7 +44,7 @@ public partial class ClientStartTests
         });
     }
 
-    /// <summary>Clicks the window's shown button that matches with the pointer (pressed and released over its middle).</summary>
+    /// <summary>Waits until the window shows an enabled button that matches, then clicks it.</summary>
     private static async Task ClickShownButtonAsync(Window window, Func<Button, bool> match)
     {
         Button button = null;
@@ -55,9 +55,6 @@ public partial class ClientStartTests
             await Task.Delay(50);
         }
         Assert.NotNull(button);
-        var point = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
-        window.MouseMove(point);
-        window.MouseDown(point, MouseButton.Left);
-        window.MouseUp(point, MouseButton.Left);
+        Click(window, button);
     }
 }
