@@ -35,10 +35,10 @@ public partial class ClientStartTests
                 await Task.Delay(50);
             var edit = windows.Windows.OfType<DefaultDictionaryEditDocumentViewModel>().Single().Edit;
 
-            // The value cells: double-click, type, Enter; then OK.
+            // The value cells: double-click, type, Enter; the price left open, then OK.
             var grid = await ShownAsync(main, "#SystemFields/Name");
             await TypeIntoCellAsync(main, grid, "#SystemFields/Name", "Apples");
-            await TypeIntoCellAsync(main, grid, "Price", "12.50");
+            await TypeIntoCellAsync(main, grid, "Price", "12.50", enter: false);
             Press(main, edit.SaveAndCloseCommand);
             for (var i = 0; i < 100 && !edit.Accepted; i++)
                 await Task.Delay(50);
@@ -128,8 +128,8 @@ public partial class ClientStartTests
         grid.GetVisualDescendants().OfType<DataGridRow>()
             .First(r => r.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text));
 
-    /// <summary>Double-clicks the value (second) cell of the row labelled so, types the text key by key, presses Enter.</summary>
-    private static async Task TypeIntoCellAsync(Window window, Control grid, string label, string text)
+    /// <summary>Double-clicks the value (second) cell of the row labelled so, types the text key by key, presses Enter unless told not to.</summary>
+    private static async Task TypeIntoCellAsync(Window window, Control grid, string label, string text, bool enter = true)
     {
         var cell = RowShowing(grid, label).GetVisualDescendants().OfType<DataGridCell>().ElementAt(1);
         Click(window, cell);
@@ -138,8 +138,11 @@ public partial class ClientStartTests
         Dispatcher.UIThread.RunJobs();
         foreach (var key in text)
             window.KeyTextInput(key.ToString());
-        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
-        window.KeyRelease(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        if (enter)
+        {
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            window.KeyRelease(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        }
         Dispatcher.UIThread.RunJobs();
     }
 

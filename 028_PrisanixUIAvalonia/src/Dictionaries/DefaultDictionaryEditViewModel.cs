@@ -179,6 +179,8 @@ public partial class DefaultDictionaryEditViewModel : ObservableObject
 
         try
         {
+            // A value cell still open (left by a click on OK or Save) is ended by its grid first.
+            ValueColumn.DataEditor?.EndEdit();
             // SaveChanges may hand back another instance, which then replaces Object so later
             // saves and the caller's result use it.
             EventResult? result = Context.Repository.SaveChanges(Object);
