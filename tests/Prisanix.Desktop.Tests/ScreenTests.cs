@@ -119,6 +119,31 @@ namespace Prisanix.Desktop.Tests
             WaitUntil(() => driver.Read(mainForm, () => KApp.Context.Repository.GetDictionaryItem("Goods", code).IsDeleted), "the item was not marked deleted");
         }
 
+        /// <summary>
+        /// The list stays usable after the item form that it opened is saved and closed: its Add
+        /// button, shown again, opens the next new item.
+        /// </summary>
+        [Fact]
+        public void DictionaryListAddsTwoItemsOneAfterTheOther() => RunJob(nameof(TwoItemsJob));
+
+        private static void TwoItemsJob(DesktopDriver driver, MainForm mainForm)
+        {
+            Link(driver, mainForm, "prisanix://Dictionary/Goods/List");
+            var listForm = driver.WaitForm<DictionaryListForm>();
+            var list = driver.Read(listForm, () => Find<DictionaryList>(listForm));
+            var add = DesktopDriver.Field<ToolStripButton>(list, "_newElementButton");
+            foreach (string name in new[] { "Apple", "Pear" })
+            {
+                Assert.True(driver.Read(list, () => add.Visible), "the list's Add button is not shown");
+                driver.Press(list, add);
+                var itemForm = driver.WaitForm<DefaultDictionaryForm>();
+                driver.Post(itemForm, () => itemForm.Editors["Name"].Text = name);
+                driver.Post(itemForm, () => DesktopDriver.Field<Button>(itemForm, "_okButton").PerformClick());
+                WaitUntil(() => itemForm.IsDisposed || !itemForm.Visible, "the new item's form did not close");
+                Assert.Equal(name, driver.Read(mainForm, () => KApp.Context.Repository.GetDictionaryItem("Goods", itemForm.Object.Code).Name));
+            }
+        }
+
         [Fact]
         public void ConstantsAreEditedAndSaved() => RunJob(nameof(ConstantsJob));
 

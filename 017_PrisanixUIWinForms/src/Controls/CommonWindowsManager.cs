@@ -57,7 +57,9 @@ namespace Prisanix.UI.WinForms.Controls
                     var lastForm = ControlsHelper.ContentPanel.Controls.Count > 0 ? ControlsHelper.ContentPanel.Controls[0] as Form : null;
                     if (lastForm?.ActiveControl != null) _formsLastFocus[lastForm] = lastForm?.ActiveControl;
 
-                    form.TopLevel = false;
+                    // Mono hides a shown form whenever TopLevel is set, also to the value it has, so a form
+                    // coming back (already not top-level) keeps its visibility.
+                    if (form.TopLevel) form.TopLevel = false;
                   
                     ControlsHelper.ContentPanel.Controls.Clear();
                     ControlsHelper.ContentPanel.Controls.Add(form);
