@@ -153,6 +153,38 @@ namespace Prisanix.Desktop.Tests
         }
 
         /// <summary>
+        /// The Income form's Print runs the document's print form: the service fills Income.tcr
+        /// with the open document and its lines, and the report opens in the viewer.
+        /// </summary>
+        [Fact]
+        public void IncomeIsPrintedFromItsForm() => RunJob(nameof(IncomePrintJob));
+
+        private static void IncomePrintJob(DesktopDriver driver, MainForm mainForm)
+        {
+            int nuts = AddIncomeGood(driver, mainForm, "Nuts");
+            // Test data: a saved Income with a line of 5 of the good.
+            Guid code = driver.Read(mainForm, () =>
+            {
+                var doc = KApp.Context.Repository.CreateDocument("Income");
+                doc["Comment"] = "Printed";
+                doc.Tables[0].Add();
+                doc.Tables[0]["Good"] = nuts;
+                doc.Tables[0]["Quantity"] = 5m;
+                KApp.Context.Repository.SaveChanges(doc);
+                return doc.Code;
+            });
+
+            Link(driver, mainForm, "prisanix://Document/Income/Open/" + code);
+            var docForm = driver.WaitForm<DocumentForm>();
+            driver.Press(docForm, DesktopDriver.Field<Button>(docForm, "_printButton"));
+            var viewer = driver.WaitForm<Prisanix.UI.WinForms.Controls.ViewReportForm>();
+            var texts = driver.Read(viewer, () => DesktopDriver.ReportTexts(viewer));
+            Assert.Contains("Printed", texts);
+            Assert.Contains("Nuts", texts);
+            Assert.Contains("5.000", texts);
+        }
+
+        /// <summary>
         /// Test data: an Excel sheet, written by the program's own Excel export, with a header row
         /// (Good, Quantity) and a row per good.
         /// </summary>
