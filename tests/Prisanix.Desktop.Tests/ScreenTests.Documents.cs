@@ -182,6 +182,11 @@ namespace Prisanix.Desktop.Tests
             Assert.Contains("Printed", texts);
             Assert.Contains("Nuts", texts);
             Assert.Contains("5.000", texts);
+
+            // Closed, the viewer gives the document's window back as it was: its lines' columns once.
+            driver.Post(viewer, () => viewer.Close());
+            WaitShowingMessages(driver, () => driver.Read(docForm, () => docForm.Visible), "the document's window did not come back");
+            Assert.Equal(3, driver.Read(docForm, () => Find<Grid>(Find<DocTablePart>(docForm.Content)).Columns.Count));
         }
 
         /// <summary>

@@ -57,12 +57,19 @@ namespace Prisanix.UI.WinForms.Controls
                     var lastForm = ControlsHelper.ContentPanel.Controls.Count > 0 ? ControlsHelper.ContentPanel.Controls[0] as Form : null;
                     if (lastForm?.ActiveControl != null) _formsLastFocus[lastForm] = lastForm?.ActiveControl;
 
-                    // Mono hides a shown form whenever TopLevel is set, also to the value it has, so a form
-                    // coming back (already not top-level) keeps its visibility.
-                    if (form.TopLevel) form.TopLevel = false;
-                  
-                    ControlsHelper.ContentPanel.Controls.Clear();
-                    ControlsHelper.ContentPanel.Controls.Add(form);
+                    // The forms stay in the panel and only the top one is shown: under Mono a form added to
+                    // the panel again gets new handles (its user controls run their Load once more) and
+                    // setting TopLevel hides a shown form.
+                    bool back = form.Parent == ControlsHelper.ContentPanel;
+                    if (!back)
+                    {
+                        form.TopLevel = false;
+                        ControlsHelper.ContentPanel.Controls.Add(form);
+                    }
+                    foreach (var other in ControlsHelper.ContentPanel.Controls.OfType<Form>().Where(f => f != form).ToList())
+                        other.Visible = false;
+                    form.BringToFront();
+                    if (back) form.Visible = true;
                 }
 
 
