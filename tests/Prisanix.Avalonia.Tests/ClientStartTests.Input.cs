@@ -30,7 +30,7 @@ public partial class ClientStartTests
             var document = await AvaloniaDictionaryUtils.ShowDictionaryListFormAsync(
                 windows, main, "Goods", null, dialogs: new AvaloniaDialogService(main));
             await ShownAsync(main);
-            Press(main, document!.ListControl.AddCommand);
+            await PressAsync(main, document!.ListControl.AddCommand);
             for (var i = 0; i < 100 && !windows.Windows.OfType<DefaultDictionaryEditDocumentViewModel>().Any(); i++)
                 await Task.Delay(50);
             var edit = windows.Windows.OfType<DefaultDictionaryEditDocumentViewModel>().Single().Edit;
@@ -39,7 +39,7 @@ public partial class ClientStartTests
             var grid = await ShownAsync(main, "#SystemFields/Name");
             await TypeIntoCellAsync(main, grid, "#SystemFields/Name", "Apples");
             await TypeIntoCellAsync(main, grid, "Price", "12.50", enter: false);
-            Press(main, edit.SaveAndCloseCommand);
+            await PressAsync(main, edit.SaveAndCloseCommand);
             for (var i = 0; i < 100 && !edit.Accepted; i++)
                 await Task.Delay(50);
             var saved = KApp.Context.Repository.GetDictionaryItem("Goods", edit.Object.Code);
@@ -67,16 +67,16 @@ public partial class ClientStartTests
 
             // The Add button: the second good clicked in its list, Select, the quantity's OK.
             await ShownAsync(main);
-            Press(main, part.AddDefaultCommand);
+            await PressAsync(main, part.AddDefaultCommand);
             var listWindow = await OwnedAsync<DictionaryListFormWindow>(main);
             var list = ((DictionaryListDocumentViewModel)listWindow.DataContext!).ListControl;
             Click(listWindow, RowShowing(await ShownAsync(listWindow, "Walnuts"), "Walnuts"));
-            Press(listWindow, list.SelectElementCommand);
+            await PressAsync(listWindow, list.SelectElementCommand);
             var digit = await OwnedAsync<Window>(main);
-            Press(digit, digit.GetVisualDescendants().OfType<Button>().First(b => b.IsDefault).Command!);
+            await PressAsync(digit, digit.GetVisualDescendants().OfType<Button>().First(b => b.IsDefault).Command!);
             for (var i = 0; i < 100 && form.Document.Tables[0].Count == 0; i++)
                 await Task.Delay(50);
-            Press(main, form.SaveCommand);
+            await PressAsync(main, form.SaveCommand);
             for (var i = 0; i < 100 && form.Document.IsNew; i++)
                 await Task.Delay(50);
             var lines = KApp.Context.Repository.GetDocument(form.Document.Code).Tables[0];
@@ -100,7 +100,7 @@ public partial class ClientStartTests
             var picking = AvaloniaLinkHelper.ProcessLinkAsync("prisanix://ProcessingList");
             var picker = await OwnedAsync<SelectFromTableWindow>(main);
             Click(picker, RowShowing(await ShownAsync(picker, "Markup"), "Markup"));
-            Press(picker, ((SelectFromTableViewModel)picker.DataContext!).OkCommand);
+            await PressAsync(picker, ((SelectFromTableViewModel)picker.DataContext!).OkCommand);
             await picking;
             Assert.Equal("Markup", windows.Windows.OfType<MetadataFormDocumentViewModel>().Single().FormMetadata.Name);
             main.Close();
@@ -146,11 +146,22 @@ public partial class ClientStartTests
         Dispatcher.UIThread.RunJobs();
     }
 
-    /// <summary>Clicks the window's button of the command.</summary>
-    private static void Press(Window window, ICommand command)
+    /// <summary>Waits until the window shows an enabled button of the command, then clicks it.</summary>
+    private static async Task PressAsync(Window window, ICommand command)
     {
-        window.UpdateLayout();
-        Click(window, window.GetVisualDescendants().OfType<Button>().First(b => b.Command == command && b.IsEffectivelyVisible));
+        Button? button = null;
+        for (var i = 0; i < 100; i++)
+        {
+            window.UpdateLayout();
+            button = window.GetVisualDescendants().OfType<Button>()
+                .FirstOrDefault(b => b.Command == command && b.IsEffectivelyVisible && b.IsEffectivelyEnabled);
+            if (button != null)
+                break;
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        Assert.NotNull(button);
+        Click(window, button!);
     }
 
     /// <summary>A left click with the pointer at the middle of the control.</summary>
