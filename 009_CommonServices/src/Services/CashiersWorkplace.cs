@@ -1559,14 +1559,14 @@ namespace CommonServices.Services
 
             EventResult result = AppContext.Repository.ProcessDocumentTo(receipt, DocumentStatus.Registered);
             // If registration is refused, the number is released, the document is saved, and it is
-            // moved back to Formed. It is not deleted, so CreateReceiptDoc reuses it on the next
+            // moved back to Unregistered. It is not deleted, so CreateReceiptDoc reuses it on the next
             // attempt.
             if (result.Canceled) 
             {
                 receipt.TryCancelNumber();
                 AppContext.Repository.SaveChanges(receipt);
 
-                AppContext.Repository.ProcessDocumentTo(receipt, DocumentStatus.Registered);
+                AppContext.Repository.ProcessDocumentTo(receipt, DocumentStatus.Unregistered);
                 context.Alert(string.Format(GetLocalString($"#RMK/FailedToReg"), receipt, result.CancelReason));
                 context.Cancel("");
                 return;
@@ -1616,10 +1616,10 @@ namespace CommonServices.Services
             var client = (DictionaryObject)Context["Client"];
 
             var receipt = (DocumentObject)Context["Doc"];
-            // A receipt that is still only Formed, for example after a failed registration or
+            // A receipt that is still Unregistered, for example after a failed registration or
             // after CancelRun, is reused and emptied, so a retry does not create a second
             // document.
-            if (receipt != null && receipt.Status == DocumentStatus.Registered)
+            if (receipt != null && receipt.Status == DocumentStatus.Unregistered)
             {
                 receipt.Amount = 0;
                 foreach (var tableObject in receipt.Tables)
@@ -1770,7 +1770,7 @@ namespace CommonServices.Services
         public void CancelRun(MethodContext context)
         {
             var receipt = (DocumentObject)context["Doc"];
-            AppContext.Repository.ProcessDocumentTo(receipt, DocumentStatus.Registered);
+            AppContext.Repository.ProcessDocumentTo(receipt, DocumentStatus.Unregistered);
         }
 
         /// <summary>
@@ -2045,7 +2045,7 @@ namespace CommonServices.Services
                 .Select("Код")
                 .Select("Дата")
                 .Select("Номер")
-                .Where("Статус", WhereOperation.Equal, (int) DocumentStatus.Registered);
+                .Where("Статус", WhereOperation.Equal, (int) DocumentStatus.Unregistered);
 
             var result = AppContext.Repository.ExecuteQuery(criteria);
             while(result.Read())
