@@ -119,6 +119,76 @@ public class CashiersWorkplaceTests
         Assert.Equal(8m, (decimal)rests["Количество"]);
     }
 
+    /// <summary>Opens the shift, scans the good twice (60.00), pays 100 in cash and runs the receipt.</summary>
+    static MethodContext Sell(KAppContext context, DictionaryObject store, DictionaryObject pos, params object[] nameValues)
+    {
+        Call(context, "РМК администратор", "OpenShift", "pos", pos.Code);
+        var table = new List<KDataRow>();
+        for (int i = 0; i < 2; i++)
+            table = (List<KDataRow>)Call(context, "РМК", "ScanerRead", "ScanerData", Barcode, "Store", store.Code, "Table", table)["Table"].GetValue();
+        var pays = Call(context, "РМК", "AddPayment", "PayAmount", 100m, "PayType", 0, "Amount", 60m, "PaysTable", new List<KDataRow>(), "OddAmount", -60m);
+        var sold = Call(context, "РМК", "Run", new object[] { "Pos", pos.Code, "Store", store.Code, "Table", table, "Amount", 60m,
+            "PaysTable", pays["PaysTable"].GetValue(), "OddAmount", 40m }.Concat(nameValues).ToArray());
+        Assert.False(sold.Canceled, sold.CancelReason + sold.AlertMessage);
+        return sold;
+    }
+
+    static decimal Sold(KAppContext context)
+    {
+        var sales = context.Repository.ExecuteQuery(new QueryCriteria("Продажи").Sum("Количество"));
+        return sales.Read() && !sales["Количество"].IsNull() ? (decimal)sales["Количество"] : 0m;
+    }
+
+    [Fact]
+    public void ReceiptGetsANumber()
+    {
+        UseAtolPrinter();
+        var (context, store, pos, _) = Shop();
+
+        var receipt = (DocumentObject)Sell(context, store, pos)["Doc"];
+
+        Assert.Equal("Ч-000001", receipt.Number);
+    }
+
+    [Fact]
+    public void CancelRunUnpostsTheReceipt()
+    {
+        UseAtolPrinter();
+        var (context, store, pos, _) = Shop();
+        var sold = Sell(context, store, pos);
+        Assert.Equal(2m, Sold(context));
+
+        var cancelled = Call(context, "РМК", "CancelRun", "Doc", sold["Doc"].GetValue());
+
+        var receipt = context.Repository.GetDocument(((DocumentObject)cancelled["Doc"]).Code);
+        Assert.Equal(DocumentStatus.Unregistered, receipt.Status);
+        Assert.Equal(0m, Sold(context));
+    }
+
+    [Fact]
+    public void PreReceiptIsSavedListedAndFilledIntoANewReceipt()
+    {
+        UseAtolPrinter();
+        var (context, store, pos, good) = Shop();
+        var table = (List<KDataRow>)Call(context, "РМК", "ScanerRead", "ScanerData", Barcode, "Store", store.Code, "Table", new List<KDataRow>())["Table"].GetValue();
+        table = (List<KDataRow>)Call(context, "РМК", "ScanerRead", "ScanerData", Barcode, "Store", store.Code, "Table", table)["Table"].GetValue();
+
+        var saved = Call(context, "РМК", "SaveToPreReceipt", "Table", table);
+        Assert.Equal("Сохранен предварительный чек № ПЧ-000001", saved.AlertMessage);
+        var list = (List<KDataRow>)Call(context, "РМК", "LoadPreReceiptsList")["PreReceiptsList"].GetValue();
+        Assert.Equal("ПЧ-000001", (string)list.Single()["Number"]);
+
+        var filled = Call(context, "РМК", "FillFromPreReceipt", "PreReceiptsList", list, "PreReceiptIndex", 0, "Table", new List<KDataRow>());
+        var row = ((List<KDataRow>)filled["Table"].GetValue()).Single();
+        Assert.Equal(good.Code, (int)row["Code"]);
+        Assert.Equal(2m, (decimal)row["Quantity"]);
+        Assert.Equal(60m, (decimal)filled["Amount"]);
+
+        // The receipt run from the draft closes it: the list of open drafts is empty again.
+        Sell(context, store, pos, "PreReceipt", filled["PreReceipt"].GetValue());
+        Assert.Empty((List<KDataRow>)Call(context, "РМК", "LoadPreReceiptsList")["PreReceiptsList"].GetValue());
+    }
+
     [Fact]
     public void ReceiptWhosePaymentsDoNotMakeItsAmountIsRefused()
     {

@@ -121,6 +121,27 @@ public class GoodsDocumentsTests
     }
 
     [Fact]
+    public void ProductionOfASetPostsItsComponents()
+    {
+        var context = ServerFixture.Start();
+        var store = context.NewItem("Склады", "Main");
+        var cup = context.NewItem("Товары", "Cup");
+        var saucer = context.NewItem("Товары", "Saucer");
+        var set = context.NewItem("Товары", "Tea set", "Тип товара", 2);
+        context.NewItem("Товары набора", "1", "Owner", set.Code, "Товар", cup.Code, "Количество", 2m);
+        context.NewItem("Товары набора", "2", "Owner", set.Code, "Товар", saucer.Code, "Количество", 1m);
+        Post(context, "Приход товаров", d => { d["Склад"] = store.Code; d["Операция"] = 2; }, (cup.Code, 10m, 500m), (saucer.Code, 5m, 100m));
+
+        var doc = Post(context, "Производство", d => { d["Склад"] = store.Code; d["По плану"] = true; }, (set.Code, 3m, 0m));
+
+        Assert.Equal(4m, Rest(context, store.Code, cup.Code));
+        Assert.Equal(2m, Rest(context, store.Code, saucer.Code));
+        Assert.Equal(3m, Rest(context, store.Code, set.Code));
+        // 6 cups at 50 and 3 saucers at 20.
+        Assert.Equal(360m, doc.Amount);
+    }
+
+    [Fact]
     public void PricingSetsTheSalePrices()
     {
         var context = ServerFixture.Start();
