@@ -44,6 +44,9 @@ namespace CellReport.Avalonia
             set
             {
                 _presenter = value;
+                // The cached draw operation holds the presenter it was made with, so a new
+                // presenter gets a new one.
+                _cachedDrawOp = null;
                 // Inversion is reapplied on assignment so a new presenter picks up the current
                 // mode and theme at once.
                 ApplyInversionToPresenter();
@@ -124,8 +127,8 @@ namespace CellReport.Avalonia
 
             var rect = new Rect(0, 0, Bounds.Width, Bounds.Height);
 
-            // The draw operation is rebuilt only when the size changes; a changed background color
-            // or presenter alone keeps the cached one.
+            // The draw operation is rebuilt when the size or the presenter changes; a changed
+            // background color alone keeps the cached one.
             if (_cachedDrawOp == null || _lastDrawBounds != rect)
             {
                 _cachedDrawOp = new CustomDrawOp(rect, this, Presenter, parColor.ToSKColor());

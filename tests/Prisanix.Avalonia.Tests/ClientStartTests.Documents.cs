@@ -121,6 +121,8 @@ public partial class ClientStartTests
             var importing = part.ProcessSequenceAsync(part.AddSequences.Single(s => s.FromExcel).Sequence);
             var region = await OwnedAsync<ExcelImportRegionWindow>(main);
             var selection = region.GetLogicalDescendants().OfType<CellReport.Avalonia.PresentControl>().Single().Presenter;
+            // The preview shows the quantity's number.
+            Assert.Equal("7", ((CellReport.Core.Contents.TextBasedContent)selection.Manager.GetCell(1, 1).Content).GetText());
             selection.StartSelection = new CellReport.Core.CellLocation { Row = 0, Column = 0 };
             selection.EndSelection = new CellReport.Core.CellLocation { Row = 1, Column = 1 };
             ((ExcelImportRegionViewModel)region.DataContext!).NextCommand.Execute(null);

@@ -271,7 +271,9 @@ public class PrisanixService : IPrisanixServiceFacadeHost
                     {
                         return Utils.ToFastBinary(code != null
                             ? KApp.Context.Repository.GetAllAttachments(objectName, code.Value)
-                            : null);
+                            : code2 != null
+                                ? KApp.Context.Repository.GetAllAttachments(objectName, code2.Value)
+                                : null);
                     }
                 case ObjectType.OrgStruct:
                     {

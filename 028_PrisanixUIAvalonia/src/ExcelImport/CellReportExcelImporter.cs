@@ -136,7 +136,8 @@ namespace Prisanix.UI.Avalonia.ExcelImport
                         ConvertVAlignment(excelStyle.VerticalAlignment),
                         ConvertFont(excelStyle),
                         "Black", "Red", 0f,
-                        excelStyle.Numberformat.Format,
+                        // Excel's "General" is no .NET format: the number is shown as it is.
+                        excelStyle.Numberformat.Format == "General" ? string.Empty : excelStyle.Numberformat.Format,
                         null,
                         CellReport.Core.Contents.Direction.LeftToRight)
                     { ID = excelCell.StyleName + excelCell.StyleID };
