@@ -2,8 +2,6 @@ using System.Runtime.InteropServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
-using Avalonia.Input;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Prisanix.Log;
 using Prisanix.UI.Avalonia.Dictionaries;
