@@ -235,7 +235,7 @@ public static partial class AvaloniaFormBuilder
             // Some visuals get extra height on top of the metadata value, and check boxes and
             // spinners get a floor. For example, a GroupBox with Height 20 becomes 30, a CheckBox
             // with Height 10 becomes Max(20, 30) = 30, and a NumericUpDown with Height 15 becomes
-            // 24.
+            // 24. A text box keeps the height it was built with (28, multi-line 72) as its floor.
             int calculatedHeight = metadata switch
             {
                 GroupBoxMetadata => metadata.Height + 10,
@@ -246,6 +246,7 @@ public static partial class AvaloniaFormBuilder
                 CheckBoxMetadata => Math.Max(metadata.Height + 10, 30),
                 FieldControlMetadata when visual is CheckBox => Math.Max(metadata.Height + 10, 30),
                 NumericUpDownMetadata => Math.Max(metadata.Height + 4, 24),
+                TextBoxMetadata => Math.Max(metadata.Height, (int)visual.MinHeight),
                 _ => metadata.Height
             };
 
