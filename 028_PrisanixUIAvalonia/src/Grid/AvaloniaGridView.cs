@@ -909,7 +909,31 @@ public class AvaloniaGridView : UserControl, IGridView, IGridDataEditor
         _dataGrid.BeginningEdit += DataGridOnBeginningEdit;
         _dataGrid.PreparingCellForEdit += DataGridOnPreparingCellForEdit;
         _dataGrid.CellEditEnding += DataGridOnCellEditEnding;
+        _dataGrid.CurrentCellChanged += DataGridOnCurrentCellChanged;
+        _dataGrid.Sorting += DataGridOnSorting;
+        _dataGrid.SizeChanged += DataGridOnSizeChanged;
+        _dataGrid.LayoutUpdated += DataGridOnLayoutUpdated;
+        _dataGrid.LostFocus += DataGridOnLostFocus;
+        _dataGrid.AddHandler(InputElement.TextInputEvent, DataGridOnSearchTextInput, RoutingStrategies.Bubble);
+        // Keys are seen before the grid's own handling (Ctrl+C, Enter, Delete, Left/Right in a stack).
+        _dataGrid.AddHandler(InputElement.KeyDownEvent, DataGridOnSearchKeyDown, RoutingStrategies.Tunnel);
+        _dataGrid.AddHandler(InputElement.KeyDownEvent, DataGridOnStackKeyDown, RoutingStrategies.Tunnel);
+        _dataGrid.AddHandler(InputElement.PointerPressedEvent, DataGridOnModifierPreviewPointerPressed, RoutingStrategies.Tunnel);
+        // The grid's cells and headers handle presses, releases and navigation keys themselves.
+        _dataGrid.AddHandler(InputElement.PointerPressedEvent, DataGridOnModifierPointerPressed, RoutingStrategies.Bubble, handledEventsToo: true);
+        _dataGrid.AddHandler(InputElement.PointerPressedEvent, DataGridOnSearchPointerPressed, RoutingStrategies.Bubble, handledEventsToo: true);
+        _dataGrid.AddHandler(InputElement.PointerReleasedEvent, DataGridOnPointerReleased, RoutingStrategies.Bubble, handledEventsToo: true);
+        _dataGrid.AddHandler(InputElement.KeyDownEvent, DataGridOnModifierKeyDown, RoutingStrategies.Bubble, handledEventsToo: true);
+        _dataGrid.AddHandler(InputElement.KeyUpEvent, DataGridOnModifierKeyUp, RoutingStrategies.Bubble, handledEventsToo: true);
+        _dataGrid.AddHandler(InputElement.DoubleTappedEvent, DataGridOnDoubleTapped, RoutingStrategies.Bubble, handledEventsToo: true);
+        // One second between keystrokes keeps typed letters one search text.
+        _searchTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _searchTimer.Tick += SearchTimerTick;
+        AttachedToVisualTree += (_, _) => _searchTimer.Start();
+        DetachedFromVisualTree += (_, _) => _searchTimer.Stop();
         EnsureRootLayout();
+        WireHeaderContextMenu();
+        WirePersistedStateLifecycle();
     }
 
     private void EnsureRootLayout()
