@@ -84,11 +84,9 @@ internal static class DictionaryListColumnBuilder
             AvaloniaGridColumn column = CreateTypedColumn(field, dictionaryField);
             if (dictionaryField != null)
             {
-                // AvaloniaDataGrid sorts live IEnumerable<T>. Metadata builders so far expose
-                // the data as IQueryable, so an enabled sort would only mutate the header. Keep
-                // explicit sort metadata for the Slint/table path until the DataGrid receives a
-                // collection-view sorting adapter.
-                column.CanSort = false;
+                // Columns of a real dictionary field sort: the grid sorts the loaded result, and
+                // the list's service sorts by the field (SortBy) on the next load.
+                column.CanSort = true;
             }
 
             columns.Add(column);
