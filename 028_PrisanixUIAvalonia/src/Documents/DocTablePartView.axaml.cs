@@ -159,7 +159,7 @@ namespace Prisanix.UI.Avalonia.Documents
 
         private void ItemsGrid_OnKeyDown(object sender, KeyEventArgs e)
         {
-            // In read-only mode, neither Insert nor Ctrl+V is handled here.
+            // In read-only mode no key is handled here.
             if (DataContext is not DocTablePartViewModel vm || vm.IsReadOnly) return;
 
             // Modifiers must match exactly, so Shift+Insert or Ctrl+Insert are not handled here.
@@ -174,6 +174,12 @@ namespace Prisanix.UI.Avalonia.Documents
             else if (e.Key == Key.V && e.KeyModifiers == KeyModifiers.Control)
             {
                 vm.ProcessClipboardAsync();
+                e.Handled = true;
+            }
+            // Delete outside cell editing removes the selected lines, as the Delete button does.
+            else if (e.Key == Key.Delete && e.KeyModifiers == KeyModifiers.None && !ItemsGrid.IsInEdit())
+            {
+                vm.DeleteCommand.ExecuteAsync(null);
                 e.Handled = true;
             }
         }
