@@ -1,0 +1,129 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Prisanix.UI.Avalonia.Dialogs;
+using Prisanix.UI.Avalonia.Dictionaries;
+using Prisanix.UI.Avalonia.Documents;
+using Prisanix.UI.Avalonia.Grid;
+using Prisanix.UI.Avalonia.ViewModels;
+using Xunit;
+
+namespace Prisanix.Avalonia.Tests;
+
+/// <summary>The list grid's own keys and clicks: header sort, type-ahead search, Delete on a table part.</summary>
+public partial class ClientStartTests
+{
+    [Fact]
+    public void GoodsListIsSortedByAHeaderClickBothWays()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Sorter", "secret");
+            var main = await LogInAsync("Sorter");
+            var names = new[] { "Quince", "Figs", "Kiwi" };
+            var grid = await GoodsListAsync(main, names);
+            // The grid's columns are built anew after a sort: the header is looked up for each click.
+            Control Header() => grid.GetVisualDescendants().OfType<DataGridColumnHeader>()
+                .First(h => h.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "#Name"));
+
+            Click(main, Header());
+            Assert.Equal(new[] { "Figs", "Kiwi", "Quince" }, RowsOrder(main, grid, names));
+            Click(main, Header());
+            Assert.Equal(new[] { "Quince", "Kiwi", "Figs" }, RowsOrder(main, grid, names));
+            main.Close();
+        });
+    }
+
+    [Fact]
+    public void GoodsListSelectsTheRowOfTheTypedLetters()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Finder", "secret");
+            var main = await LogInAsync("Finder");
+            var grid = await GoodsListAsync(main, "Lemons", "Limes");
+
+            // The name cell of Lemons clicked, then "limes" typed.
+            Click(main, RowShowing(grid, "Lemons").GetVisualDescendants().OfType<DataGridCell>()
+                .First(c => c.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Lemons")));
+            foreach (var key in "limes")
+                main.KeyTextInput(key.ToString());
+            Dispatcher.UIThread.RunJobs();
+            // The row found is the one selected.
+            var selected = grid.GetVisualDescendants().OfType<DataGridRow>().Single(r => r.IsSelected);
+            Assert.Contains("Limes", ((IDictionary<string, string>)selected.DataContext!).Values);
+            main.Close();
+        });
+    }
+
+    [Fact]
+    public void IncomeTablePartLineIsRemovedByTheDeleteKey()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Remover", "secret");
+            var main = await LogInAsync("Remover");
+            var windows = ((MainViewModel)main.DataContext!).Windows;
+            var doc = KApp.Context.Repository.CreateDocument("Income");
+            foreach (var name in new[] { "Plums", "Dates" })
+            {
+                doc.Tables[0].Add();
+                doc.Tables[0]["Good"] = AddGood(name);
+                doc.Tables[0]["Quantity"] = 1m;
+            }
+            KApp.Context.Repository.SaveChanges(doc);
+            await AvaloniaDocumentUtils.OpenAsync(doc.Code, windows, new AvaloniaDialogService(main));
+            var form = windows.Windows.OfType<DocumentFormDocumentViewModel>().Single().Form;
+
+            // Once the form has put the focus into its first box, the Dates line is clicked, then Delete.
+            var grid = await ShownAsync(main, "Dates");
+            for (var i = 0; i < 40 && main.FocusManager!.GetFocusedElement() is not TextBox; i++)
+                await Task.Delay(50);
+            Click(main, RowShowing(grid, "Dates"));
+            main.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+            main.KeyRelease(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+            for (var i = 0; i < 100 && form.Document.Tables[0].Count == 2; i++)
+                await Task.Delay(50);
+            Assert.Equal(1, form.Document.Tables[0].Count);
+            form.Document.Tables[0].SelectedIndex = 0;
+            Assert.Equal("Plums", KApp.Context.Repository.GetDictionaryItem("Goods", Convert.ToInt32(form.Document.Tables[0]["Good"].GetValue())).Name);
+            main.Close();
+        });
+    }
+
+    /// <summary>Test data: a good of the name, saved; returns its code.</summary>
+    private static int AddGood(string name)
+    {
+        var good = KApp.Context.Repository.CreateDictionaryItem("Goods");
+        good.Name = name;
+        KApp.Context.Repository.SaveChanges(good);
+        return good.Code;
+    }
+
+    /// <summary>Adds the goods, opens the Goods list and waits until its grid shows them.</summary>
+    private static async Task<AvaloniaGridView> GoodsListAsync(Window main, params string[] names)
+    {
+        foreach (var name in names)
+            AddGood(name);
+        var windows = ((MainViewModel)main.DataContext!).Windows;
+        await AvaloniaDictionaryUtils.ShowDictionaryListFormAsync(windows, main, "Goods", null, dialogs: new AvaloniaDialogService(main));
+        var grid = await ShownAsync(main, names[0]);
+        foreach (var name in names)
+            await ShownAsync(main, name);
+        return grid;
+    }
+
+    /// <summary>The names among those given, in the order of the rows that show them.</summary>
+    private static List<string> RowsOrder(Window window, Control grid, string[] names)
+    {
+        window.UpdateLayout();
+        Dispatcher.UIThread.RunJobs();
+        return grid.GetVisualDescendants().OfType<DataGridRow>().Where(r => r.IsVisible).OrderBy(r => r.Bounds.Y)
+            .Select(r => r.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).FirstOrDefault(names.Contains))
+            .Where(n => n != null).ToList()!;
+    }
+}
