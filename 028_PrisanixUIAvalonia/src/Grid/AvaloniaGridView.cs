@@ -904,6 +904,8 @@ public class AvaloniaGridView : UserControl, IGridView, IGridDataEditor
     public AvaloniaGridView()
     {
         _dataGrid.ItemsSource = _rows;
+        // Column borders can be dragged; a new width is saved when the mouse is let go.
+        _dataGrid.CanUserResizeColumns = true;
         _columns.CollectionChanged += ColumnsOnCollectionChanged;
         _dataGrid.SelectionChanged += DataGridOnSelectionChanged;
         _dataGrid.BeginningEdit += DataGridOnBeginningEdit;
