@@ -61,6 +61,32 @@ public partial class ClientStartTests
     }
 
     [Fact]
+    public void GoodsListSavesAColumnWidthDragged()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Sizer", "secret");
+            var main = await LogInAsync("Sizer");
+            var grid = await GoodsListAsync(main, "Pears");
+
+            // The code column's right border dragged 80 pixels to the right.
+            var header = grid.GetVisualDescendants().OfType<DataGridColumnHeader>()
+                .First(h => h.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "#SystemFields/Code"));
+            var width = header.Bounds.Width;
+            var border = header.TranslatePoint(new Point(header.Bounds.Width - 1, header.Bounds.Height / 2), main)!.Value;
+            main.MouseMove(border);
+            main.MouseDown(border, MouseButton.Left);
+            main.MouseMove(border + new Point(80, 0));
+            main.MouseUp(border + new Point(80, 0), MouseButton.Left);
+            Dispatcher.UIThread.RunJobs();
+            var state = (Prisanix.Params.GridStateMetadata)KApp.Context.Repository.GetParam(
+                grid.ParamForState, KApp.Context.Users.CurrentUser.Code, grid.StateFormName);
+            Assert.True(state.Columns.Single(c => c.FieldName == "Code").Width > width + 40);
+            main.Close();
+        });
+    }
+
+    [Fact]
     public void IncomeTablePartLineIsRemovedByTheDeleteKey()
     {
         TestApp.Run(async () =>
