@@ -15,6 +15,9 @@ PARTS=(
   stubs/NiL.JS/NiL.JS.csproj
   stubs/NetSerializer/NetSerializer.csproj
   stubs/ExcelDataReader.DataSet/ExcelDataReader.DataSet.csproj
+  stubs/ModuleCatalog/ModuleCatalog.csproj
+  stubs/WebApiService/WebApiService.csproj
+  stubs/S3Storage/S3Storage.csproj
   012_Prisanix/Prisanix.csproj
   008_CommonBase/CommonBase.csproj
   006_CellReport/CellReport.WinForms.csproj
