@@ -63,7 +63,8 @@ namespace ModuleCatalog
                 if (found.File == null)
                     Answer(context, 404, JsonSerializer.Serialize("Module not found"));
                 else
-                    Answer(context, 200, JsonSerializer.Serialize(Convert.ToBase64String(File.ReadAllBytes(found.File))));
+                    // A JSON string; base64 holds no character that JSON escapes ("+" stays as it is).
+                    Answer(context, 200, "\"" + Convert.ToBase64String(File.ReadAllBytes(found.File)) + "\"");
             }
             else
                 Answer(context, 404, JsonSerializer.Serialize("Unknown request"));

@@ -1,6 +1,3 @@
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -8,6 +5,7 @@ using Prisanix;
 using Prisanix.Core;
 using Prisanix.Objects;
 using Prisanix.Services;
+using Prisanix.Tests;
 using Xunit;
 
 namespace CommonServices.Tests;
@@ -66,38 +64,5 @@ public class TerminalExchangeTests
         line.SelectedIndex = 0;
         Assert.Equal(milk.Code, (int)line["Товар"]);
         Assert.Equal(3m, (decimal)line["Количество"]);
-    }
-}
-
-/// <summary>A stand-in of stubs/ (built beside the tests) run as a process on a free port of this machine.</summary>
-public sealed class StandIn : IDisposable
-{
-    private readonly Process _process;
-
-    private StandIn(Process process) => _process = process;
-
-    public static StandIn Start(string name, string folder, out int port)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        string dir = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(dir, "stubs", name)))
-            dir = Path.GetDirectoryName(dir);
-        string dll = Directory.GetFiles(Path.Combine(dir, "stubs", name, "bin"), name + ".dll", SearchOption.AllDirectories).First();
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        info.ArgumentList.Add(dll);
-        info.ArgumentList.Add(port.ToString());
-        info.ArgumentList.Add(folder);
-        var process = Process.Start(info);
-        process.StandardOutput.ReadLine();
-        return new StandIn(process);
-    }
-
-    public void Dispose()
-    {
-        _process.Kill();
-        _process.WaitForExit();
     }
 }

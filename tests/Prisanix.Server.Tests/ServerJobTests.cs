@@ -6,6 +6,7 @@ using Prisanix.Modules;
 using Prisanix.Objects;
 using Prisanix.Query;
 using Prisanix.Server.Log;
+using Prisanix.Tests;
 using Prisanix.Users;
 using Xunit;
 
@@ -155,11 +156,45 @@ public class ServerJobTests
         Assert.Contains("dict_suppliers", ServerFixture.TableNames(context, "SQLite"));
     }
 
-    private static byte[] ModuleArchive()
+    /// <summary>
+    /// The modules manager as the Modules screen joins it: the catalog (its stand-in, serving the
+    /// packages of its folder) lists the module, its package is fetched and installed, and the next
+    /// start loads it.
+    /// </summary>
+    [Fact]
+    public void InstallsAModuleFromTheCatalog()
+    {
+        var catalog = Path.Combine(Path.GetTempPath(), "prisanix-catalog-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(catalog, "Demo"));
+        var id = Guid.NewGuid();
+        File.WriteAllBytes(Path.Combine(catalog, "Demo", "suppliers.zip"),
+            ModuleArchive("{\"Id\":\"" + id + "\",\"Name\":\"Suppliers\",\"Description\":\"A dictionary of suppliers\",\"Version\":\"1.1\"}"));
+        using var standIn = StandIn.Start("ModuleCatalog", catalog, out int port);
+        Environment.SetEnvironmentVariable("PRISANIX_MODULES_URL", $"http://127.0.0.1:{port}/");
+        var cs = ServerFixture.NewSqliteConnectionString();
+        var context = ServerFixture.Start(cs);
+
+        var info = Assert.Single(context.Modules.TryGetModules().Result);
+        Assert.Equal(id, info.Id);
+        var data = context.Modules.TryGetModule(info.Id).Result;
+        context.Modules.InstallModule(new Module(info.Id, info.Name, info.Description, info.Version, Guid.NewGuid()), data);
+
+        Assert.Equal("1.1", Assert.Single(context.Modules.InstalledModules).Version);
+        context = ServerFixture.Start(cs);
+        Assert.Contains(context.Metadata.Dictionaries, d => d.ObjectName == "Suppliers");
+    }
+
+    private static byte[] ModuleArchive(string manifest = null)
     {
         var ms = new MemoryStream();
         using (var zip = new ZipOutputStream(ms) { IsStreamOwner = false })
         {
+            if (manifest != null)
+            {
+                zip.PutNextEntry(new ZipEntry("suppliers.manifest.json"));
+                var json = Encoding.UTF8.GetBytes(manifest);
+                zip.Write(json, 0, json.Length);
+            }
             zip.PutNextEntry(new ZipEntry("Suppliers.object"));
             var text = Encoding.UTF8.GetBytes("""
                 <?xml version="1.0" encoding="utf-8"?>
