@@ -27,9 +27,10 @@ namespace Prisanix.Desktop.Tests
         {
             // The configuration list and the user's settings go to a folder of this run.
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "prisanix-desk-home-" + Guid.NewGuid().ToString("N")));
-            // Error and start statistics go to this machine (nothing listens there), not to the
-            // update service.
-            Environment.SetEnvironmentVariable("PRISANIX_WEBAPI_URL", "http://localhost:9/");
+            // Error and start statistics go to this machine (nothing listens there, unless a test
+            // serves the web service's stand-in), not to the update service.
+            if (Environment.GetEnvironmentVariable("PRISANIX_WEBAPI_URL") == null)
+                Environment.SetEnvironmentVariable("PRISANIX_WEBAPI_URL", "http://localhost:9/");
             // The key that encrypts passwords in the configuration list is a setting of the
             // machine; the test run gets one of its own when none is set.
             if (Environment.GetEnvironmentVariable("PRISANIX_CONFIG_KEY") == null)

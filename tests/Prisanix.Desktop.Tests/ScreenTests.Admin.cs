@@ -184,6 +184,46 @@ namespace Prisanix.Desktop.Tests
             Assert.Equal(ModulesManagerForm.ModuleState.Installed, driver.Read(form, () => form.Modules.Single(m => m.Id == ModuleId).State));
         }
 
+        /// <summary>
+        /// At the start an administrator is asked about a newer version that the web service (its
+        /// stand-in, answering from its file) names, and not about the version that runs (Demo 1.0).
+        /// </summary>
+        [Fact]
+        public void NewerVersionIsOfferedAtTheStartAndAnEqualOneIsNot()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "prisanix-webapi-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, "Demo.version.json");
+            using (var service = Prisanix.Tests.StandIn.Start("WebApiService", folder, out int port))
+            {
+                Environment.SetEnvironmentVariable("PRISANIX_WEBAPI_URL", "http://127.0.0.1:" + port + "/");
+                try
+                {
+                    File.WriteAllText(file, "{\"Name\":\"Demo\",\"Version\":\"1.0.1\",\"DownloadUrl\":\"http://127.0.0.1:9/demo.zip\",\"ReleaseNotes\":\"Faster posting\"}");
+                    RunJob(nameof(NewVersionJob));
+                    File.WriteAllText(file, "{\"Name\":\"Demo\",\"Version\":\"1.0\",\"DownloadUrl\":\"http://127.0.0.1:9/demo.zip\",\"ReleaseNotes\":\"Faster posting\"}");
+                    RunJob(nameof(SameVersionJob));
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PRISANIX_WEBAPI_URL", "http://localhost:9/");
+                }
+            }
+        }
+
+        private static void NewVersionJob(DesktopDriver driver, MainForm mainForm)
+        {
+            var question = driver.WaitMessageBox();
+            Assert.Contains("Faster posting", DesktopDriver.MessageText(question));
+            driver.Answer(question, DialogResult.No);
+        }
+
+        private static void SameVersionJob(DesktopDriver driver, MainForm mainForm)
+        {
+            Thread.Sleep(5000);
+            Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f.GetType().Name == "MessageBoxForm" && f.Visible);
+        }
+
         [Fact]
         public void AttachmentIsAddedToADocument() => RunJob(nameof(AttachmentsJob));
 
