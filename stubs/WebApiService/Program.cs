@@ -55,7 +55,7 @@ namespace WebApiService
                 using (JsonDocument.Parse(body)) { }
                 string folder = Directory.CreateDirectory(Path.Combine(root, what)).FullName;
                 string file = Path.Combine(folder, $"{DateTime.Now:yyyyMMdd-HHmmss-fff}-{Interlocked.Increment(ref _count)}.json");
-                File.WriteAllText(file, body, Encoding.UTF8);
+                File.WriteAllText(file, body, new UTF8Encoding(false));
                 Answer(context, 200, "true");
             }
             else if (request.HttpMethod == "GET" && what == "version")
@@ -65,7 +65,7 @@ namespace WebApiService
                 if (name.Length == 0 || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || !File.Exists(file))
                     Answer(context, 404, "null");
                 else
-                    Answer(context, 200, File.ReadAllText(file, Encoding.UTF8));
+                    Answer(context, 200, File.ReadAllText(file));
             }
             else
                 Answer(context, 404, JsonSerializer.Serialize("Unknown request"));
