@@ -156,10 +156,12 @@ public class ServerJobTests
         Assert.Contains("dict_suppliers", ServerFixture.TableNames(context, "SQLite"));
     }
 
+#if NET
     /// <summary>
     /// The modules manager as the Modules screen joins it: the catalog (its stand-in, serving the
     /// packages of its folder) lists the module, its package is fetched and installed, and the next
-    /// start loads it.
+    /// start loads it. .NET only: the catalog's address is read once per process, when ModulesManager
+    /// first asks it, which under Mono is as early as the first server start of another test.
     /// </summary>
     [Fact]
     public void InstallsAModuleFromTheCatalog()
@@ -183,6 +185,7 @@ public class ServerJobTests
         context = ServerFixture.Start(cs);
         Assert.Contains(context.Metadata.Dictionaries, d => d.ObjectName == "Suppliers");
     }
+#endif
 
     private static byte[] ModuleArchive(string manifest = null)
     {
