@@ -231,7 +231,9 @@ namespace Prisanix.UI.WinForms.Controls.Bootstrap
             else
             {
                 // With no dialog open, this loop pumps messages until the factory calls either
-                // callback; a factory that never calls back blocks startup.
+                // callback; a factory that never calls back blocks startup. The factory posts its
+                // questions to the form, which needs a window handle for that though it is not shown.
+                _ = selectForm.Handle;
                 bool stop = false;
                 contextFactory?.Invoke(selectForm, () => { stop = true; }, () => { stop = true; });
                 while (!stop)
