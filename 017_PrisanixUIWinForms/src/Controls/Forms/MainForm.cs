@@ -75,11 +75,16 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             CreateHandlersPlayer().Play(this, true);
         }
 
-        protected override void OnFormClosed(FormClosedEventArgs e)
+        /// <summary>
+        /// The end chain's handlers go on from continuations of the message loop, which stops once
+        /// the window has closed: the first close is held back, and the chain's last handler exits.
+        /// </summary>
+        protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            base.OnFormClosed(e);
-            if (_endPlayed)
+            base.OnFormClosing(e);
+            if (e.Cancel || _endPlayed)
                 return;
+            e.Cancel = true;
             _endPlayed = true;
             CreateHandlersPlayer().Play(this, false);
         }
