@@ -16,7 +16,10 @@ namespace Prisanix.Server.Database
 
         private static ThreadLocal<SqliteConnection> _currentConnection = new ThreadLocal<SqliteConnection>();
         private static ThreadLocal<SqliteTransaction> _currentTransaction = new ThreadLocal<SqliteTransaction>();
-        private int _dataAccessCount;
+        private static ThreadLocal<int> _dataAccessCount = new ThreadLocal<int>();
+        // The scopes this accessor began and has not ended: a commit or rollback of none of its own
+        // (the rollback in a finally after its commit) leaves the thread's transaction alone.
+        private int _ownCount;
         private bool _wasRollBack;
         private readonly bool _autoTransaction;
 
@@ -490,12 +493,13 @@ namespace Prisanix.Server.Database
                 _currentConnection.Value.Open();
                 ConfigureConnection(_currentConnection.Value);
                 _currentTransaction.Value = _currentConnection.Value.BeginTransaction();
-                // The depth counter and the rollback flag are instance fields, but the connection
-                // is per thread. Nesting is therefore counted per accessor.
-                _dataAccessCount = 0;
+                // The depth is counted per thread, beside the connection and transaction, so
+                // accessors nested on one thread share it.
+                _dataAccessCount.Value = 0;
             }
             else
-                _dataAccessCount++;
+                _dataAccessCount.Value++;
+            _ownCount++;
         }
 
         /// <summary>
@@ -503,9 +507,10 @@ namespace Prisanix.Server.Database
         /// </summary>
         private bool DecreaseAndCheckCount()
         {
-            if (_dataAccessCount > 0)
+            _ownCount--;
+            if (_dataAccessCount.Value > 0)
             {
-                _dataAccessCount--;
+                _dataAccessCount.Value--;
                 return false;
             }
             return true;
@@ -513,7 +518,7 @@ namespace Prisanix.Server.Database
 
         public override void CommitTransaction()
         {
-            if (_currentConnection.Value != null && _currentTransaction.Value != null)
+            if (_currentConnection.Value != null && _currentTransaction.Value != null && _ownCount > 0)
             {
                 if (!DecreaseAndCheckCount())
                     return;
@@ -530,7 +535,8 @@ namespace Prisanix.Server.Database
                 _currentConnection.Value = null;
                 _currentTransaction.Value = null;
                 _wasRollBack = false;
-                _dataAccessCount = 0;
+                _dataAccessCount.Value = 0;
+                _ownCount = 0;
             }
         }
 
@@ -546,7 +552,7 @@ namespace Prisanix.Server.Database
         /// </summary>
         public override void RollbackTransaction(bool force)
         {
-            if (_currentConnection.Value != null && _currentTransaction.Value != null)
+            if (_currentConnection.Value != null && _currentTransaction.Value != null && (_ownCount > 0 || force))
             {
                 if (!DecreaseAndCheckCount())
                 {
@@ -568,7 +574,8 @@ namespace Prisanix.Server.Database
                 _currentConnection.Value.Dispose();
                 _currentConnection.Value = null;
                 _currentTransaction.Value = null;
-                _dataAccessCount = 0;
+                _dataAccessCount.Value = 0;
+                _ownCount = 0;
             }
         }
 

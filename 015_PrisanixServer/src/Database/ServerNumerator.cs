@@ -21,14 +21,11 @@ namespace Prisanix.Server.Database
         }
 
         /// <summary>
-        /// SQLite reuses the shared accessor instead of opening another connection. Other engines
-        /// get a fresh accessor so the transaction has its own connection.
+        /// A fresh accessor, so the rollback in each finally ends only this accessor's scope. Other
+        /// engines give it its own connection; SQLite shares the thread's connection and transaction.
         /// </summary>
         private DatabaseAccessor CreateData()
         {
-            if (AppContext.Data.Name == "SQLite")
-                return AppContext.Data;
-
             return AppContext.Data.Create();
         }
 

@@ -117,8 +117,8 @@ namespace Prisanix.Server.Services
 
                             var svc = AppContext.Services.GetService(serviceName);
                             var ctx = svc.CreateContext(buttonMetadata.MethodName);
-                            ctx["FormName"].SetValue(report.ReportName);
                             ctx.FillFromParametrizedObject(report.ReportParameters);
+                            ctx["FormName"].SetValue(report.ReportName);
                             foreach (var p in ctx.GetProperyNames())
                             {
                                 // Date placeholders are turned into concrete dates at run time, so

@@ -30,6 +30,8 @@ using Prisanix.Server.Database;
 using Prisanix.Server.Log;
 using System.Text.Json;
 
+[assembly: HaveParametrizedObject]
+
 namespace Prisanix.Server.Services
 {
 	[Service("System")]
@@ -1059,6 +1061,7 @@ namespace Prisanix.Server.Services
 		/// Отправка Email
 		/// </summary>
 		[ServiceMethod]
+		[Param("Subject", FieldTypeId.String)]
 		[Param("Body", FieldTypeId.String)]
 		[Param("Attachments", FieldTypeId.String)]
 		[Param("ToMail", FieldTypeId.String)]
