@@ -59,10 +59,9 @@ namespace Prisanix.Desktop.Tests
         public bool WaitForExit(int timeoutMs = 60000) => _thread.Join(timeoutMs);
 
         /// <summary>
-        /// Closes the main window and waits until it is gone and the program has run its end.
-        /// Under load Mono's message loop can outlive the closed main window (the end chain's
-        /// Application.Exit runs from a continuation after the window's handle is destroyed), so
-        /// the program's thread is given time to end but is not required to.
+        /// Closes the main window and waits until it is gone and the program has run its end (the
+        /// end chain runs before the window closes). The program's thread is given time to end but
+        /// is not required to.
         /// </summary>
         public void CloseMainWindow(Form mainForm)
         {

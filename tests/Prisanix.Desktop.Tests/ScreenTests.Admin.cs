@@ -216,6 +216,14 @@ namespace Prisanix.Desktop.Tests
             var question = driver.WaitMessageBox();
             Assert.Contains("Faster posting", DesktopDriver.MessageText(question));
             driver.Answer(question, DialogResult.No);
+            // The end chain checks again when the main window closes; that question is answered No too.
+            new Thread(() =>
+            {
+                while (!question.IsDisposed && question.Visible)
+                    Thread.Sleep(100);
+                try { driver.Answer(driver.WaitMessageBox(), DialogResult.No); }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
         }
 
         private static void SameVersionJob(DesktopDriver driver, MainForm mainForm)

@@ -108,19 +108,29 @@ namespace Prisanix.Desktop.Tests
             }
         }
 
-        /// <summary>Waits for a visible window (a message box's button) of the given name and clicks it.</summary>
+        /// <summary>
+        /// Waits for a visible window (a message box's button) of the given name and clicks it, again
+        /// while it stays shown (a click that came before the box took input is lost).
+        /// </summary>
         private static void Click(string name)
         {
             DateTime end = DateTime.Now.AddSeconds(90);
+            bool clicked = false;
             string window;
-            while ((window = XDoTool("search --onlyvisible --name ^" + name + "$").FirstOrDefault()) == null)
+            while ((window = XDoTool("search --onlyvisible --name ^" + name + "$").FirstOrDefault()) != null || !clicked)
             {
                 if (DateTime.Now > end)
                     throw new TimeoutException("no '" + name + "' button was shown");
-                Thread.Sleep(200);
+                if (window != null)
+                {
+                    Thread.Sleep(500);
+                    XDoTool("mousemove --window " + window + " 5 5 click 1");
+                    clicked = true;
+                    Thread.Sleep(2000);
+                }
+                else
+                    Thread.Sleep(200);
             }
-            Thread.Sleep(500);
-            XDoTool("mousemove --window " + window + " 5 5 click 1");
         }
 
         private static string[] XDoTool(string arguments)
