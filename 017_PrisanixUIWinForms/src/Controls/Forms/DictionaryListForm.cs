@@ -15,6 +15,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
         public DictionaryListForm(DictionaryListFormMetadata metadata)
         {
             Metadata = metadata;
+            Text = metadata.GetFormTitle();
         }
 
         public DictionaryListFormMetadata Metadata { get; }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using Prisanix.Log;
+using Prisanix.Metadata;
 using Prisanix.UI.WinForms.Controls.Localization;
 
 namespace Prisanix.UI.WinForms.Controls.Forms
@@ -62,11 +63,21 @@ namespace Prisanix.UI.WinForms.Controls.Forms
         /// <summary>The records shown.</summary>
         public IEnumerable<LogRecord> Records => _records.Items.Cast<ListViewItem>().Select(i => (LogRecord)i.Tag);
 
+        /// <summary>The log names an object by its metadata's name: the one whose table is ObjectTableName.</summary>
+        private string ObjectName()
+        {
+            if (string.IsNullOrEmpty(ObjectTableName))
+                return null;
+            var metadata = (AppContext ?? KApp.Context).Metadata;
+            return new BaseMetadata[] { metadata.Constants }.Concat(metadata.Dictionaries).Concat(metadata.Documents)
+                .FirstOrDefault(m => m != null && string.Equals(m.TableName, ObjectTableName, StringComparison.OrdinalIgnoreCase))?.ObjectName;
+        }
+
         private void RefreshRecords()
         {
             var types = _typeComboBox.SelectedItem is LogType type ? new List<LogType> { type } : Enum.GetValues(typeof(LogType)).Cast<LogType>().ToList();
             var records = (AppContext ?? KApp.Context).Log.LoadLogRecords(_startPicker.Value.Date, _endPicker.Value.Date.AddDays(1), types, null,
-                string.IsNullOrWhiteSpace(_keywordsTextBox.Text) ? null : _keywordsTextBox.Text, Code, ObjectTableName, null);
+                string.IsNullOrWhiteSpace(_keywordsTextBox.Text) ? null : _keywordsTextBox.Text, Code, ObjectName(), null);
             _records.BeginUpdate();
             _records.Items.Clear();
             foreach (LogRecord record in records)
