@@ -12,12 +12,15 @@ using Prisanix.UI.WinForms.Controls.Localization;
 namespace Prisanix.UI.WinForms.Controls
 {
     /// <summary>
-    /// The attachments of an object as tiles; the tool bar adds a file as a new attachment and
-    /// removes the selected one, which then goes to DeletedAttachments.
+    /// The attachments of an object as tiles; the tool bar adds a file as a new attachment,
+    /// saves the selected one to a file and removes the selected one, which then goes to DeletedAttachments.
     /// </summary>
     public class AttachmentsControl : UserControl
     {
         private readonly ToolStrip _toolBar;
+        private readonly ToolStripButton _addButton;
+        private readonly ToolStripButton _saveButton;
+        private readonly ToolStripButton _deleteButton;
         private readonly FlowLayoutPanel _tilesPanel;
         private List<AttachmentObject> _attachments = new List<AttachmentObject>();
         private AttachmentTileControl _selectedTile;
@@ -28,8 +31,10 @@ namespace Prisanix.UI.WinForms.Controls
         {
             _tilesPanel = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
             _toolBar = new ToolStrip { Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden };
-            _toolBar.Items.Add(new ToolStripButton(LocalHelper.GetLocalString("#Add"), null, (s, e) => AddFromFile()));
-            _toolBar.Items.Add(new ToolStripButton(LocalHelper.GetLocalString("#Delete"), null, (s, e) => DeleteSelected()));
+            _addButton = new ToolStripButton(LocalHelper.GetLocalString("#Add"), null, (s, e) => AddFromFile());
+            _saveButton = new ToolStripButton(LocalHelper.GetLocalString("#Attachments/SaveAs"), null, (s, e) => SaveSelected());
+            _deleteButton = new ToolStripButton(LocalHelper.GetLocalString("#Delete"), null, (s, e) => DeleteSelected());
+            _toolBar.Items.AddRange(new ToolStripItem[] { _addButton, _saveButton, _deleteButton });
             Controls.Add(_tilesPanel);
             Controls.Add(_toolBar);
         }
@@ -54,7 +59,8 @@ namespace Prisanix.UI.WinForms.Controls
             set
             {
                 _readOnly = value;
-                _toolBar.Enabled = !value;
+                // A read-only object's attachments can still be saved to a file.
+                _addButton.Enabled = _deleteButton.Enabled = !value;
             }
         }
 
@@ -119,6 +125,31 @@ namespace Prisanix.UI.WinForms.Controls
             attachment.Owner = Object;
             _attachments.Add(attachment);
             RefreshTiles();
+        }
+
+        /// <summary>Writes the selected attachment's body to the file that the user picks.</summary>
+        private void SaveSelected()
+        {
+            AttachmentObject attachment = _selectedTile?.Object;
+            if (attachment?.Body == null)
+                return;
+            using (var dialog = new SaveFileDialog())
+            {
+                // Name "Report" and type "pdf" give "Report.pdf"; a name added here keeps its extension.
+                dialog.FileName = string.IsNullOrEmpty(attachment.Type) || attachment.Name.EndsWith("." + attachment.Type, StringComparison.OrdinalIgnoreCase)
+                    ? attachment.Name
+                    : attachment.Name + "." + attachment.Type;
+                if (dialog.ShowDialog(FindForm()) != DialogResult.OK)
+                    return;
+                try
+                {
+                    File.WriteAllBytes(dialog.FileName, attachment.Body);
+                }
+                catch (Exception e)
+                {
+                    Abstractions.UiServices.Current.Dialogs.ShowError(e.Message);
+                }
+            }
         }
 
         private void DeleteSelected()
