@@ -593,6 +593,9 @@ namespace Prisanix.Server.Services
 					{
 						case WhereOperation.IsNotNull:
 						case WhereOperation.IsNull:
+						// A list of values (the codes a search found) is no value of the field.
+						case WhereOperation.In:
+						case WhereOperation.NotIn:
 							QueryHelper.AddOperation(criteria, AppContext, f.DbFieldName, filterItem.Operation, filterItem.Value, f);
 							break;
 						default:
