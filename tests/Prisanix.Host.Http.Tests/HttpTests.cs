@@ -48,7 +48,11 @@ public sealed class HttpHost : IDisposable
                 </ParametrizedData>
                 """);
             var page = Host.Post("start");
-            if (!page.Contains("Сервис запущен."))
+            // The HTTP pages fail soft: the host says whether they bound their address.
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (!Host.Output.Contains("HTTP") && DateTime.UtcNow < until)
+                Thread.Sleep(100);
+            if (!page.Contains("Сервис запущен.") || !Host.Output.Contains("HTTP: " + HttpUrl))
                 throw new Exception(page + Host.Output);
             _ = KApp.Context; // a client program's first use of KApp sets up the serializer
             Client = new KClientContext("127.0.0.1", port);

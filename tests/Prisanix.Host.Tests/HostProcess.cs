@@ -109,13 +109,25 @@ public sealed class HostProcess : IDisposable
         };
     }
 
+    private static readonly HashSet<int> GivenPorts = new();
+
+    /// <summary>
+    /// A port that is free now and was not given before in this process: a host binds the ports
+    /// it is given only later, and until then the system may hand a released port out again (an
+    /// HTTP address given the gRPC port's number could not be bound, and gRPC answered its requests).
+    /// </summary>
     public static int FreePort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        while (true)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            lock (GivenPorts)
+                if (GivenPorts.Add(port))
+                    return port;
+        }
     }
 
     public static string NewFolder()
