@@ -904,6 +904,9 @@ public class AvaloniaGridView : UserControl, IGridView, IGridDataEditor
     public AvaloniaGridView()
     {
         _dataGrid.ItemsSource = _rows;
+        // The shared grid styles (the selected and the searched column header, read-only and negative cells), also
+        // held by this host of the inner grid.
+        AvaloniaGridViewStyler.Apply(_dataGrid, Styles);
         // Column borders can be dragged; a new width is saved when the mouse is let go.
         _dataGrid.CanUserResizeColumns = true;
         _columns.CollectionChanged += ColumnsOnCollectionChanged;
