@@ -153,17 +153,24 @@ public class AvaloniaLinkToDictionaryColumn : AvaloniaTextColumn
     }
 
     public override string ConvertDataToString(int row, IGridDataSource dataSource)
+        => ConvertDictionaryData(row, dataSource, raw: false);
+
+    /// <summary>The column filter matches a raw row against the text its cell shows.</summary>
+    public override string ConvertRawDataToString(int rawRow, IGridDataSource dataSource)
+        => ConvertDictionaryData(rawRow, dataSource, raw: true);
+
+    private string ConvertDictionaryData(int row, IGridDataSource dataSource, bool raw)
     {
-        var data = GetData(row, dataSource);
+        var data = raw ? GetDataByField(FieldName, row, dataSource, raw) : GetData(row, dataSource);
         if (data is not null)
-            return ShowRawData ? data.ToString() ?? string.Empty : FormatDictionaryValue(row, dataSource, data, FieldName);
+            return ShowRawData ? data.ToString() ?? string.Empty : FormatDictionaryValue(row, dataSource, data, FieldName, raw);
 
         // The alternate field is read only when the primary field is null.
         if (!string.IsNullOrEmpty(AltFieldName))
         {
-            data = GetDataByField(AltFieldName, row, dataSource);
+            data = GetDataByField(AltFieldName, row, dataSource, raw);
             if (data is not null)
-                return ShowRawData ? data.ToString() ?? string.Empty : FormatDictionaryValue(row, dataSource, data, AltFieldName);
+                return ShowRawData ? data.ToString() ?? string.Empty : FormatDictionaryValue(row, dataSource, data, AltFieldName, raw);
         }
 
         return string.Empty;
@@ -211,7 +218,7 @@ public class AvaloniaLinkToDictionaryColumn : AvaloniaTextColumn
         catch { }
     }
 
-    private string FormatDictionaryValue(int row, IGridDataSource dataSource, object data, string fieldName)
+    private string FormatDictionaryValue(int row, IGridDataSource dataSource, object data, string fieldName, bool raw)
     {
         var dictName = DictionaryName;
         // A dotted path is split into segments; for example, "Customer.Region.Name" gives three.
@@ -250,7 +257,7 @@ public class AvaloniaLinkToDictionaryColumn : AvaloniaTextColumn
                     if (i == 0)
                     {
                         obj = KApp.Context!.Repository.GetDictionaryItem(dictName,
-                            DataConverter.ToInt32(GetDataByField(dictFieldList[i], row, dataSource)));
+                            DataConverter.ToInt32(GetDataByField(dictFieldList[i], row, dataSource, raw)));
                     }
                     else if (obj?[dictFieldList[i]].Field is DictionaryField)
                     {
