@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Prisanix.UI.Avalonia.Dialogs;
@@ -53,9 +54,14 @@ public partial class ClientStartTests
             foreach (var key in "limes")
                 main.KeyTextInput(key.ToString());
             Dispatcher.UIThread.RunJobs();
-            // The row found is the one selected.
+            // The row found is the one selected; the searched column's header shows the letters, painted unlike the others.
             var selected = grid.GetVisualDescendants().OfType<DataGridRow>().Single(r => r.IsSelected);
             Assert.Contains("Limes", ((IDictionary<string, string>)selected.DataContext!).Values);
+            main.UpdateLayout();
+            var headers = grid.GetVisualDescendants().OfType<DataGridColumnHeader>().ToLookup(
+                h => h.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "limes"));
+            Assert.DoesNotContain(((ISolidColorBrush?)headers[true].Single().Background)?.Color,
+                headers[false].Select(h => ((ISolidColorBrush?)h.Background)?.Color));
             main.Close();
         });
     }
@@ -93,22 +99,9 @@ public partial class ClientStartTests
         {
             AddAdministrator("Remover", "secret");
             var main = await LogInAsync("Remover");
-            var windows = ((MainViewModel)main.DataContext!).Windows;
-            var doc = KApp.Context.Repository.CreateDocument("Income");
-            foreach (var name in new[] { "Plums", "Dates" })
-            {
-                doc.Tables[0].Add();
-                doc.Tables[0]["Good"] = AddGood(name);
-                doc.Tables[0]["Quantity"] = 1m;
-            }
-            KApp.Context.Repository.SaveChanges(doc);
-            await AvaloniaDocumentUtils.OpenAsync(doc.Code, windows, new AvaloniaDialogService(main));
-            var form = windows.Windows.OfType<DocumentFormDocumentViewModel>().Single().Form;
+            var (form, grid) = await IncomeOpenAsync(main, "Plums", "Dates");
 
-            // Once the form has put the focus into its first box, the Dates line is clicked, then Delete.
-            var grid = await ShownAsync(main, "Dates");
-            for (var i = 0; i < 40 && main.FocusManager!.GetFocusedElement() is not TextBox; i++)
-                await Task.Delay(50);
+            // The Dates line is clicked, then Delete.
             Click(main, RowShowing(grid, "Dates"));
             main.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
             main.KeyRelease(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
@@ -119,6 +112,50 @@ public partial class ClientStartTests
             Assert.Equal("Plums", KApp.Context.Repository.GetDictionaryItem("Goods", Convert.ToInt32(form.Document.Tables[0]["Good"].GetValue())).Name);
             main.Close();
         });
+    }
+
+    [Fact]
+    public void IncomeTablePartIsFilteredByTheNameOfAGood()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Sifter", "secret");
+            var main = await LogInAsync("Sifter");
+            var (_, grid) = await IncomeOpenAsync(main, "Kiwi", "Figs");
+
+            // The Good cell of the Kiwi line clicked, Ctrl+F, "kiwi" typed into the filter box, Enter.
+            Click(main, RowShowing(grid, "Kiwi").GetVisualDescendants().OfType<DataGridCell>()
+                .First(c => c.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Kiwi")));
+            main.KeyPress(Key.F, RawInputModifiers.Control, PhysicalKey.F, "f");
+            main.KeyRelease(Key.F, RawInputModifiers.Control, PhysicalKey.F, "f");
+            Dispatcher.UIThread.RunJobs();
+            foreach (var key in "kiwi")
+                main.KeyTextInput(key.ToString());
+            main.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            main.KeyRelease(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            Assert.Equal(new[] { "Kiwi" }, RowsOrder(main, grid, new[] { "Kiwi", "Figs" }));
+            main.Close();
+        });
+    }
+
+    /// <summary>Saves an Income with a line of each good (new goods of the names), opens it and waits until the form has put the focus into its first box.</summary>
+    private static async Task<(DocumentFormViewModel Form, AvaloniaGridView Lines)> IncomeOpenAsync(Window main, params string[] goods)
+    {
+        var windows = ((MainViewModel)main.DataContext!).Windows;
+        var doc = KApp.Context.Repository.CreateDocument("Income");
+        foreach (var name in goods)
+        {
+            doc.Tables[0].Add();
+            doc.Tables[0]["Good"] = AddGood(name);
+            doc.Tables[0]["Quantity"] = 1m;
+        }
+        KApp.Context.Repository.SaveChanges(doc);
+        await AvaloniaDocumentUtils.OpenAsync(doc.Code, windows, new AvaloniaDialogService(main));
+        var form = windows.Windows.OfType<DocumentFormDocumentViewModel>().Single().Form;
+        var grid = await ShownAsync(main, goods[^1]);
+        for (var i = 0; i < 40 && main.FocusManager!.GetFocusedElement() is not TextBox; i++)
+            await Task.Delay(50);
+        return (form, grid);
     }
 
     /// <summary>Test data: a good of the name, saved; returns its code.</summary>
