@@ -70,7 +70,11 @@ public partial class ClientStartTests
             await PressAsync(main, part.AddDefaultCommand);
             var listWindow = await OwnedAsync<DictionaryListFormWindow>(main);
             var list = ((DictionaryListDocumentViewModel)listWindow.DataContext!).ListControl;
-            Click(listWindow, RowShowing(await ShownAsync(listWindow, "Walnuts"), "Walnuts"));
+            // The list scrolled to Walnuts, as it may be below the rows the window has room for.
+            var goodsGrid = (await ShownAsync(listWindow, "Walnuts")).GetVisualDescendants().OfType<DataGrid>().First();
+            goodsGrid.ScrollIntoView(RowShowing(goodsGrid, "Walnuts").DataContext, null);
+            listWindow.UpdateLayout();
+            Click(listWindow, RowShowing(goodsGrid, "Walnuts"));
             await PressAsync(listWindow, list.SelectElementCommand);
             var digit = await OwnedAsync<Window>(main);
             await PressAsync(digit, digit.GetVisualDescendants().OfType<Button>().First(b => b.IsDefault).Command!);
