@@ -19,20 +19,27 @@ namespace Prisanix.Desktop.Tests
     public partial class ScreenTests
     {
         /// <summary>Runs the named job of this class in a fresh start of the program.</summary>
-        private static void RunJob(string job)
+        private static void RunJob(string job, bool module = false)
         {
             AppDomain domain = AppDomain.CreateDomain(job, null, AppDomain.CurrentDomain.SetupInformation);
             var runner = (JobRunner)domain.CreateInstanceAndUnwrap(typeof(JobRunner).Assembly.FullName, typeof(JobRunner).FullName);
-            runner.Run(job);
+            runner.Run(job, module);
         }
 
         public class JobRunner : MarshalByRefObject
         {
-            public void Run(string job)
+            public void Run(string job) => Run(job, false);
+
+            /// <summary>With module, the business module (Module/ of the output) goes to the work folder's CommonServices.</summary>
+            public void Run(string job, bool module)
             {
                 try
                 {
-                    Run(job, StartPathTests.MakeWorkFolder());
+                    string folder = StartPathTests.MakeWorkFolder();
+                    if (module)
+                        foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Module"), "*.dll"))
+                            File.Copy(file, Path.Combine(folder, "CommonServices", Path.GetFileName(file)));
+                    Run(job, folder);
                 }
                 catch (Exception e)
                 {

@@ -1,0 +1,110 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Prisanix.Core;
+using Prisanix.Objects;
+using Prisanix.UI.WinForms.Controls.CommonControls;
+using Prisanix.UI.WinForms.Controls.Forms;
+using Xunit;
+
+namespace Prisanix.Desktop.Tests
+{
+    /// <summary>
+    /// The business module's screens (config/CommonServices/Forms) over the module deployed into the
+    /// work folder: the cashier workplace opened from the ribbon makes a sale.
+    /// </summary>
+    public partial class ScreenTests
+    {
+        [Fact]
+        public void CashierWorkplaceFromTheRibbonSellsTwoGoodsForCashWithChange() => RunJob(nameof(CashierSaleJob), true);
+
+        /// <summary>Test data: a good with its barcode and its retail price (posted by a pricing document).</summary>
+        private static int AddShopGood(string name, string barcode, decimal price, int unit, int retail)
+        {
+            var repository = KApp.Context.Repository;
+            var good = repository.CreateDictionaryItem("Товары");
+            good.Name = name;
+            good["Единица измерения"] = unit;
+            repository.SaveChanges(good);
+            var code = repository.CreateDictionaryItem("Штрихкоды");
+            code.Name = barcode;
+            code["Owner"] = good.Code;
+            repository.SaveChanges(code);
+            var pricing = repository.CreateDocument("Ценообразование");
+            pricing.DocDateTime = DateTime.Now.AddMinutes(-1);
+            pricing["Тип цен"] = retail;
+            pricing.Tables[0].Add();
+            pricing.Tables[0]["Товар"] = good.Code;
+            pricing.Tables[0]["Цена продажи"] = price;
+            repository.SaveChanges(pricing);
+            Assert.False(repository.ProcessDocumentTo(pricing, DocumentStatus.Registered).Canceled);
+            return good.Code;
+        }
+
+        private static void CashierSaleJob(DesktopDriver driver, MainForm mainForm)
+        {
+            // Test data: a shop whose register is this machine's, with its shift open.
+            int[] goods = driver.Read(mainForm, () =>
+            {
+                var repository = KApp.Context.Repository;
+                var store = repository.CreateDictionaryItem("Склады");
+                store.Name = "Shop";
+                repository.SaveChanges(store);
+                var pos = repository.CreateDictionaryItem("ККМ");
+                pos.Name = "POS 1";
+                pos["Owner"] = store.Code;
+                pos["Имя компьютера"] = Environment.MachineName;
+                repository.SaveChanges(pos);
+                var unit = repository.CreateDictionaryItem("Единицы измерения");
+                unit.Name = "шт";
+                repository.SaveChanges(unit);
+                var retail = repository.CreateDictionaryItem("Типы цен продажи");
+                retail.Name = "Retail";
+                retail["Использовать в РМК"] = true;
+                repository.SaveChanges(retail);
+                var admin = KApp.Context.Services.GetService("РМК администратор");
+                var open = admin.CreateContext("OpenShift");
+                open["Pos"].SetValue(pos.Code);
+                Assert.False(admin.Invoke(open).Canceled);
+                return new[] { AddShopGood("Хлеб", "4601234567893", 30m, unit.Code, retail.Code), AddShopGood("Молоко", "4601234567800", 55m, unit.Code, retail.Code) };
+            });
+
+            // The ribbon's button opens the workplace.
+            driver.Post(mainForm, () => mainForm.Ribbon.Tabs.SelectMany(t => t.Panels).SelectMany(p => p.Items).First(i => i.Text == "РМК").OnClick(EventArgs.Empty));
+            var rmk = driver.WaitForm("ServiceForm");
+            Func<string, Button> button = text => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<Button>().First(b => b.Text == text));
+
+            // Bread by its barcode, milk picked from the goods list.
+            driver.Post(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().First(t => !t.ReadOnly).Text = "4601234567893");
+            driver.Press(rmk, button("Найти"));
+            driver.Press(rmk, button("Товар"));
+            var list = driver.WaitForm<DictionaryListForm>();
+            var dictionary = driver.Read(list, () => Find<DictionaryList>(list));
+            driver.Post(dictionary, () => dictionary.Search("Молоко"));
+            WaitShowingMessages(driver, () => driver.Read(dictionary, () => (int)DesktopDriver.Call(dictionary, "GetCurrentCode")) == goods[1], "the good was not found");
+            driver.Post(dictionary, () => DesktopDriver.Call(dictionary, "SelectElement"));
+
+            // Payment: 100.00 in cash for 85.00.
+            WaitShowingMessages(driver, () => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.StartsWith("85"))), "the receipt's total is not 85");
+            driver.Press(rmk, button("Оплата"));
+            var cash = driver.WaitForm("Form");
+            driver.Post(cash, () =>
+            {
+                Find<NumericUpDown>(cash).Value = 100m;
+                ((Button)cash.AcceptButton).PerformClick();
+            });
+
+            DocumentObject receipt = null;
+            WaitShowingMessages(driver, () => (receipt = driver.Read(mainForm, () =>
+            {
+                var found = KApp.Context.Repository.ExecuteQuery(new Prisanix.Query.DocumentsQueryTemplate(KApp.Context).AddDocument("Чек").Select("Код"));
+                return found.Read() ? KApp.Context.Repository.GetDocument((Guid)found["Код"]) : null;
+            })) != null, "no receipt was written");
+            Assert.Equal(DocumentStatus.Registered, receipt.Status);
+            Assert.Equal(85m, receipt.Amount);
+            Assert.Equal(goods, receipt.Tables[0].CreateIterator().AsEnumerable().Select(r => Convert.ToInt32(r["Товар"])).ToArray());
+            WaitShowingMessages(driver, () => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.StartsWith("15"))), "the change of 15.00 is not shown");
+        }
+    }
+}
