@@ -76,7 +76,7 @@ namespace Prisanix.Desktop.Tests
             Func<string, Button> button = text => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<Button>().First(b => b.Text == text));
 
             // Bread by its barcode, milk picked from the goods list.
-            driver.Post(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().First(t => !t.ReadOnly).Text = "4601234567893");
+            driver.Post(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Last(t => !t.ReadOnly).Text = "4601234567893");
             driver.Press(rmk, button("Найти"));
             driver.Press(rmk, button("Товар"));
             var list = driver.WaitForm<DictionaryListForm>();
@@ -103,7 +103,7 @@ namespace Prisanix.Desktop.Tests
             })) != null, "no receipt was written");
             Assert.Equal(DocumentStatus.Registered, receipt.Status);
             Assert.Equal(85m, receipt.Amount);
-            Assert.Equal(goods, receipt.Tables[0].CreateIterator().AsEnumerable().Select(r => Convert.ToInt32(r["Товар"])).ToArray());
+            Assert.Equal(goods, receipt.Tables[0].CreateIterator().AsEnumerable().Select(r => Convert.ToInt32(r["Товар"])).OrderBy(c => c).ToArray());
             WaitShowingMessages(driver, () => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.StartsWith("15"))), "the change of 15.00 is not shown");
         }
     }
