@@ -518,6 +518,11 @@ public static partial class AvaloniaFormBuilder
             {
                 return;
             }
+            // A source that the parameter already holds is not written again (a list always counts as changed).
+            if (runtime.FormContext.HaveProperty(dataSourceParam) && ReferenceEquals(runtime.FormContext[dataSourceParam].GetValue(), grid.DataSource))
+            {
+                return;
+            }
 
             runtime.SetFormContextValue(dataSourceParam, grid.DataSource);
         }
@@ -526,7 +531,12 @@ public static partial class AvaloniaFormBuilder
 
         runtime.RegisterParamChangedHandler(PushDataSource);
 
-        node = new AvaloniaFormNode(metadata, grid, runtime);
+        // The grid shows the rows that a service method returns into its DataSource parameter.
+        node = new AvaloniaFormNode(metadata, grid, runtime)
+        {
+            BoundParamName = dataSourceParam,
+            SetEditorValue = v => grid.DataSource = v
+        };
         return grid;
     }
 
