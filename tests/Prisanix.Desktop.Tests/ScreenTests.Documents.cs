@@ -288,5 +288,26 @@ namespace Prisanix.Desktop.Tests
             driver.Post(docForm, () => DesktopDriver.Field<Button>(docForm, "_cancelButton").PerformClick());
             WaitShowingMessages(driver, () => docForm.IsDisposed || !docForm.Visible, "the document's window did not close");
         }
+
+        /// <summary>
+        /// The quantity of a good whose unit has Точность 0: a whole number typed into the digit
+        /// entry is what it returns.
+        /// </summary>
+        [Fact]
+        public void DigitEntryWithScaleZeroTakesAWholeNumber() => RunJob(nameof(WholeNumberJob));
+
+        private static void WholeNumberJob(DesktopDriver driver, MainForm mainForm)
+        {
+            decimal? entered = null;
+            driver.Post(mainForm, () => entered = ActionDialogs.EnterDigit("Количество", 0m, 0));
+            var box = driver.WaitForm("Form");
+            driver.Post(box, () =>
+            {
+                Find<NumericUpDown>(box).Text = "2";
+                ((Button)box.AcceptButton).PerformClick();
+            });
+            WaitShowingMessages(driver, () => entered != null, "the number was not taken");
+            Assert.Equal(2m, entered);
+        }
     }
 }

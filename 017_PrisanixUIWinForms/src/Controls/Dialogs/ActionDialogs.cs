@@ -73,7 +73,10 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs
                 Value = startValue,
                 TextAlign = HorizontalAlignment.Right
             };
-            return ShowInput(message, numeric) ? numeric.Value : (decimal?)null;
+            // The typed text is read itself: Mono's box drops the first edit when formatting left its text as it was (scale 0).
+            if (!ShowInput(message, numeric))
+                return null;
+            return decimal.TryParse(numeric.Text, out var typed) ? Math.Round(typed, numeric.DecimalPlaces) : numeric.Value;
         }
 
         public static DateTime? EnterDateTime(string message, DateTime startValue, string format)
