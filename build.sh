@@ -88,15 +88,23 @@ for t in "${TESTS[@]}"; do
   fi
   if [ -f "$t/bin/$CONFIG/net48/$name.dll" ]; then
     # A runner that hangs after its summary (threads the program left running) is ended; its summary still counts.
-    (cd "$t/bin/$CONFIG/net48" && exec setsid env DESKTOP_SESSION=KDE MONO_IOMAP=all timeout --foreground -k 10 1500 xvfb-run -a mono "$XUNIT_CONSOLE/xunit.console.exe" "$name.dll" -noshadow < /dev/null) > "$log" 2>&1 &
+    (cd "$t/bin/$CONFIG/net48" && exec setsid env DESKTOP_SESSION=KDE MONO_IOMAP=all timeout --foreground -k 10 1500 xvfb-run -a mono "$XUNIT_CONSOLE/xunit.console.exe" "$name.dll" -noshadow -verbose < /dev/null) > "$log" 2>&1 &
     runner=$!
-    while kill -0 "$runner" 2>/dev/null && ! grep -qE 'Total: [0-9]+' "$log"; do sleep 2; done
+    # Mono's unload of the tests' AppDomain can hang after the last test: then the summary never comes.
+    waited=0
+    while kill -0 "$runner" 2>/dev/null && ! grep -qE 'Total: [0-9]+' "$log" && [ "$waited" -lt 60 ]; do
+      sleep 2; grep -q "Finished: *$name\$" "$log" && waited=$((waited+2)); done
     for i in $(seq 10); do kill -0 "$runner" 2>/dev/null && sleep 1; done
     kill -- -"$runner" 2>/dev/null || true
     wait "$runner" 2>/dev/null || true
     cat "$log"
     line=$(grep -E 'Total: [0-9]+' "$log" | tail -1 || true)
-    if [ -z "$line" ]; then failed=$((failed+1)); else
+    if [ -z "$line" ] && grep -q "Finished: *$name\$" "$log"; then
+      # No summary: each test's own lines (-verbose) count.
+      echo "$name: no summary after its last test; counted from the per-test lines"
+      fin=$(grep -c '\[FINISHED\]' "$log" || true); f=$(grep -c '\[FAIL\]' "$log" || true)
+      passed=$((passed+fin-f)); failed=$((failed+f))
+    elif [ -z "$line" ]; then failed=$((failed+1)); else
       tot=$(echo "$line" | grep -oP 'Total: \K\d+'); e=$(echo "$line" | grep -oP 'Errors: \K\d+')
       f=$(echo "$line" | grep -oP 'Failed: \K\d+'); s=$(echo "$line" | grep -oP 'Skipped: \K\d+')
       passed=$((passed+tot-f-s)); failed=$((failed+f+e))
