@@ -19,6 +19,9 @@ namespace Prisanix.Desktop.Tests
         [Fact]
         public void CashierWorkplaceFromTheRibbonSellsTwoGoodsForCashWithChange() => RunJob(nameof(CashierSaleJob), true);
 
+        [Fact]
+        public void CashierWorkplaceDiscountAddedOnTheFormLowersTheReceipt() => RunJob(nameof(CashierDiscountSaleJob), true);
+
         /// <summary>Test data: a good with its barcode and its retail price (posted by a pricing document).</summary>
         private static int AddShopGood(string name, string barcode, decimal price, int unit, int retail)
         {
@@ -42,7 +45,12 @@ namespace Prisanix.Desktop.Tests
             return good.Code;
         }
 
-        private static void CashierSaleJob(DesktopDriver driver, MainForm mainForm)
+        private static void CashierSaleJob(DesktopDriver driver, MainForm mainForm) => CashierSale(driver, mainForm, 0m);
+
+        private static void CashierDiscountSaleJob(DesktopDriver driver, MainForm mainForm) => CashierSale(driver, mainForm, 10m);
+
+        /// <summary>A sale of two goods (42.50 + 67.30), with a percentage discount picked on the form when one is given, paid 200 in cash.</summary>
+        private static void CashierSale(DesktopDriver driver, MainForm mainForm, decimal discountPercent)
         {
             // Test data: a shop whose register is this machine's, with its shift open.
             int[] goods = driver.Read(mainForm, () =>
@@ -67,7 +75,11 @@ namespace Prisanix.Desktop.Tests
                 var open = admin.CreateContext("OpenShift");
                 open["Pos"].SetValue(pos.Code);
                 Assert.False(admin.Invoke(open).Canceled);
-                return new[] { AddShopGood("Хлеб", "4601234567893", 30m, unit.Code, retail.Code), AddShopGood("Молоко", "4601234567800", 55m, unit.Code, retail.Code) };
+                var discount = repository.CreateDictionaryItem("Скидки");
+                discount.Name = "Скидка 10";
+                discount["Процент"] = discountPercent;
+                repository.SaveChanges(discount);
+                return new[] { AddShopGood("Хлеб", "4601234567893", 42.50m, unit.Code, retail.Code), AddShopGood("Молоко", "4601234567800", 67.30m, unit.Code, retail.Code) };
             });
 
             // The ribbon's button opens the workplace.
@@ -85,13 +97,28 @@ namespace Prisanix.Desktop.Tests
             WaitShowingMessages(driver, () => driver.Read(dictionary, () => (int)DesktopDriver.Call(dictionary, "GetCurrentCode")) == goods[1], "the good was not found");
             driver.Post(dictionary, () => DesktopDriver.Call(dictionary, "SelectElement"));
 
-            // Payment: 100.00 in cash for 85.00.
-            WaitShowingMessages(driver, () => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.StartsWith("85"))), "the receipt's total is not 85");
+            Action<string> shown = text => WaitShowingMessages(driver, () => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.Replace(',', '.').StartsWith(text))), text + " is not shown");
+            shown("109.8");
+            var amount = 109.80m;
+            if (discountPercent > 0)
+            {
+                // The discount picked from its list: 10% of 109.80.
+                driver.Press(rmk, button("Скидка"));
+                var discounts = driver.WaitForm<DictionaryListForm>();
+                var discountList = driver.Read(discounts, () => Find<DictionaryList>(discounts));
+                driver.Post(discountList, () => discountList.Search("Скидка 10"));
+                WaitShowingMessages(driver, () => driver.Read(discountList, () => (int)DesktopDriver.Call(discountList, "GetCurrentCode")) > 0, "the discount was not found");
+                driver.Post(discountList, () => DesktopDriver.Call(discountList, "SelectElement"));
+                amount = 98.82m;
+                shown("98.82");
+            }
+
+            // Payment: 200.00 in cash.
             driver.Press(rmk, button("Оплата"));
             var cash = driver.WaitForm("Form");
             driver.Post(cash, () =>
             {
-                Find<NumericUpDown>(cash).Value = 100m;
+                Find<NumericUpDown>(cash).Value = 200m;
                 ((Button)cash.AcceptButton).PerformClick();
             });
 
@@ -102,9 +129,9 @@ namespace Prisanix.Desktop.Tests
                 return found.Read() ? KApp.Context.Repository.GetDocument((Guid)found["Код"]) : null;
             })) != null, "no receipt was written");
             Assert.Equal(DocumentStatus.Registered, receipt.Status);
-            Assert.Equal(85m, receipt.Amount);
+            Assert.Equal(amount, receipt.Amount);
             Assert.Equal(goods, receipt.Tables[0].CreateIterator().AsEnumerable().Select(r => Convert.ToInt32(r["Товар"])).OrderBy(c => c).ToArray());
-            WaitShowingMessages(driver, () => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.StartsWith("15"))), "the change of 15.00 is not shown");
+            shown(discountPercent > 0 ? "101.18" : "90.2");
         }
     }
 }
