@@ -351,6 +351,9 @@ namespace CommonServices.Services
         [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты")]
         [Param("IsReturn", FieldTypeId.Boolean, IsResult = true)]
+        [Param("Discounts", FieldTypeId.Unknown)]
+        [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
+        [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         public void RefreshPrices(MethodContext context)
         {
             // A return keeps the prices of the original sale.
