@@ -362,8 +362,9 @@ namespace Prisanix.UI.WinForms.Controls.Forms
     {
       if( Root != null )
       {
-        var result = Root.TryToDoActions( "Closing", baseForm: this );
-        // A Closing action returning false cancels the close.
+        // The actions run synchronously, so a service call or a dialog among them can still
+        // cancel the close. A Closing action returning false cancels the close.
+        var result = Root.TryToDoActions( "Closing", false, this );
         e.Cancel = !result;
       }
       base.OnClosing( e );
