@@ -314,7 +314,7 @@ namespace Prisanix.UI.Avalonia.Builder.Form
 
                 if (dict != null)
                 {
-                    runtime.TryDoActionsAsync("Selected");
+                    _ = FireControlEventsAsync(runtime, metadata, "Selected");
                 }
             };
 
