@@ -564,6 +564,8 @@ namespace Prisanix.UI.Avalonia.Builder.Form
             };
             runtime.RegisterParamChangedHandler(() =>
             {
+                // Writing the lines back raises this handler again; the nested call has nothing to do.
+                if (applyingFromContext) return;
                 applyingFromContext = true;
                 if (runtime.FormContext.HaveProperty(checkedParam))
                     linesVm.SetCheckedValues(AvaloniaFormRuntime.ToStringValues(runtime.FormContext[checkedParam].GetValue()));
