@@ -293,7 +293,7 @@ namespace CommonServices.Documents
         public void TableLoadFromExcel(MethodContext context)
         {
             MethodContext getValFromExcelResult = AppContext.Services["ExcelHelper"].Invoke("GetCodeVaueItems",
-                                                              new { ExcelData = context["ExcelData"].GetValue(), FieldType = new string[] { "decimal", "decimal", "decimal" } });
+                                                              new { ExcelData = context["ExcelData"].GetValue(), ValuesTypes = new string[] { "decimal", "decimal", "decimal" } });
             foreach (var msg in getValFromExcelResult.Console.GetMessages()) context.Console.AddMessage(msg);
             List<RowItem> items = ((IEnumerable<KDataRow>)getValFromExcelResult["Items"].GetValue()).Select(r => new RowItem((int)r["Code"], (decimal)r["Value"], (decimal)r["Value1"], (decimal)r["Value2"])).ToList();
             AddGoods(items);
