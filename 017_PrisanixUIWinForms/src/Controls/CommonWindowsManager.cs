@@ -106,7 +106,7 @@ namespace Prisanix.UI.WinForms.Controls
         public Form GetActiveForm()
         {
             if (ControlsHelper.ContentPanel.Controls.Count <= 0) return null;
-            return (Form)ControlsHelper.ContentPanel.Controls[0];
+            return ControlsHelper.ContentPanel.Controls[0] as Form;
         }
 
         public IEnumerable<Form> GetWindows()
