@@ -780,6 +780,15 @@ public partial class DocTablePartViewModel : ObservableObject
 
     private async void OnGridEditEnded(object? sender, EventArgs e)
     {
+        // The edited column's field goes into the CurrentColumnName parameter, as the desktop's table part hands it.
+        var column = _grid?.VisibleColumns.ElementAtOrDefault(_grid.SelectedColumn);
+        if (!string.IsNullOrEmpty(_metadata.CurrentColumnName) && column != null)
+        {
+            var currentColumnParam = AvaloniaFormRuntime.NormalizeParamName(_metadata.CurrentColumnName);
+            EnsureContextProperty(currentColumnParam);
+            _runtime.FormContext[currentColumnParam] = column.FieldName;
+        }
+
         await TryDoTableEventAsync("EndEdit").ConfigureAwait(true);
         await TryDoTableEventAsync("TableEndEdit").ConfigureAwait(true);
         RecalcAmount();
