@@ -203,7 +203,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 				// Rows are removed from the highest index down so earlier removals don't shift the
 				// positions of rows still to be removed; e.g. selected {1, 3} removes 3 then 1.
 				// With no multi-selection, the table's current row is used instead.
-				var list = Grid.SelectedRows.Any() ? Grid.SelectedRows.OrderByDescending(i => i).ToArray() : new[] { Document.Tables[_controlMetadata.TableIndex].SelectedIndex };
+				var list = Grid.SelectedRows.Any() ? Grid.SelectedRows.Select(DataRow).OrderByDescending(i => i).ToArray() : new[] { Document.Tables[_controlMetadata.TableIndex].SelectedIndex };
 
 				foreach (var index in list)
 				{
@@ -261,7 +261,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 				// Moving the grid selection also moves the table's current row (through
 				// GridViewOnSelectedRowChanged), so the second loop writes into the previous row.
 				// The loops must stay on either side of this line.
-				Grid.SelectedRow = Grid.SelectedRow - 1;
+				Grid.SetRawSelectedRow(table.SelectedIndex - 1);
 				
 				foreach (var field in fields)
 				{
@@ -306,7 +306,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 					table[field.FieldName].SetValue(rowNext[field.DbFieldName]);
 				}
 
-				Grid.SelectedRow = Grid.SelectedRow + 1;
+				Grid.SetRawSelectedRow(table.SelectedIndex + 1);
 
 				foreach (var field in fields)
 				{
@@ -895,6 +895,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 				_lastSelectedRow = Grid.SelectedRow;
 
 				Grid.SelectedRowChanged += GridViewOnSelectedRowChanged;
+				Grid.Sorted += GridViewOnSelectedRowChanged;
 				_gridView.CustomProcessCmdKey += GridViewCustomProcessCmdKey;
 				Grid.EditEnded += GridViewOnEndEdit;
 
@@ -910,7 +911,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 				{
 					if (!string.IsNullOrEmpty(_controlMetadata.SelectedRowsParamName))
 					{
-						DocForm.Context[BaseControlAdapter.NormalizeParamName(_controlMetadata.SelectedRowsParamName)].SetValue(Grid.SelectedRows.ToArray());
+						DocForm.Context[BaseControlAdapter.NormalizeParamName(_controlMetadata.SelectedRowsParamName)].SetValue(Grid.SelectedRows.Select(DataRow).ToArray());
 					}
 				};
 			}
@@ -920,11 +921,14 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 
 		private int _lastSelectedRow;
 
+		/// <summary>The table's row shown at a grid row: a sorted grid shows the table's rows in another order.</summary>
+		private int DataRow(int shownRow) => shownRow < 0 || shownRow >= Grid.GetCount() ? shownRow : ((DocumentTableIterator)Grid.Data.GetRow(shownRow)).Position;
+
 		private void GridViewOnSelectedRowChanged(object sender, EventArgs eventArgs)
 		{
 			if (Document != null && _controlMetadata != null)
 			{
-				Document.Tables[_controlMetadata.TableIndex].SelectedIndex = Grid.SelectedRow;
+				Document.Tables[_controlMetadata.TableIndex].SelectedIndex = DataRow(Grid.SelectedRow);
 
 				foreach (var field in _controlMetadata.Fields.Where(f => !string.IsNullOrEmpty(f.CurrentName)))
 				{
@@ -951,7 +955,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 
 			Grid.DataSource = Document.Tables[_controlMetadata.TableIndex];
 
-			Grid.SelectedRow = selIndex;
+			Grid.SetRawSelectedRow(selIndex);
 
 			Grid.RefreshStates();
 
