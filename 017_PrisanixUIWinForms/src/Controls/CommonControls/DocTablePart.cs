@@ -219,6 +219,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 					_adapter.TryToDoActions("TableDelete", false);
 				}
 				Grid.ClearSelectedRows();
+				Grid.RestoreSort();
 				Grid.RefreshStates();
 				RecalcAmount();
 			}
@@ -331,6 +332,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 				{
 					Grid.CancelEdit();
 					Document.Tables[_controlMetadata.TableIndex].Clear();
+					Grid.RestoreSort();
 					Grid.RefreshStates();
 					_adapter.TryToDoActions("AfterClear", false);
 					_adapter.TryToDoActions("TableDelete", false);
