@@ -469,16 +469,16 @@ namespace Prisanix.UI.Avalonia.Builder.Form
             periodVm.PropertyChanged += (_, e) =>
             {
                 if (e.PropertyName == nameof(PeriodViewModel.StartDate))
-                    runtime.SetFormContextValue(startParam, periodVm.StartDate);
+                    runtime.SetFormContextValue(startParam, periodVm.StartDateTime);
                 if (e.PropertyName == nameof(PeriodViewModel.EndDate))
-                    runtime.SetFormContextValue(endParam, periodVm.EndDate);
+                    runtime.SetFormContextValue(endParam, periodVm.EndDateTime);
             };
 
             // Initialize from context
             if (runtime.FormContext.HaveProperty(startParam))
-                periodVm.StartDate = DataConverter.ToDateTime(runtime.FormContext[startParam].GetValue());
+                periodVm.StartDateTime = DataConverter.ToDateTime(runtime.FormContext[startParam].GetValue());
             if (runtime.FormContext.HaveProperty(endParam))
-                periodVm.EndDate = DataConverter.ToDateTime(runtime.FormContext[endParam].GetValue());
+                periodVm.EndDateTime = DataConverter.ToDateTime(runtime.FormContext[endParam].GetValue());
 
             node = new AvaloniaFormNode(metadata, control, runtime);
             // Each parameter change reloads both dates from the context, but only for parameters
@@ -486,9 +486,9 @@ namespace Prisanix.UI.Avalonia.Builder.Form
             runtime.RegisterParamChangedHandler(() =>
             {
                 if (runtime.FormContext.HaveProperty(startParam))
-                    periodVm.StartDate = DataConverter.ToDateTime(runtime.FormContext[startParam].GetValue());
+                    periodVm.StartDateTime = DataConverter.ToDateTime(runtime.FormContext[startParam].GetValue());
                 if (runtime.FormContext.HaveProperty(endParam))
-                    periodVm.EndDate = DataConverter.ToDateTime(runtime.FormContext[endParam].GetValue());
+                    periodVm.EndDateTime = DataConverter.ToDateTime(runtime.FormContext[endParam].GetValue());
             });
             return control;
         }
@@ -547,9 +547,11 @@ namespace Prisanix.UI.Avalonia.Builder.Form
                 runtime.SetFormContextValue(checkedParam, linesVm.CheckedValues.ToList());
             };
 
-            // Initial load
-            if (runtime.FormContext.HaveProperty(checkedParam))
+            // Initial load: an empty parameter takes the lines' declared checks, as the desktop does
+            if (runtime.FormContext.HaveProperty(checkedParam) && !runtime.FormContext[checkedParam].IsNull())
                 linesVm.SetCheckedValues(AvaloniaFormRuntime.ToStringValues(runtime.FormContext[checkedParam].GetValue()));
+            else
+                runtime.SetFormContextValue(checkedParam, linesVm.CheckedValues.ToList());
 
             // The line collection is written only when the parameter already exists. User edits,
             // in contrast, go through SetOrAddParamValue and write just the line values.
