@@ -52,5 +52,22 @@ namespace Prisanix.Desktop.Tests
             Assert.Contains("Кол=12", texts);
             Assert.Contains("Кол=19", texts);
         }
+
+        [Fact]
+        public void DiscountsReportShowsTheDiscountOfASale() => RunJob(nameof(DiscountsReportJob), true);
+
+        private static void DiscountsReportJob(DesktopDriver driver, MainForm mainForm)
+        {
+            // A sale with a 10% discount on 109.80, made before the report's form opens on its own period.
+            CashierSale(driver, mainForm, 10m);
+            ChooseFromList(driver, mainForm, "prisanix://ReportList", "DiscountsReport");
+            var form = driver.WaitForm<ReportForm>();
+            driver.Post(form, () => ((System.Windows.Forms.Button)form.AcceptButton).PerformClick());
+            var viewer = driver.WaitForm<ViewReportForm>();
+            var texts = driver.Read(viewer, () => DesktopDriver.ReportTexts(viewer));
+            Assert.Contains("Наим=Скидка 10", texts);
+            Assert.Contains("Наим=Хлеб", texts);
+            Assert.Contains(texts, t => t.Replace(',', '.') == "Сум=10.98");
+        }
     }
 }
