@@ -115,6 +115,31 @@ public partial class ClientStartTests
     }
 
     [Fact]
+    public void SortedIncomeTablePartRemovesTheLineClicked()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Shuffler", "secret");
+            var main = await LogInAsync("Shuffler");
+            var (form, grid) = await IncomeOpenAsync(main, "Melons", "Limes");
+
+            // Sorted by the Good header, the Melons line (the table's first) is shown second; it is clicked, then Delete.
+            Click(main, grid.GetVisualDescendants().OfType<DataGridColumnHeader>()
+                .First(h => h.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Good")));
+            Assert.Equal(new[] { "Limes", "Melons" }, RowsOrder(main, grid, new[] { "Melons", "Limes" }));
+            Click(main, RowShowing(grid, "Melons"));
+            main.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+            main.KeyRelease(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+            for (var i = 0; i < 100 && form.Document.Tables[0].Count == 2; i++)
+                await Task.Delay(50);
+            Assert.Equal(1, form.Document.Tables[0].Count);
+            form.Document.Tables[0].SelectedIndex = 0;
+            Assert.Equal("Limes", KApp.Context.Repository.GetDictionaryItem("Goods", Convert.ToInt32(form.Document.Tables[0]["Good"].GetValue())).Name);
+            main.Close();
+        });
+    }
+
+    [Fact]
     public void IncomeTablePartIsFilteredByTheNameOfAGood()
     {
         TestApp.Run(async () =>

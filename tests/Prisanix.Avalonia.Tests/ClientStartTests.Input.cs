@@ -71,8 +71,8 @@ public partial class ClientStartTests
             var listWindow = await OwnedAsync<DictionaryListFormWindow>(main);
             var list = ((DictionaryListDocumentViewModel)listWindow.DataContext!).ListControl;
             // The list scrolled to Walnuts, as it may be below the rows the window has room for.
-            var goodsGrid = (await ShownAsync(listWindow, "Walnuts")).GetVisualDescendants().OfType<DataGrid>().First();
-            goodsGrid.ScrollIntoView(RowShowing(goodsGrid, "Walnuts").DataContext, null);
+            var goodsGrid = (await ShownAsync(listWindow, "Almonds")).GetVisualDescendants().OfType<DataGrid>().First();
+            goodsGrid.ScrollIntoView(goodsGrid.ItemsSource.Cast<IDictionary<string, string>>().First(r => r.Values.Contains("Walnuts")), null);
             listWindow.UpdateLayout();
             Click(listWindow, RowShowing(goodsGrid, "Walnuts"));
             await PressAsync(listWindow, list.SelectElementCommand);

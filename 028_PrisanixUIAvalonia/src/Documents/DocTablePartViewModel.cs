@@ -125,6 +125,7 @@ public partial class DocTablePartViewModel : ObservableObject
             _grid.EditEnded -= OnGridEditEnded;
             _grid.BeforeRowEdit -= OnBeforeRowEdit;
             _grid.SelectedRowChanged -= OnGridSelectedRowChanged;
+            _grid.Sorted -= OnGridSelectedRowChanged;
         }
 
         _grid = grid;
@@ -139,6 +140,7 @@ public partial class DocTablePartViewModel : ObservableObject
         _grid.EditEnded += OnGridEditEnded;
         _grid.BeforeRowEdit += OnBeforeRowEdit;
         _grid.SelectedRowChanged += OnGridSelectedRowChanged;
+        _grid.Sorted += OnGridSelectedRowChanged;
         _grid.ReadOnly = IsReadOnly;
 
         if (TableDataSource != null)
@@ -160,7 +162,7 @@ public partial class DocTablePartViewModel : ObservableObject
         try
         {
             _grid.DataSource = table;
-            _grid.SelectedRow = selected;
+            _grid.SetRawSelectedRow(selected);
         }
         finally
         {
@@ -207,11 +209,11 @@ public partial class DocTablePartViewModel : ObservableObject
                 }
                 else
                 {
-                    _grid.SelectedRow = selected;
+                    _grid.SetRawSelectedRow(selected);
                 }
             }
 
-            SelectedRow = selected;
+            SelectedRow = _grid?.SelectedRow ?? selected;
         }
         finally
         {
@@ -263,7 +265,7 @@ public partial class DocTablePartViewModel : ObservableObject
         _grid?.CancelEdit();
         // Indices are sorted descending so that removing a higher row never shifts a lower one
         // still to be removed. For example, selection {1,3} removes 3, then 1.
-        var rows = _grid?.SelectedRows?.OrderByDescending(i => i).ToArray();
+        var rows = _grid?.SelectedRows?.Select(DataRow).OrderByDescending(i => i).ToArray();
 
         if (rows == null || rows.Length == 0)
         {
@@ -357,10 +359,10 @@ public partial class DocTablePartViewModel : ObservableObject
 
         if (_grid != null)
         {
-            _grid.SelectedRow = currentIdx - 1;
+            _grid.SetRawSelectedRow(currentIdx - 1);
         }
 
-        SelectedRow = currentIdx - 1;
+        SelectedRow = _grid?.SelectedRow ?? currentIdx - 1;
         // The table's SelectedIndex must change before the second loop, otherwise the saved values
         // would be written back into the same row.
         table.SelectedIndex = currentIdx - 1;
@@ -401,10 +403,10 @@ public partial class DocTablePartViewModel : ObservableObject
 
         if (_grid != null)
         {
-            _grid.SelectedRow = currentIdx + 1;
+            _grid.SetRawSelectedRow(currentIdx + 1);
         }
 
-        SelectedRow = currentIdx + 1;
+        SelectedRow = _grid?.SelectedRow ?? currentIdx + 1;
         // The selection moves to the next row between the two loops so the saved current values
         // land in the lower row.
         table.SelectedIndex = currentIdx + 1;
@@ -761,7 +763,7 @@ public partial class DocTablePartViewModel : ObservableObject
         // assigned again.
         _grid.DataSource = null;
         _grid.DataSource = table;
-        _grid.SelectedRow = selected;
+        _grid.SetRawSelectedRow(selected);
         _grid.RefreshStates();
     }
 
@@ -808,6 +810,9 @@ public partial class DocTablePartViewModel : ObservableObject
     }
 
     private int _lastSelectedRow = -1;
+
+    /// <summary>The table's row shown at a grid row: a sorted grid shows the table's rows in another order.</summary>
+    private int DataRow(int shownRow) => shownRow < 0 || shownRow >= _grid!.GetCount() ? shownRow : ((DocumentTableIterator)_grid.Data!.GetRow(shownRow)!).Position;
     
     private void OnGridSelectedRowChanged(object? sender, EventArgs e)
     {
@@ -824,7 +829,7 @@ public partial class DocTablePartViewModel : ObservableObject
 
         // Grid selection is pushed into the table and the view model, so that table[...] reads and
         // the commands act on this row.
-        table.SelectedIndex = _grid.SelectedRow;
+        table.SelectedIndex = DataRow(_grid.SelectedRow);
         SelectedRow = _grid.SelectedRow;
 
         foreach (var field in _metadata.Fields.Where(f => !string.IsNullOrEmpty(f.CurrentName)))
@@ -845,7 +850,7 @@ public partial class DocTablePartViewModel : ObservableObject
             EnsureContextProperty(selectedRowsParam);
             // All selected row indices go into this parameter, or an empty array when the grid
             // reports none.
-            _runtime.FormContext[selectedRowsParam].SetValue(_grid.SelectedRows?.ToArray() ?? Array.Empty<int>());
+            _runtime.FormContext[selectedRowsParam].SetValue(_grid.SelectedRows?.Select(DataRow).ToArray() ?? Array.Empty<int>());
         }
 
         // SelectedRowChanged runs only when the row index differs from the last one seen and the
