@@ -102,14 +102,7 @@ public partial class ClientStartTests
             var (form, grid) = await IncomeOpenAsync(main, "Plums", "Dates");
 
             // The Dates line is clicked, then Delete.
-            Click(main, RowShowing(grid, "Dates"));
-            main.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
-            main.KeyRelease(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
-            for (var i = 0; i < 100 && form.Document.Tables[0].Count == 2; i++)
-                await Task.Delay(50);
-            Assert.Equal(1, form.Document.Tables[0].Count);
-            form.Document.Tables[0].SelectedIndex = 0;
-            Assert.Equal("Plums", KApp.Context.Repository.GetDictionaryItem("Goods", Convert.ToInt32(form.Document.Tables[0]["Good"].GetValue())).Name);
+            await DeleteLineAsync(main, form, grid, "Dates", "Plums");
             main.Close();
         });
     }
@@ -127,14 +120,7 @@ public partial class ClientStartTests
             Click(main, grid.GetVisualDescendants().OfType<DataGridColumnHeader>()
                 .First(h => h.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Good")));
             Assert.Equal(new[] { "Limes", "Melons" }, RowsOrder(main, grid, new[] { "Melons", "Limes" }));
-            Click(main, RowShowing(grid, "Melons"));
-            main.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
-            main.KeyRelease(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
-            for (var i = 0; i < 100 && form.Document.Tables[0].Count == 2; i++)
-                await Task.Delay(50);
-            Assert.Equal(1, form.Document.Tables[0].Count);
-            form.Document.Tables[0].SelectedIndex = 0;
-            Assert.Equal("Limes", KApp.Context.Repository.GetDictionaryItem("Goods", Convert.ToInt32(form.Document.Tables[0]["Good"].GetValue())).Name);
+            await DeleteLineAsync(main, form, grid, "Melons", "Limes");
             main.Close();
         });
     }
@@ -164,6 +150,19 @@ public partial class ClientStartTests
     }
 
     /// <summary>Saves an Income with a line of each good (new goods of the names), opens it and waits until the form has put the focus into its first box.</summary>
+    /// <summary>The line showing <paramref name="clicked"/> is clicked, then Delete: the one line left is <paramref name="remaining"/>'s.</summary>
+    private static async Task DeleteLineAsync(Window main, DocumentFormViewModel form, AvaloniaGridView grid, string clicked, string remaining)
+    {
+        Click(main, RowShowing(grid, clicked));
+        main.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        main.KeyRelease(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
+        for (var i = 0; i < 100 && form.Document.Tables[0].Count == 2; i++)
+            await Task.Delay(50);
+        Assert.Equal(1, form.Document.Tables[0].Count);
+        form.Document.Tables[0].SelectedIndex = 0;
+        Assert.Equal(remaining, KApp.Context.Repository.GetDictionaryItem("Goods", Convert.ToInt32(form.Document.Tables[0]["Good"].GetValue())).Name);
+    }
+
     private static async Task<(DocumentFormViewModel Form, AvaloniaGridView Lines)> IncomeOpenAsync(Window main, params string[] goods)
     {
         var windows = ((MainViewModel)main.DataContext!).Windows;

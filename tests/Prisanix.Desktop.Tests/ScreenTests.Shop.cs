@@ -22,6 +22,51 @@ namespace Prisanix.Desktop.Tests
         [Fact]
         public void CashierWorkplaceDiscountAddedOnTheFormLowersTheReceipt() => RunJob(nameof(CashierDiscountSaleJob), true);
 
+        /// <summary>Test data: a shop whose register is this machine's, with its shift open; returns the unit and the retail price type.</summary>
+        private static (int Unit, int Retail) OpenShop()
+        {
+            var repository = KApp.Context.Repository;
+            var store = repository.CreateDictionaryItem("Склады");
+            store.Name = "Shop";
+            repository.SaveChanges(store);
+            var pos = repository.CreateDictionaryItem("ККМ");
+            pos.Name = "POS 1";
+            pos["Owner"] = store.Code;
+            pos["Имя компьютера"] = Environment.MachineName;
+            repository.SaveChanges(pos);
+            var unit = repository.CreateDictionaryItem("Единицы измерения");
+            unit.Name = "шт";
+            repository.SaveChanges(unit);
+            var retail = repository.CreateDictionaryItem("Типы цен продажи");
+            retail.Name = "Retail";
+            retail["Использовать в РМК"] = true;
+            repository.SaveChanges(retail);
+            var admin = KApp.Context.Services.GetService("РМК администратор");
+            var open = admin.CreateContext("OpenShift");
+            open["Pos"].SetValue(pos.Code);
+            Assert.False(admin.Invoke(open).Canceled);
+            return (unit.Code, retail.Code);
+        }
+
+        /// <summary>The module's receipts.</summary>
+        private static DocumentObject[] Receipts()
+        {
+            var found = KApp.Context.Repository.ExecuteQuery(new Prisanix.Query.DocumentsQueryTemplate(KApp.Context).AddDocument("Чек").Select("Код"));
+            return found.AsEnumerable().Select(r => KApp.Context.Repository.GetDocument((Guid)r["Код"])).ToArray();
+        }
+
+        /// <summary>The workplace's Оплата, with the sum entered in the cash dialog.</summary>
+        private static void PayCash(DesktopDriver driver, Form rmk, decimal sum)
+        {
+            driver.Press(rmk, driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<Button>().First(b => b.Text == "Оплата")));
+            var cash = driver.WaitForm("Form");
+            driver.Post(cash, () =>
+            {
+                Find<NumericUpDown>(cash).Value = sum;
+                ((Button)cash.AcceptButton).PerformClick();
+            });
+        }
+
         /// <summary>Test data: a good with its barcode and its retail price (posted by a pricing document).</summary>
         private static int AddShopGood(string name, string barcode, decimal price, int unit, int retail)
         {
@@ -55,31 +100,13 @@ namespace Prisanix.Desktop.Tests
             // Test data: a shop whose register is this machine's, with its shift open.
             int[] goods = driver.Read(mainForm, () =>
             {
+                var (unit, retail) = OpenShop();
                 var repository = KApp.Context.Repository;
-                var store = repository.CreateDictionaryItem("Склады");
-                store.Name = "Shop";
-                repository.SaveChanges(store);
-                var pos = repository.CreateDictionaryItem("ККМ");
-                pos.Name = "POS 1";
-                pos["Owner"] = store.Code;
-                pos["Имя компьютера"] = Environment.MachineName;
-                repository.SaveChanges(pos);
-                var unit = repository.CreateDictionaryItem("Единицы измерения");
-                unit.Name = "шт";
-                repository.SaveChanges(unit);
-                var retail = repository.CreateDictionaryItem("Типы цен продажи");
-                retail.Name = "Retail";
-                retail["Использовать в РМК"] = true;
-                repository.SaveChanges(retail);
-                var admin = KApp.Context.Services.GetService("РМК администратор");
-                var open = admin.CreateContext("OpenShift");
-                open["Pos"].SetValue(pos.Code);
-                Assert.False(admin.Invoke(open).Canceled);
                 var discount = repository.CreateDictionaryItem("Скидки");
                 discount.Name = "Скидка 10";
                 discount["Процент"] = discountPercent;
                 repository.SaveChanges(discount);
-                return new[] { AddShopGood("Хлеб", "4601234567893", 42.50m, unit.Code, retail.Code), AddShopGood("Молоко", "4601234567800", 67.30m, unit.Code, retail.Code) };
+                return new[] { AddShopGood("Хлеб", "4601234567893", 42.50m, unit, retail), AddShopGood("Молоко", "4601234567800", 67.30m, unit, retail) };
             });
 
             // The ribbon's button opens the workplace.
@@ -114,20 +141,10 @@ namespace Prisanix.Desktop.Tests
             }
 
             // Payment: 200.00 in cash.
-            driver.Press(rmk, button("Оплата"));
-            var cash = driver.WaitForm("Form");
-            driver.Post(cash, () =>
-            {
-                Find<NumericUpDown>(cash).Value = 200m;
-                ((Button)cash.AcceptButton).PerformClick();
-            });
+            PayCash(driver, rmk, 200m);
 
             DocumentObject receipt = null;
-            WaitShowingMessages(driver, () => (receipt = driver.Read(mainForm, () =>
-            {
-                var found = KApp.Context.Repository.ExecuteQuery(new Prisanix.Query.DocumentsQueryTemplate(KApp.Context).AddDocument("Чек").Select("Код"));
-                return found.Read() ? KApp.Context.Repository.GetDocument((Guid)found["Код"]) : null;
-            })) != null, "no receipt was written");
+            WaitShowingMessages(driver, () => (receipt = driver.Read(mainForm, Receipts).FirstOrDefault()) != null, "no receipt was written");
             Assert.Equal(DocumentStatus.Registered, receipt.Status);
             Assert.Equal(amount, receipt.Amount);
             Assert.Equal(goods, receipt.Tables[0].CreateIterator().AsEnumerable().Select(r => Convert.ToInt32(r["Товар"])).OrderBy(c => c).ToArray());

@@ -24,53 +24,20 @@ namespace Prisanix.Desktop.Tests
             // Test data: a shop whose register is this machine's, with its shift open, and a good.
             int bread = driver.Read(mainForm, () =>
             {
-                var repository = KApp.Context.Repository;
-                var store = repository.CreateDictionaryItem("Склады");
-                store.Name = "Shop";
-                repository.SaveChanges(store);
-                var pos = repository.CreateDictionaryItem("ККМ");
-                pos.Name = "POS 1";
-                pos["Owner"] = store.Code;
-                pos["Имя компьютера"] = Environment.MachineName;
-                repository.SaveChanges(pos);
-                var unit = repository.CreateDictionaryItem("Единицы измерения");
-                unit.Name = "шт";
-                repository.SaveChanges(unit);
-                var retail = repository.CreateDictionaryItem("Типы цен продажи");
-                retail.Name = "Retail";
-                retail["Использовать в РМК"] = true;
-                repository.SaveChanges(retail);
-                var admin = KApp.Context.Services.GetService("РМК администратор");
-                var open = admin.CreateContext("OpenShift");
-                open["Pos"].SetValue(pos.Code);
-                Assert.False(admin.Invoke(open).Canceled);
-                return AddShopGood("Хлеб", "4601234567893", 30m, unit.Code, retail.Code);
+                var (unit, retail) = OpenShop();
+                return AddShopGood("Хлеб", "4601234567893", 30m, unit, retail);
             });
 
             driver.Post(mainForm, () => mainForm.Ribbon.Tabs.SelectMany(t => t.Panels).SelectMany(p => p.Items).First(i => i.Text == "РМК").OnClick(EventArgs.Empty));
             var rmk = driver.WaitForm("ServiceForm");
             Func<string, Button> button = text => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<Button>().First(b => b.Text == text));
-            Func<DocumentObject[]> receipts = () => driver.Read(mainForm, () =>
-            {
-                var found = KApp.Context.Repository.ExecuteQuery(new Prisanix.Query.DocumentsQueryTemplate(KApp.Context).AddDocument("Чек").Select("Код"));
-                return found.AsEnumerable().Select(r => KApp.Context.Repository.GetDocument((Guid)r["Код"])).ToArray();
-            });
-            Action<decimal> payCash = sum =>
-            {
-                driver.Press(rmk, button("Оплата"));
-                var cash = driver.WaitForm("Form");
-                driver.Post(cash, () =>
-                {
-                    Find<NumericUpDown>(cash).Value = sum;
-                    ((Button)cash.AcceptButton).PerformClick();
-                });
-            };
+            Func<DocumentObject[]> receipts = () => driver.Read(mainForm, Receipts);
 
             // The sale: bread by its barcode, paid in cash.
             driver.Post(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Last(t => !t.ReadOnly).Text = "4601234567893");
             driver.Press(rmk, button("Найти"));
             WaitShowingMessages(driver, () => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.StartsWith("30"))), "the receipt's total is not 30");
-            payCash(30m);
+            PayCash(driver, rmk, 30m);
             WaitShowingMessages(driver, () => receipts().Length == 1, "no sale receipt was written");
             var sale = receipts().Single();
 
@@ -88,7 +55,7 @@ namespace Prisanix.Desktop.Tests
                 DesktopDriver.Field<Button>(sales, "_okButton").PerformClick();
             });
             WaitShowingMessages(driver, () => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.StartsWith("30"))), "the return's total is not 30");
-            payCash(30m);
+            PayCash(driver, rmk, 30m);
 
             WaitShowingMessages(driver, () => receipts().Length == 2, "no return receipt was written");
             var refund = receipts().Single(r => r.Code != sale.Code);
