@@ -89,7 +89,7 @@ public partial class ClientStartTests
             edit.Password = "anna";
             edit.PasswordConfirm = "anne";
             AdminPressDefault(userWindow);
-            Assert.Equal("#Users/PasswordsAreNotEqual", edit.ErrorText);
+            Assert.Equal("Пароли не совпадают.", edit.ErrorText);
             edit.PasswordConfirm = "anna";
             AdminShot(userWindow, "user-edit");
             AdminPressDefault(userWindow);

@@ -109,7 +109,7 @@ public partial class ClientStartTests
                 main.KeyTextInput(key.ToString());
             var first = await ReportShownAsync(main, log);
             Click(main, boxes.Single(b => b.Content as string == "#Error"));
-            Click(main, boxes.Single(b => b.Content as string == "#EventLog/Warning"));
+            Click(main, boxes.Single(b => b.Content as string == "Предупреждение"));
             var second = await ReportShownAsync(main, log);
             Assert.Contains("Low stock " + marker, AdminReportTexts(log.ReportViewModel!.Manager!));
             Assert.NotEqual(first, second);
