@@ -170,7 +170,7 @@ public partial class ClientStartTests
 
             var installing = modules.AddFromFileCommand.ExecuteAsync(null);
             // The install ends with a notice over the main window.
-            Assert.Contains("#Modules/InstallComplete", await DialogOfAsync(main, installing));
+            Assert.Contains("Установка завершена", await DialogOfAsync(main, installing));
             await installing;
             File.Delete(archive);
             Assert.Contains(KApp.Context.Modules.InstalledModules, m => m.Id == id && m.Version == "1.0");

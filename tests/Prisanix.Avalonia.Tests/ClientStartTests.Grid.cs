@@ -29,7 +29,7 @@ public partial class ClientStartTests
             var grid = await GoodsListAsync(main, names);
             // The grid's columns are built anew after a sort: the header is looked up for each click.
             Control Header() => grid.GetVisualDescendants().OfType<DataGridColumnHeader>()
-                .First(h => h.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "#Name"));
+                .First(h => h.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Наименование"));
 
             Click(main, Header());
             Assert.Equal(new[] { "Figs", "Kiwi", "Quince" }, RowsOrder(main, grid, names));
@@ -77,7 +77,7 @@ public partial class ClientStartTests
 
             // The code column's right border dragged 80 pixels to the right.
             var header = grid.GetVisualDescendants().OfType<DataGridColumnHeader>()
-                .First(h => h.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "#SystemFields/Code"));
+                .First(h => h.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Код"));
             var width = header.Bounds.Width;
             var border = header.TranslatePoint(new Point(header.Bounds.Width - 1, header.Bounds.Height / 2), main)!.Value;
             main.MouseMove(border);

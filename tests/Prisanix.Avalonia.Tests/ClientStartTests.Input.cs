@@ -36,8 +36,8 @@ public partial class ClientStartTests
             var edit = windows.Windows.OfType<DefaultDictionaryEditDocumentViewModel>().Single().Edit;
 
             // The value cells: double-click, type, Enter; the price left open, then OK.
-            var grid = await ShownAsync(main, "#SystemFields/Name");
-            await TypeIntoCellAsync(main, grid, "#SystemFields/Name", "Apples");
+            var grid = await ShownAsync(main, "Наименование");
+            await TypeIntoCellAsync(main, grid, "Наименование", "Apples");
             await TypeIntoCellAsync(main, grid, "Price", "12.50", enter: false);
             await PressAsync(main, edit.SaveAndCloseCommand);
             for (var i = 0; i < 100 && !edit.Accepted; i++)

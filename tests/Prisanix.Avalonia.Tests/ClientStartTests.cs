@@ -68,7 +68,7 @@ public partial class ClientStartTests : IClassFixture<ConnectedHost>
 
             // A wrong password is refused with an error dialog over the login window.
             vm.Password = "wrong";
-            Assert.Contains("#Login/WrongPassword", await OkShowingDialogAsync(login));
+            Assert.Contains("Неверное имя пользователя или пароль", await OkShowingDialogAsync(login));
             Assert.False(vm.Accepted);
 
             vm.Password = "secret";
@@ -149,7 +149,15 @@ public partial class ClientStartTests : IClassFixture<ConnectedHost>
             Assert.Null(await DialogOfAsync(main, form.SaveCommand.ExecuteAsync(null)));
             Assert.Equal(DocumentStatus.Unregistered, KApp.Context.Repository.GetDocument(code!.Value).Status);
 
+            // The form's buttons and the posting question show texts, not their keys.
+            var view = main.GetLogicalDescendants().OfType<DocumentFormView>().Single();
+            var shown = view.GetLogicalDescendants().Select(c => (c as Button)?.Content as string ?? (c as TextBlock)?.Text).ToList();
+            Assert.Empty(new[] { "Провести и закрыть", "Провести", "Сохранить", "Отмена", "Печать", "Добавить", "Удалить", "Очистить" }.Except(shown));
             var posting = form.RegisterCommand.ExecuteAsync(null);
+            for (var i = 0; i < 100 && main.OwnedWindows.Count == 0; i++)
+                await Task.Delay(50);
+            Assert.Equal("Время документа", main.OwnedWindows[0].Title);
+            Assert.Contains("Провести документ текущим временем?", main.OwnedWindows[0].GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
             // Posting asks whether to post with the current time: Yes.
             await PressDefaultButtonAsync(main);
             await posting;
