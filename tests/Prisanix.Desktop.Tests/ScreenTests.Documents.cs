@@ -105,9 +105,17 @@ namespace Prisanix.Desktop.Tests
             Assert.Equal("Journal first", (string)saved["Comment"]);
             Assert.Equal(1, saved.Tables[0].Count);
 
+            // The form's and its table part's buttons and the posting question show texts, not their keys.
+            Assert.Equal(new[] { "Провести и закрыть", "Провести", "Сохранить", "Отмена", "Печать", "Добавить", "Удалить", "Очистить" }, driver.Read(docForm, () =>
+                new[] { "_okButton", "_processButton", "_saveButton", "_cancelButton", "_printButton" }.Select(n => DesktopDriver.Field<Button>(docForm, n).Text)
+                    .Concat(new[] { "_addSplitButton", "_delButton", "_clearButton" }.Select(n => DesktopDriver.Field<ToolStripItem>(table, n).Text)).ToArray()));
+
             // Post and close.
             driver.Post(docForm, () => DesktopDriver.Field<Button>(docForm, "_okButton").PerformClick());
-            driver.Answer(driver.WaitMessageBox(), DialogResult.No);
+            var question = driver.WaitMessageBox();
+            Assert.Equal("Провести документ текущим временем?", DesktopDriver.MessageText(question));
+            Assert.Equal("Время документа", driver.Read(question, () => question.Text));
+            driver.Answer(question, DialogResult.No);
             WaitShowingMessages(driver, () => driver.Read(mainForm, () => KApp.Context.Repository.GetDocument(code).Status) == DocumentStatus.Registered, "the document was not posted");
             WaitShowingMessages(driver, () => docForm.IsDisposed || !docForm.Visible, "the posted document's window did not close");
             saved = driver.Read(mainForm, () => KApp.Context.Repository.GetDocument(code));
