@@ -117,7 +117,7 @@ public partial class ClientStartTests
             KApp.Context.Users.RefreshUsers();
 
             var main = await LogInAsync("Seller");
-            Assert.Contains("#ForAdminFunction", await DialogOfAsync(main, AvaloniaLinkHelper.ProcessLinkAsync("prisanix://UsersList")));
+            Assert.Contains("Эта функция доступна только администратору", await DialogOfAsync(main, AvaloniaLinkHelper.ProcessLinkAsync("prisanix://UsersList")));
             Assert.Empty(((MainViewModel)main.DataContext!).Windows.Windows);
             main.Close();
         });

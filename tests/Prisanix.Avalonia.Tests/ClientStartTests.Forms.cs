@@ -103,12 +103,12 @@ public partial class ClientStartTests
             var boxes = filters.OfType<CheckBox>().ToList();
 
             // Errors with the marker, Process; then warnings instead, Process.
-            Click(main, boxes.Single(b => b.Content as string == "#Error"));
+            Click(main, boxes.Single(b => b.Content as string == "Ошибка"));
             Click(main, filters.OfType<TextBox>().Single(t => t.GetVisualParent() is Grid && Grid.GetRow(t) == 2));
             foreach (var key in marker)
                 main.KeyTextInput(key.ToString());
             var first = await ReportShownAsync(main, log);
-            Click(main, boxes.Single(b => b.Content as string == "#Error"));
+            Click(main, boxes.Single(b => b.Content as string == "Ошибка"));
             Click(main, boxes.Single(b => b.Content as string == "#EventLog/Warning"));
             var second = await ReportShownAsync(main, log);
             Assert.Contains("Low stock " + marker, AdminReportTexts(log.ReportViewModel!.Manager!));
