@@ -60,6 +60,7 @@ namespace Prisanix.Desktop.Tests
             // Export to Excel: the file is written where the save dialog points. Opening it
             // afterwards fails here (no program for it), which the viewer reports in a message.
             string file = Path.Combine(Path.GetTempPath(), "prices-" + Guid.NewGuid().ToString("N") + ".xlsx");
+            Assert.Equal("Экспорт в Excel", driver.Read(viewer, () => DesktopDriver.Field<ToolStripButton>(Find<PresentControl>(viewer), "_excelExportButton").Text));
             driver.Post(viewer, () => DesktopDriver.Field<ToolStripButton>(Find<PresentControl>(viewer), "_excelExportButton").PerformClick());
             driver.SaveInFileDialog(file);
             WaitUntil(() => File.Exists(file) && new FileInfo(file).Length > 0, "the report was not exported");
