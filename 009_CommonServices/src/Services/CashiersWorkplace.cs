@@ -105,6 +105,8 @@ namespace CommonServices.Services
         [Param("MarkingTable", FieldTypeId.Unknown, IsResult = true)]
         [Param("Amount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("Client", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты")]
+        [Param("Discounts", FieldTypeId.Unknown)]
+        [Param("DiscountAmount", FieldTypeId.Decimal, Scale = 2, IsResult = true)]
         [Param("NewClient", FieldTypeId.LinkToDictionary, ObjectName = "Контрагенты", IsResult = true)]
         [Param("SkipClientScanered", FieldTypeId.Boolean, IsResult = true)]
         [Param("NewDiscount", FieldTypeId.LinkToDictionary, ObjectName = "Скидки", IsResult = true)]

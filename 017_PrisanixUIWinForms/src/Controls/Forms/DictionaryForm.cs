@@ -261,7 +261,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             if (Root != null && !Validate(Root))
                 return false;
                 
-            if (Root?.TryToDoActions("BeforeSaveObject") == false)
+            if (Root?.TryToDoActions("BeforeSaveObject", false) == false)
                 return false;
 
             var eventResult = KApp.Context.Repository.SaveChanges(Object);
