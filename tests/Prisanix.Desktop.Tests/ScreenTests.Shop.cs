@@ -22,6 +22,9 @@ namespace Prisanix.Desktop.Tests
         [Fact]
         public void CashierWorkplaceDiscountAddedOnTheFormLowersTheReceipt() => RunJob(nameof(CashierDiscountSaleJob), true);
 
+        [Fact]
+        public void CashierWorkplaceScannedGoodTakesTheAutomaticDiscount() => RunJob(nameof(CashierScanDiscountJob), true);
+
         /// <summary>Test data: a shop whose register is this machine's, with its shift open; returns the unit and the retail price type.</summary>
         private static (int Unit, int Retail) OpenShop()
         {
@@ -88,6 +91,34 @@ namespace Prisanix.Desktop.Tests
             repository.SaveChanges(pricing);
             Assert.False(repository.ProcessDocumentTo(pricing, DocumentStatus.Registered).Canceled);
             return good.Code;
+        }
+
+        /// <summary>An automatic 3% discount; cheese (37.19) scanned into the workplace and paid 50 in cash is posted at 36.07, the sum of its lines.</summary>
+        private static void CashierScanDiscountJob(DesktopDriver driver, MainForm mainForm)
+        {
+            driver.Read(mainForm, () =>
+            {
+                var (unit, retail) = OpenShop();
+                var discount = KApp.Context.Repository.CreateDictionaryItem("Скидки");
+                discount.Name = "Авто 3%";
+                discount["Процент"] = 3m;
+                discount["Автоматическая"] = true;
+                KApp.Context.Repository.SaveChanges(discount);
+                return AddShopGood("Сыр", "4601234567817", 37.19m, unit, retail);
+            });
+            driver.Post(mainForm, () => mainForm.Ribbon.Tabs.SelectMany(t => t.Panels).SelectMany(p => p.Items).First(i => i.Text == "РМК").OnClick(EventArgs.Empty));
+            var rmk = driver.WaitForm("ServiceForm");
+            driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Last(t => !t.ReadOnly).Focus());
+
+            // The scanners' listeners hand the code to the form that holds the focus.
+            Prisanix.UI.WinForms.Controls.BarCodeScaner.ScanerUtils.RaiseBarcodeScaner("4601234567817");
+            WaitShowingMessages(driver, () => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.Replace(',', '.') == "36.07")), "36.07 is not shown");
+            PayCash(driver, rmk, 50m);
+
+            DocumentObject receipt = null;
+            WaitShowingMessages(driver, () => (receipt = driver.Read(mainForm, Receipts).FirstOrDefault()) != null, "no receipt was written");
+            Assert.Equal(36.07m, receipt.Amount);
+            Assert.Equal(36.07m, receipt.Tables[0].CreateIterator().AsEnumerable().Sum(r => (decimal)r["Сумма"]));
         }
 
         private static void CashierSaleJob(DesktopDriver driver, MainForm mainForm) => CashierSale(driver, mainForm, 0m);
