@@ -37,5 +37,24 @@ namespace Prisanix.Desktop.Tests
                       "no barcode was made; " + driver.Describe());
             Assert.Equal("2100000000012", barcode);
         }
+
+        [Fact]
+        public void DiscountWhoseCardNumberHasASpaceIsNotSaved() => RunJob(nameof(DiscountCardVetoJob), true);
+
+        /// <summary>A new discount with the card number "27 123": its BeforeSave refuses it before the save, so none is written.</summary>
+        private static void DiscountCardVetoJob(DesktopDriver driver, MainForm mainForm)
+        {
+            Link(driver, mainForm, "prisanix://Dictionary/Скидки/List");
+            var listForm = driver.WaitForm<DictionaryListForm>();
+            var list = driver.Read(listForm, () => Find<DictionaryList>(listForm));
+            driver.Post(list, () => DesktopDriver.Call(list, "NewElement"));
+            var itemForm = driver.WaitForm<DictionaryForm>();
+            driver.Post(itemForm, () => Find<TextBox>(DesktopDriver.AllControls(itemForm).OfType<FieldControl>().First(f => f.Label == "Номер карты")).Text = "27 123");
+            driver.Post(itemForm, () => DesktopDriver.Field<Button>(itemForm, "_saveButton").PerformClick());
+            var alert = driver.WaitMessageBox();
+            Assert.Contains("пробелы", DesktopDriver.MessageText(alert));
+            driver.Answer(alert, DialogResult.OK);
+            Assert.Equal(0, driver.Read(mainForm, () => KApp.Context.Repository.ExecuteQuery(new Prisanix.Query.QueryCriteria("Скидки").Select("Code")).AsEnumerable().Count()));
+        }
     }
 }
