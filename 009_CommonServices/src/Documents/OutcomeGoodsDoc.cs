@@ -227,8 +227,9 @@ namespace CommonServices.Documents
 		[ServiceMethod]
 		public void TableEndEdit(string currentTableField)
 		{
+			var tab = Context.DocObject.Tables[0];
+			TableValueChanged(tab, currentTableField);
 			if (currentTableField == "Количество") {
-				var tab = Context.DocObject.Tables[0];
 				var msg = AppContext.Services.GetService<IGoodsDict>().CheckQntScale((DictionaryObject)tab["Товар"], (decimal)tab[currentTableField]);
 				if (!string.IsNullOrEmpty(msg)) Context.Console.Write(string.Format(GetLocalString("#Common/RowNumPrefix"), tab.Number) + msg);
 			}
