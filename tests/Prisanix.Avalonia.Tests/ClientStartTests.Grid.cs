@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Prisanix.Avalonia.Tests;
 
-/// <summary>The list grid's own keys and clicks: header sort, type-ahead search, Delete on a table part.</summary>
+/// <summary>The list grid's own keys and clicks: header sort, type-ahead search, Delete on a table part, a table part's cell edited.</summary>
 public partial class ClientStartTests
 {
     [Fact]
@@ -145,6 +145,37 @@ public partial class ClientStartTests
             main.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
             main.KeyRelease(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
             Assert.Equal(new[] { "Kiwi" }, RowsOrder(main, grid, new[] { "Kiwi", "Figs" }));
+            main.Close();
+        });
+    }
+
+    [Fact]
+    public void GoodsIncomeLineEditedPastItsBeforeRowEditIsRecalculated()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Receiver", "secret");
+            var main = await LogInAsync("Receiver");
+            var windows = ((MainViewModel)main.DataContext!).Windows;
+            // A Приход товаров of the module (its form's BeforeRowEdit runs CanEditTable on the host): Хлеб 2 × 25.
+            var good = KApp.Context.Repository.CreateDictionaryItem("Товары");
+            good.Name = "Хлеб";
+            KApp.Context.Repository.SaveChanges(good);
+            var doc = KApp.Context.Repository.CreateDocument("Приход товаров");
+            doc.Tables[0].Add();
+            doc.Tables[0]["Товар"] = good.Code;
+            doc.Tables[0]["Количество"] = 2m;
+            doc.Tables[0]["Цена"] = 25m;
+            doc.Tables[0]["Сумма"] = 50m;
+            KApp.Context.Repository.SaveChanges(doc);
+            await AvaloniaDocumentUtils.OpenAsync(doc.Code, windows, new AvaloniaDialogService(main));
+            var form = windows.Windows.OfType<DocumentFormDocumentViewModel>().Single().Form;
+
+            // The quantity cell double-clicked, 4 typed, Enter: the host's TableEndEdit recalculates the line.
+            await TypeIntoCellAsync(main, await ShownAsync(main, "Хлеб"), "Хлеб", "4", value: "2.000");
+            for (var i = 0; i < 100 && Convert.ToDecimal(form.Document.Tables[0]["Сумма"].GetValue()) != 100m; i++)
+                await Task.Delay(50);
+            Assert.Equal(100m, Convert.ToDecimal(form.Document.Tables[0]["Сумма"].GetValue()));
             main.Close();
         });
     }

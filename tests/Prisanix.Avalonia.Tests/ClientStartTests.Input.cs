@@ -132,13 +132,15 @@ public partial class ClientStartTests
         grid.GetVisualDescendants().OfType<DataGridRow>()
             .First(r => r.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == text));
 
-    /// <summary>Double-clicks the value (second) cell of the row labelled so, types the text key by key, presses Enter unless told not to.</summary>
-    private static async Task TypeIntoCellAsync(Window window, Control grid, string label, string text, bool enter = true)
+    /// <summary>Double-clicks the cell showing the value (the value cell, the second, when none is given) of the row labelled so, waits for its editor, types the text key by key, presses Enter unless told not to.</summary>
+    private static async Task TypeIntoCellAsync(Window window, AvaloniaGridView grid, string label, string text, bool enter = true, string? value = null)
     {
-        var cell = RowShowing(grid, label).GetVisualDescendants().OfType<DataGridCell>().ElementAt(1);
+        var cells = RowShowing(grid, label).GetVisualDescendants().OfType<DataGridCell>();
+        var cell = value == null ? cells.ElementAt(1) : cells.First(c => c.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == value));
         Click(window, cell);
         Click(window, cell);
-        await Task.Delay(50);
+        for (var i = 0; i < 100 && !grid.IsInEdit(); i++)
+            await Task.Delay(50);
         Dispatcher.UIThread.RunJobs();
         foreach (var key in text)
             window.KeyTextInput(key.ToString());

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using Avalonia.Input.Platform;
 using Avalonia.Media.Imaging;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Prisanix.Core;
@@ -791,6 +792,12 @@ public partial class DocTablePartViewModel : ObservableObject
             _runtime.FormContext[currentColumnParam] = column.FieldName;
         }
 
+        // The edited line is the table's current one for the services (a line shown selected from the start is not yet).
+        if (GetTable() is { } table)
+        {
+            table.SelectedIndex = DataRow(_grid!.SelectedRow);
+        }
+
         await TryDoTableEventAsync("EndEdit").ConfigureAwait(true);
         await TryDoTableEventAsync("TableEndEdit").ConfigureAwait(true);
         RecalcAmount();
@@ -804,9 +811,48 @@ public partial class DocTablePartViewModel : ObservableObject
             return false;
         }
 
-        // The grid expects a synchronous answer, so this blocks on the table event. A false
-        // result, or a read-only form, cancels the edit.
-        return TryDoTableEventAsync("BeforeRowEdit").GetAwaiter().GetResult();
+        // An edit begun again once the table event allowed it goes ahead.
+        if (_rowEditAllowed)
+        {
+            return true;
+        }
+
+        // The grid expects a synchronous answer, but the table event's service call finishes on
+        // this (UI) thread: unless the event has answered at once, the edit is cancelled and begun
+        // again when the event allows it. A false result, or a read-only form, cancels the edit.
+        var allowed = TryDoTableEventAsync("BeforeRowEdit");
+        if (allowed.IsCompleted)
+        {
+            return allowed.GetAwaiter().GetResult();
+        }
+
+        _ = BeginEditWhenAllowedAsync(allowed, grid.SelectedRow, grid.SelectedColumn);
+        return false;
+    }
+
+    private bool _rowEditAllowed;
+
+    private async Task BeginEditWhenAllowedAsync(Task<bool> allowed, int row, int column)
+    {
+        if (!await allowed.ConfigureAwait(true))
+        {
+            return;
+        }
+
+        // The event's refresh rebinds the grid, whose scroll to the selected row (posted at
+        // ContextIdle) would end an edit begun before it: the edit is begun after it.
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            _rowEditAllowed = true;
+            try
+            {
+                _grid?.StartEdit(row, column);
+            }
+            finally
+            {
+                _rowEditAllowed = false;
+            }
+        }, DispatcherPriority.ContextIdle);
     }
 
     private int _lastSelectedRow = -1;
