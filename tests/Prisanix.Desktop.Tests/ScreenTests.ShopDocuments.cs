@@ -11,7 +11,7 @@ namespace Prisanix.Desktop.Tests
 {
     /// <summary>
     /// The module's goods documents (config/CommonServices/Forms/Documents.form) run their services
-    /// from their forms: the outgoing invoice's discount button, the income's table end edit.
+    /// from their forms: the outgoing invoice's discount button, the table end edit of the income and the outgoing invoice.
     /// </summary>
     public partial class ScreenTests
     {
@@ -59,10 +59,17 @@ namespace Prisanix.Desktop.Tests
         [Fact]
         public void IncomeLineQuantityEditedInTheGridRecalculatesItsAmount() => RunJob(nameof(IncomeEndEditJob), true);
 
-        private static void IncomeEndEditJob(DesktopDriver driver, MainForm mainForm)
+        private static void IncomeEndEditJob(DesktopDriver driver, MainForm mainForm) => GoodsEndEdit(driver, mainForm, "Приход товаров");
+
+        [Fact]
+        public void OutcomeLineQuantityEditedInTheGridRecalculatesItsAmountAndTheTotal() => RunJob(nameof(OutcomeEndEditJob), true);
+
+        private static void OutcomeEndEditJob(DesktopDriver driver, MainForm mainForm) => GoodsEndEdit(driver, mainForm, "Расход товаров");
+
+        private static void GoodsEndEdit(DesktopDriver driver, MainForm mainForm, string document)
         {
-            Guid code = driver.Read(mainForm, () => AddGoodsDocument("Приход товаров", Tuple.Create("Хлеб", 2m, 25m)));
-            Link(driver, mainForm, "prisanix://Document/Приход товаров/Open/" + code);
+            Guid code = driver.Read(mainForm, () => AddGoodsDocument(document, Tuple.Create("Хлеб", 2m, 25m)));
+            Link(driver, mainForm, "prisanix://Document/" + document + "/Open/" + code);
             var docForm = driver.WaitForm<DocumentForm>();
             var grid = driver.Read(docForm, () => Find<Grid>(Find<DocTablePart>(docForm.Content)));
             // The line's quantity (the column after № and Товар) is edited from 2 to 4.
