@@ -781,9 +781,12 @@ public partial class DocTablePartViewModel : ObservableObject
         CanMoveDown = !IsReadOnly && count > 0 && selected >= 0 && selected < count - 1;
     }
 
-    private async void OnGridEditEnded(object? sender, EventArgs e)
+    /// <summary>
+    /// The edited column's field goes into the CurrentColumnName parameter, as the desktop's table part hands it,
+    /// and the edited line is the table's current one for the services (a line shown selected from the start is not yet).
+    /// </summary>
+    private void PushEditedCell()
     {
-        // The edited column's field goes into the CurrentColumnName parameter, as the desktop's table part hands it.
         var column = _grid?.VisibleColumns.ElementAtOrDefault(_grid.SelectedColumn);
         if (!string.IsNullOrEmpty(_metadata.CurrentColumnName) && column != null)
         {
@@ -792,12 +795,15 @@ public partial class DocTablePartViewModel : ObservableObject
             _runtime.FormContext[currentColumnParam] = column.FieldName;
         }
 
-        // The edited line is the table's current one for the services (a line shown selected from the start is not yet).
-        if (GetTable() is { } table)
+        if (GetTable() is { } table && _grid != null)
         {
-            table.SelectedIndex = DataRow(_grid!.SelectedRow);
+            table.SelectedIndex = DataRow(_grid.SelectedRow);
         }
+    }
 
+    private async void OnGridEditEnded(object? sender, EventArgs e)
+    {
+        PushEditedCell();
         await TryDoTableEventAsync("EndEdit").ConfigureAwait(true);
         await TryDoTableEventAsync("TableEndEdit").ConfigureAwait(true);
         RecalcAmount();
@@ -819,7 +825,9 @@ public partial class DocTablePartViewModel : ObservableObject
 
         // The grid expects a synchronous answer, but the table event's service call finishes on
         // this (UI) thread: unless the event has answered at once, the edit is cancelled and begun
-        // again when the event allows it. A false result, or a read-only form, cancels the edit.
+        // again when the event allows it. The event sees the cell to edit. A false result, or a
+        // read-only form, cancels the edit.
+        PushEditedCell();
         var allowed = TryDoTableEventAsync("BeforeRowEdit");
         if (allowed.IsCompleted)
         {
