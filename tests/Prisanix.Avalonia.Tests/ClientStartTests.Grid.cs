@@ -170,6 +170,9 @@ public partial class ClientStartTests
             KApp.Context.Repository.SaveChanges(doc);
             await AvaloniaDocumentUtils.OpenAsync(doc.Code, windows, new AvaloniaDialogService(main));
             var form = windows.Windows.OfType<DocumentFormDocumentViewModel>().Single().Form;
+            // As IncomeOpenAsync: the form has loaded once it puts the focus into its first box.
+            for (var i = 0; i < 40 && main.FocusManager!.GetFocusedElement() is not TextBox; i++)
+                await Task.Delay(50);
 
             // The quantity cell double-clicked, 4 typed, Enter: the host's TableEndEdit recalculates the line.
             await TypeIntoCellAsync(main, await ShownAsync(main, "Хлеб"), "Хлеб", "4", value: "2.000");

@@ -137,6 +137,9 @@ public partial class ClientStartTests
     {
         var cells = RowShowing(grid, label).GetVisualDescendants().OfType<DataGridCell>();
         var cell = value == null ? cells.ElementAt(1) : cells.First(c => c.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == value));
+        // Scrolled into the window first, as the user scrolls a long form down to its table.
+        cell.BringIntoView();
+        window.UpdateLayout();
         Click(window, cell);
         Click(window, cell);
         for (var i = 0; i < 100 && !grid.IsInEdit(); i++)

@@ -817,10 +817,11 @@ public partial class DocTablePartViewModel : ObservableObject
             return false;
         }
 
-        // An edit begun again once the table event allowed it goes ahead.
-        if (_rowEditAllowed)
+        // An edit begun again once the table event allowed it goes ahead; one asked for again while
+        // the event still runs (the second click of a double click) waits for that answer.
+        if (_rowEditAllowed || _rowEditBegin is { IsCompleted: false })
         {
-            return true;
+            return _rowEditAllowed;
         }
 
         // The grid expects a synchronous answer, but the table event's service call finishes on
@@ -834,11 +835,12 @@ public partial class DocTablePartViewModel : ObservableObject
             return allowed.GetAwaiter().GetResult();
         }
 
-        _ = BeginEditWhenAllowedAsync(allowed, grid.SelectedRow, grid.SelectedColumn);
+        _rowEditBegin = BeginEditWhenAllowedAsync(allowed, grid.SelectedRow, grid.SelectedColumn);
         return false;
     }
 
     private bool _rowEditAllowed;
+    private Task? _rowEditBegin;
 
     private async Task BeginEditWhenAllowedAsync(Task<bool> allowed, int row, int column)
     {
