@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using Avalonia.Input.Platform;
 using Avalonia.Media.Imaging;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Prisanix.Core;
@@ -780,9 +781,12 @@ public partial class DocTablePartViewModel : ObservableObject
         CanMoveDown = !IsReadOnly && count > 0 && selected >= 0 && selected < count - 1;
     }
 
-    private async void OnGridEditEnded(object? sender, EventArgs e)
+    /// <summary>
+    /// The edited column's field goes into the CurrentColumnName parameter, as the desktop's table part hands it,
+    /// and the edited line is the table's current one for the services (a line shown selected from the start is not yet).
+    /// </summary>
+    private void PushEditedCell()
     {
-        // The edited column's field goes into the CurrentColumnName parameter, as the desktop's table part hands it.
         var column = _grid?.VisibleColumns.ElementAtOrDefault(_grid.SelectedColumn);
         if (!string.IsNullOrEmpty(_metadata.CurrentColumnName) && column != null)
         {
@@ -791,6 +795,15 @@ public partial class DocTablePartViewModel : ObservableObject
             _runtime.FormContext[currentColumnParam] = column.FieldName;
         }
 
+        if (GetTable() is { } table && _grid != null)
+        {
+            table.SelectedIndex = DataRow(_grid.SelectedRow);
+        }
+    }
+
+    private async void OnGridEditEnded(object? sender, EventArgs e)
+    {
+        PushEditedCell();
         await TryDoTableEventAsync("EndEdit").ConfigureAwait(true);
         await TryDoTableEventAsync("TableEndEdit").ConfigureAwait(true);
         RecalcAmount();
@@ -804,9 +817,52 @@ public partial class DocTablePartViewModel : ObservableObject
             return false;
         }
 
-        // The grid expects a synchronous answer, so this blocks on the table event. A false
-        // result, or a read-only form, cancels the edit.
-        return TryDoTableEventAsync("BeforeRowEdit").GetAwaiter().GetResult();
+        // An edit begun again once the table event allowed it goes ahead; one asked for again while
+        // the event still runs (the second click of a double click) waits for that answer.
+        if (_rowEditAllowed || _rowEditBegin is { IsCompleted: false })
+        {
+            return _rowEditAllowed;
+        }
+
+        // The grid expects a synchronous answer, but the table event's service call finishes on
+        // this (UI) thread: unless the event has answered at once, the edit is cancelled and begun
+        // again when the event allows it. The event sees the cell to edit. A false result, or a
+        // read-only form, cancels the edit.
+        PushEditedCell();
+        var allowed = TryDoTableEventAsync("BeforeRowEdit");
+        if (allowed.IsCompleted)
+        {
+            return allowed.GetAwaiter().GetResult();
+        }
+
+        _rowEditBegin = BeginEditWhenAllowedAsync(allowed, grid.SelectedRow, grid.SelectedColumn);
+        return false;
+    }
+
+    private bool _rowEditAllowed;
+    private Task? _rowEditBegin;
+
+    private async Task BeginEditWhenAllowedAsync(Task<bool> allowed, int row, int column)
+    {
+        if (!await allowed.ConfigureAwait(true))
+        {
+            return;
+        }
+
+        // The event's refresh rebinds the grid, whose scroll to the selected row (posted at
+        // ContextIdle) would end an edit begun before it: the edit is begun after it.
+        await Dispatcher.UIThread.InvokeAsync(() =>
+        {
+            _rowEditAllowed = true;
+            try
+            {
+                _grid?.StartEdit(row, column);
+            }
+            finally
+            {
+                _rowEditAllowed = false;
+            }
+        }, DispatcherPriority.ContextIdle);
     }
 
     private int _lastSelectedRow = -1;
