@@ -156,7 +156,6 @@ public partial class ClientStartTests
         {
             AddAdministrator("Receiver", "secret");
             var main = await LogInAsync("Receiver");
-            var windows = ((MainViewModel)main.DataContext!).Windows;
             // A Приход товаров of the module (its form's BeforeRowEdit runs CanEditTable on the host): Хлеб 2 × 25.
             var good = KApp.Context.Repository.CreateDictionaryItem("Товары");
             good.Name = "Хлеб";
@@ -168,11 +167,7 @@ public partial class ClientStartTests
             doc.Tables[0]["Цена"] = 25m;
             doc.Tables[0]["Сумма"] = 50m;
             KApp.Context.Repository.SaveChanges(doc);
-            await AvaloniaDocumentUtils.OpenAsync(doc.Code, windows, new AvaloniaDialogService(main));
-            var form = windows.Windows.OfType<DocumentFormDocumentViewModel>().Single().Form;
-            // As IncomeOpenAsync: the form has loaded once it puts the focus into its first box.
-            for (var i = 0; i < 40 && main.FocusManager!.GetFocusedElement() is not TextBox; i++)
-                await Task.Delay(50);
+            var form = await OpenLoadedAsync(main, doc);
 
             // The quantity cell double-clicked, 4 typed, Enter: the host's TableEndEdit recalculates the line.
             await TypeIntoCellAsync(main, await ShownAsync(main, "Хлеб"), "Хлеб", "4", value: "2.000");
@@ -183,7 +178,6 @@ public partial class ClientStartTests
         });
     }
 
-    /// <summary>Saves an Income with a line of each good (new goods of the names), opens it and waits until the form has put the focus into its first box.</summary>
     /// <summary>The line showing <paramref name="clicked"/> is clicked, then Delete: the one line left is <paramref name="remaining"/>'s.</summary>
     private static async Task DeleteLineAsync(Window main, DocumentFormViewModel form, AvaloniaGridView grid, string clicked, string remaining)
     {
@@ -197,9 +191,9 @@ public partial class ClientStartTests
         Assert.Equal(remaining, KApp.Context.Repository.GetDictionaryItem("Goods", Convert.ToInt32(form.Document.Tables[0]["Good"].GetValue())).Name);
     }
 
+    /// <summary>Saves an Income with a line of each good (new goods of the names), opens it and waits until the form has put the focus into its first box.</summary>
     private static async Task<(DocumentFormViewModel Form, AvaloniaGridView Lines)> IncomeOpenAsync(Window main, params string[] goods)
     {
-        var windows = ((MainViewModel)main.DataContext!).Windows;
         var doc = KApp.Context.Repository.CreateDocument("Income");
         foreach (var name in goods)
         {
@@ -208,12 +202,19 @@ public partial class ClientStartTests
             doc.Tables[0]["Quantity"] = 1m;
         }
         KApp.Context.Repository.SaveChanges(doc);
+        var form = await OpenLoadedAsync(main, doc);
+        return (form, await ShownAsync(main, goods[^1]));
+    }
+
+    /// <summary>Opens the saved document and waits until its form has put the focus into its first box (the form has loaded).</summary>
+    private static async Task<DocumentFormViewModel> OpenLoadedAsync(Window main, Prisanix.Objects.DocumentObject doc)
+    {
+        var windows = ((MainViewModel)main.DataContext!).Windows;
         await AvaloniaDocumentUtils.OpenAsync(doc.Code, windows, new AvaloniaDialogService(main));
         var form = windows.Windows.OfType<DocumentFormDocumentViewModel>().Single().Form;
-        var grid = await ShownAsync(main, goods[^1]);
         for (var i = 0; i < 40 && main.FocusManager!.GetFocusedElement() is not TextBox; i++)
             await Task.Delay(50);
-        return (form, grid);
+        return form;
     }
 
     /// <summary>Test data: a good of the name, saved; returns its code.</summary>
