@@ -93,6 +93,13 @@ namespace Prisanix.Desktop.Tests
             return good.Code;
         }
 
+        /// <summary>The ribbon's РМК button opens the cashier workplace; returns its form.</summary>
+        private static Form OpenRmk(DesktopDriver driver, MainForm mainForm)
+        {
+            driver.Post(mainForm, () => mainForm.Ribbon.Tabs.SelectMany(t => t.Panels).SelectMany(p => p.Items).First(i => i.Text == "РМК").OnClick(EventArgs.Empty));
+            return driver.WaitForm("ServiceForm");
+        }
+
         /// <summary>An automatic 3% discount; cheese (37.19) scanned into the workplace and paid 50 in cash is posted at 36.07, the sum of its lines.</summary>
         private static void CashierScanDiscountJob(DesktopDriver driver, MainForm mainForm)
         {
@@ -106,8 +113,7 @@ namespace Prisanix.Desktop.Tests
                 KApp.Context.Repository.SaveChanges(discount);
                 return AddShopGood("Сыр", "4601234567817", 37.19m, unit, retail);
             });
-            driver.Post(mainForm, () => mainForm.Ribbon.Tabs.SelectMany(t => t.Panels).SelectMany(p => p.Items).First(i => i.Text == "РМК").OnClick(EventArgs.Empty));
-            var rmk = driver.WaitForm("ServiceForm");
+            var rmk = OpenRmk(driver, mainForm);
             driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Last(t => !t.ReadOnly).Focus());
 
             // The scanners' listeners hand the code to the form that holds the focus.
@@ -140,9 +146,7 @@ namespace Prisanix.Desktop.Tests
                 return new[] { AddShopGood("Хлеб", "4601234567893", 42.50m, unit, retail), AddShopGood("Молоко", "4601234567800", 67.30m, unit, retail) };
             });
 
-            // The ribbon's button opens the workplace.
-            driver.Post(mainForm, () => mainForm.Ribbon.Tabs.SelectMany(t => t.Panels).SelectMany(p => p.Items).First(i => i.Text == "РМК").OnClick(EventArgs.Empty));
-            var rmk = driver.WaitForm("ServiceForm");
+            var rmk = OpenRmk(driver, mainForm);
             Func<string, Button> button = text => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<Button>().First(b => b.Text == text));
 
             // Bread by its barcode, milk picked from the goods list.

@@ -28,8 +28,7 @@ namespace Prisanix.Desktop.Tests
                 return AddShopGood("Хлеб", "4601234567893", 30m, unit, retail);
             });
 
-            driver.Post(mainForm, () => mainForm.Ribbon.Tabs.SelectMany(t => t.Panels).SelectMany(p => p.Items).First(i => i.Text == "РМК").OnClick(EventArgs.Empty));
-            var rmk = driver.WaitForm("ServiceForm");
+            var rmk = OpenRmk(driver, mainForm);
             Func<string, Button> button = text => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<Button>().First(b => b.Text == text));
             Func<DocumentObject[]> receipts = () => driver.Read(mainForm, Receipts);
 
