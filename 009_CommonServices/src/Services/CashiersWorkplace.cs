@@ -100,6 +100,7 @@ namespace CommonServices.Services
         [Param("ShiftClosed", FieldTypeId.Boolean)]
         [Param("Store", FieldTypeId.LinkToDictionary, ObjectName = "Склады")]
         [Param("SearchText", FieldTypeId.String, IsResult = true)]
+        [Param("SearchGoods", FieldTypeId.Unknown, IsResult = true)]
         [Param("Table", FieldTypeId.Unknown, IsResult = true)]
         [Param("TableRow", FieldTypeId.Int32, IsResult = true)]
         [Param("MarkingTable", FieldTypeId.Unknown, IsResult = true)]
@@ -195,6 +196,7 @@ namespace CommonServices.Services
             else
             {
                 context["SearchText"].SetValue(searchResult.Barcode);
+                context["SearchGoods"].SetValue(searchResult.Table.Select(r => (int)r["Code"]).ToArray());
             }
         }
 
