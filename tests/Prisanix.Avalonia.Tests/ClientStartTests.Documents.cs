@@ -95,6 +95,58 @@ public partial class ClientStartTests
     }
 
     [Fact]
+    public void GoodsIncomeSavedAfterALineWasAddedStoresTheTotalOfItsLines()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Totaller", "secret");
+            var main = await LogInAsync("Totaller");
+            // A Приход товаров of the module with a line of Хлеб 2 × 25, saved and opened.
+            var doc = KApp.Context.Repository.CreateDocument("Приход товаров");
+            doc.Tables[0].Add();
+            doc.Tables[0]["Товар"] = AddModuleGood("Хлеб");
+            doc.Tables[0]["Количество"] = 2m;
+            doc.Tables[0]["Сумма"] = 50m;
+            KApp.Context.Repository.SaveChanges(doc);
+            var form = await OpenLoadedAsync(main, doc);
+            var part = (DocTablePartViewModel)((Control)form.FormContent).GetLogicalDescendants().OfType<DocTablePartView>().Single().DataContext!;
+
+            // The Add button: Чай picked from its list, the quantity 20 and the sum 600 entered, then Save.
+            var adding = part.AddDefaultCommand.ExecuteAsync(null);
+            var list = ((DictionaryListDocumentViewModel)(await OwnedAsync<DictionaryListFormWindow>(main)).DataContext!).ListControl;
+            await list.SetToElementAsync(AddModuleGood("Чай"));
+            list.SelectElementCommand.Execute(null);
+            foreach (var value in new[] { 20m, 600m })
+            {
+                for (var i = 0; i < 100 && !main.OwnedWindows.Any(w => w.GetLogicalDescendants().OfType<CalculatorControl>().Any()); i++)
+                    await Task.Delay(50);
+                main.OwnedWindows.Single().GetLogicalDescendants().OfType<CalculatorControl>().Single().Value = value;
+                await PressDefaultButtonAsync(main);
+                for (var i = 0; i < 100 && main.OwnedWindows.Count > 0; i++)
+                    await Task.Delay(50);
+            }
+            await adding;
+            Assert.Equal(2, form.Document.Tables[0].Count);
+            Assert.Null(await DialogOfAsync(main, form.SaveCommand.ExecuteAsync(null)));
+            Assert.Equal(650m, KApp.Context.Repository.GetDocument(doc.Code).Amount);
+            main.Close();
+        });
+    }
+
+    /// <summary>Test data: a good of the module's Товары in pieces, saved; returns its code.</summary>
+    private static int AddModuleGood(string name)
+    {
+        var unit = KApp.Context.Repository.CreateDictionaryItem("Единицы измерения");
+        unit.Name = "шт";
+        KApp.Context.Repository.SaveChanges(unit);
+        var good = KApp.Context.Repository.CreateDictionaryItem("Товары");
+        good.Name = name;
+        good["Единица измерения"] = unit.Code;
+        KApp.Context.Repository.SaveChanges(good);
+        return good.Code;
+    }
+
+    [Fact]
     public void IncomeTablePartImportsItsLinesFromExcel()
     {
         TestApp.Run(async () =>

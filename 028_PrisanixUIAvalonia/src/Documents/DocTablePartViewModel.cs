@@ -743,8 +743,11 @@ public partial class DocTablePartViewModel : ObservableObject
             return;
         }
 
-        // The total is written under both the field name and the DB field name, so either name in
-        // the form context sees it.
+        // The total is written into the document, which is what Save stores: the form context hands
+        // it on only outside a batch update, and a service's result rebinds the table inside one.
+        // It is also written under both the field name and the DB field name, so either name in the
+        // form context sees it.
+        document[amountField.FieldName] = sum;
         EnsureContextProperty(amountField.FieldName);
         EnsureContextProperty(amountField.DbFieldName);
         _runtime.FormContext[amountField.FieldName].SetValue(sum);
