@@ -25,6 +25,9 @@ namespace Prisanix.Desktop.Tests
         [Fact]
         public void CashierWorkplaceScannedGoodTakesTheAutomaticDiscount() => RunJob(nameof(CashierScanDiscountJob), true);
 
+        [Fact]
+        public void CashierWorkplaceScannedClientCardSetsTheClientAndItsDiscount() => RunJob(nameof(CashierScanClientCardJob), true);
+
         /// <summary>Test data: a shop whose register is this machine's, with its shift open; returns the unit and the retail price type.</summary>
         private static (int Unit, int Retail) OpenShop()
         {
@@ -125,6 +128,42 @@ namespace Prisanix.Desktop.Tests
             WaitShowingMessages(driver, () => (receipt = driver.Read(mainForm, Receipts).FirstOrDefault()) != null, "no receipt was written");
             Assert.Equal(36.07m, receipt.Amount);
             Assert.Equal(36.07m, receipt.Tables[0].CreateIterator().AsEnumerable().Sum(r => (decimal)r["Сумма"]));
+        }
+
+        /// <summary>A client with a card and a 5% discount; cheese (37.19) scanned, then the card: the client is shown and the receipt, paid 50 in cash, is posted at 35.33 with the client and its discount.</summary>
+        private static void CashierScanClientCardJob(DesktopDriver driver, MainForm mainForm)
+        {
+            var (client, discount) = driver.Read(mainForm, () =>
+            {
+                var (unit, retail) = OpenShop();
+                var repository = KApp.Context.Repository;
+                var clientDiscount = repository.CreateDictionaryItem("Скидки");
+                clientDiscount.Name = "Клиентская 5%";
+                clientDiscount["Процент"] = 5m;
+                repository.SaveChanges(clientDiscount);
+                var contractor = repository.CreateDictionaryItem("Контрагенты");
+                contractor.Name = "Иванов";
+                contractor["Номер карты"] = "2800000000017";
+                contractor["Скидка"] = clientDiscount.Code;
+                repository.SaveChanges(contractor);
+                AddShopGood("Сыр", "4601234567817", 37.19m, unit, retail);
+                return (contractor.Code, clientDiscount.Code);
+            });
+            var rmk = OpenRmk(driver, mainForm);
+            driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Last(t => !t.ReadOnly).Focus());
+            Func<string, bool> shown = text => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.Replace(',', '.') == text));
+
+            Prisanix.UI.WinForms.Controls.BarCodeScaner.ScanerUtils.RaiseBarcodeScaner("4601234567817");
+            WaitShowingMessages(driver, () => shown("37.19"), "37.19 is not shown");
+            Prisanix.UI.WinForms.Controls.BarCodeScaner.ScanerUtils.RaiseBarcodeScaner("2800000000017");
+            WaitShowingMessages(driver, () => shown("Иванов") && shown("35.33"), "the client and 35.33 are not shown");
+            PayCash(driver, rmk, 50m);
+
+            DocumentObject receipt = null;
+            WaitShowingMessages(driver, () => (receipt = driver.Read(mainForm, Receipts).FirstOrDefault()) != null, "no receipt was written");
+            Assert.Equal(client, Convert.ToInt32(receipt["Контрагент"]));
+            Assert.Equal(35.33m, receipt.Amount);
+            Assert.Equal(new[] { discount }, receipt.Tables[2].CreateIterator().AsEnumerable().Select(r => Convert.ToInt32(r["Скидка"])).Distinct().ToArray());
         }
 
         private static void CashierSaleJob(DesktopDriver driver, MainForm mainForm) => CashierSale(driver, mainForm, 0m);
