@@ -102,13 +102,7 @@ public partial class ClientStartTests
             AddAdministrator("Totaller", "secret");
             var main = await LogInAsync("Totaller");
             // A Приход товаров of the module with a line of Хлеб 2 × 25, saved and opened.
-            var doc = KApp.Context.Repository.CreateDocument("Приход товаров");
-            doc.Tables[0].Add();
-            doc.Tables[0]["Товар"] = AddModuleGood("Хлеб");
-            doc.Tables[0]["Количество"] = 2m;
-            doc.Tables[0]["Сумма"] = 50m;
-            KApp.Context.Repository.SaveChanges(doc);
-            var form = await OpenLoadedAsync(main, doc);
+            var form = await GoodsIncomeOpenAsync(main);
             var part = (DocTablePartViewModel)((Control)form.FormContent).GetLogicalDescendants().OfType<DocTablePartView>().Single().DataContext!;
 
             // The Add button: Чай picked from its list, the quantity 20 and the sum 600 entered, then Save.
@@ -128,7 +122,7 @@ public partial class ClientStartTests
             await adding;
             Assert.Equal(2, form.Document.Tables[0].Count);
             Assert.Null(await DialogOfAsync(main, form.SaveCommand.ExecuteAsync(null)));
-            Assert.Equal(650m, KApp.Context.Repository.GetDocument(doc.Code).Amount);
+            Assert.Equal(650m, KApp.Context.Repository.GetDocument(form.Document.Code).Amount);
             main.Close();
         });
     }

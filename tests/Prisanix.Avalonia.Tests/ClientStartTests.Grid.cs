@@ -157,17 +157,7 @@ public partial class ClientStartTests
             AddAdministrator("Receiver", "secret");
             var main = await LogInAsync("Receiver");
             // A Приход товаров of the module (its form's BeforeRowEdit runs CanEditTable on the host): Хлеб 2 × 25.
-            var good = KApp.Context.Repository.CreateDictionaryItem("Товары");
-            good.Name = "Хлеб";
-            KApp.Context.Repository.SaveChanges(good);
-            var doc = KApp.Context.Repository.CreateDocument("Приход товаров");
-            doc.Tables[0].Add();
-            doc.Tables[0]["Товар"] = good.Code;
-            doc.Tables[0]["Количество"] = 2m;
-            doc.Tables[0]["Цена"] = 25m;
-            doc.Tables[0]["Сумма"] = 50m;
-            KApp.Context.Repository.SaveChanges(doc);
-            var form = await OpenLoadedAsync(main, doc);
+            var form = await GoodsIncomeOpenAsync(main);
 
             // The quantity cell double-clicked, 4 typed, Enter: the host's TableEndEdit recalculates the line.
             await TypeIntoCellAsync(main, await ShownAsync(main, "Хлеб"), "Хлеб", "4", value: "2.000");
@@ -204,6 +194,19 @@ public partial class ClientStartTests
         KApp.Context.Repository.SaveChanges(doc);
         var form = await OpenLoadedAsync(main, doc);
         return (form, await ShownAsync(main, goods[^1]));
+    }
+
+    /// <summary>Saves a Приход товаров of the module with a line of Хлеб 2 × 25 = 50, opens it and waits until it is loaded.</summary>
+    private static async Task<DocumentFormViewModel> GoodsIncomeOpenAsync(Window main)
+    {
+        var doc = KApp.Context.Repository.CreateDocument("Приход товаров");
+        doc.Tables[0].Add();
+        doc.Tables[0]["Товар"] = AddModuleGood("Хлеб");
+        doc.Tables[0]["Количество"] = 2m;
+        doc.Tables[0]["Цена"] = 25m;
+        doc.Tables[0]["Сумма"] = 50m;
+        KApp.Context.Repository.SaveChanges(doc);
+        return await OpenLoadedAsync(main, doc);
     }
 
     /// <summary>Opens the saved document and waits until its form has put the focus into its first box (the form has loaded).</summary>

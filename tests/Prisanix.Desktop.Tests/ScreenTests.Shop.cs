@@ -61,6 +61,18 @@ namespace Prisanix.Desktop.Tests
             return found.AsEnumerable().Select(r => KApp.Context.Repository.GetDocument((Guid)r["Код"])).ToArray();
         }
 
+        /// <summary>Waits until the first receipt of the module is written; returns it.</summary>
+        private static DocumentObject WaitForReceipt(DesktopDriver driver, MainForm mainForm)
+        {
+            DocumentObject receipt = null;
+            WaitShowingMessages(driver, () => (receipt = driver.Read(mainForm, Receipts).FirstOrDefault()) != null, "no receipt was written");
+            return receipt;
+        }
+
+        /// <summary>Whether a read-only box of the workplace shows exactly this text (with a point for the decimal comma).</summary>
+        private static bool Shown(DesktopDriver driver, Form rmk, string text) =>
+            driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.Replace(',', '.') == text));
+
         /// <summary>The workplace's Оплата, with the sum entered in the cash dialog.</summary>
         private static void PayCash(DesktopDriver driver, Form rmk, decimal sum)
         {
@@ -121,11 +133,10 @@ namespace Prisanix.Desktop.Tests
 
             // The scanners' listeners hand the code to the form that holds the focus.
             Prisanix.UI.WinForms.Controls.BarCodeScaner.ScanerUtils.RaiseBarcodeScaner("4601234567817");
-            WaitShowingMessages(driver, () => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.Replace(',', '.') == "36.07")), "36.07 is not shown");
+            WaitShowingMessages(driver, () => Shown(driver, rmk, "36.07"), "36.07 is not shown");
             PayCash(driver, rmk, 50m);
 
-            DocumentObject receipt = null;
-            WaitShowingMessages(driver, () => (receipt = driver.Read(mainForm, Receipts).FirstOrDefault()) != null, "no receipt was written");
+            var receipt = WaitForReceipt(driver, mainForm);
             Assert.Equal(36.07m, receipt.Amount);
             Assert.Equal(36.07m, receipt.Tables[0].CreateIterator().AsEnumerable().Sum(r => (decimal)r["Сумма"]));
         }
@@ -151,16 +162,14 @@ namespace Prisanix.Desktop.Tests
             });
             var rmk = OpenRmk(driver, mainForm);
             driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Last(t => !t.ReadOnly).Focus());
-            Func<string, bool> shown = text => driver.Read(rmk, () => DesktopDriver.AllControls(rmk).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.Replace(',', '.') == text));
 
             Prisanix.UI.WinForms.Controls.BarCodeScaner.ScanerUtils.RaiseBarcodeScaner("4601234567817");
-            WaitShowingMessages(driver, () => shown("37.19"), "37.19 is not shown");
+            WaitShowingMessages(driver, () => Shown(driver, rmk, "37.19"), "37.19 is not shown");
             Prisanix.UI.WinForms.Controls.BarCodeScaner.ScanerUtils.RaiseBarcodeScaner("2800000000017");
-            WaitShowingMessages(driver, () => shown("Иванов") && shown("35.33"), "the client and 35.33 are not shown");
+            WaitShowingMessages(driver, () => Shown(driver, rmk, "Иванов") && Shown(driver, rmk, "35.33"), "the client and 35.33 are not shown");
             PayCash(driver, rmk, 50m);
 
-            DocumentObject receipt = null;
-            WaitShowingMessages(driver, () => (receipt = driver.Read(mainForm, Receipts).FirstOrDefault()) != null, "no receipt was written");
+            var receipt = WaitForReceipt(driver, mainForm);
             Assert.Equal(client, Convert.ToInt32(receipt["Контрагент"]));
             Assert.Equal(35.33m, receipt.Amount);
             Assert.Equal(new[] { discount }, receipt.Tables[2].CreateIterator().AsEnumerable().Select(r => Convert.ToInt32(r["Скидка"])).Distinct().ToArray());
@@ -217,8 +226,7 @@ namespace Prisanix.Desktop.Tests
             // Payment: 200.00 in cash.
             PayCash(driver, rmk, 200m);
 
-            DocumentObject receipt = null;
-            WaitShowingMessages(driver, () => (receipt = driver.Read(mainForm, Receipts).FirstOrDefault()) != null, "no receipt was written");
+            var receipt = WaitForReceipt(driver, mainForm);
             Assert.Equal(DocumentStatus.Registered, receipt.Status);
             Assert.Equal(amount, receipt.Amount);
             Assert.Equal(goods, receipt.Tables[0].CreateIterator().AsEnumerable().Select(r => Convert.ToInt32(r["Товар"])).OrderBy(c => c).ToArray());
