@@ -213,9 +213,11 @@ namespace Atol
                         if (resultCode == 0)
                         {
                             _driverObj.ReportType = 1;
-                            if (_driverObj.Report() != 0)
+                            var reportCode = _driverObj.Report();
+                            if (reportCode != 0)
                             {
                                 _driverObj.DeviceEnabled = false;
+                                throw new ApplicationException(string.Format("Ошибка при печати Z-отчета. Код: {0}", reportCode));
                             }
                         }
                         else
@@ -477,11 +479,11 @@ namespace Atol
         /// <param name="line">Позиция регистрации</param>
         public override void RegistrationLine(RegistrationDocumentLine line)
         {
-            // When the status check fails, the item is dropped silently rather than raising an
-            // error.
-            if (_driverObj.GetStatus() < 0)
+            // When the status check fails, an error is raised and the item is not registered.
+            var status = _driverObj.GetStatus();
+            if (status < 0)
             {
-                return;
+                throw new ApplicationException("Ошибка ККТ: " + status);
             }
 
             _driverObj.BeginItem();
