@@ -30,7 +30,7 @@ namespace CellReport.Core
         private int _updateDepth;
 
         [NonSerialized]
-        private readonly List<Cell> _originCells = new List<Cell>();
+        private List<Cell> _originCells = new List<Cell>();
 
         [NonSerialized]
         private HashSet<string> _pendingPropertyChanges;
@@ -655,7 +655,7 @@ namespace CellReport.Core
                     }
                 }
 
-                SetColumnWidth(j + count, GetColumnWidth(j));
+                SetColumnWidth(j + count, _columns[j].Width);
                 SetColumnWidth(j, Properties.DefaultColumn.Width);
             }
 
@@ -799,7 +799,7 @@ namespace CellReport.Core
                     }
                 }
 
-                SetColumnWidth(j - count, GetColumnWidth(j));
+                SetColumnWidth(j - count, _columns[j].Width);
             }
 
             if (fitSections)
@@ -1044,6 +1044,11 @@ namespace CellReport.Core
         /// </summary>
         internal void NormalizeSparseGrid()
         {
+            if (_originCells == null)
+            {
+                _originCells = new List<Cell>();
+            }
+
             _originCells.Clear();
 
             for (int row = 0; row < RowsCount; row++)
@@ -1199,7 +1204,7 @@ namespace CellReport.Core
                 {
                     bool hideColumn = MarkerResolver.Resolve(_columns[index].MarkerForHide);
 
-                    if (!hideColumn)
+                    if (hideColumn)
                     {
                         return;
                     }
