@@ -32,8 +32,8 @@ namespace CellReport.Core
             _colors.Add("DarkTurquoise".ToUpper(), new Color() { R = 0, G = 206, B = 209 });
             _colors.Add("MediumSpringGreen".ToUpper(), new Color() { R = 0, G = 250, B = 154 });
             _colors.Add("Lime".ToUpper(), new Color() { R = 0, G = 255, B = 0 });
-            // The key is stored as spelled here; looking up "SpringGreen" finds no entry.
-            _colors.Add("SpingGreen".ToUpper(), new Color() { R = 0, G = 255, B = 127 });
+            // The key is stored as spelled here.
+            _colors.Add("SpringGreen".ToUpper(), new Color() { R = 0, G = 255, B = 127 });
             _colors.Add("Aqua".ToUpper(), new Color() { R = 0, G = 255, B = 255 });
             // Aqua and Cyan share the same value under two keys.
             _colors.Add("Cyan".ToUpper(), new Color() { R = 0, G = 255, B = 255 });
