@@ -79,7 +79,7 @@ public class BaseContent : NotifyPropertyChanged
         if (!string.IsNullOrEmpty(styleId) && styleId != StyleID)
             _style = null; // И если стиль параметром привязали, то его тоже нужно выбрать заного
 
-        styleId = styleId ?? StyleID;
+        styleId = string.IsNullOrEmpty(styleId) ? StyleID : styleId;
         if (_style == null || styleId != _style.ID || CellManager.IsDesignMode)
         {
             _style = (BaseStyle)_manager.GetStyleByID<T>(styleId);
