@@ -253,7 +253,8 @@ public class ChartContent : BaseContent
             foreach (var dataElement in dataElements)
             {
                 graphSeries.AddXData(Convert.ChangeType(dataElement.Element("X").Value, graphSeries.XDataType));
-                graphSeries.AddYData(Convert.ChangeType(dataElement.Element("Y").Value, graphSeries.YDataType));
+                if (dataElement.Element("Y") != null)
+                    graphSeries.AddYData(Convert.ChangeType(dataElement.Element("Y").Value, graphSeries.YDataType));
             }
             
             // Restore Culture
@@ -296,6 +297,8 @@ public class ChartContent : BaseContent
             {
                 // Each Y value is attached to the Data element created for the X value at the same
                 // index.
+                if (i >= dataElements.Count)
+                    break;
                 dataElements[i].Add(new XElement("Y", y));
                 i++;
             }
