@@ -125,7 +125,7 @@ public class CollectionContent : BaseContent
 
     public override void ReplaceExpressionId(string oldId, string newId)
     {
-        foreach (var child in GetContents())
+        foreach (var child in _contents)
         {
             child.ReplaceExpressionId(oldId, newId);
         }
