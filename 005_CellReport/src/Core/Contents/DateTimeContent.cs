@@ -99,6 +99,10 @@ namespace CellReport.Core.Contents
 			{
 				return DefaultDateTimeForView;
 			}
+			catch (InvalidCastException)
+			{
+				return DefaultDateTimeForView;
+			}
 		}
 
 		#region Parameters
