@@ -107,8 +107,9 @@ public class TextContent : TextBasedContent
 
         // full-key content is resolved after mustache formatting so that {{Param|Format}} tokens inside
         // the localization value are formatted by the existing placeholder logic
-        if (!CellManager.IsDesignMode && TemplateLocalizer.IsFullKey(result))
-            return TemplateLocalizer.GetString(_manager.Properties.Localization, result, _manager.Properties.Culture);
+        bool isFullKey = !CellManager.IsDesignMode && TemplateLocalizer.IsFullKey(result);
+        if (isFullKey)
+            result = TemplateLocalizer.GetString(_manager.Properties.Localization, result, _manager.Properties.Culture);
 
         // Empty text falls back to the value of the parameter bound to the Text property.
         if (string.IsNullOrEmpty(Text))
@@ -160,9 +161,9 @@ public class TextContent : TextBasedContent
                     result = result.Replace(match.ToString()!, text ?? string.Empty);
             }
 
-            // The check uses the raw Text, so mustache tokens that appear only after localization
-            // or bracket substitution are not rendered.
-            if (Text.Contains("{{"))
+            // The check uses the raw Text or a full-key value, so mustache tokens that appear only
+            // after inline localization or bracket substitution are not rendered.
+            if (isFullKey || Text.Contains("{{"))
             {
                 var parameters = new List<FormatParameter>();
                 var format = new Mustache.FormatCompiler();
