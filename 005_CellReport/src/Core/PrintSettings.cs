@@ -221,6 +221,8 @@ namespace CellReport.Core
                 Scale = Scale,
                 Footers = Footers.Select(f => f.Clone(manager)).ToList(),
                 Headers = Headers.Select(f => f.Clone(manager)).ToList(),
+                HeaderFixedRows = new List<Range>(HeaderFixedRows),
+                FooterFixedRows = new List<Range>(FooterFixedRows),
             };
         }
         #endregion
