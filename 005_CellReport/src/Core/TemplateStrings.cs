@@ -126,7 +126,7 @@ namespace CellReport.Core
                 {
                     stringsElement.Add(new XElement("String",
                         new XAttribute("ID", item.Key),
-                        new XAttribute("Value", item.Value)));
+                        item.Value == null ? null : new XAttribute("Value", item.Value)));
                 }
 
                 result.Add(stringsElement);
