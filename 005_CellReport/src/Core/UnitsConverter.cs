@@ -101,6 +101,8 @@ namespace CellReport.Core
                             return value / 72 * dpi;
                         case GraphicsUnit.Inch:
                             return value / 72;
+                        case GraphicsUnit.Point:
+                            return value;
                         default:
                             throw new ArgumentException("toUnit");
                     }
