@@ -183,7 +183,7 @@ namespace CellReport.Export.Excel
                 }
             }
             var numFmtsElement = new XElement(ExcelExporter.schemaMain + "numFmts", new XAttribute("count", formats.Count));
-            var formatId = 1;
+            var formatId = 164;
             foreach (var format in formats)
             {
                 // A '-' in a format code is escaped as a literal character, so a format such as
@@ -260,10 +260,10 @@ namespace CellReport.Export.Excel
 
                     if (style is Core.Contents.FormatContentStyle && HasFormat(style as Core.Contents.FormatContentStyle))
                     {
-                        // Custom numFmt ids are written starting at 1, matching formats.IndexOf +
-                        // 1. The same HasFormat test as in the first pass keeps the lookup from
+                        // Custom numFmt ids are written starting at 164, matching formats.IndexOf +
+                        // 164. The same HasFormat test as in the first pass keeps the lookup from
                         // returning -1.
-                        int index = formats.IndexOf((style as Core.Contents.FormatContentStyle).Format) + 1;
+                        int index = formats.IndexOf((style as Core.Contents.FormatContentStyle).Format) + 164;
                         xfElement.Add(new XAttribute("numFmtId", index), new XAttribute("applyNumberFormat", 1));
                     }
                 }
@@ -303,23 +303,23 @@ namespace CellReport.Export.Excel
                     styleName = "dashed";
                     if (border.Weight > 0.5)
                     {
-                        styleName = "mediumdashed";
+                        styleName = "mediumDashed";
                         break;
                     }
                     break;
                 case Core.LineStyle.DashDot:
-                    styleName = "dashdot";
+                    styleName = "dashDot";
                     if (border.Weight > 0.5)
                     {
-                        styleName = "mediumdashdot";
+                        styleName = "mediumDashDot";
                         break;
                     }
                     break;
                 case Core.LineStyle.DashDotDot:
-                    styleName = "dashdotdot";
+                    styleName = "dashDotDot";
                     if (border.Weight > 0.5)
                     {
-                        styleName = "mediumdashdotdot";
+                        styleName = "mediumDashDotDot";
                         break;
                     }
                     break;
