@@ -564,7 +564,7 @@ public abstract class BasePresenter : NotifyPropertyChanged
             {
                 returnValue += rowPrefixSums[row] - rowPrefixSums[TopNoFrozenRow];
             }
-            else if (row < TopNoFrozenRow && row > FrozenRowsCount)
+            else if (row < TopNoFrozenRow && row >= FrozenRowsCount)
             {
                 // Rows between the frozen block and the first visible scrolled row are moved
                 // upward, which places them behind the frozen area.
@@ -585,7 +585,7 @@ public abstract class BasePresenter : NotifyPropertyChanged
                 returnValue += Manager.GetRowHeight(i);
             }
 
-            for (var i = row; i < TopNoFrozenRow && (i > FrozenRowsCount || FrozenRowsCount == 0); i++)
+            for (var i = row; i < TopNoFrozenRow && i >= FrozenRowsCount; i++)
             {
                 returnValue -= Manager.GetRowHeight(i);
             }
@@ -626,7 +626,7 @@ public abstract class BasePresenter : NotifyPropertyChanged
             {
                 returnValue += colPrefixSums[column] - colPrefixSums[LeftNoFrozenColumn];
             }
-            else if (column < LeftNoFrozenColumn && column > FrozenColumnsCount)
+            else if (column < LeftNoFrozenColumn && column >= FrozenColumnsCount)
             {
                 returnValue -= colPrefixSums[LeftNoFrozenColumn] - colPrefixSums[column];
             }
@@ -644,7 +644,7 @@ public abstract class BasePresenter : NotifyPropertyChanged
             }
 
             for (var i = column;
-                 i < LeftNoFrozenColumn && (i > FrozenColumnsCount || FrozenColumnsCount == 0); i++)
+                 i < LeftNoFrozenColumn && i >= FrozenColumnsCount; i++)
             {
                 returnValue -= Manager.GetColumnWidth(i);
             }
