@@ -180,7 +180,10 @@ namespace CellReport.Presenters.Skia
             var isStacked = seriesList.Any(s =>
                 s.Type == ChartContent.SeriesChartType.StackedColumn ||
                 s.Type == ChartContent.SeriesChartType.StackedBar ||
-                s.Type == ChartContent.SeriesChartType.StackedArea);
+                s.Type == ChartContent.SeriesChartType.StackedArea ||
+                s.Type == ChartContent.SeriesChartType.StackedColumn100 ||
+                s.Type == ChartContent.SeriesChartType.StackedBar100 ||
+                s.Type == ChartContent.SeriesChartType.StackedArea100);
 
             var isPercentStacked = seriesList.Any(s =>
                 s.Type == ChartContent.SeriesChartType.StackedColumn100 ||
@@ -265,9 +268,9 @@ namespace CellReport.Presenters.Skia
             for (int i = 0; i <= 4; i++)
             {
                 var t = (float)i / 4;
-                // The value is calculated as 1 - t, so i = 0 gives the maximum. That fits the
-                // vertical layout, where the top gridline is the largest value.
-                var value = minValue + (maxValue - minValue) * (1 - t);
+                // In the vertical layout the value is calculated as 1 - t, so i = 0 gives the
+                // maximum at the top gridline. In the horizontal layout it grows left to right.
+                var value = minValue + (maxValue - minValue) * (isHorizontal ? t : 1 - t);
 
                 if (isHorizontal)
                 {
@@ -651,6 +654,8 @@ namespace CellReport.Presenters.Skia
             if (value is float f) return f;
             if (value is int i) return i;
             if (value is long l) return l;
+            if (value is string str)
+                return double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
             // Other types go through Convert with the invariant culture. A string such as "1,5" is
             // therefore not read with a comma decimal separator.
             return Convert.ToDouble(value, CultureInfo.InvariantCulture);
