@@ -534,6 +534,10 @@ namespace CellReport
         /// </summary>
         public void FitDocument()
         {
+            // Bookmarks for the last added or joined section are resolved here, as no later
+            // section will do it.
+            CreateBookMarks();
+
             // Trims the extra capacity that CreateCells adds when it grows the rows.
             this.Manager.RowsCount = this.Manager.ActualRowsCount;
             this.Manager.ColumnsCount = this.Manager.ActualColumnsCount;
