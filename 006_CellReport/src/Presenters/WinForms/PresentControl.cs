@@ -493,8 +493,8 @@ namespace CellReport.Presenters.WinForms
       // keeps it within the new range.
       _hScrollBar.Maximum = _presenter.Manager.ColumnsCount;
       _vScrollBar.Maximum = _presenter.Manager.RowsCount;
-      // Setting Value raises ValueChanged, which writes TopRow and LeftColumn back to the
-      // presenter. Both scrollbars are re-read there.
+      // Setting Value raises ValueChanged, which writes TopRow or LeftColumn back to the
+      // presenter. Only the scrollbar that changed is read there.
       _vScrollBar.Value = _presenter.TopRow;
       _hScrollBar.Value = _presenter.LeftColumn;
 
@@ -526,8 +526,14 @@ namespace CellReport.Presenters.WinForms
     {
       if (_presenter != null)
       {
-        _presenter.TopRow = _vScrollBar.Value;
-        _presenter.LeftColumn = _hScrollBar.Value;
+        if (sender == _vScrollBar)
+        {
+          _presenter.TopRow = _vScrollBar.Value;
+        }
+        else
+        {
+          _presenter.LeftColumn = _hScrollBar.Value;
+        }
       }
     }
 
