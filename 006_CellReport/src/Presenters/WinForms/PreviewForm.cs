@@ -89,7 +89,7 @@ namespace CellReport.Presenters.WinForms
             _autoWidthButton.Checked = _presenter != null && _presenter.Manager.PrintSettings.AutoFitWidthPages > 0;
             var first = _previewControl.StartPage <= 0;
             _prevPageButton.Enabled = _firstPageButton.Enabled = !first;
-            var last = _previewControl.StartPage == _presenter.CountOfPrintedPages - 1;
+            var last = _presenter == null || _previewControl.StartPage == _presenter.CountOfPrintedPages - 1;
             _nextPageButton.Enabled = _lastPageButton.Enabled = !last;
         }
 
