@@ -55,7 +55,10 @@ namespace CellReport.WinForms
         {
             using (var stream = OpenStream(fileName))
             {
-                return new Bitmap(stream);
+                using (var image = new Bitmap(stream))
+                {
+                    return new Bitmap(image);
+                }
             }
         }
 
