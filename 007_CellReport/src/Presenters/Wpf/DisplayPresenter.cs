@@ -44,6 +44,8 @@ namespace CellReport.Presenters.Wpf
 
 		protected override CellReport.Core.Rectangle GetHostBounds()
 		{
+			if (_control == null)
+				return new CellReport.Core.Rectangle(0, 0, 0f, 0f);
 			return new CellReport.Core.Rectangle(0, 0, Convert.ToSingle(_control.ActualWidth), Convert.ToSingle(_control.ActualHeight));
 		}
 
