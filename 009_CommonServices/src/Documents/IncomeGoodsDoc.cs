@@ -45,6 +45,7 @@ namespace CommonServices.Documents
             {
                 context.Alert("Приход товаров вводится на основании Продажи в розницу или Продажи оптом.");
                 context.Cancel("");
+                return;
             }
             DocumentObject doc = context.DocObject;
             doc["Склад"] = saleDoc["Склад"];
