@@ -324,8 +324,13 @@ namespace CommonServices.Documents
                         if (!string.IsNullOrEmpty(errorMessage))
                             context.Console.Write(strError + errorMessage);
                     }
-                    // Dictionary.Add throws if the same good appears in two rows; rows are
+                    // A good that appears in two rows is reported as an error; rows are
                     // expected to be merged beforehand.
+                    if (goodsList.ContainsKey(item.Good))
+                    {
+                        errorText.AppendLine(strError + $"Товар уже указан в строке №{goodsList[item.Good].Row + 1}.");
+                        continue;
+                    }
                     goodsList.Add(item.Good, item); //В список товаров перемещения заносим сумму товара будет и 0
                 }
                 // All validation errors are collected and reported together before any register
