@@ -60,8 +60,8 @@ namespace CommonServices.Documents
 			newDoc["Операция"] = 4;
 			newDoc["Комментарий"] = ("На основании: " + doc);
 
-			// ToDictionary throws if the source table lists the same good twice.
-			Dictionary<int, decimal> goodsQnts = doc.Tables[0].CreateIterator().AsEnumerable().ToDictionary(t => (int)t["Товар"], t => (decimal)t["Количество"]);
+			// Quantities of the same good listed in several rows of the source table are summed.
+			Dictionary<int, decimal> goodsQnts = doc.Tables[0].CreateIterator().AsEnumerable().Select(t => (Good: (int)t["Товар"], Qnt: (decimal)t["Количество"])).GroupBy(p => p.Good).ToDictionary(g => g.Key, g => g.Sum(p => p.Qnt));
 			AddGoods(goodsQnts);
 
 			CommonMethods.CalcTotalAmount(newDoc, "Сумма");
@@ -533,6 +533,7 @@ namespace CommonServices.Documents
 							errSb.AppendLine(stOffset + GetLocalString("#Documents/GoodsOutcome/CannotWriteOffServices"));
 						}
 					}
+					else if (goodsQnts.TryGetValue(rowGoodQnt.Good, out RowItem prevItem)) goodsQnts[rowGoodQnt.Good] = new RowItem(prevItem.Row, prevItem.Good, prevItem.Qnt + rowGoodQnt.Qnt, prevItem.Amount + rowGoodQnt.Amount);
 					else goodsQnts.Add(rowGoodQnt.Good, rowGoodQnt);
 				}
 				if (warningSb.Length > 0) {
