@@ -54,8 +54,8 @@ namespace CommonServices.Documents
             if (doc1.ObjectName == "Приход товаров")
             {
                 doc2["Комментарий"] = $"На товары от: {doc1["Контрагент"]}, {doc1.Number} ({doc1.DocDateTime})";
-                // ToDictionary throws if the receipt lists the same good on two rows.
-                goodsPrices = doc1.Tables[0].CreateIterator().AsEnumerable().ToDictionary(t => (int)t["Товар"], t => (decimal)t["Цена"]);
+                // A good listed on several receipt rows takes the price of its first row.
+                goodsPrices = doc1.Tables[0].CreateIterator().AsEnumerable().GroupBy(t => (int)t["Товар"]).ToDictionary(g => g.Key, g => (decimal)g.First()["Цена"]);
             }
             else
             {
@@ -64,7 +64,7 @@ namespace CommonServices.Documents
             }
             // New prices start at zero, so AddRow falls back to the old sale price or the purchase
             // price.
-            AddGoods(goods.ToDictionary(c => c, c => decimal.Zero), goodsPrices, null);
+            AddGoods(goods.Distinct().ToDictionary(c => c, c => decimal.Zero), goodsPrices, null);
         }
 
         [ServiceMethod]
