@@ -478,9 +478,9 @@ namespace CommonServices.Documents
                     if (makingQnt <= 0)
                         continue;
 
-                    // Add throws if the same set appears on two rows. SumTable merges rows by
-                    // good, so this relies on the table having been summed.
-                    setsElements.Add(setCode, setElements);
+                    // The same set may appear on two rows; its elements are the same, so the
+                    // entry is simply overwritten.
+                    setsElements[setCode] = setElements;
                     foreach (var elementGood in setElements)
                     {
                         // Component demand is rolled up per good across all sets. The stored row
