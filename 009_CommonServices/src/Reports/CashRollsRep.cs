@@ -31,7 +31,7 @@ public class CashRollsRep : BaseService {
 	}
 
 	private void BuildCashOrBankReport(ReportParams repParams) {
-		TwoDatesRestQueryTemplate query = CreateTwoDatesRestQuery(repParams.ReportType == ReportType.Bank ? "Банк" : "Касса").Sum("Сумма").OnDates(repParams.Start, repParams.End);
+		TwoDatesRestQueryTemplate query = CreateTwoDatesRestQuery(repParams.ReportType == ReportType.Bank ? "Банк" : "Касса").Sum("Сумма").OnDates(repParams.Start, repParams.End.Date.AddDays(1).AddSeconds(-1));
 		foreach (TreeGroup group in repParams.GroupFields) {
 			query.Select(group.FieldName);
 		}
@@ -236,7 +236,7 @@ public class CashRollsRep : BaseService {
 
 	private QueryCriteria CreateCriteriaForTotal(ReportParams repParams, string regName) {
 		// Rows are grouped by "Действие" so that income and outcome arrive as separate sums.
-		var criteria = new QueryCriteria(regName).Select("Действие").GroupBy("Действие").Sum("Сумма").Where("[ДатаВремя] between @start and @end", repParams.Start, repParams.End);
+		var criteria = new QueryCriteria(regName).Select("Действие").GroupBy("Действие").Sum("Сумма").Where("[ДатаВремя] >= @start and [ДатаВремя] < @end", repParams.Start, repParams.End.Date.AddDays(1));
 		foreach (var group in repParams.GroupFields) {
 			criteria.Select(group.FieldName).GroupBy(group.FieldName);
 		}
