@@ -62,7 +62,7 @@ namespace CommonServices.Services
 				for (int i = 0; i < typesList.Count; i++)
 				{
 					var col = i + 1;
-					var v = excelData.GetValue(row, col);
+					var v = excelData.Columns.Count <= col ? null : excelData.GetValue(row, col);
 					var sValue = excelData.Columns.Count <= col || v == null || v == DBNull.Value ? "" : v.ToString().Trim();
 					// Keys are "Value", "Value1", "Value2"..., so the first value column has no
 					// suffix.
