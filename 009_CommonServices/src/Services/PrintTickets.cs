@@ -218,6 +218,8 @@ public class PrintTickets : BaseService
                 rep.AddPageBreak();
                 rep.AddSection("Пусто");
                 rep.AddPageBreak();
+                ticketByWidthIndex = 0;
+                ticketByHeigthIndex = 0;
             }
         }
 
@@ -495,6 +497,8 @@ public class PrintTickets : BaseService
 
             var selectedGoods = goodsQnts
                 .Where(t => !table.Rows.Contains(t.Item1.Code))
+                .GroupBy(t => t.Item1.Code)
+                .Select(g => g.First())
                 .ToList();
 
             if (selectedGoods.Count <= 0)
