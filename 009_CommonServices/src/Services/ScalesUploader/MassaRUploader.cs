@@ -299,11 +299,10 @@ namespace CommonServices.Services.ScalesUploader
                 writer.Write(Header[1]);
                 writer.Write(Header[2]);
 
-                writer.Write((short)(0x01));   // Длина запроса без заголовка и контрольной суммы
+                writer.Write((short)(0x02));   // Длина запроса без заголовка и контрольной суммы
                 writer.Write(CMD_TCP_SET_WORK_MODE);
-                // 0x04 is an int literal, so four bytes are written although the length field says
-                // 1.
-                writer.Write(0x04);
+                // 0x04 is written as a single byte; the length counts it and the command.
+                writer.Write((byte)0x04);
             });
             return Utils.GetBufferedData(writer =>
             {
