@@ -134,11 +134,16 @@ namespace EscPosCompatiblePrinter
             try
             {
                 System.Runtime.InteropServices.Marshal.Copy(bitmapData.Scan0, data, 0, bitmapData.Height * stride);
-                // When palette entry 0 is opaque black, every bit is inverted. After that a set
-                // bit always means a printed dot.
+                // When palette entry 0 is opaque black, every bit within the image width is
+                // inverted. After that a set bit always means a printed dot.
                 if (image.Palette.Entries[0].Name == "ff000000")
                 {
-                    for (int i = 0; i < data.Length; i++) data[i] = (byte)(data[i] ^ 255);
+                    for (int i = 0; i < data.Length; i++)
+                    {
+                        int bit = (i % stride) * 8;
+                        int mask = (0xFF00 >> Math.Min(8, Math.Max(0, image.Width - bit))) & 0xFF;
+                        data[i] = (byte)(data[i] ^ mask);
+                    }
                 }
                 return data;
             }
