@@ -17,7 +17,7 @@ public static class FileUtils
             var settingPath = Utils.GetCommandLineArgument("settingPath");
             if (settingPath is not null)
             {
-                basedir = System.IO.Path.GetDirectoryName(settingPath);
+                basedir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(settingPath));
             }
 
             relativePath = System.IO.Path.Combine(basedir, relativePath);
@@ -62,8 +62,9 @@ public static class FileUtils
             sb.Append(split2[j] + System.IO.Path.DirectorySeparatorChar);
         }
         // Drops the trailing separator; if both paths match completely the builder is empty and
-        // this throws.
-        sb.Length--;
+        // nothing is dropped.
+        if (sb.Length > 0)
+            sb.Length--;
 
         return sb.ToString();
     }
