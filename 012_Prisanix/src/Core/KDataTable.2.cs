@@ -273,7 +273,9 @@ public sealed class KDataTable
             decimal rightNumber;
             if (TryDecimal(left, out leftNumber) && TryDecimal(right, out rightNumber))
                 return leftNumber.CompareTo(rightNumber);
-            // Non-numeric values fall back to a text compare in the current culture, ignoring
+            if (left is DateTime leftDate && right is DateTime rightDate)
+                return leftDate.CompareTo(rightDate);
+            // Other values fall back to a text compare in the current culture, ignoring
             // case, so string order follows the user's locale.
             return string.Compare(Convert.ToString(left, CultureInfo.CurrentCulture), Convert.ToString(right, CultureInfo.CurrentCulture), StringComparison.CurrentCultureIgnoreCase);
         }
