@@ -353,7 +353,13 @@ public class ParametrizedObject
 				case TypeCode.Boolean:
 				case TypeCode.Char:
 				case TypeCode.Byte:
+				case TypeCode.SByte:
+				case TypeCode.Int16:
+				case TypeCode.UInt16:
 				case TypeCode.Int32:
+				case TypeCode.UInt32:
+				case TypeCode.Int64:
+				case TypeCode.UInt64:
 				case TypeCode.Single:
 				case TypeCode.Double:
 				case TypeCode.Decimal:
