@@ -431,7 +431,14 @@ public class Property : IConvertible, IComparable
             return 0;
 
         if (value1 != null)
-            return value1.CompareTo(property2 != null ? property2.GetValue() : obj);
+        {
+            var other = property2 != null ? property2.GetValue() : obj;
+            if (value1 is decimal && other is int)
+                other = (decimal)(int)other;
+            else if (value1 is int && other is decimal)
+                return ((decimal)(int)value1).CompareTo(other);
+            return value1.CompareTo(other);
+        }
 
         if (value2 != null)
         {
