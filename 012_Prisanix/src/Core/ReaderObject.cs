@@ -245,8 +245,8 @@ namespace Prisanix.Core
 
         Int64 IDataRecord.GetInt64(int i)
         {
-            // An Int64 column must hold a boxed int; a stored long makes this cast throw.
-            return (int)this[GetFieldByIndex(i).FieldName];
+            // An Int64 column may hold a boxed int or long; both are widened to Int64.
+            return Convert.ToInt64(this[GetFieldByIndex(i).FieldName].GetValue());
         }
 
         string IDataRecord.GetName(int i)
@@ -255,8 +255,7 @@ namespace Prisanix.Core
         }
 
         /// <summary>
-        /// Matching is case-sensitive; when no name matches, the last ordinal is returned, not -1,
-        /// and an empty field list gives -1.
+        /// Matching is case-sensitive; when no name matches, IndexOutOfRangeException is thrown.
         /// </summary>
         int IDataRecord.GetOrdinal(string name)
         {
@@ -266,10 +265,10 @@ namespace Prisanix.Core
                 index++;
                 if (field.DbFieldName == name)
                 {
-                    break;
+                    return index;
                 }
             }
-            return index;
+            throw new IndexOutOfRangeException(name);
         }
 
         string IDataRecord.GetString(int i)
