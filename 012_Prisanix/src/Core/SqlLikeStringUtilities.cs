@@ -10,8 +10,8 @@ namespace Prisanix.Core;
 public static class SqlLikeStringUtilities
 {
     /// <summary>
-    /// Walks the text once. A mismatch after a * jumps back to that *, but without rewinding the
-    /// text.
+    /// Walks the text. A mismatch after a * jumps back to that * and retries from the text's
+    /// character after where it last started.
     /// </summary>
     public static bool SqlLike(string pattern, string str)
     {
@@ -22,6 +22,8 @@ public static class SqlLikeStringUtilities
         bool inNegatedCharSet = false;
         bool patternEnded = false;
         int wildcardIndex = -1;
+        // Where in the text matching after that * last started; a fallback retries from the next one.
+        int wildcardStrIndex = 0;
         int patternIndex = 0;
         var charSet = new List<char>();
         char patternChar = '\0';
@@ -37,6 +39,7 @@ public static class SqlLikeStringUtilities
                 if (!inWildcard && patternChar == '*')
                 {
                     wildcardIndex = patternIndex;
+                    wildcardStrIndex = i;
                     inWildcard = true;
                     for (; patternIndex < pattern.Length && pattern[patternIndex] == '*'; patternIndex++)
                     {
@@ -50,17 +53,20 @@ public static class SqlLikeStringUtilities
                     {
                         patternChar = pattern[patternIndex];
                     }
+
+                    inWildcard = patternChar != '?' && patternChar != '[';
                 }
-                else if (patternChar == '?')
+
+                if (patternChar == '?')
                 {
                     anyChar = true;
                     patternIndex++;
                 }
                 else if (patternChar == '[')
                 {
-                    // Reads past the bracket without a bounds check, so an unclosed set at the end
-                    // of the pattern throws.
-                    if (pattern[++patternIndex] == '^')
+                    // Reads past the bracket; an unclosed set at the end of the pattern matches
+                    // nothing.
+                    if (++patternIndex < pattern.Length && pattern[patternIndex] == '^')
                     {
                         inNegatedCharSet = true;
                         patternIndex++;
@@ -73,7 +79,7 @@ public static class SqlLikeStringUtilities
                     charSet.Clear();
                     // A range is recognised only when it fills the whole set, such as [a-c], which
                     // adds A, B and C.
-                    if (pattern[patternIndex + 1] == '-' && pattern[patternIndex + 3] == ']')
+                    if (patternIndex + 3 < pattern.Length && pattern[patternIndex + 1] == '-' && pattern[patternIndex + 3] == ']')
                     {
                         char rangeStart = char.ToUpper(pattern[patternIndex]);
                         patternIndex += 2;
@@ -105,6 +111,7 @@ public static class SqlLikeStringUtilities
                 if (char.ToUpper(strChar) == char.ToUpper(patternChar))
                 {
                     inWildcard = false;
+                    wildcardStrIndex = i;
                     patternIndex++;
                 }
             }
@@ -120,6 +127,7 @@ public static class SqlLikeStringUtilities
                     if (wildcardIndex >= 0)
                     {
                         patternIndex = wildcardIndex;
+                        i = wildcardStrIndex;
                     }
                     else
                     {
@@ -130,13 +138,14 @@ public static class SqlLikeStringUtilities
 
                 inCharSet = (inNegatedCharSet = false);
             }
-            else if (char.ToUpper(strChar) == char.ToUpper(patternChar))
+            else if (!patternEnded && char.ToUpper(strChar) == char.ToUpper(patternChar))
             {
                 patternIndex++;
             }
             else if (wildcardIndex >= 0)
             {
                 patternIndex = wildcardIndex;
+                i = wildcardStrIndex;
             }
             else
             {
