@@ -34,7 +34,7 @@ namespace Prisanix.Database.Metadata
                bool isSecondDb,
                IReadOnlyList<Field>? fields,
                IReadOnlyList<Config.IndexInfo>? indexes) :
-            base(objectName, tableName, localName, appContextName,
+            base(objectName, localName, appContextName, tableName,
                 canUseBulkCopy, isSecondDb, fields, indexes)
         {
         }
