@@ -50,8 +50,8 @@ namespace Prisanix.Database
 
         public static SqlQuery GenerateSelectSql(string tableName, string conditionField, object conditionValue, string orderField)
         {
-            return GenerateSelectSql(tableName, new string[] { conditionField },
-                new object[] { conditionValue }, orderField);
+            return GenerateSelectSql(tableName, conditionField == null ? null : new string[] { conditionField },
+                conditionField == null ? null : new object[] { conditionValue }, orderField);
         }
 
 

@@ -35,7 +35,7 @@ namespace Prisanix.Database
 
         public static SqlQuery GenerateSelectSql(String tableName, string conditionField, object conditionValue, string orderField)
         {
-            return GenerateSelectSql(tableName, new[] { conditionField }, new[] { conditionValue }, orderField);
+            return GenerateSelectSql(tableName, conditionField == null ? null : new[] { conditionField }, conditionField == null ? null : new[] { conditionValue }, orderField);
         }
 
         public static SqlQuery GenerateSelectSql(String tableName, string[] conditionFields, object[] conditionValues, string orderField)
