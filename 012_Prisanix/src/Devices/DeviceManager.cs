@@ -411,8 +411,8 @@ namespace Prisanix.Devices
 
 		public decimal TryGetWeight(string message, decimal price, Func<Exception, ExceptionAction> onError)
 		{
-			// Retries until it succeeds or is cancelled; Ignore and a null handler also retry, so
-			// the loop can go on forever.
+			// Retries until it succeeds or is cancelled; Ignore and a null handler give 0 instead
+			// of retrying.
 			while (true)
 			{
 				try
@@ -425,6 +425,8 @@ namespace Prisanix.Devices
 					switch (onError?.Invoke(e))
 					{
 						case ExceptionAction.Cancel:
+						case ExceptionAction.Ignore:
+						case null:
 							// Cancel gives 0, the same as having no scale.
 							return 0;
 					}
@@ -445,7 +447,8 @@ namespace Prisanix.Devices
 					KApp.Context.Log.WriteError(e);
 					switch (onError?.Invoke(e))
 					{
-						// Ignore and a null handler retry the operation.
+						// A null handler aborts the operation.
+						case null:
 						case ExceptionAction.Abort:
 						case ExceptionAction.Cancel:
 							return OperationResult.Abort;

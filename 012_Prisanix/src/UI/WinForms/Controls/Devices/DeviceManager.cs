@@ -146,8 +146,8 @@ namespace Prisanix.UI.WinForms.Controls.Devices
         }
 
         /// <summary>
-        /// Loops until a weight is read or the handler cancels; a null handler or Ignore/Abort
-        /// retries forever, and Cancel gives 0.
+        /// Loops until a weight is read or the handler cancels; Abort retries, and Cancel, Ignore
+        /// and a null handler give 0.
         /// </summary>
         public decimal TryGetWeight(string message, decimal price, Func<Exception, ExceptionAction> onError)
         {
@@ -163,15 +163,15 @@ namespace Prisanix.UI.WinForms.Controls.Devices
                     switch (onError?.Invoke(exception))
                     {
                         case ExceptionAction.Retry: continue;
-                        case ExceptionAction.Cancel: return 0;
+                        case ExceptionAction.Cancel: case ExceptionAction.Ignore: case null: return 0;
                     }
                 }
             }
         }
 
         /// <summary>
-        /// Loops until an operation returns or the handler ends it; a null handler or Retry tries
-        /// again, and Abort and Cancel both map to OperationResult.Abort.
+        /// Loops until an operation returns or the handler ends it; Retry tries again, and Abort,
+        /// Cancel and a null handler map to OperationResult.Abort.
         /// </summary>
         public OperationResult TryProcessPinPad(PinPadOperation operation, decimal amount, string rrn, Func<Exception, ExceptionAction> onError)
         {
@@ -186,7 +186,7 @@ namespace Prisanix.UI.WinForms.Controls.Devices
                     KApp.Context.Log.WriteError(exception);
                     switch (onError?.Invoke(exception))
                     {
-                        case ExceptionAction.Abort: case ExceptionAction.Cancel: return OperationResult.Abort;
+                        case null: case ExceptionAction.Abort: case ExceptionAction.Cancel: return OperationResult.Abort;
                         case ExceptionAction.Ignore: return OperationResult.Ignore;
                     }
                 }
