@@ -262,6 +262,11 @@ namespace Prisanix.Devices
 
         private string FormatText(string text, PropertyObject obj, IDictionary<string, object> addProperties)
         {
+            if (text == null)
+            {
+                return null;
+            }
+
             // Matches a bracketed name such as "[Sum]"; the lookahead requires a closing bracket
             // before any further opening one.
             var regex = new Regex(@"\[(?=[^\[]*\]).*?\]");
