@@ -35,7 +35,7 @@ public class DocumentMetadata : BaseMetadata
     [JsonConstructor]
     public DocumentMetadata(string objectName, string localName, string appContextName, string tableName, bool canUseBulkCopy, bool isSecondDb,
         IReadOnlyList<Field> fields, IReadOnlyList<IndexInfo> indexes, IReadOnlyList<DocumentTableMetadata> tables, IReadOnlyList<DocumentNumberPattern> numberPatterns, AttachmentMetadata attachmentMetadata)
-        : base(objectName, tableName, localName, appContextName, canUseBulkCopy, isSecondDb, fields, indexes)
+        : base(objectName, localName, appContextName, tableName, canUseBulkCopy, isSecondDb, fields, indexes)
     {
         AttachmentMetadata = attachmentMetadata;
         // Copies the incoming lists so that later additions in UpdateMetadata never write into the
