@@ -30,7 +30,7 @@ namespace Prisanix.Metadata.Fields
         public override Field Copy(string dbFieldName, string fieldName)
         {
             // Контекст берется тот же самый, т.к. это только метаданные.
-            return new ServiceField(dbFieldName, fieldName, Description, AppContext, ServiceName, MethodName);
+            return new ServiceField(dbFieldName, fieldName, Description, AppContext, ServiceName, MethodName) { CodeFieldName = CodeFieldName };
         }
 
         /// <summary>
