@@ -38,7 +38,7 @@ public class OrgStructMetadata : BaseMetadata
     [JsonConstructor]
     public OrgStructMetadata(string objectName, string localName, string appContextName, string tableName, bool canUseBulkCopy, bool isSecondDb,
         IReadOnlyList<Field> fields, IReadOnlyList<IndexInfo> indexes)
-        : base(objectName, tableName, localName, appContextName, canUseBulkCopy, isSecondDb, fields, indexes)
+        : base(objectName, localName, appContextName, tableName, canUseBulkCopy, isSecondDb, fields, indexes)
     {
         // Fields restored from JSON are looked up by name; either property is null if that field
         // is absent.

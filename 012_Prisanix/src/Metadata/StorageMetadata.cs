@@ -25,7 +25,7 @@ public class StorageMetadata : BaseMetadata
     [JsonConstructor]
     public StorageMetadata(string objectName, string localName, string appContextName, string tableName, bool canUseBulkCopy, bool isSecondDb,
         IReadOnlyList<Field> fields, IReadOnlyList<IndexInfo> indexes)
-        : base(objectName, tableName, localName, appContextName, canUseBulkCopy, isSecondDb, fields, indexes)
+        : base(objectName, localName, appContextName, tableName, canUseBulkCopy, isSecondDb, fields, indexes)
     {
     }
 
