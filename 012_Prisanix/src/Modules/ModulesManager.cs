@@ -147,9 +147,9 @@ namespace Prisanix.Modules
         private async Task<ModuleInfo[]> GetModulesOld()
         {
             var name = KApp.Context?.Metadata?.AppDescription?.Name;
-            if (name == null) return null;
+            if (name == null) return new ModuleInfo[0];
             var ver = KApp.Context?.Metadata?.AppDescription?.Version;
-            if (ver == null) return null;
+            if (ver == null) return new ModuleInfo[0];
             try
             {
                 using (HttpClient client = CreateHttpClient(ApiUrl))
