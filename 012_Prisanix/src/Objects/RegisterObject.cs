@@ -124,7 +124,7 @@ namespace Prisanix.Objects
                             this[resField.FieldName] = (Property)(0 - (int)this[resField.FieldName]);
                             break;
                         case FieldTypeId.Int64:
-                            this[resField.FieldName] = (Property)(decimal)(0L - (int)this[resField.FieldName]);
+                            this[resField.FieldName] = (Property)(0m - (decimal)this[resField.FieldName]);
                             break;
                         case FieldTypeId.Decimal:
                             this[resField.FieldName] = (Property)(0m - (decimal)this[resField.FieldName]);
