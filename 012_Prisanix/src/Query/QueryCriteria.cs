@@ -328,8 +328,8 @@ namespace Prisanix.Query{
 
 		public QueryCriteria WhereIn(string fieldName, IEnumerable<Guid> values)
 		{
-			// Select is deferred, so the source sequence is read when Values is enumerated, not
-			// here. Changes made to the caller's collection after this call show up in the query.
+			// WhereInData copies the values into a list when it is built, so changes made to the
+			// caller's collection after this call do not show up in the query.
 			// A null sequence is stored as null Values rather than an empty list.
 			WhereDatas.Add(
 				new WhereInData(new string[]{fieldName}, values != null ? values.Select(v => (object)v) : null));
@@ -752,11 +752,11 @@ namespace Prisanix.Query{
 			public WhereInData(IEnumerable<string> fieldNames, IEnumerable<object> values)
 			{
 				FieldNames = fieldNames;
-				Values = values;
+				Values = values?.ToList();
 			}
 			/// <summary>
-			/// Because Values may wrap a deferred Select, it can be enumerated more than once and
-			/// then reads the source each time.
+			/// Values is copied into a list when this object is built, so enumerating it does not
+			/// read the source again.
 			/// </summary>
 			public IEnumerable<string> FieldNames {get;private set;}
 			public IEnumerable<object> Values {get;private set;}
