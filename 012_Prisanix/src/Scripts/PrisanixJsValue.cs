@@ -61,9 +61,9 @@ public sealed class PrisanixJsValue : CustomType
 
 			if (_value is DocumentTableObject dt && _name == "selectedIndex")
 			{
-				// The cast throws unless the script assigns a whole number, because a double does
-				// not unbox to int.
-				dt.SelectedIndex = (int)ScriptHelper.GetNetValue(value);
+				// The script may pass the number as a double, so it is converted rather than
+				// unboxed to int.
+				dt.SelectedIndex = Convert.ToInt32(ScriptHelper.GetNetValue(value));
 				return;
 			}
 
