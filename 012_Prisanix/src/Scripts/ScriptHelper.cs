@@ -142,6 +142,8 @@ public static class ScriptHelper
 					}
 					return row;
 				}
+				if (value.Value != null && value.Value is not JSValue)
+					return value.Value;
 				return null;
 			case JSValueType.Date:
 				return ((Date)value.Value).ToDateTime();
