@@ -48,7 +48,7 @@ namespace Prisanix.Host.Http.Modules
 
 			// The body runs only when Nancy writes the response, so the method is invoked at that
 			// point, after the headers' content type is already fixed.
-			response.Contents = async stream =>
+			response.Contents = stream =>
 			{
 				var result = InvokeMethod(methodMetadata.ServiceName, methodMetadata.Name);
 
@@ -62,7 +62,7 @@ namespace Prisanix.Host.Http.Modules
 					{
 						using (var streamWriter = new StreamWriter(stream))
 						{
-							await streamWriter.WriteAsync(result as string);
+							streamWriter.Write(result as string);
 						}
 					}
 					else
@@ -72,7 +72,7 @@ namespace Prisanix.Host.Http.Modules
 						// A result that is neither a string nor a byte array writes no body and
 						// keeps the default status.
 						if(bytes!=null)
-						await stream.WriteAsync(bytes, 0, bytes.Length);
+						stream.Write(bytes, 0, bytes.Length);
 
 					}
 				}
