@@ -46,17 +46,18 @@ namespace Prisanix.Host.Http.Modules
 			};
 
 
-			// The body runs only when Nancy writes the response, so the method is invoked at that
-			// point, after the headers' content type is already fixed.
+			// The method runs before the body is written, so a status code result is set before
+			// the response is sent and leaves the body empty; NotFound comes from an unknown
+			// service or method.
+			var result = InvokeMethod(methodMetadata.ServiceName, methodMetadata.Name);
+			if (result is HttpStatusCode)
+			{
+				response.StatusCode = (HttpStatusCode)result;
+				return response;
+			}
+
 			response.Contents = stream =>
 			{
-				var result = InvokeMethod(methodMetadata.ServiceName, methodMetadata.Name);
-
-				// A status code result sets only the status and leaves the body empty; NotFound
-				// comes from an unknown service or method.
-				if (result is HttpStatusCode)
-					response.StatusCode = (HttpStatusCode)result;
-				else
 				{
 					if (result is string)
 					{

@@ -31,19 +31,20 @@ namespace Prisanix.Host.Http.Modules
         {
             var response = new Response();
             response.ContentType = settings.ContentType; 
-            // The method runs only when the body is written, so the status code and output are
-            // decided inside this delegate.
+            // The method runs before the body is written, so the status code is decided before
+            // the response is sent and only the output is written inside the delegate.
+            object o = InvokeMethod(settings.ServiceName, settings.MethodName);
+            if (o is HttpStatusCode)
+            {
+                var code = (HttpStatusCode)o;
+                // Setting the status here has effect because the response has not been sent
+                // yet.
+                response.StatusCode = code;
+                return response;
+            }
+
             response.Contents = stream =>
             {
-                object o = InvokeMethod(settings.ServiceName, settings.MethodName);
-                if (o is HttpStatusCode)
-                {
-                    var code = (HttpStatusCode)o;
-                    // Setting the status here has effect only because nothing has been written to
-                    // the stream yet.
-                    response.StatusCode = code;
-                    return;
-                }
                 
                 if (o is string)
                 {
