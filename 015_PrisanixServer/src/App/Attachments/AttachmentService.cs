@@ -51,7 +51,7 @@ namespace App.Attachments
 
             // Overwrites any default set for this column with a fresh key, so every created
             // attachment is distinct.
-            account["AccountID"] = Guid.NewGuid();
+            account[metadata.CodeField] = Guid.NewGuid();
 
             // Starts with no bodies and is flagged as new, which the last constructor argument
             // marks for these objects.
