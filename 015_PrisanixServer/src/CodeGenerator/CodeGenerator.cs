@@ -201,13 +201,13 @@ namespace Prisanix.CodeGenerator
 
             var script = string.Format(ScriptTemplate, className, FormatTypeName(baseType), FormatTypeName(interfaceType), propertiesSb);
 
-            // The interface's assembly is added so the generated source can resolve the interface
-            // and its property types.
+            // The interface's and base type's assemblies are added so the generated source can
+            // resolve the interface, the base type and the property types.
             var references = GetCompilationReferences()
                 .Concat(new[]
                 {
                     MetadataReference.CreateFromFile(interfaceType.GetTypeInfo().Assembly.Location),
-                    MetadataReference.CreateFromFile(interfaceType.GetTypeInfo().Assembly.Location)
+                    MetadataReference.CreateFromFile(baseType.GetTypeInfo().Assembly.Location)
                 })
                 .ToArray();
 
