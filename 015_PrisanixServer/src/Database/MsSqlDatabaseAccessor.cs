@@ -182,7 +182,10 @@ namespace Prisanix.Server.Database
 		public MsSqlDatabaseAccessor(string connString, bool autoTransaction)
 		{
 	        CanUseBulkCopy = true;
-			var sqlBuilder = new SqlConnectionStringBuilder(NormalizeConnString(connString)) { MultipleActiveResultSets = true, TrustServerCertificate = true};
+			var sqlBuilder = new SqlConnectionStringBuilder(NormalizeConnString(connString)) { MultipleActiveResultSets = true };
+			// A TrustServerCertificate given in the string is kept; without one the certificate is trusted, as the stored settings expect.
+			if (!sqlBuilder.ShouldSerialize("TrustServerCertificate"))
+				sqlBuilder.TrustServerCertificate = true;
 			
 			ConnectionString = sqlBuilder.ToString();
 			_autoTransaction = autoTransaction;
