@@ -138,7 +138,7 @@ namespace Prisanix.Server.Database
 				ParamsCacheKey key = new ParamsCacheKey(userCode, paramName, target, Priority.Normal);
 				if (_context.Cache.Get(key) is ParametrizedObject oldObj)
 				{
-					if (ObjectsAreEqual(oldObj, obj))
+					if (!ReferenceEquals(oldObj, obj) && ObjectsAreEqual(oldObj, obj))
 						return;
 					
 					_context.Cache.Remove(key);
