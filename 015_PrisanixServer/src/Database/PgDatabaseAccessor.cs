@@ -638,12 +638,13 @@ namespace Prisanix.Server.Database
 						if (!File.Exists(candidate))
 							continue;
 
-						if (!Version.TryParse(Path.GetFileName(versionDir), out Version version))
-							version = new Version(0, 0);
+						string dirName = Path.GetFileName(versionDir);
+						if (!Version.TryParse(dirName, out Version version))
+							version = int.TryParse(dirName, out int major) && major >= 0 ? new Version(major, 0) : new Version(0, 0);
 
 						// A folder whose name is not a version counts as 0.0, so it is picked only
 						// when no versioned folder holds the tool. For example, "16" is chosen
-						// over "15" because a bare number parses as major version 0.
+						// over "15" because a bare number is read as its major version.
 						if (bestVersion == null || version > bestVersion)
 						{
 							bestVersion = version;
