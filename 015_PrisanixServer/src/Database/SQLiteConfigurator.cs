@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 using Prisanix.Core;
 using Prisanix.Database;
@@ -213,8 +214,19 @@ namespace Prisanix.Server.Database
                 return;
 
             var columns = metadata.PrimaryKey.Select(x => x.DbFieldName).ToArray();
-            var script = $"ALTER TABLE {metadata.TableName} ADD PRIMARY KEY({string.Join(", ", columns)})";
-            this.GetDataAccessor(metadata.IsSecondDb).Execute(script);
+            var da = this.GetDataAccessor(metadata.IsSecondDb);
+            var indexes = GetIndexes(da, metadata.TableName);
+            var script = da.ExecuteScalar("select sql from sqlite_master where type='table' and name=@table", metadata.TableName).ToString();
+            da.Execute(script.Replace("CREATE", "CREATE TEMPORARY").Replace(metadata.TableName, metadata.TableName + "_backup"));
+            var fieldsScript = GetFieldsByScript(script, metadata.Fields);
+            da.Execute($"INSERT INTO {metadata.TableName}_backup ({fieldsScript}) SELECT {fieldsScript} FROM {metadata.TableName};");
+            da.Execute("DROP TABLE " + metadata.TableName + ";");
+            script = script.Remove(script.Length - 1) + $", PRIMARY KEY ({string.Join(", ", columns)}))";
+            da.Execute(script);
+            da.Execute($"INSERT INTO {metadata.TableName} ({fieldsScript}) SELECT {fieldsScript} FROM {metadata.TableName}_backup;");
+            da.Execute("DROP TABLE " + metadata.TableName + "_backup;");
+            foreach (var index in indexes)
+                this.AddIndex(da, metadata.TableName, index);
         }
 
         /// <summary>
@@ -341,6 +353,7 @@ namespace Prisanix.Server.Database
             var indexes = GetIndexes(GetDataAccessor(metadata.IsSecondDb), metadata.TableName);
             var script = GetDataAccessor(metadata.IsSecondDb).ExecuteScalar("select sql from sqlite_master where type='table' and name=@table", metadata.TableName).ToString();
             script = EscapeNumerics(script);
+            script = Regex.Replace(script, @",\s*PRIMARY KEY\s*\([^)]*\)", string.Empty);
             var table = script.Remove(script.Length - 1).Replace("CREATE TABLE " + metadata.TableName + " (", string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             var columns = table.Where(p => !p.Contains("PRIMARY KEY")).ToArray();
             script = "CREATE TABLE " + metadata.TableName + " (" + string.Join(", ", columns) + ")";
