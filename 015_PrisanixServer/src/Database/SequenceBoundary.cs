@@ -112,11 +112,13 @@ internal sealed class SequenceBoundary
         List<Field> dimensions = register.DimensionFields.ToList();
         // With no dimensions every row matches, so the whole register shares one key. Parameter
         // names follow field order, so key.Values must be in the same order.
-        string match = dimensions.Count == 0 ? "1=1" : string.Join(" AND ", dimensions.Select((field, index) => field.DbFieldName + "=@D" + index.ToString(CultureInfo.InvariantCulture)));
+        // Empty values are matched with IS NULL and take no parameter.
+        string match = dimensions.Count == 0 ? "1=1" : string.Join(" AND ", dimensions.Select((field, index) => key.Values[index] is null || key.Values[index] == DBNull.Value ? field.DbFieldName + " IS NULL" : field.DbFieldName + "=@D" + index.ToString(CultureInfo.InvariantCulture)));
+        object[] present = key.Values.Where(value => value is not null && value != DBNull.Value).ToArray();
 
         object? edgeTime = _context.Data.ExecuteScalar(
             "SELECT MAX(" + register.DateTimeField + ") FROM " + register.TableName + " WHERE " + match,
-            key.Values);
+            present);
 
         if (edgeTime is null || edgeTime == DBNull.Value)
         {
@@ -130,7 +132,7 @@ internal sealed class SequenceBoundary
         DateTime time = DataConverter.ToDateTime(edgeTime);
 
         // The edge time goes last so its position follows the @D parameters in the query.
-        var args = key.Values.Concat(new object[] { time }).ToArray();
+        var args = present.Concat(new object[] { time }).ToArray();
         // Several documents can share the latest time; the first row returned is taken as the
         // owner. With no row the owner becomes Guid.Empty.
         KDataRow? owner = _context.Data.ExecuteToList(
