@@ -30,7 +30,7 @@ namespace Prisanix.Server.Database
 
             try
             {
-                data.BeginTransaction(IsolationLevel.ReadUncommitted);
+                data.BeginTransaction(IsolationLevel.Serializable);
                 // 0 means no command timeout.
                 data.CommandTimeOut = 0;
 
