@@ -25,11 +25,7 @@ namespace Prisanix.Events
 		public const string FullBeforeSaveObject = "FullBeforeSaveObject";
 		public const string FullAfterSaveObject = "FullAfterSaveObject";
 		public const string FullBeforeDeleteObject = "FullBeforeDeleteObject";
-		/// <summary>
-		/// This value is the same string as AfterDeleteObject, so both constants raise and match
-		/// the same event.
-		/// </summary>
-		public const string FullAfterDeleteObject = "AfterDeleteObject";
+		public const string FullAfterDeleteObject = "FullAfterDeleteObject";
 
 		public const string BeforeProcessDocument = "BeforeProcessDocument";
 		public const string ProcessDocument = "ProcessDocument";

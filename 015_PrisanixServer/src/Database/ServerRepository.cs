@@ -251,7 +251,7 @@ namespace Prisanix.Server.Database
 				_regManager.DeleteItems(regObj);
 
 			RaiseEvent(obj, "AfterDeleteObject");
-			FullRaiseEvent(obj, "AfterDeleteObject");
+			FullRaiseEvent(obj, "FullAfterDeleteObject");
 		}
 
 		public override EventResult ProcessDocumentTo(DocumentObject doc, DocumentStatus status)
@@ -574,12 +574,20 @@ namespace Prisanix.Server.Database
 			if (obj != null)
 			{
 				AppContext.Data.BeginTransaction();
-				string config = ParametrizedObject.WriteTree(obj);
-				// This is an upsert: insert only when the update touched no row. Both statements
-				// run in one transaction.
-				if (AppContext.Data.Execute("UPDATE aux_config SET Data = @Data WHERE Code = @Code", [config, code]) == 0)
-					AppContext.Data.Execute("INSERT INTO aux_config (Code, Ext, Data) VALUES (@Code, @Ext, @Data)", [code, ext, config]);
-				AppContext.Data.CommitTransaction();
+				try
+				{
+					string config = ParametrizedObject.WriteTree(obj);
+					// This is an upsert: insert only when the update touched no row. Both statements
+					// run in one transaction.
+					if (AppContext.Data.Execute("UPDATE aux_config SET Data = @Data WHERE Code = @Code", [config, code]) == 0)
+						AppContext.Data.Execute("INSERT INTO aux_config (Code, Ext, Data) VALUES (@Code, @Ext, @Data)", [code, ext, config]);
+					AppContext.Data.CommitTransaction();
+				}
+				catch
+				{
+					AppContext.Data.RollbackTransaction();
+					throw;
+				}
 			}
 			else
 				AppContext.Data.Execute("DELETE FROM aux_config WHERE Code = @Code", [code]);
