@@ -542,8 +542,8 @@ namespace DatabaseRepositories
 
         /// <summary>
         /// Returns codes of documents whose rows in this register match the given document's rows
-        /// on every dimension, with a date equal to or later than them. The document's own rows
-        /// match themselves, because r and c can be the same row. An unknown register name gives an
+        /// on every dimension, with a date equal to or later than them. Rows of the given document
+        /// itself are excluded. An unknown register name gives an
         /// empty array.
         /// </summary>
         public override Guid[] FindSequenceDocuments(Guid doccode, string registerName)
@@ -558,7 +558,7 @@ namespace DatabaseRepositories
                 var sqlCommand = "SELECT r." + regMetadata.DocumentField + " FROM " + regMetadata.TableName + " r INNER JOIN " + regMetadata.TableName + " c ON ";
                 // With no dimension fields the ON clause would be empty.
                 sqlCommand += string.Join(" AND ", regMetadata.DimensionFields.Select(f => "r." + f.DbFieldName + " = c." + f.DbFieldName).ToArray());
-                sqlCommand = sqlCommand + " WHERE c." + regMetadata.DocumentField + " = @p0 AND r." + regMetadata.DateTimeField + " >= c." + regMetadata.DateTimeField;
+                sqlCommand = sqlCommand + " WHERE c." + regMetadata.DocumentField + " = @p0 AND r." + regMetadata.DocumentField + " <> c." + regMetadata.DocumentField + " AND r." + regMetadata.DateTimeField + " >= c." + regMetadata.DateTimeField;
 
                 IList<KDataRow> dt = AppContext.Data.ExecuteToList(sqlCommand, doccode);
 
