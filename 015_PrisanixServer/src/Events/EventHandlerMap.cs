@@ -58,14 +58,12 @@ internal sealed class EventHandlerMap
 				return;
 			}
 
-			_map = Build(context);
-
-			if (services == null)
+			if (services != null)
 			{
-				return;
+				services.ClearChanged();
 			}
 
-			services.ClearChanged();
+			_map = Build(context);
 		}
 	}
 
