@@ -21,17 +21,17 @@ namespace Prisanix.Server.Events
         /// ORDER BY DateTime hands them out oldest first.
         /// </summary>
         private const string SelectPendingSql =
-            "SELECT Data FROM aux_EventData " +
+            "SELECT EventSource, DateTime, Data FROM aux_EventData " +
             "WHERE EventSource <> @EventSource AND UserCode = @UserCode AND DateTime <= @DateTime " +
             "ORDER BY DateTime";
 
         /// <summary>
-        /// Uses the same filter and cut-off time as the select, so rows inserted after that time
-        /// stay for the next read.
+        /// Matches the source, user and time of a row that was read, so rows not returned by the
+        /// select stay for the next read.
         /// </summary>
         private const string DeleteConsumedSql =
             "DELETE FROM aux_EventData " +
-            "WHERE EventSource <> @EventSource AND UserCode = @UserCode AND DateTime <= @EventDate";
+            "WHERE EventSource = @EventSource AND UserCode = @UserCode AND DateTime = @EventDate";
 
         private const string DeleteBySourceOnOrBeforeSql =
             "DELETE FROM aux_EventData WHERE EventSource = @EventSource AND DateTime <= @EventDate";
@@ -109,11 +109,11 @@ namespace Prisanix.Server.Events
                 }
             }
 
-            // The delete is skipped when nothing was read, saving a round trip on the common empty
+            // Only the rows that were read are deleted, so nothing is deleted on the common empty
             // poll.
-            if (rows.Count > 0)
+            foreach (KDataRow row in rows)
             {
-                db.Execute(DeleteConsumedSql, _managerId, userCode, now);
+                db.Execute(DeleteConsumedSql, row["EventSource"], userCode, row["DateTime"]);
             }
 
             MaybeClearStale(now);
