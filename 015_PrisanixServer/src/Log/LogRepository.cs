@@ -22,7 +22,7 @@ internal sealed class LogRepository
 
 	public DatabaseAccessor GetWriteAccessor()
 	{
-		return SecondDb.Name == "SQLite" ? _context.Data : SecondDb;
+		return SecondDb;
 	}
 
 	public DatabaseAccessor GetReadAccessor()
