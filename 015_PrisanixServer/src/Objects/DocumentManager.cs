@@ -228,7 +228,7 @@ internal class DocumentManager
                     {
                         string tblName = item.Tables[tblIndex].MetaData.TableName;
                         if (!item.IsNew)
-                            dba.Execute($"DELETE FROM {tblName} WHERE OwnerCode=@Owner", item.Code);
+                            dba.Execute($"DELETE FROM {tblName} WHERE {item.MetaData.Tables[tblIndex].DocTableOwnerField}=@Owner", item.Code);
 
                         // Bulk copy is used only when both the table metadata and the accessor
                         // allow it. The table is passed as its own IDataReader, and its selected
@@ -274,10 +274,9 @@ internal class DocumentManager
                         }
                     }
                 }
-                // Changes are accepted before commit; a failure in commit rolls the transaction
-                // back but leaves the item marked unchanged.
-                item.AcceptChanges();
+                // Changes are accepted only after a successful commit.
                 dba.CommitTransaction();
+                item.AcceptChanges();
             }
             catch
             {
