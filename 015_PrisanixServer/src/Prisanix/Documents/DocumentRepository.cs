@@ -254,7 +254,7 @@ namespace Prisanix.Documents
 
 							// if this is not new doc, delete related rows
 							if (!doc.IsNew)
-								da.Execute("DELETE FROM \"" + table + "\" WHERE " + InternedStrings.DOCCODE + " = :docCode", doc.Code);
+								da.Execute("DELETE FROM \"" + table + "\" WHERE " + InternedStrings.DOCCODE + " = @docCode", doc.Code);
 
 							if (doc.Tables[i].MetaData.CanUseBulkCopy && da.CanUseBulkCopy)
 							{
