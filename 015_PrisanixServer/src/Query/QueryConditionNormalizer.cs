@@ -34,7 +34,7 @@ namespace Prisanix.Server.Query {
                 if (!processedParams.Add(inParam.Value))
                     continue;
 
-                normalized = normalized.Replace(inParam.Value, "@InParam" + QueryFieldResolver.NextParameterId());
+                normalized = Regex.Replace(normalized, Regex.Escape(inParam.Value) + @"\b", "@InParam" + QueryFieldResolver.NextParameterId());
             }
 
             return normalized;
