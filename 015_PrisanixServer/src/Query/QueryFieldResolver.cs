@@ -104,9 +104,9 @@ namespace Prisanix.Server.Query {
 
             var field = GetDbFieldName(result.Criteria, plainFieldName);
             if (field == null) {
-                var pseudoField = result.Fields.FirstOrDefault(f => f.FieldName == fieldName);
+                var pseudoField = result.Fields.FirstOrDefault(f => f.FieldName == plainFieldName);
                 if (pseudoField != null) {
-                    return $"[{fieldName}]";
+                    return $"[{plainFieldName}]";
                 }
                 throw new PrisanixException("Object or field is not found. Field: '" + fieldName + "'");
             }
