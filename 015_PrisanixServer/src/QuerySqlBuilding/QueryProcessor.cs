@@ -124,7 +124,7 @@ namespace QuerySqlBuilding
                 string table;
                 if (!builder.GetTableAliases().TryGetValue(alias, out table))
                 {
-                    table = this.ResolveTableName(alias, joinedBuilder);
+                    table = this.ResolveTableName(alias, builder);
                     string tableAlias = (from kv in builder.GetTableAliases()
                                          where kv.Value == table
                                          select kv.Key).FirstOrDefault<string>();
@@ -477,7 +477,7 @@ namespace QuerySqlBuilding
                             foreach (string placeholder in (from Match m in matchCollection
                                                             select m.ToString()).Distinct<string>().ToList<string>())
                             {
-                                condition = condition.Replace(placeholder, this.ResolveFieldSql(builder, placeholder));
+                                condition = Regex.Replace(condition, Regex.Escape(placeholder) + "(?!\\d)", this.ResolveFieldSql(builder, placeholder));
                             }
                         }
                         Regex fieldRegex = new Regex("@字段\\d+");
@@ -488,7 +488,7 @@ namespace QuerySqlBuilding
                             if (!replaced.Contains(match.ToString()))
                             {
                                 replaced.Add(match.ToString());
-                                condition = condition.Replace(match.ToString(), "@" + this.NextParameterIndex());
+                                condition = Regex.Replace(condition, Regex.Escape(match.ToString()) + "(?!\\d)", "@" + this.NextParameterIndex());
                             }
                         }
                         whereText = whereText + "(" + condition + ")";
