@@ -665,14 +665,21 @@ namespace Prisanix.Server
 			if (config != null)
 			{
 				AppContext.Data.BeginTransaction();
+				try
+				{
+					string treeStr = ParametrizedObject.WriteTree(config);
+					// Upsert keyed by service and name. If no row was updated, a row is inserted with the
+					// name as its code.
+					if (AppContext.Data.Execute("update SystemConfigs set Configuration = @0 where Service = @1 and Code = @2", treeStr, service, name) == 0)
+						AppContext.Data.Execute("insert into SystemConfigs (Service, Code, Configuration) values(@0, @1, @2)", service, name, treeStr);
 
-				string treeStr = ParametrizedObject.WriteTree(config);
-				// Upsert keyed by service alone. If no row was updated, a row is inserted with the
-				// name as its code.
-				if (AppContext.Data.Execute("update SystemConfigs set Configuration = @0 where Service = @1", treeStr, service) == 0)
-					AppContext.Data.Execute("insert into SystemConfigs (Service, Code, Configuration) values(@0, @1, @2)", service, name, treeStr);
-
-				AppContext.Data.CommitTransaction();
+					AppContext.Data.CommitTransaction();
+				}
+				catch
+				{
+					AppContext.Data.RollbackTransaction();
+					throw;
+				}
 			}
 			else
 				AppContext.Data.Execute("delete from SystemConfigs where Service = @0", service);
