@@ -50,7 +50,7 @@ namespace Prisanix.Server.Resources {
                             if (localPath.ToUpper().EndsWith(".TCR")) {
                                 _resourcesCache[localPath.ToUpper()+"P"] = file; // alias for print version of same resource
                             }
-                            if (localPath.ToUpper().EndsWith(".TCR")){
+                            if (localPath.ToUpper().EndsWith(".TCRP")){
                                 _resourcesCache[localPath.ToUpper().Replace(".TCRP",".TCR")] = file;
                             }
                         }
@@ -86,6 +86,7 @@ namespace Prisanix.Server.Resources {
             return resultNames.Distinct().ToArray();
         }
         public override byte[] GetResourceAsBytes(string resourceName) {
+            FillCache();
             if (!string.IsNullOrEmpty(resourceName) && _resourcesCache.TryGetValue(resourceName.ToUpper(), out var localPath)) {
                 var extension = Path.GetExtension(localPath);
                 var localPathWithoutExtension = Path.GetDirectoryName(localPath);
