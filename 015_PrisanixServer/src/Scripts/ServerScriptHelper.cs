@@ -34,7 +34,7 @@ namespace Prisanix.Server.Scripts
 
                 this.setValue = (row, settingName, value)=>{
                     if(this.settings[settingName] == undefined)
-                        this.settings[settingName] = row[""TYPE""] == null ? {}: row[""Type""].constructor();
+                        this.settings[settingName] = row[""TYPE""] == null ? {}: row[""TYPE""].constructor();
                     
                     this.settings[settingName][row[""KEY""]] = value;
                     this.setSettings(this.settings);
