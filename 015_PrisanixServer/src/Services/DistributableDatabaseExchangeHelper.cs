@@ -15,10 +15,10 @@ namespace Prisanix.Server.Services
         {
             if (string.IsNullOrWhiteSpace(nodeNameOrPath))
                 throw new ArgumentException("Node name is empty.", nameof(nodeNameOrPath));
-            // Relative values are returned as they are; rooted paths are reduced to the last
-            // folder name.
+            // Relative values are reduced to their last segment; rooted paths are reduced to the
+            // last folder name.
             if (!Path.IsPathRooted(nodeNameOrPath))
-                return nodeNameOrPath;
+                return Path.GetFileName(nodeNameOrPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
             return new DirectoryInfo(nodeNameOrPath).Name;
         }
 
