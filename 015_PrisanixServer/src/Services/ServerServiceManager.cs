@@ -456,7 +456,7 @@ namespace Prisanix.Server.Services
 
 			if (editors.Children.Any())
 			{
-				editors.Row = 0;
+				editors.Row = rowOffset;
 				editors.Column = 0;
 
 				if (tabsContainer.Children.Any() && tabsControl.Children.Any())
@@ -831,9 +831,8 @@ namespace Prisanix.Server.Services
 			{
 				if (methodInfo.GetParameters().All(p => p.ParameterType == typeof(MethodContext) || p.ParameterType.IsSubclassOf(typeof(MethodContext))))
 				{
-					// Context-only methods with a return value still count as native, so their
-					// result is written to the "Result" parameter.
-					return methodInfo.ReturnType != typeof(void);
+					// Context-only methods are not native; they receive the context itself.
+					return false;
 				}
 			}
 
@@ -877,7 +876,11 @@ namespace Prisanix.Server.Services
 			task.GetAwaiter().GetResult();
 
 			var taskType = task.GetType();
-			if (!taskType.IsGenericType || taskType.GetGenericTypeDefinition() != typeof(Task<>))
+			while (taskType != null && !(taskType.IsGenericType && taskType.GetGenericTypeDefinition() == typeof(Task<>)))
+			{
+				taskType = taskType.BaseType;
+			}
+			if (taskType == null)
 			{
 				return null;
 			}
