@@ -141,7 +141,7 @@ namespace hCkFqI1OJSuEChVPGK
                 {
                     // An unchanged object returns early, so neither the cache nor the database is
                     // written.
-                    if (recoursiveEquals(parametrizedObject, pattern))
+                    if (!ReferenceEquals(parametrizedObject, pattern) && recoursiveEquals(parametrizedObject, pattern))
                         return;
 
                     // The cache is refreshed only when an entry already exists; with no cached
