@@ -38,7 +38,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
                     args.Graphics.FillRectangle(SystemBrushes.Control, args.ClipRectangle);
                     using (var bitmap = barcodeWriter.Write(Control.Text))
                     {
-                        args.Graphics.DrawImage(bitmap, args.ClipRectangle);
+                        args.Graphics.DrawImage(bitmap, Control.ClientRectangle);
                     }
                 }
                 catch
