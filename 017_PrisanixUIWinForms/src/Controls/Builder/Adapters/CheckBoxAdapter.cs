@@ -14,9 +14,9 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
         {
             Control.Text = string.IsNullOrEmpty(Metadata.Label) ? Metadata.Name : Metadata.Label;
 
-            Control.CheckedChanged += (s, e) => SetPropertyValue(CheckedProperty, () => Control.Checked);
+            Control.CheckedChanged += (s, e) => { if (Control.CheckState != CheckState.Indeterminate) SetPropertyValue(CheckedProperty, () => Control.Checked); };
             // Each change is written to both properties so bindings on either one stay current.
-            Control.CheckedChanged += (s, e) => SetPropertyValue(ValueProperty, () => Control.Checked);
+            Control.CheckedChanged += (s, e) => { if (Control.CheckState != CheckState.Indeterminate) SetPropertyValue(ValueProperty, () => Control.Checked); };
 
             PropertyChanged += (p, v) =>
             {
