@@ -115,8 +115,10 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
 
               if (_dictList != null)
               {
-                  // The cast assumes an item is selected; a SelectedIndex of -1 leaves
-                  // SelectedItem null.
+                  // A SelectedIndex of -1 leaves SelectedItem null, and then nothing is
+                  // written back.
+                  if (Control.SelectedItem == null)
+                      return;
                   var value = ((Item) Control.SelectedItem).Code;
                   SetPropertyValue(ValueProperty, () => value);
               }
