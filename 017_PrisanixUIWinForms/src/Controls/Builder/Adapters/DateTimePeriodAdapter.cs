@@ -39,7 +39,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
                     {
                         // Only a changed start date is checked, and dictionary forms are exempt
                         // from the check.
-                        if (!Control.StartDateTime.Equals(GetPropertyValue(ValueProperty))
+                        if (!Control.StartDateTime.Equals(GetPropertyValue(StartValueProperty))
                             && !(GetForm() is DictionaryForm)
                             && !ApplicationBootstrap.CheckClosePeriodStartDate(Control.StartDateTime))
                         {
