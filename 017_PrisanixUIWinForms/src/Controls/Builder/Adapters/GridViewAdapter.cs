@@ -142,9 +142,9 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
                             var column = Control.VisibleColumns.FirstOrDefault(c => c.FieldName == (v as string ?? string.Empty));
                             if (column != null)
                             {
-                                // The index is taken in Columns, not VisibleColumns, and
+                                // The index is taken in VisibleColumns, and
                                 // SelectedColumn is then written back so both properties agree.
-                                var index = Control.Columns.IndexOf(column);
+                                var index = Control.VisibleColumns.ToList().IndexOf(column);
                                 if (Control.SelectedColumn != index)
                                 {
                                     Control.SelectedColumn = index;
