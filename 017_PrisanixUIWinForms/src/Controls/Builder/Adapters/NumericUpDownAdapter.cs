@@ -42,8 +42,9 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
             PermissionDisabled = IsDeniedParam(ValueProperty);
             if (PermissionDisabled)
             {
-                // A denied value is reset to zero, so IsEmpty then reports the field as empty.
-                Control.Value = decimal.Zero;
+                // A denied value is reset to zero (or the nearest bound when zero is out of range),
+                // so IsEmpty then reports the field as empty when zero is allowed.
+                Control.Value = Math.Min(Math.Max(decimal.Zero, Control.Minimum), Control.Maximum);
                 Control.Enabled = false;
             }
 
