@@ -84,7 +84,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
                             return true;
                         case CheckedLinesProperty:
                             Control.CheckedLines = ((IEnumerable<string>)v).Select(l => new ReportLines.ReportLineItem { Label = l, Value = l }).ToList();
-                            SetPropertyValue(CheckedLinesProperty, () => Control.CheckedLines.ToList());
+                            SetPropertyValue(CheckedLinesProperty, () => Control.CheckedLines.Select(l => l.Value ?? l.Label).ToList());
                             return true;
                         default:
                             return false;
