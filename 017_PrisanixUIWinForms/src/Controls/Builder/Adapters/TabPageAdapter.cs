@@ -25,12 +25,11 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
 		}
 
 		/// <summary>
-		/// Returns true while the page is detached, the opposite of what Parent suggests; callers
-		/// rely on this as it stands.
+		/// Returns true while the page is attached to its TabControl.
 		/// </summary>
 		protected override bool GetControlVisible()
 		{
-			return Control.Parent == null;
+			return Control.Parent != null;
 		}
 
 		protected override void SetControlVisible(bool visible)
