@@ -20,6 +20,11 @@ namespace Prisanix.UI.WinForms.Controls.Builder
         /// </summary>
         private volatile bool _isInRequest;
 
+        /// <summary>
+        /// Set on the UI thread when this request has shown the indicator, so it is hidden only then.
+        /// </summary>
+        private bool _indicatorShown;
+
         public KAppContext AppContext { get; private set; }
 
         public Form Form { get; }
@@ -133,9 +138,10 @@ namespace Prisanix.UI.WinForms.Controls.Builder
 
                 try
                 {
-                    // HideIndicator also runs when the indicator was never shown, which can drive
-                    // IndicatorsCount below zero.
-                    if (ControlsHelper.MainForm?.IsDisposed == false) HideIndicator(Form);
+                    // HideIndicator runs only when this request showed the indicator, keeping
+                    // IndicatorsCount balanced.
+                    if (_indicatorShown && ControlsHelper.MainForm?.IsDisposed == false) HideIndicator(Form);
+                    _indicatorShown = false;
                 }
                 catch (Exception ex)
                 {
@@ -153,7 +159,11 @@ namespace Prisanix.UI.WinForms.Controls.Builder
             {
                 try
                 {
-                    if (ControlsHelper.MainForm?.IsDisposed == false && _isInRequest) ShowIndicator(Form, context?.Id);
+                    if (ControlsHelper.MainForm?.IsDisposed == false && _isInRequest)
+                    {
+                        ShowIndicator(Form, context?.Id);
+                        _indicatorShown = true;
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -193,7 +203,8 @@ namespace Prisanix.UI.WinForms.Controls.Builder
             {
                 try
                 {
-                    if (!ControlsHelper.MainForm.IsDisposed) HideIndicator(Form);
+                    if (_indicatorShown && !ControlsHelper.MainForm.IsDisposed) HideIndicator(Form);
+                    _indicatorShown = false;
                 }
                 catch (Exception ex)
                 {
