@@ -1186,12 +1186,11 @@ namespace Prisanix.UI.WinForms.Controls.Builder
             // @name is rewritten up to the next word boundary, so "@Qty*2" becomes
             // "param['Qty']*2". This pass runs over text already rewritten by the bracket pass.
             var paramHatRegex = new Regex(@"@.+?\b");
-            var paramHatMatches = paramHatRegex.Matches(normalized);
-            foreach (var m in paramHatMatches)
+            normalized = paramHatRegex.Replace(normalized, m =>
             {
                 var parameter = NormalizeParamName(m.ToString());
-                normalized = normalized.Replace(m.ToString(), "param['" + parameter + "']");
-            }
+                return "param['" + parameter + "']";
+            });
 
             return normalized;
         }

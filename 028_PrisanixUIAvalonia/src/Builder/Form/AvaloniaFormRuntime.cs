@@ -2216,12 +2216,7 @@ public sealed partial class AvaloniaFormRuntime
         }
         // @ tokens are always rewritten, known or not, and this runs on the already rewritten
         // text: "@Qty*2" gives "param['Qty']*2".
-        foreach (Match m in Regex.Matches(code, @"@.+?\b"))
-        {
-            var param = NormalizeParamName(m.ToString());
-            code = code.Replace(m.ToString(), "param['" + param + "']");
-        }
-        return code;
+        return Regex.Replace(code, @"@.+?\b", m => "param['" + NormalizeParamName(m.ToString()) + "']");
     }
 
     /// <summary>
