@@ -41,6 +41,8 @@ namespace Prisanix.UI.WinForms.Controls.Builder
 			// blank and the name can act as the template.
 			Control.Text = string.IsNullOrEmpty(Metadata.Label) ? Metadata.Name : Metadata.Label;
 			ProcessParams(Control.Text);
+			// Rendered without OnTextUpdate, whose overrides may use fields their constructors set later.
+			Control.Text = _formatGenerator.Render(null);
 		}
 
 		protected override void ContextPropertyChanged(object sender, PropertyChangedEventArgs e)

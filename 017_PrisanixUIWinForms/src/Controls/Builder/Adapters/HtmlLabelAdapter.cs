@@ -39,6 +39,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
             Control.Controls.Add(_label);
 
             ProcessParams(metadata.Text);
+            ApplyParameters();
 
             PropertyChanged += (p, v) =>
             {
