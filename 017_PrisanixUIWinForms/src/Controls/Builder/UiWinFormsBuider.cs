@@ -239,6 +239,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder
                         foreach (var childMetadata in metadata.Children)
                         {
                             var childAdapter = CreateControl(childMetadata, context, adapter);
+                            if (childAdapter == null) continue;
                             adapter.Children.Add(childAdapter);
                             var childContainer = childAdapter.GetContainer() as Control;
                             if (childContainer != null)
@@ -248,6 +249,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder
                         foreach (var childMetadata in metadata.Children)
                         {
                             var childAdapter = CreateControl(childMetadata, context, adapter);
+                            if (childAdapter == null) continue;
                             adapter.Children.Add(childAdapter);
                             var childContainer = childAdapter.GetContainer() as Control;
                             if (childContainer != null)
@@ -257,6 +259,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder
                         foreach (var childMetadata in metadata.Children)
                         {
                             var childAdapter = CreateControl(childMetadata, context, adapter);
+                            if (childAdapter == null) continue;
                             adapter.Children.Add(childAdapter);
                             var childContainer = childAdapter.GetContainer() as Control;
                             if (childContainer != null)
