@@ -53,7 +53,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
                 _label.Visible = true;
                 _textBox.Visible = false;
 
-                Object.Name = _textBox.Text;
+                Object.Name = _textBox.Text.TrimEnd('\r', '\n');
                 _label.Text = Object.Name;
             }
         }
@@ -148,6 +148,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
                 using (MemoryStream mStream = new MemoryStream())
                 {
                     mStream.Write(blob, 0, blob.Length);
+                    mStream.Position = 0;
                     var map = Image.FromStream(mStream);
                     if (map.Width <= size.Width && map.Height <= size.Height)
                     {
