@@ -185,10 +185,11 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 						ShowCalcClick(this, EventArgs.Empty);
 						break;
 					case Keys.Enter:
-                        RiseValueAccepted();
+                        if (AcceptEnter)
+                            RiseValueAccepted();
 						break;
 					case Keys.Escape:
-				        RiseValueAccepted();
+				        RiseValueCanceled();
                         break;
 				}
 			}
