@@ -295,6 +295,11 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
                 // Case-insensitive substring match on the trimmed text, and empty text keeps every
                 // item. For example, "ab " matches "Cab". OrderBy needs the items to be mutually
                 // comparable.
+                if (_box == null)
+                {
+                    GettingCompleteListFinished();
+                    return;
+                }
                 var l = (CompleteList ?? new List<object>())
                     .Where(item => item.ToString().ToUpper().Contains(text.Trim().ToUpper()) || string.IsNullOrEmpty(text))
                     .OrderBy(i => i).ToArray();
@@ -453,6 +458,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
                 {
                     if (k.KeyCode == Keys.Return)
                     {
+                        if (_box.SelectedItem == null) return;
                         Text = _box.SelectedItem.ToString();
                         CompleteSelected?.Invoke(this, _box.SelectedItem);
                         _dropDown.Close();
