@@ -1303,6 +1303,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
             }
             catch (Exception error)
             {
+                _inRefresh = false;
                 ApplicationBootstrap.WriteToConsole(BaseForm, new ConsoleMessage
                 {
                     Type = MessageType.Error,
