@@ -375,6 +375,8 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
             }
             catch (Exception e)
             {
+                _inRefresh = false;
+
                 ApplicationBootstrap.WriteToConsole(BaseForm,
                     new ConsoleMessage
                     {
@@ -409,7 +411,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
         /// </summary>
         void LayoutPanelControlClear()
         {
-            foreach(Control ctrl in _layoutPanel.Controls)
+            foreach(Control ctrl in _layoutPanel.Controls.Cast<Control>().ToList())
             {
                 if(ctrl != _toRootPanel && ctrl != _toUpPanel)
                     ctrl?.Dispose();
