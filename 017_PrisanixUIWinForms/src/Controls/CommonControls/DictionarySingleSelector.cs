@@ -572,7 +572,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 					
 					context["SearchString"] = _text.Text;
 					context["DictionaryName"] = this.DictionaryName;
-					context["HideDeleted"] = true;
+					context["HideDeleted"] = DictionaryStatus == DictionaryStatusFilter.NotDeleted;
 					
 					AddSearchFilter?.Invoke(context);
 
@@ -678,7 +678,11 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 											return;
 										}
 
-										var result1 = resultContext1["Result"].GetValue() as QueryResult;
+										var result1 = resultContext1?["Result"].GetValue() as QueryResult;
+										if (result1 == null)
+										{
+											return;
+										}
 
 										// The icon and sort columns are added only when the
 										// service did not return them, so the loop below can
