@@ -744,14 +744,13 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 			}
 
 			// Only codes that resolve to an item of the sequence's dictionary count. The
-			// parameter, though, receives the full unfiltered code set, and only when at least one
-			// code is valid.
+			// parameter receives only those codes, and only when at least one code is valid.
 			var list = codes != null ? codes.Where(code => KApp.Context.Repository.GetDictionaryItem(sequence.DictionaryName, code) != null).ToList() : null;
 
 			if (list?.Count > 0)
 			{
 
-				DocForm.Context[BaseControlAdapter.NormalizeParamName(sequence.Param)].SetValue(codes);
+				DocForm.Context[BaseControlAdapter.NormalizeParamName(sequence.Param)].SetValue(list.ToArray());
 
 				ProcessSequence(sequence);
 			}
