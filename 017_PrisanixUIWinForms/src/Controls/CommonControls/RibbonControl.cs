@@ -172,8 +172,12 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 
             var height = ComputeExpandedHeight(width);
             // ComputeExpandedHeight resizes the control as a side effect, which is why this is
-            // only done on request and not while painting.
+            // only done on request and not while painting; a collapsed ribbon gets its strip back.
             ExpandedHeightField?.SetValue(this, height);
+            if (Minimized && !Expanded)
+            {
+                Height = MinimizedHeight;
+            }
         }
 
         public void AddAboutButton(EventHandler clickHandler)
