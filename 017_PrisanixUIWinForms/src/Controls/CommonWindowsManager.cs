@@ -205,6 +205,10 @@ namespace Prisanix.UI.WinForms.Controls
             }
             catch (Exception)
             {
+                _backStage.Parent?.Controls.Remove(_backStage);
+                SwitchToNextWindow(form);
+                form.Dispose();
+                throw;
             }
             
 
