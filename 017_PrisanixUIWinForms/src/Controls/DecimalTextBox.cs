@@ -275,6 +275,10 @@ namespace Prisanix.UI.WinForms.Controls
             catch
             {
             }
+            finally
+            {
+                base.OnKeyPress(e);
+            }
         }
 
         protected override void OnEnter(EventArgs e)
@@ -299,9 +303,8 @@ namespace Prisanix.UI.WinForms.Controls
                 if (_decimalScale != value)
                 {
                     _decimalScale = value;
-                    // Assigning Value to itself re-rounds and reformats the text with the new
-                    // scale.
-                    Value = Value;
+                    // The value is rounded to the new scale and the text reformatted.
+                    Value = _decimalScale >= 0 ? decimal.Round(Value, _decimalScale, MidpointRounding.AwayFromZero) : Value;
                 }
             }
         }
