@@ -170,6 +170,8 @@ internal sealed class AvaloniaBarcodeRawInputListener : IDisposable
 		// The virtual-key code is used directly as the character. Letter and digit keys have codes
 		// equal to their upper-case ASCII form, for example 0x41 gives "A".
 		string symbol = ((char)vkey).ToString();
+		if (vkey >= RawInputWin32.VK_NUMPAD0 && vkey <= RawInputWin32.VK_NUMPAD9)
+			symbol = ((char)('0' + (vkey - RawInputWin32.VK_NUMPAD0))).ToString();
 
 		// The shifted punctuation table is skipped. Non-digits are removed on Enter anyway.
 		if (_onlyDigits)
@@ -414,6 +416,8 @@ internal static class RawInputWin32
 	public const int VK_D7 = 0x37;
 	public const int VK_D8 = 0x38;
 	public const int VK_D9 = 0x39;
+	public const int VK_NUMPAD0 = 0x60;
+	public const int VK_NUMPAD9 = 0x69;
 	public const int VK_OEM_1 = 0xBA;
 	public const int VK_OEM_PLUS = 0xBB;
 	public const int VK_OEM_COMMA = 0xBC;

@@ -106,7 +106,9 @@ namespace Prisanix.UI.WinForms.Controls.Devices.Scanners
 
         private void OnHandleCreated(object sender, EventArgs e)
         {
-            this.AssignHandle(((Form)sender).Handle);
+            IntPtr handle = ((Form)sender).Handle;
+            _interopHelper.HookRawInput(handle);
+            this.AssignHandle(handle);
         }
 
         private void OnHandleDestroyed(object sender, EventArgs e)
@@ -198,6 +200,11 @@ namespace Prisanix.UI.WinForms.Controls.Devices.Scanners
         private string GenerateSymbol(int vkey, bool wasShift)
         {
             string symbol = ((char) vkey).ToString();
+
+            if (vkey >= (int)Keys.NumPad0 && vkey <= (int)Keys.NumPad9)
+            {
+                symbol = ((char)('0' + (vkey - (int)Keys.NumPad0))).ToString();
+            }
 
             if (!_onlyDigits)
             {
