@@ -166,7 +166,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 			_fieldsGrid.DataSource = _fields;
 			_fieldsGrid.RefreshStates();
 			_fieldCondGrid.DataSource = _selectedFields;
-			_fieldsGrid.RefreshStates();
+			_fieldCondGrid.RefreshStates();
 		}
 
 		private bool AddFieldUpdate() {
@@ -300,6 +300,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs {
 								};
 								break;
 							case FieldTypeId.Guid:
+							case FieldTypeId.String:
 							case FieldTypeId.Text:
 								_valueColumn.ViewColumn = new TextColumn {
 									FieldName = "Value",
