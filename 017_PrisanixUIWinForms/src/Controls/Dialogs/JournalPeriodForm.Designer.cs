@@ -66,7 +66,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs
             this._useForAllCcheckBox.TabIndex = 12;
             this._useForAllCcheckBox.Text = "#Dialogs/JournalFilter/UseForAll";
             this._useForAllCcheckBox.UseVisualStyleBackColor = true;
-            this._todayButton.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+            this._todayButton.DialogResult = System.Windows.Forms.DialogResult.None;
             this._todayButton.Location = new System.Drawing.Point(12, 123);
             this._todayButton.Name = "_todayButton";
             this._todayButton.Size = new System.Drawing.Size(75, 30);
@@ -74,7 +74,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs
             this._todayButton.Text = "#Dates/Today";
             this._todayButton.UseVisualStyleBackColor = true;
             this._todayButton.Click += new System.EventHandler(this.TodayButtonClick);
-            this._monthButton.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+            this._monthButton.DialogResult = System.Windows.Forms.DialogResult.None;
             this._monthButton.Location = new System.Drawing.Point(93, 123);
             this._monthButton.Name = "_monthButton";
             this._monthButton.Size = new System.Drawing.Size(101, 30);
@@ -82,7 +82,7 @@ namespace Prisanix.UI.WinForms.Controls.Dialogs
             this._monthButton.Text = "#Dates/CurrentMonth";
             this._monthButton.UseVisualStyleBackColor = true;
             this._monthButton.Click += new System.EventHandler(this.MonthButtonClick);
-            this._yearButton.DialogResult = System.Windows.Forms.DialogResult.Cancel;
+            this._yearButton.DialogResult = System.Windows.Forms.DialogResult.None;
             this._yearButton.Location = new System.Drawing.Point(200, 123);
             this._yearButton.Name = "_yearButton";
             this._yearButton.Size = new System.Drawing.Size(101, 30);
