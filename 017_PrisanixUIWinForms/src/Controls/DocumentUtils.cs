@@ -441,13 +441,30 @@ namespace Prisanix.UI.WinForms.Controls
             }
 
             // Only the first document in the batch asks for confirmation; the rest follow that
-            // answer silently. If the first is cancelled, the others are still processed.
+            // answer silently. If the first is cancelled, none are processed.
             bool first = true;
             foreach (var doc in forDelete)
             {
-                Delete(doc, baseForm, first);
+                if (first && !ConfirmDelete(doc))
+                    return;
+                Delete(doc, baseForm, false);
                 first = false;
             }
+        }
+
+        private static bool ConfirmDelete(DocumentObject doc)
+        {
+            switch (doc.Status)
+            {
+                case DocumentStatus.Deleted:
+                    return UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/UnmarkForDeleteQuestion"),
+                        LocalHelper.GetLocalString("#Delete"), UiDialogButtons.YesNo, UiMessageIcon.Question) != UiDialogResult.No;
+                case DocumentStatus.Unregistered:
+                case DocumentStatus.Registered:
+                    return UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/MarkForDeleteQuestion"),
+                        LocalHelper.GetLocalString("#Delete"), UiDialogButtons.YesNo, UiMessageIcon.Question) != UiDialogResult.No;
+            }
+            return true;
         }
 
         /// <summary>
