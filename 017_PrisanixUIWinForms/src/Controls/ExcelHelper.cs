@@ -84,7 +84,15 @@ namespace Prisanix.UI.WinForms.Controls
 					}
 				}
 			}
-			catch { }
+			catch (IOException)
+			{
+				throw;
+			}
+			catch (Exception e)
+			{
+				// A corrupt file is reported like an unreadable one.
+				throw new IOException(e.Message, e);
+			}
 			return null;
 		}
 	}
