@@ -90,7 +90,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
         {
             // Either the object itself or the form's own flag can mark unsaved changes; both are
             // checked so that edits held only in the form are not lost.
-            if (Object.HaveChanges() || HaveChanges)
+            if (Object?.HaveChanges() == true || HaveChanges)
             {
                 // A read-only, deleted or missing object cannot be saved, so no question is asked
                 // and the form just closes.
@@ -185,7 +185,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                     if (Abstractions.UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Dictionary/CodeAlreadyExists"),
                             LocalHelper.GetLocalString("#Warning"),
                             Abstractions.UiDialogButtons.YesNo,
-                            Abstractions.UiMessageIcon.Default) == Abstractions.UiDialogResult.No)
+                            Abstractions.UiMessageIcon.Default) != Abstractions.UiDialogResult.Yes)
                         return;
                 }
 
