@@ -47,12 +47,16 @@ namespace AForge.Video.DirectShow
 
         public VideoCapabilities VideoResolution { get; set; }
 
+        public bool IsRunning { get; private set; }
+
         public void Start()
         {
+            IsRunning = true;
         }
 
         public void Stop()
         {
+            IsRunning = false;
         }
     }
 }

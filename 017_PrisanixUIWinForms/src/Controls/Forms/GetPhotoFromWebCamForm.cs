@@ -106,14 +106,32 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 			// last kept one is skipped.
 			if ((DateTime.Now - _lastCaptureTime).TotalSeconds > 1)
 			{
-				if(_image != null)
-					_image.Dispose();
-
 				// The event's frame is only valid inside this handler, so a copy is kept for the
 				// preview and for Photo.
-				_image = (Bitmap)eventArgs.Frame.Clone();
-				_pictureBox.Image = _image;
+				var frame = (Bitmap)eventArgs.Frame.Clone();
 				_lastCaptureTime = DateTime.Now;
+
+				try
+				{
+					BeginInvoke((MethodInvoker)(() =>
+					{
+						if (IsDisposed || sender != _capture || !_capture.IsRunning)
+						{
+							frame.Dispose();
+							return;
+						}
+
+						if(_image != null)
+							_image.Dispose();
+
+						_image = frame;
+						_pictureBox.Image = _image;
+					}));
+				}
+				catch (InvalidOperationException)
+				{
+					frame.Dispose();
+				}
 			}
 		}
 
@@ -128,6 +146,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 
 		private void MakePhotoButtonClick(object sender, EventArgs e)
 		{
+			_capture?.Stop();
 			this.DialogResult = System.Windows.Forms.DialogResult.OK;
 			Close();
 		}
