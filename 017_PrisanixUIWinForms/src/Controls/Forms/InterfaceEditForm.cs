@@ -498,14 +498,15 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                 _ribbonItemLink.SelectedItem = link;
                 _ribbonCustomLink.Text = item.Link;
 
-                var image = _images.FirstOrDefault(i => i.Name.Equals(item.Image, StringComparison.OrdinalIgnoreCase));
+                var imageName = item.Image;
+                var image = _images.FirstOrDefault(i => i.Name.Equals(imageName, StringComparison.OrdinalIgnoreCase));
 
                 _ribbonImagesList.SelectedItem = image;
                 // An image name that is not among the loaded resources is still shown as free
                 // text.
                 if (image == null)
                 {
-                    _ribbonImagesList.Text = item.Image;
+                    _ribbonImagesList.Text = imageName;
                 }
 
                 _ribbonLargeButton.Checked = item.IsLargeButton;
