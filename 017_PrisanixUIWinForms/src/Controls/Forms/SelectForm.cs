@@ -196,7 +196,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 
 				    // Controls[0] is panel1, the only control added to the form, so this locks the
 				    // whole dialog while the connection is checked. It stays locked until the
-				    // owner calls ClearProgress.
+				    // owner calls ClearProgress or an OnOk handler throws.
 				    this.Controls[0].Enabled = false;
                     this._progress = new Progress();
                     Progress.Show(this._progress, this);
@@ -210,6 +210,11 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             }
             catch (Exception e)
             {
+                if (!this.Controls[0].Enabled)
+                {
+                    this.ClearProgress();
+                }
+
                 UiServices.Current.Dialogs.ShowError(e.ToString());
             }
         }
