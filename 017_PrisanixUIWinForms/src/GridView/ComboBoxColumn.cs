@@ -89,6 +89,7 @@ namespace Prisanix.UI.WinForms.GridView
 		public override void StartEdit(Rectangle bounds, object data)
 		{
 			int selectedIndex = -1;
+			object selectedValue = null;
 			_selector = new ComboBox
 			{
 				Font = new System.Drawing.Font(TextFont.FontFamily, 10F),
@@ -107,11 +108,11 @@ namespace Prisanix.UI.WinForms.GridView
 				_selector.ValueMember = ValueMember;
 				_selector.DisplayMember = DisplayMember;
 
-				// Only an int value is preselected here; other types leave the selection unset.
+				// Only an int value is preselected; other types leave the selection unset.
 				if (data is Int32)
 				{
 					int code = Convert.ToInt32(data);
-					_selector.SelectedValue = code;
+					selectedValue = code;
 				}
 			}
 			else if (!string.IsNullOrEmpty(DictionaryName) || !string.IsNullOrEmpty(DomainName))
@@ -151,6 +152,8 @@ namespace Prisanix.UI.WinForms.GridView
 			// Set after the control is added and bound, so the list items exist to select from.
 			if (selectedIndex >= 0)
 				_selector.SelectedIndex = selectedIndex;
+			if (selectedValue != null)
+				_selector.SelectedValue = selectedValue;
 		}
 
 		private void SelectorLostFocus(object sender, EventArgs e)
