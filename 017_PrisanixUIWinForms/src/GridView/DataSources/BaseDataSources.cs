@@ -224,7 +224,7 @@ namespace Prisanix.UI.WinForms.GridView.DataSources
     /// </summary>
     internal class PrisanixObjectDataSource : BaseDataSource
     {
-        private readonly List<Field> _fields;
+        private readonly List<Field> _fields = new List<Field>();
         private readonly List<Field> _readOnlyFields;
 
         public PrisanixObjectDataSource(object readDataSource) : base(readDataSource)
@@ -266,7 +266,7 @@ namespace Prisanix.UI.WinForms.GridView.DataSources
                     }
                     // For objects that are neither constants nor dictionaries, and for a null
                     // source, the branches leave _readOnlyFields null, and for the former _fields
-                    // as well.
+                    // stays empty.
                     return;
                 }
             }
@@ -296,7 +296,7 @@ namespace Prisanix.UI.WinForms.GridView.DataSources
                         // Falls back to the raw field name when the local name has no translation.
                         return LocalHelper.LocalizeText(field.LocalName) ?? field.FieldName;
                     case "Value":
-                        return Object[field.FieldName];
+                        return Object[field.FieldName].GetValue();
                 }
             }
             return null;
