@@ -91,10 +91,10 @@ namespace Prisanix.UI.WinForms.GridView
 
 		public override string ConvertDataToString(int row, GridDataSourceBase dataSource)
 		{
-			// Text form reads the default metadata fields, not IsGroupFieldName or
-			// DeletedFieldName.
-			int isGroup = DataConverter.ToInt32(GetData(row, dataSource, DictionaryMetadata.IsGroupFieldName));
-			int isDeleted = DataConverter.ToInt32(GetData(row, dataSource, DictionaryMetadata.DeletedFieldName));
+			// Text form reads IsGroupFieldName and DeletedFieldName, falling back to the default
+			// metadata fields when not set.
+			int isGroup = DataConverter.ToInt32(GetData(row, dataSource, IsGroupFieldName ?? DictionaryMetadata.IsGroupFieldName));
+			int isDeleted = DataConverter.ToInt32(GetData(row, dataSource, DeletedFieldName ?? DictionaryMetadata.DeletedFieldName));
 
 			return isGroup != Group
 				? (isDeleted != Deleted ? "E" : "X")
