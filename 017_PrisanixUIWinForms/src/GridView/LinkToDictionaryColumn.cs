@@ -207,26 +207,27 @@ namespace Prisanix.UI.WinForms.GridView
 		public virtual DictionaryObject GetDataAsDict(int row, Prisanix.UI.Abstractions.Grid.GridDataSourceBase dataSource, string fieldName)
 		{
 			string[] fn = fieldName.Split(new char[] {'.'}, StringSplitOptions.RemoveEmptyEntries);
-			// This assigns DictionaryName permanently from the first path part, so later calls
-			// reuse it.
-			if (String.IsNullOrEmpty(DictionaryName))
-				DictionaryName = dataSource.TryGetObjectName(fn[0]);
-			if (String.IsNullOrEmpty(DictionaryName))
+			// The column's dictionary name is used only for its own field; for the alternative
+			// field, or if no name is set, it comes from the first path part.
+			string dictName = DictionaryName;
+			if (String.IsNullOrEmpty(dictName) || FieldName != fieldName)
+				dictName = dataSource.TryGetObjectName(fn[0]);
+			if (String.IsNullOrEmpty(dictName))
 				return null;
 			// A custom data handler replaces the field path when supplying the code.
 			if (HasCustomDataHandler())
-				return KApp.Context.Repository.GetDictionaryItem(DictionaryName, RaiseGetCustomData(dataSource.GetRow(row)).ToInt32());
+				return KApp.Context.Repository.GetDictionaryItem(dictName, RaiseGetCustomData(dataSource.GetRow(row)).ToInt32());
 			switch (fn.Length)
 			{
 				case 0: return null;
-				case 1: return KApp.Context.Repository.GetDictionaryItem(DictionaryName, GetData(row, dataSource, fieldName).ToInt32());
+				case 1: return KApp.Context.Repository.GetDictionaryItem(dictName, GetData(row, dataSource, fieldName).ToInt32());
 				default:
 				{
 					DictionaryObject dictObject = null;
 					for (int i = 0; i < fn.Length; i++)
 					{
 						if (i == 0)
-							dictObject = KApp.Context.Repository.GetDictionaryItem(BaseDictionaryName, GetData(row, dataSource, fn[i]).ToInt32());
+							dictObject = KApp.Context.Repository.GetDictionaryItem(dictName, GetData(row, dataSource, fn[i]).ToInt32());
 						else if (dictObject?[fn[i]].Field is Prisanix.Metadata.Fields.DictionaryField)
 							dictObject = (DictionaryObject)dictObject[fn[i]];
 						else if (dictObject != null)
