@@ -37,6 +37,9 @@ namespace Prisanix.UI.WinForms.GridView
             // Index of the last '*' seen, or -1 if none yet. With -1, any mismatch fails the whole
             // match, because there is nothing to fall back to.
             int multiCharsCP_s = -1;
+            // Index in str where matching after that '*' last started; a fallback retries from the
+            // next character.
+            int multiCharsStr_s = 0;
             int index = 0;
 
             List<char> charList = new List<char>();
@@ -49,6 +52,7 @@ namespace Prisanix.UI.WinForms.GridView
 
                 //Whether the end of patter string reached
                 eos = index >= pattern.Length;
+                if (eos) charP = '\0';
 
                 //If end of pattern string is not reached
                 if (!eos)
@@ -60,8 +64,9 @@ namespace Prisanix.UI.WinForms.GridView
                         if (!flag_multiChars && charP == '*')
                         {
                             // Remember where the asterisk run starts. A later mismatch resets
-                            // index here, so the next character re-enters multi-chars mode.
+                            // index here, so matching restarts from the asterisk.
                             multiCharsCP_s = index;
+                            multiCharsStr_s = i;
                             flag_multiChars = true;
 
                             //Skip asterisks
@@ -79,10 +84,11 @@ namespace Prisanix.UI.WinForms.GridView
                             {
                                 charP = pattern[index];
                             }
+                            flag_multiChars = charP != '?' && charP != '[';
                         }
 
                         //Question mark ... represents exactly one character 
-                        else if (charP == '?')
+                        if (charP == '?')
                         {
                             flag_singleChar = true;
                             index++;
@@ -91,9 +97,8 @@ namespace Prisanix.UI.WinForms.GridView
                         //Brackets [ ... ] represents one character in a list or range 
                         else if (charP == '[')
                         {
-                            // The pattern needs at least one character after '['. Otherwise this
-                            // read throws IndexOutOfRangeException.
-                            if (pattern[++index] == '^')
+                            // An unclosed set at the end of the pattern matches nothing.
+                            if (++index < pattern.Length && pattern[index] == '^')
                             {
                                 flag_inverseListChars = true;
                                 index++;
@@ -106,7 +111,7 @@ namespace Prisanix.UI.WinForms.GridView
                             charList.Clear();
 
                             //Range such as a-c: add every character from the first to the last
-                            if (pattern[index + 1] == '-' && pattern[index + 3] == ']')
+                            if (index + 3 < pattern.Length && pattern[index + 1] == '-' && pattern[index + 3] == ']')
                             {
                                 char startRangeChar = char.ToUpper(pattern[index]);
                                 index += 2;
@@ -148,6 +153,7 @@ namespace Prisanix.UI.WinForms.GridView
                         // The literal after '*' has been found, so leave multi-chars mode and move
                         // past it in the pattern.
                         flag_multiChars = false;
+                        multiCharsStr_s = i;
                         index++;
                     }
                 }
@@ -167,6 +173,7 @@ namespace Prisanix.UI.WinForms.GridView
                             if (multiCharsCP_s >= 0)
                             {
                                 index = multiCharsCP_s;
+                                i = multiCharsStr_s;
                             }
                             else
                             {/* no pattern* matching before? then matching fail!*/
@@ -189,6 +196,7 @@ namespace Prisanix.UI.WinForms.GridView
                             if (multiCharsCP_s >= 0)
                             {
                                 index = multiCharsCP_s;
+                                i = multiCharsStr_s;
                             }
                             else
                             {
