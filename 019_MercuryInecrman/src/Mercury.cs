@@ -342,17 +342,18 @@ namespace MercuryInecrman
         private void OpenCheck(CheckTypes checkType)
         {
             // A negative document code means unset, keeping the tax system read from the device; a
-            // set code also overwrites the shared static value for later checks.
+            // set code applies to this check only.
+            var sno = _sno;
             if (CurrentDocument.TaxSystemCode >= 0) //Если задана - то используем, либо используем из ККМ
             {
-                _sno = CurrentDocument.TaxSystemCode;
+                sno = CurrentDocument.TaxSystemCode;
             }
             var command = new OpenCheckCommand
             {
                 sessionKey = _mercuryClient.SessionKey,
                 command = MercuryClient.OpenCheck,
                 checkType = (int) checkType,
-                taxSystem = _sno,
+                taxSystem = sno,
                 printDoc = !CurrentDocument.IsElectronic,
                 cashierInfo = GetCashierInfo()
             };
@@ -470,7 +471,7 @@ namespace MercuryInecrman
                         paymentSums.credit = amount;
                         break;
                     default:
-                        paymentSums.consideration = amount;
+                        paymentSums.consideration += amount;
                         break;
                 }
             }
