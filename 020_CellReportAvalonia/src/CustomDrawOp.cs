@@ -36,7 +36,8 @@ namespace CellReport.Avalonia
 		/// </summary>
 		public bool Equals(ICustomDrawOperation? other)
 		{
-			return other is CustomDrawOp operation &&
+			return ReferenceEquals(this, other) &&
+			other is CustomDrawOp operation &&
 			operation.Bounds == Bounds &&
 			operation._presenter == _presenter &&
 			operation._background == _background;
