@@ -189,10 +189,10 @@ public static class ReportExportService
     private static Task ExportToFileAsync(BaseExporter exporter, string path, bool openAfterExport)
         => Task.Run(() =>
         {
-            // File.Create truncates an existing file; the stream is disposed before the method
-            // returns, after the optional launch.
-            using var stream = File.Create(path);
-            exporter.ExportTo(stream);
+            // File.Create truncates an existing file; the stream is disposed before the optional
+            // launch.
+            using (var stream = File.Create(path))
+                exporter.ExportTo(stream);
 
             if (!openAfterExport)
                 return;
