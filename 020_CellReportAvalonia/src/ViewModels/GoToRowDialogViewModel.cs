@@ -9,11 +9,11 @@ public partial class GoToRowDialogViewModel : ObservableObject
 {
     /// <summary>
     /// currentRow is zero-based and the shown row is one-based, e.g. current row 4 shows 5.
-    /// Math.Clamp throws if maxRow is below 1.
+    /// A maxRow below 1 is treated as 1 when clamping.
     /// </summary>
     public GoToRowDialogViewModel(int currentRow, int maxRow)
     {
-        SelectedRow = Math.Clamp(currentRow + 1, 1, maxRow);
+        SelectedRow = Math.Clamp(currentRow + 1, 1, Math.Max(1, maxRow));
         MaxRow = maxRow;
     }
 
