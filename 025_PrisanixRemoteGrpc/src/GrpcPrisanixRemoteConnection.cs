@@ -128,6 +128,12 @@ public sealed class GrpcPrisanixRemoteConnection : IPrisanixRemoteConnection
         {
             _onConnectionError?.Invoke();
         }
+
+        lock (_syncRoot)
+        {
+            if (!cancellationToken.IsCancellationRequested)
+                ResetConnection();
+        }
     }
 
     private void ResetConnection()
