@@ -211,6 +211,8 @@ namespace Prisanix.UI.Abstractions.Grid
         /// <inheritdoc />
         public object? SetData(int position, string fieldName, object? data)
         {
+            if (_viewIndices != null && (position < 0 || position >= _viewIndices.Count))
+                return null;
             return SetRawData(MapToRaw(position), fieldName, data);
         }
 
@@ -282,6 +284,8 @@ namespace Prisanix.UI.Abstractions.Grid
         {
             // The visible position is mapped before deleting, and the view is rebuilt only on
             // success because raw indices shift after a delete.
+            if (_viewIndices != null && (position < 0 || position >= _viewIndices.Count))
+                return false;
             int raw = MapToRaw(position);
             bool deleted = RawDelete(raw);
             if (deleted)
