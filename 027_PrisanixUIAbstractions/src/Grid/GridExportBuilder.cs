@@ -209,9 +209,9 @@ namespace Prisanix.UI.Abstractions.Grid
         /// <summary>Selected rows or all visible rows (fn-10 default).</summary>
         public static IList<int> GetExportRowIndexes(IGridView grid)
         {
-            // Selection order is kept as given, so the export follows the order in which rows were
-            // selected.
-            var selected = (grid.SelectedRows ?? new List<int>()).ToList();
+            // Selected rows are sorted by index, so the export follows datasource order regardless
+            // of the order in which rows were selected.
+            var selected = (grid.SelectedRows ?? new List<int>()).OrderBy(i => i).ToList();
             if (selected.Count > 0)
                 return selected;
             return Enumerable.Range(0, grid.GetCount()).ToList();
