@@ -56,7 +56,7 @@ namespace Prisanix.UI.Abstractions.Grid
             {
                 // BaseObject values are read through its indexer instead of by reflection.
                 if (o is BaseObject bo)
-                    return ((object)bo[fieldName]).ToString();
+                    return ((object)bo[fieldName])?.ToString() ?? string.Empty;
                 var pi = o?.GetType().GetProperty(fieldName);
                 var value = pi?.GetValue(o, null);
                 return value?.ToString() ?? string.Empty;
@@ -70,8 +70,9 @@ namespace Prisanix.UI.Abstractions.Grid
         /// </summary>
         public static int CompareDataRows(KDataRow left, KDataRow right, IGridColumn? column, bool asc)
         {
-            // The null check only guards the numeric branch; the string fallback below still reads
-            // column.FieldName.
+            // Without a column there is no field to compare by, so the rows are treated as equal.
+            if (column == null)
+                return 0;
             if (column != null && column.PreferNumericSort)
                 return CompareByDecimal(left[column.FieldName], right[column.FieldName], asc);
             return CompareByString(left[column.FieldName], right[column.FieldName], asc);
