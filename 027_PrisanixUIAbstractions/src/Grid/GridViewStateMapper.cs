@@ -83,7 +83,7 @@ namespace Prisanix.UI.Abstractions.Grid
             {
                 // StateId is matched first and FieldName is the fallback, so renamed state ids
                 // still restore by field.
-                var col = list.FirstOrDefault(c => c.StateId == stateColumn.StateId) ??
+                var col = list.FirstOrDefault(c => stateColumn.StateId != null && c.StateId == stateColumn.StateId) ??
                           list.FirstOrDefault(c => c.FieldName == stateColumn.FieldName);
                 if (col == null)
                     continue;
