@@ -111,10 +111,21 @@ namespace Prisanix.UI.Avalonia.Builder
                 if (windowsManager is not null && dialogs is not null)
                 {
                     var shownDoc = AvaloniaMetadataFormUtils.ShowAsync(windowsManager, hostWindow, form, initContext, isModal, dialogs);
-                    // For modal requests this blocks until the ShowAsync task completes. GetResult
+                    // For modal requests this waits until the ShowAsync task completes. On the UI
+                    // thread it keeps running the dispatcher loop while it waits. GetResult
                     // rethrows the task's exception itself rather than an AggregateException.
                     if (isModal)
+                    {
+                        if (global::Avalonia.Threading.Dispatcher.UIThread.CheckAccess() && !shownDoc.IsCompleted)
+                        {
+                            var loopCts = new System.Threading.CancellationTokenSource();
+                            shownDoc.ContinueWith(
+                                _ => global::Avalonia.Threading.Dispatcher.UIThread.Post(() => loopCts.Cancel()),
+                                TaskScheduler.Default);
+                            global::Avalonia.Threading.Dispatcher.UIThread.MainLoop(loopCts.Token);
+                        }
                         shownDoc.ConfigureAwait(true).GetAwaiter().GetResult();
+                    }
                     return;
                 }
             }
