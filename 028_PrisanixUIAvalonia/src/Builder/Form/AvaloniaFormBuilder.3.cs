@@ -339,7 +339,7 @@ public static partial class AvaloniaFormBuilder
                     numeric.Value = numeric.Minimum;
                 }
             };
-            isEmpty = () => numeric.Value == 0m;
+            isEmpty = () => (numeric.Value ?? 0m) == 0m;
             numeric.ValueChanged += (_, _) =>
             {
                 if (skipPush())

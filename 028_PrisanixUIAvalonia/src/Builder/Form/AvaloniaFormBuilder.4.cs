@@ -410,7 +410,7 @@ public static partial class AvaloniaFormBuilder
                     numeric.Value = numeric.Minimum;
                 }
             },
-            IsEmpty = () => numeric.Value == 0
+            IsEmpty = () => (numeric.Value ?? 0m) == 0m
         };
         node = numericNode;
 
