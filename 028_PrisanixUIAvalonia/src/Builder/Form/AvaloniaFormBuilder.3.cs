@@ -346,7 +346,7 @@ public static partial class AvaloniaFormBuilder
                     return;
                 // A cleared spinner (null) is pushed as 0, and any fraction is truncated. For
                 // example, 2.7 is pushed as 2.
-                runtime.FormContext[paramName].SetValue((int)(numeric.Value ?? 0m));
+                runtime.FormContext[paramName].SetValue((int)Math.Clamp(numeric.Value ?? 0m, int.MinValue, int.MaxValue));
             };
             return;
         }

@@ -423,7 +423,7 @@ public static partial class AvaloniaFormBuilder
                     return;
                 }
                 // The context receives an int. The cast drops the fraction, so 2.7 becomes 2.
-                runtime.FormContext[paramName].SetValue((int)(numeric.Value ?? 0));
+                runtime.FormContext[paramName].SetValue((int)Math.Clamp(numeric.Value ?? 0, int.MinValue, int.MaxValue));
             };
         }
 
