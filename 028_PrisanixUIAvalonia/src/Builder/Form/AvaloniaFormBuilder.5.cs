@@ -246,12 +246,14 @@ namespace Prisanix.UI.Avalonia.Builder.Form
                     // Returning here also skips the token check below for this pass.
                     if (lastDictCode == dict.Code) return;
                     lastDictCode = dict.Code;
+                    lastDocCode = Guid.Empty;
                     control.SetObject(dict);
                 }
                 else
                 {
                     // Any value other than a dictionary object makes the control follow the form's
                     // Document parameter instead. An empty Guid there clears the control.
+                    lastDictCode = 0;
                     Guid docCode = Guid.Empty;
                     if (runtime.FormContext.HaveProperty("Document"))
                         docCode = DataConverter.ToGuid(runtime.FormContext["Document"].GetValue());
@@ -413,7 +415,7 @@ namespace Prisanix.UI.Avalonia.Builder.Form
 
             void RefreshHtml()
             {
-                mustache.Render();
+                label.Text = mustache.Render();
             }
 
             RefreshHtml();
@@ -436,7 +438,7 @@ namespace Prisanix.UI.Avalonia.Builder.Form
 
             void HtmlLabelThemeVariantChanged(object? sender, EventArgs e)
             {
-                mustache.Render();
+                label.Text = mustache.Render();
             }
             // Unsubscribing on detach keeps the application-level event from holding on to the
             // label after it leaves the tree.
