@@ -409,6 +409,7 @@ public static partial class AvaloniaFormBuilder
 		}
 
 		Reload();
+		runtime.ContextRefreshed += Reload;
 	}
 
 	/// <summary>Renders an HTML label from its mustache template and re-renders it when the theme changes.</summary>
