@@ -65,12 +65,12 @@ namespace Prisanix.UI.Avalonia.Builder.Form
 					// 70×70.
 					switch (szVal) {
 						case "SizeWidth":
-							barCode.Width = barCode.MinWidth = barCode.MinHeight = 140;
-							barCode.Height = 70;
+							barCode.Width = barCode.MinWidth = 140;
+							barCode.Height = barCode.MinHeight = 70;
 							break;
 						case "SizeHeight":
-							barCode.Height = barCode.MinHeight = barCode.MinWidth = 140;
-							barCode.Width = 70;
+							barCode.Height = barCode.MinHeight = 140;
+							barCode.Width = barCode.MinWidth = 70;
 							break;
 						default:
 							barCode.MinWidth = barCode.MinHeight = barCode.Height = barCode.Width = 70;
