@@ -103,7 +103,7 @@ public sealed class AvaloniaFormNode
                 if (child is null) continue;
                 var c = (Control)child;
                 var found = FindFocusTarget(c);
-                if (found != null) return found;
+                if (found != null && found.Focusable) return found;
             }
         }
 
