@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Diagnostics;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -26,6 +28,11 @@ namespace Prisanix.UI.Avalonia.Builder.Form
         /// cleanup may run off the UI thread.
         /// </summary>
         private static readonly Dictionary<Control, CancellationTokenSource> ActiveFlashes = new();
+        /// <summary>
+        /// The look a control had before its first flash, shared by the runs that restart it.
+        /// FlashLock guards it.
+        /// </summary>
+        private static readonly Dictionary<Control, (IBrush? BorderBrush, Thickness BorderThickness, IBrush? Background, bool LocalBorderBrush, bool LocalBorderThickness, bool LocalBackground)> OriginalStates = new();
 
         public static string RequiredHintText => L.Get("#Required") ?? "Required";
 
@@ -117,6 +124,9 @@ namespace Prisanix.UI.Avalonia.Builder.Form
             IBrush? originalBorderBrush = null;
             Thickness originalBorderThickness = new(0);
             IBrush? originalBackground = null;
+            bool localBorderBrush = false;
+            bool localBorderThickness = false;
+            bool localBackground = false;
             // Both are assigned in the first dispatcher call, before the loop reads them.
             IBrush errorBrush = null!;
             IBrush highlightBackground = null!;
@@ -133,7 +143,21 @@ namespace Prisanix.UI.Avalonia.Builder.Form
                     // Same red as the fallback brush, at alpha 0x38 (56/255, about 22% opaque).
                     highlightBackground = new SolidColorBrush(Color.FromArgb(0x38, 0xC6, 0x28, 0x28));
 
-                    CaptureVisualState(control, out originalBorderBrush, out originalBorderThickness, out originalBackground);
+                    lock (FlashLock)
+                    {
+                        if (OriginalStates.TryGetValue(control, out var saved))
+                        {
+                            (originalBorderBrush, originalBorderThickness, originalBackground, localBorderBrush, localBorderThickness, localBackground) = saved;
+                        }
+                        else
+                        {
+                            CaptureVisualState(control, out originalBorderBrush, out originalBorderThickness, out originalBackground);
+                            localBorderBrush = HasLocalValue(control, Border.BorderBrushProperty);
+                            localBorderThickness = HasLocalValue(control, Border.BorderThicknessProperty);
+                            localBackground = HasLocalValue(control, TemplatedControl.BackgroundProperty);
+                            OriginalStates[control] = (originalBorderBrush, originalBorderThickness, originalBackground, localBorderBrush, localBorderThickness, localBackground);
+                        }
+                    }
                 });
 
                 // Toggling every 250 ms for 2 s gives about eight phases, starting with the
@@ -166,11 +190,19 @@ namespace Prisanix.UI.Avalonia.Builder.Form
                 IBrush? restoreBorder = originalBorderBrush;
                 Thickness restoreThickness = originalBorderThickness;
                 IBrush? restoreBackground = originalBackground;
+                bool restoreLocalBorder = localBorderBrush;
+                bool restoreLocalThickness = localBorderThickness;
+                bool restoreLocalBackground = localBackground;
 
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     if (control is not null)
-                        ApplyVisualState(control, restoreBorder, restoreThickness, restoreBackground);
+                    {
+                        RestoreValue(control, Border.BorderBrushProperty, restoreLocalBorder, restoreBorder);
+                        RestoreValue(control, Border.BorderThicknessProperty, restoreLocalThickness, restoreThickness);
+                        if (control is TemplatedControl)
+                            RestoreValue(control, TemplatedControl.BackgroundProperty, restoreLocalBackground, restoreBackground);
+                    }
                 });
 
                 lock (FlashLock)
@@ -178,7 +210,10 @@ namespace Prisanix.UI.Avalonia.Builder.Form
                     // A newer flash may already own this entry, so it is removed only if it still
                     // belongs to this run.
                     if (ActiveFlashes.TryGetValue(control, out CancellationTokenSource? current) && current == cts)
+                    {
                         ActiveFlashes.Remove(control);
+                        OriginalStates.Remove(control);
+                    }
                     cts.Dispose();
                 }
             }
@@ -189,6 +224,19 @@ namespace Prisanix.UI.Avalonia.Builder.Form
             borderBrush = control.GetValue(Border.BorderBrushProperty);
             borderThickness = control.GetValue(Border.BorderThicknessProperty);
             background = (control as TemplatedControl)?.Background;
+        }
+
+        private static bool HasLocalValue(Control control, AvaloniaProperty property)
+        {
+            return control.GetDiagnostic(property).Priority == BindingPriority.LocalValue;
+        }
+
+        private static void RestoreValue<T>(Control control, StyledProperty<T> property, bool wasLocal, T value)
+        {
+            if (wasLocal)
+                control.SetValue(property, value);
+            else
+                control.ClearValue(property);
         }
 
         private static void ApplyVisualState(Control control, IBrush? borderBrush, Thickness borderThickness, IBrush? background)
