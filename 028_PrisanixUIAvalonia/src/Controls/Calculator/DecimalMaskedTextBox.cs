@@ -97,6 +97,7 @@ namespace Prisanix.UI.Avalonia.Controls.Calculator
             var decimalSeparator = culture.NumberFormat.NumberDecimalSeparator.First();
             var groupSeparator = culture.NumberFormat.NumberGroupSeparator;
             var selectionStart = SelectionStart;
+            var previousValue = Value;
             // With no decimal separator, it is treated as sitting at the end, so the fraction
             // length counts as zero.
             var separatorIndex = text.LastIndexOf(decimalSeparator);
@@ -145,6 +146,11 @@ namespace Prisanix.UI.Avalonia.Controls.Calculator
             finally
             {
                 _suppressTextChanged = false;
+            }
+
+            if (Value != previousValue)
+            {
+                ValueChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
