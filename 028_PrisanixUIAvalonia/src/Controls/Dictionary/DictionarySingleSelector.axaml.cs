@@ -893,7 +893,7 @@ public partial class DictionarySingleSelector : UserControl
         var context = svc.CreateContext(searchMethod);
         context["SearchString"] = text;
         context["DictionaryName"] = DictionaryName;
-        context["HideDeleted"] = true;
+        context["HideDeleted"] = DictionaryStatus == DictionaryStatusFilter.NotDeleted;
         AddSearchFilter?.Invoke(context);
 
         var searchResult = svc.Invoke(context)?["Result"].GetValue() as QueryResult;
