@@ -50,7 +50,11 @@ namespace Prisanix.UI.Avalonia.Controls.Document
                 // A repeated non-empty code does not reload; an empty code always clears and
                 // raises SelectedCodeChanged.
                 if ((_selectedObject?.Code ?? Guid.Empty) == value && value != Guid.Empty)
+                {
+                    // Any load still in flight for another code now discards its result.
+                    _pendingCode = value;
                     return;
+                }
 
                 if (value == Guid.Empty)
                 {
