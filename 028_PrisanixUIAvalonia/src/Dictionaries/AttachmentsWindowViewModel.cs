@@ -136,7 +136,7 @@ namespace Prisanix.UI.Avalonia.Dictionaries
 		/// <summary>
 		/// Gets whether can delete selected attachment.
 		/// </summary>
-		public bool CanDeleteAttachment => !ReadOnly && SelectedAttachment is not null && HasAddPermission();
+		public bool CanDeleteAttachment => !ReadOnly && SelectedAttachment is not null && HasDeletePermission();
 
 		/// <summary>
 		/// Gets whether can finish the dialog with Ok.
