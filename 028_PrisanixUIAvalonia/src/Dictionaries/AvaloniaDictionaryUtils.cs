@@ -175,7 +175,7 @@ public static class AvaloniaDictionaryUtils
     {
         // Requires the Create right on the dictionary and a repository. Otherwise the result is
         // null.
-        if (KApp.Context?.Users?.CurrentUser?.Role.GetDictionariesWhichCanBe(
+        if (KApp.Context?.Users?.CurrentUser?.Role?.GetDictionariesWhichCanBe(
                 KApp.Context,
                 DictionaryPermission.PermissionType.Create).Contains(dictName, StringComparer.Ordinal) != true
             || KApp.Context?.Repository == null)
@@ -237,7 +237,7 @@ public static class AvaloniaDictionaryUtils
         ShellDocumentViewModel? parentDocument = null,
         IDialogService? dialogs = null)
     {
-        if (KApp.Context?.Users?.CurrentUser?.Role.GetDictionariesWhichCanBe(
+        if (KApp.Context?.Users?.CurrentUser?.Role?.GetDictionariesWhichCanBe(
                 KApp.Context,
                 DictionaryPermission.PermissionType.Create).Contains(dictName, StringComparer.Ordinal) != true
             || code <= 0
@@ -318,7 +318,7 @@ public static class AvaloniaDictionaryUtils
         bool showAskMessage = true)
     {
         // Requires the Delete right on the dictionary and a positive code.
-        if (KApp.Context == null || KApp.Context.Users?.CurrentUser?.Role.GetDictionariesWhichCanBe(
+        if (KApp.Context == null || KApp.Context.Users?.CurrentUser?.Role?.GetDictionariesWhichCanBe(
                 KApp.Context,
                 DictionaryPermission.PermissionType.Delete).Contains(dictName, StringComparer.Ordinal) != true
             || code <= 0

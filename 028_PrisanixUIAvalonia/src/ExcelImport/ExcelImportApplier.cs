@@ -343,7 +343,7 @@ internal static class ExcelImportApplier
 
     // Право створювати записи у довіднику поточного користувача (перелік прав ролі).
     private static bool CanCreateDictionary(string dictName) =>
-        KApp.Context?.Users?.CurrentUser?.Role.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.Create).Contains(dictName) == true;
+        KApp.Context?.Users?.CurrentUser?.Role?.GetDictionariesWhichCanBe(KApp.Context, DictionaryPermission.PermissionType.Create).Contains(dictName) == true;
 
     // Конвертування прочитаного з Excel значення у тип поля таблиці.
     private static object ConvertScalar(FieldTypeId type, ExcelCellValue cell)
