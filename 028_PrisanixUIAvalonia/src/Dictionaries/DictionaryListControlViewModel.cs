@@ -300,7 +300,7 @@ public partial class DictionaryListControlViewModel : ObservableObject, IRefresh
         try
         {
             var serviceName = Metadata.SearchServiceName;
-            var methodName = string.Empty;
+            var methodName = Metadata.SearchMethodName ?? string.Empty;
             // Search service order: the list's SearchServiceName; if only a search method is
             // given, the form's default service; then the dictionary's search service; then
             // "System".
