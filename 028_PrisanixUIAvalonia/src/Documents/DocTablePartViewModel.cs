@@ -274,7 +274,7 @@ public partial class DocTablePartViewModel : ObservableObject
             // is asked.
             rows = [table.SelectedIndex];
         }
-        else if (!await _dialogs.ConfirmAsync(L.Get("#Document/Table/DeleteSelectedRowsQuestion"), L.Get("#Delete")).ConfigureAwait(true))
+        else if (_dialogs != null && !await _dialogs.ConfirmAsync(L.Get("#Document/Table/DeleteSelectedRowsQuestion"), L.Get("#Delete")).ConfigureAwait(true))
         {
             return;
         }
@@ -312,7 +312,7 @@ public partial class DocTablePartViewModel : ObservableObject
             return;
         }
 
-        if (!await _dialogs.ConfirmAsync(L.Get("#Document/Table/ClearQuestion"), L.Get("#Clear")).ConfigureAwait(true))
+        if (_dialogs != null && !await _dialogs.ConfirmAsync(L.Get("#Document/Table/ClearQuestion"), L.Get("#Clear")).ConfigureAwait(true))
         {
             return;
         }
