@@ -19,6 +19,7 @@ namespace Prisanix.UI.Avalonia.Documents
     {
         private AvaloniaDateTimeEditor? _dateEditor;
         private bool _suppressDateSync;
+        private DocumentFormViewModel? _baselineVm;
 
         public DocumentFormView()
         {
@@ -52,9 +53,11 @@ namespace Prisanix.UI.Avalonia.Documents
                 // Runs at Loaded priority and then waits 250 ms, so values pushed during load (the
                 // date editor, SyncNumberFromDocument) are in place before the dirty baseline is
                 // taken. DataContext is read again after the wait because it may have changed.
+                // The baseline is taken only once per view model, so re-attaching keeps edits dirty.
                 await System.Threading.Tasks.Task.Delay(250);
-                if (DataContext is DocumentFormViewModel vm)
+                if (DataContext is DocumentFormViewModel vm && !ReferenceEquals(vm, _baselineVm))
                 {
+                    _baselineVm = vm;
                     vm.ResetDirtyBaseline();
                 }
             }, DispatcherPriority.Loaded);
