@@ -374,8 +374,9 @@ internal static class ExcelImportApplier
             case FieldTypeId.Int32 or FieldTypeId.Int64 or FieldTypeId.Int16 or FieldTypeId.Byte:
             {
                 // Convert.ToInt32 rounds half to even, so 2.5 gives 2 and 3.5 gives 4. Values
-                // outside the int range throw OverflowException, and it is not caught here. Long
-                // fields also receive an int.
+                // outside the int range (the long range for Int64 fields) throw OverflowException,
+                // and it is not caught here. Numeric cells for Int64 fields receive a long.
+                if (type == FieldTypeId.Int64 && cell.Kind == ExcelCellValueKind.Number && cell.Number.HasValue) return Convert.ToInt64(cell.Number.Value);
                 if (cell.Kind == ExcelCellValueKind.Number && cell.Number.HasValue) return Convert.ToInt32(cell.Number.Value);
                 return int.TryParse(cell.DisplayText?.Trim(), out var i) ? i : 0;
             }
