@@ -27,7 +27,17 @@ public partial class ExcelImportMappingWindow : Window
         });
         window.DataContext = vm;
         // The dialog's own result is unused; accepted alone decides what is returned.
-        await window.ShowDialog<bool>(owner).ConfigureAwait(true);
+        if (owner is null)
+        {
+            var closed = new TaskCompletionSource<bool>();
+            window.Closed += (_, _) => closed.TrySetResult(true);
+            window.Show();
+            await closed.Task.ConfigureAwait(true);
+        }
+        else
+        {
+            await window.ShowDialog<bool>(owner).ConfigureAwait(true);
+        }
         return accepted ? vm.ResultMappings : null;
     }
 }
