@@ -580,12 +580,17 @@ public class AvaloniaGridView : UserControl, IGridView, IGridDataEditor
         if (bandIndex >= 0 && bandIndex < _dataGrid.Columns.Count)
         {
             _dataGrid.CurrentColumn = _dataGrid.Columns[bandIndex];
+            _handlingEditLifecycle = true;
             try
             {
                 _dataGrid.BeginEdit();
             }
             catch
             {
+            }
+            finally
+            {
+                _handlingEditLifecycle = false;
             }
         }
     }
