@@ -1158,6 +1158,8 @@ public partial class JournalControlViewModel : ObservableObject
         IEnumerable<Console.ConsoleMessage>? cancelMessages = null;
         bool completed = false;
 
+        try
+        {
         await Task.Run(() =>
         {
             for (int i = startIndex; i < codes.Count; i++)
@@ -1189,6 +1191,14 @@ public partial class JournalControlViewModel : ObservableObject
             _lastGroupIndex = 0;
             _groupCodes = null;
         }).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            InGroupProcessing = false;
+            StatusText = string.Empty;
+            await dlg.ShowErrorAsync(ex.Message).ConfigureAwait(true);
+            return;
+        }
 
         if (completed)
         {
