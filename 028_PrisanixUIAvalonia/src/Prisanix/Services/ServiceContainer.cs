@@ -169,7 +169,7 @@ namespace Prisanix.Services
         }
 
         /// <summary>
-        /// Starts a non-Instanced service on every call, not just the first. The stack holds the
+        /// Starts a non-Instanced service once and then marks it Instanced. The stack holds the
         /// chain of services being started. The lock is re-entrant, so a Start that resolves
         /// another service on the same thread adds to the same chain.
         /// </summary>
@@ -191,8 +191,15 @@ namespace Prisanix.Services
                                 throw new InvalidOperationException($"Circular dependency on {instance.GetType().Name}.");
                             else
                                 stack.Add(instance.GetType());
-                            instance.Start();
-                            stack.RemoveAt(stack.Count - 1);
+                            try
+                            {
+                                instance.Start();
+                                instance.Instanced = true;
+                            }
+                            finally
+                            {
+                                stack.RemoveAt(stack.Count - 1);
+                            }
                         }
                         return instance;
                     }
