@@ -811,7 +811,7 @@ public partial class RoleEditViewModel : ViewModelBase
         // Sets already on the role are left out, matched by Name.
         var rows = (items ?? Enumerable.Empty<PermissionsSet>())
             .Where(set => _role.PermissionsSets.All(rp => rp.Name != set.Name))
-            .Select(i => new NamedPickerRow { Name = L.Text(i.Name) ?? i.Name })
+            .Select(i => new NamedPickerRow { Name = L.Text(i.Name) ?? i.Name, Code = i.Name })
             .ToList();
         var selected = await _dialogs.SelectFromTableAsync(
             L.Get("#RolesAndInterfaces/PermissionsSets"),
@@ -819,7 +819,7 @@ public partial class RoleEditViewModel : ViewModelBase
             rows);
         if (selected < 0) return;
         // The new set gets Order = current count, so it goes last.
-        _role.ChildObjects.Add(new RolePermissionsSet(rows[selected].Name, _role.PermissionsSets.Count()));
+        _role.ChildObjects.Add(new RolePermissionsSet(rows[selected].Code, _role.PermissionsSets.Count()));
         UpdatePermissionsSets();
     }
 
