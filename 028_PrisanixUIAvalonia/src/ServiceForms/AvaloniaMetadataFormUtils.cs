@@ -134,23 +134,25 @@ namespace Prisanix.UI.Avalonia.ServiceForms
                     if (!e.Handled)
                         document.Form.Runtime.TryProcessShortcut(e);
                 }, global::Avalonia.Interactivity.RoutingStrategies.Tunnel);
-                window.Closing += (_, e) =>
+                var closeAllowed = false;
+                window.Closing += async (_, e) =>
                 {
                     // The close lifecycle has already run, for example after CloseRequested, so
                     // the window closes without asking again.
-                    if (document.Form.CloseLifecycleCompleted)
+                    if (document.Form.CloseLifecycleCompleted || closeAllowed)
                         return;
 
-                    // Closing is a synchronous event, so the async check is waited on here. A
-                    // false result cancels the close and OnClosed is not called.
-                    var allow = document.TryClosingAsync().ConfigureAwait(true).GetAwaiter().GetResult();
+                    // Closing is a synchronous event, so the close is cancelled first and the
+                    // async check is awaited. A false result keeps the window open and OnClosed
+                    // is not called.
+                    e.Cancel = true;
+                    var allow = await document.TryClosingAsync().ConfigureAwait(true);
                     if (!allow)
-                    {
-                        e.Cancel = true;
                         return;
-                    }
 
+                    closeAllowed = true;
                     document.Form.OnClosed();
+                    window.Close();
                 };
 
                 // Modal calls return only after the dialog has closed.
