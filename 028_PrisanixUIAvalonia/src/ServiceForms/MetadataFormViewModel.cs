@@ -131,7 +131,7 @@ public partial class MetadataFormViewModel : ObservableObject
     /// </summary>
     public bool CloseLifecycleCompleted => _closing;
 
-    private void RequestClose()
+    private async void RequestClose()
     {
         // Close requests after the close lifecycle are ignored.
         if (_closing)
@@ -139,8 +139,8 @@ public partial class MetadataFormViewModel : ObservableObject
             return;
         }
 
-        // Closing actions are awaited synchronously here, and a false result keeps the form open.
-        if (!TryClosingAsync().ConfigureAwait(true).GetAwaiter().GetResult())
+        // Closing actions are awaited here, and a false result keeps the form open.
+        if (!await TryClosingAsync().ConfigureAwait(true))
         {
             return;
         }
