@@ -88,6 +88,8 @@ public partial class DeviceConfigEditViewModel : ViewModelBase
     {
         DeviceDriverBootstrap.EnsureLoaded();
         _existing = existing;
+        _editMode = false;
+        IsTypeEnabled = true;
 
         // Offers COM1 to COM256, so list index i holds port i + 1.
         ComPorts = new ObservableCollection<string>(
