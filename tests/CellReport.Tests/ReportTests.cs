@@ -116,6 +116,31 @@ namespace CellReport.Tests
         }
 
         [Fact]
+        public void ExcelExport_CustomNumberFormatGetsIdAboveBuiltIns()
+        {
+            var data = Export(new ExcelExporter(BuildReport().Manager, new SkiaReportRenderer()));
+
+            using var zip = new ZipArchive(new MemoryStream(data));
+            var styles = XDocument.Load(zip.GetEntry("xl/styles.xml").Open());
+            XNamespace x = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+            // Ids below 164 are the spreadsheet's built-in formats (1 is "0").
+            var id = (int)styles.Descendants(x + "numFmt").Single(f => (string)f.Attribute("formatCode") == "0.00").Attribute("numFmtId");
+            Assert.True(id >= 164, $"numFmtId {id}");
+            Assert.Contains(styles.Descendants(x + "xf"), xf => (int?)xf.Attribute("numFmtId") == id);
+        }
+
+        [Fact]
+        public void SavedChartWithFewerYThanXValues_Loads()
+        {
+            var xml = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "Sales.xml")).Replace(
+                "YDataType=\"System.Decimal\" />",
+                "YDataType=\"System.Decimal\"><Data><X>Apples</X><Y>12.5</Y></Data><Data><X>Pears</X></Data></Series>");
+
+            var m = BuildReport(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml))).Manager;
+            Assert.Equal("49.75", Text(m, 4, 2));
+        }
+
+        [Fact]
         public void HtmlExport_TableHoldsValues()
         {
             var m = BuildReport().Manager;
