@@ -5,8 +5,11 @@ using System.Text;
 using NiL.JS.Core;
 using Prisanix;
 using Prisanix.Core;
+using Prisanix.Database;
 using Prisanix.Events;
+using Prisanix.Metadata;
 using Prisanix.Metadata.Fields;
+using Prisanix.Query;
 using Prisanix.Scheduler;
 using Prisanix.Scripts;
 using Prisanix.UI;
@@ -99,6 +102,51 @@ public class CoreJobsTests
         Assert.Equal(new[] { "CashOpened" }, cash.Received.Select(e => e.EventName));
         Assert.Equal(5, cash.Received[0].Tag);
         Assert.Equal(new[] { "CashOpened", "Other" }, all.Received.Select(e => e.EventName));
+    }
+
+    [Fact]
+    public void DecimalProperty_ComparesWithInteger()
+    {
+        var p = new FormContext(null);
+        p.AddProperty(new DecimalField("Price", "Price", 18, 2));
+        p["Price"] = 2.5m;
+
+        Assert.True(p["Price"] > 2);
+        Assert.True(p["Price"] < 3);
+    }
+
+    [Fact]
+    public void SqlLike_MatchesWildcardsAndWholeText()
+    {
+        Assert.True(SqlLikeStringUtilities.SqlLike("*aab", "aaaaab"));
+        Assert.True(SqlLikeStringUtilities.SqlLike("*?c", "abc"));
+        Assert.True(SqlLikeStringUtilities.SqlLike("x[a-]", "xa"));
+        Assert.False(SqlLikeStringUtilities.SqlLike("ab", "abb"));
+    }
+
+    [Fact]
+    public void SelectSql_WithoutConditionField_SelectsAllRowsInOrder()
+    {
+        Assert.Equal("SELECT * FROM doc ORDER BY Num", SqlHelper.GenerateSelectSql("doc", (string)null, null, "Num").Sql);
+        Assert.Equal("SELECT * FROM doc ORDER BY Num", Helper.GenerateSelectSql("doc", (string)null, null, "Num").Sql);
+    }
+
+    [Fact]
+    public void QueryCriteria_WithInList_RoundTripsThroughFastBinary()
+    {
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(KApp).TypeHandle);
+        var back = new QueryCriteria("Goods").WhereIn("Code", new[] { 1, 2 }).ToFastBinary().FromFastBinary<QueryCriteria>();
+
+        Assert.Equal(new object[] { 1, 2 }, ((QueryCriteria.WhereInData)back.WhereDatas.Single()).Values);
+    }
+
+    [Fact]
+    public void StorageMetadata_RoundTripsThroughJson()
+    {
+        var json = System.Text.Json.JsonSerializer.Serialize(new StorageMetadata("Stock", "Остатки", "ctx", "aux_stock", false, false, null, null));
+        var back = System.Text.Json.JsonSerializer.Deserialize<StorageMetadata>(json);
+
+        Assert.Equal(("aux_stock", "Остатки"), (back.TableName, back.LocalName));
     }
 
     private sealed class TestEventManager() : EventManager(null);
