@@ -89,6 +89,19 @@ public class GoodsDocumentsTests
     }
 
     [Fact]
+    public void OutcomeOfAGoodOnTwoRowsLowersTheRestsByBoth()
+    {
+        var context = ServerFixture.Start();
+        var store = context.NewItem("Склады", "Main");
+        var good = context.NewItem("Товары", "Milk");
+        Post(context, "Приход товаров", d => { d["Склад"] = store.Code; d["Операция"] = 2; }, (good.Code, 10m, 500m));
+
+        Post(context, "Расход товаров", d => { d["Склад"] = store.Code; d["Операция"] = 6; }, (good.Code, 4m, 0m), (good.Code, 3m, 0m));
+
+        Assert.Equal(3m, Rest(context, store.Code, good.Code));
+    }
+
+    [Fact]
     public void MovingGoodsMovesTheRestsBetweenStores()
     {
         var context = ServerFixture.Start();
@@ -101,6 +114,33 @@ public class GoodsDocumentsTests
 
         Assert.Equal(3m, Rest(context, from.Code, good.Code));
         Assert.Equal(7m, Rest(context, to.Code, good.Code));
+    }
+
+    [Fact]
+    public void MovingAGoodOnTwoRowsIsRefusedWithAMessage()
+    {
+        var context = ServerFixture.Start();
+        var from = context.NewItem("Склады", "Main");
+        var to = context.NewItem("Склады", "Shop");
+        var good = context.NewItem("Товары", "Milk");
+        Post(context, "Приход товаров", d => { d["Склад"] = from.Code; d["Операция"] = 2; }, (good.Code, 10m, 500m));
+        var doc = context.Repository.CreateDocument("Перемещение товаров");
+        doc.DocDateTime = DateTime.Now;
+        doc["Склад"] = from.Code;
+        doc["Склад получатель"] = to.Code;
+        for (int i = 0; i < 2; i++)
+        {
+            doc.Tables[0].Add();
+            doc.Tables[0]["Товар"] = good.Code;
+            doc.Tables[0]["Количество"] = 3m;
+        }
+        context.Save(doc);
+
+        var result = context.Repository.ProcessDocumentTo(doc, DocumentStatus.Registered);
+
+        Assert.True(result.Canceled);
+        Assert.Contains("строке №1", result.CancelReason);
+        Assert.Equal(10m, Rest(context, from.Code, good.Code));
     }
 
     [Fact]
@@ -139,6 +179,22 @@ public class GoodsDocumentsTests
         Assert.Equal(3m, Rest(context, store.Code, set.Code));
         // 6 cups at 50 and 3 saucers at 20.
         Assert.Equal(360m, doc.Amount);
+    }
+
+    [Fact]
+    public void ProductionOfASetOnTwoRowsPostsBoth()
+    {
+        var context = ServerFixture.Start();
+        var store = context.NewItem("Склады", "Main");
+        var cup = context.NewItem("Товары", "Cup");
+        var set = context.NewItem("Товары", "Tea set", "Тип товара", 2);
+        context.NewItem("Товары набора", "1", "Owner", set.Code, "Товар", cup.Code, "Количество", 2m);
+        Post(context, "Приход товаров", d => { d["Склад"] = store.Code; d["Операция"] = 2; }, (cup.Code, 10m, 500m));
+
+        Post(context, "Производство", d => { d["Склад"] = store.Code; d["По плану"] = true; }, (set.Code, 1m, 0m), (set.Code, 2m, 0m));
+
+        Assert.Equal(4m, Rest(context, store.Code, cup.Code));
+        Assert.Equal(3m, Rest(context, store.Code, set.Code));
     }
 
     [Fact]

@@ -141,6 +141,14 @@ public class ReportsTests
         Assert.Contains("Цена=79.9", onScales);
     }
 
+    [Fact]
+    public void MoneyReportsEndingTodayTakeTodaysMovements()
+    {
+        var c = Shop().Context;
+        Assert.Equal("300", Total(Run(c, "Обороты денег", "Start", Start, "End", DateTime.Today), "Приход"));
+        Assert.Equal("300", Total(Run(c, "Обороты денег", "Start", Start, "End", DateTime.Today, "IsCashReport", false), "Приход"));
+    }
+
     /// <summary>The value of the last cell "name=value" of the report: its footer.</summary>
     static string Total(List<string> texts, string name) =>
         texts.Last(t => t.StartsWith(name + "=") && t.Length > name.Length + 1).Substring(name.Length + 1);
