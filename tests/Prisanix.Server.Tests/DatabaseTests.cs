@@ -44,4 +44,27 @@ public class DatabaseTests
         Assert.True(context.Configurator.FastCheckDatabase());
         Assert.Empty(context.Data.ExecuteToList("select Barcode from dict_goods"));
     }
+
+    [Fact]
+    public void AddsThePrimaryKeyThatAnOlderSqliteTableLacks()
+    {
+        var cs = ServerFixture.NewSqliteConnectionString();
+        var context = ServerFixture.Start(cs);
+        var good = context.Repository.CreateDictionaryItem("Goods");
+        good.Name = "Nails";
+        context.Repository.SaveChanges(good);
+        var sql = (string)context.Data.ExecuteScalar("select sql from sqlite_master where type='table' and name='dict_goods'");
+        // As an older database has it: the same table without its primary key.
+        context.Data.Execute(System.Text.RegularExpressions.Regex.Replace(sql.Replace("dict_goods", "new_goods"), @",\s*PRIMARY KEY\s*\([^)]*\)", ""));
+        context.Data.Execute("INSERT INTO new_goods SELECT * FROM dict_goods");
+        context.Data.Execute("DROP TABLE dict_goods");
+        context.Data.Execute("ALTER TABLE new_goods RENAME TO dict_goods");
+
+        context = ServerFixture.Start(cs);
+        Assert.NotEmpty(context.Configurator.GetChanges(context));
+        context.Configurator.ApplyChanges(context);
+
+        Assert.Contains("PRIMARY KEY", (string)context.Data.ExecuteScalar("select sql from sqlite_master where type='table' and name='dict_goods'"));
+        Assert.Equal("Nails", context.Repository.GetDictionaryItem("Goods", good.Code).Name);
+    }
 }

@@ -1,9 +1,11 @@
 using System.Security.Cryptography;
 using System.Text;
 using ICSharpCode.SharpZipLib.Zip;
+using Prisanix.Core;
 using Prisanix.Log;
 using Prisanix.Modules;
 using Prisanix.Objects;
+using Prisanix.Params;
 using Prisanix.Query;
 using Prisanix.Server.Log;
 using Prisanix.Tests;
@@ -135,6 +137,32 @@ public class ServerJobTests
         Assert.True(context.Users.Login("Anna", "secret"));
         Assert.Equal("Anna", context.Users.CurrentUser.Name);
         Assert.Equal("Storekeeper", context.Users.CurrentUser.Role.Name);
+    }
+
+    [Fact]
+    public void SavesAChangeMadeToTheUsersLoadedSetting()
+    {
+        var context = ServerFixture.Start(ServerFixture.NewSqliteConnectionString());
+        var role = new Role { Code = Guid.NewGuid(), Name = "Storekeeper" };
+        context.Repository.SaveConfig(role.Code.ToString(), "role", role);
+        var user = AddUser(context, "Anna", "secret", role.Code).Code;
+        Assert.True(context.Users.Login("Anna", "secret"));
+        context.Repository.SetParam("FormSize", user, "Goods", new FormSizeMetadata { Width = 100 });
+
+        // As a form does on close: the loaded size, changed and saved.
+        var size = (FormSizeMetadata)context.Repository.GetParam("FormSize", user, "Goods");
+        size.Width = 200;
+        context.Repository.SetParam("FormSize", user, "Goods", size);
+
+        var stored = context.DataSecond.ExecuteScalar("SELECT Data FROM aux_params WHERE ParamName = @Name AND UserCode = @User AND Target = @Target", "FormSize", user, "Goods");
+        Assert.Equal(200, ((FormSizeMetadata)ParametrizedObject.ParseTree((string)stored)).Width);
+    }
+
+    [Fact]
+    public void ReadsAReportOfTheWorkFolderBeforeAnyListing()
+    {
+        var context = ServerFixture.Start(ServerFixture.NewSqliteConnectionString());
+        Assert.NotEmpty(new Resources.ServerResourceManager(context).GetResourceAsBytes("Income.tcr"));
     }
 
     [Fact]
