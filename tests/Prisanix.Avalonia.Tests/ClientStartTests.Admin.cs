@@ -124,6 +124,38 @@ public partial class ClientStartTests
     }
 
     [Fact]
+    public void IncomeAttachmentIsNotDeletableByARoleThatMayOnlyAddIncomes()
+    {
+        TestApp.Run(async () =>
+        {
+            var role = new Role { Code = Guid.NewGuid(), Name = "Acceptors" };
+            role.ChildObjects.Add(new DocumentPermission("Income", DocumentPermission.PermissionType.Read | DocumentPermission.PermissionType.Create));
+            KApp.Context.Repository.SaveConfig(role.Code.ToString(), "role", role);
+            AddAdministrator("Acceptor", "secret");
+            var acceptor = KApp.Context.Users.Users.Single(u => u.Name == "Acceptor").Clone();
+            acceptor.RoleCode = role.Code;
+            KApp.Context.Users.UpdateUser(acceptor);
+            KApp.Context.Users.RefreshUsers();
+            var main = await LogInAsync("Acceptor");
+
+            // An Income with a waybill attached: the waybill selected, Delete stays off.
+            var doc = KApp.Context.Repository.CreateDocument("Income");
+            KApp.Context.Repository.SaveChanges(doc);
+            var waybill = KApp.Context.Repository.CreateAttachment("Income");
+            waybill.Owner = doc;
+            waybill.Name = "Waybill";
+            waybill.Type = "txt";
+            waybill.Body = [1];
+            KApp.Context.Repository.SaveChanges(waybill);
+            var attachments = new Prisanix.UI.Avalonia.Dictionaries.AttachmentsWindowViewModel(main, doc, false, new AvaloniaDialogService(main));
+            attachments.SelectedAttachment = attachments.AttachmentsControl.Attachments.Single();
+            Assert.True(attachments.CanAddAttachment);
+            Assert.False(attachments.CanDeleteAttachment);
+            main.Close();
+        });
+    }
+
+    [Fact]
     public void OrgStructureOpensWithItsTreeAndAddsAUnit()
     {
         TestApp.Run(async () =>

@@ -254,6 +254,29 @@ public partial class ClientStartTests
     }
 
     [Fact]
+    public void ServiceFormShowsItsHtmlTextAndTakesANumberPastTheIntRange()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Noter", "secret");
+            var main = await LogInAsync("Noter");
+            var windows = ((MainViewModel)main.DataContext!).Windows;
+            var xml = "<ParametrizedData><ServiceForm Name=\"Note\" Text=\"Note\"><DeclareParam Name=\"Count\" Type=\"Int32\" />"
+                + "<HtmlLabel Text=\"&lt;b&gt;Stock is low&lt;/b&gt;\" Row=\"0\" Column=\"0\" />"
+                + "<NumericUpDown Value=\"[Count]\" Row=\"1\" Column=\"0\" Height=\"26\" /></ServiceForm></ParametrizedData>";
+            var metadata = Prisanix.Core.ParametrizedObject.LoadFromStream<Prisanix.UI.ServiceFormMetadata>(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(xml))).Single();
+            var form = (await AvaloniaMetadataFormUtils.ShowAsync(windows, main, metadata, dialogs: new AvaloniaDialogService(main)))!.Form;
+            var content = (Control)form.FormContent;
+            Assert.Contains("Stock is low", content.GetLogicalDescendants().OfType<TheArtOfDev.HtmlRenderer.Avalonia.HtmlLabel>().Single().Text);
+
+            // A count typed past the int range is kept as the largest int.
+            content.GetLogicalDescendants().OfType<NumericUpDown>().Single().Value = 5000000000m;
+            Assert.Equal(int.MaxValue, form.Runtime.FormContext["Count"].GetValue());
+            main.Close();
+        });
+    }
+
+    [Fact]
     public void ActionFormIsAcceptedByItsOkButton()
     {
         TestApp.Run(async () =>
