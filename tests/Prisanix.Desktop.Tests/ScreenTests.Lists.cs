@@ -79,5 +79,42 @@ namespace Prisanix.Desktop.Tests
             Assert.Contains(records, r => r.Message == "Изменение: Goods, " + saw);
             Assert.All(records, r => Assert.Equal(saw.ToString(), r.ObjectCode));
         }
+
+        /// <summary>
+        /// A form's expression adds two of its parameters, the one's name the start of the other's.
+        /// </summary>
+        [Fact]
+        public void ExpressionReadsParametersWhoseNamesShareAStart() => RunJob(nameof(ExpressionJob));
+
+        private static void ExpressionJob(DesktopDriver driver, MainForm mainForm)
+        {
+            object sum = driver.Read(mainForm, () =>
+            {
+                var context = new Prisanix.UI.FormContext(KApp.Context);
+                context["Qty"] = 2;
+                context["QtyTotal"] = 5;
+                return new Prisanix.UI.WinForms.Controls.Builder.Adapters.CheckBoxAdapter(new Prisanix.UI.CheckBoxMetadata { Name = "Box" }, context, null).RunExpression("=@Qty + @QtyTotal");
+            });
+            Assert.Equal(7, Convert.ToInt32(sum));
+        }
+
+        /// <summary>
+        /// A group box's caption shows the form's value that its placeholder names.
+        /// </summary>
+        [Fact]
+        public void GroupBoxCaptionShowsTheValueOfItsPlaceholder() => RunJob(nameof(GroupBoxCaptionJob));
+
+        private static void GroupBoxCaptionJob(DesktopDriver driver, MainForm mainForm)
+        {
+            string caption = driver.Read(mainForm, () =>
+            {
+                var context = new Prisanix.UI.FormContext(KApp.Context);
+                context["Store"] = "Main";
+                var box = new GroupBox();
+                new Prisanix.UI.WinForms.Controls.Builder.LabelAsTextControlAdapter(new Prisanix.UI.GroupBoxMetadata { Label = "Store {{Store}}" }, box, context, null);
+                return box.Text;
+            });
+            Assert.Equal("Store Main", caption);
+        }
     }
 }
