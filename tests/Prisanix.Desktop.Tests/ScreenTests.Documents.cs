@@ -298,6 +298,47 @@ namespace Prisanix.Desktop.Tests
         }
 
         /// <summary>
+        /// Two Income drafts deleted together: No to the question asked for the first leaves both
+        /// unmarked.
+        /// </summary>
+        [Fact]
+        public void TwoDocumentsDeletedTogetherAnsweredNoStayUnmarked() => RunJob(nameof(DeleteTwoAnsweredNoJob));
+
+        private static void DeleteTwoAnsweredNoJob(DesktopDriver driver, MainForm mainForm)
+        {
+            Guid[] codes = driver.Read(mainForm, () => Enumerable.Range(0, 2).Select(i =>
+            {
+                var doc = KApp.Context.Repository.CreateDocument("Income");
+                KApp.Context.Repository.SaveChanges(doc);
+                return doc.Code;
+            }).ToArray());
+            bool done = false;
+            driver.Post(mainForm, () =>
+            {
+                Prisanix.UI.WinForms.Controls.DocumentUtils.Delete(codes, null);
+                done = true;
+            });
+            driver.Answer(driver.WaitMessageBox(), DialogResult.No);
+            WaitShowingMessages(driver, () => done, "the deletion did not end");
+            Assert.Equal(new[] { DocumentStatus.Unregistered, DocumentStatus.Unregistered },
+                driver.Read(mainForm, () => codes.Select(c => KApp.Context.Repository.GetDocument(c).Status).ToArray()));
+        }
+
+        /// <summary>
+        /// The ribbon collapsed by its toggle keeps only its tab strip, so it does not cover the
+        /// windows below it.
+        /// </summary>
+        [Fact]
+        public void CollapsedRibbonIsAsHighAsItsTabStrip() => RunJob(nameof(CollapsedRibbonJob));
+
+        private static void CollapsedRibbonJob(DesktopDriver driver, MainForm mainForm)
+        {
+            driver.Post(mainForm, () => mainForm.Ribbon.ToggleRibbonMinimized());
+            Assert.True(driver.Read(mainForm, () => mainForm.Ribbon.Minimized), "the ribbon did not collapse");
+            Assert.Equal(driver.Read(mainForm, () => mainForm.Ribbon.MinimizedHeight), driver.Read(mainForm, () => mainForm.Ribbon.Height));
+        }
+
+        /// <summary>
         /// The quantity of a good whose unit has Точность 0: a whole number typed into the digit
         /// entry is what it returns.
         /// </summary>
