@@ -175,20 +175,17 @@ namespace CellReport.Presenters.Skia
                 s.Type == ChartContent.SeriesChartType.StackedBar100 ||
                 s.Type == ChartContent.SeriesChartType.RangeBar);
 
-            // Stacking applies to all column and bar series as soon as any one series is stacked.
-            // Mixed charts therefore stack their plain columns too.
-            var isStacked = seriesList.Any(s =>
-                s.Type == ChartContent.SeriesChartType.StackedColumn ||
-                s.Type == ChartContent.SeriesChartType.StackedBar ||
-                s.Type == ChartContent.SeriesChartType.StackedArea ||
-                s.Type == ChartContent.SeriesChartType.StackedColumn100 ||
-                s.Type == ChartContent.SeriesChartType.StackedBar100 ||
-                s.Type == ChartContent.SeriesChartType.StackedArea100);
-
             var isPercentStacked = seriesList.Any(s =>
                 s.Type == ChartContent.SeriesChartType.StackedColumn100 ||
                 s.Type == ChartContent.SeriesChartType.StackedBar100 ||
                 s.Type == ChartContent.SeriesChartType.StackedArea100);
+
+            // Stacking applies to all column and bar series as soon as any one series is stacked.
+            // Mixed charts therefore stack their plain columns too.
+            var isStacked = isPercentStacked || seriesList.Any(s =>
+                s.Type == ChartContent.SeriesChartType.StackedColumn ||
+                s.Type == ChartContent.SeriesChartType.StackedBar ||
+                s.Type == ChartContent.SeriesChartType.StackedArea);
 
             const float axisLeftWidth = 36;
             const float axisBottomHeight = 22;
