@@ -32,15 +32,12 @@ namespace CellReport.Avalonia
 		public bool HitTest(Point p) => false;
 
 		/// <summary>
-		/// Equal operations let the renderer skip redrawing; the control itself is not compared.
+		/// Equal operations let the renderer skip redrawing. Only the same operation is equal, so a
+		/// new one is always drawn.
 		/// </summary>
 		public bool Equals(ICustomDrawOperation? other)
 		{
-			return ReferenceEquals(this, other) &&
-			other is CustomDrawOp operation &&
-			operation.Bounds == Bounds &&
-			operation._presenter == _presenter &&
-			operation._background == _background;
+			return ReferenceEquals(this, other);
 		}
 
 		public void Dispose() { }
