@@ -73,7 +73,7 @@ namespace Prisanix.UI.Abstractions.Grid
             // Without a column there is no field to compare by, so the rows are treated as equal.
             if (column == null)
                 return 0;
-            if (column != null && column.PreferNumericSort)
+            if (column.PreferNumericSort)
                 return CompareByDecimal(left[column.FieldName], right[column.FieldName], asc);
             return CompareByString(left[column.FieldName], right[column.FieldName], asc);
         }
