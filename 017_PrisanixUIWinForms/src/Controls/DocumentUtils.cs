@@ -452,6 +452,10 @@ namespace Prisanix.UI.WinForms.Controls
             }
         }
 
+        /// <summary>
+        /// Draft and Actual documents get the mark question, and marked ones get the unmark
+        /// question; false when it is answered No. Other statuses proceed without asking.
+        /// </summary>
         private static bool ConfirmDelete(DocumentObject doc)
         {
             switch (doc.Status)
@@ -475,25 +479,8 @@ namespace Prisanix.UI.WinForms.Controls
             var hasDocDeletionPermission = KApp.Context.Users.CurrentUser.Role.GetDocumentsWhichCanBe(KApp.Context, DocumentPermission.PermissionType.Delete).Contains(doc.MetaData.ObjectName);
             if (KApp.Context.Users.CurrentUser.IsAdmin() || (hasDocDeletionPermission && CheckEditPeriod(baseForm, doc) && KApp.Context.IsOurDocument(doc)))
             {
-                // Draft and Actual documents get the mark question, and marked ones get the unmark
-                // question. Other statuses proceed without asking.
-                if (showAskMessage)
-                {
-                    switch (doc.Status)
-                    {
-                        case DocumentStatus.Deleted:
-                            if (UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/UnmarkForDeleteQuestion"),
-                            LocalHelper.GetLocalString("#Delete"), UiDialogButtons.YesNo, UiMessageIcon.Question) == UiDialogResult.No)
-                                return null;
-                            break;
-                        case DocumentStatus.Unregistered:
-                        case DocumentStatus.Registered:
-                            if (UiServices.Current.Dialogs.Show(LocalHelper.GetLocalString("#Document/MarkForDeleteQuestion"),
-                            LocalHelper.GetLocalString("#Delete"), UiDialogButtons.YesNo, UiMessageIcon.Question) == UiDialogResult.No)
-                                return null;
-                            break;
-                    }
-                }
+                if (showAskMessage && !ConfirmDelete(doc))
+                    return null;
 
                 // The status only changes for document types that have a form; otherwise null is
                 // returned as on refusal.
