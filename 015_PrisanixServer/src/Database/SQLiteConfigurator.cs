@@ -214,19 +214,7 @@ namespace Prisanix.Server.Database
                 return;
 
             var columns = metadata.PrimaryKey.Select(x => x.DbFieldName).ToArray();
-            var da = this.GetDataAccessor(metadata.IsSecondDb);
-            var indexes = GetIndexes(da, metadata.TableName);
-            var script = da.ExecuteScalar("select sql from sqlite_master where type='table' and name=@table", metadata.TableName).ToString();
-            da.Execute(script.Replace("CREATE", "CREATE TEMPORARY").Replace(metadata.TableName, metadata.TableName + "_backup"));
-            var fieldsScript = GetFieldsByScript(script, metadata.Fields);
-            da.Execute($"INSERT INTO {metadata.TableName}_backup ({fieldsScript}) SELECT {fieldsScript} FROM {metadata.TableName};");
-            da.Execute("DROP TABLE " + metadata.TableName + ";");
-            script = script.Remove(script.Length - 1) + $", PRIMARY KEY ({string.Join(", ", columns)}))";
-            da.Execute(script);
-            da.Execute($"INSERT INTO {metadata.TableName} ({fieldsScript}) SELECT {fieldsScript} FROM {metadata.TableName}_backup;");
-            da.Execute("DROP TABLE " + metadata.TableName + "_backup;");
-            foreach (var index in indexes)
-                this.AddIndex(da, metadata.TableName, index);
+            AddTableClause(metadata, $"PRIMARY KEY ({string.Join(", ", columns)})");
         }
 
         /// <summary>
@@ -242,20 +230,25 @@ namespace Prisanix.Server.Database
             return string.Join(", ", columns);
         }
 
-        /// <summary>
-        /// The engine cannot add a foreign key to an existing table. The table is therefore rebuilt
-        /// from its stored CREATE statement with the key appended, and its data is copied out and
-        /// back through a temporary table.
-        /// </summary>
         protected override void AddForeignKey(BaseMetadata metadata, Field field)
         {
-            // Indexes are read before the table is dropped, because dropping a table also drops
-            // its indexes.
-            var indexes = GetIndexes(GetDataAccessor(metadata.IsSecondDb), metadata.TableName);
             var refTable = GetFieldRefTable(metadata, field, out var typeIdColumn);
             if (string.IsNullOrEmpty(refTable))
                 return;
 
+            AddTableClause(metadata, $"FOREIGN KEY ({field.DbFieldName}) REFERENCES {refTable}({typeIdColumn})");
+        }
+
+        /// <summary>
+        /// The engine cannot add a key to an existing table. The table is therefore rebuilt
+        /// from its stored CREATE statement with the key appended, and its data is copied out and
+        /// back through a temporary table.
+        /// </summary>
+        private void AddTableClause(BaseMetadata metadata, string clause)
+        {
+            // Indexes are read before the table is dropped, because dropping a table also drops
+            // its indexes.
+            var indexes = GetIndexes(GetDataAccessor(metadata.IsSecondDb), metadata.TableName);
             var script = GetDataAccessor(metadata.IsSecondDb).ExecuteScalar("select sql from sqlite_master where type='table' and name=@table", metadata.TableName).ToString();
             // Replace changes every occurrence of the table name, including names inside the
             // column text.
@@ -266,7 +259,7 @@ namespace Prisanix.Server.Database
             // Removes the final ")" of the stored statement so the key clause can be added inside
             // the column list.
             script = script.Remove(script.Length - 1);
-            script += $", FOREIGN KEY ({field.DbFieldName}) REFERENCES {refTable}({typeIdColumn}))";
+            script += $", {clause})";
             GetDataAccessor(metadata.IsSecondDb).Execute(script);
             GetDataAccessor(metadata.IsSecondDb).Execute($"INSERT INTO {metadata.TableName} ({columns}) SELECT {columns} FROM {metadata.TableName}_backup;");
             GetDataAccessor(metadata.IsSecondDb).Execute("DROP TABLE " + metadata.TableName + "_backup;");
