@@ -19,6 +19,14 @@ public class GoodsDocumentsTests
 
     static DocumentObject Post(KAppContext context, string name, Action<DocumentObject> fill, params (int good, decimal qnt, decimal amount)[] rows)
     {
+        var doc = Save(context, name, fill, rows);
+        var result = context.Repository.ProcessDocumentTo(doc, DocumentStatus.Registered);
+        Assert.False(result.Canceled, result.CancelReason);
+        return doc;
+    }
+
+    static DocumentObject Save(KAppContext context, string name, Action<DocumentObject> fill, params (int good, decimal qnt, decimal amount)[] rows)
+    {
         var doc = context.Repository.CreateDocument(name);
         doc.DocDateTime = DateTime.Now;
         fill(doc);
@@ -35,8 +43,6 @@ public class GoodsDocumentsTests
             }
         }
         context.Save(doc);
-        var result = context.Repository.ProcessDocumentTo(doc, DocumentStatus.Registered);
-        Assert.False(result.Canceled, result.CancelReason);
         return doc;
     }
 
@@ -74,14 +80,7 @@ public class GoodsDocumentsTests
         var good = context.NewItem("Товары", "Milk");
         Post(context, "Приход товаров", d => { d["Склад"] = store.Code; d["Операция"] = 2; }, (good.Code, 3m, 150m));
 
-        var doc = context.Repository.CreateDocument("Расход товаров");
-        doc.DocDateTime = DateTime.Now;
-        doc["Склад"] = store.Code;
-        doc["Операция"] = 6;
-        doc.Tables[0].Add();
-        doc.Tables[0]["Товар"] = good.Code;
-        doc.Tables[0]["Количество"] = 5m;
-        context.Save(doc);
+        var doc = Save(context, "Расход товаров", d => { d["Склад"] = store.Code; d["Операция"] = 6; }, (good.Code, 5m, 0m));
         var result = context.Repository.ProcessDocumentTo(doc, DocumentStatus.Registered);
 
         Assert.True(result.Canceled);
@@ -124,17 +123,7 @@ public class GoodsDocumentsTests
         var to = context.NewItem("Склады", "Shop");
         var good = context.NewItem("Товары", "Milk");
         Post(context, "Приход товаров", d => { d["Склад"] = from.Code; d["Операция"] = 2; }, (good.Code, 10m, 500m));
-        var doc = context.Repository.CreateDocument("Перемещение товаров");
-        doc.DocDateTime = DateTime.Now;
-        doc["Склад"] = from.Code;
-        doc["Склад получатель"] = to.Code;
-        for (int i = 0; i < 2; i++)
-        {
-            doc.Tables[0].Add();
-            doc.Tables[0]["Товар"] = good.Code;
-            doc.Tables[0]["Количество"] = 3m;
-        }
-        context.Save(doc);
+        var doc = Save(context, "Перемещение товаров", d => { d["Склад"] = from.Code; d["Склад получатель"] = to.Code; }, (good.Code, 3m, 0m), (good.Code, 3m, 0m));
 
         var result = context.Repository.ProcessDocumentTo(doc, DocumentStatus.Registered);
 
