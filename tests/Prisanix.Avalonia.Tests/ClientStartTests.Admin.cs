@@ -108,13 +108,7 @@ public partial class ClientStartTests
     {
         TestApp.Run(async () =>
         {
-            var role = new Role { Code = Guid.NewGuid(), Name = "Sellers" };
-            KApp.Context.Repository.SaveConfig(role.Code.ToString(), "role", role);
-            AddAdministrator("Seller", "secret");
-            var seller = KApp.Context.Users.Users.Single(u => u.Name == "Seller").Clone();
-            seller.RoleCode = role.Code;
-            KApp.Context.Users.UpdateUser(seller);
-            KApp.Context.Users.RefreshUsers();
+            AddUserOfRole("Seller", new Role { Code = Guid.NewGuid(), Name = "Sellers" });
 
             var main = await LogInAsync("Seller");
             Assert.Contains("Эта функция доступна только администратору", await DialogOfAsync(main, AvaloniaLinkHelper.ProcessLinkAsync("prisanix://UsersList")));
@@ -130,12 +124,7 @@ public partial class ClientStartTests
         {
             var role = new Role { Code = Guid.NewGuid(), Name = "Acceptors" };
             role.ChildObjects.Add(new DocumentPermission("Income", DocumentPermission.PermissionType.Read | DocumentPermission.PermissionType.Create));
-            KApp.Context.Repository.SaveConfig(role.Code.ToString(), "role", role);
-            AddAdministrator("Acceptor", "secret");
-            var acceptor = KApp.Context.Users.Users.Single(u => u.Name == "Acceptor").Clone();
-            acceptor.RoleCode = role.Code;
-            KApp.Context.Users.UpdateUser(acceptor);
-            KApp.Context.Users.RefreshUsers();
+            AddUserOfRole("Acceptor", role);
             var main = await LogInAsync("Acceptor");
 
             // An Income with a waybill attached: the waybill selected, Delete stays off.
@@ -359,6 +348,17 @@ public partial class ClientStartTests
         await Task.Delay(100);
         Dispatcher.UIThread.RunJobs();
         window.CaptureRenderedFrame();
+    }
+
+    /// <summary>Saves the role and adds a user of that name (password "secret") who has it.</summary>
+    private static void AddUserOfRole(string name, Role role)
+    {
+        KApp.Context.Repository.SaveConfig(role.Code.ToString(), "role", role);
+        AddAdministrator(name, "secret");
+        var user = KApp.Context.Users.Users.Single(u => u.Name == name).Clone();
+        user.RoleCode = role.Code;
+        KApp.Context.Users.UpdateUser(user);
+        KApp.Context.Users.RefreshUsers();
     }
 
     /// <summary>Adds an administrator of that name and logs them in.</summary>

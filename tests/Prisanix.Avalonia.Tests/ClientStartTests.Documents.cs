@@ -258,8 +258,7 @@ public partial class ClientStartTests
     {
         TestApp.Run(async () =>
         {
-            AddAdministrator("Noter", "secret");
-            var main = await LogInAsync("Noter");
+            var main = await LogInAdministratorAsync("Noter");
             var windows = ((MainViewModel)main.DataContext!).Windows;
             var xml = "<ParametrizedData><ServiceForm Name=\"Note\" Text=\"Note\"><DeclareParam Name=\"Count\" Type=\"Int32\" />"
                 + "<HtmlLabel Text=\"&lt;b&gt;Stock is low&lt;/b&gt;\" Row=\"0\" Column=\"0\" />"
