@@ -25,7 +25,7 @@ public partial class MainWindow : Window
 
         ViewModel.ExitRequested += async (_, _) =>
         {
-            if (await ViewModel.ConfirmCloseAsync())
+            if (await ViewModel.ConfirmCloseAsync() && await CloseDocumentsAsync())
             {
                 // The user already confirmed, so the resulting OnClosing must not ask twice.
                 _forceClose = true;
@@ -84,6 +84,16 @@ public partial class MainWindow : Window
         e.Handled = true;
     }
 
+    /// <summary>
+    /// Documents are closed (and may ask to save) while this window is still open; false when one
+    /// of them stays open, which keeps the window open too.
+    /// </summary>
+    private async Task<bool> CloseDocumentsAsync()
+    {
+        await ViewModel.Windows.CloseAll();
+        return !ViewModel.Windows.HasWindows;
+    }
+
     private async void OnClosing(object? sender, WindowClosingEventArgs e)
     {
         if (_forceClose)
@@ -94,12 +104,11 @@ public partial class MainWindow : Window
         // Cancel before the first await: the handler returns to Avalonia there, so an uncancelled
         // close would finish before the user answers.
         e.Cancel = true;
-        if (!await ViewModel.ConfirmCloseAsync())
+        if (!await ViewModel.ConfirmCloseAsync() || !await CloseDocumentsAsync())
         {
             return;
         }
 
-        ViewModel.Windows.CloseAll();
         // Set before Close so the re-entered OnClosing returns at once instead of cancelling and
         // prompting again.
         _forceClose = true;

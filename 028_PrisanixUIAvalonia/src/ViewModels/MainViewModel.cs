@@ -869,7 +869,7 @@ public partial class MainViewModel : ViewModelBase
         _dialogs.ConfirmAsync(L.Get("#Utils/EndOfWorkQuestion"), L.Get("#Utils/EndOfWork"));
 
     /// <summary>Сохранение состояния перед закрытием главного окна.</summary>
-    public void OnClosed()
+    public async void OnClosed()
     {
         // The ribbon's minimized state is saved only while the ribbon is shown.
         if (Ribbon.IsVisible)
@@ -881,7 +881,15 @@ public partial class MainViewModel : ViewModelBase
         // Shutdown order: the scanner is stopped and windows closed before the user lock is
         // released and the context disposed.
         AvaloniaScanerService.Stop();
-        Windows.CloseAll();
+        try
+        {
+            await Windows.CloseAll().ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            Console.WriteError(ex.Message, ex.ToString());
+        }
+
         UserAuthentication.ReleaseUserLock();
         try
         {
