@@ -53,7 +53,17 @@ namespace Prisanix.UI.Avalonia.Wizards
 
             // Initialized before ShowDialog so the first page is ready when the window opens.
             await viewModel.InitializeAsync().ConfigureAwait (true);
-            await window.ShowDialog (owner).ConfigureAwait (true);
+            if (owner != null)
+            {
+                await window.ShowDialog (owner).ConfigureAwait (true);
+            }
+            else
+            {
+                var closed = new TaskCompletionSource<bool>();
+                window.Closed += (_, _) => closed.TrySetResult (true);
+                window.Show();
+                await closed.Task.ConfigureAwait (true);
+            }
 
             return true;
         }
