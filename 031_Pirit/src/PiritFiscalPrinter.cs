@@ -224,6 +224,7 @@ namespace Pirit
         {
             if (CurrentDocument.Type != DocumentType.XReport && CurrentDocument.Type != DocumentType.ZReport
                                             && CurrentDocument.Type != DocumentType.OpenShift
+                                            && CurrentDocument.Type != DocumentType.OfdReport
                                             && CurrentDocument.Type != DocumentType.CorrectionSale && CurrentDocument.Type != DocumentType.CorrectionRefund)
             {
                 // 49 is 0x31, the same value as CmdCloseDocument.
