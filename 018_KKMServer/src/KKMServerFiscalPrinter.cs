@@ -23,9 +23,6 @@ namespace KKMServer
         public KKMServerFiscalPrinter(DeviceConfig deviceConfig)
         {
             _executor = new KKMServerExecutor(deviceConfig);
-            // The document object is created once per driver instance, so its fields carry over
-            // from one document to the next.
-            _dynamicDoc = _executor.CreateDocument();
             // The tape width is taken from the LineLength the device reports when the driver is
             // constructed.
             var data = _executor.ExecuteCommand("GetDataKKT", new { LineLength = 0 });
@@ -34,6 +31,9 @@ namespace KKMServer
 
         public override void OpenDocument()
         {
+            // A new document object for each document, so no field of an earlier one is sent
+            // again.
+            _dynamicDoc = _executor.CreateDocument();
             switch (CurrentDocument.Type)
             {
                 case DocumentType.OpenShift:
@@ -60,8 +60,7 @@ namespace KKMServer
                     _dynamicDoc.ClientINN = CurrentDocument.ClientInn ?? string.Empty;
                     _dynamicDoc.CheckStrings = new List<object>();
                     _dynamicDoc.NotPrint = CurrentDocument.IsElectronic;
-                    // A negative tax system code means none is set, so TaxVariant is not sent and
-                    // keeps any value from an earlier document.
+                    // A negative tax system code means none is set, so TaxVariant is not sent.
                     if (CurrentDocument.TaxSystemCode >= 0)
                     {
                         _dynamicDoc.TaxVariant = CurrentDocument.TaxSystemCode;

@@ -16,14 +16,13 @@ namespace WebCheck {
         private readonly dynamic _driverObj = null;
         private readonly string _fn;
         /// <summary>
-        /// _goods, _payments and _label gather data across one document and are never cleared in
-        /// the code shown, so a second document on the same instance would include the earlier
-        /// items.
+        /// _goods, _payments and _label gather data across one document and are reset in
+        /// OpenDocument, so each document starts with no earlier items.
         /// </summary>
         private readonly List<Good> _goods = new List<Good>();
         private readonly List<Payment> _payments = new List<Payment>();
         private readonly string _operatorId;
-        private readonly Label _label = new Label();
+        private Label _label = new Label();
 
         public WebCheckFiscalPrinter(DeviceConfig deviceConfig) {
             Type driverType = Type.GetTypeFromProgID("WebCheck.ClassFiscal");
@@ -98,6 +97,9 @@ namespace WebCheck {
         public override void OpenDocument() {
             // The client address is stored as the receipt e-mail, so it must be set before the
             // Check element is built in CloseDocument.
+            _goods.Clear();
+            _payments.Clear();
+            _label = new Label();
             _label.EMail = CurrentDocument.ClientAddress;
         }
 
