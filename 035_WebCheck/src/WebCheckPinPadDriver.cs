@@ -23,10 +23,11 @@ namespace WebCheck
         private readonly int _merchantid = 0;
         /// <summary>
         /// Static, so it is shared by every driver instance. Pay and Refund overwrite it with the
-        /// last invoice number, and CancelTransaction voids only that one operation, whatever
-        /// amount or rrn it is given.
+        /// last invoice number, and CancelTransaction voids only that one operation, and only
+        /// when given its rrn.
         /// </summary>
         private static string _lastInvoiceNumber;
+        private static string _lastRrn;
 
         public WebCheckPinPadDriver(DeviceConfig deviceConfig)
         {
@@ -165,8 +166,13 @@ namespace WebCheck
         public override OperationResult CancelTransaction(decimal amount, string rrn)
         {
             string printLines = null;
-            // With no earlier Pay or Refund in this process, the service is not called. The
-            // caller's rrn is returned with null print lines.
+            // Without a matching earlier Pay or Refund in this process, the service is not called
+            // and an exception is thrown. An empty rrn from the terminal can't be matched, as the
+            // callers then keep their own value.
+            if (_lastInvoiceNumber == null || !string.IsNullOrEmpty(_lastRrn) && _lastRrn != rrn)
+            {
+                throw new ApplicationException("Операция для отмены не найдена.");
+            }
             if (_lastInvoiceNumber != null)
             {
                 XElement inputParameters = new XElement("InputParameters",
@@ -181,6 +187,8 @@ namespace WebCheck
                 // cancel operation's own rrn.
                 rrn = parameters.Attribute("rrn").Value;
                 printLines = GetPrintLines(parameters, "Відміна");
+                _lastInvoiceNumber = null;
+                _lastRrn = null;
             }
             return new OperationResult()
             {
@@ -205,6 +213,7 @@ namespace WebCheck
             // Kept so a later CancelTransaction can void this purchase. The reply must contain
             // invoicenumber, or this line throws.
             _lastInvoiceNumber = parameters.Attribute("invoicenumber").Value;
+            _lastRrn = rrn;
             string printLines = GetPrintLines(parameters, "Сплата");
             return new OperationResult()
             {
@@ -229,6 +238,7 @@ namespace WebCheck
             rrn = parameters.Attribute("rrn").Value;
             // A refund also becomes the operation a later cancel will void.
             _lastInvoiceNumber = parameters.Attribute("invoicenumber").Value;
+            _lastRrn = rrn;
             string printLines = GetPrintLines(parameters, "Повернення");
             return new OperationResult()
             {
