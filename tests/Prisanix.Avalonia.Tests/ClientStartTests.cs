@@ -171,6 +171,31 @@ public partial class ClientStartTests : IClassFixture<ConnectedHost>
         });
     }
 
+    [Fact]
+    public void MainWindowClosedWithAnUnsavedDocumentAsksToSaveItAndCancelKeepsBothOpen()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Closer", "secret");
+            var main = await LogInAsync("Closer");
+            var (form, _) = await NewIncomeAsync(main);
+            form.Document["Comment"] = "unsaved";
+
+            // The end of work confirmed, the document asks to save while the main window is still open.
+            main.Close();
+            await PressDefaultButtonAsync(main);
+            for (var i = 0; i < 100 && main.OwnedWindows.Count == 0; i++)
+                await Task.Delay(50);
+            Assert.Contains("Сохранить изменения?", main.OwnedWindows.Single().GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text));
+            // Cancel keeps the document, and so the main window, open.
+            main.OwnedWindows.Single().GetLogicalDescendants().OfType<Button>().Single(b => b.IsCancel)
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Task.Delay(200);
+            Assert.True(main.IsVisible);
+            Assert.Same(form, ((MainViewModel)main.DataContext!).Windows.Windows.OfType<DocumentFormDocumentViewModel>().Single().Form);
+        });
+    }
+
     /// <summary>Logs the user in through the login window and shows the main window.</summary>
     private async Task<MainWindow> LogInAsync(string user)
     {
