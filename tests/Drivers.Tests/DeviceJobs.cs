@@ -129,6 +129,25 @@ namespace Drivers.Tests
         }
 
         [Fact]
+        public void WebCheckSendsEachReceiptOfOneDriverWithOnlyItsOwnGoods()
+        {
+            // One driver for several documents, as the settings form makes it for a test print.
+            var driver = DeviceManager.Instance.Drivers.Single(d => d.Identifier == "WebCheck").DriverType;
+            var config = new DeviceConfig(new Dictionary<string, object> { ["FN"] = "4000000001", ["INN"] = "1234567890" });
+            var before = WebCheckCom.ClassFiscal.Journal.Count;
+            var second = Sale();
+
+            using (var printer = (Prisanix.Devices.Printers.PrinterDevice)Activator.CreateInstance(driver, config))
+            {
+                printer.ProcessDocument(Sale());
+                printer.ProcessDocument(second);
+                printer.ProcessDocument(new PrintableDocument(DocumentType.ZReport));
+            }
+
+            Assert.Contains($"ПРОДАЖ {second.FiscalNumber} 105.50 Хлеб; Молоко", WebCheckCom.ClassFiscal.Journal.Skip(before));
+        }
+
+        [Fact]
         public void Bta60ReturnsTheWeightOnThePlatform()
         {
             var folder = Path.Combine(AppContext.BaseDirectory, "BTA60Scale");
@@ -188,6 +207,19 @@ namespace Drivers.Tests
             Assert.Contains("Повернення", refund.PrintLines);
             Assert.NotNull(day);
             Assert.Throws<DeviceException>(() => manager.ProcessPinPad(PinPadOperation.Pay, 0m, null));
+        }
+
+        [Fact]
+        public void WebCheckPinPadCancelsTheLastPaymentOnlyByItsRrnAndOnce()
+        {
+            var manager = Use("WebCheckPinPad", DeviceType.PinPad, new Dictionary<string, object> { ["MerchantId"] = 1 });
+
+            var pay = manager.ProcessPinPad(PinPadOperation.Pay, 50m, null);
+            Assert.Throws<DeviceException>(() => manager.ProcessPinPad(PinPadOperation.CancelTransaction, 50m, "RRN000000"));
+            var cancel = manager.ProcessPinPad(PinPadOperation.CancelTransaction, 50m, pay.RRN);
+
+            Assert.Contains("Відміна", cancel.PrintLines);
+            Assert.Throws<DeviceException>(() => manager.ProcessPinPad(PinPadOperation.CancelTransaction, 50m, pay.RRN));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using KKMServerPeer;
 using Prisanix.Devices;
 using Prisanix.Devices.PinPad;
@@ -32,6 +33,29 @@ namespace Drivers.Tests
                 Assert.Contains("Хлеб 2 x 30.00 = 60.00\nМолоко 1 x 45.50 = 45.50\nИТОГ 105.50\nНАЛИЧНЫМИ 100.00\nЭЛЕКТРОННЫМИ 5.50", peer.Journal[1]);
                 var error = Assert.Throws<DeviceException>(() => manager.PrintDocument(Sale()));
                 Assert.Equal("Смена не открыта", error.Message);
+            }
+        }
+
+        [Fact]
+        public void KkmServerSendsEachReceiptOfOneDriverWithOnlyItsOwnPayments()
+        {
+            using (var peer = new KkmServerPeer("kassa", "1"))
+            {
+                // One driver for several documents, as the settings form makes it for a test print.
+                var driver = DeviceManager.Instance.Drivers.Single(d => d.Identifier == "KKMServerFiscal").DriverType;
+                var card = new PrintableDocument(DocumentType.Sale);
+                card.AddRegistration("Соль", 1m, 20m);
+                card.AddPayment(PaymentType.Card, 20m);
+
+                using (var printer = (Prisanix.Devices.Printers.PrinterDevice)System.Activator.CreateInstance(driver, new DeviceConfig(KkmSettings(peer))))
+                {
+                    printer.ProcessDocument(new PrintableDocument(DocumentType.OpenShift));
+                    printer.ProcessDocument(Sale());
+                    printer.ProcessDocument(card);
+                    printer.ProcessDocument(new PrintableDocument(DocumentType.ZReport));
+                }
+
+                Assert.EndsWith("ИТОГ 20.00\nЭЛЕКТРОННЫМИ 20.00", peer.Journal[2]);
             }
         }
 
