@@ -116,6 +116,10 @@ namespace SerialPeers
                     ShiftOpen = false;
                     Journal.Add($"Z-ОТЧЕТ СМЕНА {_shiftNumber}");
                     return 0;
+                case 0x59: // report on the state of settlements, printed at once
+                    if (_documentType != 0) return ErrorState;
+                    Journal.Add("ОТЧЕТ О СОСТОЯНИИ РАСЧЕТОВ");
+                    return 0;
                 case 0x30: // open document: type, department, cashier, number
                     var type = int.Parse(fields[0], CultureInfo.InvariantCulture) & 0x0F;
                     if (_documentType != 0 || (type != 1 && !ShiftOpen)) return ErrorState;

@@ -61,5 +61,17 @@ namespace Drivers.Tests
                 Assert.Equal("1", sale.FiscalNumber);
             }
         }
+
+        [Fact]
+        public void PiritPrintsOfdReportWithNoDocumentToClose()
+        {
+            using (var peer = new PiritPeer(7))
+            {
+                var manager = Use("Pirit", DeviceType.FiscalPrinter, Serial(7));
+                manager.PrintDocument(new PrintableDocument(DocumentType.OfdReport) { CashierName = "Иванов" });
+
+                Assert.Equal(new[] { "ОТЧЕТ О СОСТОЯНИИ РАСЧЕТОВ" }, peer.Journal);
+            }
+        }
     }
 }
