@@ -165,7 +165,6 @@ namespace WebCheck
 
         public override OperationResult CancelTransaction(decimal amount, string rrn)
         {
-            string printLines = null;
             // Without a matching earlier Pay or Refund in this process, the service is not called
             // and an exception is thrown. An empty rrn from the terminal can't be matched, as the
             // callers then keep their own value.
@@ -173,23 +172,20 @@ namespace WebCheck
             {
                 throw new ApplicationException("Операция для отмены не найдена.");
             }
-            if (_lastInvoiceNumber != null)
-            {
-                XElement inputParameters = new XElement("InputParameters",
-                    new XElement("Parameters",
-                        new XAttribute("type", _protocol),
-                        new XAttribute("dest", _dest),
-                        new XAttribute("method", "withdrawal"),
-                        new XAttribute("invoicenumber", _lastInvoiceNumber)));
-                XElement result = CheckResult(_driver.Cardserv(inputParameters.ToString()));
-                XElement parameters = result.Descendants("Parameters").Single();
-                // The rrn from the service replaces the caller's value, so the result carries the
-                // cancel operation's own rrn.
-                rrn = parameters.Attribute("rrn").Value;
-                printLines = GetPrintLines(parameters, "Відміна");
-                _lastInvoiceNumber = null;
-                _lastRrn = null;
-            }
+            XElement inputParameters = new XElement("InputParameters",
+                new XElement("Parameters",
+                    new XAttribute("type", _protocol),
+                    new XAttribute("dest", _dest),
+                    new XAttribute("method", "withdrawal"),
+                    new XAttribute("invoicenumber", _lastInvoiceNumber)));
+            XElement result = CheckResult(_driver.Cardserv(inputParameters.ToString()));
+            XElement parameters = result.Descendants("Parameters").Single();
+            // The rrn from the service replaces the caller's value, so the result carries the
+            // cancel operation's own rrn.
+            rrn = parameters.Attribute("rrn").Value;
+            string printLines = GetPrintLines(parameters, "Відміна");
+            _lastInvoiceNumber = null;
+            _lastRrn = null;
             return new OperationResult()
             {
                 PrintLines = printLines,
