@@ -64,7 +64,7 @@ namespace Shtrih
                 case DocumentType.CorrectionRefund:
                     _driverObj.FNBeginCorrectionReceipt();
                     // Income uses 1 and outcome uses 3; every other type never reaches this line.
-                    _driverObj.CalculationSign = CurrentDocument.Type == DocumentType.CorrectionSale ? 1 : 3;
+                    _driverObj.CalculationSign = CurrentDocument.Type == DocumentType.CorrectionSale ? CorrectionReceiptSale : CorrectionReceiptRefund;
                     SetCashier();
                     break;
                 #endregion
@@ -76,7 +76,7 @@ namespace Shtrih
             if (CurrentDocument.Type == DocumentType.Sale || CurrentDocument.Type == DocumentType.Refund)
             {
                 // Режим
-                if (_driverObj.ECRMode == 3) throw new ApplicationException("Открытая смена превысила 24 часа. Закройте смену.");
+                if (_driverObj.ECRMode == ShiftGreat24Hours) throw new ApplicationException("Открытая смена превысила 24 часа. Закройте смену.");
                 if (!NormalModes.Contains((int)_driverObj.ECRMode))
                 {
                     // Any mode outside NormalModes is reset, so the mode 4 check below sees the
@@ -84,7 +84,7 @@ namespace Shtrih
                     _driverObj.ResetECR();
                     CheckResultCode("Ошибка сброса ККM", null);
                 }
-                if (_driverObj.ECRMode == 4)
+                if (_driverObj.ECRMode == ShiftClosed)
                 {
                     _driverObj.FNBeginOpenSession();
                     SetCashier();

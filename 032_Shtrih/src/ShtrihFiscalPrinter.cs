@@ -71,7 +71,7 @@ namespace Shtrih
             // Characters per tape line are the printable width divided by one character's width
             // for the selected font; for example, 384 / 12 gives 32. If the metrics call fails,
             // the standard width of 32 is used.
-            TapeWidth = _driverObj.ResultCode == 0
+            TapeWidth = _driverObj.ResultCode == PrinterIsReady
                 ? _driverObj.PrintWidth / _driverObj.CharWidth
                 : DefaultShtrihTapeWidth;
         }
@@ -80,7 +80,7 @@ namespace Shtrih
         {
             // Any non-zero ResultCode is treated as a failure, and the exception text carries both
             // the code and the driver's description.
-            if (_driverObj.ResultCode != 0)
+            if (_driverObj.ResultCode != PrinterIsReady)
             {
                 // The extra data is logged only when it is present, and the exception is thrown
                 // whether or not a log context exists.
