@@ -12,9 +12,9 @@ namespace CASScale
         ConfigFormName = "SCAScaleForm")]
     public class CASScaleDriver : ScaleDevice
     {
-        private const byte Enq = (byte) 0x05;
-        private const byte Ack = (byte) 0x06;
-        private const byte EnqWeight = (byte) 0x11;
+        private const byte Enq = 0x05;
+        private const byte Ack = 0x06;
+        private const byte EnqWeight = 0x11;
 
         private readonly SerialPort _port;
 
