@@ -112,7 +112,7 @@ namespace MercuryInecrman
                 var responseContent = responseMessage.Content.ReadAsStringAsync().Result;
                 // The reply is stored before returning so CheckCommandResult can inspect whichever
                 // command ran last.
-                CommandResult = (CommandResult) JsonConvert.DeserializeObject<T>(responseContent);
+                CommandResult = JsonConvert.DeserializeObject<T>(responseContent);
                 return (T) CommandResult;
             }
             else
