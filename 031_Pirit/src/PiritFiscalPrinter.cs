@@ -227,8 +227,7 @@ namespace Pirit
                                             && CurrentDocument.Type != DocumentType.OfdReport
                                             && CurrentDocument.Type != DocumentType.CorrectionSale && CurrentDocument.Type != DocumentType.CorrectionRefund)
             {
-                // 49 is 0x31, the same value as CmdCloseDocument.
-                var req = new PiritRequest((byte)49).Append(0); // type isn't used
+                var req = new PiritRequest(PiritConstants.CmdCloseDocument).Append(0); // type isn't used
                 if (IsSale || IsRefund) {
                     // Sales and refunds always send the client address, empty if absent. Name and
                     // INN follow six placeholder fields, and only when both are set.
