@@ -345,7 +345,7 @@ namespace Pirit
         public override void RegistrationLine(RegistrationDocumentLine line) {
             // The description is capped at 256 - 32 = 224 characters and the barcode at 18.
             var req = new PiritRequest(PiritConstants.CmdRegistration)
-                .Append((((TextDocumentLine) line).Text ?? string.Empty).Truncate(256 - 32)) // Description
+                .Append((line.Text ?? string.Empty).Truncate(256 - 32)) // Description
                 .Append((line.BarCode ?? "").Truncate(18)) // BarCode
                 .Append(line.Quantity)
                 .Append(line.Price)
