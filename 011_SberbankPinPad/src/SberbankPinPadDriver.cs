@@ -60,12 +60,12 @@ namespace SberbankPinPad
         /// </summary>
         private dynamic GetComObject()
         {
-            dynamic _driver = Type.GetTypeFromProgID("SBRFSRV.Server");
-            if (_driver != null)
+            dynamic comType = Type.GetTypeFromProgID("SBRFSRV.Server");
+            if (comType != null)
             {
                 try
                 {
-                    dynamic driverObject = Activator.CreateInstance(_driver);
+                    dynamic driverObject = Activator.CreateInstance(comType);
                     driverObject.Clear();
                     return driverObject;
                 }
@@ -79,17 +79,17 @@ namespace SberbankPinPad
 
         public override OperationResult CloseDay()
         {
-            // This local hides the static field, so closing the day always uses its own object and
+            // A local, not the static field, so closing the day always uses its own object and
             // never touches a pending payment. It is released in finally.
-            dynamic _driver = GetComObject();
+            dynamic driverObject = GetComObject();
             try
             {
-                int rc = _driver.NFun((int)Function.CloseDay);
+                int rc = driverObject.NFun((int)Function.CloseDay);
                 if (rc != 0)
                 {
                     throw new ApplicationException(string.Format("{0}: {1}", rc, GetErrorByCode(rc)));
                 }
-                string chequeString = _driver.GParamString("Cheque");
+                string chequeString = driverObject.GParamString("Cheque");
                 return new OperationResult
                 {
                     PrintLines = EscapeString(chequeString),
@@ -98,7 +98,7 @@ namespace SberbankPinPad
             }
             finally
             {
-                Marshal.ReleaseComObject(_driver);
+                Marshal.ReleaseComObject(driverObject);
             }
         }
 
