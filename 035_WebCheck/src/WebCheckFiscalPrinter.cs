@@ -108,7 +108,7 @@ namespace WebCheck {
                                         new XElement("Parameters",
                                             new XAttribute("FN", _fn),
                                             new XAttribute("OperatorID", _operatorId)));
-            XElement xmlResult = CheckResult(_driverObj.OpenShift(inputParameters.ToString()));
+            CheckResult(_driverObj.OpenShift(inputParameters.ToString()));
         }
 
         private void CheckShift() {
