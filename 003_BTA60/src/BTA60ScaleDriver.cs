@@ -35,7 +35,7 @@ namespace BTA60
                 start.FileName = _exePath;
                 // The price is formatted with the invariant culture so that it always uses a dot
                 // separator.
-                start.Arguments = string.Empty + _params.Replace("$message", EscapeArgument(message)).Replace("$price", price.ToString(CultureInfo.InvariantCulture));
+                start.Arguments = _params.Replace("$message", EscapeArgument(message)).Replace("$price", price.ToString(CultureInfo.InvariantCulture));
                 start.RedirectStandardOutput = true;
                 start.RedirectStandardError = true;
                 start.UseShellExecute = false;
