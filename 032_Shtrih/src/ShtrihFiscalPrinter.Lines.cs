@@ -40,10 +40,10 @@ namespace Shtrih
                 {
                     // Double-width glyphs take two columns, so each chunk holds at most half the
                     // tape width; TapeWidth 32 gives chunks of 16.
-                    var dText = Math.Min(text.Length, TapeWidth / 2);
-                    _driverObj.StringForPrinting = text.Truncate(dText);
+                    var chunkLength = Math.Min(text.Length, TapeWidth / 2);
+                    _driverObj.StringForPrinting = text.Truncate(chunkLength);
                     _driverObj.PrintWideString();
-                    text = text.Remove(0, dText);
+                    text = text.Remove(0, chunkLength);
                 }
             }
         }
