@@ -36,7 +36,7 @@ namespace KKMServer
         /// <returns>Объект <see cref="System.Dynamic.ExpandoObject"/> для выполнения команды на ККТ</returns>
         public dynamic CreateDocument()
         {
-            var doc = new System.Dynamic.ExpandoObject() as dynamic;
+            dynamic doc = new System.Dynamic.ExpandoObject();
             // A new Guid is generated for each document, so no two commands share an IdCommand.
             doc.IdCommand = Guid.NewGuid().ToString();
             doc.NumDevice = _deviceNum;
