@@ -5,7 +5,7 @@ using Prisanix.Database;
 using Prisanix.Cache;
 using Prisanix.Core;
 
-namespace hCkFqI1OJSuEChVPGK
+namespace Prisanix.Server.Objects
 {
     /// <summary>
     /// Класс для загрузки и сохранения пользовательских параметризированных объектов.
