@@ -117,14 +117,12 @@ namespace Prisanix.Server.Database
 
         public override DatabaseAccessor Create(string connString)
         {
-            SQLiteDatabaseAccessor dm = new SQLiteDatabaseAccessor(connString, true);
-            return dm;
+            return new SQLiteDatabaseAccessor(connString, true);
         }
 
         public override DatabaseAccessor Create(string connString, bool autoTransaction)
         {
-            SQLiteDatabaseAccessor dm = new SQLiteDatabaseAccessor(connString, autoTransaction);
-            return dm;
+            return new SQLiteDatabaseAccessor(connString, autoTransaction);
         }
         #endregion
         #region Parameters

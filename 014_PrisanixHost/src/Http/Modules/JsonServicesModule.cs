@@ -164,8 +164,7 @@ namespace Prisanix.Host.Http.Modules
 
 			try
 			{
-				var invoker = (MethodContext)service.CreateContext(methodName);
-				return invoker;
+				return service.CreateContext(methodName);
 			}
 			catch (PrisanixException) { return null; }
 		}
