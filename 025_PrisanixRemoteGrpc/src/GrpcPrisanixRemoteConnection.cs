@@ -89,8 +89,8 @@ public sealed class GrpcPrisanixRemoteConnection : IPrisanixRemoteConnection
                 {
                     HttpHandler = httpHandler!,
                     Credentials = ChannelCredentials.Insecure,
-                    MaxReceiveMessageSize = 16 * 1024 * 1024,
-                    MaxSendMessageSize = 16 * 1024 * 1024
+                    MaxReceiveMessageSize = GrpcPrisanixLimits.MaxMessageSize,
+                    MaxSendMessageSize = GrpcPrisanixLimits.MaxMessageSize
                 });
             }
             catch

@@ -41,8 +41,8 @@ public sealed class GrpcPrisanixServiceHost : IPrisanixRemoteHost
         builder.Services.AddRouting();
         builder.Services.AddGrpc(options =>
         {
-            options.MaxReceiveMessageSize = 16 * 1024 * 1024;
-            options.MaxSendMessageSize = 16 * 1024 * 1024;
+            options.MaxReceiveMessageSize = GrpcPrisanixLimits.MaxMessageSize;
+            options.MaxSendMessageSize = GrpcPrisanixLimits.MaxMessageSize;
         });
         builder.Services.AddSingleton(facade);
 
