@@ -46,30 +46,30 @@ namespace Prisanix.Server.Database
 		protected override void AppendTypeChanges(List<BaseConfiguratorAction> changes, bool isSecondDb)
 		{
 			DatabaseAccessor dataAccessor = GetDataAccessor(isSecondDb);
-			string text = "StringEnumTypeIndexed";
-			if (!HaveType(dataAccessor, text))
+			string typeName = "StringEnumTypeIndexed";
+			if (!HaveType(dataAccessor, typeName))
 			{
-				changes.Add(new AddTypeAction(isSecondDb, text, "nvarchar(2000) NOT NULL"));
+				changes.Add(new AddTypeAction(isSecondDb, typeName, "nvarchar(2000) NOT NULL"));
 			}
-			text = "IntEnumTypeIndexed";
-			if (!HaveType(dataAccessor, text))
+			typeName = "IntEnumTypeIndexed";
+			if (!HaveType(dataAccessor, typeName))
 			{
-				changes.Add(new AddTypeAction(isSecondDb, text, "INT"));
+				changes.Add(new AddTypeAction(isSecondDb, typeName, "INT"));
 			}
-			text = "DecimalEnumTypeIndexed";
-			if (!HaveType(dataAccessor, text))
+			typeName = "DecimalEnumTypeIndexed";
+			if (!HaveType(dataAccessor, typeName))
 			{
-				changes.Add(new AddTypeAction(isSecondDb, text, "decimal(19,4)"));
+				changes.Add(new AddTypeAction(isSecondDb, typeName, "decimal(19,4)"));
 			}
-			text = "DateTimeEnumTypeIndexed";
-			if (!HaveType(dataAccessor, text))
+			typeName = "DateTimeEnumTypeIndexed";
+			if (!HaveType(dataAccessor, typeName))
 			{
-				changes.Add(new AddTypeAction(isSecondDb, text, "datetime"));
+				changes.Add(new AddTypeAction(isSecondDb, typeName, "datetime"));
 			}
-			text = "GuidEnumTypeIndexed";
-			if (!HaveType(dataAccessor, text))
+			typeName = "GuidEnumTypeIndexed";
+			if (!HaveType(dataAccessor, typeName))
 			{
-				changes.Add(new AddTypeAction(isSecondDb, text, "uniqueidentifier"));
+				changes.Add(new AddTypeAction(isSecondDb, typeName, "uniqueidentifier"));
 			}
 		}
 
@@ -146,13 +146,13 @@ namespace Prisanix.Server.Database
 
 		protected override void AddIndex(DatabaseAccessor da, string tableName, IndexInfo index)
 		{
-			string text = (index.Clustered ? "IX" : "IND");
-			string text2 = "_";
+			string prefix = (index.Clustered ? "IX" : "IND");
+			string separator = "_";
 			Guid guid = Guid.NewGuid();
 			// A GUID suffix gives every new index a unique name, so it cannot collide with an
 			// existing index. Only the IX/IND prefix shows the clustered flag.
-			string text3 = text + text2 + guid.ToString().Replace("-", "_");
-			string sql = $"create {(index.Unique ? "unique " : string.Empty)}{(index.Clustered ? "clustered " : string.Empty)}index {text3} on {tableName} ({string.Join(", ", index.Fields.ToArray())})";
+			string indexName = prefix + separator + guid.ToString().Replace("-", "_");
+			string sql = $"create {(index.Unique ? "unique " : string.Empty)}{(index.Clustered ? "clustered " : string.Empty)}index {indexName} on {tableName} ({string.Join(", ", index.Fields.ToArray())})";
 			da.Execute(sql);
 		}
 
@@ -170,11 +170,11 @@ namespace Prisanix.Server.Database
 		protected override void DeletePrimaryKey(DatabaseAccessor da, string tableName)
 		{
 			string sql = "select name from sysobjects where xtype = 'PK' and parent_obj = object_id(@tableName)";
-			string text = DataConverter.ToString(da.ExecuteToOne(sql, tableName)["name"]);
+			string primaryKeyName = DataConverter.ToString(da.ExecuteToOne(sql, tableName)["name"]);
 			// A table with no primary key gives an empty name, and nothing is dropped.
-			if (!string.IsNullOrEmpty(text))
+			if (!string.IsNullOrEmpty(primaryKeyName))
 			{
-				sql = $"alter table {tableName} drop constraint [{text}]";
+				sql = $"alter table {tableName} drop constraint [{primaryKeyName}]";
 				da.Execute(sql);
 			}
 		}
@@ -183,15 +183,15 @@ namespace Prisanix.Server.Database
 		{
 			foreach (KeyValuePair<string, string> item in keyValue)
 			{
-				bool flag = !string.IsNullOrEmpty(colName);
+				bool hasColumn = !string.IsNullOrEmpty(colName);
 				// An empty or null column name targets the table-level property instead of a
 				// column.
-				string text = (flag ? ", 'column', @colName" : ", null, null");
-				string text2 = "@propName, @propValue, 'schema', @schema, 'table', @tblName";
+				string columnArguments = (hasColumn ? ", 'column', @colName" : ", null, null");
+				string propertyArguments = "@propName, @propValue, 'schema', @schema, 'table', @tblName";
 				// sp_addextendedproperty fails if the property already exists, and
 				// sp_updateextendedproperty fails if it does not. The existence check chooses the
 				// one that will succeed.
-				string sql = string.Format("if not exists(select * from fn_listextendedproperty(null, 'schema', @schema, 'table', @tblName{1}) where name = @propName)\r\n\t\t\t\tbegin\r\n\t\t\t\t\texec sys.sp_addextendedproperty {0}{1}\r\n\t\t\t\tend\r\n\t\t\t\telse\r\n\t\t\t\tbegin\r\n\t\t\t\t\texec sys.sp_updateextendedproperty {0}{1}\r\n\t\t\t\tend", text2, text);
+				string sql = string.Format("if not exists(select * from fn_listextendedproperty(null, 'schema', @schema, 'table', @tblName{1}) where name = @propName)\r\n\t\t\t\tbegin\r\n\t\t\t\t\texec sys.sp_addextendedproperty {0}{1}\r\n\t\t\t\tend\r\n\t\t\t\telse\r\n\t\t\t\tbegin\r\n\t\t\t\t\texec sys.sp_updateextendedproperty {0}{1}\r\n\t\t\t\tend", propertyArguments, columnArguments);
 				List<object> list = new List<object>
 				{
 					"@propName",
@@ -203,7 +203,7 @@ namespace Prisanix.Server.Database
 					"@tblName",
 					tblName
 				};
-				if (flag)
+				if (hasColumn)
 				{
 					list.Add("@colName");
 					list.Add(colName);
@@ -227,28 +227,28 @@ namespace Prisanix.Server.Database
 		private void UpdatePriceTriggers(RegisterMetadata metadata, bool isInsert)
 		{
 			DatabaseAccessor dataAccessor = GetDataAccessor(metadata.IsSecondDb);
-			string text = (isInsert ? "inserted" : "deleted");
+			string changedRows = (isInsert ? "inserted" : "deleted");
 			string viewTableName = metadata.ViewTableName;
-			string arg = metadata.TableName + "_" + text + "_handler";
-			string text2 = (isInsert ? "insert" : "delete");
+			string triggerName = metadata.TableName + "_" + changedRows + "_handler";
+			string triggerEvent = (isInsert ? "insert" : "delete");
 			// create trigger fails if a trigger with that name already exists, so the old one is
 			// dropped first. The name is fixed per table and per operation, so rebuilding replaces
 			// it.
-			string sql = $"if exists (select * from sys.triggers where name = '{arg}') drop trigger {arg}";
+			string sql = $"if exists (select * from sys.triggers where name = '{triggerName}') drop trigger {triggerName}";
 			dataAccessor.Execute(sql);
-			string[] array = metadata.DimensionFields.Select((Field x) => x.DbFieldName).ToArray();
-			string[] array2 = metadata.ResourceFields.Select((Field x) => x.DbFieldName).ToArray();
-			string arg2 = string.Join(", ", array);
-			string arg3 = string.Join(", ", array2);
+			string[] dimensionNames = metadata.DimensionFields.Select((Field x) => x.DbFieldName).ToArray();
+			string[] resourceNames = metadata.ResourceFields.Select((Field x) => x.DbFieldName).ToArray();
+			string dimensionList = string.Join(", ", dimensionNames);
+			string resourceList = string.Join(", ", resourceNames);
 			// A null dimension matches only a null variable, so rows with null dimensions can
 			// still be found and replaced.
-			string arg4 = string.Join(" and ", (from x in array
+			string dimensionFilter = string.Join(" and ", (from x in dimensionNames
 				select $"({x} = @{x} or ({x} is null and @{x} is null))").ToArray());
-			string arg5 = string.Join(Environment.NewLine, (from x in metadata.DimensionFields
+			string variableDeclarations = string.Join(Environment.NewLine, (from x in metadata.DimensionFields
 				select "declare @" + GetColumnSql(x, forDeclare: true, isRestReg: true, withDefault: false) + ";").ToArray());
-			string arg6 = string.Join(", ", (from x in array
+			string variableList = string.Join(", ", (from x in dimensionNames
 				select "@" + x).ToArray());
-			string arg7 = string.Join(" AND ", (from d in array
+			string dimensionJoin = string.Join(" AND ", (from d in dimensionNames
 				select $"(v1.{d} = v2.{d} OR v1.{d} IS NULL AND v2.{d} IS NULL)").ToArray());
 			// Builds an after-insert or after-delete trigger that keeps the latest-price table
 			// current. For each distinct dimension combination touched by the statement, the
@@ -256,7 +256,7 @@ namespace Prisanix.Server.Database
 			// DateTime. Max() over the resources picks one value when several rows share that
 			// date. The delete runs first, so a combination with no rows left ends up with no
 			// summary row.
-			sql = $"create trigger {arg} on {metadata.TableName} after {text2} as\r\nbegin\r\n\r\n\tdeclare changes cursor local fast_forward for\r\n\tselect {arg2} from {text} temp\r\n\tgroup by {arg2};\r\n\t{arg5}\r\n\topen changes;\r\n\tfetch next from changes into {arg6};\r\n\twhile @@fetch_status = 0 begin\r\n\t\tdelete from {viewTableName} where {arg4};\r\n\r\n\t\tinsert into {viewTableName} (MaxDate, {arg2}, {arg3}) \r\n\t\tselect MaxDate, {arg2}, {string.Join(", ", array2.Select((string f) => "Max(" + f + ")").ToArray())} from (\r\n\t\tselect v2.MaxDate, {string.Join(", ", array.Select((string f) => "v1." + f).ToArray())}, {arg3} from {metadata.TableName} v1 join\r\n\t\t(select Max(DateTime) as MaxDate, {arg2} from {metadata.TableName} where {arg4} \r\n\t\tgroup by {arg2}) v2 on v1.DateTime = v2.MaxDate AND {arg7}\r\n\t\t) t group by MaxDate, {arg2};\r\n\r\n\t\tfetch next from changes into {arg6};\r\n\tend;\r\n\tclose changes;\r\n\tdeallocate changes;\r\nend;";
+			sql = $"create trigger {triggerName} on {metadata.TableName} after {triggerEvent} as\r\nbegin\r\n\r\n\tdeclare changes cursor local fast_forward for\r\n\tselect {dimensionList} from {changedRows} temp\r\n\tgroup by {dimensionList};\r\n\t{variableDeclarations}\r\n\topen changes;\r\n\tfetch next from changes into {variableList};\r\n\twhile @@fetch_status = 0 begin\r\n\t\tdelete from {viewTableName} where {dimensionFilter};\r\n\r\n\t\tinsert into {viewTableName} (MaxDate, {dimensionList}, {resourceList}) \r\n\t\tselect MaxDate, {dimensionList}, {string.Join(", ", resourceNames.Select((string f) => "Max(" + f + ")").ToArray())} from (\r\n\t\tselect v2.MaxDate, {string.Join(", ", dimensionNames.Select((string f) => "v1." + f).ToArray())}, {resourceList} from {metadata.TableName} v1 join\r\n\t\t(select Max(DateTime) as MaxDate, {dimensionList} from {metadata.TableName} where {dimensionFilter} \r\n\t\tgroup by {dimensionList}) v2 on v1.DateTime = v2.MaxDate AND {dimensionJoin}\r\n\t\t) t group by MaxDate, {dimensionList};\r\n\r\n\t\tfetch next from changes into {variableList};\r\n\tend;\r\n\tclose changes;\r\n\tdeallocate changes;\r\nend;";
 			dataAccessor.Execute(sql);
 		}
 
@@ -265,115 +265,115 @@ namespace Prisanix.Server.Database
 			DatabaseAccessor dataAccessor = GetDataAccessor(metadata.IsSecondDb);
 			string srcName = (isInsert ? "inserted" : "deleted");
 			string dstName = metadata.ViewTableName;
-			string arg = metadata.TableName + "_" + srcName + "_handler";
-			string text = (isInsert ? "insert" : "delete");
-			string sql = $"if exists (select * from sys.triggers where name = '{arg}') drop trigger {arg}";
+			string triggerName = metadata.TableName + "_" + srcName + "_handler";
+			string triggerEvent = (isInsert ? "insert" : "delete");
+			string sql = $"if exists (select * from sys.triggers where name = '{triggerName}') drop trigger {triggerName}";
 			dataAccessor.Execute(sql);
-			// Dimensions come before resources. The declare list and the fetch list both depend on
+			// Dimensions come before resources. The declare cursorFields and the fetch cursorFields both depend on
 			// this order.
-			List<Field> list = metadata.DimensionFields.Concat(metadata.ResourceFields).ToList();
-			List<string> list2 = metadata.DimensionFields.Select((Field x) => x.DbFieldName).ToList();
-			List<string> list3 = metadata.ResourceFields.Select((Field x) => x.DbFieldName).ToList();
-			string arg2 = string.Join(", ", list2.ToArray());
-			string arg3 = string.Join(", ", list3.ToArray());
-			string arg4 = string.Join(", ", (from x in list3
+			List<Field> cursorFields = metadata.DimensionFields.Concat(metadata.ResourceFields).ToList();
+			List<string> dimensionNames = metadata.DimensionFields.Select((Field x) => x.DbFieldName).ToList();
+			List<string> resourceNames = metadata.ResourceFields.Select((Field x) => x.DbFieldName).ToList();
+			string dimensionList = string.Join(", ", dimensionNames.ToArray());
+			string resourceList = string.Join(", ", resourceNames.ToArray());
+			string resourceSums = string.Join(", ", (from x in resourceNames
 				select $"sum({x}) as {x}").ToArray());
-			string arg5 = string.Join(", ", (from x in list2
+			string changedDimensions = string.Join(", ", (from x in dimensionNames
 				select srcName + "." + x).ToArray());
-			string arg6 = string.Join(", ", (from x in list3
+			string changedResourceSums = string.Join(", ", (from x in resourceNames
 				select $"{(isInsert ? string.Empty : "-")}sum(isnull({srcName}.{x}, 0)) as {x}").ToArray());
-			string arg7 = string.Join(", ", (from x in list2
+			string viewDimensions = string.Join(", ", (from x in dimensionNames
 				select dstName + "." + x).ToArray());
-			string arg8 = string.Join(", ", (from x in list3
+			string viewResourceSums = string.Join(", ", (from x in resourceNames
 				select $"sum(isnull({dstName}.{x}, 0)) as {x}").ToArray());
 			// Equality is written so that two nulls count as equal. Plain '=' would never match a
 			// null dimension, and that row would be duplicated on the next change.
-			string arg9 = string.Join(" and ", (from x in list2
+			string changedRowMatch = string.Join(" and ", (from x in dimensionNames
 				select $"({srcName}.{x} = {dstName}.{x} or ({srcName}.{x} is null and {dstName}.{x} is null))").ToArray());
-			string arg10 = string.Join(" and ", (from x in list2
+			string dimensionFilter = string.Join(" and ", (from x in dimensionNames
 				select $"({x} = @{x} or ({x} is null and @{x} is null))").ToArray());
-			string arg11 = string.Join(Environment.NewLine, (from x in list
+			string variableDeclarations = string.Join(Environment.NewLine, (from x in cursorFields
 				select "declare @" + GetColumnSql(x, forDeclare: true, isRestReg: true, withDefault: false) + ";").ToArray());
-			string arg12 = string.Join(", ", (from x in list
+			string variableList = string.Join(", ", (from x in cursorFields
 				select "@" + x.DbFieldName).ToArray());
-			string arg13 = string.Join(" and ", (from x in list3
+			string allResourcesZero = string.Join(" and ", (from x in resourceNames
 				select "@" + x + " = 0").ToArray());
-			string arg14 = string.Join(", ", (from x in list3
+			string resourceAssignments = string.Join(", ", (from x in resourceNames
 				select $"{x} = @{x}").ToArray());
 			// The cursor reads the new totals. These are the statement's own sums (negated for
 			// deletes) added to the current summary sums for the same dimension combinations.
 			// Example: a summary row of 10 plus an insert of 5 gives 15, and then deleting 15
 			// gives 0. A row whose resources are all zero is removed. Otherwise it is updated, and
 			// it is inserted when the update matched no row.
-			sql = ((list2.Count != 0) ? $"create trigger {arg} on {metadata.TableName} after {text} as\r\nbegin\r\n\tdeclare changes cursor local fast_forward for\r\n\tselect {arg2}, {arg4} from\r\n\t(\r\n\t\tselect {arg5}, {arg6} from {srcName}\r\n\t\tgroup by {arg5}\r\n\t\tunion all\r\n\t\tselect {arg7}, {arg8} from {dstName} where exists\r\n\t\t(\r\n\t\t\tselect * from {srcName} where {arg9}\r\n\t\t)\r\n\t\tgroup by {arg7}\r\n\t) temp\r\n\tgroup by {arg2};\r\n\t{arg11}\r\n\topen changes;\r\n\tfetch next from changes into {arg12};\r\n\twhile @@fetch_status = 0 begin\r\n\t\tif {arg13}\r\n\t\tbegin\r\n\t\t\tdelete from {dstName} where {arg10};\r\n\t\tend;\r\n\t\telse\r\n\t\tbegin\r\n\t\t\tupdate {dstName} set {arg14} where {arg10};\r\n\t\t\tif @@rowcount = 0\r\n\t\t\tbegin\r\n\t\t\t\tinsert into {dstName} ({arg2}, {arg3}) values ({arg12});\r\n\t\t\tend;\r\n\t\tend;\r\n\t\tfetch next from changes into {arg12};\r\n\tend;\r\n\tclose changes;\r\n\tdeallocate changes;\r\nend;" : $"create trigger {arg} on {metadata.TableName} after {text} as\r\nbegin\r\n\tdeclare changes cursor local fast_forward for\r\n\tselect {arg4} from\r\n\t(\r\n\t\tselect {arg6} from {srcName}\r\n\t\tunion all\r\n\t\tselect {arg8} from {dstName} where exists\r\n\t\t(\r\n\t\t\tselect * from {srcName}\r\n\t\t)\r\n\t) temp\r\n\t{arg11}\r\n\topen changes;\r\n\tfetch next from changes into {arg12};\r\n\twhile @@fetch_status = 0 begin\r\n\t\tif {arg13}\r\n\t\tbegin\r\n\t\t\tdelete from {dstName};\r\n\t\tend;\r\n\t\telse\r\n\t\tbegin\r\n\t\t\tupdate {dstName} set {arg14};\r\n\t\t\tif @@rowcount = 0\r\n\t\t\tbegin\r\n\t\t\t\tinsert into {dstName} ({arg3}) values ({arg12});\r\n\t\t\tend;\r\n\t\tend;\r\n\t\tfetch next from changes into {arg12};\r\n\tend;\r\n\tclose changes;\r\n\tdeallocate changes;\r\nend;");
+			sql = ((dimensionNames.Count != 0) ? $"create trigger {triggerName} on {metadata.TableName} after {triggerEvent} as\r\nbegin\r\n\tdeclare changes cursor local fast_forward for\r\n\tselect {dimensionList}, {resourceSums} from\r\n\t(\r\n\t\tselect {changedDimensions}, {changedResourceSums} from {srcName}\r\n\t\tgroup by {changedDimensions}\r\n\t\tunion all\r\n\t\tselect {viewDimensions}, {viewResourceSums} from {dstName} where exists\r\n\t\t(\r\n\t\t\tselect * from {srcName} where {changedRowMatch}\r\n\t\t)\r\n\t\tgroup by {viewDimensions}\r\n\t) temp\r\n\tgroup by {dimensionList};\r\n\t{variableDeclarations}\r\n\topen changes;\r\n\tfetch next from changes into {variableList};\r\n\twhile @@fetch_status = 0 begin\r\n\t\tif {allResourcesZero}\r\n\t\tbegin\r\n\t\t\tdelete from {dstName} where {dimensionFilter};\r\n\t\tend;\r\n\t\telse\r\n\t\tbegin\r\n\t\t\tupdate {dstName} set {resourceAssignments} where {dimensionFilter};\r\n\t\t\tif @@rowcount = 0\r\n\t\t\tbegin\r\n\t\t\t\tinsert into {dstName} ({dimensionList}, {resourceList}) values ({variableList});\r\n\t\t\tend;\r\n\t\tend;\r\n\t\tfetch next from changes into {variableList};\r\n\tend;\r\n\tclose changes;\r\n\tdeallocate changes;\r\nend;" : $"create trigger {triggerName} on {metadata.TableName} after {triggerEvent} as\r\nbegin\r\n\tdeclare changes cursor local fast_forward for\r\n\tselect {resourceSums} from\r\n\t(\r\n\t\tselect {changedResourceSums} from {srcName}\r\n\t\tunion all\r\n\t\tselect {viewResourceSums} from {dstName} where exists\r\n\t\t(\r\n\t\t\tselect * from {srcName}\r\n\t\t)\r\n\t) temp\r\n\t{variableDeclarations}\r\n\topen changes;\r\n\tfetch next from changes into {variableList};\r\n\twhile @@fetch_status = 0 begin\r\n\t\tif {allResourcesZero}\r\n\t\tbegin\r\n\t\t\tdelete from {dstName};\r\n\t\tend;\r\n\t\telse\r\n\t\tbegin\r\n\t\t\tupdate {dstName} set {resourceAssignments};\r\n\t\t\tif @@rowcount = 0\r\n\t\t\tbegin\r\n\t\t\t\tinsert into {dstName} ({resourceList}) values ({variableList});\r\n\t\t\tend;\r\n\t\tend;\r\n\t\tfetch next from changes into {variableList};\r\n\tend;\r\n\tclose changes;\r\n\tdeallocate changes;\r\nend;");
 			dataAccessor.Execute(sql);
 		}
 
 		public override string GetColumnSql(Field field, bool isRestReg, bool forDeclare, bool withDefault)
 		{
-			string text;
+			string sqlType;
 			switch (field.TypeId)
 			{
 			case FieldTypeId.Byte:
-				text = "tinyint";
+				sqlType = "tinyint";
 				break;
 			case FieldTypeId.Int64:
-				text = "bigint";
+				sqlType = "bigint";
 				break;
 			case FieldTypeId.Boolean:
-				text = "bit";
+				sqlType = "bit";
 				break;
 			case FieldTypeId.Int16:
-				text = "smallint";
+				sqlType = "smallint";
 				break;
 			case FieldTypeId.Int32:
 			case FieldTypeId.Domain:
 			case FieldTypeId.Bitmap:
-				text = "int";
+				sqlType = "int";
 				break;
 			case FieldTypeId.Decimal:
 			{
-				DecimalField obj2 = (DecimalField)field;
+				DecimalField decimalField = (DecimalField)field;
 				// Balance registers always use precision 38. Their columns hold running sums, and
 				// the field's own precision could overflow. The scale is kept.
-				text = $"decimal({(isRestReg ? 38 : obj2.Precision)}, {obj2.Scale})";
+				sqlType = $"decimal({(isRestReg ? 38 : decimalField.Precision)}, {decimalField.Scale})";
 				break;
 			}
 			case FieldTypeId.DateTime:
-				text = "datetime";
+				sqlType = "datetime";
 				break;
 			case FieldTypeId.String:
 			{
 				int maxLength = ((StringField)field).MaxLength;
 				// A length of zero or less maps to varchar(max).
-				text = ((maxLength <= 0) ? "varchar(max)" : $"varchar({maxLength})");
+				sqlType = ((maxLength <= 0) ? "varchar(max)" : $"varchar({maxLength})");
 				break;
 			}
 			case FieldTypeId.Binary:
 			{
 				int maxLength = ((BinaryField)field).MaxLength;
-				text = ((maxLength == 0) ? "varbinary(max)" : $"varbinary({maxLength})");
+				sqlType = ((maxLength == 0) ? "varbinary(max)" : $"varbinary({maxLength})");
 				break;
 			}
 			case FieldTypeId.LinkToDictionary:
 			case FieldTypeId.DataSource:
 			case FieldTypeId.File:
-				text = "uniqueidentifier";
+				sqlType = "uniqueidentifier";
 				break;
 			default:
 				throw new PrisanixException($"Unknow field type: name = {field.FieldName}, type = {field.TypeId}");
 			}
-			string text2 = field.DbFieldName + " " + text;
+			string columnSql = field.DbFieldName + " " + sqlType;
 			// Declarations of T-SQL variables take no null/not null or default clause.
 			if (!forDeclare)
 			{
-				text2 += (field.AllowNull ? " null" : " not null");
+				columnSql += (field.AllowNull ? " null" : " not null");
 				if (withDefault && IsDefConstrRequired(field))
 				{
-					text2 += " default 0";
+					columnSql += " default 0";
 				}
 			}
-			return text2;
+			return columnSql;
 		}
 
 		protected override string GetUpdateColumnSql(BaseMetadata metadata, Field field)
