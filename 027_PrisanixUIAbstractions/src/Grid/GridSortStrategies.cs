@@ -56,7 +56,7 @@ namespace Prisanix.UI.Abstractions.Grid
             {
                 // BaseObject values are read through its indexer instead of by reflection.
                 if (o is BaseObject bo)
-                    return ((object)bo[fieldName])?.ToString() ?? string.Empty;
+                    return bo[fieldName]?.ToString() ?? string.Empty;
                 var pi = o?.GetType().GetProperty(fieldName);
                 var value = pi?.GetValue(o, null);
                 return value?.ToString() ?? string.Empty;

@@ -105,7 +105,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
             Renderer = new Office2013OrbRenderer(this);
             // Builds a regular-style copy of the current font; the text measurements below in
             // MeasureLargeButtonHeight and EnsurePanelCaptionHeight use this font.
-            Font = new Font(Font.FontFamily, (float) Font.Size, FontStyle.Regular, Font.Unit);
+            Font = new Font(Font.FontFamily, Font.Size, FontStyle.Regular, Font.Unit);
 
             // Interfaces must be loaded before the menus and tabs are built, because every Init
             // method and IsRibbonInvisible read _interfaces; reading it earlier throws on the null
