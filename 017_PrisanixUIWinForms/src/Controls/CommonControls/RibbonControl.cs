@@ -827,7 +827,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
         /// </summary>
         private int MeasureLargeButtonHeight()
         {
-            var glyphSize = DpiHelper.TranslateHeight(32);
+            var glyphSize = DpiHelper.TranslateHeight(RibbonLargeIconSize);
             int lineHeight;
 
             using (var g = CreateGraphics())
