@@ -136,7 +136,7 @@ namespace Prisanix.UI.WinForms.Controls
           // Only the first column of each sheet row is read, and codes that are not positive are
           // skipped. Each file is handled separately, so a failing file is logged and the
           // remaining files are still processed.
-          int[] codes = ExcelHelper.ReadExcelFile(f).Rows.Cast<DataRow>().Select(row => ((DataRow)row)[0].ToInt32()).Where(c => c > 0).ToArray();
+          int[] codes = ExcelHelper.ReadExcelFile(f).Rows.Cast<DataRow>().Select(row => row[0].ToInt32()).Where(c => c > 0).ToArray();
           AddElementsAndRefresh(codes);
         }
         catch (Exception ex)
@@ -238,7 +238,7 @@ namespace Prisanix.UI.WinForms.Controls
       DataTable table = ExcelHelper.SelectAndReadExcelFile();
       if (table != null)
       {
-        int[] codes = table.Rows.Cast<DataRow>().Select(row => ((DataRow)row)[0].ToInt32()).Where(c => c > 0).ToArray();
+        int[] codes = table.Rows.Cast<DataRow>().Select(row => row[0].ToInt32()).Where(c => c > 0).ToArray();
         AddElementsAndRefresh(codes);
       }
     }
