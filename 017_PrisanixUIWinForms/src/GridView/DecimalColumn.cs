@@ -167,8 +167,7 @@ namespace Prisanix.UI.WinForms.GridView
 				var wg = Host.Tag as BaseControlAdapter;
 				if (wg != null)
 				{
-					int val = DataConverter.ToInt32(wg.GetValueOrRunExpression(DecimalScaleFromContext));
-					calc.DecimalScale = val;
+					calc.DecimalScale = DataConverter.ToInt32(wg.GetValueOrRunExpression(DecimalScaleFromContext));
 				}
 			}
 

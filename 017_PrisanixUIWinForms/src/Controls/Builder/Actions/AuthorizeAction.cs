@@ -58,8 +58,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Actions
 			else if (markersObj is bool)
 			{
 				// A boolean result from the expression decides directly. Any other type denies.
-				var m = (bool) markersObj;
-				result = m;
+				result = (bool) markersObj;
 			}
 
 			return result;

@@ -154,8 +154,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
                   {
                     // An unknown code gives FirstOrDefault null, IndexOf returns -1, and the
                     // selection is cleared.
-                    var index = _dictList.IndexOf(_dictList.FirstOrDefault(i => i.Code == Convert.ToInt32(v)));
-                    Control.SelectedIndex = index;
+                    Control.SelectedIndex = _dictList.IndexOf(_dictList.FirstOrDefault(i => i.Code == Convert.ToInt32(v)));
                   }
                   else
                   {

@@ -82,8 +82,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
                     {
                         // Convert.ToDateTime turns null into DateTime.MinValue and throws on text
                         // it cannot parse.
-                        DateTime startDateTime = Convert.ToDateTime(v);
-                        Control.StartDateTime = startDateTime;
+                        Control.StartDateTime = Convert.ToDateTime(v);
                     }
                 }
                 else if (p == EndValueProperty)
@@ -94,8 +93,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Adapters
                     }
                     else
                     {
-                        DateTime endDateTime = Convert.ToDateTime(v);
-                        Control.EndDateTime = endDateTime;
+                        Control.EndDateTime = Convert.ToDateTime(v);
                     }
                 }
                 else
