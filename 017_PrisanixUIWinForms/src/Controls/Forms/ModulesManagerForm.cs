@@ -74,7 +74,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 
         public KAppContext AppContext { get; set; }
 
-        private KAppContext Context2 => AppContext ?? KApp.Context;
+        private KAppContext EffectiveContext => AppContext ?? KApp.Context;
 
         /// <summary>The modules shown.</summary>
         public IReadOnlyList<ModuleInfo> Modules => _modules;
@@ -209,12 +209,12 @@ namespace Prisanix.UI.WinForms.Controls.Forms
             }
             try
             {
-                byte[] data = await Context2.Modules.TryGetModule(module.Id);
-                Context2.Modules.InstallModule(new Module(module.Id, module.Name, module.Description, module.VersionForUpdate, Guid.NewGuid()), data);
+                byte[] data = await EffectiveContext.Modules.TryGetModule(module.Id);
+                EffectiveContext.Modules.InstallModule(new Module(module.Id, module.Name, module.Description, module.VersionForUpdate, Guid.NewGuid()), data);
             }
             catch (Exception ex)
             {
-                Context2.Log?.WriteError(ex);
+                EffectiveContext.Log?.WriteError(ex);
                 UiServices.Current.Dialogs.ShowError(ex.Message);
                 return;
             }
@@ -249,7 +249,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                     using (var reader = new StreamReader(manifest.Open()))
                         info = JsonConvert.DeserializeObject<RemoteModuleInfo>(reader.ReadToEnd());
                 }
-                Context2.Modules.InstallModule(new Module(info.Id, info.Name, info.Description, info.Version, Guid.NewGuid()), data);
+                EffectiveContext.Modules.InstallModule(new Module(info.Id, info.Name, info.Description, info.Version, Guid.NewGuid()), data);
             }
             catch (Exception ex)
             {
@@ -269,7 +269,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                 return;
             try
             {
-                Context2.Modules.UnInstallModule(module.Id);
+                EffectiveContext.Modules.UnInstallModule(module.Id);
             }
             catch (Exception ex)
             {

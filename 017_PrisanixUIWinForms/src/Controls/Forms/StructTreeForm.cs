@@ -41,7 +41,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
 
         public KAppContext AppContext { get; set; }
 
-        private KAppContext Context2 => AppContext ?? KApp.Context;
+        private KAppContext EffectiveContext => AppContext ?? KApp.Context;
 
         /// <summary>The names of the units shown, each with the names of its parents before it.</summary>
         public string[] UnitPaths => Walk(_rootNode).Where(n => n != _rootNode).Select(n => n.FullPath).ToArray();
@@ -61,14 +61,14 @@ namespace Prisanix.UI.WinForms.Controls.Forms
         /// <summary>Rebuilds the tree from the repository and selects the unit with the given code.</summary>
         private void RefreshTree(Guid? selected = null)
         {
-            var query = new QueryCriteria(Context2.Metadata.OrgStructs.ObjectName)
+            var query = new QueryCriteria(EffectiveContext.Metadata.OrgStructs.ObjectName)
                 .Select("Code")
                 .Select("Name")
                 .Select("Parent")
                 .Select("IsCurrent")
                 .Where("(Deleted IS NULL OR Deleted <> @Deleted)", true)
                 .OrderBy("Name");
-            QueryResult result = Context2.Repository.ExecuteQuery(query);
+            QueryResult result = EffectiveContext.Repository.ExecuteQuery(query);
             var rows = new List<(Guid Code, Guid? Parent, string Name, bool IsCurrent)>();
             result.ToBegin();
             while (result.Read())
@@ -126,7 +126,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
         {
             if (!_addButton.Enabled)
                 return;
-            OrgStructObject unit = Context2.Repository.CreateOrgStruct();
+            OrgStructObject unit = EffectiveContext.Repository.CreateOrgStruct();
             if (SelectedCode != null)
                 unit.Parent = SelectedCode;
             if (EditUnit(unit))
@@ -137,7 +137,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
         {
             if (SelectedCode == null)
                 return;
-            OrgStructObject unit = Context2.Repository.GetOrgStruct(SelectedCode.Value);
+            OrgStructObject unit = EffectiveContext.Repository.GetOrgStruct(SelectedCode.Value);
             if (EditUnit(unit))
                 RefreshTree(unit.Code);
         }
@@ -167,7 +167,7 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                     return false;
                 unit.Name = nameTextBox.Text.Trim();
                 unit.IsCurrent = currentCheckBox.Checked;
-                Context2.Repository.SaveChanges(unit);
+                EffectiveContext.Repository.SaveChanges(unit);
                 return true;
             }
         }
@@ -178,9 +178,9 @@ namespace Prisanix.UI.WinForms.Controls.Forms
                 return;
             if (!Abstractions.UiServices.Current.Dialogs.Confirm(LocalHelper.GetLocalString("#OrgStruct/DeleteQuestion"), LocalHelper.GetLocalString("#Delete")))
                 return;
-            OrgStructObject unit = Context2.Repository.GetOrgStruct(SelectedCode.Value);
+            OrgStructObject unit = EffectiveContext.Repository.GetOrgStruct(SelectedCode.Value);
             unit.Deleted = true;
-            Context2.Repository.SaveChanges(unit);
+            EffectiveContext.Repository.SaveChanges(unit);
             RefreshTree();
         }
     }
