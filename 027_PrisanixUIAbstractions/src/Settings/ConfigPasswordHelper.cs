@@ -28,7 +28,7 @@ namespace Prisanix.UI.Abstractions.Settings
 
 			using (MemoryStream stream = new MemoryStream(buffer))
 			using (CryptoStream stream2 = new CryptoStream(stream, rijndaelManaged.CreateDecryptor(), CryptoStreamMode.Read))
-			using (StreamReader streamReader = new StreamReader((Stream)stream2))
+			using (StreamReader streamReader = new StreamReader(stream2))
 				return streamReader.ReadToEnd();
 		}
 	}
