@@ -27,8 +27,8 @@ namespace Prisanix.UI.Abstractions.Settings
 			rijndaelManaged.IV = Convert.FromBase64String(Setting("PRISANIX_CONFIG_IV", "<base64-encoded-128-bit-iv>"));
 
 			using (MemoryStream stream = new MemoryStream(buffer))
-			using (CryptoStream stream2 = new CryptoStream(stream, rijndaelManaged.CreateDecryptor(), CryptoStreamMode.Read))
-			using (StreamReader streamReader = new StreamReader(stream2))
+			using (CryptoStream cryptoStream = new CryptoStream(stream, rijndaelManaged.CreateDecryptor(), CryptoStreamMode.Read))
+			using (StreamReader streamReader = new StreamReader(cryptoStream))
 				return streamReader.ReadToEnd();
 		}
 	}
