@@ -364,19 +364,19 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
                     // the context menu.
                     if (controlMetadata.Host == "Reports")
                     {
-                        var control2 = ControlsFactory.CreateControl(controlMetadata, adapter.FormContext, adapter);
-                        adapter.Children.Add(control2);
-                        var childControl2 = control2.GetControl() as ToolStripItem;
+                        var menuControl = ControlsFactory.CreateControl(controlMetadata, adapter.FormContext, adapter);
+                        adapter.Children.Add(menuControl);
+                        var menuChildControl = menuControl.GetControl() as ToolStripItem;
                         _reportsButton.DropDownItems.Add(childControl);
-                        _repotsMenu.DropDownItems.Add(childControl2);
+                        _repotsMenu.DropDownItems.Add(menuChildControl);
                     }
                     else if (controlMetadata.Host == "Tools")
                     {
-                        var control2 = ControlsFactory.CreateControl(controlMetadata, adapter.FormContext, adapter);
-                        adapter.Children.Add(control2);
-                        var childControl2 = control2.GetControl() as ToolStripItem;
+                        var menuControl = ControlsFactory.CreateControl(controlMetadata, adapter.FormContext, adapter);
+                        adapter.Children.Add(menuControl);
+                        var menuChildControl = menuControl.GetControl() as ToolStripItem;
                         _toolsButton.DropDownItems.Add(childControl);
-                        _toolsMenu.DropDownItems.Add(childControl2);
+                        _toolsMenu.DropDownItems.Add(menuChildControl);
                     } else
                     {
                         _toolBar.Items.Add(childControl);
@@ -1096,23 +1096,23 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
                         }
                     }
 
-                    var context2 = BaseForm.Context;
-                    context2["NoTree"] = noTree;
-                    context2["SortBy"] = sortField;
-                    context2["SortAsc"] = sortAsc;
+                    var formContext = BaseForm.Context;
+                    formContext["NoTree"] = noTree;
+                    formContext["SortBy"] = sortField;
+                    formContext["SortAsc"] = sortAsc;
 
                     var currentParent = GetCurrentParent();
                     if (currentParent != null)
                     {
-                        context2["Parent"] = currentParent.Code;
+                        formContext["Parent"] = currentParent.Code;
                     }
                     else
                     {
-                        context2["Parent"] = 0;
+                        formContext["Parent"] = 0;
                     }
-                    context2["UseGrouping"] = UseGrouping;
-                    context2["DictionaryListControl"].SetValue(_controlMetadata.Clone());
-                    context2["VisibleColumns"].SetValue(_gridView.VisibleColumns.Select(c => c.FieldName).ToArray());
+                    formContext["UseGrouping"] = UseGrouping;
+                    formContext["DictionaryListControl"].SetValue(_controlMetadata.Clone());
+                    formContext["VisibleColumns"].SetValue(_gridView.VisibleColumns.Select(c => c.FieldName).ToArray());
                     AddFilter(context);
                     var request = new Builder.AsyncFormRequest(KApp.Context, BaseForm);
                     // The request id travels with the call and comes back in the callback. The
