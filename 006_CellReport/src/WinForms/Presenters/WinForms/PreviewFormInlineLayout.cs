@@ -6,7 +6,7 @@ using CellReport.WinForms.Properties;
 
 namespace CellReport.WinForms.Presenters.WinForms
 {
-   public class PreviewForm2 : Form
+   public class PreviewFormInlineLayout : Form
    {
       private PrintPresenter _presenter;
       private System.ComponentModel.IContainer components;
@@ -24,7 +24,7 @@ namespace CellReport.WinForms.Presenters.WinForms
       private ToolStripSeparator toolStripSeparator2;
       private ComboBox _scaleComboBox = new ComboBox();
 
-      public PreviewForm2()
+      public PreviewFormInlineLayout()
       {
          InitializeComponent();
 
@@ -308,14 +308,14 @@ namespace CellReport.WinForms.Presenters.WinForms
          _previewControl.Size = new Size(800, 425);
          _previewControl.TabIndex = 6;
          // 
-         // PreviewForm2
+         // PreviewFormInlineLayout
          // 
          AutoScaleDimensions = new SizeF(6F, 13F);
          AutoScaleMode = AutoScaleMode.Font;
          ClientSize = new Size(800, 450);
          Controls.Add(_previewControl);
          Controls.Add(_previewToolStrip);
-         Name = "PreviewForm2";
+         Name = "PreviewFormInlineLayout";
          Text = "Предварительный просмотр";
          WindowState = FormWindowState.Maximized;
          _previewToolStrip.ResumeLayout(false);
