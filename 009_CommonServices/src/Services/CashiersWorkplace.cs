@@ -269,8 +269,7 @@ namespace CommonServices.Services
 
         private List<KDataRow> GetMarkingTable()
         {
-            var list = Context["MarkingTable"].GetValue() as List<KDataRow> ?? new List<KDataRow>();
-            return list;
+            return Context["MarkingTable"].GetValue() as List<KDataRow> ?? new List<KDataRow>();
         }
 
         private void SetMarkingTable(List<KDataRow> rows)

@@ -424,8 +424,7 @@ namespace CellReport.Core.Expressions
                 if (cell != null && cell.Content != null && !cells.Contains(cell))
                 {
                     cells.Add(cell);
-                    var total = cell.Content.GetParams().Where(p => p.Name == ParamName).Sum(p => Convert.ToDecimal(p.Value, CultureInfo.InvariantCulture));
-                    return total;
+                    return cell.Content.GetParams().Where(p => p.Name == ParamName).Sum(p => Convert.ToDecimal(p.Value, CultureInfo.InvariantCulture));
                 }
                 return 0;
             };
