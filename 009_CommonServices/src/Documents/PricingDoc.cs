@@ -479,7 +479,7 @@ namespace CommonServices.Documents
             // Rounds to the nearest multiple of the step, with halves rounded away from zero. For
             // example, 123.4 with step 5 gives 24.68 steps, which rounds to 25 and returns 125.
             var roundedCount = (int)decimal.Round(price / roundValue, 0, MidpointRounding.AwayFromZero);
-            return ((decimal)roundedCount) * roundValue + 0.00m;
+            return roundedCount * roundValue + 0.00m;
         }
 
         #endregion

@@ -289,7 +289,7 @@ namespace CellReport.Presenters.Skia
             {
                 // Each label is centred in its category slot. For example, with 4 categories the
                 // first sits at t = 0.125.
-                float t = ((float)i + 0.5f) / catCount;
+                float t = (i + 0.5f) / catCount;
                 var label = categories[i];
                 if (string.IsNullOrEmpty(label)) continue;
 

@@ -114,10 +114,10 @@ namespace CellReport.Presenters.WinForms
                 if (setup.ShowDialog() == DialogResult.OK)
                 {
                     Manager.PrintSettings.Landscape = doc.DefaultPageSettings.Landscape;
-                    Manager.PrintSettings.Margins = new Margins(UnitsConverter.ConvertValue((float)doc.DefaultPageSettings.Margins.Left, GraphicsUnit.Display, GraphicsUnit.Millimeter),
-                    UnitsConverter.ConvertValue((float)doc.DefaultPageSettings.Margins.Right, GraphicsUnit.Display, GraphicsUnit.Millimeter),
-                    UnitsConverter.ConvertValue((float)doc.DefaultPageSettings.Margins.Top, GraphicsUnit.Display, GraphicsUnit.Millimeter),
-                    UnitsConverter.ConvertValue((float)doc.DefaultPageSettings.Margins.Bottom, GraphicsUnit.Display, GraphicsUnit.Millimeter));
+                    Manager.PrintSettings.Margins = new Margins(UnitsConverter.ConvertValue(doc.DefaultPageSettings.Margins.Left, GraphicsUnit.Display, GraphicsUnit.Millimeter),
+                    UnitsConverter.ConvertValue(doc.DefaultPageSettings.Margins.Right, GraphicsUnit.Display, GraphicsUnit.Millimeter),
+                    UnitsConverter.ConvertValue(doc.DefaultPageSettings.Margins.Top, GraphicsUnit.Display, GraphicsUnit.Millimeter),
+                    UnitsConverter.ConvertValue(doc.DefaultPageSettings.Margins.Bottom, GraphicsUnit.Display, GraphicsUnit.Millimeter));
                 }
             }
         }

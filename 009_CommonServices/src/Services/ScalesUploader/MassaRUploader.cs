@@ -78,8 +78,8 @@ namespace CommonServices.Services.ScalesUploader
                 writer.Write((byte)data.Length);
                 writer.Write(data);
 
-                WriteString(writer, (int)(250), item.Name);
-                WriteStrings(writer, (int)(1000), GetLines(item.Ingredients));
+                WriteString(writer, 250, item.Name);
+                WriteStrings(writer, 1000, GetLines(item.Ingredients));
             });
         }
 
