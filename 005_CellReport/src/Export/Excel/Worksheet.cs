@@ -270,8 +270,8 @@ namespace CellReport.Export.Excel
 
                 // The barcode is rendered at 96 DPI at the full cell size, including spanned
                 // columns and rows.
-                int width = (int)UnitsConverter.ConvertValue(size.Width, GraphicsUnit.Millimeter, GraphicsUnit.Pixel, 96f);
-                int height = (int)UnitsConverter.ConvertValue(size.Height, GraphicsUnit.Millimeter, GraphicsUnit.Pixel, 96f);
+                int width = (int)UnitsConverter.ConvertValue(size.Width, GraphicsUnit.Millimeter, GraphicsUnit.Pixel, ExcelExporter.ImageDpi);
+                int height = (int)UnitsConverter.ConvertValue(size.Height, GraphicsUnit.Millimeter, GraphicsUnit.Pixel, ExcelExporter.ImageDpi);
 
                 var barCode = (BarCodeContent)content;
                 Action<object> action = context =>
