@@ -70,9 +70,9 @@ namespace CommonServices.Documents
         [ServiceMethod]
         public void CalcTotalDiscounts(out decimal totalDiscounts)
         {
-            // Tables[2] is read by index, not by table name. Bonuses are cast to int, so any
+            // The discounts table is read by index, not by name. Bonuses are cast to int, so any
             // fractional part is dropped before the discount rows' sums are added.
-            totalDiscounts = (int)Context.DocObject["Бонусы"] + Context.DocObject.Tables[2].CreateIterator().AsEnumerable().Sum(t => (decimal)t["Сумма"]);
+            totalDiscounts = (int)Context.DocObject["Бонусы"] + Context.DocObject.Tables[(int)D4_Receipt.TableName.GoodsDiscounts].CreateIterator().AsEnumerable().Sum(t => (decimal)t["Сумма"]);
         }
 
         [ServiceMethod]
@@ -158,7 +158,7 @@ namespace CommonServices.Documents
         {
             var tbl = Context.DocObject.Tables[(int)D4_Receipt.TableName.Payments];
             tbl.Add();
-            tbl["Тип оплаты"] = 0;
+            tbl["Тип оплаты"] = (int)PayTypes.Cash;
             tbl["Сумма"] = paySum;
             CalcPaySum(out decimal difSum);
             // After the new row, any overpayment is added as a second row with a negative sum, so
@@ -167,7 +167,7 @@ namespace CommonServices.Documents
             if (difSum < 0)
             {
                 tbl.Add();
-                tbl["Тип оплаты"] = 0;
+                tbl["Тип оплаты"] = (int)PayTypes.Cash;
                 tbl["Сумма"] = difSum;
             }
         }
@@ -229,13 +229,12 @@ namespace CommonServices.Documents
             var doc = Context.DocObject;
             if (doc.Status == DocumentStatus.Registered)
                 return;
-            // Tables[1] is taken to be the payments table; with no payment rows, the whole amount
-            // is posted as cash.
-            if (doc.Tables[1].Count == 0)
+            // With no payment rows, the whole amount is posted as cash.
+            if (doc.Tables[(int)D4_Receipt.TableName.Payments].Count == 0)
             {
-                doc.Tables[1].Add();
-                doc.Tables[1]["Тип оплаты"] = (int)PayTypes.Cash;
-                doc.Tables[1]["Сумма"] = doc.Amount;
+                doc.Tables[(int)D4_Receipt.TableName.Payments].Add();
+                doc.Tables[(int)D4_Receipt.TableName.Payments]["Тип оплаты"] = (int)PayTypes.Cash;
+                doc.Tables[(int)D4_Receipt.TableName.Payments]["Сумма"] = doc.Amount;
             }
         }
 

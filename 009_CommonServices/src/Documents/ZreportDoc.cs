@@ -124,7 +124,7 @@ namespace CommonServices.Documents
 
             // Добавляем строки в табличную часть Товары
 
-            QueryResult queryResult = ExecuteQuery(selects.Clone().Where("[Операция] = @sale", 4));
+            QueryResult queryResult = ExecuteQuery(selects.Clone().Where("[Операция] = @sale", (int)Operations.Retail));
             while (queryResult.Read())
             {
                 doc.Tables[(int)ZreportTables.Товары].Add();
@@ -140,7 +140,7 @@ namespace CommonServices.Documents
             CommonMethods.CalcTotalAmount(doc, "Сумма");
 
             var refundQuery = selects.Clone().Select("Чек.Чек продажи")
-                .Where("[Операция] = @refund", 10)
+                .Where("[Операция] = @refund", (int)Operations.ReturnRetail)
                 .GroupBy("Чек.Чек продажи");
             queryResult = ExecuteQuery(refundQuery);
             decimal returnSum = 0;
@@ -150,14 +150,14 @@ namespace CommonServices.Documents
                 // refund lines positive. returnSum then adds up these positive values and is taken
                 // off the document amount.
                 var sum = -(decimal)queryResult["Сумма"];
-                doc.Tables[5].Add();
-                doc.Tables[5]["Товар"] = queryResult["Товар"];
-                doc.Tables[5]["Количество"] = -(decimal)queryResult["Количество"];
-                doc.Tables[5]["Сумма"] = sum;
-                doc.Tables[5]["Чек продажи"] = queryResult["Чек продажи"];
-                doc.Tables[5]["Контрагент"] = queryResult["Покупатель"];
+                doc.Tables[(int)ZreportTables.Возвраты].Add();
+                doc.Tables[(int)ZreportTables.Возвраты]["Товар"] = queryResult["Товар"];
+                doc.Tables[(int)ZreportTables.Возвраты]["Количество"] = -(decimal)queryResult["Количество"];
+                doc.Tables[(int)ZreportTables.Возвраты]["Сумма"] = sum;
+                doc.Tables[(int)ZreportTables.Возвраты]["Чек продажи"] = queryResult["Чек продажи"];
+                doc.Tables[(int)ZreportTables.Возвраты]["Контрагент"] = queryResult["Покупатель"];
                 if (storeCode != (int)queryResult["Склад"])  // we pass store only for another stores product
-                    doc.Tables[5]["Склад"] = queryResult["Склад"];
+                    doc.Tables[(int)ZreportTables.Возвраты]["Склад"] = queryResult["Склад"];
                 returnSum += sum;
             }
             // The amount is first set from the goods lines, so this leaves sales minus refunds:
