@@ -41,7 +41,7 @@ namespace CommonServices.Documents
             DocumentObject saleDoc = (DocumentObject)context["EnterOn"];
             // Only sale documents with operation 4 or 5 can be a basis; anything else is cancelled
             // before the fields are copied.
-            if ((int)saleDoc["Операция"] != 4 && (int)saleDoc["Операция"] != 5)
+            if ((int)saleDoc["Операция"] != (int)Operations.Retail && (int)saleDoc["Операция"] != (int)Operations.Wholesale)
             {
                 context.Alert("Приход товаров вводится на основании Продажи в розницу или Продажи оптом.");
                 context.Cancel("");
@@ -51,7 +51,7 @@ namespace CommonServices.Documents
             doc["Склад"] = saleDoc["Склад"];
             doc["Комментарий"] = "На основании: " + saleDoc;
             // Operation 10 is the customer return, as checked by IsReturn.
-            doc["Операция"] = 10;
+            doc["Операция"] = (int)Operations.ReturnRetail;
             SetSaleDoc(saleDoc.Code);
         }
 
@@ -435,7 +435,7 @@ namespace CommonServices.Documents
         /// </summary>
         private static bool IsPurchase(DocumentObject doc)
         {
-            return (int)doc["Операция"] == 1;
+            return (int)doc["Операция"] == (int)Operations.Purchase;
         }
 
         /// <summary>
@@ -443,7 +443,7 @@ namespace CommonServices.Documents
         /// </summary>
         private static bool IsSurpluses(DocumentObject doc)
         {
-            return (int)doc["Операция"] == 2;
+            return (int)doc["Операция"] == (int)Operations.Surpluses;
         }
 
         /// <summary>
@@ -453,7 +453,7 @@ namespace CommonServices.Documents
         /// <returns></returns>
         private static bool IsReturn(DocumentObject doc)
         {
-            return (int)doc["Операция"] == 10;
+            return (int)doc["Операция"] == (int)Operations.ReturnRetail;
         }
 
         [Event("ProcessDocument"), ServiceMethod]
@@ -517,7 +517,7 @@ namespace CommonServices.Documents
                 // the sale: 10 when the sale's operation is 4, 11 otherwise, so returns of the two
                 // sale kinds stay apart.
                 reg["Операция"] = !isReturn ? (int)doc["Операция"]
-                                                : (int)saleDoc["Операция"] == 4 ? 10 : 11;
+                                                : (int)saleDoc["Операция"] == (int)Operations.Retail ? (int)Operations.ReturnRetail : (int)Operations.ReturnWholesale;
 
                 regPr = AppContext.Repository.CreateRegisterActions("Цены закупки", doc);
                 if (isPurchase) regPr["Контрагент"] = contractor;

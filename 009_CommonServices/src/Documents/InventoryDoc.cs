@@ -418,7 +418,7 @@ namespace CommonServices.Documents
 
                         regAction["Количество"] = diffQnt;
                         regAction["Сумма"] = amount;
-                        regAction["Операция"] = 8;
+                        regAction["Операция"] = (int)Operations.InventSurpluses;
                         regAction.AddAction(RegisterAction.Income);
 
                         totalDiffAmount += amount;
@@ -436,7 +436,7 @@ namespace CommonServices.Documents
 
                         regAction["Количество"] = diffQnt;
                         regAction["Сумма"] = amount;
-                        regAction["Операция"] = 9;
+                        regAction["Операция"] = (int)Operations.InventWriteOff;
                         regAction.AddAction(RegisterAction.Outcome);
 
                         // The document amount is the net value change: surpluses add and

@@ -35,9 +35,9 @@ namespace CommonServices.Documents
 		{
 			DocumentObject doc = (DocumentObject)Context.DocObject;
 			
-			isReturn = doc["Операция"] == 3;
+			isReturn = doc["Операция"] == (int)Operations.ReturnOutwards;
 			isRetail = IsRetailing(doc);
-			isWholesale = doc["Операция"] == 5;
+			isWholesale = doc["Операция"] == (int)Operations.Wholesale;
 			isSale = isRetail || isWholesale;
 			isWriteOff = IsWriteOff(doc);
 		}
@@ -57,7 +57,7 @@ namespace CommonServices.Documents
 			// When the base document has a receiving store, it overrides the plain store copied
 			// just above.
 			if (doc.MetaData.Fields.Any(f => f.LikeIs("Склад получатель"))) newDoc["Склад"] = doc["Склад получатель"];
-			newDoc["Операция"] = 4;
+			newDoc["Операция"] = (int)Operations.Retail;
 			newDoc["Комментарий"] = ("На основании: " + doc);
 
 			// Quantities of the same good listed in several rows of the source table are summed.
@@ -430,18 +430,18 @@ namespace CommonServices.Documents
 
 		private static bool IsWriteOff(DocumentObject doc)
 		{
-			return doc["Операция"] == 6;
+			return doc["Операция"] == (int)Operations.WriteOff;
 		}
 
 		private static bool IsSale(DocumentObject doc)
 		{
 			int o = (int)doc["Операция"];
-			return o == 4 || o == 5;
+			return o == (int)Operations.Retail || o == (int)Operations.Wholesale;
 		}
 
 		private static bool IsRetailing(DocumentObject doc)
 		{
-			return doc["Операция"] == 4;
+			return doc["Операция"] == (int)Operations.Retail;
 		}
 
 		private static bool NeedContractor(DocumentObject doc)

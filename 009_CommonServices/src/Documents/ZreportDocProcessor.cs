@@ -100,7 +100,7 @@ namespace CommonServices.Documents
                     rests["Контрагент"] = i["Контрагент"];
                     rests["Количество"] = rowItem.Qnt;
                     rests["Сумма продажи"] = rowItem.Amount;
-                    rests["Операция"] = 4;
+                    rests["Операция"] = (int)Operations.Retail;
                     rests.AddAction(RegisterAction.Outcome);
                 }
                 else
@@ -138,8 +138,8 @@ namespace CommonServices.Documents
             }
 
             //меняем операцию регистров
-            rests["Операция"] = 4;
-            sales["Операция"] = 4;
+            rests["Операция"] = (int)Operations.Retail;
+            sales["Операция"] = (int)Operations.Retail;
             //аггрегируем выбытие по товарам склада
             Dictionary<int, KDataRow> goodSales = OutcomeGoodsSvc.CloneRestsActionsRollUpByGoods(restsActions);
             i.ToBegin();
@@ -238,7 +238,7 @@ namespace CommonServices.Documents
                         rests["Количество"] = ri.Qnt;
                         rests["Сумма"] = amount;
                         rests["Сумма продажи"] = -ri.Amount;
-                        rests["Операция"] = 10;
+                        rests["Операция"] = (int)Operations.ReturnRetail;
                         rests.AddAction(RegisterAction.Income);
 
                         if (noRest)
@@ -252,7 +252,7 @@ namespace CommonServices.Documents
 
                         sales["Товар"] = rests["Товар"];
                         sales["Себестоимость"] = amount;
-                        sales["Операция"] = 10;
+                        sales["Операция"] = (int)Operations.ReturnRetail;
                         sales.AddAction(RegisterAction.Outcome);
                     }
                 }
@@ -302,7 +302,7 @@ namespace CommonServices.Documents
                 rests["Сумма"] = (decimal)ia["Сумма"];
                 // The sale amount is negated so the return reduces sales.
                 rests["Сумма продажи"] = -(decimal)ia["Сумма продажи"];
-                rests["Операция"] = 10;
+                rests["Операция"] = (int)Operations.ReturnRetail;
                 rests.AddAction(RegisterAction.Income);
 
                 // A service is written back out at once, so only the sales register keeps its
@@ -318,7 +318,7 @@ namespace CommonServices.Documents
 
                 sales["Товар"] = rests["Товар"];
                 sales["Себестоимость"] = (decimal)ia["Сумма"];
-                sales["Операция"] = 10;
+                sales["Операция"] = (int)Operations.ReturnRetail;
                 sales.AddAction(RegisterAction.Outcome);
             }
         }
