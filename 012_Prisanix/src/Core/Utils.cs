@@ -453,7 +453,7 @@ namespace Prisanix.Core
 		/// <returns>Сжатый массив байт.</returns>
 		public static byte[] ZipData(byte[] data)
 		{
-			return ZipData(data, 3);
+			return ZipData(data, MediumZipLevel);
 		}
 
 		/// <summary>
@@ -503,7 +503,7 @@ namespace Prisanix.Core
 		{
 			using (var output = new ZipOutputStream(File.Create(zipFileName)))
 			{
-				output.SetLevel(3);
+				output.SetLevel(MediumZipLevel);
 				output.IsStreamOwner = true;
 				foreach (var fileName in files)
 				{

@@ -87,7 +87,7 @@ internal class ClientServiceManager : ServiceManager
         // data becomes documents.
         context.IsMobileClient = appContext.IsMobileClient;
         Utils.ProcessContextForSend(context);
-        byte[] payload = Utils.ToFastBinary(context, 3);
+        byte[] payload = Utils.ToFastBinary(context, Utils.MediumZipLevel);
         MethodContext result = Utils.FromFastBinary<MethodContext>(appContext.Execute(c => c.InvokeService(payload), false));
         // Only non-mobile clients turn report bytes into documents. Mobile results keep the raw
         // bytes.
@@ -149,7 +149,7 @@ internal class ClientModulesManager : ModulesManager
     {
         appContext.Execute(c =>
         {
-            c.InstalledModule(Utils.ToFastBinary(module, 3), data);
+            c.InstalledModule(Utils.ToFastBinary(module, Utils.MediumZipLevel), data);
             return true;
         }, false);
     }
