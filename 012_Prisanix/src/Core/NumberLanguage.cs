@@ -257,7 +257,7 @@ public class CurrencyToString
         long luint = (long)val;
         // Kopecks are the fractional part times 100, rounded. For example, 12.345 gives 34.5,
         // which rounds to 34, banker's style. A fraction rounding up to 100 prints as "100".
-        long fint = Convert.ToInt64((val - luint) * (decimal)100);
+        long fint = Convert.ToInt64((val - luint) * 100);
         System.Text.StringBuilder sb = new();
 
         if (luint == 0)

@@ -93,7 +93,7 @@ namespace Prisanix.Metadata {
                 TableName = tableName + "_tbl" + Index;
             }
             //Обязательные поля
-            AddField(new DocumentField(DocTableOwnerField, "Владелец", string.Empty, (string?)null, appContextName) {
+            AddField(new DocumentField(DocTableOwnerField, "Владелец", string.Empty, null, appContextName) {
                 LocalName = "#SystemFields/Owner",
                 SystemDefined = true,
                 AllowNull = false

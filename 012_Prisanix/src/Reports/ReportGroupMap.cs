@@ -92,7 +92,7 @@ public static class ReportGroups
             if (map.Hierarchy)
             {
                 // Depth passed is Levels - 1, e.g. Levels 1 gives 0 and Levels 3 gives 2.
-                pendingHierarchy = new TreeGroup(map.Field, (string)null, true, true, true, map.Levels - 1);
+                pendingHierarchy = new TreeGroup(map.Field, null, true, true, true, map.Levels - 1);
                 pendingInsertBeforeDocuments = map.InsertBeforeDocuments;
             }
         }

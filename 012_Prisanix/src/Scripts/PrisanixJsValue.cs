@@ -125,7 +125,7 @@ public sealed class PrisanixJsValue : CustomType
 						new PrisanixJsValue(_globalContext, propertyObject[a[0].ToString()])));
 				case "getObj":
 					return _globalContext.ProxyValue(new Func<Arguments, JSValue>((Arguments a) =>
-						new PrisanixJsValue(_globalContext, (object)propertyObject[a[0].ToString()].GetObject())));
+						new PrisanixJsValue(_globalContext, propertyObject[a[0].ToString()].GetObject())));
 			}
 
 			// контекст выполнения отвечает null при обращении к несуществующему имени,
