@@ -9,7 +9,7 @@ using AvPanel = Avalonia.Controls.Panel;
 
 namespace Prisanix.UI.Avalonia.Dictionaries;
 
-// The item views of the lists that InitializeComponent (DictionaryListControlView.3) builds in code:
+// The item views of the lists that InitializeComponent (DictionaryListControlView.InitializeComponent.axaml.cs) builds in code:
 // the metadata menu items of the toolbar, the group tree nodes, the breadcrumb steps and the detail
 // sections (one grid each).
 public partial class DictionaryListControlView
