@@ -24,7 +24,7 @@ public partial class ConstantsEditViewModel : ObservableObject
                      ?? throw new InvalidOperationException("Constants are not available.");
 
         // Worked out once for the user at construction; later user changes are not reflected.
-        string[] readOnlyFields = ((BaseMetadata)KApp.Context!.Metadata.Constants)
+        string[] readOnlyFields = KApp.Context!.Metadata.Constants
             .GetReadOnlyFields(KApp.Context.Users.CurrentUser)
             .Select(f => f.FieldName)
             .ToArray();
@@ -106,7 +106,7 @@ public partial class ConstantsEditViewModel : ObservableObject
         // Assumes grid row N is the Nth readable field with a non-empty FieldName or LocalName, so
         // this filter and order must match the grid's rows. An index past the end yields null and
         // leaves the description empty.
-        var field = ((BaseMetadata)KApp.Context.Metadata.Constants)
+        var field = KApp.Context.Metadata.Constants
             .GetReadableFields(KApp.Context.Users.CurrentUser)
             .Where(f => !string.IsNullOrEmpty(f.FieldName) || !string.IsNullOrEmpty(f.LocalName))
             .Skip(SelectedIndex)

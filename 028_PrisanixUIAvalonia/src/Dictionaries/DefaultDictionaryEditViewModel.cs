@@ -53,7 +53,7 @@ public partial class DefaultDictionaryEditViewModel : ObservableObject
 
         // Read-only field names are taken once, from the initial object's metadata and the current
         // user, and are not recomputed when the object is replaced.
-        string[] readOnlyFields = ((DictionaryMetadata)Object.MetaData).GetReadOnlyFields(Context.Users.CurrentUser).Select(f => f.FieldName).ToArray();
+        string[] readOnlyFields = Object.MetaData.GetReadOnlyFields(Context.Users.CurrentUser).Select(f => f.FieldName).ToArray();
 
         NameColumn = new AvaloniaTextColumn("Field", "#Name") { ReadOnly = true, CanSort = false, Width = 240 };
         ValueColumn = new AvaloniaAggregateColumn("Value", "#Value") { ReadOnlyFields = readOnlyFields, CanSort = false };

@@ -203,7 +203,7 @@ namespace Prisanix.UI.Avalonia.ExcelImport
 
                 if (models.Any())
                 {
-                    ExcelAddress model = models.First() as ExcelAddress;
+                    ExcelAddress model = models.First();
 
                     // Only the top-left cell of a region keeps a span. Covered cells return here
                     // with no style, even if content was created above.

@@ -24,7 +24,7 @@ public sealed class AvaloniaAuthorColumn : AvaloniaTextColumn
     public override string ConvertDataToString(int row, IGridDataSource dataSource)
     {
         EnsureLookup();
-        var code = (object?)GetData(row, dataSource)!;
+        var code = GetData(row, dataSource)!;
         Guid userCode = DataConverter.ToGuid(code);
         // An unknown code shows as an empty string, not as the Guid.
         return (_lookup != null && _lookup.TryGetValue(userCode, out var name))

@@ -1175,7 +1175,7 @@ public class AvaloniaGridView : UserControl, IGridView, IGridDataEditor
         _filterEditor!.ApplyTheme();
         _filterEditor.SetFilterText(visible[columnIndex].Filter);
 
-        var placementTarget = FindColumnHeader(columnIndex) ?? (Control)_dataGrid;
+        var placementTarget = FindColumnHeader(columnIndex) ?? _dataGrid;
         _filterPopup!.PlacementTarget = placementTarget;
         _filterPopup.IsOpen = true;
 

@@ -837,7 +837,7 @@ public partial class JournalControlViewModel : ObservableObject
         DateTime? lastDate = null;
         if (response.HaveProperty("LastDate"))
         {
-            var ldProp = (Property)response["LastDate"];
+            var ldProp = response["LastDate"];
             if (!ldProp.IsNull())
             {
                 lastDate = Prisanix.Database.DataConverter.ToDateTime(ldProp.GetValue());

@@ -28,10 +28,10 @@ namespace Prisanix.UI.Avalonia.Roles
             DataContext = ViewModel;
 
             // Списки маркеров и прав получают собственные контексты данных:
-            ((StyledElement)MarkersList).DataContext = ViewModel.MarkerChecks;
-            ((StyledElement)ConstantPermissionsList).DataContext = ViewModel.ConstantPermissions;
-            ((StyledElement)DictionaryPermissionsList).DataContext = ViewModel.DictionaryPermissions;
-            ((StyledElement)DocumentPermissionsList).DataContext = ViewModel.DocumentPermissions;
+            MarkersList.DataContext = ViewModel.MarkerChecks;
+            ConstantPermissionsList.DataContext = ViewModel.ConstantPermissions;
+            DictionaryPermissionsList.DataContext = ViewModel.DictionaryPermissions;
+            DocumentPermissionsList.DataContext = ViewModel.DocumentPermissions;
 
             // The view model requests grid redraws through events; each is forwarded to the grid
             // that shows that list.

@@ -95,7 +95,7 @@ namespace Prisanix.UI.Avalonia.Users
             }
 
             // A new user gets a fresh code and the signed-in user's cultures.
-            var newUser = new User(((BaseMetadata)context.Metadata.Users).ObjectName, context.Name)
+            var newUser = new User(context.Metadata.Users.ObjectName, context.Name)
             {
                 Code = Guid.NewGuid(),
                 Name = L.Get("#Users/New"),

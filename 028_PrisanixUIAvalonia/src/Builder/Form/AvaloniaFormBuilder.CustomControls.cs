@@ -110,7 +110,7 @@ namespace Prisanix.UI.Avalonia.Builder.Form
                 VerticalAlignment = VerticalAlignment.Stretch
             };
 
-            var vm = (CheckedListBoxViewModel)control.ViewModel;
+            var vm = control.ViewModel;
             // When Items or CheckedItems is not a parameter reference, the names "Items" and
             // "CheckedItems" are used.
             var itemsParam = AvaloniaFormRuntime.DataIsParameter(metadata.Items)

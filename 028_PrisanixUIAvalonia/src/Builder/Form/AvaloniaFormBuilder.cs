@@ -262,7 +262,7 @@ public static partial class AvaloniaFormBuilder
             // A MinWidth the visual already carries acts as a floor. For example, MinWidth 120
             // with metadata Width 80 gives Width 120. MinWidth is then raised to the same value so
             // layout cannot shrink the visual.
-            double calculatedWidth = Math.Max((double)metadata.Width, visual.MinWidth > 0 ? visual.MinWidth : 0);
+            double calculatedWidth = Math.Max(metadata.Width, visual.MinWidth > 0 ? visual.MinWidth : 0);
             visual.Width = calculatedWidth;
             visual.MinWidth = calculatedWidth;
         }

@@ -101,8 +101,7 @@ public sealed class AvaloniaFormNode
             foreach (var child in panel.Children)
             {
                 if (child is null) continue;
-                var c = (Control)child;
-                var found = FindFocusTarget(c);
+                var found = FindFocusTarget(child);
                 if (found != null && found.Focusable) return found;
             }
         }

@@ -59,7 +59,7 @@ namespace Prisanix.UI.Avalonia.Controls.Calculator
             // second time.
             if (change.Property == ValueProperty && !_suppressTextChanged)
             {
-                var newValue = (decimal)change.GetNewValue<decimal>();
+                var newValue = change.GetNewValue<decimal>();
                 var rounded = Round(newValue);
 
                 if (rounded != newValue)

@@ -127,7 +127,7 @@ namespace Prisanix.UI.Avalonia.Controls.Document
             // be null.
             if (SelectedCode == Guid.Empty || WindowsManager == null || Dialogs == null)
                 return;
-            await AvaloniaDocumentUtils.OpenAsync(SelectedCode, WindowsManager, Dialogs, Console, (ShellDocumentViewModel)null).ConfigureAwait(true);
+            await AvaloniaDocumentUtils.OpenAsync(SelectedCode, WindowsManager, Dialogs, Console, null).ConfigureAwait(true);
         }
     }
 }
