@@ -39,7 +39,7 @@ public partial class AvaloniaWindowsManager : ObservableObject
     /// closes.
     /// </summary>
     private readonly System.Collections.Generic.Dictionary<ShellDocumentViewModel, long> _mru = new();
-    private double _savedVerticalWidth = 220;
+    private double _savedVerticalWidth = DefaultVerticalWidth;
 
     [ObservableProperty]
     private GridLength _verticalColumnWidth = new(0);
