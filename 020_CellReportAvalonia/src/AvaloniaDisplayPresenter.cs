@@ -123,8 +123,7 @@ namespace CellReport.Avalonia
                 var p = pointerArgs.GetPosition(control);
                 // The final false argument is passed through to the base lookup unchanged; the
                 // point is relative to the clicked control.
-                var cell = GetCellByDevicePoint(Convert.ToSingle(p.X), Convert.ToSingle(p.Y), false);
-                CurrentCell = cell;
+                CurrentCell = GetCellByDevicePoint(Convert.ToSingle(p.X), Convert.ToSingle(p.Y), false);
             }
         }
 

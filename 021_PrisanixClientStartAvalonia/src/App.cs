@@ -38,8 +38,7 @@ public partial class App : Application
 
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            var selectDatabaseWindow = CreateSelectDatabaseWindow();
-            desktop.MainWindow = selectDatabaseWindow;
+            desktop.MainWindow = CreateSelectDatabaseWindow();
         }
 
         base.OnFrameworkInitializationCompleted();
