@@ -23,6 +23,8 @@ namespace Prisanix.Metadata.Fields
         public ServiceField(string dbFieldName, string fieldName, string description, string appContext, string serviceName, string methodName)
             : base(dbFieldName, fieldName, description, false, appContext)
         {
+            TypeId = FieldTypeId.Service;
+            SystemType = typeof(object);
             ServiceName = serviceName;
             MethodName = methodName;
         }
