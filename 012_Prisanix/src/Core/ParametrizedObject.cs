@@ -480,7 +480,10 @@ public class ParametrizedObject
 					}
 					else if (childNode.Attributes["Type"] != null && childNode.ChildNodes.Count == 1 && childNode.ChildNodes[0] is XmlCDataSection)
 					{
-						Type type2 = Type.GetType(childNode.Attributes["Type"].Value);
+						// The type and its generic arguments resolve only from the core library and the
+						// program's own loaded assemblies (this one and those referencing it), the places
+						// of every type WriteComplexType writes here.
+						Type type2 = Type.GetType(childNode.Attributes["Type"].Value, (AssemblyName name) => AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault((Assembly a) => a.GetName().Name == name.Name && (a == typeof(object).Assembly || a == typeof(ParametrizedObject).Assembly || a.GetReferencedAssemblies().Any((AssemblyName r) => r.Name == typeof(ParametrizedObject).Assembly.GetName().Name))), null, throwOnError: false);
 						if ((object)type2 != null)
 						{
 							XmlCDataSection xmlCDataSection = (XmlCDataSection)childNode.ChildNodes[0];
