@@ -1,3 +1,4 @@
+using Prisanix.Localization;
 using Prisanix.Log;
 using Prisanix.Metadata.Fields;
 using Xunit;
@@ -18,5 +19,35 @@ public class CoreMendsTests
 
         Assert.Equal(FieldTypeId.Decimal, back.Parameters["Kind"]);
         Assert.False(back.Parameters.ContainsKey("Point"));
+    }
+
+    [Fact]
+    public void LocalizationManager_SecondManagerAddsNoDuplicateStrings()
+    {
+        var shared = new LocalizationCulture { Culture = "x-mends", Name = "Mends" };
+        LocalizationManager.DefaultCultures.Add(shared);
+        try
+        {
+            var context = new TestAppContext("LocalizationMends", new Dictionary<string, string>
+            {
+                ["app.localization"] = """
+                    <?xml version="1.0" encoding="utf-8"?>
+                    <ParametrizedData NameSpace="Prisanix.Localization">
+                      <Localization Culture="x-mends" Name="Mends">
+                        <String Id="Hello" Value="Hi" />
+                      </Localization>
+                    </ParametrizedData>
+                    """,
+            });
+
+            new LocalizationManager(context);
+            new LocalizationManager(context);
+
+            Assert.Single(shared.ChildObjects);
+        }
+        finally
+        {
+            LocalizationManager.DefaultCultures.Remove(shared);
+        }
     }
 }

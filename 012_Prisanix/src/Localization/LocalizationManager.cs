@@ -176,9 +176,12 @@ namespace Prisanix.Localization
 					else
 					{
 						// Resource strings are added to the shared default culture, so they are
-						// seen by every manager and persist after this one.
+						// seen by every manager and persist after this one; a string the culture
+						// already holds is not added again by a later manager.
+						var held = new HashSet<string>(defaultCulture.ChildObjects.Select(c => ParametrizedObject.WriteTree(c)));
 						foreach (var child in localization.ChildObjects)
-							defaultCulture.ChildObjects.Add(child);
+							if (held.Add(ParametrizedObject.WriteTree(child)))
+								defaultCulture.ChildObjects.Add(child);
 					}
 				}
 
