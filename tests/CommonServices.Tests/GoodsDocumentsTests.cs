@@ -206,4 +206,25 @@ public class GoodsDocumentsTests
 
         Assert.Equal(79.90m, price);
     }
+
+    [Fact]
+    public void GoodsListFilteredOnTheRestKeepsTheGoodsThatMeetTheCondition()
+    {
+        var context = ServerFixture.Start();
+        var store = context.NewItem("Склады", "Main");
+        var milk = context.NewItem("Товары", "Milk");
+        var bread = context.NewItem("Товары", "Bread");
+        Post(context, "Приход товаров", d => { d["Склад"] = store.Code; d["Операция"] = 2; }, (milk.Code, 10m, 500m), (bread.Code, 2m, 60m));
+
+        var goods = context.Services.GetService("Товары");
+        var mc = goods.CreateContext("GetGoodsListData");
+        mc["DictionaryListControl"].SetValue(new Prisanix.UI.DictionaryListControlMetadata { DictionaryName = "Товары" });
+        mc["VisibleColumns"].SetValue(new[] { "Остаток" });
+        mc["UseGrouping"].SetValue(false);
+        mc["UserFilter"].SetValue(new List<Prisanix.UI.DictionaryListFilterField>
+            { new Prisanix.UI.DictionaryListFilterField { FieldName = "Остаток", Operation = WhereOperation.Great, Value = 5m } });
+        var result = (QueryResult)goods.Invoke(mc)["Result"].GetValue();
+
+        Assert.Equal(new[] { milk.Code }, result.AsEnumerable().Select(r => (int)r["Code"]).ToArray());
+    }
 }

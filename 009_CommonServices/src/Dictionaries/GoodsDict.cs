@@ -583,13 +583,13 @@ namespace CommonServices.Dictionaries
                 case WhereOperation.NotEqual:
                     return value.CompareTo(filterValue) == 0;
                 case WhereOperation.LessOrEqual:
-                    return value.CompareTo(filterValue) <= 0;
-                case WhereOperation.Less:
-                    return value.CompareTo(filterValue) < 0;
-                case WhereOperation.GreatOrEqual:
-                    return value.CompareTo(filterValue) >= 0;
-                case WhereOperation.Great:
                     return value.CompareTo(filterValue) > 0;
+                case WhereOperation.Less:
+                    return value.CompareTo(filterValue) >= 0;
+                case WhereOperation.GreatOrEqual:
+                    return value.CompareTo(filterValue) < 0;
+                case WhereOperation.Great:
+                    return value.CompareTo(filterValue) <= 0;
                 default:
                     return false;
             }
