@@ -432,7 +432,7 @@ namespace CommonServices.Documents
         {
             QueryTemplate qt = new DocumentsQueryTemplate(AppContext).AddDocument("Z-отчет").Select("Код").
                 Where("ККМ", WhereOperation.Equal, (int)receipt["ККМ"]).Where("Смена", WhereOperation.Equal, (int)receipt["Смена"]).
-                Where("Дата", WhereOperation.LessOrEqual, receipt.DocDateTime).Where("Статус", WhereOperation.Equal, DocumentStatus.Registered);
+                Where("Дата", WhereOperation.GreatOrEqual, receipt.DocDateTime).Where("Статус", WhereOperation.Equal, DocumentStatus.Registered);
 
             QueryResult qr = ExecuteQuery(qt);
             // The first matching report is used; the query sets no order.
