@@ -119,14 +119,8 @@ public class User : BaseObject
                 _role = RoleCode == Guid.Empty
                     ? KApp.GetContext(AppContext).Users.UserRoles.First(r => r is AdminRole)
                     : KApp.GetContext(AppContext).Users.UserRoles.FirstOrDefault(r => r.Code == RoleCode);
-            // A RoleCode that matches no known role is reset to Guid.Empty and falls back to the
-            // admin role, so an unknown code grants administrator rights and the reset also writes
-            // to the row.
-            if (_role == null)
-            {
-                RoleCode = Guid.Empty;
-                _role = KApp.GetContext(AppContext).Users.UserRoles.First(r => r is AdminRole);
-            }
+            // A RoleCode that matches no known role gives no role (null); only the empty code
+            // means the built-in admin role.
             return _role;
         }
     }
