@@ -104,6 +104,20 @@ namespace Prisanix.Exchange
                 return ReadDocument(jObject, (DocumentMetadata)metaData);
             }
 
+            if (type == typeof(RegisterObject).Name)
+            {
+                KDataRow row = ConvertJObjectToKDataRow(jObject, metaData);
+                RegisterObject register = new RegisterObject(metaData.ObjectName, _context.Name, null);
+                register.SetRawData(row);
+                return register;
+            }
+
+            if (type == typeof(StorageObject).Name)
+            {
+                KDataRow row = ConvertJObjectToKDataRow(jObject, metaData);
+                return new StorageObject(metaData.ObjectName, _context.Name, row, false);
+            }
+
             return null;
         }
 
@@ -258,6 +272,18 @@ namespace Prisanix.Exchange
             if (doc != null)
             {
                 WriteDocument(writer, doc);
+            }
+
+            RegisterObject register = value as RegisterObject;
+            if (register != null)
+            {
+                WriteFields(writer, register, register.MetaData.Fields, null);
+            }
+
+            StorageObject storage = value as StorageObject;
+            if (storage != null)
+            {
+                WriteFields(writer, storage, storage.MetaData.Fields, null);
             }
 
             writer.WriteEndObject();
