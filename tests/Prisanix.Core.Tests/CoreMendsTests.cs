@@ -5,6 +5,9 @@ using Xunit;
 
 namespace Prisanix.Core.Tests;
 
+// Shares a collection with PrintableTemplateTests: loading parametrized files fills static caches that are not
+// safe to fill from two tests at once.
+[Collection("ParametrizedObject loading")]
 public class CoreMendsTests
 {
     [Fact]

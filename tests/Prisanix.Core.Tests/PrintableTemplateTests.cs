@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Prisanix.Core.Tests;
 
+[Collection("ParametrizedObject loading")]
 public class PrintableTemplateTests
 {
     private const string ReceiptObject = @"<Objects>
