@@ -1,6 +1,9 @@
+using Newtonsoft.Json;
+using Prisanix.Exchange;
 using Prisanix.Localization;
 using Prisanix.Log;
 using Prisanix.Metadata.Fields;
+using Prisanix.Objects;
 using Xunit;
 
 namespace Prisanix.Core.Tests;
@@ -52,5 +55,33 @@ public class CoreMendsTests
         {
             LocalizationManager.DefaultCultures.Remove(shared);
         }
+    }
+
+    [Fact]
+    public void ObjectJsonConverter_RoundTripsRegisterAndStorage()
+    {
+        var context = new TestAppContext("ExchangeMends", new Dictionary<string, string>
+        {
+            ["stock.object"] = @"<Objects>
+  <RegisterObjectDescription Name=""Stock"" LocalName=""Stock"" TableName=""reg_stock"" IsRest=""True"" CanUseBulkCopy=""False"">
+    <FieldDescription FieldName=""Quantity"" DBFieldName=""Quantity"" Type=""Decimal"" Length=""18"" Scale=""3"" IsResource=""True"" />
+  </RegisterObjectDescription>
+  <StorageObjectDescription Name=""Shelf"" LocalName=""Shelf"" TableName=""st_shelf"">
+    <FieldDescription FieldName=""Place"" DBFieldName=""Place"" Type=""String"" Length=""20"" />
+  </StorageObjectDescription>
+</Objects>",
+        });
+        var settings = new JsonSerializerSettings { Converters = { new ObjectJsonConverter(context) } };
+        var register = new RegisterObject("Stock", context.Name, null);
+        register["Quantity"] = 5m;
+        var shelfMetadata = context.Metadata.Storages.Single(s => s.ObjectName == "Shelf");
+        var shelf = new StorageObject("Shelf", context.Name, new KDataRow(shelfMetadata.Fields.Count()), true);
+        shelf["Place"] = "A1";
+
+        var registerBack = JsonConvert.DeserializeObject<RegisterObject>(JsonConvert.SerializeObject(register, settings), settings);
+        var shelfBack = JsonConvert.DeserializeObject<StorageObject>(JsonConvert.SerializeObject(shelf, settings), settings);
+
+        Assert.Equal(5m, (decimal)registerBack["Quantity"]);
+        Assert.Equal("A1", (string)shelfBack["Place"]);
     }
 }
