@@ -4,6 +4,7 @@ using Prisanix.Localization;
 using Prisanix.Log;
 using Prisanix.Metadata.Fields;
 using Prisanix.Objects;
+using Prisanix.Users;
 using Xunit;
 
 namespace Prisanix.Core.Tests;
@@ -83,5 +84,33 @@ public class CoreMendsTests
 
         Assert.Equal(5m, (decimal)registerBack["Quantity"]);
         Assert.Equal("A1", (string)shelfBack["Place"]);
+    }
+
+    [Fact]
+    public void User_WithUnknownRoleCode_IsNotAdmin()
+    {
+        var context = new TestAppContext("UsersMends", new Dictionary<string, string>());
+        context.TestUsers = new RolesOnly([new AdminRole()]);
+        var roleCode = Guid.NewGuid();
+        var user = new User(context.Metadata.Users.ObjectName, context.Name) { RoleCode = roleCode };
+
+        Assert.False(user.IsAdmin());
+        Assert.Equal(roleCode, user.RoleCode);
+    }
+
+    private sealed class RolesOnly(IList<Role> roles) : UsersManager
+    {
+        public override IList<Role> UserRoles => roles;
+        public override IList<Interface> Interfaces => [];
+        public override IList<PermissionsSet> PermissionsSets => [];
+        public override IList<User> Users => [];
+        public override IList<MarkerDescription> Markers => [];
+        public override User CurrentUser => null;
+        public override bool Login(string userName, string password) => false;
+        public override void SetCurrentUser(Guid userCode) { }
+        public override User GetUserByCode(Guid code) => null;
+        public override void UpdateUser(User user) { }
+        public override void DeleteUser(Guid userCode) { }
+        public override void RefreshUsers() { }
     }
 }

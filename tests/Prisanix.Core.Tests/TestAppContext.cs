@@ -42,7 +42,8 @@ internal sealed class TestAppContext : KAppContext
     public override ModulesManager Modules => null;
     public override EventManager Events => null;
     public override Log.Log Log => null;
-    public override UsersManager Users => null;
+    public override UsersManager Users => TestUsers;
+    public UsersManager TestUsers { get; set; }
     public override Configurator Configurator => null;
 
     private sealed class MemoryResources(Dictionary<string, string> files) : ResourceManager
