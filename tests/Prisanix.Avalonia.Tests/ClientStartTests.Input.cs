@@ -5,6 +5,7 @@ using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Prisanix.UI.Avalonia.Controls.Calculator;
 using Prisanix.UI.Avalonia.Dialogs;
 using Prisanix.UI.Avalonia.Dictionaries;
 using Prisanix.UI.Avalonia.Grid;
@@ -108,6 +109,31 @@ public partial class ClientStartTests
             await picking;
             Assert.Equal("Markup", windows.Windows.OfType<MetadataFormDocumentViewModel>().Single().FormMetadata.Name);
             main.Close();
+        });
+    }
+
+    [Fact]
+    public void CalculatorOperatorPressedAgainReplacesTheFirst()
+    {
+        TestApp.Run(() =>
+        {
+            var calculator = new CalculatorControl();
+            var window = new Window { Content = calculator };
+            window.Show();
+
+            // The calculator button, then 5, +, - (the operator changed), 3, Enter to evaluate and Enter to write.
+            Click(window, calculator.GetVisualDescendants().OfType<Button>().Last(b => b.IsVisible));
+            Dispatcher.UIThread.RunJobs();
+            window.KeyPress(Key.D5, RawInputModifiers.None, PhysicalKey.Digit5, "5");
+            window.KeyPress(Key.Add, RawInputModifiers.None, PhysicalKey.NumPadAdd, "+");
+            window.KeyPress(Key.Subtract, RawInputModifiers.None, PhysicalKey.NumPadSubtract, "-");
+            window.KeyPress(Key.D3, RawInputModifiers.None, PhysicalKey.Digit3, "3");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(2m, calculator.Value);
+            window.Close();
+            return Task.CompletedTask;
         });
     }
 

@@ -740,7 +740,12 @@ public partial class CalculatorControl : UserControl
 
     private void ExecuteOperator(string op)
     {
-        ApplyPendingOperator();
+        // An operator pressed right after another, with no number typed between, only replaces it.
+        if (!_isEnteringNewNumber || _pendingOperator is null)
+        {
+            ApplyPendingOperator();
+        }
+
         _pendingOperator = op;
         _isEnteringNewNumber = true;
         RefreshCalculatorDisplay();
