@@ -239,7 +239,9 @@ namespace Prisanix.UI.Avalonia.Devices
 		/// Tunneling key observer for the host window: capture every key of an
 		/// in-flight wedge burst (mark Handled) so the stream never reaches
 		/// the focused control, and deliver the decoded string when the
-		/// terminating Enter lands within the burst window.
+		/// terminating Enter lands within the burst window. A burst is in flight
+		/// only from its second key: the first, which cannot yet be told from
+		/// typing, reaches the focused control (it still starts the barcode).
 		/// </summary>
 		static void OnHostKeyDown(object sender, KeyEventArgs e)
 		{
