@@ -67,4 +67,14 @@ public class DatabaseTests
         Assert.Contains("PRIMARY KEY", (string)context.Data.ExecuteScalar("select sql from sqlite_master where type='table' and name='dict_goods'"));
         Assert.Equal("Nails", context.Repository.GetDictionaryItem("Goods", good.Code).Name);
     }
+
+    [Fact]
+    public void LogConnectionStringKeepsAQuotedPasswordWithASemicolon()
+    {
+        var log = Prisanix.Server.Database.ServerDatabaseAccessor.GetLogConnString("Provider=PostgreSQL;Host=127.0.0.1;Database=shop;Password=\"a;b\"");
+
+        var parsed = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = log };
+        Assert.Equal("shop_log", parsed["database"]);
+        Assert.Equal("a;b", parsed["password"]);
+    }
 }

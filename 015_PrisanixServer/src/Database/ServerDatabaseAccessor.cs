@@ -151,8 +151,7 @@ namespace Prisanix.Server.Database
                     throw new ArgumentException(nameof(connStr));
                 }
 
-                // Double quotes the builder adds around values are removed from the result.
-                return NormalizeConnString(logsb.ToString().Replace("\"", ""));
+                return NormalizeConnString(logsb.ToString());
             }
             else
             {
