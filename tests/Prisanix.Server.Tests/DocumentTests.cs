@@ -38,6 +38,40 @@ public class DocumentTests
         Assert.Equal(0m, StockOf(context, good.Code));
     }
 
+    [Theory]
+    [InlineData("SQLite")]
+    [InlineData("PostgreSQL")]
+    public void PostsToAPriceRegisterWithoutDimensions(string provider)
+    {
+        var cs = ServerFixture.NewConnectionString(provider);
+        if (cs == null) return;
+        var folder = ServerFixture.CopyConfig();
+        var file = Path.Combine(folder, "Demo.object");
+        File.WriteAllText(file, File.ReadAllText(file).Replace("  <ConstantsObjectDescription",
+            "  <RegisterObjectDescription Name=\"LastPrice\" LocalName=\"LastPrice\" TableName=\"reg_lastprice\" IsPrice=\"True\">\n" +
+            "    <FieldDescription FieldName=\"Price\" DBFieldName=\"Price\" Type=\"Decimal\" Length=\"18\" Scale=\"2\" IsResource=\"True\" />\n" +
+            "  </RegisterObjectDescription>\n  <ConstantsObjectDescription"));
+        File.WriteAllText(Path.Combine(folder, "LastPriceService.cs"),
+            "using Prisanix.Events; using Prisanix.Objects; using Prisanix.Services;\n" +
+            "namespace Demo { [Service(\"LastPrice\")] public class LastPriceService : BaseService {\n" +
+            "  [Event(\"ProcessDocument\"), ServiceMethod] public void ProcessDocument(MethodContext context) {\n" +
+            "    var data = (ProcessDocumentEventData)context.EventData;\n" +
+            "    if (data.ToStatus != DocumentStatus.Registered) return;\n" +
+            "    RegisterObject reg = AppContext.Repository.CreateRegisterActions(\"LastPrice\", data.Document);\n" +
+            "    reg[\"Price\"] = 7.25m;\n" +
+            "    reg.AddAction(RegisterAction.Income); } } }\n");
+        var context = ServerFixture.Start(cs, folder);
+        var repository = context.Repository;
+        var doc = repository.CreateDocument("Income");
+        doc.Tables[0].Add();
+        doc.Tables[0]["Quantity"] = 1m;
+        repository.SaveChanges(doc);
+
+        Assert.False(repository.ProcessDocumentTo(repository.GetDocument(doc.Code), DocumentStatus.Registered).Canceled);
+
+        Assert.Equal(7.25m, Convert.ToDecimal(context.Data.ExecuteScalar("select Price from reg_lastprice_last")));
+    }
+
     [Fact]
     public void APostingThatItsHandlerCancelsLeavesTheDocumentUnposted()
     {

@@ -347,7 +347,12 @@ namespace Prisanix.Server.Database
             var where = string.Join(" AND ", newDimSql.Select(d => string.Format("({0} = {1}.{0} OR {0} IS NULL AND {1}.{0} IS NULL)", d, prefix)).ToArray());
             // This is the same NULL-safe equality used to join the grouped maxima (v2) back to the
             // source rows (v1).
-            var whereM = string.Join(" AND ", newDimSql.Select(d => string.Format("(v1.{0} = v2.{0} OR v1.{0} IS NULL AND v2.{0} IS NULL)", d)).ToArray());
+            var whereM = string.Concat(newDimSql.Select(d => string.Format(" AND (v1.{0} = v2.{0} OR v1.{0} IS NULL AND v2.{0} IS NULL)", d)).ToArray());
+            // With no dimension fields the summary holds a single row, so the dimension lists,
+            // the WHERE and the inner group by are left out rather than left empty.
+            var dims = newDimSql.Count == 0 ? string.Empty : ", " + dimSql;
+            var whereSql = newDimSql.Count == 0 ? string.Empty : "WHERE " + where;
+            var groupSql = newDimSql.Count == 0 ? string.Empty : "group by " + dimSql;
 
             // The trigger rebuilds the summary rows for the changed row's dimension group. It
             // deletes them, then reinserts the resources from the rows at the latest DateTime.
@@ -359,13 +364,13 @@ namespace Prisanix.Server.Database
   RETURNS trigger AS
 $BODY$
 BEGIN
-    DELETE FROM {metadata.ViewTableName} WHERE {where};
+    DELETE FROM {metadata.ViewTableName} {whereSql};
 	  INSERT INTO {metadata.ViewTableName} (MaxDate, {allSql})
-		SELECT MaxDate, {dimSql}, {string.Join(", ", newResSql.Select(f => "Max(" + f + ")").ToArray())} from (
-		SELECT v2.MaxDate, {string.Join(", ", newDimSql.Select(f => "v1." + f).ToArray())}, {resSql} from {metadata.TableName} v1 join
-		(SELECT Max(DateTime) as MaxDate, {dimSql} from {metadata.TableName} where {where} 
-		group by {dimSql}) v2 on v1.DateTime = v2.MaxDate AND {whereM}
-		) t group by MaxDate, {dimSql};
+		SELECT MaxDate{dims}, {string.Join(", ", newResSql.Select(f => "Max(" + f + ")").ToArray())} from (
+		SELECT v2.MaxDate{string.Concat(newDimSql.Select(f => ", v1." + f).ToArray())}, {resSql} from {metadata.TableName} v1 join
+		(SELECT Max(DateTime) as MaxDate{dims} from {metadata.TableName} {whereSql} 
+		{groupSql}) v2 on v1.DateTime = v2.MaxDate{whereM}
+		) t group by MaxDate{dims};
     RETURN {prefix};
 END;
 $BODY$

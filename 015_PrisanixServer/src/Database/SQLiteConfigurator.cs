@@ -438,17 +438,22 @@ namespace Prisanix.Server.Database
                 // Price summaries are rebuilt rather than added to. The old row for these
                 // dimensions is deleted first, then the price at the latest DateTime is looked up
                 // in the register.
-                delPriceOld = $"DELETE FROM {metadata.ViewTableName} WHERE {equals};";
+                // With no dimension fields the summary holds a single row, so the WHERE, the
+                // GROUP BY and the dimension lists are left out rather than left empty, and the
+                // VALUES list starts at the first price without a separator.
+                var where = dims.Any() ? $" WHERE {equals}" : string.Empty;
+                delPriceOld = $"DELETE FROM {metadata.ViewTableName}{where};";
                 indexFields += ", MaxDate";
-                var eqObj = string.Join(" AND ", dims.Select(d => $"(v1.{d} = v2.{d} OR v1.{d} IS NULL AND v2.{d} IS NULL)").ToArray());
+                var eqObj = string.Concat(dims.Select(d => $" AND (v1.{d} = v2.{d} OR v1.{d} IS NULL AND v2.{d} IS NULL)").ToArray());
                 // Max is taken over the rows that share the latest DateTime, so ties on that date
                 // return a single value.
                 foreach (var res in metadata.ResourceFields)
                     viewFields += $", (SELECT Max(v1.{res.DbFieldName}) FROM {metadata.TableName} v1 " +
-                                  $"JOIN (SELECT {string.Join(", ", dims.ToArray())}, Max(DateTime) as MaxDate FROM {metadata.TableName} WHERE {equals} " +
-                                  $"GROUP BY {string.Join(", ", dims.ToArray())}) v2 " +
-                                  $"ON v1.DateTime = v2.MaxDate AND {eqObj}" + ")";
-                viewFields += $", (SELECT Max(DateTime) as MaxDate FROM {metadata.TableName} WHERE {equals})";
+                                  $"JOIN (SELECT {string.Concat(dims.Select(d => d + ", ").ToArray())}Max(DateTime) as MaxDate FROM {metadata.TableName}{where} " +
+                                  (dims.Any() ? $"GROUP BY {string.Join(", ", dims.ToArray())}" : string.Empty) + ") v2 " +
+                                  $"ON v1.DateTime = v2.MaxDate{eqObj}" + ")";
+                viewFields += $", (SELECT Max(DateTime) as MaxDate FROM {metadata.TableName}{where})";
+                viewFields = viewFields.TrimStart(',', ' ');
             }
 
             script = $"CREATE TRIGGER {trigger} AFTER {verb} ON {metadata.TableName}\r\nFOR EACH ROW\r\nBEGIN\r\n\t{delPriceOld}" +

@@ -177,13 +177,14 @@ namespace Prisanix.Server.Database
 			// The price register keeps only the latest row per dimension combination. Inner group:
 			// Max(DateTime) per dimensions. That result is joined back on date and dimensions,
 			// with NULL matching NULL, and ties on the same date collapse to Max of each resource.
+			// Without dimensions the dimension lists and the inner GROUP BY are left out.
 			return $"INSERT INTO {regMetadata.TableName} (MaxDate, {string.Join(", ", regMetadata.DimensionFields.Union(regMetadata.ResourceFields).Select(f => f.DbFieldName).ToArray())})" +
-			       $" SELECT MaxDate, {string.Join(", ", regMetadata.DimensionFields.Select(f => f.DbFieldName ?? "").ToArray())}," +
+			       $" SELECT MaxDate{string.Concat(regMetadata.DimensionFields.Select(f => ", " + f.DbFieldName).ToArray())}," +
 			       $" {string.Join(", ", regMetadata.ResourceFields.Select(f => "Max(" + f.DbFieldName + ")").ToArray())} FROM (" +
 			       $" SELECT v2.MaxDate, {string.Join(", ", regMetadata.DimensionFields.Union(regMetadata.ResourceFields).Select(f => "v1." + f.DbFieldName).ToArray())} FROM {regMetadata.RegisterMetadata.TableName} v1" +
-			       $" JOIN (SELECT Max(DateTime) as MaxDate, {string.Join(", ", regMetadata.DimensionFields.Where(f => f.FieldName != "MaxDate").Select(f => f.DbFieldName).ToArray())} FROM {regMetadata.RegisterMetadata.TableName} GROUP BY {string.Join(", ", regMetadata.DimensionFields.Select(f => f.DbFieldName).ToArray())}) v2" + 
-			       $" ON v1.DateTime = v2.MaxDate AND {string.Join(" AND ", regMetadata.DimensionFields.Select(f => $"(v1.{f.DbFieldName} = v2.{f.DbFieldName} OR v1.{f.DbFieldName} IS NULL AND v2.{f.DbFieldName} IS NULL)").ToArray())}" + 
-			       $") t GROUP BY MaxDate, {string.Join(", ", regMetadata.DimensionFields.Select(f => f.DbFieldName).ToArray())}";
+			       $" JOIN (SELECT Max(DateTime) as MaxDate{string.Concat(regMetadata.DimensionFields.Where(f => f.FieldName != "MaxDate").Select(f => ", " + f.DbFieldName).ToArray())} FROM {regMetadata.RegisterMetadata.TableName}{(regMetadata.DimensionFields.Any() ? " GROUP BY " + string.Join(", ", regMetadata.DimensionFields.Select(f => f.DbFieldName).ToArray()) : string.Empty)}) v2" + 
+			       $" ON v1.DateTime = v2.MaxDate{string.Concat(regMetadata.DimensionFields.Select(f => $" AND (v1.{f.DbFieldName} = v2.{f.DbFieldName} OR v1.{f.DbFieldName} IS NULL AND v2.{f.DbFieldName} IS NULL)").ToArray())}" + 
+			       $") t GROUP BY MaxDate{string.Concat(regMetadata.DimensionFields.Select(f => ", " + f.DbFieldName).ToArray())}";
 		}
 
 		internal static string GetFillRestRegisterSql(RestRegisterMetadata regMetadata)
