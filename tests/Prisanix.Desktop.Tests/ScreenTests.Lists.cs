@@ -116,5 +116,33 @@ namespace Prisanix.Desktop.Tests
             });
             Assert.Equal("Store Main", caption);
         }
+
+        /// <summary>A list that records the text each search hands it.</summary>
+        private class SearchReceiver : Control, Prisanix.UI.ISearchActionReceiver
+        {
+            public string Searched;
+            public void Search(string str) => Searched = str;
+        }
+
+        /// <summary>
+        /// A search action whose parameter is written as the metadata writes parameters, "[Find]",
+        /// hands the form's text of Find to the list.
+        /// </summary>
+        [Fact]
+        public void SearchActionHandsTheFormsTextToTheList() => RunJob(nameof(SearchActionJob));
+
+        private static void SearchActionJob(DesktopDriver driver, MainForm mainForm)
+        {
+            string searched = driver.Read(mainForm, () =>
+            {
+                var context = new Prisanix.UI.FormContext(KApp.Context);
+                context["Find"] = "Saw";
+                var receiver = new SearchReceiver();
+                var adapter = new Prisanix.UI.WinForms.Controls.Builder.LabelAsTextControlAdapter(new Prisanix.UI.PanelMetadata { Name = "List" }, receiver, context, null);
+                new Prisanix.UI.WinForms.Controls.Builder.Actions.SearchAction().Process(adapter, new Prisanix.UI.SearchActionMetadata { SearchParam = "[Find]" }, null, null);
+                return receiver.Searched;
+            });
+            Assert.Equal("Saw", searched);
+        }
     }
 }

@@ -18,9 +18,9 @@ namespace Prisanix.UI.WinForms.Controls.Builder.Actions
 
             if (receiver != null)
             {
-                // The key is used as written, not normalized like other parameter names, and a
-                // non-string value throws on the cast.
-                string searchText = (string) adapter.FormContext[Metadata.SearchParam];
+                // The key is normalized like other parameter names, and a non-string value throws
+                // on the cast.
+                string searchText = (string) adapter.FormContext[BaseControlAdapter.NormalizeParamName(Metadata.SearchParam)];
                 // A null search text skips the search.
                 if (searchText != null)
                 {
