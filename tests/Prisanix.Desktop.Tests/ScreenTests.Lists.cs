@@ -117,6 +117,26 @@ namespace Prisanix.Desktop.Tests
             Assert.Equal("Store Main", caption);
         }
 
+        /// <summary>
+        /// A caption's placeholder with a format shows a Long value past the int range in full.
+        /// </summary>
+        [Fact]
+        public void CaptionFormatsALongPastTheIntRange() => RunJob(nameof(LongCaptionJob));
+
+        private static void LongCaptionJob(DesktopDriver driver, MainForm mainForm)
+        {
+            string caption = driver.Read(mainForm, () =>
+            {
+                var context = new Prisanix.UI.FormContext(KApp.Context);
+                context.AddProperty(new Prisanix.Metadata.Fields.LongField("Total", "Total"));
+                context["Total"].SetValue(5000000000L);
+                var box = new GroupBox();
+                new Prisanix.UI.WinForms.Controls.Builder.LabelAsTextControlAdapter(new Prisanix.UI.GroupBoxMetadata { Label = "Total {{Total:D}}" }, box, context, null);
+                return box.Text;
+            });
+            Assert.Equal("Total 5000000000", caption);
+        }
+
         /// <summary>A list that records the text each search hands it.</summary>
         private class SearchReceiver : Control, Prisanix.UI.ISearchActionReceiver
         {

@@ -106,7 +106,8 @@ namespace Prisanix.UI.WinForms.Controls.Builder
 				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Decimal)
 					formatVal = ((decimal)FormContext[param.Name]).ToString(param.Format);
 
-				// Short, Long and Byte values are cast through int before the final cast.
+				// Short and Byte values are cast through int, and Long values through decimal, before
+				// the final cast.
 				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Int16)
 					formatVal = ((short)(int)FormContext[param.Name]).ToString(param.Format);
 
@@ -114,7 +115,7 @@ namespace Prisanix.UI.WinForms.Controls.Builder
 					formatVal = ((int)FormContext[param.Name]).ToString(param.Format);
 
 				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Int64)
-					formatVal = ((long)(int)FormContext[param.Name]).ToString(param.Format);
+					formatVal = ((long)(decimal)FormContext[param.Name]).ToString(param.Format);
 
 				if (FormContext[param.Name].Field.TypeId == Prisanix.Metadata.Fields.FieldTypeId.Byte)
 					formatVal = ((byte)(int)FormContext[param.Name]).ToString(param.Format);
