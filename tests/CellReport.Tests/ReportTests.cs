@@ -141,6 +141,16 @@ namespace CellReport.Tests
         }
 
         [Fact]
+        public void SavedLine_KeepsItsCoordinates()
+        {
+            var m = new CellManager(1, 1);
+            var line = new LineContent(m) { StartX = 1.5f, StartY = 2, EndX = 30, EndY = 4 };
+
+            var loaded = (LineContent)BaseContent.ParseContent(m, line.Serialize());
+            Assert.Equal(new[] { 1.5f, 2, 30, 4 }, new[] { loaded.StartX, loaded.StartY, loaded.EndX, loaded.EndY });
+        }
+
+        [Fact]
         public void HtmlExport_TableHoldsValues()
         {
             var m = BuildReport().Manager;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml.Linq;
 
 namespace CellReport.Core.Contents
@@ -35,8 +36,7 @@ namespace CellReport.Core.Contents
 		}
 
 		/// <summary>
-		/// All four coordinates are required and read in millimetres. Unlike other contents, no
-		/// OnSerialize override writes them here.
+		/// All four coordinates are required and read in millimetres; OnSerialize writes them.
 		/// </summary>
 		internal new static LineContent Parse(CellManager manager, XElement element)
 		{
@@ -47,6 +47,17 @@ namespace CellReport.Core.Contents
 				EndX = UnitsConverter.ParseUnit(element.Attribute("EndX").Value, GraphicsUnit.Millimeter),
 				EndY = UnitsConverter.ParseUnit(element.Attribute("EndY").Value, GraphicsUnit.Millimeter)
 			};
+		}
+
+		protected override XElement OnSerialize(string contentName)
+		{
+			XElement element = base.OnSerialize(contentName ?? "LineContent");
+			element.Add(
+				new XAttribute("StartX", StartX.ToString(CultureInfo.InvariantCulture)),
+				new XAttribute("StartY", StartY.ToString(CultureInfo.InvariantCulture)),
+				new XAttribute("EndX", EndX.ToString(CultureInfo.InvariantCulture)),
+				new XAttribute("EndY", EndY.ToString(CultureInfo.InvariantCulture)));
+			return element;
 		}
 	}
 }
