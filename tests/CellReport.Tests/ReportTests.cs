@@ -141,6 +141,20 @@ namespace CellReport.Tests
         }
 
         [Fact]
+        public void SavedCollection_KeepsLayoutAndShownChild()
+        {
+            var m = new CellManager(1, 1);
+            var collection = new CollectionContent(m, 2) { Layout = LayoutType.Sequence, ActualContentIndex = 1 };
+            collection.Add(new TextContent(m) { Text = "a" });
+            collection.Add(new TextContent(m) { Text = "b" });
+
+            var loaded = (CollectionContent)BaseContent.ParseContent(m, collection.Serialize());
+            Assert.Equal(LayoutType.Sequence, loaded.Layout);
+            Assert.Equal(2, loaded.Count);
+            Assert.Equal("b", ((TextContent)loaded.GetContents().Single()).Text);
+        }
+
+        [Fact]
         public void SavedLine_KeepsItsCoordinates()
         {
             var m = new CellManager(1, 1);

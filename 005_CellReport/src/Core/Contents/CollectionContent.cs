@@ -204,9 +204,14 @@ public class CollectionContent : BaseContent
             
         if (_contents.Count > 0)
         {
-            var element = new XElement("CollectionContent");
-            // Only the children selected by GetContents are saved.
-            var contents = GetContents();
+            var element = new XElement("CollectionContent",
+                new XAttribute(nameof(Layout), Layout), new XAttribute(nameof(ActualContentIndex), ActualContentIndex));
+            if (!string.IsNullOrEmpty(StyleID))
+                element.Add(new XAttribute("Style", StyleID));
+            // The collection's own parameters; GetParams lists only the children's.
+            element.Add(base.GetParams().Where(p => !p.IsVirtual).Select(p => p.Serialize()));
+            // Every child is saved, so the saved ActualContentIndex picks the same one on reload.
+            var contents = _contents;
             foreach (var content in contents)
                 element.Add(content.Serialize());
             return element;
