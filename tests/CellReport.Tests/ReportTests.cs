@@ -141,6 +141,25 @@ namespace CellReport.Tests
         }
 
         [Fact]
+        public void ExcelWorkbookWithTwoSheets_SharesOneStyleTable()
+        {
+            var asm = typeof(ExcelExporter).Assembly;
+            var workbook = Activator.CreateInstance(asm.GetType("CellReport.Export.Excel.Workbook"), true);
+            var sheets = (System.Collections.IList)workbook.GetType().GetProperty("Worksheets").GetValue(workbook);
+            foreach (var m in new[] { BuildReport().Manager, BuildReport().Manager })
+                sheets.Add(Activator.CreateInstance(asm.GetType("CellReport.Export.Excel.Worksheet"), m, new ExcelExporter(m)));
+            var stream = new MemoryStream();
+            using (var package = System.IO.Packaging.Package.Open(stream, FileMode.Create))
+                workbook.GetType().GetMethod("Save").Invoke(workbook, new object[] { package });
+
+            using var zip = new ZipArchive(new MemoryStream(stream.ToArray()));
+            XNamespace x = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
+            var xfs = XDocument.Load(zip.GetEntry("xl/styles.xml").Open()).Descendants(x + "cellXfs").Single().Elements().Count();
+            var used = XDocument.Load(zip.GetEntry("xl/worksheets/sheet2.xml").Open()).Descendants(x + "c").Max(c => (int)c.Attribute("s"));
+            Assert.True(used < xfs, $"style {used} of {xfs}");
+        }
+
+        [Fact]
         public void SavedCollection_KeepsLayoutAndShownChild()
         {
             var m = new CellManager(1, 1);

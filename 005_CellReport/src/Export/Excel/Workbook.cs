@@ -22,11 +22,14 @@ namespace CellReport.Export.Excel
             // Sheet ids start at 1 and follow list order, so the order of Worksheets sets the tab
             // order.
             int id = 1;
+            // One style table serves every sheet, so each sheet's style indexes point into it.
+            var styles = new Styles();
             foreach (var worksheet in _worksheets)
             {
-                worksheet.Save(package, id, packagePart, sheetsElement);
+                worksheet.Save(package, id, packagePart, sheetsElement, styles);
                 ++id;
             }
+            styles.Save(package, packagePart);
             workbookElement.Save(new StreamWriter(packagePart.GetStream()), SaveOptions.DisableFormatting);
         }
 

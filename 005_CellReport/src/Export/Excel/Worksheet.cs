@@ -20,7 +20,6 @@ namespace CellReport.Export.Excel
 		CellManager _manager;
         ExcelExporter _exporter;
 		char[] _letters = new char[] {'A', 'B', 'C', 'D', 'E', 'F', 'G', 'H', 'I', 'J', 'K', 'L', 'M', 'N', 'O', 'P', 'Q', 'R', 'S', 'T', 'U', 'V', 'W', 'X', 'Y', 'Z'};
-		Styles _styles = new Styles();
         Drawing _drawing = new Drawing();
 
 		public Worksheet(CellManager manager, ExcelExporter exporter)
@@ -29,7 +28,7 @@ namespace CellReport.Export.Excel
             _exporter = exporter;
         }
 
-		internal void Save(Package package, int id, PackagePart workbookPart, System.Xml.Linq.XElement sheetsElement)
+		internal void Save(Package package, int id, PackagePart workbookPart, System.Xml.Linq.XElement sheetsElement, Styles styles)
 		{
             // The part URI, the relationship and the sheet entry must share one id, so the
             // workbook can resolve the sheet by its relationship id.
@@ -100,7 +99,7 @@ namespace CellReport.Export.Excel
 						    // the merged range.
 						    if (mergeCells.Contains(cell))
 						    {
-                                cellElement.Add(new XAttribute("s", _styles.AddStyles(cell.Style)));
+                                cellElement.Add(new XAttribute("s", styles.AddStyles(cell.Style)));
 						    }
 						    else
 						    {
@@ -111,9 +110,9 @@ namespace CellReport.Export.Excel
 								var contentStyle = WriteContent(loc, span, cell.Size, cell.Content, cellElement);
                                 string style = null;
                                 if (contentStyle != null)
-                                    style = _styles.AddStyles(cell.Style, contentStyle);
+                                    style = styles.AddStyles(cell.Style, contentStyle);
                                 else
-                                    style = _styles.AddStyles(cell.Style);
+                                    style = styles.AddStyles(cell.Style);
                                 cellElement.Add(new XAttribute("s", style));
 
 								if (span.ColSpan != 0 || span.RowSpan != 0)
@@ -162,8 +161,6 @@ namespace CellReport.Export.Excel
             // element to the worksheet.
             _drawing.Save(package, id, documentPart, workSheetElement);
             workSheetElement.Save(new StreamWriter(documentPart.GetStream()));
-
-			_styles.Save(package, workbookPart);
 		}
 
 		/// <summary>
