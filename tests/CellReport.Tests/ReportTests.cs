@@ -184,6 +184,12 @@ namespace CellReport.Tests
         }
 
         [Fact]
+        public void MillimetresReadAsPixels_Use96Dpi()
+        {
+            Assert.Equal(96f, UnitsConverter.ParseUnit("25.4mm", GraphicsUnit.Pixel), 3);
+        }
+
+        [Fact]
         public void HtmlExport_TableHoldsValues()
         {
             var m = BuildReport().Manager;

@@ -32,7 +32,7 @@ namespace CellReport.Core
             }
         }
 
-        public static float ConvertValue(float value, GraphicsUnit fromUnit, GraphicsUnit toUnit, float dpi = 0)
+        public static float ConvertValue(float value, GraphicsUnit fromUnit, GraphicsUnit toUnit, float dpi = 96)
         {
             switch (fromUnit)
             {
