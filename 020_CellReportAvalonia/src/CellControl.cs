@@ -368,7 +368,8 @@ namespace CellReport.Avalonia
 
             var currentDistance = GetDistance(points[0], points[1]);
             var currentCenter = GetCenter(points[0], points[1]);
-            _twoFingerMaxMove = Math.Max(_twoFingerMaxMove, GetDistance(currentCenter, _lastPanCenter));
+            // A change of finger distance counts as movement too, so a quick pinch is not a tap.
+            _twoFingerMaxMove = Math.Max(_twoFingerMaxMove, Math.Max(GetDistance(currentCenter, _lastPanCenter), Math.Abs(currentDistance - _pinchStartDistance)));
 
             // Pinches starting with fingers under 10 units apart skip scaling to avoid huge jumps
             // from a tiny base distance.

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Threading;
 using CellReport.Avalonia.ViewModels;
 using CellReport.Core;
@@ -52,5 +53,32 @@ public class ReportViewerTests
         Assert.Equal(17, presenter.CurrentCell.Row);
         Assert.Equal(4, presenter.CurrentCell.Column);
         Assert.Null(find.StatusMessage);
+    });
+
+    [Fact]
+    public void QuickPinchKeepsItsZoom() => TestApp.Run(() =>
+    {
+        var viewModel = new PresentControlViewModel();
+        var control = new PresentControl { DataContext = viewModel };
+        var window = new Window { Width = 900, Height = 700, Content = control };
+        window.Show();
+        viewModel.Load(MakeReport());
+        Dispatcher.UIThread.RunJobs();
+        var canvas = control.FindControl<CellControl>("cellControl")!;
+        var fingers = new[] { new Pointer(101, PointerType.Touch, false), new Pointer(102, PointerType.Touch, false) };
+        var touch = new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed);
+        global::Avalonia.Point At(double x) => canvas.TranslatePoint(new global::Avalonia.Point(x, 200), window)!.Value;
+
+        // Two fingers spread apart around a still midpoint within 350 ms.
+        for (var i = 0; i < 2; i++)
+            canvas.RaiseEvent(new PointerPressedEventArgs(canvas, fingers[i], window, At(i == 0 ? 200 : 300), 0, touch, KeyModifiers.None));
+        for (var step = 1; step <= 10; step++)
+            canvas.RaiseEvent(new PointerEventArgs(InputElement.PointerMovedEvent, canvas, fingers[step % 2], window, At(step % 2 == 0 ? 200 - step * 5 : 300 + (step + 1) * 5), 0, touch, KeyModifiers.None));
+        var zoom = control.Presenter.Scale;
+        for (var i = 0; i < 2; i++)
+            canvas.RaiseEvent(new PointerReleasedEventArgs(canvas, fingers[i], window, At(i == 0 ? 150 : 350), 0, touch, KeyModifiers.None, MouseButton.Left));
+
+        Assert.True(zoom > 1.2f, $"pinch zoom {zoom}");
+        Assert.Equal(zoom, control.Presenter.Scale);
     });
 }
