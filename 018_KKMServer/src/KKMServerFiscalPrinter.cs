@@ -149,10 +149,11 @@ namespace KKMServer
                 throw new PrisanixException(errors);
             }
             // Statuses 1 and 4 mean the command is still in progress, so the result is polled by
-            // the document's IdCommand until the server reports 0 (done) or 2 (error).
+            // the document's IdCommand until the server reports 0 (done) or 2 (error); the
+            // command's own result, with its check number, then comes in Rezult.
             if (state.Status == 1 || state.Status == 4)
             {
-                var resultState = _executor.ExecuteCommand(new { Command = "GetRezult", NumDevice = _executor.DeviceNum, IdCommand = _dynamicDoc.IdCommand, Timeout = 5 }, new { Error = string.Empty, Status = 0 });
+                var resultState = _executor.ExecuteCommand(new { Command = "GetRezult", NumDevice = _executor.DeviceNum, IdCommand = _dynamicDoc.IdCommand, Timeout = 5 }, new { Error = string.Empty, Status = 0, Rezult = new { CheckNumber = 0 } });
                 // The loop has no retry limit; it ends only on status 0 or on the exception for
                 // status 2.
                 while (resultState.Status != 0)
@@ -161,8 +162,9 @@ namespace KKMServer
                     {
                         throw new PrisanixException(resultState.Error);
                     }
-                    resultState = _executor.ExecuteCommand(new { Command = "GetRezult", NumDevice = _executor.DeviceNum, IdCommand = _dynamicDoc.IdCommand, Timeout = 5 }, new { Error = string.Empty, Status = 0 });
+                    resultState = _executor.ExecuteCommand(new { Command = "GetRezult", NumDevice = _executor.DeviceNum, IdCommand = _dynamicDoc.IdCommand, Timeout = 5 }, new { Error = string.Empty, Status = 0, Rezult = new { CheckNumber = 0 } });
                 }
+                state = resultState.Rezult;
             }
 
             // CheckNumber is read from the dynamic response, so any failure converting it is

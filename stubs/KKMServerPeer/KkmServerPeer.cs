@@ -21,6 +21,7 @@ namespace KKMServerPeer
         private readonly string _authorization;
         private readonly Dictionary<string, decimal> _payments = new Dictionary<string, decimal>();
         private readonly List<string> _settlement = new List<string>();
+        private readonly Dictionary<string, JObject> _results = new Dictionary<string, JObject>();
         private int _checkNumber;
         private int _sessionNumber;
         private int _rrn = 100000;
@@ -30,6 +31,9 @@ namespace KKMServerPeer
         public string Inn { get; set; } = "7700000000";
         public int LineLength { get; set; } = 48;
         public bool ShiftOpen { get; set; }
+
+        /// <summary>When set, a receipt is answered as still running (status 1); GetRezult then gives its result in Rezult.</summary>
+        public bool Pending { get; set; }
 
         /// <summary>Documents printed by the register, one text per document.</summary>
         public List<string> Journal { get; } = new List<string>();
@@ -92,6 +96,8 @@ namespace KKMServerPeer
                     answer["ListUnit"] = new JArray(new JObject { ["NumDevice"] = NumDevice, ["NameDevice"] = "ККТ (заглушка)", ["Firmware_Version"] = "1.0", ["FN_IsFiscal"] = true, ["INN"] = Inn });
                     break;
                 case "GetRezult":
+                    if (_results.TryGetValue((string)command["IdCommand"], out var result))
+                        answer["Rezult"] = result;
                     break;
                 case "OpenShift":
                     if (ShiftOpen) { error = "Смена уже открыта"; break; }
@@ -139,6 +145,11 @@ namespace KKMServerPeer
             {
                 answer["Status"] = 2;
                 answer["Error"] = error;
+            }
+            else if (Pending && name == "RegisterCheck")
+            {
+                _results[(string)command["IdCommand"]] = answer;
+                return new JObject { ["Command"] = name, ["IdCommand"] = command["IdCommand"], ["Status"] = 1, ["Error"] = "" };
             }
             return answer;
         }

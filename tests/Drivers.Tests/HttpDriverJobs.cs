@@ -60,6 +60,18 @@ namespace Drivers.Tests
         }
 
         [Fact]
+        public void KkmServerTakesCheckNumberOfAPolledReceiptFromItsResult()
+        {
+            using (var peer = new KkmServerPeer("kassa", "1") { ShiftOpen = true, Pending = true })
+            {
+                var sale = Sale();
+                Use("KKMServerFiscal", DeviceType.FiscalPrinter, KkmSettings(peer)).PrintDocument(sale);
+
+                Assert.Equal("1", sale.FiscalNumber);
+            }
+        }
+
+        [Fact]
         public void UnitServerOpensClosedShiftForSaleThenPrintsReports()
         {
             using (var peer = new KkmServerPeer("kassa", "1"))
