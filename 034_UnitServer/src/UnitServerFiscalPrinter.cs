@@ -190,19 +190,20 @@ namespace UnitServer
             }
 
             // Status 1 or 4 means the server has not finished; GetRezult is polled with the same
-            // IdCommand until it reports 0 (done) or 2 (error). There is no upper limit on the
-            // number of polls.
+            // IdCommand until it reports 0 (done) or 2 (error), and the command's own result, with
+            // its check number, then comes in Rezult. There is no upper limit on the number of polls.
             if (rez.Status == 1 || rez.Status == 4)
             {
-                var getResult = ExecuteCommand(new { Command = "GetRezult", NumDevice = _deviceNum, IdCommand = _dynamicDoc.IdCommand, Timeout = 5 }, new { Error = "", Status = 0 });
+                var getResult = ExecuteCommand(new { Command = "GetRezult", NumDevice = _deviceNum, IdCommand = _dynamicDoc.IdCommand, Timeout = 5 }, new { Error = "", Status = 0, Rezult = new { CheckNumber = 0 } });
                 while (getResult.Status != 0)
                 {
                     if (getResult.Status == 2)
                     {
                         throw new PrisanixException(getResult.Error);
                     }
-                    getResult = ExecuteCommand(new { Command = "GetRezult", NumDevice = _deviceNum, IdCommand = _dynamicDoc.IdCommand, Timeout = 5 }, new { Error = "", Status = 0 });
+                    getResult = ExecuteCommand(new { Command = "GetRezult", NumDevice = _deviceNum, IdCommand = _dynamicDoc.IdCommand, Timeout = 5 }, new { Error = "", Status = 0, Rezult = new { CheckNumber = 0 } });
                 }
+                rez = getResult.Rezult;
             }
             // Failing to set the fiscal number must not block closing the document, so any
             // exception here is swallowed.

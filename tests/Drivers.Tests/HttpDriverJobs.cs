@@ -95,6 +95,21 @@ namespace Drivers.Tests
         }
 
         [Fact]
+        public void UnitServerTakesCheckNumberOfAPolledReceiptFromItsResult()
+        {
+            using (var peer = new KkmServerPeer("kassa", "1") { ShiftOpen = true, Pending = true })
+            {
+                var settings = KkmSettings(peer);
+                settings["Address"] = "127.0.0.1";
+                settings["Port"] = peer.Port;
+                var sale = Sale();
+                Use("UnitServer", DeviceType.FiscalPrinter, settings).PrintDocument(sale);
+
+                Assert.Equal("1", sale.FiscalNumber);
+            }
+        }
+
+        [Fact]
         public void KkmServerPinPadPaysRefundsAndClosesDay()
         {
             using (var peer = new KkmServerPeer("kassa", "1"))
