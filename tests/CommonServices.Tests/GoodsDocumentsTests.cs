@@ -227,4 +227,16 @@ public class GoodsDocumentsTests
 
         Assert.Equal(new[] { milk.Code }, result.AsEnumerable().Select(r => (int)r["Code"]).ToArray());
     }
+
+    [Fact]
+    public void ProducedGoodsAreTakenFromTheGivenGoodsOnly()
+    {
+        var context = ServerFixture.Start();
+        var salad = context.NewItem("Товары", "Salad", "Тип товара", 2);
+        context.NewItem("Товары", "Soup", "Тип товара", 2);
+
+        var result = context.Services.GetService("Товары").Invoke("GetProducedGoods", new { goods = new[] { salad.Code } })["Result"].GetValue();
+
+        Assert.Equal(new[] { salad.Code }, (List<int>)result);
+    }
 }

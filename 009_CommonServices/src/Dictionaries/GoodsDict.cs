@@ -373,8 +373,7 @@ namespace CommonServices.Dictionaries
         [ServiceMethod]
         public List<int> GetProducedGoods(IEnumerable<int> goods)
         {
-            // The list passed in is only checked for being empty; the query itself returns all
-            // non-deleted items of product type 2.
+            // Returns the non-deleted items of product type 2 among the goods passed in.
             if (goods == null || !goods.Any())
                 return new List<int>();
 
@@ -382,7 +381,8 @@ namespace CommonServices.Dictionaries
                         QueryHelper.WhereDictNotDeleted(
                                 new QueryCriteria(DictName)
                                     .Select("Code")
-                                    .Where("[Тип товара] = @setOfGoods", 2)));
+                                    .Where("[Тип товара] = @setOfGoods", 2)
+                                    .WhereIn("Code", goods)));
 
             return ExecuteQuery(query).AsEnumerable().Select(r => (int)r["Code"]).ToList();
         }
