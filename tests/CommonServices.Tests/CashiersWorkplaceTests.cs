@@ -241,4 +241,25 @@ public class CashiersWorkplaceTests
         Assert.Equal(10m, (decimal)rests["Количество"]);
         Assert.Equal(200m, (decimal)rests["Сумма"]);
     }
+
+    [Fact]
+    public void ZreportWithRowsOfTheHeaderStoreLeftEmptyAndNamedIsPosted()
+    {
+        var (context, store, pos, good) = Shop();
+        var z = context.Repository.CreateDocument("Z-отчет");
+        z.DocDateTime = DateTime.Now;
+        z["ККМ"] = pos.Code; z["Склад"] = store.Code; z["Смена"] = 1; z["Дата открытия"] = DateTime.Now.AddMinutes(-1);
+        z.Tables[0].Add(); z.Tables[0]["Товар"] = good.Code; z.Tables[0]["Количество"] = 2m; z.Tables[0]["Сумма"] = 60m;
+        z.Tables[0].Add(); z.Tables[0]["Товар"] = good.Code; z.Tables[0]["Количество"] = 1m; z.Tables[0]["Сумма"] = 30m;
+        z.Tables[0]["Склад"] = store.Code;
+        context.Save(z);
+
+        var result = context.Repository.ProcessDocumentTo(z, DocumentStatus.Registered);
+
+        Assert.False(result.Canceled, result.CancelReason);
+        var rests = context.Repository.ExecuteQuery(new RestQueryTemplate("Остатки товаров", context).Sum("Количество")
+            .WhereIn("Товар", new[] { good.Code }).WhereIn("Склад", new[] { store.Code }).OnDate(DateTime.Now.AddMinutes(1)));
+        Assert.True(rests.Read());
+        Assert.Equal(7m, (decimal)rests["Количество"]);
+    }
 }

@@ -49,9 +49,9 @@ namespace CommonServices.Documents
             salesActions["Смена"] = doc["Смена"];
             //проверка табличной части
             Dictionary<int, List<KDataRow>> banksConsumptionActions = new Dictionary<int, List<KDataRow>>();
-            // Stores from the table rows, possibly including zero, which falls back to the header
-            // store. Each distinct value is processed separately.
-            HashSet<int> stores = new HashSet<int>(doc.Tables[0].GetValues("Склад"));
+            // Stores from the table rows, where zero falls back to the header store. Each distinct
+            // store is processed separately.
+            HashSet<int> stores = new HashSet<int>(doc.Tables[0].GetValues("Склад").Select(s => s > 0 ? s : store));
             foreach (var storeID in stores)
             {
                 int st = storeID > 0 ? storeID : store;
@@ -61,8 +61,6 @@ namespace CommonServices.Documents
                 List<KDataRow> restsSalesActions;
                 // A false result means the context is already cancelled with the errors.
                 if (!ProcessSales(doc, storeID, restsActions, salesActions, errors, out restsSalesActions)) return;
-                // Add throws on a duplicate key, so two rows with store zero and a header store
-                // also listed in the table would collide.
                 banksConsumptionActions.Add(st, restsSalesActions);
             }
             ProcessReturns(doc, restsActions, salesActions, banksConsumptionActions);
@@ -77,7 +75,7 @@ namespace CommonServices.Documents
             DocumentTableIterator i = doc.Tables[0].CreateIterator();
             while (i.Read())
             {
-                if ((int)i["Склад"] != store) continue; //обходим только входящие в обрабатываемую группу, остальные обработаем независимо
+                if (((int)i["Склад"] > 0 ? (int)i["Склад"] : (int)doc["Склад"]) != store) continue; //обходим только входящие в обрабатываемую группу, остальные обработаем независимо
                 RowItem rowItem = new RowItem(i.Position, (int)i["Товар"], (decimal)i["Количество"], (decimal)i["Сумма"]);
                 string errorPrefix = String.Format(GetLocalString("#Common/RowNumPrefix"), i.Position + 1);
                 if (rowItem.Qnt <= 0) errors.AppendLine(errorPrefix + GetLocalString("#Common/NeedEnterQuantity"));
@@ -145,7 +143,7 @@ namespace CommonServices.Documents
             i.ToBegin();
             while (i.Read())
             {
-                if ((int)i["Склад"] != store) continue; //обходим только входящие в обрабатываемую группу, остальные обработаем независимо
+                if (((int)i["Склад"] > 0 ? (int)i["Склад"] : (int)doc["Склад"]) != store) continue; //обходим только входящие в обрабатываемую группу, остальные обработаем независимо
                 if ((int)i["Товар"]["Тип товара"] == 1) continue; //не учитываем услуги
 
                 RowItem ri = new RowItem(0, (int)i["Товар"], (decimal)i["Количество"], (decimal)i["Сумма"]);
