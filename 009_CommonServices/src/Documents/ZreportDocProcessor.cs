@@ -404,13 +404,13 @@ namespace CommonServices.Documents
                     restQnt = qnt;
                     rqAmount = amount;
                     sqAmount = Math.Round(ri.Amount / ri.Qnt * qnt, 2, MidpointRounding.AwayFromZero);
-                    ri.Qnt += restQnt;
-                    ri.Amount += sqAmount;
+                    ri.Qnt -= restQnt;
+                    ri.Amount -= sqAmount;
                 }
                 KDataRow rr = CreateRow(ri.Good, restQnt, rqAmount, sqAmount);
                 res.Add(rr);
                 //достаточно
-                goodsItems.Remove(ri.Good);
+                if (ri.Qnt == 0) goodsItems.Remove(ri.Good);
             }
 
             //осталось не найденное в Z, приходуем без себестоимости
