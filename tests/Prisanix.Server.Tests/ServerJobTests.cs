@@ -121,6 +121,23 @@ public class ServerJobTests
         Assert.Equal(2m, decimal.Parse(audit.AdditionalData.NewValue, System.Globalization.CultureInfo.InvariantCulture));
     }
 
+    [Fact]
+    public void ReadsTheLogSettingsAgainAfterAFailedRead()
+    {
+        var context = ServerFixture.Start(ServerFixture.NewSqliteConnectionString());
+        var log = new ServerLog(context);
+        var from = DateTime.Now.AddMinutes(-5);
+
+        // The settings table can not be read while the first record is written.
+        context.DataSecond.Execute("ALTER TABLE aux_params RENAME TO aux_params_away");
+        log.Write(LogType.Warning, "Tests", "first", null);
+        context.DataSecond.Execute("ALTER TABLE aux_params_away RENAME TO aux_params");
+        log.Write(LogType.Warning, "Tests", "second", null);
+
+        var warning = Assert.Single(log.LoadLogRecords(from, DateTime.Now.AddMinutes(5), new List<LogType> { LogType.Warning }, null, null, null, null, null));
+        Assert.Equal("second", warning.Message);
+    }
+
     [Theory]
     [InlineData("SQLite")]
     [InlineData("PostgreSQL")]

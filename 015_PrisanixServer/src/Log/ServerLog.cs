@@ -295,13 +295,12 @@ public class ServerLog : Prisanix.Log.Log
 			{
 				var loaded = ParamsManager.GetParam(AppContext, "LogSettings", Guid.Empty, string.Empty) as LogSettings;
 				_settings = loaded ?? CreateDefaultSettings(false);
+				_settingsResolved = true;
 			}
 			catch (Exception)
 			{
-				// Settings that can not be read keep the current ones.
+				// Settings that can not be read keep the current ones until a later read succeeds.
 			}
-
-			_settingsResolved = true;
 		}
 	}
 
