@@ -69,6 +69,17 @@ public class DatabaseTests
     }
 
     [Fact]
+    public void ReportsAFileThatIsNotADatabaseAsUnableToOpen()
+    {
+        var file = Path.Combine(Path.GetTempPath(), "prisanix-test-" + Guid.NewGuid().ToString("N") + ".sqlite");
+        File.WriteAllText(file, string.Concat(Enumerable.Repeat("Shop notes: not a database. ", 100)));
+
+        var check = new SQLiteDatabaseAccessor("Data Source=" + file, true).CheckConnect();
+
+        Assert.Equal(Prisanix.Database.ConnectionError.UnableToOpenDatabase, check);
+    }
+
+    [Fact]
     public void LogConnectionStringKeepsAQuotedPasswordWithASemicolon()
     {
         var log = Prisanix.Server.Database.ServerDatabaseAccessor.GetLogConnString("Provider=PostgreSQL;Host=127.0.0.1;Database=shop;Password=\"a;b\"");

@@ -425,19 +425,19 @@ namespace Prisanix.Server.Database
             {
                 var errorCode = e.SqliteErrorCode;
                 // SqliteError.CANTOPEN: happens when the parent folder can't be seen or accessed
-                if (errorCode == 26)
+                if (errorCode == 14)
                 {
                     return ConnectionError.DatabaseNotFound;
                 }
 
                 // SqliteError.READONLY: due to user or folder not having corresponding rights
-                if (errorCode == 14)
+                if (errorCode == 8)
                 {
                     return ConnectionError.ReadOnlyDatabase;
                 }
 
-                // SqliteError.CORRUPT: something's bad or file is not a database at all
-                if (errorCode == 8)
+                // SqliteError.CORRUPT or NOTADB: something's bad or file is not a database at all
+                if (errorCode == 11 || errorCode == 26)
                 {
                     return ConnectionError.UnableToOpenDatabase;
                 }
