@@ -685,7 +685,8 @@ namespace Prisanix.Server.Services
 					else if (fld.TypeId == FieldTypeId.LinkToDictionary && !fld.LikeIs(DictionaryMetadata.CodeFieldName))
 					{
 						DictionaryField linkField = (DictionaryField)fld;
-						qc.LeftJoin(linkField.DictionaryName, fld.FieldName, DictionaryMetadata.CodeFieldName).Where("dictField.DictionaryName.DictionaryMetadata.NameFieldName = @SearchParam", searchString);
+						DictionaryMetadata linkMetadata = AppContext.Metadata.Dictionaries.FirstOrDefault(m1 => m1.ObjectName == linkField.DictionaryName);
+						qc.LeftJoin(linkField.DictionaryName, fld.FieldName, DictionaryMetadata.CodeFieldName).Where(linkMetadata.TableName + "." + DictionaryMetadata.NameFieldName + " = @SearchParam", searchString);
 					}
 					searchParam++;
 				}
