@@ -90,6 +90,20 @@ namespace Prisanix.Server.Exchange
             {
                 return LoadDocumentObject(jc, (DocumentMetadata)m2);
             }
+
+            if (objectType2 == typeof(RegisterObject).Name)
+            {
+                var r = LoadKDataRow(jc, m2);
+                var o = new RegisterObject(m2.ObjectName, _context.Name, null);
+                o.SetRawData(r);
+                return o;
+            }
+
+            if (objectType2 == typeof(StorageObject).Name)
+            {
+                var r = LoadKDataRow(jc, m2);
+                return new StorageObject(m2.ObjectName, _context.Name, r, false);
+            }
             // A type name that matches no branch returns null instead of throwing.
             return null;
         }
@@ -220,6 +234,12 @@ namespace Prisanix.Server.Exchange
             var o5 = value as DocumentObject;
             if (o5 != null)
                 WriteDocumentObject(writer, o5);
+            var o6 = value as RegisterObject;
+            if (o6 != null)
+                WritePropertyObject(writer, o6, o6.MetaData.Fields);
+            var o7 = value as StorageObject;
+            if (o7 != null)
+                WritePropertyObject(writer, o7, o7.MetaData.Fields);
             
             writer.WriteEndObject();
         }
