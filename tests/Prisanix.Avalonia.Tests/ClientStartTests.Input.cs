@@ -137,6 +137,34 @@ public partial class ClientStartTests
         });
     }
 
+    [Fact]
+    public void CalculatorProductPastTheDecimalRangeKeepsTheFirstNumber()
+    {
+        TestApp.Run(() =>
+        {
+            var calculator = new CalculatorControl();
+            var window = new Window { Content = calculator };
+            window.Show();
+
+            // The calculator button, then fifteen nines times fifteen nines, Enter to evaluate and Enter to write.
+            Click(window, calculator.GetVisualDescendants().OfType<Button>().Last(b => b.IsVisible));
+            Dispatcher.UIThread.RunJobs();
+            for (var n = 0; n < 2; n++)
+            {
+                for (var i = 0; i < 15; i++)
+                    window.KeyPress(Key.D9, RawInputModifiers.None, PhysicalKey.Digit9, "9");
+                if (n == 0)
+                    window.KeyPress(Key.Multiply, RawInputModifiers.None, PhysicalKey.NumPadMultiply, "*");
+            }
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(999999999999999m, calculator.Value);
+            window.Close();
+            return Task.CompletedTask;
+        });
+    }
+
     /// <summary>Waits until the window shows a grid row with the text (any grid when null); returns that grid.</summary>
     private static async Task<AvaloniaGridView> ShownAsync(Window window, string? text = null)
     {

@@ -810,17 +810,22 @@ public partial class CalculatorControl : UserControl
             return;
         }
 
-        // Division by zero leaves the accumulator unchanged, and an unknown operator takes the
-        // entry. Decimal overflow in these operations throws OverflowException, which is not
-        // caught here.
-        _accumulator = _pendingOperator switch
+        // Division by zero and a result past the decimal range leave the accumulator unchanged,
+        // and an unknown operator takes the entry.
+        try
         {
-            "+" => _accumulator + entry,
-            "-" => _accumulator - entry,
-            "*" => _accumulator * entry,
-            "/" => entry == 0m ? _accumulator : _accumulator / entry,
-            _ => entry
-        };
+            _accumulator = _pendingOperator switch
+            {
+                "+" => _accumulator + entry,
+                "-" => _accumulator - entry,
+                "*" => _accumulator * entry,
+                "/" => entry == 0m ? _accumulator : _accumulator / entry,
+                _ => entry
+            };
+        }
+        catch (OverflowException)
+        {
+        }
 
         // Every intermediate result is rounded to DecimalScale. At scale 2, 10 / 3 * 3 gives 3.33
         // * 3 = 9.99.
