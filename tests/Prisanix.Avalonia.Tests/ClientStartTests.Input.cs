@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Prisanix.UI.Avalonia.Controls.Calculator;
+using Prisanix.UI.Avalonia.Controls.Period;
 using Prisanix.UI.Avalonia.Dialogs;
 using Prisanix.UI.Avalonia.Dictionaries;
 using Prisanix.UI.Avalonia.Grid;
@@ -163,6 +164,15 @@ public partial class ClientStartTests
             window.Close();
             return Task.CompletedTask;
         });
+    }
+
+    [Fact]
+    public void PeriodResetToTodayBringsAShiftedDayBack()
+    {
+        var period = new PeriodViewModel();
+        period.PreviousCommand.Execute(null);
+        period.ResetToToday();
+        Assert.Equal(DateTime.Today, period.StartDateTime);
     }
 
     /// <summary>Waits until the window shows a grid row with the text (any grid when null); returns that grid.</summary>

@@ -125,6 +125,8 @@ namespace Prisanix.UI.Avalonia.Controls.Period
         public void ResetToToday()
         {
             PeriodType = EnterPeriodActionMetadata.PeriodType.Today;
+            // With Day already selected the selection does not change, so its dates are set here.
+            ApplySelectedPreset(fromNow: true);
         }
 
         private void ApplySelectedPreset(bool fromNow)
