@@ -1,6 +1,7 @@
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Headless;
 using Avalonia.Input;
 using Avalonia.Threading;
@@ -164,6 +165,30 @@ public partial class ClientStartTests
             window.Close();
             return Task.CompletedTask;
         });
+    }
+
+    [Fact]
+    public void DecimalMaskedTextBoxWritesTheTypedValueToItsSource()
+    {
+        TestApp.Run(() =>
+        {
+            var amount = new Amount();
+            var box = new DecimalMaskedTextBox();
+            box.Bind(DecimalMaskedTextBox.ValueProperty, new Binding(nameof(Amount.Value)) { Source = amount });
+            var window = new Window { Content = box };
+            window.Show();
+            box.Focus();
+            window.KeyTextInput("7");
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(7m, amount.Value);
+            window.Close();
+            return Task.CompletedTask;
+        });
+    }
+
+    private sealed class Amount
+    {
+        public decimal Value { get; set; }
     }
 
     [Fact]

@@ -22,13 +22,23 @@ namespace Prisanix.UI.Avalonia.Controls.Calculator
 
         public static readonly StyledProperty<decimal> ValueProperty =
             AvaloniaProperty.Register<DecimalMaskedTextBox, decimal>(nameof(Value), 0,
-                defaultBindingMode: global::Avalonia.Data.BindingMode.OneWay);
+                defaultBindingMode: global::Avalonia.Data.BindingMode.TwoWay);
 
         /// <summary>
         /// Set while this class writes Text or Value itself, so the change handlers skip reparsing
         /// and rounding their own output. Every set is reset in a finally block.
         /// </summary>
         private bool _suppressTextChanged;
+
+        public DecimalMaskedTextBox()
+        {
+            TextChanged += OnMaskedTextChanged;
+            // Tunnelled: the TextBox itself handles text input and Backspace before a bubbling
+            // handler sees them.
+            AddHandler(TextInputEvent, OnMaskedTextInput, RoutingStrategies.Tunnel);
+            AddHandler(KeyDownEvent, OnMaskedKeyDown, RoutingStrategies.Tunnel);
+            GotFocus += OnFocusSelectAll;
+        }
 
         public int DecimalScale
         {
