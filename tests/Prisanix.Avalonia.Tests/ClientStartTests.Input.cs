@@ -1,6 +1,7 @@
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
 using Avalonia.Data;
 using Avalonia.Headless;
 using Avalonia.Input;
@@ -181,6 +182,20 @@ public partial class ClientStartTests
             window.KeyTextInput("7");
             Dispatcher.UIThread.RunJobs();
             Assert.Equal(7m, amount.Value);
+            window.Close();
+            return Task.CompletedTask;
+        });
+    }
+
+    [Fact]
+    public void DecimalMaskedTextBoxShowsItsValue()
+    {
+        TestApp.Run(() =>
+        {
+            var box = new DecimalMaskedTextBox { Value = 12.5m };
+            var window = new Window { Content = box };
+            window.Show();
+            Assert.Contains(box.GetVisualDescendants().OfType<TextPresenter>(), p => p.Text == box.Text && p.IsVisible);
             window.Close();
             return Task.CompletedTask;
         });

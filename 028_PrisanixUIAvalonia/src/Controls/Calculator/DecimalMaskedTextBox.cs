@@ -54,6 +54,9 @@ namespace Prisanix.UI.Avalonia.Controls.Calculator
 
         public event EventHandler? ValueChanged;
 
+        // Styled and templated as a TextBox; no theme is keyed by this type.
+        protected override Type StyleKeyOverride => typeof(TextBox);
+
         protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
         {
             base.OnPropertyChanged(change);
