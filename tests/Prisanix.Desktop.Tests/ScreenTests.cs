@@ -126,6 +126,24 @@ namespace Prisanix.Desktop.Tests
             WaitUntil(() => driver.Read(mainForm, () => KApp.Context.Repository.GetDictionaryItem("Goods", code).IsDeleted), "the item was not marked deleted");
         }
 
+        /// <summary>Two items selected: No to the deletion question leaves both unmarked.</summary>
+        [Fact]
+        public void DictionaryListDeletesNoneOfTheSelectionAnsweredNo() => RunJob(nameof(DeleteSelectionJob));
+
+        private static void DeleteSelectionJob(DesktopDriver driver, MainForm mainForm)
+        {
+            int[] codes = { AddIncomeGood(driver, mainForm, "Apple"), AddIncomeGood(driver, mainForm, "Pear") };
+            Link(driver, mainForm, "prisanix://Dictionary/Goods/List");
+            var listForm = driver.WaitForm<DictionaryListForm>();
+            var list = driver.Read(listForm, () => Find<DictionaryList>(listForm));
+            var grid = DesktopDriver.Field<Prisanix.UI.WinForms.GridView.GridView>(list, "_gridView");
+            WaitUntil(() => driver.Read(list, () => grid.GetCount()) == 2, "the list did not show both items");
+            driver.Read(list, () => DesktopDriver.Field<System.Collections.Generic.HashSet<int>>(grid, "_selectedRows").Add(0) && DesktopDriver.Field<System.Collections.Generic.HashSet<int>>(grid, "_selectedRows").Add(1));
+            driver.Post(list, () => DesktopDriver.Call(list, "Delete"));
+            driver.Answer(driver.WaitMessageBox(), DialogResult.No);
+            Assert.False(driver.Read(mainForm, () => codes.Any(c => KApp.Context.Repository.GetDictionaryItem("Goods", c).IsDeleted)), "an item was marked deleted");
+        }
+
         /// <summary>
         /// The list stays usable after the item form that it opened is saved and closed: its Add
         /// button, shown again, opens the next new item.

@@ -300,13 +300,14 @@ namespace Prisanix.UI.WinForms.Controls
         /// <param name="code">
         /// Код элемента.
         /// </param>
-        public static void Delete(string dictName, int code, BaseForm form, bool showAskMessage = true)
+        /// <returns>false, если на вопрос ответили «Нет».</returns>
+        public static bool Delete(string dictName, int code, BaseForm form, bool showAskMessage = true)
         {
 			if (KApp.Context.Users.CurrentUser.Role.GetDictionariesWhichCanBe(KApp.Context, PermissionType.Delete).Contains(dictName))
             {
                 DictionaryObject obj = KApp.Context.Repository.GetDictionaryItem(dictName, code);
                 if (obj == null)
-                    return;
+                    return true;
 
                 // One action both marks and unmarks. The question is chosen from the item's
                 // current IsDeleted state.
@@ -327,7 +328,10 @@ namespace Prisanix.UI.WinForms.Controls
                         form.WriteToConsole(new ConsoleMessage { Type = MessageType.Error, Message = service.LastResult.CancelReason, Details = service.LastResult.CancelReasonDetails });
                     }
                 }
+                else
+                    return false;
             }
+            return true;
         }
 
         /// <summary>

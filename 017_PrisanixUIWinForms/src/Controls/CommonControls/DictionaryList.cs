@@ -1863,7 +1863,8 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
                 // that answer.
                 foreach (var code in GetSelectedCodes())
                 {
-                    DictionaryUtils.Delete(_dictionaryMetadata.ObjectName, code, BaseForm, askConfirm);
+                    if (!DictionaryUtils.Delete(_dictionaryMetadata.ObjectName, code, BaseForm, askConfirm))
+                        break;
                     askConfirm = false;
                 }
                 _gridView.ClearSelectedRows();
