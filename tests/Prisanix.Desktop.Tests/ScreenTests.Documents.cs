@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using Prisanix.Core;
 using Prisanix.Objects;
@@ -266,6 +267,40 @@ namespace Prisanix.Desktop.Tests
             var lines = driver.Read(mainForm, () => KApp.Context.Repository.GetDocument(code).Tables[0].CreateIterator().AsEnumerable()
                 .Select(r => Tuple.Create(Convert.ToInt32(r["Good"]), Convert.ToDecimal(r["Quantity"]))).ToArray());
             Assert.Equal(new[] { Tuple.Create(nuts, 3m), Tuple.Create(raisins, 4.5m) }, lines);
+        }
+
+        /// <summary>Runs the journal's group posting, answered Yes, and waits until its run has stopped.</summary>
+        private static void GroupPost(DesktopDriver driver, Journal journal)
+        {
+            driver.Post(journal, () => DesktopDriver.Call(journal, "GroupReg"));
+            driver.Answer(driver.WaitMessageBox(), DialogResult.Yes);
+            WaitShowingMessages(driver, () => driver.Read(journal, () => DesktopDriver.Field<Control>(journal, "_progress").IsDisposed), "the group run did not stop");
+            Thread.Sleep(500);
+        }
+
+        private static bool InGroupRun(DesktopDriver driver, Journal journal) => driver.Read(journal, () => DesktopDriver.Field<bool>(journal, "_inGroupProcessing"));
+
+        /// <summary>Opens the Income journal on the given number of new drafts without lines.</summary>
+        private static Journal OpenJournalOnDrafts(DesktopDriver driver, MainForm mainForm, int count)
+        {
+            for (int i = 0; i < count; i++)
+                driver.Read(mainForm, () => KApp.Context.Repository.SaveChanges(KApp.Context.Repository.CreateDocument("Income")).Canceled);
+            Link(driver, mainForm, "prisanix://Journal/IncomeJournal");
+            var journalForm = driver.WaitForm<JournalForm>();
+            var journal = driver.Read(journalForm, () => Find<Journal>(journalForm.Content));
+            WaitShowingMessages(driver, () => JournalComments(driver, journal).Length == count, "the journal did not show the drafts");
+            return journal;
+        }
+
+        /// <summary>Group posting whose last document is refused stays paused, to be continued or broken.</summary>
+        [Fact]
+        public void JournalGroupRunPausesOnARefusedLastDocument() => RunJob(nameof(GroupRunLastRefusedJob));
+
+        private static void GroupRunLastRefusedJob(DesktopDriver driver, MainForm mainForm)
+        {
+            var journal = OpenJournalOnDrafts(driver, mainForm, 1);
+            GroupPost(driver, journal);
+            Assert.True(InGroupRun(driver, journal), "the refused last document ended the run");
         }
 
         /// <summary>

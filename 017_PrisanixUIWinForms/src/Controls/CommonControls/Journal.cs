@@ -1421,11 +1421,11 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 						                       	Progress.Hide(_progress, form);
 						                       	_progress.Dispose();
 						                       }));
-						break;
+						return;
 					}
 				}
-				// Finishing is detected by the index reaching the last code; after a refusal in
-				// the middle this is false and the run stays paused.
+				// Finishing is detected by the index reaching the last code; a refusal, even of the
+				// last document, returns above and the run stays paused.
 				if (_groupCodes.Count == 0 || _lastGroupIndex == _groupCodes.Count - 1)
 				{
 					_lastGroupIndex = 0;
