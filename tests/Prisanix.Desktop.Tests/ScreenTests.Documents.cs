@@ -303,6 +303,21 @@ namespace Prisanix.Desktop.Tests
             Assert.True(InGroupRun(driver, journal), "the refused last document ended the run");
         }
 
+        /// <summary>After a paused group run is broken, a new run takes the rows the journal shows now (none).</summary>
+        [Fact]
+        public void JournalGroupRunAfterABreakTakesTheShownRows() => RunJob(nameof(GroupRunAfterBreakJob));
+
+        private static void GroupRunAfterBreakJob(DesktopDriver driver, MainForm mainForm)
+        {
+            var journal = OpenJournalOnDrafts(driver, mainForm, 2);
+            GroupPost(driver, journal);
+            driver.Post(journal, () => DesktopDriver.Call(journal, "BreakGroupProcessing"));
+            SetJournalPeriod(driver, journal, DateTime.Today.AddDays(-10), DateTime.Today.AddDays(-1));
+            WaitShowingMessages(driver, () => JournalComments(driver, journal).Length == 0, "the earlier period still showed the drafts");
+            GroupPost(driver, journal);
+            Assert.False(InGroupRun(driver, journal), "the new run took the drafts of the broken one");
+        }
+
         /// <summary>
         /// The document's service refuses to post an Income without lines: the window stays open
         /// with the reason in its console, and the document stays a saved draft.

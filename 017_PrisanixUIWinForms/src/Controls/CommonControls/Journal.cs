@@ -1256,8 +1256,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 
 		private void BreakGroupProcessing()
 		{
-			// Breaking only clears the flags; _groupCodes is kept, so a following new group
-			// command starts from index 0 of the old list.
+			// Breaking only clears the flags; a following new group command takes its list anew.
 			_inGroupProcessing = false;
 			_lastGroupIndex = 0;
 		}
@@ -1351,6 +1350,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 				{
 					return;
 				}
+				_groupCodes = null;
 			}
 
 			// Set before the background task starts so that RefreshJournal and the group commands
@@ -1367,7 +1367,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 			Task.Run(() => {
 				// The code list is captured once per run and kept across pauses, so "continue"
 				// resumes over the same documents even if the grid was refreshed or re-filtered in
-				// between; it is cleared only after the last document is reached.
+				// between; it is cleared after the last document is reached or by a fresh start.
 				if (_groupCodes == null)
 					_groupCodes = GetGroupCodes();
 				// Resumes from _lastGroupIndex: zero for a fresh run, or the index of the document
