@@ -212,38 +212,24 @@ public class CashiersWorkplaceTests
     [Fact]
     public void ReturnOfAReceiptOfAnEarlierClosedShiftIsTakenInAtItsWriteOffCost()
     {
-        UseAtolPrinter();
-        var (context, store, pos, good) = Shop();
-        var sale = (DocumentObject)Sell(context, store, pos)["Doc"];
-        int shift = (int)sale["Смена"];
-        Call(context, "РМК администратор", "CloseShift", "pos", pos.Code, "shiftNum", shift);
-        Assert.False(Call(context, "РМК администратор", "FinishCloseShift", "pos", pos.Code, "shiftNum", shift).Canceled);
-
-        int next = (int)Call(context, "РМК администратор", "OpenShift", "pos", pos.Code)["shiftNum"];
-        var receipt = context.Repository.CreateDocument("Чек");
-        receipt.DocDateTime = DateTime.Now;
-        receipt["ККМ"] = pos.Code; receipt["Склад"] = store.Code; receipt["Смена"] = next; receipt["Тип чека"] = 1;
-        receipt["Чек продажи"].SetValue(sale.Code);
-        receipt.Amount = 60m;
-        receipt.Tables[0].Add(); receipt.Tables[0]["Товар"] = good.Code; receipt.Tables[0]["Количество"] = 2m;
-        receipt.Tables[0]["Сумма без скидки"] = 60m; receipt.Tables[0]["Сумма"] = 60m;
-        receipt.Tables[1].Add(); receipt.Tables[1]["Тип оплаты"] = 0; receipt.Tables[1]["Сумма"] = 60m;
-        context.Save(receipt);
-        Assert.False(context.Repository.ProcessDocumentTo(receipt, DocumentStatus.Registered).Canceled);
-        Call(context, "РМК администратор", "CloseShift", "pos", pos.Code, "shiftNum", next);
-        var finished = Call(context, "РМК администратор", "FinishCloseShift", "pos", pos.Code, "shiftNum", next);
-        Assert.False(finished.Canceled, finished.CancelReason);
-
         // 10 loaves came in for 200.00; the 2 sold were written off for 40.00 and come back at that cost.
-        var rests = context.Repository.ExecuteQuery(new RestQueryTemplate("Остатки товаров", context).Sum("Количество").Sum("Сумма")
-            .WhereIn("Товар", new[] { good.Code }).WhereIn("Склад", new[] { store.Code }).OnDate(DateTime.Now.AddMinutes(1)));
-        Assert.True(rests.Read());
+        var rests = ReturnInALaterShift(2m);
         Assert.Equal(10m, (decimal)rests["Количество"]);
         Assert.Equal(200m, (decimal)rests["Сумма"]);
     }
 
     [Fact]
     public void ReturnInALaterShiftOfMoreThanTheSaleWroteOffTakesInEveryReturnedUnit()
+    {
+        // 2 of the 10 loaves were sold; the 3 returned come back, 2 at their 40.00 write-off cost, the third at none.
+        var rests = ReturnInALaterShift(3m);
+        Assert.Equal(11m, (decimal)rests["Количество"]);
+        Assert.Equal(200m, (decimal)rests["Сумма"]);
+    }
+
+    /// <summary>Sells 2 loaves, closes the shift, returns <paramref name="qnt"/> of them at 30.00 each in the next
+    /// shift and closes that one too; gives the loaves' rest after it.</summary>
+    private QueryResult ReturnInALaterShift(decimal qnt)
     {
         UseAtolPrinter();
         var (context, store, pos, good) = Shop();
@@ -257,22 +243,20 @@ public class CashiersWorkplaceTests
         receipt.DocDateTime = DateTime.Now;
         receipt["ККМ"] = pos.Code; receipt["Склад"] = store.Code; receipt["Смена"] = next; receipt["Тип чека"] = 1;
         receipt["Чек продажи"].SetValue(sale.Code);
-        receipt.Amount = 90m;
-        receipt.Tables[0].Add(); receipt.Tables[0]["Товар"] = good.Code; receipt.Tables[0]["Количество"] = 3m;
-        receipt.Tables[0]["Сумма без скидки"] = 90m; receipt.Tables[0]["Сумма"] = 90m;
-        receipt.Tables[1].Add(); receipt.Tables[1]["Тип оплаты"] = 0; receipt.Tables[1]["Сумма"] = 90m;
+        receipt.Amount = qnt * 30m;
+        receipt.Tables[0].Add(); receipt.Tables[0]["Товар"] = good.Code; receipt.Tables[0]["Количество"] = qnt;
+        receipt.Tables[0]["Сумма без скидки"] = qnt * 30m; receipt.Tables[0]["Сумма"] = qnt * 30m;
+        receipt.Tables[1].Add(); receipt.Tables[1]["Тип оплаты"] = 0; receipt.Tables[1]["Сумма"] = qnt * 30m;
         context.Save(receipt);
         Assert.False(context.Repository.ProcessDocumentTo(receipt, DocumentStatus.Registered).Canceled);
         Call(context, "РМК администратор", "CloseShift", "pos", pos.Code, "shiftNum", next);
         var finished = Call(context, "РМК администратор", "FinishCloseShift", "pos", pos.Code, "shiftNum", next);
         Assert.False(finished.Canceled, finished.CancelReason);
 
-        // 2 of the 10 loaves were sold; the 3 returned come back, 2 at their 40.00 write-off cost, the third at none.
         var rests = context.Repository.ExecuteQuery(new RestQueryTemplate("Остатки товаров", context).Sum("Количество").Sum("Сумма")
             .WhereIn("Товар", new[] { good.Code }).WhereIn("Склад", new[] { store.Code }).OnDate(DateTime.Now.AddMinutes(1)));
         Assert.True(rests.Read());
-        Assert.Equal(11m, (decimal)rests["Количество"]);
-        Assert.Equal(200m, (decimal)rests["Сумма"]);
+        return rests;
     }
 
     [Fact]
