@@ -118,26 +118,8 @@ public partial class ClientStartTests
     [Fact]
     public void CalculatorOperatorPressedAgainReplacesTheFirst()
     {
-        TestApp.Run(() =>
-        {
-            var calculator = new CalculatorControl();
-            var window = new Window { Content = calculator };
-            window.Show();
-
-            // The calculator button, then 5, +, - (the operator changed), 3, Enter to evaluate and Enter to write.
-            Click(window, calculator.GetVisualDescendants().OfType<Button>().Last(b => b.IsVisible));
-            Dispatcher.UIThread.RunJobs();
-            window.KeyPress(Key.D5, RawInputModifiers.None, PhysicalKey.Digit5, "5");
-            window.KeyPress(Key.Add, RawInputModifiers.None, PhysicalKey.NumPadAdd, "+");
-            window.KeyPress(Key.Subtract, RawInputModifiers.None, PhysicalKey.NumPadSubtract, "-");
-            window.KeyPress(Key.D3, RawInputModifiers.None, PhysicalKey.Digit3, "3");
-            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
-            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
-            Dispatcher.UIThread.RunJobs();
-            Assert.Equal(2m, calculator.Value);
-            window.Close();
-            return Task.CompletedTask;
-        });
+        // 5, +, - (the operator changed), 3.
+        TestApp.Run(() => { Assert.Equal(2m, CalculatorValueAfterTyping("5+-3")); return Task.CompletedTask; });
     }
 
     [Fact]
@@ -145,27 +127,37 @@ public partial class ClientStartTests
     {
         TestApp.Run(() =>
         {
-            var calculator = new CalculatorControl();
-            var window = new Window { Content = calculator };
-            window.Show();
-
-            // The calculator button, then fifteen nines times fifteen nines, Enter to evaluate and Enter to write.
-            Click(window, calculator.GetVisualDescendants().OfType<Button>().Last(b => b.IsVisible));
-            Dispatcher.UIThread.RunJobs();
-            for (var n = 0; n < 2; n++)
-            {
-                for (var i = 0; i < 15; i++)
-                    window.KeyPress(Key.D9, RawInputModifiers.None, PhysicalKey.Digit9, "9");
-                if (n == 0)
-                    window.KeyPress(Key.Multiply, RawInputModifiers.None, PhysicalKey.NumPadMultiply, "*");
-            }
-            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
-            window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
-            Dispatcher.UIThread.RunJobs();
-            Assert.Equal(999999999999999m, calculator.Value);
-            window.Close();
+            Assert.Equal(999999999999999m, CalculatorValueAfterTyping("999999999999999*999999999999999"));
             return Task.CompletedTask;
         });
+    }
+
+    /// <summary>Opens a calculator by its button, types <paramref name="keys"/> (digits and + - *), then Enter to
+    /// evaluate and Enter to write; gives the control's value.</summary>
+    private static decimal CalculatorValueAfterTyping(string keys)
+    {
+        var calculator = new CalculatorControl();
+        var window = new Window { Content = calculator };
+        window.Show();
+        Click(window, calculator.GetVisualDescendants().OfType<Button>().Last(b => b.IsVisible));
+        Dispatcher.UIThread.RunJobs();
+        foreach (var c in keys)
+        {
+            if (char.IsDigit(c))
+                window.KeyPress(Key.D0 + (c - '0'), RawInputModifiers.None, PhysicalKey.Digit0 + (c - '0'), c.ToString());
+            else if (c == '+')
+                window.KeyPress(Key.Add, RawInputModifiers.None, PhysicalKey.NumPadAdd, "+");
+            else if (c == '-')
+                window.KeyPress(Key.Subtract, RawInputModifiers.None, PhysicalKey.NumPadSubtract, "-");
+            else
+                window.KeyPress(Key.Multiply, RawInputModifiers.None, PhysicalKey.NumPadMultiply, "*");
+        }
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+        Dispatcher.UIThread.RunJobs();
+        var value = calculator.Value;
+        window.Close();
+        return value;
     }
 
     [Fact]
