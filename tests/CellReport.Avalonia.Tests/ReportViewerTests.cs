@@ -20,8 +20,8 @@ public class ReportViewerTests
         return manager;
     }
 
-    [Fact]
-    public void ViewerDrawsTheReportAndFindNextMovesToTheMatch() => TestApp.Run(() =>
+    /// <summary>Shows <see cref="MakeReport"/> in a viewer in a window of its own.</summary>
+    private static (Window, PresentControl) ShowReport()
     {
         var viewModel = new PresentControlViewModel();
         var control = new PresentControl { DataContext = viewModel };
@@ -29,6 +29,13 @@ public class ReportViewerTests
         window.Show();
         viewModel.Load(MakeReport());
         Dispatcher.UIThread.RunJobs();
+        return (window, control);
+    }
+
+    [Fact]
+    public void ViewerDrawsTheReportAndFindNextMovesToTheMatch() => TestApp.Run(() =>
+    {
+        var (window, control) = ShowReport();
 
         // The text cell is painted: dark pixels inside its rectangle of the report canvas.
         var presenter = control.Presenter;
@@ -58,12 +65,7 @@ public class ReportViewerTests
     [Fact]
     public void QuickPinchKeepsItsZoom() => TestApp.Run(() =>
     {
-        var viewModel = new PresentControlViewModel();
-        var control = new PresentControl { DataContext = viewModel };
-        var window = new Window { Width = 900, Height = 700, Content = control };
-        window.Show();
-        viewModel.Load(MakeReport());
-        Dispatcher.UIThread.RunJobs();
+        var (window, control) = ShowReport();
         var canvas = control.FindControl<CellControl>("cellControl")!;
         var fingers = new[] { new Pointer(101, PointerType.Touch, false), new Pointer(102, PointerType.Touch, false) };
         var touch = new PointerPointProperties(RawInputModifiers.LeftMouseButton, PointerUpdateKind.LeftButtonPressed);
