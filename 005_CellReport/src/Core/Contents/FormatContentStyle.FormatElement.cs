@@ -34,7 +34,7 @@ namespace CellReport.Core.Contents
 		/// <summary>
 		/// Gets format for converting data.
 		/// </summary>
-		public string Format { get; private set; }
+		public string Format { get; protected set; }
 
 		/// <summary>
 		/// Gets culture for converting data.
