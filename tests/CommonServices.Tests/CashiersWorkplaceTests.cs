@@ -227,9 +227,19 @@ public class CashiersWorkplaceTests
         Assert.Equal(200m, (decimal)rests["Сумма"]);
     }
 
+    [Fact]
+    public void ReturnsOfOneReceiptByTwoCustomersInALaterShiftAreTakenInTogether()
+    {
+        // The 2 loaves come back one by one, the second to a customer named at the desk: 2 rows of one goods.
+        var rests = ReturnInALaterShift(1m, null, "Anna");
+        Assert.Equal(10m, (decimal)rests["Количество"]);
+        Assert.Equal(200m, (decimal)rests["Сумма"]);
+    }
+
     /// <summary>Sells 2 loaves, closes the shift, returns <paramref name="qnt"/> of them at 30.00 each in the next
-    /// shift and closes that one too; gives the loaves' rest after it.</summary>
-    private QueryResult ReturnInALaterShift(decimal qnt)
+    /// shift (in one receipt for each of <paramref name="clients"/>, a null one naming no customer) and closes that
+    /// one too; gives the loaves' rest after it.</summary>
+    private QueryResult ReturnInALaterShift(decimal qnt, params string[] clients)
     {
         UseAtolPrinter();
         var (context, store, pos, good) = Shop();
@@ -239,16 +249,20 @@ public class CashiersWorkplaceTests
         Assert.False(Call(context, "РМК администратор", "FinishCloseShift", "pos", pos.Code, "shiftNum", shift).Canceled);
 
         int next = (int)Call(context, "РМК администратор", "OpenShift", "pos", pos.Code)["shiftNum"];
-        var receipt = context.Repository.CreateDocument("Чек");
-        receipt.DocDateTime = DateTime.Now;
-        receipt["ККМ"] = pos.Code; receipt["Склад"] = store.Code; receipt["Смена"] = next; receipt["Тип чека"] = 1;
-        receipt["Чек продажи"].SetValue(sale.Code);
-        receipt.Amount = qnt * 30m;
-        receipt.Tables[0].Add(); receipt.Tables[0]["Товар"] = good.Code; receipt.Tables[0]["Количество"] = qnt;
-        receipt.Tables[0]["Сумма без скидки"] = qnt * 30m; receipt.Tables[0]["Сумма"] = qnt * 30m;
-        receipt.Tables[1].Add(); receipt.Tables[1]["Тип оплаты"] = 0; receipt.Tables[1]["Сумма"] = qnt * 30m;
-        context.Save(receipt);
-        Assert.False(context.Repository.ProcessDocumentTo(receipt, DocumentStatus.Registered).Canceled);
+        foreach (string client in clients.DefaultIfEmpty())
+        {
+            var receipt = context.Repository.CreateDocument("Чек");
+            receipt.DocDateTime = DateTime.Now;
+            receipt["ККМ"] = pos.Code; receipt["Склад"] = store.Code; receipt["Смена"] = next; receipt["Тип чека"] = 1;
+            receipt["Чек продажи"].SetValue(sale.Code);
+            if (client != null) receipt["Контрагент"].SetValue(context.NewItem("Контрагенты", client).Code);
+            receipt.Amount = qnt * 30m;
+            receipt.Tables[0].Add(); receipt.Tables[0]["Товар"] = good.Code; receipt.Tables[0]["Количество"] = qnt;
+            receipt.Tables[0]["Сумма без скидки"] = qnt * 30m; receipt.Tables[0]["Сумма"] = qnt * 30m;
+            receipt.Tables[1].Add(); receipt.Tables[1]["Тип оплаты"] = 0; receipt.Tables[1]["Сумма"] = qnt * 30m;
+            context.Save(receipt);
+            Assert.False(context.Repository.ProcessDocumentTo(receipt, DocumentStatus.Registered).Canceled);
+        }
         Call(context, "РМК администратор", "CloseShift", "pos", pos.Code, "shiftNum", next);
         var finished = Call(context, "РМК администратор", "FinishCloseShift", "pos", pos.Code, "shiftNum", next);
         Assert.False(finished.Canceled, finished.CancelReason);

@@ -259,10 +259,10 @@ namespace CommonServices.Documents
                     //чек вне смены: себестоимость берем из Z-отчета продажи либо по текущим остаткам
                     if (returnDoc != null) //известен документ продажи
                     {
-                        // ToDictionary throws if one goods item appears in two rows of the same
-                        // receipt; only the same-shift branch rolls rows up first.
-                        Dictionary<int, RowItem> goodsItems = g.ToDictionary(t => (int)t["Товар"],
-                            t => new RowItem((int)t["Номер"], (int)t["Товар"], (decimal)t["Количество"], (decimal)t["Сумма"]));
+                        // Rows of one goods item (e.g. returns of the receipt by two customers) are
+                        // rolled up into one, as in the same-shift branch.
+                        Dictionary<int, RowItem> goodsItems = g.GroupBy(t => (int)t["Товар"]).ToDictionary(i => i.Key,
+                            i => new RowItem((int)i.First()["Номер"], i.Key, i.Sum(t => (decimal)t["Количество"]), i.Sum(t => (decimal)t["Сумма"])));
 
                         List<KDataRow> incomeActions = IncomeGoods(goodsItems, returnDoc);
 
@@ -278,9 +278,9 @@ namespace CommonServices.Documents
                             rests["Склад"] = store > 0 ? store : (int)doc["Склад"];
                             sales["Склад"] = rests["Склад"];
 
-                            Dictionary<int, RowItem> goodsItems = g.Where(t => (int)t["Склад"] == store).
-                                ToDictionary(t => (int)t["Товар"], t => new RowItem((int)t["Номер"], (int)t["Товар"],
-                                (decimal)t["Количество"], (decimal)t["Сумма"]));
+                            Dictionary<int, RowItem> goodsItems = g.Where(t => (int)t["Склад"] == store).GroupBy(t => (int)t["Товар"]).
+                                ToDictionary(i => i.Key, i => new RowItem((int)i.First()["Номер"], i.Key,
+                                i.Sum(t => (decimal)t["Количество"]), i.Sum(t => (decimal)t["Сумма"])));
 
                             List<KDataRow> incomeActions = 
                                 CommonServices.Services.IncomeGoodsSvc.IncomeGoods(goodsItems, doc.DocDateTime, (int)rests["Склад"], AppContext);
