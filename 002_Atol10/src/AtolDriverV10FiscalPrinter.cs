@@ -530,7 +530,10 @@ namespace Atol10
             if (CurrentDocument.Type == DocumentType.Sale
                 || CurrentDocument.Type == DocumentType.Refund)
             {
-                _driverObj.registration();
+                if (_driverObj.registration() < 0)
+                {
+                    ThrowException("Ошибка регистрации позиции");
+                }
             }
         }
 
@@ -616,7 +619,10 @@ namespace Atol10
                 (uint)Atol.Drivers10.Fptr.LIBFPTR_TAX_TYPE.LIBFPTR_TAX_NO);
             _driverObj.setParam(ParamPaymentObject, 1u); // товар
             _driverObj.setParam(ParamPaymentMethod, 4u); // полный расчёт
-            _driverObj.registration();
+            if (_driverObj.registration() < 0)
+            {
+                ThrowException("Ошибка регистрации позиции");
+            }
         }
 
         public override void OpenDrawer()
