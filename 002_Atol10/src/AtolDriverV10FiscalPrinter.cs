@@ -562,8 +562,15 @@ namespace Atol10
             }
             _driverObj.setParam((int)Atol.Drivers10.Fptr.LIBFPTR_PARAMETERS.LIBFPTR_PARAM_PAYMENT_TYPE, pt);
             _driverObj.setParam((int)Atol.Drivers10.Fptr.LIBFPTR_PARAMETERS.LIBFPTR_PARAM_PAYMENT_SUM, Convert.ToDouble(line.Amount));
-            // The return code of payment() is not checked.
-            _driverObj.payment();
+            // The return code of payment() is checked only in receipts; cash in and out open no
+            // receipt, so the register refuses their payment lines and their sum goes out in
+            // CloseDocument.
+            if (_driverObj.payment() < 0
+                && (CurrentDocument.Type == DocumentType.Sale || CurrentDocument.Type == DocumentType.Refund
+                    || CurrentDocument.Type == DocumentType.CorrectionSale || CurrentDocument.Type == DocumentType.CorrectionRefund))
+            {
+                ThrowException("Ошибка регистрации оплаты");
+            }
         }
 
         public override void PrintLine(TextDocumentLine line)
