@@ -10,6 +10,7 @@ using Prisanix.UI.Avalonia.Controls.Calculator;
 using Prisanix.UI.Avalonia.Dialogs;
 using Prisanix.UI.Avalonia.Dictionaries;
 using Prisanix.UI.Avalonia.Documents;
+using Prisanix.UI.Avalonia.EventLog;
 using Prisanix.UI.Avalonia.ExcelImport;
 using Prisanix.UI.Avalonia.Filters;
 using Prisanix.UI.Avalonia.Forms;
@@ -61,6 +62,30 @@ public partial class ClientStartTests
             period.ViewModel.OkCommand.Execute(null);
             await choosing;
             Assert.Empty(JournalCodes(journal));
+            main.Close();
+        });
+    }
+
+    [Fact]
+    public void JournalEventLogOfASecondDocumentShowsThatDocument()
+    {
+        TestApp.Run(async () =>
+        {
+            AddAdministrator("Logger", "secret");
+            var main = await LogInAsync("Logger");
+            var windows = ((MainViewModel)main.DataContext!).Windows;
+            var first = SaveIncome("Log first");
+            var second = SaveIncome("Log second");
+            await AvaloniaLinkHelper.ProcessLinkAsync("prisanix://Journal/IncomeJournal");
+            var journal = windows.Windows.OfType<JournalDocumentViewModel>().Single().JournalControl;
+
+            // The event log of the first document, then of the second: the active log is the second's.
+            foreach (var code in new[] { first, second })
+            {
+                journal.SelectedIndex = JournalCodes(journal).IndexOf(code);
+                await journal.ShowEventLogCommand.ExecuteAsync(null);
+            }
+            Assert.Equal(second.ToString(), ((EventLogDocumentViewModel)windows.ActiveWindow).ObjectCode);
             main.Close();
         });
     }

@@ -271,7 +271,7 @@ public partial class JournalControlViewModel : ObservableObject
         if (docMetadata is null)
             return;
 
-        var instance = WindowsManager.Windows.OfType<EventLogDocumentViewModel>().FirstOrDefault();
+        var instance = WindowsManager.Windows.OfType<EventLogDocumentViewModel>().FirstOrDefault(e => e.ObjectCode == code.ToString());
         if (instance is not null)
         {
             WindowsManager.SwitchTo(instance);
