@@ -13,13 +13,14 @@ using System.Reflection;
 namespace Prisanix.Services
 {
     /// <summary>
-    /// Holds one IService per registered type. Initialize must run before any lookup, because both
+    /// Holds one IService per registered type. Initialize must run before any lookup, because the
     /// fields are only assigned there.
     /// </summary>
     public class ServiceContainer
     {
         private ConcurrentDictionary<Type, IService> factory;
         private List<Type> stack;
+        private List<Type> eachTime;
         readonly static object syncBlockServices = new object();
         readonly static object syncBlockService = new object();
         readonly static object syncStack = new object();
@@ -91,13 +92,14 @@ namespace Prisanix.Services
         }
 
         /// <summary>
-        /// Replaces both collections before registering, so a second call drops all earlier
+        /// Replaces the collections before registering, so a second call drops all earlier
         /// registrations and starts services again.
         /// </summary>
         public void Initialize()
         {
             factory = new ConcurrentDictionary<Type, IService>();
             stack = new List<Type>();
+            eachTime = new List<Type>();
             RegisterServices();
         }
 
@@ -133,6 +135,7 @@ namespace Prisanix.Services
                                 break;
                             case ServiceCreation.NewInstanceEachTime:
                                 (((IService)value!)).Instanced = true;
+                                eachTime.Add(instance.ServiceType);
                                 break;
                         }
                         NLogger.Info($"{instance.ServiceType}", $"Initialized config: {instance.Creation}.");
@@ -201,6 +204,8 @@ namespace Prisanix.Services
                                 stack.RemoveAt(stack.Count - 1);
                             }
                         }
+                        else if (eachTime.Contains(instance.GetType()))
+                            instance = (IService)Activator.CreateInstance(instance.GetType(), this)!;
                         return instance;
                     }
                 }
