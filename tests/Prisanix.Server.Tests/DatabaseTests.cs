@@ -45,6 +45,23 @@ public class DatabaseTests
         Assert.Empty(context.Data.ExecuteToList("select Barcode from dict_goods"));
     }
 
+    [Theory]
+    [InlineData("SQLite")]
+    [InlineData("PostgreSQL")]
+    public void AListParameterLeavesAParameterWhoseNameStartsWithItsOwn(string provider)
+    {
+        var cs = ServerFixture.NewConnectionString(provider);
+        if (cs == null) return;
+        var context = ServerFixture.Start(cs);
+        var good = context.Repository.CreateDictionaryItem("Goods");
+        good.Name = "Nails";
+        context.Repository.SaveChanges(good);
+
+        var rows = context.Data.ExecuteToList("select Name from dict_goods where Code IN ARRAY(@id) and Name = @idName", new List<int> { good.Code }, "Nails");
+
+        Assert.Equal("Nails", Assert.Single(rows)["Name"]);
+    }
+
     [Fact]
     public void AddsThePrimaryKeyThatAnOlderSqliteTableLacks()
     {

@@ -216,35 +216,35 @@ namespace Prisanix.Server.Database
                     if (ints != null && ints.Count() > 10)
                     {
                         CreateAndFillTempTable(cmd, tempTable, "INTEGER", ints);
-                        cmd.CommandText = cmd.CommandText.Replace(paramName,
+                        cmd.CommandText = Regex.Replace(cmd.CommandText, Regex.Escape(paramName) + @"\b",
                                                                  "SELECT x FROM " + tempTable);
                         tempTables.Add(tempTable);
                     }
                     else if (strings != null && strings.Count() > 10)
                     {
                         CreateAndFillTempTable(cmd, tempTable, "TEXT", strings);
-                        cmd.CommandText = cmd.CommandText.Replace(paramName,
+                        cmd.CommandText = Regex.Replace(cmd.CommandText, Regex.Escape(paramName) + @"\b",
                                                                  "SELECT x FROM " + tempTable);
                         tempTables.Add(tempTable);
                     }
                     else if (guids != null && guids.Count() > 10)
                     {
                         CreateAndFillTempTable(cmd, tempTable, "TEXT", guids);
-                        cmd.CommandText = cmd.CommandText.Replace(paramName,
+                        cmd.CommandText = Regex.Replace(cmd.CommandText, Regex.Escape(paramName) + @"\b",
                                                                  "SELECT x FROM " + tempTable);
                         tempTables.Add(tempTable);
                     }
                     else if (dates != null && dates.Count() > 10)
                     {
                         CreateAndFillTempTable(cmd, tempTable, "TEXT", dates);
-                        cmd.CommandText = cmd.CommandText.Replace(paramName,
+                        cmd.CommandText = Regex.Replace(cmd.CommandText, Regex.Escape(paramName) + @"\b",
                                                                  "SELECT x FROM " + tempTable);
                         tempTables.Add(tempTable);
                     }
                     else if (decimals != null && decimals.Count() > 10)
                     {
                         CreateAndFillTempTable(cmd, tempTable, "REAL", decimals);
-                        cmd.CommandText = cmd.CommandText.Replace(paramName,
+                        cmd.CommandText = Regex.Replace(cmd.CommandText, Regex.Escape(paramName) + @"\b",
                                                                  "SELECT x FROM " + tempTable);
                         tempTables.Add(tempTable);
                     }
@@ -269,9 +269,8 @@ namespace Prisanix.Server.Database
                             cmd.Parameters.AddWithValue(paramName + "_in" + i, convertedItem);
                             i++;
                         }
-                        // Replace works on plain text, so it also rewrites any other name that
-                        // begins with this one, such as "@id" inside "@idx".
-                        cmd.CommandText = cmd.CommandText.Replace(paramName,
+                        // The name is replaced only where it ends, so "@id" inside "@idx" is left.
+                        cmd.CommandText = Regex.Replace(cmd.CommandText, Regex.Escape(paramName) + @"\b",
                             string.Join(", ", Enumerable.Range(0, i).Select(r => paramName + "_in" + r).ToArray()));
                     }
                 }
