@@ -1,5 +1,7 @@
+using Prisanix.Core;
 using Prisanix.Objects;
 using Prisanix.Query;
+using Prisanix.Users;
 using Xunit;
 
 namespace Prisanix.Server.Tests;
@@ -84,6 +86,25 @@ public class DocumentTests
         Assert.True(result.Canceled);
         Assert.Equal("The document has no lines.", result.CancelReason);
         Assert.Equal(DocumentStatus.Unregistered, repository.GetDocumentHeader(doc.Code).Status);
+    }
+
+    [Fact]
+    public void TheJournalShowsItsColumnsWhenNoVisibleColumnsAreGiven()
+    {
+        var context = ServerFixture.Start(ServerFixture.NewSqliteConnectionString());
+        var admin = new User(context.Metadata.Users.ObjectName, context.Name) { Code = Guid.NewGuid(), Name = "Admin", IsActive = true, RoleCode = Guid.Empty };
+        context.Users.UpdateUser(admin);
+        context.Users.SetCurrentUser(admin.Code);
+        var doc = context.Repository.CreateDocument("Income");
+        doc["Comment"] = "first delivery";
+        context.Repository.SaveChanges(doc);
+        var journal = ParametrizedObject.ParseTree("<JournalControl><JournalDocument Name=\"Income\" /><JournalField Name=\"Comment\" /></JournalControl>");
+
+        var result = (QueryResult)context.Services.GetService("SystemService").Invoke("GetJournalData",
+            new { StartDate = DateTime.Today.AddDays(-1), EndDate = DateTime.Today.AddDays(1), JournalControl = journal })["Result"].GetValue();
+
+        Assert.True(result.Read());
+        Assert.Equal("first delivery", result["Comment"]);
     }
 
     // The quantity through the service method of the work folder's Income service.

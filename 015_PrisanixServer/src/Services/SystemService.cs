@@ -965,7 +965,7 @@ namespace Prisanix.Server.Services
 			{
 				if (jf is StatusJournalField || jf is DocAuthorJournalField || jf is DocNameJournalField) continue;
 				string fieldName = jf.Name.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries).First();
-				if (visibleColumns.Contains(fieldName) && !alreadySelect.Contains(fieldName))
+				if ((visibleColumns == null || visibleColumns.Contains(fieldName)) && !alreadySelect.Contains(fieldName))
 				{
 					alreadySelect.Add(fieldName);
 					template.Select(fieldName);
