@@ -615,7 +615,7 @@ namespace Prisanix.Server.Services
 		[Param("Filter", FieldTypeId.Variant, IsResult = false)]
 		[Param("UserFilter", FieldTypeId.Variant, IsResult = false)]
 		[Param("FilterCriteria", FieldTypeId.Variant, IsResult = false)]
-		[Param("IncludeCodes", FieldTypeId.StringArray, IsResult = false)]
+		[Param("IncludeCodes", FieldTypeId.Variant, IsResult = false)]
 		[Param("Result", FieldTypeId.Variant, IsResult = true)]
 		public void SearchInDictionaryList(MethodContext context)
 		{
