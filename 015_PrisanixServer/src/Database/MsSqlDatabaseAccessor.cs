@@ -623,8 +623,14 @@ namespace Prisanix.Server.Database
 					comm.ExecuteNonQuery();
 				}
 			}
-			File.Copy(tempFilePath, path);
-			File.Delete(tempFilePath);
+			try
+			{
+				File.Copy(tempFilePath, path, true);
+			}
+			finally
+			{
+				File.Delete(tempFilePath);
+			}
 		}
 
 		public override void ShrinkDatabase()
