@@ -318,6 +318,23 @@ namespace Prisanix.Desktop.Tests
             Assert.False(InGroupRun(driver, journal), "the new run took the drafts of the broken one");
         }
 
+        /// <summary>A group run over a document that is gone by then (removed at another workplace) ends instead of hanging.</summary>
+        [Fact]
+        public void JournalGroupRunOverAGoneDocumentEnds() => RunJob(nameof(GroupRunGoneDocumentJob));
+
+        private static void GroupRunGoneDocumentJob(DesktopDriver driver, MainForm mainForm)
+        {
+            var journal = OpenJournalOnDrafts(driver, mainForm, 1);
+            Guid code = driver.Read(journal, () => ((System.Collections.Generic.List<Guid>)DesktopDriver.Call(journal, "GetGroupCodes")).Single());
+            driver.Read(mainForm, () => new[] { KApp.Context.Metadata.Documents.Single(d => d.ObjectName == "Income").TableName, KApp.Context.Metadata.CommonDocuments.TableName }
+                .Sum(table => KApp.Context.Data.Execute($"DELETE FROM {table} WHERE {KApp.Context.Metadata.CommonDocuments.DocCodeField}=@Code", code)));
+            GroupPost(driver, journal);
+            Assert.False(InGroupRun(driver, journal), "the failed run stayed on");
+            // The failure is announced by the console's error window, answered OK.
+            var errorForm = driver.WaitForm("ErrorForm");
+            driver.Post(errorForm, () => ((Button)errorForm.AcceptButton).PerformClick());
+        }
+
         /// <summary>
         /// The document's service refuses to post an Income without lines: the window stays open
         /// with the reason in its console, and the document stays a saved draft.

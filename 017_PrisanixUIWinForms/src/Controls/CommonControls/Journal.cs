@@ -1367,7 +1367,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 			Task.Run(() => {
 				// The code list is captured once per run and kept across pauses, so "continue"
 				// resumes over the same documents even if the grid was refreshed or re-filtered in
-				// between; it is cleared after the last document is reached or by a fresh start.
+				// between; it is cleared after the last document is reached, by a failure or by a fresh start.
 				if (_groupCodes == null)
 					_groupCodes = GetGroupCodes();
 				// Resumes from _lastGroupIndex: zero for a fresh run, or the index of the document
@@ -1440,7 +1440,18 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 					                       	RefreshJournal();
 					                       }));
 				}
-			});
+			}).ContinueWith(t => BeginInvoke(new Action(() =>
+			                                           {
+			                                           	// A document that could not be fetched or processed ends the run, with its
+			                                           	// error in the console.
+			                                           	_lastGroupIndex = 0;
+			                                           	_inGroupProcessing = false;
+			                                           	_groupCodes = null;
+			                                           	Progress.Hide(_progress, BaseForm);
+			                                           	_progress.Dispose();
+			                                           	RefreshJournal();
+			                                           	WriteToConsole(new ConsoleMessage() {Type = MessageType.Error, Message = t.Exception.InnerException.Message});
+			                                           })), TaskContinuationOptions.OnlyOnFaulted);
 		}
 
 		/// <summary>
