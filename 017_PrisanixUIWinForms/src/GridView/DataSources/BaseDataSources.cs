@@ -405,12 +405,14 @@ namespace Prisanix.UI.WinForms.GridView.DataSources
                 return string.Empty;
             };
 
-            // Sorting replaces the source with a new List rather than reordering in place, so the
-            // caller's original list keeps its order and later deletes no longer reach it. Values
-            // compare as text, so "10" sorts before "9".
-            RealDataSource = asc 
+            // Sorting writes the items back into the caller's list in their new order (null items
+            // last), so later deletes and edits still reach it. Values compare as text, so "10"
+            // sorts before "9".
+            var sorted = asc 
                 ? List.OfType<object>().OrderBy(getPropValue).ToList() 
                 : List.OfType<object>().OrderByDescending(getPropValue).ToList();
+            for (int i = 0; i < List.Count; i++)
+                List[i] = i < sorted.Count ? sorted[i] : null;
         }
 
         public override bool RawDelete(int position)
