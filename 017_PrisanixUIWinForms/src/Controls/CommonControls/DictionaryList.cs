@@ -564,7 +564,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
                         // A column made visible that the loaded result lacks is added as an empty
                         // string field first, so the grid can bind it. The refresh then fetches
                         // its data.
-                        if (!_data.HaveProperty(column.FieldName))
+                        if (_data != null && !_data.HaveProperty(column.FieldName))
                         {
                             _data.AddField(new StringField(column.FieldName, column.FieldName, 4096));
                         }

@@ -302,7 +302,7 @@ namespace Prisanix.UI.WinForms.Controls.CommonControls
 													// A column shown for the first time may not exist in
 													// the result yet, so a text field is added before
 													// refreshing to fetch its values.
-													if (!_data.HaveProperty(column.FieldName)) 
+													if (_data != null && !_data.HaveProperty(column.FieldName)) 
 														_data.AddField(new StringField(column.FieldName, column.FieldName, 4096));
 			                                        RefreshJournal(true);
 			                                	}
